@@ -1,0 +1,15 @@
+using Client;
+using UnityEngine;
+using MobaUI;
+using FacebookUN;
+
+namespace Client
+{
+	/// <summary>
+	/// Empty MonoBehaviour; it carries no behaviour of its own.
+	/// </summary>
+	public class LobbySceneManager : MonoBehaviour
+	{
+
+	}
+}

@@ -1,0 +1,8 @@
+namespace TMPro
+{
+    /// <summary>
+    /// Processing is 0, Completed is 1.
+    /// </summary>
+    public enum Compute_DistanceTransform_EventTypes { Processing, Completed }
+
+}

@@ -1,0 +1,15 @@
+using BattleMonitorLib;
+using Logging;
+using UISystem;
+using Utils;
+
+namespace UISystem
+{
+		public interface IUIButtonCommandReceiver
+		{
+				/// <summary>
+				/// Get-only, so callers read the command but cannot replace it.
+				/// </summary>
+				UIButtonCommand Command { get; }
+		}
+}

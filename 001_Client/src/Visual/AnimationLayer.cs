@@ -1,0 +1,13 @@
+namespace Visual
+{
+		public enum AnimationLayer
+		{
+				/// <summary>
+				/// Values are implicit, and Movement is zero, so it is the default layer.
+				/// </summary>
+				Movement,
+				Attack,
+				Spell,
+				General
+		}
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+
+namespace Visual
+{
+		public interface IVisualObjectTransformProvider
+		{
+				/// <summary>
+				/// Position and rotation only, with no scale.
+				/// </summary>
+				Vector3 Position { get; }
+				Quaternion Rotation { get; }
+		}
+}

@@ -1,0 +1,13 @@
+namespace Shared.Battle.DebugBlueprints
+{
+    /// <summary>
+    /// Kinds of debug data records; Type selects the handler.
+    /// </summary>
+    public enum DebugBlueprintType
+    {
+        UnitSpawned,
+        UnitKilled,
+        HeroDps,
+        GUI
+    }
+}

@@ -1,0 +1,23 @@
+using DBG;
+using ID;
+using Log;
+using Shared.Battle.Calculations;
+
+namespace Shared.Battle
+{
+  public abstract partial class Common
+  {
+    protected partial class Ai
+    {
+      protected class GameConstants
+      {
+        public readonly float assistanceRadiusToGiveExp;
+
+        public GameConstants(float assistanceRadiusToGiveExp)
+        {
+          this.assistanceRadiusToGiveExp = assistanceRadiusToGiveExp;
+        }
+      }
+    }
+  }
+}

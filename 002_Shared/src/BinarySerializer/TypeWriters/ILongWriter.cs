@@ -1,0 +1,10 @@
+namespace Shared.BinarySerializer.TypeWriters
+{
+    /// <summary>
+    /// Writes the value at startPos; the returned int is used to move the write position.
+    /// </summary>
+    interface ILongWriter
+    {
+        int write(byte[] buffer, int startPos, long value);
+    }
+}

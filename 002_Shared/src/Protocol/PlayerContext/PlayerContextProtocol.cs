@@ -1,0 +1,5 @@
+namespace Shared.Protocol.PlayerContext
+{
+    using BinarySerializer;
+    using Shared.Protocol;
+}

@@ -1,0 +1,10 @@
+namespace Shared.ResourceChecker
+{
+    /// <summary>
+    /// Supplies raw resource bytes by name.
+    /// </summary>
+    public interface IResourceContentProvider
+    {
+        byte[] GetResourceBytes(string resourceName);
+    };
+}
