@@ -1,0 +1,136 @@
+// Stand-in for the Unity player (the host program, not rebuilt): it loads the game's scripts assembly,
+// opens the named (empty) scene, calls every [RuntimeInitializeOnLoadMethod], adds the components that a
+// scene would hold, and steps the engine stand-in's player loop until it is told to stop.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace UnityPlayer
+{
+	public class Player
+	{
+		public string ScenePath = "Assets/Scenes/Main.unity";
+		public List<string> Components = new List<string>();
+		public int Frames = -1;
+		public float Seconds = -1f;
+		public float FrameTime = 1f / 60f;
+		public bool RealTime = true;
+
+		/// <summary>Reads the host's own options; whatever else is on the line stays for the game to read.</summary>
+		public static Player FromArgs(string[] args)
+		{
+			Player p = new Player();
+			for (int i = 0; i < args.Length; i++)
+			{
+				string next = i + 1 < args.Length ? args[i + 1] : null;
+				switch (args[i])
+				{
+					case "--scene": p.ScenePath = next; i++; break;
+					case "--component": p.Components.Add(next); i++; break;
+					case "--frames": p.Frames = int.Parse(next); i++; break;
+					case "--seconds": p.Seconds = float.Parse(next, System.Globalization.CultureInfo.InvariantCulture); i++; break;
+				}
+			}
+			return p;
+		}
+
+		public static Assembly[] GameAssemblies()
+		{
+			Assembly client = Assembly.Load("Client");
+			return new[] { Assembly.Load("Shared"), client };
+		}
+
+		static void CallInitializers(Assembly[] assemblies, params RuntimeInitializeLoadType[] types)
+		{
+			foreach (Assembly a in assemblies)
+			{
+				Type[] all;
+				try
+				{
+					all = a.GetTypes();
+				}
+				catch (ReflectionTypeLoadException e)
+				{
+					all = e.Types.Where(t => t != null).ToArray();
+				}
+				foreach (Type t in all)
+					foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					{
+						RuntimeInitializeOnLoadMethodAttribute attr = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+						if (attr != null && types.Contains(attr.loadType))
+							m.Invoke(null, null);
+					}
+			}
+		}
+
+		public static Type FindType(Assembly[] assemblies, string name)
+		{
+			foreach (Assembly a in assemblies)
+			{
+				Type t = a.GetType(name) ?? a.GetTypes().FirstOrDefault(x => x.Name == name || x.FullName == name);
+				if (t != null)
+					return t;
+			}
+			throw new ArgumentException("No component type " + name);
+		}
+
+		/// <summary>Opens the scene as the engine does before the first frame.</summary>
+		public void Boot()
+		{
+			Assembly[] assemblies = GameAssemblies();
+			CallInitializers(assemblies, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen);
+			SceneManager.SetActiveScenePath(ScenePath);
+			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
+			foreach (string name in Components)
+			{
+				Type type = FindType(assemblies, name);
+				new GameObject(type.Name).AddComponent(type);
+			}
+			CallInitializers(assemblies, RuntimeInitializeLoadType.AfterSceneLoad);
+		}
+
+		/// <summary>Steps the player loop until the frame or time limit, or Application.Quit.</summary>
+		public int Run()
+		{
+			Stopwatch clock = Stopwatch.StartNew();
+			double last = 0;
+			int frames = 0;
+			while (!EngineLoop.QuitRequested)
+			{
+				if (Frames >= 0 && frames >= Frames)
+					break;
+				if (Seconds >= 0 && clock.Elapsed.TotalSeconds >= Seconds)
+					break;
+				double now = clock.Elapsed.TotalSeconds;
+				float dt = RealTime ? (float)Math.Max(now - last, 0.0) : FrameTime;
+				if (frames == 0 && RealTime)
+					dt = FrameTime;
+				last = now;
+				EngineLoop.Step(dt);
+				frames++;
+				if (RealTime)
+				{
+					double sleep = FrameTime - (clock.Elapsed.TotalSeconds - now);
+					if (sleep > 0)
+						Thread.Sleep(TimeSpan.FromSeconds(sleep));
+				}
+			}
+			if (!EngineLoop.QuitRequested)
+				Application.Quit();
+			Console.Out.WriteLine("UnityPlayer: stopped after " + frames + " frames");
+			return Environment.ExitCode;
+		}
+
+		public static int Main(string[] args)
+		{
+			Player player = FromArgs(args);
+			player.Boot();
+			return player.Run();
+		}
+	}
+}
