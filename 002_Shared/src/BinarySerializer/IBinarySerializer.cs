@@ -1,3 +1,6 @@
+using System;
+using UnityEngine;
+
 namespace Shared.BinarySerializer
 {
     /// <summary>
