@@ -1,0 +1,37 @@
+// Stand-in for the game's servers: the console start. Usage: GameServer [--http PORT] [--meta PORT]
+using System;
+using System.Threading;
+
+namespace GameServer
+{
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			int httpPort = 9000;
+			int metaPort = 5055;
+			for (int i = 0; i + 1 < args.Length; i += 2)
+			{
+				switch (args[i])
+				{
+					case "--http": httpPort = int.Parse(args[i + 1]); break;
+					case "--meta": metaPort = int.Parse(args[i + 1]); break;
+					default:
+						Console.Error.WriteLine("Usage: GameServer [--http PORT] [--meta PORT]");
+						return 2;
+				}
+			}
+
+			var server = new Server(httpPort, metaPort);
+			server.Start();
+			Console.WriteLine("Auth on http://127.0.0.1:{0}/, meta on 127.0.0.1:{1}; Ctrl+C stops.", server.HttpPort, server.MetaPort);
+
+			var stop = new ManualResetEventSlim();
+			Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+			AppDomain.CurrentDomain.ProcessExit += (s, e) => stop.Set();
+			stop.Wait();
+			server.Stop();
+			return 0;
+		}
+	}
+}

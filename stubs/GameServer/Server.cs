@@ -1,0 +1,39 @@
+// Stand-in for the game's servers: holds the players and runs the auth and meta services.
+namespace GameServer
+{
+	public class Server
+	{
+		public const string Host = "127.0.0.1";
+
+		public readonly Players Players = new Players();
+		readonly AuthHttp mAuth;
+
+		public Server(int httpPort, int metaPort)
+		{
+			HttpPort = httpPort;
+			MetaPort = metaPort;
+			mAuth = new AuthHttp(this);
+		}
+
+		public int HttpPort { get; private set; }
+		public int MetaPort { get; private set; }
+
+		/// <summary>
+		/// The application name the login hands out and the meta connection is opened with.
+		/// </summary>
+		public string MetaApplication
+		{
+			get { return "Meta"; }
+		}
+
+		public void Start()
+		{
+			mAuth.Start();
+		}
+
+		public void Stop()
+		{
+			mAuth.Stop();
+		}
+	}
+}
