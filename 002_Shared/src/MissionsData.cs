@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.BinarySerializer;
 
 namespace Shared

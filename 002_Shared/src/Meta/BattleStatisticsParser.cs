@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Shared.Meta
 {

@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Threading;
-using IDLib;
 
 using Shared.BinarySerializer;
 using Shared.Battle;

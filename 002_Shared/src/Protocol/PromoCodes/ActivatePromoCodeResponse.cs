@@ -1,5 +1,5 @@
 using Shared.BinarySerializer;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 
 namespace Shared.Protocol.PromoCodes
 {
