@@ -1,7 +1,6 @@
 using Client;
 using UnityEngine;
 using MobaUI;
-using FacebookUN;
 
 namespace Client
 {

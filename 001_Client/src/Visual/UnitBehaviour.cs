@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Client;
 using DG.Tweening;
-using DG.Tweening.Core;
 using Geom2d;
 using PigeonCoopToolkit.Effects.Trails;
 using Shared;

@@ -8,7 +8,6 @@ using Core.AB;
 using Network.Client;
 using I2.Loc;
 using Shared.Protocol.MetaCommands;
-using DG.Tweening.Plugins.Options;
 using Shared.Meta;
 using Shared.Meta.Cards;
 using Shared.Protocol.MetaData;
@@ -18,7 +17,6 @@ using NorveLor.Scripts.Utils;
 using IDLib;
 using Common.MetaGame;
 using Facebook.Unity;
-using ArabicSupport;
 using Shared.BinarySerializer;
 
 

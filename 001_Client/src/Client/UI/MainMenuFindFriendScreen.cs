@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using DG.Tweening;
-using DG.Tweening.Plugins.Options;
 
 using UnityEngine;
 using UnityEngine.UI;
@@ -20,7 +19,6 @@ using Client.JsonConfigs;
 using Common.MetaGame;
 
 using Facebook.Unity;
-using ArabicSupport;
 
 using Client;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 
 using DG.Tweening;
-using DG.Tweening.Plugins.Options;
 
 using UnityEngine;
 using UnityEngine.UI;
@@ -22,7 +21,6 @@ using Client.JsonConfigs;
 using Common.MetaGame;
 
 using Facebook.Unity;
-using ArabicSupport;
 
 using Client;
 
