@@ -4,7 +4,7 @@ using Shared.Battle;
 using Shared.Battle.Common;
 using UnityEngine;
 using UISystem;
-using UISystem.Constants;
+using static UISystem.Constants;
 using Client;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UISystem;
-using UISystem.Constants;
+using static UISystem.Constants;
 using Shared;
 using Shared.Battle;
 

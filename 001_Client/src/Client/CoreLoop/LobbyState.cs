@@ -10,7 +10,7 @@ using Shared.Protocol;
 using System;
 using System.Collections.Generic;
 using UISystem;
-using UISystem.Constants;
+using static UISystem.Constants;
 using UnityEngine;
 
 namespace Client.CoreLoop

@@ -8,7 +8,7 @@ using Shared.Battle.Common;
 using Shared.Meta.Quests.Client;
 using I2.Loc;
 using UISystem;
-using UISystem.Constants;
+using static UISystem.Constants;
 using UnityEngine;
 using UnityEngine.Events;
 using Logic.BattleAnalytics;

@@ -1,5 +1,5 @@
 using Client;
-using UISystem.Constants;
+using static UISystem.Constants;
 using UnityEngine;
 
 namespace Client.UI

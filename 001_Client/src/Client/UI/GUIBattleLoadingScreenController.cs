@@ -1,6 +1,6 @@
 using UISystem;
 using Client.Battle;
-using UISystem.Constants;
+using static UISystem.Constants;
 
 namespace Client.UI
 {

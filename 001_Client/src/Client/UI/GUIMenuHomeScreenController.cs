@@ -2,7 +2,7 @@ using System;
 using DG.Tweening;
 using Shared.Meta;
 using UISystem;
-using UISystem.Constants;
+using static UISystem.Constants;
 
 namespace Client.UI
 {

@@ -1,5 +1,5 @@
 using UISystem;
-using UISystem.Constants;
+using static UISystem.Constants;
 
 namespace Client.UI
 {

@@ -1,7 +1,7 @@
 using System;
 using I2.Loc;
 using UISystem;
-using UISystem.Constants;
+using static UISystem.Constants;
 
 namespace Client.UI
 {

@@ -1,0 +1,6 @@
+using UISystem;
+
+public interface IRuneLevelDelegate
+{
+	void OnRuneButtonTapped(View button);
+}

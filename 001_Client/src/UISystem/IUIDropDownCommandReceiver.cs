@@ -1,0 +1,7 @@
+namespace UISystem
+{
+		public interface IUIDropDownCommandReceiver
+		{
+				UIDropDownCommand Command();
+		}
+}
