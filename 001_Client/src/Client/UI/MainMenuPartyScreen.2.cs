@@ -5,6 +5,18 @@ using UnityEngine;
 
 namespace Client.UI
 {
+	/// <summary>
+	/// createGroup asks the party screen to create a group as soon as parameters arrive.
+	/// </summary>
+	public class PartyContext
+	{
+		public bool createGroup;
+
+		public PartyContext()
+		{
+		}
+	}
+
     public class MainMenuPartyScreen : MainMenuBaseScreen, Network.Client.INetworkResponseListener,
         UISystem.IScrollViewDataSource
     {

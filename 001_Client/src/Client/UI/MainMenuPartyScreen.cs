@@ -11,18 +11,6 @@ using Network.Client;
 
 namespace Client.UI
 {
-	/// <summary>
-	/// createGroup asks the party screen to create a group as soon as parameters arrive.
-	/// </summary>
-	public class PartyContext
-	{
-		public bool createGroup;
-
-		public PartyContext()
-		{
-		}
-	}
-
     public partial class MainMenuPartyScreen : MainMenuBaseScreen, INetworkResponseListener
     {
         private GUIPartyScreenController _controller;
