@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Shared.Battle.State;
 
 namespace Shared.Battle
 {

@@ -1,4 +1,3 @@
-using Shared.Battle.State;
 
 namespace Shared.Battle
 {

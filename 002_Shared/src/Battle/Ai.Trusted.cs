@@ -3,7 +3,6 @@ using System.Linq;
 using System.Diagnostics.Contracts;
 using System.Collections.Generic;
 using Common;
-using Common.Ai;
 using Geom2d;
 using Pathfinding;
 using CachingState = Common.Ai.Ai.CachingState;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Shared.Battle.Ability;
-using Shared.Battle.Status;
 
 using AiWorld = Shared.Battle.Common.Ai.World;
 

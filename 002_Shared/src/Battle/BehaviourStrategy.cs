@@ -1,6 +1,5 @@
 using BattleTopology;
 using Geom2d;
-using Shared.GameResources;
 
 namespace Shared.Battle
 {

@@ -1,5 +1,4 @@
 using Geom2d;
-using Shared.GameResources;
 
 namespace Shared.Battle
 {

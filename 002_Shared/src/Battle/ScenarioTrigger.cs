@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-using Shared.Stat;
 
 namespace Shared.Battle
 {

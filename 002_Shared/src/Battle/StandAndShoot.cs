@@ -1,7 +1,6 @@
 using System;
 using BattleTopology;
 using Geom2d;
-using Shared.GameResources;
 using FMath = System.Math;
 
 namespace Shared.Battle

@@ -1,6 +1,5 @@
 namespace Shared.Battle
 {
-	using Replication;
 
 	public partial class Trusted
 	{

@@ -5,12 +5,7 @@ using Date;
 
 using DBG;
 
-using Shared.Battle.Condition;
 using Shared.Battle.Events;
-using Shared.Battle.Spells;
-using Shared.Battle.UnitLogic;
-using Shared.Battle.Utility;
-using Shared.Stat;
 
 namespace Shared.Battle
 {

@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Clusters;
 using Common;
 using DBG;
-using Hashing;
 using IDLib;
-using Polenter.Serialization;
 using Shared.Battle.Blueprints;
 using BattleTopology;
 using DeltaTime = Common.DeltaTime;

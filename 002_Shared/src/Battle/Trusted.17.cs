@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using ServerClientCommon;
-using ServerClientCommon.BehaviourModel;
 using System.Runtime.InteropServices;
-using Shared.Debug;
 
 namespace Shared.Battle
 {

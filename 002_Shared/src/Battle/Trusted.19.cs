@@ -6,22 +6,10 @@ using System.Linq;
 using BattleTopology;
 using Geom2d;
 using Shared.Battle;
-using Pathing;
 using Shared.Battle.Events;
-using Shared.Battle.Abilities;
-using Shared.Battle.Buffs;
-using Shared.Battle.Items;
 using Shared.Battle.LogicMessages;
 using Shared.Battle.Statistics;
-using Shared.Battle.KnowledgeBase;
-using Shared.Battle.Requirements;
-using Shared.Battle.Triggers;
-using Shared.Battle.Calculations;
-using Shared.Battle.Units;
-using Shared.Scripts;
 using Shared.Battle.DebugBlueprints;
-using Trusted.Conveyors;
-using Trusted.Triggers;
 
 namespace Shared.Battle
 {

@@ -6,7 +6,6 @@ using Geom2d;
 using Date;
 
 using Shared;
-using Shared.Stat;
 
 namespace Shared.Battle
 {

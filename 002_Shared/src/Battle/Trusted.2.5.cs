@@ -1,10 +1,7 @@
-using Robotics.Mathematics;
 using Shared;
 using Shared.Battle;
-using Shared.Lookup;
 using System;
 using System.Collections.Generic;
-using Robotics.Collections;
 using Shared.Pool;
 
 namespace Shared.Battle

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SolleBex;
 using BattleMonitorLib;
 using Shared;
 using Shared.Battle;

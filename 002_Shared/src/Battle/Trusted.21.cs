@@ -1,10 +1,7 @@
-using Robotics.Mathematics;
 using Shared;
 using Shared.Battle;
-using Shared.Lookup;
 using Shared.Pool;
 using System.Collections.Generic;
-using Robotics.Collections;
 
 namespace Shared.Battle
 {

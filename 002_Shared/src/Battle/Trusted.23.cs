@@ -6,10 +6,8 @@ using System.Collections;
 using System;
 using System.Linq;
 using BattleTopology;
-using DynArrays;
 using Geom2d;
 using MapData;
-using MapData.Modifiers;
 using Shared;
 using XDebug;
 

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using Shared.Battle.LogicMessages;
 using Shared.Protocol;
-using Photon.LoadBalancing.GameServer;
-using Elrilia.Reporting;
 using DBG = XInputDebug.DebugHelper;
 using Shared.Battle.Statistics;
-using Elrilia;
 
 namespace Shared.Battle
 {

@@ -5,28 +5,11 @@ namespace Shared.Battle
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Runtime.InteropServices;
-    using Flash2;
     using Geom2d;
-    using Shared.Battle.BattleMonitor;
-    using Shared.Battle.BinarySerializedMessages;
-    using Shared.Battle.Commands;
-    using Shared.Battle.DdaTable;
     using Shared.Battle.DebugBlueprints;
-    using Shared.Battle.DispatchControl;
-    using Shared.Battle.Impacts;
-    using Shared.Battle.Logic;
     using Shared.Battle.LogicMessages;
-    using Shared.Battle.Parameters;
-    using Shared.Battle.Protection;
-    using Shared.Battle.Scripting;
-    using Shared.Battle.Strategy;
-    using Shared.Battle.Synchronizer;
-    using Shared.Battle.VisualInformation;
     using Shared.BinarySerializer;
-    using Shared.CommandLanguage;
 
-    using Shared.Types;
-    using Shared.Utils;
     using XDebug;
 
     public partial class Trusted : Common

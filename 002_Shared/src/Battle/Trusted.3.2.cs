@@ -1,7 +1,5 @@
-using Robotics.Mathematics;
 using Shared;
 using Shared.Battle;
-using Shared.Lookup;
 using Shared.Pool;
 using System;
 using System.Collections.Generic;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
-using Shared.Battle.Stats;
-using Shared.Battle.Flags;
 
 namespace Shared.Battle
 {

@@ -1,4 +1,3 @@
-using Shared.Battle.Constants;
 using Geom2d;
 using Ionic.Zip;
 using Shared.Battle.Interface;using System.Linq;
@@ -8,7 +7,6 @@ using System.Collections.Generic;
 using Shared.Battle.LogicMessages;
 using log4net;
 using Action = Shared.Battle.LogicMessages.Action;
-using Shared.Battle.Algorithm;
 using Shared.Battle.Blueprints;
 using Stat = Core.Stats.Stat;
 using UnityEngine = UnityEngine;

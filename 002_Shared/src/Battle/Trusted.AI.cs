@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 
 using Geom2d;
-using Math2d;
 using Common;
 using Shared;
-using Shared.Geometry2d;
 using AbilityData = MagicFarm.AbilityData;
 using AbilityEffectData = MagicFarm.AbilityEffectData;
 using UnitData = MagicFarm.UnitData;

@@ -5,15 +5,11 @@ namespace Shared.Battle
     using System.Collections.ObjectModel;
     using System.Runtime.InteropServices;
     using BattleMonitor;
-    using BattleMonitorLib.Ids;
     using DBG;
     using Geom2d;
     using IDLib;
     using Log;
     using Protocol;
-    using Shared.Battle.Algorithm;
-    using Shared.Battle.Algorithm.ActionSet;
-    using Shared.Battle.Algorithm.Constant;
     using UnityEngine;
     using StrategyType = Common.StrategyType;
 

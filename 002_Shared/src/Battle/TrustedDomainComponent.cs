@@ -6,7 +6,6 @@ using DBG;
 using Geom2d;
 using Shared.BinarySerializer;
 using Shared.Protocol;
-using Shared.ValueSerialization;
 using UnityEngine;
 using Shared.Battle.LogicMessages;
 using IWorld = Shared.Battle.Common.IWorld;
