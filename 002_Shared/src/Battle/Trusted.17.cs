@@ -899,7 +899,7 @@ namespace Shared.Battle
             public class InstantaneousMultiTargetTDispatch : MultiTargetTDispatch
             {
                 [MainCtor]
-                public InstantaneousMultiTargetTDispatch(IInstantaneousMultiTargetTDispatchSData staticData,
+                public InstantaneousMultiTargetTDispatch(IMultiTargetTDispatchSData staticData,
                     IFatAlgorithmContextProvider contextProvider)
                     :
                     base(staticData, contextProvider)
@@ -935,7 +935,7 @@ namespace Shared.Battle
             public class InstantaneousFixedTargetTDispatch : FixedTargetTDispatch
             {
                 [MainCtor]
-                public InstantaneousFixedTargetTDispatch(IInstantaneousFixedTargetTDispatchSData staticData,
+                public InstantaneousFixedTargetTDispatch(IFixedTargetTDispatchSData staticData,
                     IFatAlgorithmContextProvider contextProvider)
                     :
                     this(staticData, contextProvider, null)
@@ -943,7 +943,7 @@ namespace Shared.Battle
                     RegisterDynamicDatas(Context, this);
                 }
 
-                private InstantaneousFixedTargetTDispatch(IInstantaneousFixedTargetTDispatchSData staticData, IFatAlgorithmContextProvider contextProvider,
+                private InstantaneousFixedTargetTDispatch(IFixedTargetTDispatchSData staticData, IFatAlgorithmContextProvider contextProvider,
                     IUniversalTargetProvider targetProvider)
                     :
                     base(staticData, contextProvider, targetProvider)

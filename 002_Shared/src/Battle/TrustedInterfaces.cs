@@ -174,6 +174,29 @@ namespace Shared.Battle
         {
         }
 
+        protected interface IChangeHPEventValue : IIntValueDData
+        {
+        }
+
+        protected partial class Events
+        {
+            public interface IApplyStatusEvent : ILogicEvent
+            {
+            }
+
+            public interface IKillingEvent : ILogicEvent
+            {
+            }
+
+            public interface ILethalDamageEvent : ILogicEvent
+            {
+            }
+
+            public interface IStartSpawnMinionsEvent : IBaseEvent
+            {
+            }
+        }
+
         #endregion
     }
 }
