@@ -415,11 +415,11 @@ namespace UnityEngine
 				CallMessage(b, message, arg);
 		}
 
-		/// <summary>Destroys every root object that was not marked DontDestroyOnLoad (a scene change).</summary>
-		internal static void UnloadScene()
+		/// <summary>Destroys every root object of an unloaded scene.</summary>
+		internal static void UnloadScene(UnityEngine.SceneManagement.Scene scene)
 		{
 			foreach (GameObject go in s_GameObjects.ToArray())
-				if (!go.m_Destroyed && go.transform.parent == null && !go.m_DontDestroyOnLoad)
+				if (!go.m_Destroyed && go.transform.parent == null && go.m_Scene == scene)
 					DestroyNow(go);
 		}
 
@@ -436,6 +436,7 @@ namespace UnityEngine
 			s_PendingDestroy.Clear();
 			QuitRequested = false;
 			Time.Reset();
+			UnityEngine.SceneManagement.SceneManager.Reset();
 		}
 	}
 }

@@ -9,8 +9,8 @@ namespace UnityEngine
 	{
 		internal readonly List<Component> m_Components = new List<Component>();
 		internal bool m_ActiveSelf = true;
-		internal bool m_DontDestroyOnLoad;
-		readonly Transform m_Transform;
+		internal SceneManagement.Scene m_Scene = SceneManagement.SceneManager.GetActiveScene();
+		Transform m_Transform;
 
 		public GameObject() : this("New Game Object")
 		{
@@ -23,7 +23,7 @@ namespace UnityEngine
 		public GameObject(string name, params Type[] components)
 		{
 			this.name = name;
-			m_Transform = (Transform)AddComponent(typeof(Transform));
+			m_Transform = (Transform)AddComponentRaw(typeof(Transform));
 			EngineLoop.Register(this);
 			foreach (Type t in components)
 				AddComponent(t);
@@ -37,6 +37,11 @@ namespace UnityEngine
 		public GameObject gameObject
 		{
 			get { return this; }
+		}
+
+		public SceneManagement.Scene scene
+		{
+			get { return m_Transform.root.gameObject.m_Scene; }
 		}
 
 		public string tag { get; set; } = "Untagged";
@@ -81,11 +86,36 @@ namespace UnityEngine
 
 		public Component AddComponent(Type componentType)
 		{
+			foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+				foreach (Type required in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
+					if (required != null && typeof(Component).IsAssignableFrom(required) && !required.IsAbstract && GetComponent(required) == null)
+						AddComponent(required);
+			if (typeof(Transform).IsAssignableFrom(componentType) && m_Transform != null)
+				return ReplaceTransform(componentType);
+			return AddComponentRaw(componentType);
+		}
+
+		internal Component AddComponentRaw(Type componentType)
+		{
 			Component component = (Component)Activator.CreateInstance(componentType, true);
 			component.m_GameObject = this;
 			m_Components.Add(component);
 			EngineLoop.ComponentAdded(component);
 			return component;
+		}
+
+		/// <summary>A RectTransform added to a GameObject takes the place of its Transform, keeping its links and values.</summary>
+		internal Transform ReplaceTransform(Type transformType)
+		{
+			if (m_Transform.GetType() == transformType || !m_Transform.GetType().IsAssignableFrom(transformType))
+				return m_Transform;
+			Transform old = m_Transform;
+			Transform t = (Transform)Activator.CreateInstance(transformType, true);
+			t.m_GameObject = this;
+			t.TakeLinksOf(old);
+			m_Components[m_Components.IndexOf(old)] = t;
+			m_Transform = t;
+			return t;
 		}
 
 		public T GetComponent<T>()
@@ -184,6 +214,14 @@ namespace UnityEngine
 			return found.ToArray();
 		}
 
+		/// <summary>A GameObject with a mesh filter, a renderer and a box collider (the engine's built-in meshes are not rebuilt).</summary>
+		public static GameObject CreatePrimitive(PrimitiveType type)
+		{
+			GameObject go = new GameObject(type.ToString(), typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider));
+			go.GetComponent<MeshFilter>().mesh = new Mesh { name = type.ToString() };
+			return go;
+		}
+
 		public static GameObject Find(string name)
 		{
 			if (string.IsNullOrEmpty(name))
@@ -242,6 +280,16 @@ namespace UnityEngine
 			foreach (Transform child in m_Transform.m_Children.ToArray())
 				child.gameObject.BroadcastMessage(methodName, value, options);
 		}
+	}
+
+	public enum PrimitiveType
+	{
+		Sphere = 0,
+		Capsule = 1,
+		Cylinder = 2,
+		Cube = 3,
+		Plane = 4,
+		Quad = 5
 	}
 
 	public enum SendMessageOptions

@@ -92,7 +92,7 @@ namespace UnityEngine
 		{
 			GameObject go = target as GameObject ?? (target as Component)?.gameObject;
 			if (go != null)
-				go.transform.root.gameObject.m_DontDestroyOnLoad = true;
+				go.transform.root.gameObject.m_Scene = SceneManagement.SceneManager.s_DontDestroyOnLoad;
 		}
 
 		public static T FindObjectOfType<T>() where T : Object

@@ -6,7 +6,9 @@ namespace UnityEngine
 {
 	public partial class Transform : Component, IEnumerable
 	{
+		[NonCopied]
 		internal readonly List<Transform> m_Children = new List<Transform>();
+		[NonCopied]
 		Transform m_Parent;
 
 		public Transform parent
@@ -36,6 +38,19 @@ namespace UnityEngine
 		}
 
 		partial void OnParentChanging(Transform newParent, bool worldPositionStays);
+
+		internal void TakeLinksOf(Transform old)
+		{
+			m_Parent = old.m_Parent;
+			if (!ReferenceEquals(m_Parent, null))
+				m_Parent.m_Children[m_Parent.m_Children.IndexOf(old)] = this;
+			m_Children.AddRange(old.m_Children);
+			foreach (Transform child in m_Children)
+				child.m_Parent = this;
+			m_LocalPosition = old.m_LocalPosition;
+			m_LocalRotation = old.m_LocalRotation;
+			m_LocalScale = old.m_LocalScale;
+		}
 
 		public Transform root
 		{

@@ -1,7 +1,10 @@
-// Stand-in for the Unity engine (not rebuilt): scenes are named and empty; loading one destroys the
-// objects of the last one that were not kept with DontDestroyOnLoad.
+// Stand-in for the Unity engine (not rebuilt): scenes are named and empty. The loaded scenes are kept in a
+// list; every GameObject belongs to one (the active scene when it was made, or DontDestroyOnLoad). Loading
+// a scene singly unloads the others, destroying their objects; loading it additively keeps them.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
@@ -11,10 +14,10 @@ namespace UnityEngine.SceneManagement
 		Additive = 1
 	}
 
-	public struct Scene
+	public struct Scene : IEquatable<Scene>
 	{
 		internal string m_Path;
-		internal int m_BuildIndex;
+		internal int m_Handle;
 
 		public string path
 		{
@@ -28,23 +31,32 @@ namespace UnityEngine.SceneManagement
 
 		public int buildIndex
 		{
-			get { return m_BuildIndex; }
+			get { return -1; }
 		}
 
 		public bool isLoaded
 		{
-			get { return m_Path != null; }
+			get { return SceneManager.s_Loaded.Contains(this); }
 		}
 
 		public bool IsValid()
 		{
-			return m_Path != null;
+			return m_Handle != 0;
 		}
+
+		public static bool operator ==(Scene a, Scene b) { return a.m_Handle == b.m_Handle; }
+		public static bool operator !=(Scene a, Scene b) { return a.m_Handle != b.m_Handle; }
+		public bool Equals(Scene other) { return m_Handle == other.m_Handle; }
+		public override bool Equals(object other) { return other is Scene && Equals((Scene)other); }
+		public override int GetHashCode() { return m_Handle; }
 	}
 
 	public static partial class SceneManager
 	{
-		static Scene s_Active = new Scene { m_Path = "Assets/Scenes/Main.unity" };
+		static int s_NextHandle = 1;
+		internal static readonly List<Scene> s_Loaded = new List<Scene>();
+		static Scene s_Active;
+		internal static readonly Scene s_DontDestroyOnLoad = new Scene { m_Path = "DontDestroyOnLoad", m_Handle = -1 };
 
 		public static event Action<Scene, LoadSceneMode> sceneLoaded;
 		public static event Action<Scene> sceneUnloaded;
@@ -52,7 +64,7 @@ namespace UnityEngine.SceneManagement
 
 		public static int sceneCount
 		{
-			get { return 1; }
+			get { return s_Loaded.Count; }
 		}
 
 		public static Scene GetActiveScene()
@@ -60,12 +72,37 @@ namespace UnityEngine.SceneManagement
 			return s_Active;
 		}
 
-		/// <summary>Sets the active scene by path or name, as the host does before the first frame.</summary>
+		static Scene Open(string path)
+		{
+			Scene scene = new Scene { m_Path = path.EndsWith(".unity") ? path : path + ".unity", m_Handle = s_NextHandle++ };
+			s_Loaded.Add(scene);
+			return scene;
+		}
+
+		/// <summary>Opens the first scene by path or name and makes it active, as the host does before the first frame.</summary>
 		public static void SetActiveScenePath(string path)
 		{
+			SetActiveScene(Open(path));
+		}
+
+		public static bool SetActiveScene(Scene scene)
+		{
+			if (!scene.isLoaded)
+				return false;
 			Scene old = s_Active;
-			s_Active = new Scene { m_Path = path.EndsWith(".unity") ? path : path + ".unity" };
+			s_Active = scene;
 			activeSceneChanged?.Invoke(old, s_Active);
+			return true;
+		}
+
+		public static Scene GetSceneByName(string name)
+		{
+			return s_Loaded.FirstOrDefault(s => s.name == name || s.path == name);
+		}
+
+		public static void MoveGameObjectToScene(GameObject go, Scene scene)
+		{
+			go.transform.root.gameObject.m_Scene = scene;
 		}
 
 		public static void LoadScene(string sceneName)
@@ -75,16 +112,17 @@ namespace UnityEngine.SceneManagement
 
 		public static void LoadScene(string sceneName, LoadSceneMode mode)
 		{
-			Scene old = s_Active;
 			if (mode == LoadSceneMode.Single)
+				foreach (Scene s in s_Loaded.ToArray())
+					Unload(s);
+			string folder = s_Active.IsValid() ? Path.GetDirectoryName(s_Active.path).Replace('\\', '/') : "Assets/Scenes";
+			Scene scene = Open(sceneName.Contains("/") ? sceneName : folder + "/" + sceneName);
+			if (mode == LoadSceneMode.Single || !s_Active.IsValid())
 			{
-				EngineLoop.UnloadScene();
-				sceneUnloaded?.Invoke(old);
+				SetActiveScene(scene);
+				Time.LevelLoaded();
 			}
-			string path = sceneName.Contains("/") ? sceneName : Path.GetDirectoryName(old.path).Replace('\\', '/') + "/" + sceneName;
-			SetActiveScenePath(path);
-			Time.LevelLoaded();
-			sceneLoaded?.Invoke(s_Active, mode);
+			sceneLoaded?.Invoke(scene, mode);
 		}
 
 		public static void LoadScene(int sceneBuildIndex)
@@ -103,6 +141,30 @@ namespace UnityEngine.SceneManagement
 			AsyncOperation op = new AsyncOperation();
 			op.SetDone();
 			return op;
+		}
+
+		public static bool UnloadScene(string sceneName)
+		{
+			Scene scene = GetSceneByName(sceneName);
+			if (!scene.IsValid())
+				return false;
+			Unload(scene);
+			return true;
+		}
+
+		static void Unload(Scene scene)
+		{
+			EngineLoop.UnloadScene(scene);
+			s_Loaded.Remove(scene);
+			if (s_Active == scene)
+				s_Active = s_Loaded.FirstOrDefault();
+			sceneUnloaded?.Invoke(scene);
+		}
+
+		internal static void Reset()
+		{
+			s_Loaded.Clear();
+			s_Active = new Scene();
 		}
 	}
 }

@@ -1,0 +1,213 @@
+// Stand-in for the Unity engine (not rebuilt): animation is not played. Animator keeps its parameters
+// and the state that code sets; Animation keeps its clips and which one plays. Controllers and clips
+// come from assets, which are not rebuilt: an Animator made in code has none until code gives it one.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace UnityEngine
+{
+	public partial class Animator : Behaviour
+	{
+		readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
+		readonly Dictionary<int, AnimatorStateInfo> m_States = new Dictionary<int, AnimatorStateInfo>();
+
+		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+
+		public float speed { get; set; } = 1f;
+
+		public bool isInitialized
+		{
+			get { return runtimeAnimatorController != null && gameObject.activeInHierarchy; }
+		}
+
+		public int layerCount
+		{
+			get { return runtimeAnimatorController != null ? runtimeAnimatorController.m_Layers.Length : 0; }
+		}
+
+		public AnimatorControllerParameter[] parameters
+		{
+			get { return runtimeAnimatorController != null ? runtimeAnimatorController.m_Parameters.ToArray() : new AnimatorControllerParameter[0]; }
+		}
+
+		public int GetLayerIndex(string layerName)
+		{
+			return runtimeAnimatorController != null ? Array.IndexOf(runtimeAnimatorController.m_Layers, layerName) : -1;
+		}
+
+		public T[] GetBehaviours<T>() where T : StateMachineBehaviour
+		{
+			return runtimeAnimatorController != null ? runtimeAnimatorController.m_Behaviours.OfType<T>().ToArray() : new T[0];
+		}
+
+		/// <summary>The engine's hash of a name: CRC-32 of its UTF-8 bytes.</summary>
+		public static int StringToHash(string name)
+		{
+			uint crc = 0xFFFFFFFF;
+			foreach (byte b in Encoding.UTF8.GetBytes(name))
+			{
+				crc ^= b;
+				for (int k = 0; k < 8; k++)
+					crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+			}
+			return (int)~crc;
+		}
+
+		public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
+		public void SetBool(int id, bool value) { m_Values[id] = value; }
+		public bool GetBool(string name) { return GetBool(StringToHash(name)); }
+
+		public bool GetBool(int id)
+		{
+			object v;
+			return m_Values.TryGetValue(id, out v) && v is bool && (bool)v;
+		}
+
+		public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
+		{
+			string layerName = runtimeAnimatorController != null && layer > 0 && layer < runtimeAnimatorController.m_Layers.Length ? runtimeAnimatorController.m_Layers[layer] : "Base Layer";
+			SetState(layer, StringToHash(stateName), StringToHash(layerName + "." + stateName), normalizedTime);
+		}
+
+		public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
+		{
+			SetState(layer, stateNameHash, stateNameHash, normalizedTime);
+		}
+
+		void SetState(int layer, int shortHash, int fullPathHash, float normalizedTime)
+		{
+			layer = Math.Max(layer, 0);
+			AnimatorStateInfo info = GetCurrentAnimatorStateInfo(layer);
+			info.m_ShortNameHash = shortHash;
+			info.m_FullPath = fullPathHash;
+			if (!float.IsNegativeInfinity(normalizedTime))
+				info.m_NormalizedTime = normalizedTime;
+			m_States[layer] = info;
+		}
+
+		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+		{
+			AnimatorStateInfo info;
+			return m_States.TryGetValue(layerIndex, out info) ? info : new AnimatorStateInfo();
+		}
+	}
+
+	public partial struct AnimatorStateInfo
+	{
+		internal int m_FullPath;
+		internal int m_ShortNameHash;
+		internal float m_NormalizedTime;
+		internal bool m_Loop;
+
+		public int fullPathHash { get { return m_FullPath; } }
+		public int nameHash { get { return m_FullPath; } }
+		public int shortNameHash { get { return m_ShortNameHash; } }
+		public float normalizedTime { get { return m_NormalizedTime; } }
+		public bool loop { get { return m_Loop; } }
+	}
+
+	public partial class AnimatorControllerParameter
+	{
+		public string name { get; set; } = "";
+		public AnimatorControllerParameterType type { get; set; }
+
+		public int nameHash
+		{
+			get { return Animator.StringToHash(name); }
+		}
+	}
+
+	public enum AnimatorControllerParameterType
+	{
+		Float = 1,
+		Int = 3,
+		Bool = 4,
+		Trigger = 9
+	}
+
+	/// <summary>A controller's layers, parameters, clips and state behaviours, as its asset would give them.</summary>
+	public partial class RuntimeAnimatorController : Object
+	{
+		internal string[] m_Layers = { "Base Layer" };
+		internal List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
+		internal List<StateMachineBehaviour> m_Behaviours = new List<StateMachineBehaviour>();
+		internal AnimationClip[] m_Clips = new AnimationClip[0];
+
+		public AnimationClip[] animationClips
+		{
+			get { return (AnimationClip[])m_Clips.Clone(); }
+		}
+	}
+
+	public abstract partial class StateMachineBehaviour : ScriptableObject
+	{
+		public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
+		{
+		}
+
+		public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
+		{
+		}
+
+		public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
+		{
+		}
+	}
+
+	public sealed partial class Animation : Behaviour, IEnumerable
+	{
+		[SerializeField]
+		List<AnimationState> m_States = new List<AnimationState>();
+		AnimationState m_Playing;
+
+		public AnimationClip clip { get; set; }
+
+		public bool isPlaying
+		{
+			get { return m_Playing != null; }
+		}
+
+		public AnimationState this[string name]
+		{
+			get { return m_States.FirstOrDefault(s => s.name == name); }
+		}
+
+		public bool Play()
+		{
+			return clip != null && Play(clip.name);
+		}
+
+		/// <summary>Marks the named clip as the one playing; false when the Animation has no such clip.</summary>
+		public bool Play(string animation)
+		{
+			AnimationState state = this[animation];
+			if (state == null && clip != null && clip.name == animation)
+				m_States.Add(state = new AnimationState { name = animation, clip = clip });
+			if (state == null)
+				return false;
+			m_Playing = state;
+			return true;
+		}
+
+		public IEnumerator GetEnumerator()
+		{
+			return m_States.ToArray().GetEnumerator();
+		}
+	}
+
+	public sealed partial class AnimationClip : Object
+	{
+		public float length { get; set; }
+	}
+
+	public sealed partial class AnimationState
+	{
+		public string name { get; set; }
+		public AnimationClip clip { get; set; }
+		public float speed { get; set; } = 1f;
+		public float normalizedTime { get; set; }
+	}
+}
