@@ -1,7 +1,6 @@
 using Client.Session;
 using UISystem;
 using UnityEngine.EventSystems;
-using UnityEngine.SocialPlatforms;
 
 public class CatchAllTouchesController : BaseWindowController
 {

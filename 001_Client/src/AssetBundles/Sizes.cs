@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using UnityEngine.Serialization;
 using SerializeField = UnityEngine.SerializeField;
 using System;
 

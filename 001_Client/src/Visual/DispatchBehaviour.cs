@@ -6,7 +6,6 @@ using UnityEngine;
 using Utils;
 using Visual.Tweens;
 using Conversions;
-using UnityEngine.Rendering;
 using PigeonCoopToolkit.Effects.Trails;
 
 namespace Visual

@@ -4,7 +4,6 @@ using Shared;
 using Shared.Battle;
 using Shared.Battle.Common;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Visual.Tweens;
 
 namespace Visual
