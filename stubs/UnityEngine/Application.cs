@@ -3,7 +3,6 @@
 // folder (found upward from the program), and what it writes goes under UnityData beside the program.
 using System;
 using System.IO;
-using System.Net.NetworkInformation;
 
 namespace UnityEngine
 {
@@ -66,19 +65,10 @@ namespace UnityEngine
 			}
 		}
 
-		public static string temporaryCachePath
-		{
-			get
-			{
-				string path = standInDataPath + "/Cache";
-				Directory.CreateDirectory(path);
-				return path;
-			}
-		}
-
+		/// <summary>The player's servers are reached on this machine, so the network always counts as reachable.</summary>
 		public static NetworkReachability internetReachability
 		{
-			get { return NetworkInterface.GetIsNetworkAvailable() ? NetworkReachability.ReachableViaLocalAreaNetwork : NetworkReachability.NotReachable; }
+			get { return NetworkReachability.ReachableViaLocalAreaNetwork; }
 		}
 
 		public static int targetFrameRate { get; set; } = -1;

@@ -39,7 +39,7 @@ namespace UnityEngine
 			return bundle;
 		}
 
-		public static AssetBundle LoadFromFile(string path)
+		static AssetBundle LoadFromFile(string path)
 		{
 			return File.Exists(path) ? FromBytes(Path.GetFileName(path), File.ReadAllBytes(path)) : null;
 		}
@@ -83,11 +83,6 @@ namespace UnityEngine
 			AssetBundleRequest request = new AssetBundleRequest { m_Asset = LoadAsset<T>(name) };
 			request.SetDone();
 			return request;
-		}
-
-		public string[] GetAllAssetNames()
-		{
-			return m_Assets.Keys.ToArray();
 		}
 
 		public void Unload(bool unloadAllLoadedObjects)
@@ -150,27 +145,6 @@ namespace UnityEngine
 			return m_Bundles.TryGetValue(assetBundleName, out info) ? info.Key : new Hash128();
 		}
 
-		public string[] GetAllDependencies(string assetBundleName)
-		{
-			List<string> all = new List<string>();
-			Stack<string> todo = new Stack<string>(GetDirectDependencies(assetBundleName));
-			while (todo.Count > 0)
-			{
-				string dep = todo.Pop();
-				if (all.Contains(dep))
-					continue;
-				all.Add(dep);
-				foreach (string next in GetDirectDependencies(dep))
-					todo.Push(next);
-			}
-			return all.ToArray();
-		}
-
-		public string[] GetDirectDependencies(string assetBundleName)
-		{
-			KeyValuePair<Hash128, string[]> info;
-			return m_Bundles.TryGetValue(assetBundleName, out info) ? info.Value : new string[0];
-		}
 	}
 
 	[Serializable]
@@ -178,11 +152,6 @@ namespace UnityEngine
 	{
 		ulong m_U64_0;
 		ulong m_U64_1;
-
-		public bool isValid
-		{
-			get { return m_U64_0 != 0 || m_U64_1 != 0; }
-		}
 
 		/// <summary>Reads 32 hex digits; anything else gives the invalid (zero) hash.</summary>
 		public static Hash128 Parse(string hashString)

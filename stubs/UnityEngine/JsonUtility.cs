@@ -17,29 +17,17 @@ namespace UnityEngine
 
 		public static T FromJson<T>(string json)
 		{
-			return (T)FromJson(json, typeof(T));
-		}
-
-		public static object FromJson(string json, Type type)
-		{
 			if (string.IsNullOrEmpty(json))
-				return null;
+				return default(T);
 			JsonNode node = JsonNode.Parse(json);
 			if (!(node is JsonObject))
 				throw new ArgumentException("JSON must represent an object type.");
-			return Read(node, type);
+			return (T)Read(node, typeof(T));
 		}
 
 		public static string ToJson(object obj)
 		{
-			return ToJson(obj, false);
-		}
-
-		public static string ToJson(object obj, bool prettyPrint)
-		{
-			if (obj == null)
-				return "";
-			return Write(obj).ToJsonString(new JsonSerializerOptions { WriteIndented = prettyPrint });
+			return obj == null ? "" : Write(obj).ToJsonString();
 		}
 
 		static IEnumerable<FieldInfo> Fields(Type type)

@@ -33,8 +33,6 @@ namespace UnityEngine
 							string key = Uri.UnescapeDataString(parts[1]), value = Uri.UnescapeDataString(parts[2]);
 							if (parts[0] == "i")
 								s_Values[key] = int.Parse(value, CultureInfo.InvariantCulture);
-							else if (parts[0] == "f")
-								s_Values[key] = float.Parse(value, CultureInfo.InvariantCulture);
 							else
 								s_Values[key] = value;
 						}
@@ -44,23 +42,15 @@ namespace UnityEngine
 		}
 
 		public static void SetInt(string key, int value) { Values[key] = value; }
-		public static void SetFloat(string key, float value) { Values[key] = value; }
 		public static void SetString(string key, string value) { Values[key] = value; }
 
 		public static int GetInt(string key) { return GetInt(key, 0); }
-		public static float GetFloat(string key) { return GetFloat(key, 0f); }
 		public static string GetString(string key) { return GetString(key, ""); }
 
 		public static int GetInt(string key, int defaultValue)
 		{
 			object v;
 			return Values.TryGetValue(key, out v) && v is int ? (int)v : defaultValue;
-		}
-
-		public static float GetFloat(string key, float defaultValue)
-		{
-			object v;
-			return Values.TryGetValue(key, out v) && v is float ? (float)v : defaultValue;
 		}
 
 		public static string GetString(string key, string defaultValue)
@@ -89,7 +79,7 @@ namespace UnityEngine
 			if (s_Values == null)
 				return;
 			Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-			File.WriteAllLines(FilePath, s_Values.Select(p => (p.Value is int ? "i" : p.Value is float ? "f" : "s") + "\t" + Uri.EscapeDataString(p.Key) + "\t" + Uri.EscapeDataString(Convert.ToString(p.Value, CultureInfo.InvariantCulture))));
+			File.WriteAllLines(FilePath, s_Values.Select(p => (p.Value is int ? "i" : "s") + "\t" + Uri.EscapeDataString(p.Key) + "\t" + Uri.EscapeDataString(Convert.ToString(p.Value, CultureInfo.InvariantCulture))));
 		}
 	}
 }

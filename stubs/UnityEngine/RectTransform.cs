@@ -113,7 +113,7 @@ namespace UnityEngine
 			{
 				Ray ray = cam.ScreenPointToRay(screenPoint);
 				float enter;
-				if (!new Plane(rect.rotation * Vector3.back, rect.position).Raycast(ray, out enter))
+				if (!new Plane(rect.rotation * -Vector3.forward, rect.position).Raycast(ray, out enter))
 					return false;
 				world = ray.GetPoint(enter);
 			}

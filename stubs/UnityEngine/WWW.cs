@@ -152,7 +152,7 @@ namespace UnityEngine
 
 		public AssetBundle assetBundle
 		{
-			get { return m_Done && m_Bytes != null ? AssetBundle.FromBytes(Path.GetFileName(new Uri(m_Url, UriKind.RelativeOrAbsolute).IsAbsoluteUri ? new Uri(m_Url).AbsolutePath : m_Url), m_Bytes) : null; }
+			get { return m_Done && m_Bytes != null ? AssetBundle.FromBytes(Path.GetFileName(m_Url.Split('?')[0]), m_Bytes) : null; }
 		}
 
 		public void Dispose()

@@ -50,11 +50,6 @@ namespace UnityEngine
 			get { return m_Keys.Length; }
 		}
 
-		public Keyframe this[int index]
-		{
-			get { return m_Keys[index]; }
-		}
-
 		public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
 		{
 			float tangent = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);

@@ -27,12 +27,6 @@ namespace UnityEngine
 			return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
 		}
 
-		public void Encapsulate(Vector3 point)
-		{
-			Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
-			m_Extents = (hi - lo) * 0.5f;
-			m_Center = lo + m_Extents;
-		}
 	}
 
 	public partial struct Ray
@@ -114,12 +108,5 @@ namespace UnityEngine
 			return new Matrix4x4 { m00 = vector.x, m11 = vector.y, m22 = vector.z, m33 = 1f };
 		}
 
-		public Vector3 MultiplyPoint3x4(Vector3 point)
-		{
-			return new Vector3(
-				m00 * point.x + m01 * point.y + m02 * point.z + m03,
-				m10 * point.x + m11 * point.y + m12 * point.z + m13,
-				m20 * point.x + m21 * point.y + m22 * point.z + m23);
-		}
 	}
 }
