@@ -1,9 +1,10 @@
 namespace Shared.Battle
 {
     /// <summary>
-    /// Anything of the battle world that has an entity id.
+    /// Anything of the battle world that has an entity id. Its place in the world is declared in
+    /// IEntity.Position.cs.
     /// </summary>
-    public interface IEntity
+    public partial interface IEntity
     {
         ID<IEntity> Id { get; }
     }

@@ -47,6 +47,11 @@ namespace Shared
             return sum >= int.MaxValue ? Infinity : new Time((int)sum);
         }
 
+        public static Time CropInfinity(DeltaTime delta, Time time)
+        {
+            return CropInfinity(time, delta);
+        }
+
         public static Time operator +(Time t, DeltaTime d) { return new Time(t.mMilliSeconds + d.MilliSeconds); }
         public static Time operator -(Time t, DeltaTime d) { return new Time(t.mMilliSeconds - d.MilliSeconds); }
         public static DeltaTime operator -(Time a, Time b) { return DeltaTime.Delta(a, b); }

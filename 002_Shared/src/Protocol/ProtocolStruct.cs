@@ -503,11 +503,11 @@ public class JoinRequest : Shared.BinarySerializer.IDataStruct {
     }
 
     /// <summary>
-    /// Zero battles gives BEGINNER, above the limit EXPERIENCED, otherwise NEWBIE; with a limit of
-    /// 10, 10 battles is still NEWBIE and 11 is EXPERIENCED.
+    /// Zero battles gives FirstBattle, above the limit Common, otherwise Beginner; with a limit of
+    /// 10, 10 battles is still Beginner and 11 is Common.
     /// </summary>
     public static MatchMakerBasketType getBasketType(int battlesCount, int beginnersMaxBattles) {
-        return battlesCount == default(int) ? MatchMakerBasketType.BEGINNER : battlesCount > beginnersMaxBattles ? MatchMakerBasketType.EXPERIENCED : MatchMakerBasketType.NEWBIE;
+        return battlesCount == default(int) ? MatchMakerBasketType.FirstBattle : battlesCount > beginnersMaxBattles ? MatchMakerBasketType.Common : MatchMakerBasketType.Beginner;
     }
 
 }
