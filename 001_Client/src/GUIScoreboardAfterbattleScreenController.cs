@@ -6,7 +6,6 @@ using Shared.Battle.Common;
 using Shared.Battle;
 using I2.Loc;
 using Shared.Battle.BattleTopology;
-using MobaFoundation;
 
 /// <summary>
 /// After-battle scoreboard with the victory/defeat banner and a continue button that forwards to
