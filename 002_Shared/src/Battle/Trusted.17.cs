@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using ServerClientCommon;
-using ServerClientCommon.BehaviourModel;
 using System.Runtime.InteropServices;
-using Shared.Debug;
 
 namespace Shared.Battle
 {
@@ -902,7 +899,7 @@ namespace Shared.Battle
             public class InstantaneousMultiTargetTDispatch : MultiTargetTDispatch
             {
                 [MainCtor]
-                public InstantaneousMultiTargetTDispatch(IInstantaneousMultiTargetTDispatchSData staticData,
+                public InstantaneousMultiTargetTDispatch(IMultiTargetTDispatchSData staticData,
                     IFatAlgorithmContextProvider contextProvider)
                     :
                     base(staticData, contextProvider)
@@ -938,7 +935,7 @@ namespace Shared.Battle
             public class InstantaneousFixedTargetTDispatch : FixedTargetTDispatch
             {
                 [MainCtor]
-                public InstantaneousFixedTargetTDispatch(IInstantaneousFixedTargetTDispatchSData staticData,
+                public InstantaneousFixedTargetTDispatch(IFixedTargetTDispatchSData staticData,
                     IFatAlgorithmContextProvider contextProvider)
                     :
                     this(staticData, contextProvider, null)
@@ -946,7 +943,7 @@ namespace Shared.Battle
                     RegisterDynamicDatas(Context, this);
                 }
 
-                private InstantaneousFixedTargetTDispatch(IInstantaneousFixedTargetTDispatchSData staticData, IFatAlgorithmContextProvider contextProvider,
+                private InstantaneousFixedTargetTDispatch(IFixedTargetTDispatchSData staticData, IFatAlgorithmContextProvider contextProvider,
                     IUniversalTargetProvider targetProvider)
                     :
                     base(staticData, contextProvider, targetProvider)
