@@ -152,7 +152,7 @@ namespace Geom2d
 			mRadians = direction.NearZero() ? 0f : direction.ToRadiansAngle;
 		}
 
-		public float Radians
+		public float Angle
 		{
 			get { return mRadians; }
 		}
@@ -194,6 +194,21 @@ namespace Geom2d
 			Y = y;
 			Width = width;
 			Height = height;
+		}
+
+		public Rect(Vector min, Vector max)
+			: this(min.x, max.y, max.x - min.x, max.y - min.y)
+		{
+		}
+
+		public Vector Min
+		{
+			get { return new Vector(X, Y - Height); }
+		}
+
+		public Vector Max
+		{
+			get { return new Vector(X + Width, Y); }
 		}
 
 		public void Set(float x, float y, float width, float height)
