@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Shared.BinarySerializer;
 using Shared.Battle.LogicMessages;
-using Shared.BinarySerializer.Serializers;
 using Shared.Pool;
 using Shared.Protocol;
 

@@ -6,7 +6,6 @@ using System.Linq;
 
 namespace Shared.Battle
 {
-	using Log;
 
 	public abstract partial class Common
 	{

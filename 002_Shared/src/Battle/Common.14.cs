@@ -1,5 +1,4 @@
 using DBG;
-using ID;
 
 namespace Shared.Battle
 {

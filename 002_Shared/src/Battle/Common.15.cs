@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Shared.Battle.EventLogContainers;
-using LogCache = Shared.Battle.EventLogContainers.Optimized.IndexedCache;
 
 namespace Shared.Battle
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Geom2d;
-using Gear.IDLib;
 using Shared.BinarySerializer;
 
 using Object = System.Object;

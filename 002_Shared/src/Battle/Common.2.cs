@@ -12,13 +12,10 @@ using FSL.Serialization;
 
 using Ionic.Zip;
 
-using MemoryPool;
 
 using Shared.BinarySerializer;
 
-using Utils;
 
-using MadMirror = Shared.BinarySerializer.MadMirror<Shared.BinarySerializer.BSValueProvider>;
 
 namespace Shared.Battle
 {
@@ -1351,10 +1348,10 @@ namespace Shared.Battle
                 mStorage = new DescriptionsByPath<UnitDescription>();
                 // A read-only view over the storage's own dictionary, so later loads and unloads
                 // show through it.
-                UnitDescriptions = new Shared.Collections.ReadOnlyDictionary<short, UnitDescription>(mStorage.UnitDescriptions);
+                UnitDescriptions = new System.Collections.ObjectModel.ReadOnlyDictionary<short, UnitDescription>(mStorage.UnitDescriptions);
             }
 
-            public Shared.Collections.ReadOnlyDictionary<short, UnitDescription> UnitDescriptions
+            public System.Collections.ObjectModel.ReadOnlyDictionary<short, UnitDescription> UnitDescriptions
             {
                 get;
                 private set;

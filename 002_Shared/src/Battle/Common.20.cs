@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System;
 using DBG;
 using NoCaseString = System.String;
-using Common;
-using Common.Calculation;
 using Shared;
 using Shared.BinarySerializer;
 using System.Linq;

@@ -5,18 +5,12 @@ using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
 using Geom2d;
 using Geom3d;
-using Log;
 
 namespace Shared.Battle
 {
     using BinarySerializer;
-    using BinarySerializer.Serializer;
-    using BinarySerializer.Serializer.Factory;
-    using BinarySerializer.Serializer.Types;
 
-    using Shared.Battle.DDAO;
     using Shared.Battle.LogicMessages;
-    using Shared.Collections;
     using Shared.Protocol;
 
     public abstract partial class Common

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Shared.BinarySerializer;
+using Color32 = UnityEngine.Color32;
 
 namespace Shared.Battle
 {

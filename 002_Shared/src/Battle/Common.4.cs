@@ -1,13 +1,8 @@
 using DBG;
 using Geom3d;
-using Logic;
-using Shared.Attributes;
 using Shared.BinarySerializer;
-using Shared.BinarySerializer.MT;
 using Shared.Constants;
-using Shared.FileSystem;
 using Shared.Pool;
-using Shared.State;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -16,9 +11,6 @@ using Shared.Battle;
 using System.Linq.Expressions;
 using System.Security.Policy;
 
-using TRandomGenerator = Shared.ThreadSafe.IMultiThreadRandomGenerator;
-using TGeomService = Shared.ThreadSafe.IMultiThreadGeomService;
-using TLogicGeomService = Shared.ThreadSafe.ITypedLogicGeomService<Shared.ThreadSafe.LogicGeomServiceV2>;
 
 namespace Shared.Battle
 {

@@ -1,14 +1,10 @@
-using Core;
 using Shared.BinarySerializer;
-using Shared.BinarySerializer.Courier;
-using Shared.ScriptUtils;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using UnityEngine;
 
 namespace Shared.Battle {
-	using InputActions;
 
 	public abstract partial class Common {
 		// SData's and dispatchers

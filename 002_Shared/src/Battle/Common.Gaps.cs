@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Shared.BinarySerializer;
 
 namespace Shared.Battle
@@ -12,6 +13,82 @@ namespace Shared.Battle
 		}
 
 		public interface IResourceData : IDataStruct
+		{
+		}
+
+		/// <summary>
+		/// Gives the object behind an opaque handle as the implementation the caller asks for, or
+		/// null.
+		/// </summary>
+		public interface IBaseUnknown
+		{
+			TImplementation QueryImplementator<TImplementation>() where TImplementation : class;
+		}
+
+		public interface ISharedDataHandler : IBaseUnknown
+		{
+		}
+
+		public interface IPredictorHandler : IBaseUnknown
+		{
+		}
+
+		public interface ITrustedSideTransportHandler : IBaseUnknown
+		{
+		}
+
+		public interface IUntrustedSideTransportHandler : IBaseUnknown
+		{
+		}
+
+		public interface ISummonersPower : ISummonersPowerData
+		{
+		}
+
+		public interface IGeometryManager
+		{
+			float Distance(ID<IEntity> u1, ID<IEntity> u2);
+			float Distance(Geom2d.Vector position, ID<IEntity> unit);
+			float Distance(Geom2d.Vector position, IEntity entity);
+			float Distance2(Geom2d.Vector position, ID<IEntity> unit);
+			float Distance2(Geom2d.Vector position, IEntity entity);
+			float DistanceToUnitBody(ID<IEntity> u1, ID<IEntity> u2);
+			float DistanceToUnitBody(IUnit u1, IUnit u2);
+			float DistanceToUnitBody(Geom2d.Vector position, IUnit u2);
+			IEnumerable<IUnit> SelectUnitsInRegion(Geom2d.Circle region);
+			float MaxUnitSize { get; }
+		}
+
+		protected interface IChangeableComponent<IOwner> : IChangeableComponent, IComponent<IOwner>
+			where IOwner : IEntityData
+		{
+		}
+
+		protected interface IUnitClassTypeComponent : IComponent<IUnitData>, Components.IUnitClassTypeComponent
+		{
+		}
+
+		protected interface IUnitHealthComponent : IComponent<IUnitData>, Components.IUnitHealthComponent
+		{
+		}
+
+		protected interface IUnitParamSetComponent : IUnitParamSetComponentCore, IComponent<IUnitData>
+		{
+		}
+
+		protected interface IAbilitySetComponent : IComponent<IUnitData>
+		{
+		}
+
+		protected interface IAggroComponent : IComponent<IUnitData>, Components.IAggroComponent
+		{
+		}
+
+		protected interface IAutoattackAimComponent : IComponent<IUnitData>, Components.IAutoattackAimComponent
+		{
+		}
+
+		protected interface IDispatchPositionComponent : IPositionComponent, IComponent<IDispatchData>
 		{
 		}
 

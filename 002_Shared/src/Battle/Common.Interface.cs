@@ -1,11 +1,9 @@
 using BattleMonitor;
 using Geom2d;
-using Log;
 using Shared.BinarySerializer;
-using Shared.BinarySerializer.Attributes;
+using Color32 = UnityEngine.Color32;
 using Shared.Battle.Components;
 using Shared.Protocol;
-using Shared.Utility;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,8 +1,7 @@
-using Blueprints;
-using BlueprintFlow.BlueprintCommon;
 using Shared.BinarySerializer;
+using Color32 = UnityEngine.Color32;
 using Shared.Meta;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 using Shared.Protocol;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 using Shared.BinarySerializer;
-using DBC;
 using DBG;
 using Geom3d;
 

@@ -1,7 +1,4 @@
 using DBG;
-using ID;
-using Log;
-using Shared.Battle.Calculations;
 
 namespace Shared.Battle
 {

@@ -1,5 +1,3 @@
-using ID;
-using Log;
 
 namespace Shared.Battle
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Geom2d;
 using Shared.BinarySerializer;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Shared.Battle
 {

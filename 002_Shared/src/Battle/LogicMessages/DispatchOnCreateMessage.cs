@@ -7,7 +7,7 @@ namespace Shared.Battle.LogicMessages
         /// <summary>
         /// Pooled. Carries only the entity id, which the base class serializes.
         /// </summary>
-        public static DispatchOnCreateMessage Construct(ID<Common.IEntity> id)
+        public static DispatchOnCreateMessage Construct(ID<IEntity> id)
         {
             DispatchOnCreateMessage msg = Pool.ObjectPool<DispatchOnCreateMessage>.Allocate();
             msg.mId = id;

@@ -5,7 +5,7 @@ namespace Shared.Battle.LogicMessages
         protected Time mCreateionTime;
 
         protected EntityCreateMessage() {}
-        protected EntityCreateMessage(ID<Common.IEntity> id, Time creationTime) : base(id)
+        protected EntityCreateMessage(ID<IEntity> id, Time creationTime) : base(id)
         {
             mCreateionTime = creationTime;
         }

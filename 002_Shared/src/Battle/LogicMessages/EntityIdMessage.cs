@@ -2,20 +2,20 @@ namespace Shared.Battle.LogicMessages
 {
     public abstract class EntityIdMessage : LogicMessage
     {
-        protected ID<Common.IEntity> mId;
+        protected ID<IEntity> mId;
 
         protected EntityIdMessage()
         {
             // Stays Invalid until Construct or a read sets the id.
-            mId = ID<Common.IEntity>.Invalid;
+            mId = ID<IEntity>.Invalid;
         }
 
-        protected EntityIdMessage(ID<Common.IEntity> id)
+        protected EntityIdMessage(ID<IEntity> id)
         {
             mId = id;
         }
 
-        public ID<Common.IEntity> Id
+        public ID<IEntity> Id
         {
             get { return mId; }
         }

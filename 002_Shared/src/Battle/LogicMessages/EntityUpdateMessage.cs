@@ -19,7 +19,7 @@ namespace Shared.Battle.LogicMessages
             mMode = UpdateMode.VoidData;
         }
 
-        public static EntityUpdateMessage Construct(ID<Common.IEntity> id, DeltaTime chunkLength)
+        public static EntityUpdateMessage Construct(ID<IEntity> id, DeltaTime chunkLength)
         {
             EntityUpdateMessage msg = Pool.ObjectPool<EntityUpdateMessage>.Allocate();
             msg.mId = id;
@@ -30,7 +30,7 @@ namespace Shared.Battle.LogicMessages
             return msg;
         }
 
-        public static EntityUpdateMessage Construct(ID<Common.IEntity> id, DeltaTime chunkLength, byte[] data)
+        public static EntityUpdateMessage Construct(ID<IEntity> id, DeltaTime chunkLength, byte[] data)
         {
             EntityUpdateMessage msg = Pool.ObjectPool<EntityUpdateMessage>.Allocate();
             msg.mId = id;

@@ -1,5 +1,5 @@
 using Shared.Battle;
-using Common;
+using static Shared.Battle.Common;
 using DBG;
 
 namespace Shared.Battle.LogicMessages

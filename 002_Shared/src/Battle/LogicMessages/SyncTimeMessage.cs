@@ -1,5 +1,5 @@
 using DBG;
-using Common;
+using static Shared.Battle.Common;
 
 namespace Shared.Battle.LogicMessages
 {

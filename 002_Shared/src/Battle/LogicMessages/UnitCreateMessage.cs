@@ -1,5 +1,5 @@
 using DBG;
-using Common;
+using static Shared.Battle.Common;
 using Shared.Battle;
 
 namespace Shared.Battle.LogicMessages
@@ -17,7 +17,7 @@ namespace Shared.Battle.LogicMessages
 
         public UnitCreateMessage() {}
 
-        public static UnitCreateMessage Construct(ID<Common.IEntity> id, Time creationTime, 
+        public static UnitCreateMessage Construct(ID<IEntity> id, Time creationTime, 
             BattleTopology.PlayerRole role,
             UnitClassValue unitClassType, short descriptionId, short skinId,
             IAbilitySetData abilities, byte[] runes, short summonersPowerId)

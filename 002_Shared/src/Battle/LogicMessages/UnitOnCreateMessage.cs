@@ -7,7 +7,7 @@ namespace Shared.Battle.LogicMessages
         /// <summary>
         /// Pooled. Carries only the entity id, which the base class serializes.
         /// </summary>
-        public static UnitOnCreateMessage Construct(ID<Common.IEntity> id)
+        public static UnitOnCreateMessage Construct(ID<IEntity> id)
         {
             UnitOnCreateMessage msg = Pool.ObjectPool<UnitOnCreateMessage>.Allocate();
             msg.mId = id;

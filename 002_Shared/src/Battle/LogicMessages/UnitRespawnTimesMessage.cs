@@ -1,4 +1,4 @@
-using Common;
+using static Shared.Battle.Common;
 using DBG;
 
 namespace Shared.Battle.LogicMessages

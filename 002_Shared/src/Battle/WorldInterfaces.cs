@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+
+namespace Shared.Battle
+{
+	/// <summary>
+	/// Named counters of a battle for monitoring: set, incremented, averaged or tracked as
+	/// min/max.
+	/// </summary>
+	public interface IDashboard
+	{
+		void Clear();
+		void SetParam(string name, int value);
+		void IncParam(string name, int delta);
+		void AvgParam(string name, double value);
+		void MinMaxParam(string name, int value);
+		bool GetMinMaxParam(string name, out int min, out int max);
+		double GetDoubleParam(string name);
+		int GetIntParam(string name);
+	}
+
+	/// <summary>
+	/// A dispatch (projectile, area effect) as logic and presentation see it.
+	/// </summary>
+	public interface IDispatch : IEntity
+	{
+	}
+
+	/// <summary>
+	/// The runes a unit has switched on.
+	/// </summary>
+	public interface IActiveRunes
+	{
+	}
+
+	/// <summary>
+	/// A unit's abilities as seen from outside the logic.
+	/// </summary>
+	public interface IAbilitySet
+	{
+	}
+
+	/// <summary>
+	/// Kind of casting a unit is busy with.
+	/// </summary>
+	public enum AbilityCastType : byte
+	{
+		None,
+		SimpleCasting,
+	}
+}
+
+namespace Shared.Battle.Components
+{
+	public interface IPositionComponent
+	{
+	}
+
+	public interface IUnitModelComponent
+	{
+	}
+
+	public interface IUnitSpeedComponent
+	{
+	}
+
+	public interface IVisualObjectSetComponent
+	{
+	}
+}
+
+namespace Shared.Constants
+{
+	/// <summary>
+	/// Where on a unit an effect is attached.
+	/// </summary>
+	public enum AnchorType
+	{
+		Body,
+		Mid,
+		CHEST,
+		CHARACTER_CENTER,
+		HPBar,
+		FlyOffText,
+		Projectile,
+		UtilsPointCast,
+		UtilsPointGround,
+		UtilsPointMid,
+	}
+}
