@@ -1,0 +1,158 @@
+using System.Collections.Generic;
+using Shared.BinarySerializer;
+
+namespace Shared.Battle
+{
+	public abstract partial class Common
+	{
+		/// <summary>
+		/// The kind of a mover's id in IMovement (ID&lt;IMovementUser&gt;).
+		/// </summary>
+		public interface IMovementUser
+		{
+		}
+
+		public interface IResourceData : IDataStruct
+		{
+		}
+
+		/// <summary>
+		/// Gives the object behind an opaque handle as the implementation the caller asks for, or
+		/// null.
+		/// </summary>
+		public interface IBaseUnknown
+		{
+			TImplementation QueryImplementator<TImplementation>() where TImplementation : class;
+		}
+
+		public interface ISharedDataHandler : IBaseUnknown
+		{
+		}
+
+		public interface IPredictorHandler : IBaseUnknown
+		{
+		}
+
+		public interface ITrustedSideTransportHandler : IBaseUnknown
+		{
+		}
+
+		public interface IUntrustedSideTransportHandler : IBaseUnknown
+		{
+		}
+
+		public interface ISummonersPower : ISummonersPowerData
+		{
+		}
+
+		public interface IGeometryManager
+		{
+			float Distance(ID<IEntity> u1, ID<IEntity> u2);
+			float Distance(Geom2d.Vector position, ID<IEntity> unit);
+			float Distance(Geom2d.Vector position, IEntity entity);
+			float Distance2(Geom2d.Vector position, ID<IEntity> unit);
+			float Distance2(Geom2d.Vector position, IEntity entity);
+			float DistanceToUnitBody(ID<IEntity> u1, ID<IEntity> u2);
+			float DistanceToUnitBody(IUnit u1, IUnit u2);
+			float DistanceToUnitBody(Geom2d.Vector position, IUnit u2);
+			IEnumerable<IUnit> SelectUnitsInRegion(Geom2d.Circle region);
+			float MaxUnitSize { get; }
+		}
+
+		protected interface IChangeableComponent<IOwner> : IChangeableComponent, IComponent<IOwner>
+			where IOwner : IEntityData
+		{
+		}
+
+		protected interface IUnitClassTypeComponent : IComponent<IUnitData>, Components.IUnitClassTypeComponent
+		{
+		}
+
+		protected interface IUnitHealthComponent : IComponent<IUnitData>, Components.IUnitHealthComponent
+		{
+		}
+
+		protected interface IUnitParamSetComponent : IUnitParamSetComponentCore, IComponent<IUnitData>
+		{
+		}
+
+		protected interface IAbilitySetComponent : IComponent<IUnitData>
+		{
+		}
+
+		protected interface IAggroComponent : IComponent<IUnitData>, Components.IAggroComponent
+		{
+		}
+
+		protected interface IAutoattackAimComponent : IComponent<IUnitData>, Components.IAutoattackAimComponent
+		{
+		}
+
+		protected interface IDispatchPositionComponent : IPositionComponent, IComponent<IDispatchData>
+		{
+		}
+
+		protected interface IImpactSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface IPredicateSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface IBaseGeomPredicateSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface ITrueGeomPredicateSData : IDataStruct, IBaseGeomPredicateSData, IStaticData
+		{
+		}
+
+		protected interface IStatusSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface ISkillShotTDispatchSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface ITargetChaseTDispatchSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface ITDispatchMacroactionSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface ITDispatchTickMacroactionSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface IFDispatchMacroactionSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface ITrajectoryNormalDDataSourceSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface ITranslatedTrajectoryDDataSourceSData : IDataStruct, IStaticData
+		{
+		}
+
+		protected interface IBoolRuneStaticData : IRuneStaticData<bool> { }
+		protected interface IByteRuneStaticData : IRuneStaticData<byte> { }
+		protected interface IIntRuneStaticData : IRuneStaticData<int> { }
+		protected interface IFloatRuneStaticData : IRuneStaticData<float> { }
+		protected interface IDeltaTimeRuneStaticData : IRuneStaticData<DeltaTime> { }
+		protected interface IStringRuneStaticData : IRuneStaticData<string> { }
+		protected interface IVector3RuneStaticData : IRuneStaticData<Geom3d.Vector3> { }
+		protected interface IBoolRuneResourceData : IRuneResourceData<bool> { }
+		protected interface IByteRuneResourceData : IRuneResourceData<byte> { }
+		protected interface IIntRuneResourceData : IRuneResourceData<int> { }
+		protected interface IFloatRuneResourceData : IRuneResourceData<float> { }
+		protected interface IDeltaTimeRuneResourceData : IRuneResourceData<DeltaTime> { }
+		protected interface IStringRuneResourceData : IRuneResourceData<string> { }
+		protected interface IVector3RuneResourceData : IRuneResourceData<Geom3d.Vector3> { }
+	}
+}
