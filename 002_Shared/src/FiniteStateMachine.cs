@@ -102,6 +102,10 @@ public class FiniteStateMachine<T>
 		{
 			_currentState.Exit();
 		}
+		if (LogEnabled)
+		{
+			Log.i("{0}: {1} -> {2}", GetType().Name, _currentState != null ? _currentStateType.ToString() : "none", nextStateType);
+		}
 		nextState.ReInit();
 		if (setParameters != null)
 		{
