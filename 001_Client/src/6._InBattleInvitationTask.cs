@@ -12,7 +12,6 @@ using Common.MetaGame;
 using Common.Logic;
 using Shared.Meta;
 
-using MonoBehaviourInstance;
 using Client.CoreLoop;
 
 

@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 using AssetBundles;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta.Quests;
 using Shared.Meta.Quests.Common;
 using Shared.ResourceChecker;

@@ -5,7 +5,6 @@ using Network.Core;
 using Shared.BattleServer;
 using Shared.BinarySerializer;
 using Shared.Protocol;
-using Shop;
 
 namespace Network
 {

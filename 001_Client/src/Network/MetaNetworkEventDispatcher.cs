@@ -1,6 +1,5 @@
 namespace Network
 {
-    using Cloud.Utility;
     using Common.MetaGame;
     using Shared.Protocol;
     using System;

@@ -1,8 +1,6 @@
-using Log;
 using Shared;
 using Shared.Meta;
 using Network.Client;
-using Network.MetaCommandConsts;
 using Client.Utils;
 
 namespace Client.CoreLoop

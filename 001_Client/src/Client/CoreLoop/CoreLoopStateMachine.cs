@@ -6,7 +6,6 @@ using Shared.Meta;
 using Shared.Protocol;
 using Network;
 using Network.Client;
-using Log;
 using Client.UI;
 using UISystem;
 using I2.Loc;
@@ -88,7 +87,7 @@ namespace Client.CoreLoop
 				SwitchState(Client.CoreLoop.CoreLoopState.Loading);
 				var window = GUIAlertController.CreateErrorAlert(ScriptLocalization.errors.server_disconnect_title, ScriptLocalization.errors.server_disconnect_text, ScriptLocalization.common.retry_button_text, OnDisconnectAlertRetry);
 				WindowsPool.Instance.ShowWindow(window, UISystem.Constants.WindowsPriority.Blocker);
-				Log.Log.e(_disconnectText);
+				Log.e(_disconnectText);
 				_disconnectText = string.Empty;
 			}
 			

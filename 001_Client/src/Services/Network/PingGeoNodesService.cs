@@ -10,8 +10,6 @@ namespace Services.Network
     using Shared.Protocol;
     using UnityEngine;
 
-    using ProtoUnity;
-    using Common.Meta;
 
     /// <summary>
     /// Downloads a list of node IPs with coordinates, asks a geo service for the device's own

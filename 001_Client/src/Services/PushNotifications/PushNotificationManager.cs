@@ -1,6 +1,5 @@
 namespace Services.PushNotifications
 {
-    using Common.Meta;
     using Common.MetaGame;
 
     using DBG;
@@ -18,7 +17,6 @@ namespace Services.PushNotifications
     using System.Text;
     using UnityEngine;
 
-    using ProtoUnity;
 
     /// <summary>
     /// Registers the device with the push service, reports its push player id to the meta server

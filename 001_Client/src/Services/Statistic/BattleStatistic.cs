@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Shared;
 using Shared.Battle.Interfaces;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta;
 
 namespace Services.Statistic

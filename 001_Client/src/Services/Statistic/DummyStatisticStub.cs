@@ -1,8 +1,8 @@
 using Shared;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle.Interfaces;
 using Shared.Meta;
-using UISystem.Constants;
+using static UISystem.Constants;
 
 namespace Services.Statistic
 {

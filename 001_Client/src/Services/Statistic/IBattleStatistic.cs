@@ -1,6 +1,6 @@
 using Network.Client;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta;
 
 namespace Services.Statistic

@@ -1,4 +1,4 @@
-using UISystem.Constants;
+using static UISystem.Constants;
 
 namespace Services.Statistic
 {

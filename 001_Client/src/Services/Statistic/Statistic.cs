@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Services.Network.Meta;
 using Shared;
 using UnityEngine;
 

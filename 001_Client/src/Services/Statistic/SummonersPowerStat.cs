@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta;
 
 namespace Services.Statistic

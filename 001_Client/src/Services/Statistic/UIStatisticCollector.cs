@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using UISystem.Constants;
+using static UISystem.Constants;
 
 namespace Services.Statistic
 {
