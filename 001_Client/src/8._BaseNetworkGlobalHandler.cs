@@ -14,7 +14,7 @@ using Client.CoreLoop;
 /// <summary>
 /// Base for handlers registered per meta command. Subclasses report which command they serve.
 /// </summary>
-public abstract class BaseNetworkGlobalHandler : AbstractHandler
+public abstract partial class BaseNetworkGlobalHandler : AbstractHandler
 {
     protected PlayerData _playerData;
     protected SheduledTaskQueue _taskQueue;

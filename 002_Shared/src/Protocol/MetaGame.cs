@@ -135,6 +135,7 @@ namespace Common.MetaGame
 		CHECK_HERO = 5,
 		STATE = 6,
 		DROP = 7,
+		ACCEPTBATTLEREQ = 11,
 	}
 
 	/// <summary>
@@ -187,6 +188,10 @@ namespace Common.MetaGame
 		FRIEND_GROUP_DISSOLVE = 14,
 		FRIEND_GROUP_CONFIRM_INVITE = 15,
 		FRIEND_GROUP_REJECT_INVITE = 16,
+		GETALLPURCHASEBOXES = 17,
+		FRIENDSSTATISTIC = 18,
+		GROUPINVITEREQ = 19,
+		GROUPDISSOLVEREQ = 20,
 	}
 
 	/// <summary>
@@ -200,6 +205,15 @@ namespace Common.MetaGame
 	public enum CommonSubCommand : byte
 	{
 		STATISTICS = 1,
+		GETTIME = 2,
+	}
+
+	/// <summary>
+	/// Sub-commands of QUERY: the state the server keeps for the player.
+	/// </summary>
+	public enum QueryID : byte
+	{
+		QI_BATTLE_INFO = 1,
 	}
 
 	public enum AdminSubCommand : byte
@@ -215,8 +229,20 @@ namespace Common.MetaGame
 	{
 	}
 
+	/// <summary>
+	/// What the server pushes of the player's context after the acknowledge and on changes.
+	/// </summary>
 	public enum PlayerContextSubCommand : byte
 	{
+		COMMON = 1,
+		HEROES = 2,
+		HERORUNE = 3,
+		HERORUNESETS = 4,
+		STARTUPDATA = 5,
+		HERORUNESDATA = 6,
+		PLAYERQUESTS = 7,
+		HEROSPELLS = 8,
+		PVEMISSIONS = 9,
 	}
 
 	public enum QuestsSubCommand : byte
