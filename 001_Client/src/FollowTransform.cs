@@ -1,5 +1,5 @@
 using Client;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UnityEngine;
 using Visual;
 

@@ -5,7 +5,7 @@ using Network;
 using Network.Client;
 using Shared;
 using Shared.BinarySerializer;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Common.MetaGame;
 using Shared.Meta;
 using IDLib;

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Collections;
-using Log;
 using UnityEngine.SceneManagement;
 using UnityEngine;
 using Client.Utils;
@@ -77,7 +76,7 @@ namespace Client {
                 var ticks = endMeasure();
                 recordInstantiateTicks(prefabPath, endMeasure());
                 if (LogPoolMiss && Application.isEditor) {
-                    Log.Log.d("POOL MISS {0} -> {1} ms", prefabPath, (double)ticks / Stopwatch.Frequency);    
+                    Log.d("POOL MISS {0} -> {1} ms", prefabPath, (double)ticks / Stopwatch.Frequency);    
                 }
                 
             }
@@ -97,7 +96,7 @@ namespace Client {
                     if (autoCreate) {
                         component = result.AddComponent<T>();
                     } else {
-                        Log.Log.e("Missing component {0} on prefab {1}", typeof(T), pathToPrefab);
+                        Log.e("Missing component {0} on prefab {1}", typeof(T), pathToPrefab);
                     }
                 }
                 return component;
@@ -115,10 +114,10 @@ namespace Client {
                 if (belongsToPool != null) {
                     despawnInternal(despawnedObject, belongsToPool.PrefabPath);
                 } else {
-                    Log.Log.e("Can't despawn {0}. It looks like it wasn't created by pool", despawnedObject);
+                    Log.e("Can't despawn {0}. It looks like it wasn't created by pool", despawnedObject);
                 }
             } else {
-                Log.Log.e("Can't despawn null object");
+                Log.e("Can't despawn null object");
             }
         }
 
@@ -136,7 +135,7 @@ namespace Client {
                     GameObject.Destroy(despawnedObject);
                 }
             } else {
-                Log.Log.e("Can't despawn null object");
+                Log.e("Can't despawn null object");
             }
         }
         

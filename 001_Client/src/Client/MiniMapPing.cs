@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Client
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Client;
 using Client.Utils;
 using DBG;
-using Log;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Diagnostics = DBG.Diagnostics;
@@ -77,7 +76,7 @@ namespace Client {
 				case RenderOrder.Gui:
 					return 10;
 				default:
-					Log.Log.e("Unknown RenderOrder value '{0}'", order);
+					Log.e("Unknown RenderOrder value '{0}'", order);
 					return 0;
 			}
 		}

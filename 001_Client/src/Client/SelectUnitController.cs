@@ -1,5 +1,5 @@
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared;
 using UISystem;
 using UnityEngine;

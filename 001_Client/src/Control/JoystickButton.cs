@@ -1,7 +1,7 @@
 using Client;
 using Client.Battle;
 using MobaUI;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -4,6 +4,7 @@ namespace Polygon
     using System.Collections.Generic;
     using System.Linq;
     using UnityEngine;
+    using PolygonMode = Polygon.PolygonMode;
 
     public class AnimationPolygonObjectsStorage : MonoBehaviour
     {

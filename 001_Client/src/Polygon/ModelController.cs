@@ -3,7 +3,6 @@ namespace Polygon
     using Client;
     using UnityEngine;
     using Visual;
-    using Visual.BattleTransition;
 
     public class ModelController : MonoBehaviour
     {

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using ConnectionModule;
-using ConnectionModule.Utils;
-using DemoModule;
-using GameModule;
 using UISystem;
-using UISystem.Constants;
+using static UISystem.Constants;
 using UnityEngine;
 using UnityEngine.UI;
+using PolygonMode = Polygon.Polygon.PolygonMode;
 
 namespace Polygon
 {

@@ -1,7 +1,7 @@
 using Client;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UnityEngine;
 using Utils;
 using Visual.Tweens;

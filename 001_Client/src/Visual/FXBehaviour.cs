@@ -2,7 +2,7 @@ using Client;
 using Conversions;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UnityEngine;
 using Visual.Tweens;
 

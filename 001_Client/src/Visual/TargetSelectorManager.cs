@@ -3,7 +3,7 @@ using Client;
 using Client.Visual;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Constants;
 using UnityEngine;
 

@@ -5,7 +5,7 @@ using Geom2d;
 using PigeonCoopToolkit.Effects.Trails;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle.Fx;
 using Shared.Constants;
 using Shared.Pool;

@@ -5,7 +5,7 @@ using Network.Client;
 using Network.Core;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle.Replay;
 using Diag = System.Diagnostics;
 using Network.Statistics;

@@ -6,7 +6,7 @@ using Shared;
 using Authorities.Units;
 using Authorities.Common;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle.Components;
 using Shared.Battle.Trusted.BlueprintData;
 using Authorities.Descriptions.AbilitySlot;

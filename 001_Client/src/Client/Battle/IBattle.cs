@@ -1,6 +1,6 @@
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta;
 using Shared.Protocol;
 namespace Client.Battle

@@ -4,7 +4,7 @@ using Client.Control.Internal;
 using Geom2d;
 using UnityEngine;
 using UnityEngine.UI;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Client.Control
 {

@@ -1,4 +1,3 @@
-using Log;
 using Shared;
 using Shared.Meta;
 using Photon;
@@ -93,7 +92,7 @@ namespace Client.CoreLoop
 			// Only logged: a stage not reset by Exit does not stop entering the state.
 			if(stage != Stage.Init)
 			{
-				Log.Log.e("Wrong battle loading state stage! {0}", stage);
+				Log.e("Wrong battle loading state stage! {0}", stage);
 			}
 
             CoreLoopStateMachine context = StateMachine as CoreLoopStateMachine;
@@ -141,7 +140,7 @@ namespace Client.CoreLoop
 				}
 				else
 				{
-					Log.Log.e("Wrong stage {0}", stage);
+					Log.e("Wrong stage {0}", stage);
 				}
 			}
 			

@@ -1,4 +1,3 @@
-using Log;
 using Client.Battle;
 using Client.CoreLoop;
 using Shared;
@@ -42,7 +41,7 @@ namespace Client.CoreLoop
 			}
 			else
 			{
-				Log.Log.e("BattleRewardsState should not receive this callback under any circumstances");
+				Log.e("BattleRewardsState should not receive this callback under any circumstances");
 			}
 		}
 		
@@ -60,7 +59,7 @@ namespace Client.CoreLoop
 		
 		private void showError(string title, string message)
 		{
-			Log.Log.e(message);
+			Log.e(message);
 			GUIAlertController gui = GUIAlertController.CreateErrorAlert(title, message, ScriptLocalization.common.ok_button_text);
 			UISystem.WindowsPool.Instance.ShowWindow(gui, UISystem.Constants.WindowsPriority.Blocker);
 		}

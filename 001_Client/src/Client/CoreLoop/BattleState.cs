@@ -12,7 +12,7 @@ using Shared.Protocol;
 using Shared.Protocol.Rewards;
 using System;
 using UISystem;
-using UISystem.Constants;
+using static UISystem.Constants;
 using UnityEngine;
 
 namespace Client.CoreLoop

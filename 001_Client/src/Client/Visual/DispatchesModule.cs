@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Geom2d;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle.Components;
 using UI;
 using UnityEngine;

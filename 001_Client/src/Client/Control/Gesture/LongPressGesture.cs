@@ -28,8 +28,8 @@ namespace Client.Control.Gesture
 
         protected override void OnUpdate()
         {
-            // Stays FAIL_TOUCH_ID if inactive; otherwise it is overwritten for every slot.
-            int targetId = Constants.FAIL_TOUCH_ID;
+            // Stays INVALID_TOUCH_ID if inactive; otherwise it is overwritten for every slot.
+            int targetId = INVALID_TOUCH_ID;
             if (Active)
             {
                 //для каждого айдишника начала касания
@@ -38,7 +38,7 @@ namespace Client.Control.Gesture
                     targetId = _pointers[i].id;
                     
                     //если тут valid id, есть в обработанных и время события наступило
-                    if (targetId != Constants.FAIL_TOUCH_ID 
+                    if (targetId != INVALID_TOUCH_ID 
                         && _handledPointers.Contains(targetId) 
                         && _pointers[i].touchTime >= PressTime)
                     {

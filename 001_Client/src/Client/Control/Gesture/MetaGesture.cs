@@ -25,7 +25,7 @@ namespace Client.Control.Gesture
             for (int i = 0; i < _maxTouchCount; i++)
             {
                 //если тут id cвалид, то и pointer тут есть
-                if (_pointers[i].id != Constants.FAIL_TOUCH_ID 
+                if (_pointers[i].id != INVALID_TOUCH_ID 
                     && !_pointers[i].Moved())
                 {
                     _handler.OnTouchMoved(_pointers[i].currentPosition, _pointers[i].camera);
@@ -35,7 +35,7 @@ namespace Client.Control.Gesture
 
         protected override void OnPointerDown(PointerData data)
         {
-            if (Active && data.id != Constants.FAIL_TOUCH_ID)
+            if (Active && data.id != INVALID_TOUCH_ID)
             {
                 _handler.OnTouchBegan(data.startPosition, data.camera);
             }
@@ -43,7 +43,7 @@ namespace Client.Control.Gesture
 
         protected override void OnPointerMoved(PointerData data)
         {
-            if (Active && data.id != Constants.FAIL_TOUCH_ID)
+            if (Active && data.id != INVALID_TOUCH_ID)
             {
                 _handler.OnTouchMoved(data.currentPosition, data.camera);
             }
@@ -51,7 +51,7 @@ namespace Client.Control.Gesture
 
         protected override void OnPointerUp(PointerData data)
         {
-            if (Active && data.id != Constants.FAIL_TOUCH_ID)
+            if (Active && data.id != INVALID_TOUCH_ID)
             {
                 _handler.OnTouchEnded(data.currentPosition, data.camera);
             }
@@ -59,7 +59,7 @@ namespace Client.Control.Gesture
 
         protected override void OnPointerCanceled(PointerData data)
         {
-            if (Active && data.id != Constants.FAIL_TOUCH_ID)
+            if (Active && data.id != INVALID_TOUCH_ID)
             {
                 _handler.OnTouchCanceled(data.currentPosition, data.camera);
             }

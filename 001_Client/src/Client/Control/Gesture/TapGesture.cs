@@ -35,7 +35,7 @@ namespace Client.Control.Gesture
         
         protected override void OnPointerUp(PointerData data)
         {
-            if (data.id == Constants.FAIL_TOUCH_ID) return;
+            if (data.id == INVALID_TOUCH_ID) return;
 
             // The tap fails once the pointer ends 16 units or more from its start, using the
             // default.

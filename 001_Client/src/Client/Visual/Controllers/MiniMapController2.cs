@@ -5,7 +5,7 @@ using Geom2d;
 using Shared;
 using Shared.Battle;
 using Shared.Battle.Blueprints;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle.Components;
 using Shared.Pool;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using UISystem;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Client.Visual.Modules
 {

@@ -5,7 +5,7 @@ using Geom2d;
 using Utils;
 using Shared.Battle;
 using Conversions;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Constants;
 using Shared.Battle.LogicMessages;
 using Shared.Battle.Blueprints;
