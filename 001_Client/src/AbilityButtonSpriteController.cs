@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using MobaUI.AbilityButton;
+using static MobaUI.AbilityButton;
 using UnityEngine;
 using UnityEngine.UI;
 

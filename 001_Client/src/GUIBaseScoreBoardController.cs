@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UnityEngine;
 using UISystem;
 using static UISystem.Constants;

@@ -5,7 +5,7 @@ using System.Text;
 using UISystem;
 
 using Shared;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta;
 
 using TMPro;

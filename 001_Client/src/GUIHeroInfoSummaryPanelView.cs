@@ -6,7 +6,7 @@ using TMPro;
 
 using Client;
 using Shared;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UnityEngine.UI;
 using Shared.Meta;
 

@@ -19,7 +19,7 @@ public class GUIInputPopupController : BaseWindowController
         }
     }
 
-    public GUIInputPopupController(UIData data, Constants.WindowType type) : base(data, type)
+    public GUIInputPopupController(UIData data, UISystem.Constants.WindowType type) : base(data, type)
     {
     }
 

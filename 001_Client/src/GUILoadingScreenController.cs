@@ -7,7 +7,7 @@ using TMPro;
 /// </summary>
 public class GUILoadingScreenController : UISystem.BaseWindowController
 {
-    public GUILoadingScreenController(UIData data, Constants.WindowType type)
+    public GUILoadingScreenController(UIData data, UISystem.Constants.WindowType type)
         : base(data, type)
     {
     }

@@ -19,7 +19,7 @@ public class GUIPopupController : BaseWindowController
                 }
         }
 
-        public GUIPopupController(UIData data, Constants.WindowType type) : base(data, type)
+        public GUIPopupController(UIData data, UISystem.Constants.WindowType type) : base(data, type)
         {
         }
 

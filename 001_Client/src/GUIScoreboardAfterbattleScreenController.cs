@@ -2,10 +2,10 @@ using UISystem;
 using Client;
 using UnityEngine;
 using Shared;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle;
 using I2.Loc;
-using Shared.Battle.BattleTopology;
+using static Shared.Battle.BattleTopology;
 using MobaFoundation;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System;
 using I2.Loc;
 using Exceptions;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UISystem;
 using Shared.Battle;
 using Shared.Meta;

@@ -1,6 +1,6 @@
 using Client;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UISystem;
 using UnityEngine;
 

@@ -1,7 +1,7 @@
 using System;
 using Client;
 using Client.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;

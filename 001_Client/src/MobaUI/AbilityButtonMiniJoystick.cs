@@ -1,5 +1,5 @@
 using Client.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using UnityEngine;
 
 namespace MobaUI

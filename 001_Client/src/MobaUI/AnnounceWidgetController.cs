@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
-using Shared.Battle.BattleTopology;
+using static Shared.Battle.Common;
+using static Shared.Battle.BattleTopology;
 using UISystem;
 using UnityEngine;
 using Shared.Pool;
 using Client;
+using Time = Shared.Time;
 
 namespace MobaUI
 {

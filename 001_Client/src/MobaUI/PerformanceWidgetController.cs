@@ -29,7 +29,7 @@ namespace MobaUI
         private Dashboard _dashBoard;
         private PerformanceWidgetView _localView;
 
-        public PerformanceWidgetController(UIData data, Constants.WindowType type, bool isDebug)
+        public PerformanceWidgetController(UIData data, UISystem.Constants.WindowType type, bool isDebug)
             : base(data, type)
         {
             _dashBoard = new Dashboard();

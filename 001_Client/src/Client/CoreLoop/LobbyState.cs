@@ -4,7 +4,7 @@ using I2.Loc;
 using Network;
 using Services.Statistic;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta;
 using Shared.Protocol;
 using System;

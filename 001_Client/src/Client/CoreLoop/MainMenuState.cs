@@ -4,7 +4,7 @@ using Client.UI;
 using Services.Statistic;
 using Shared;
 using Shared.Meta;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta.Quests.Client;
 using I2.Loc;
 using UISystem;

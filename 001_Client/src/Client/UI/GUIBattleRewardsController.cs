@@ -1,4 +1,4 @@
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Client.UI.Quests;
 using UISystem;
 using Client;

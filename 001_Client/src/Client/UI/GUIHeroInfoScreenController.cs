@@ -6,8 +6,8 @@ namespace Client.UI
     using Network;
     using Network.Client;
     using Shared.Battle;
-    using Shared.Battle.Common;
-    using Shared.Meta.Purchases;
+    using static Shared.Battle.Common;
+    using static Shared.Meta.Purchases;
     using Shared.Protocol;
     using System;
     using System.Collections.Generic;

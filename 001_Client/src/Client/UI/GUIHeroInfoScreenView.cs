@@ -3,7 +3,7 @@ using UISystem;
 using Client.UI;
 using Shared.Meta;
 using I2.Loc;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Client.UI
 {

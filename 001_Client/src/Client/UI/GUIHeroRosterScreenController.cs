@@ -1,7 +1,7 @@
 using System;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 using UISystem;
 using UnityEngine;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using UnityEngine;
 using UISystem;
 
 using Shared;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta.Quests.Client;
 using Shared.Protocol.Quests;
 using Shared.Protocol.Rewards;

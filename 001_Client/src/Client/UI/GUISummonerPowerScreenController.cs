@@ -1,5 +1,5 @@
 using I2.Loc;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using System.Collections.Generic;
 using UISystem;
 

@@ -2,7 +2,7 @@ using Client.CoreLoop;
 using Network;
 using Services.Statistic;
 using Services.Support;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Meta;
 
 namespace Client.UI

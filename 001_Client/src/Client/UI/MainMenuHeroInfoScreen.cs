@@ -3,7 +3,7 @@ using ClientModel.Providers;
 using Meta;
 using Network.Client;
 using Shared.Meta;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 using UISystem;
 
 

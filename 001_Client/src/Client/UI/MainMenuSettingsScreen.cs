@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Client.UI
 {
