@@ -1,5 +1,4 @@
 using BattleMonitorLib;
-using Logging;
 using UISystem;
 using Utils;
 

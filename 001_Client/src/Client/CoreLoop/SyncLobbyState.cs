@@ -210,7 +210,7 @@ namespace Client.CoreLoop
                             _stateContext.BattleState.playerViewHero, _stateContext.BattleState.playerSelectHero);
                         _guiSelectHeroScreenController.ClearTeammateInfo(_playersId.IndexOf(_context.PlayerData.PlayerID.Get()));
                     });
-                    MonoSingleton<WindowsPool>.Instance.ShowWindow(heroBusyWarning, Constants.WindowsPriority.Blocker);
+                    MonoSingleton<WindowsPool>.Instance.ShowWindow(heroBusyWarning, UISystem.Constants.WindowsPriority.Blocker);
                 }
                 else if (msg.IsOk)
                 {
@@ -337,7 +337,7 @@ namespace Client.CoreLoop
         protected override void CreateLobbyWindow()
         {
             string hint = I2.Loc.ScriptLocalization.Get("lobby/invitation_sync_text");
-            _guiSelectHeroScreenController = new GUISelectHeroScreenController(Constants.WindowType.GUI_3_4_beforebattle_screen, 3, _context.PlayerData.HeroData.Get(), false, hint);
+            _guiSelectHeroScreenController = new GUISelectHeroScreenController(UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen, 3, _context.PlayerData.HeroData.Get(), false, hint);
             
             _guiSelectHeroScreenController.DisableReturnButton();
         }

@@ -23,7 +23,7 @@ namespace Client.UI
 			get { return data.StatisticTag; }
 		}
 
-		public DailyEventController(DailyEvent.DailyEventData data, Texture image) : base(null, Constants.WindowType.DailyEvent)
+		public DailyEventController(DailyEvent.DailyEventData data, Texture image) : base(null, UISystem.Constants.WindowType.DailyEvent)
 		{
 			this.data = data;
 			this.image = image;

@@ -29,7 +29,7 @@ namespace Client.UI
         private const string ERROR_IMAGE_PATH = "Assets/_DATA/GUI/icons/alert/gui_error_icon.png";
         private const string ERROR_TITLE_FORMAT = "<color=#ffa5ac>{0}</color>";
 
-        public GUIAlertController(UIData data, Constants.WindowType type)
+        public GUIAlertController(UIData data, UISystem.Constants.WindowType type)
             : base(data, type)
         {
         }
@@ -57,7 +57,7 @@ namespace Client.UI
 		/// </summary>
 		public static GUIAlertController CreateWarningAlert(string title, string message, string buttonText = "OK", Action callback = null)
 		{
-			GUIAlertController ctrl = new GUIAlertController(null, Constants.WindowType.GUI_Alert);
+			GUIAlertController ctrl = new GUIAlertController(null, UISystem.Constants.WindowType.GUI_Alert);
 			
 			var image = ResourceSystem.Instance.LoadAsset<Sprite>(WARNING_IMAGE_PATH);
 			ctrl.Setup(string.Format(WARNING_TITLE_FORMAT, title), message, image);
@@ -83,7 +83,7 @@ namespace Client.UI
 		public static GUIAlertController CreateErrorAlert(string title, string message, string buttonText = "OK", 
 			Action callback = null)
 		{
-            GUIAlertController ctrl = new GUIAlertController(null, Constants.WindowType.GUI_Alert);
+            GUIAlertController ctrl = new GUIAlertController(null, UISystem.Constants.WindowType.GUI_Alert);
 			
 			var image = ResourceSystem.Instance.LoadAsset<Sprite>(ERROR_IMAGE_PATH);
 			ctrl.Setup(string.Format(ERROR_TITLE_FORMAT, title), message, image);

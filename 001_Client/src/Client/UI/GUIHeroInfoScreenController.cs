@@ -62,7 +62,7 @@ namespace Client.UI
         /// The index map is built here from descriptions alone, because bought-hero data is not
         /// known yet; UpdateHeroData rebuilds it.
         /// </summary>
-        public GUIHeroInfoScreenController(IHeroDescriptionProvider heroInfoProvider, IMetaNetwork network) : base(null, Constants.WindowType.GUI_2_15_heroinfo_screen)
+        public GUIHeroInfoScreenController(IHeroDescriptionProvider heroInfoProvider, IMetaNetwork network) : base(null, UISystem.Constants.WindowType.GUI_2_15_heroinfo_screen)
         {
             IsFullScreen = true;
             _heroInfoProvider = heroInfoProvider;
@@ -744,7 +744,7 @@ namespace Client.UI
             SaveAllDirtyRuneSets();
             GUIAlertController popup = GUIAlertController.CreateWarningAlert(ScriptLocalization.warnings.section_locked_title,
                 ScriptLocalization.warnings.section_locked_text, ScriptLocalization.common.ok_button_text);
-            MonoSingleton<WindowsPool>.Instance.ShowWindow(popup, Constants.WindowsPriority.Blocker);
+            MonoSingleton<WindowsPool>.Instance.ShowWindow(popup, UISystem.Constants.WindowsPriority.Blocker);
         }
 
         /// <summary>
@@ -1082,7 +1082,7 @@ namespace Client.UI
                 callback = () => { };
             }
             GUIAlertController popup = GUIAlertController.CreateWarningAlert(title, message, ScriptLocalization.common.ok_button_text, callback);
-            MonoSingleton<WindowsPool>.Instance.ShowWindow(popup, Constants.WindowsPriority.Blocker);
+            MonoSingleton<WindowsPool>.Instance.ShowWindow(popup, UISystem.Constants.WindowsPriority.Blocker);
         }
 
         /// <summary>

@@ -191,10 +191,10 @@ namespace Client.UI
     {
       if (_inputPopup == null)
       {
-        _inputPopup = new GUIInputPopupController(null, Constants.WindowType.GUI_InputPopup);
+        _inputPopup = new GUIInputPopupController(null, UISystem.Constants.WindowType.GUI_InputPopup);
       }
 
-      WindowsPool.Instance.ShowWindow(_inputPopup, Constants.WindowsPriority.Blocker);
+      WindowsPool.Instance.ShowWindow(_inputPopup, UISystem.Constants.WindowsPriority.Blocker);
 
       _inputPopup.Setup(title, message, value);
 

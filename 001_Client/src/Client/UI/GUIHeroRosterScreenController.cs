@@ -27,7 +27,7 @@ namespace Client.UI
 		};
 
 		public GUIHeroRosterScreenController(IHeroDescriptionProvider heroDescriptionProvider)
-			: base(null, Constants.WindowType.GUI_2_14_heroroster_screen)
+			: base(null, UISystem.Constants.WindowType.GUI_2_14_heroroster_screen)
 		{
 			this._heroDescriptionProvider = heroDescriptionProvider;
 		}

@@ -23,7 +23,7 @@ namespace Client.UI
 		}
 
 		public GUIMainMenuBackgroundController() 
-			: base(null, Constants.WindowType.GUI_Background)
+			: base(null, UISystem.Constants.WindowType.GUI_Background)
 		{ }
 
 		public override string GetPathToView()

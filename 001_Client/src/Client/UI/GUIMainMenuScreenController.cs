@@ -28,7 +28,7 @@ namespace Client.UI
 		}
 
 		public GUIMainMenuScreenController(GUIMainMenuBackgroundController backgroundController, ScreenType startScreen = ScreenType.Home) 
-			: base(null, Constants.WindowType.GUI_MainMenu)
+			: base(null, UISystem.Constants.WindowType.GUI_MainMenu)
 		{
 			_backController = backgroundController;
 			_startScreen = startScreen;

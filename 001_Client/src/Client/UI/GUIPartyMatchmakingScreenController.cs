@@ -24,7 +24,7 @@ namespace Client.UI
         /// <summary>
         /// Empty delegate members: this controller only satisfies the interfaces the view requires.
         /// </summary>
-        public GUIPartyMatchmakingScreenController() : base(null, Constants.WindowType.PartyMatchmakingWindow) { }
+        public GUIPartyMatchmakingScreenController() : base(null, UISystem.Constants.WindowType.PartyMatchmakingWindow) { }
 
         void IScrollViewDelegate.CellWillDraw(UIScrollViewCell cell)
         {

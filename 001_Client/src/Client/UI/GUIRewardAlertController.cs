@@ -34,7 +34,7 @@ namespace Client.UI
 			{ "Uncom",	RewardResourcesSubtype.Common }
 		};
 
-		public GUIRewardAlertController(UIData data, Constants.WindowType type)
+		public GUIRewardAlertController(UIData data, UISystem.Constants.WindowType type)
 			: base(data, type)
 		{
 		}
@@ -53,7 +53,7 @@ namespace Client.UI
 
 		public static GUIRewardAlertController CreateReward(string title, RewardInfo[] rewards, IHeroIconProvider iconProvider, string buttonText = "Collect", System.Action callback = null)
 		{
-			GUIRewardAlertController ctrl = new GUIRewardAlertController(null, Constants.WindowType.GUI_RewardAlert);
+			GUIRewardAlertController ctrl = new GUIRewardAlertController(null, UISystem.Constants.WindowType.GUI_RewardAlert);
 			ctrl.Setup(title);
 			ctrl.SetTitleHighlightColor(REWARD_HIGHLIGHT_COLOR);
 			ctrl.SetRewards(rewards, iconProvider);

@@ -42,7 +42,7 @@ namespace Client.UI {
             IMetaNetwork network,
             IPromoCodeActivation statistic,
             IHeroIconProvider heroIconProvider)
-            : base(data, Constants.WindowType.GUI_2_21_settings_screen) 
+            : base(data, UISystem.Constants.WindowType.GUI_2_21_settings_screen) 
         {
             mStatistic = statistic;
             _heroIconProvider = heroIconProvider;

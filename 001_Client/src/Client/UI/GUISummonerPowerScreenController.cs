@@ -15,7 +15,7 @@ namespace Client.UI
         public GUISummonerPowerScreenController(
             IPlayerData playerData,
             ISummonersPowerDescriptions powerDesc)
-            : base(null, Constants.WindowType.GUI_2_20_summonerspower_screen)
+            : base(null, UISystem.Constants.WindowType.GUI_2_20_summonerspower_screen)
         {
             _playerData = playerData;
             _powerDescription = powerDesc;

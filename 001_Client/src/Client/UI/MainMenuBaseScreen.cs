@@ -73,7 +73,7 @@ namespace Client.UI
 			// already active. Activate runs even if showing was skipped.
 			if (ScreenWillShow() && screenController != null && !screenController.IsActive())
 			{
-				MonoSingleton<WindowsPool>.Instance.ShowWindow(screenController, Constants.WindowsPriority.Default);
+				MonoSingleton<WindowsPool>.Instance.ShowWindow(screenController, UISystem.Constants.WindowsPriority.Default);
 			}
 			ScreenDidShow();
 			Activate();
@@ -158,7 +158,7 @@ namespace Client.UI
 		{
 			Log.e(message);
 			GUIAlertController gUIAlertController = GUIAlertController.CreateErrorAlert(title, message, ScriptLocalization.common.ok_button_text, callback);
-			MonoSingleton<WindowsPool>.Instance.ShowWindow(gUIAlertController, Constants.WindowsPriority.Blocker);
+			MonoSingleton<WindowsPool>.Instance.ShowWindow(gUIAlertController, UISystem.Constants.WindowsPriority.Blocker);
 			return gUIAlertController;
 		}
 
@@ -171,7 +171,7 @@ namespace Client.UI
 		{
 			Log.e(message);
 			GUIAlertController gUIAlertController = GUIAlertController.CreateWarningAlert(title, message, ScriptLocalization.common.ok_button_text, callback);
-			MonoSingleton<WindowsPool>.Instance.ShowWindow(gUIAlertController, Constants.WindowsPriority.Blocker);
+			MonoSingleton<WindowsPool>.Instance.ShowWindow(gUIAlertController, UISystem.Constants.WindowsPriority.Blocker);
 			return gUIAlertController;
 		}
 	}

@@ -248,7 +248,7 @@ namespace Client.UI
 					{
 						_screenHolder.HideScreen(_type);
 					});
-				MonoSingleton<WindowsPool>.Instance.ShowWindow(alert, Constants.WindowsPriority.Blocker);
+				MonoSingleton<WindowsPool>.Instance.ShowWindow(alert, UISystem.Constants.WindowsPriority.Blocker);
 			}
 		}
 
