@@ -5,11 +5,10 @@ using System.Collections.Generic;
 using Common;
 using Geom2d;
 using Pathfinding;
-using CachingState = Common.Ai.Ai.CachingState;
 
 namespace Shared.Battle {
-	public partial class Trusted : Common.Ai.Ai {
-		protected partial class AiTrusted : Common.Ai.Ai.Ai2 {
+	public partial class Trusted : Common {
+		protected partial class AiTrusted : Common.Ai {
 			protected partial class WorldStateBuilder {
 				protected partial class AbilityStateCollector {
 					public void Init(List<Ability> abilities, List<TDispatch> dispatches, List<BaseStatus> statuses) {
@@ -71,15 +70,15 @@ namespace Shared.Battle {
 					}
 				}
 
-				private class SimpleAbilityDescription : Common.Ai.Ai.IAbility, Common.Ai.Ai.IAbilityDescription {
+				private class SimpleAbilityDescription : Common.Ai.IAbility, Common.Ai.IAbilityDescription {
 					private readonly String name;
 					private readonly float range;
 					private readonly int cooldownTime;
-					private readonly Common.Ai.Ai.TargetSelectorHumanInput targetSelector;
-					private readonly Common.Ai.Ai.IAbility abiliy;
-					private readonly Common.Ai.Ai.AbilityType aType;
+					private readonly Common.Ai.TargetSelectorHumanInput targetSelector;
+					private readonly Common.Ai.IAbility abiliy;
+					private readonly Common.Ai.AbilityType aType;
 
-					public SimpleAbilityDescription(String name, float range, int cooldownTime, Common.Ai.Ai.TargetSelectorHumanInput targetSelector, Common.Ai.Ai.IAbility abiliy, Common.Ai.Ai.AbilityType aType) {
+					public SimpleAbilityDescription(String name, float range, int cooldownTime, Common.Ai.TargetSelectorHumanInput targetSelector, Common.Ai.IAbility abiliy, Common.Ai.AbilityType aType) {
 						this.name = name;
 						this.range = range;
 						this.cooldownTime = cooldownTime;
@@ -92,7 +91,7 @@ namespace Shared.Battle {
 						return name;
 					}
 
-					public Common.Ai.Ai.AbilityType GetAbilityType() {
+					public Common.Ai.AbilityType GetAbilityType() {
 						return aType;
 					}
 
@@ -113,11 +112,11 @@ namespace Shared.Battle {
 						return range;
 					}
 
-					public Common.Ai.Ai.TargetSelectorHumanInput GetTargetSelector() {
+					public Common.Ai.TargetSelectorHumanInput GetTargetSelector() {
 						return targetSelector;
 					}
 
-					public bool Apply(int unitIndex, Common.Ai.Ai.AbilityTarget target, Common.Ai.Ai.StateWorld state, Common.Ai.Ai.World world) {
+					public bool Apply(int unitIndex, Common.Ai.AbilityTarget target, Common.Ai.StateWorld state, Common.Ai.World world) {
 						if (abiliy == null) {
 							return true;
 						}
@@ -126,25 +125,25 @@ namespace Shared.Battle {
 				}
 			}
 
-			protected class Resources : Common.Ai.Ai.IResources, ITrustedResources {
-				public readonly Common.Ai.Ai.GameConstants gConstants;
-				public readonly global::Common.Ai.Ai.Map[] maps;
+			protected class Resources : Common.Ai.IResources, ITrustedResources {
+				public readonly Common.Ai.GameConstants gConstants;
+				public readonly global::Common.Ai.Map[] maps;
 				public readonly float[] mUnitsSizes;
 
 				private readonly Dictionary<int, AiTemplateDescData> strategyTemplates = new Dictionary<int, AiTemplateDescData>();
 				private readonly WorldStateBuilder worldStateBuilder;
 
-				public readonly Common.Ai.Ai.AiStrategyContext aiStrategyContext;
+				public readonly Common.Ai.AiStrategyContext aiStrategyContext;
 
 				private readonly HeroPredictionAnalizer _heroAnalizer;
 
 				public Resources(bool isSharedTransport, Trusted.IServerWorld serverWorld, MapData mapData, SharedData mSharedData, ServerOnlyData mServerData, IEnumerable<AiTemplateDescData> templateDescriptions) {
 					// Resources
-					gConstants = new Common.Ai.Ai.GameConstants(mapData.MissionConstants.AssistanceRadiusToGiveExp);
+					gConstants = new Common.Ai.GameConstants(mapData.MissionConstants.AssistanceRadiusToGiveExp);
 					foreach (var data in templateDescriptions) {
 						strategyTemplates[data.templateId] = data;
 					}
-					maps = new global::Common.Ai.Ai.Map[mapData.NavMeshes.Graphs.Count];
+					maps = new global::Common.Ai.Map[mapData.NavMeshes.Graphs.Count];
 					mUnitsSizes = new float[mapData.NavMeshes.Graphs.Count];
 					int i = 0;
 					// maps[i] and mUnitsSizes[i] are filled in the same pass, so they stay in
@@ -162,7 +161,7 @@ namespace Shared.Battle {
 					worldStateBuilder.Build(serverWorld);
 
 					// Context
-					aiStrategyContext = new Common.Ai.Ai.AiStrategyContext(worldStateBuilder.GetStateData().world);
+					aiStrategyContext = new Common.Ai.AiStrategyContext(worldStateBuilder.GetStateData().world);
 
 					_heroAnalizer = new HeroPredictionAnalizer(mServerData, aiStrategyContext.heroesStatistics);
 				}
@@ -202,15 +201,15 @@ namespace Shared.Battle {
 					return null;
 				}
 
-				public Common.Ai.Ai.IStrategy BuildCreepStrategy(BattleTopology.PlayerRole owner, Trusted.IUnitImpl unitImpl) {
+				public Common.Ai.IStrategy BuildCreepStrategy(BattleTopology.PlayerRole owner, Trusted.IUnitImpl unitImpl) {
 					return new StrategyCreep(this, owner, unitImpl);
 				}
 
-				public Common.Ai.Ai.IStrategy BuildTowerStrategy(BattleTopology.PlayerRole owner, Trusted.IUnitImpl unitImpl) {
+				public Common.Ai.IStrategy BuildTowerStrategy(BattleTopology.PlayerRole owner, Trusted.IUnitImpl unitImpl) {
 					return new StrategyTowerBot(this, owner, unitImpl);
 				}
 
-				public Common.Ai.Ai.Map GetMap(float radius) {
+				public Common.Ai.Map GetMap(float radius) {
 					int index = 0;
 					// The unit sizes follow the order of the navmesh graphs and are assumed to
 					// rise. This picks the last map whose size is no bigger than the radius, and
@@ -240,18 +239,18 @@ namespace Shared.Battle {
 					return worldStateBuilder.GetStateData();
 				}
 
-				public Common.Ai.Ai.Actualizer GetActualizer(int lastTime, Common.Ai.Ai.World oldWorld, Common.Ai.Ai.World world) {
+				public Common.Ai.Actualizer GetActualizer(int lastTime, Common.Ai.World oldWorld, Common.Ai.World world) {
 					return worldStateBuilder.GetActualizer(lastTime, oldWorld, world);
 				}
 			}
 
 			protected class WorldMapBuilder {
 				private readonly float radius;
-				private readonly List<Common.Ai.Ai.NavMeshNode> nList = new List<Common.Ai.Ai.NavMeshNode>();
+				private readonly List<Common.Ai.NavMeshNode> nList = new List<Common.Ai.NavMeshNode>();
 				private readonly Dictionary<Vector2D, int> nMap = new Dictionary<Vector2D, int>();
-				private readonly List<Common.Ai.Ai.NavMeshEdge> eList = new List<Common.Ai.Ai.NavMeshEdge>();
+				private readonly List<Common.Ai.NavMeshEdge> eList = new List<Common.Ai.NavMeshEdge>();
 				private readonly Dictionary<Vector2D, int> eMap = new Dictionary<Vector2D, int>();
-				private readonly List<Common.Ai.Ai.Vertice> vList = new List<Common.Ai.Ai.Vertice>();
+				private readonly List<Common.Ai.Vertice> vList = new List<Common.Ai.Vertice>();
 				private readonly Dictionary<Vector2D, int> vMap = new Dictionary<Vector2D, int>();
 
 				public WorldMapBuilder(float radius, NavMeshGraph graph) {
@@ -275,60 +274,60 @@ namespace Shared.Battle {
 							// start-to-end turn has a non-negative cross product. Both endpoints
 							// are then passed in that order, so the key is the same from either
 							// side.
-							var isCcw = Common.Ai.Ai.Vector2D.Cross(v1.position - nCenter, v2.position - nCenter) < 0;
+							var isCcw = Common.Ai.Vector2D.Cross(v1.position - nCenter, v2.position - nCenter) < 0;
 							var edgeAi = isCcw ? GetOrAddEdge(v2, v1) : GetOrAddEdge(v1, v2);
 
 							if (other == null) {
-								nAi.edges[i] = new Common.Ai.Ai.NavMeshNodeBorder(edgeAi, false, null);
+								nAi.edges[i] = new Common.Ai.NavMeshNodeBorder(edgeAi, false, null);
 							} else {
 								// The winding is checked again on the stored edge. That edge may
 								// have been made in the other order from the neighbour's side, and
 								// this flag tells which side this node is on.
-								isCcw = Common.Ai.Ai.Vector2D.Cross(edgeAi.start.position - nCenter, edgeAi.end.position - nCenter) < 0;
+								isCcw = Common.Ai.Vector2D.Cross(edgeAi.start.position - nCenter, edgeAi.end.position - nCenter) < 0;
 								var otherAi = GetOrAddNode(other, Convert(other.Center()));
-								nAi.edges[i] = new Common.Ai.Ai.NavMeshNodeBorder(edgeAi, isCcw, otherAi);
+								nAi.edges[i] = new Common.Ai.NavMeshNodeBorder(edgeAi, isCcw, otherAi);
 							}
 						}
 						return true;
 					});
 				}
 
-				public global::Common.Ai.Ai.Map Build() {
-					return new Common.Ai.Ai.Map(radius, vList.ToArray(), eList.ToArray(), nList.ToArray());
+				public global::Common.Ai.Map Build() {
+					return new Common.Ai.Map(radius, vList.ToArray(), eList.ToArray(), nList.ToArray());
 				}
 
-				private Common.Ai.Ai.Vertice GetOrAddVertice(Vector2D position) {
+				private Common.Ai.Vertice GetOrAddVertice(Vector2D position) {
 					int index;
 					if (!vMap.TryGetValue(position, out index)) {
 						index = vList.Count;
-						var vNew = new Common.Ai.Ai.Vertice(position, index);
+						var vNew = new Common.Ai.Vertice(position, index);
 						vMap[position] = index;
 						vList.Add(vNew);
 					}
 					return vList[index];
 				}
 
-				private Common.Ai.Ai.NavMeshEdge GetOrAddEdge(Common.Ai.Ai.Vertice v1, Common.Ai.Ai.Vertice v2) {
+				private Common.Ai.NavMeshEdge GetOrAddEdge(Common.Ai.Vertice v1, Common.Ai.Vertice v2) {
 					// Edges are keyed by their midpoint, so the two nodes that share a border get
 					// the same edge object whatever the vertex order.
 					var key = (v1.position + v2.position) * 0.5f;
 					int index;
 					if (!eMap.TryGetValue(key, out index)) {
 						index = eList.Count;
-						var eNew = new Common.Ai.Ai.NavMeshEdge(v1, v2, index);
+						var eNew = new Common.Ai.NavMeshEdge(v1, v2, index);
 						eMap[key] = index;
 						eList.Add(eNew);
 					}
 					return eList[index];
 				}
 
-				private Common.Ai.Ai.NavMeshNode GetOrAddNode(ConvexPolygonNode node, Vector2D nCenter) {
+				private Common.Ai.NavMeshNode GetOrAddNode(ConvexPolygonNode node, Vector2D nCenter) {
 					int index;
 					// Nodes are keyed by their centre. A neighbour may be created early, with
 					// empty borders, and filled in when the loop reaches it.
 					if (!nMap.TryGetValue(nCenter, out index)) {
 						index = nList.Count;
-						var nNew = new Common.Ai.Ai.NavMeshNode(new Common.Ai.Ai.NavMeshNodeBorder[node.EdgesCount], nCenter, index);
+						var nNew = new Common.Ai.NavMeshNode(new Common.Ai.NavMeshNodeBorder[node.EdgesCount], nCenter, index);
 						nMap[nCenter] = index;
 						nList.Add(nNew);
 					}
@@ -347,7 +346,7 @@ namespace Shared.Battle {
 				private int lastVisitSpawnerIndex;
 				private int spawnLeaveTime;
 
-				public StrategyForester(int selfIndex, Common.Ai.Ai.World world, Common.Ai.Ai.StateWorld state, DataSource data, Common.Ai.Ai.AiStrategyContext aiStrategyContext, AiConfiguration aiConfig)
+				public StrategyForester(int selfIndex, Common.Ai.World world, Common.Ai.StateWorld state, DataSource data, Common.Ai.AiStrategyContext aiStrategyContext, AiConfiguration aiConfig)
 					: base(data, aiStrategyContext) {
 					this.config = aiConfig;
 
@@ -359,7 +358,7 @@ namespace Shared.Battle {
 					SetDestinationToNearestSpawner(selfIndex, world, state, false);
 				}
 
-				public Common.Ai.Ai.Spawner GetDestinationSpawner(Common.Ai.Ai.World world) {
+				public Common.Ai.Spawner GetDestinationSpawner(Common.Ai.World world) {
 					if (destinationSpawnerIndex < 0) {
 						return null;
 					}
@@ -370,7 +369,7 @@ namespace Shared.Battle {
 					destinationSpawnerIndex = -1;
 				}
 
-				protected override bool TickInner(Common.Ai.Ai.CommandQueue commandQueue, int selfIndex, Common.Ai.Ai.World world, Common.Ai.Ai.StateWorld state, int dt) {
+				protected override bool TickInner(Common.Ai.CommandQueue commandQueue, int selfIndex, Common.Ai.World world, Common.Ai.StateWorld state, int dt) {
 					var sUnit = state.GetUnit(selfIndex);
 					var unit = world.GetUnit(selfIndex);
 
@@ -403,7 +402,7 @@ namespace Shared.Battle {
 					return base.TickInner(commandQueue, selfIndex, world, state, dt);
 				}
 
-				private void SetDestinationToNearestSpawner(int selfIndex, Common.Ai.Ai.World world, Common.Ai.Ai.StateWorld state, bool onlyWithUnits) {
+				private void SetDestinationToNearestSpawner(int selfIndex, Common.Ai.World world, Common.Ai.StateWorld state, bool onlyWithUnits) {
 					var self = world.GetUnit(selfIndex);
 					var sSelf = state.GetUnit(selfIndex);
 
@@ -461,7 +460,7 @@ namespace Shared.Battle {
 					}
 				}
 
-				private bool GetSpawnerDestination(Common.Ai.Ai.Unit self, Common.Ai.Ai.Spawner spawner, Common.Ai.Ai.World world, Common.Ai.Ai.StateWorld state, out Vector2D destination) {
+				private bool GetSpawnerDestination(Common.Ai.Unit self, Common.Ai.Spawner spawner, Common.Ai.World world, Common.Ai.StateWorld state, out Vector2D destination) {
 					destination = spawner.position;
 					// If the camp point is off this unit's map, the unit walks instead to a living
 					// unit from that camp. If there is none, the camp is left out.
@@ -483,7 +482,7 @@ namespace Shared.Battle {
 					return true;
 				}
 
-				public static float GetHeroPower(Common.Ai.Ai.Unit hero, Common.Ai.Ai.StateUnit heroState, Common.Ai.Ai.StateWorld state, int toFightTime) {
+				public static float GetHeroPower(Common.Ai.Unit hero, Common.Ai.StateUnit heroState, Common.Ai.StateWorld state, int toFightTime) {
 					float health = heroState.Helth * 1f / hero.states.maxHealth;
 					// Sums, over active slots, a readiness score of 100 / (100 + t^3), where t is
 					// the cooldown still left on arrival in ms. Zero left gives 1, and t = 10
@@ -523,14 +522,14 @@ namespace Shared.Battle {
 				private readonly PvpLane[] lanes;
 				private readonly LaneMoveController[] laneControllers;
 
-				public StrategyMoveByPvpLine(int selfIndex, Common.Ai.Ai.World world, Common.Ai.Ai.StateWorld state, DataSource data, Common.Ai.Ai.AiStrategyContext aiStrategyContext)
+				public StrategyMoveByPvpLine(int selfIndex, Common.Ai.World world, Common.Ai.StateWorld state, DataSource data, Common.Ai.AiStrategyContext aiStrategyContext)
 					: base(data, aiStrategyContext) {
 					var self = world.GetUnit(selfIndex);
 
 					int selfSpawnerIndex = -1;
-					Common.Ai.Ai.Unit selfSpawnerUnit = null;
+					Common.Ai.Unit selfSpawnerUnit = null;
 					int cntSpawnerIndex = -1;
-					Common.Ai.Ai.Unit cntSpawnerUnit = null;
+					Common.Ai.Unit cntSpawnerUnit = null;
 					// Units from the Unit type index up to the first Creep index are scanned. On
 					// each team the one with the most max health is taken as its base and used as
 					// a lane end.
@@ -637,7 +636,7 @@ namespace Shared.Battle {
 					}
 				}
 
-				public override void Actualize(Common.Ai.Ai.Actualizer actualizer) {
+				public override void Actualize(Common.Ai.Actualizer actualizer) {
 					base.Actualize(actualizer);
 
 					for (int i = 0; i < lanes.Length; i++) {
@@ -654,7 +653,7 @@ namespace Shared.Battle {
 					return laneControllers[laneIndex];
 				}
 
-				protected override bool TickInner(Common.Ai.Ai.CommandQueue commandQueue, int selfIndex, Common.Ai.Ai.World world, Common.Ai.Ai.StateWorld state, int dt) {
+				protected override bool TickInner(Common.Ai.CommandQueue commandQueue, int selfIndex, Common.Ai.World world, Common.Ai.StateWorld state, int dt) {
 					// With no elapsed time, or while the unit is busy, the tick counts as handled
 					// and no move is issued.
 					if (dt <= 0) {
@@ -724,7 +723,7 @@ namespace Shared.Battle {
 						this.lane = lane;
 					}
 
-					private void Prepare(Common.Ai.Ai.Unit self, Common.Ai.Ai.World world, Common.Ai.Ai.StateWorld state) {
+					private void Prepare(Common.Ai.Unit self, Common.Ai.World world, Common.Ai.StateWorld state) {
 						// The defaults are the first and last lane slots. The ally index ends up
 						// as the farthest living ally tower, and the enemy index as the nearest
 						// living enemy tower.
@@ -746,7 +745,7 @@ namespace Shared.Battle {
 						}
 					}
 
-					public Vector2D GetShelterPosition(int selfIndex, Common.Ai.Ai.World world, Common.Ai.Ai.StateWorld state) {
+					public Vector2D GetShelterPosition(int selfIndex, Common.Ai.World world, Common.Ai.StateWorld state) {
 						// The position is recalculated at most once per ZoneRecalcDelay, and the
 						// cached value is returned in between.
 						if (nextShelterPosRecalcTime <= state.time) {

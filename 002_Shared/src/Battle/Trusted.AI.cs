@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using Geom2d;
 using Common;
 using Shared;
-using AbilityData = MagicFarm.AbilityData;
-using AbilityEffectData = MagicFarm.AbilityEffectData;
-using UnitData = MagicFarm.UnitData;
-using Version = MagicFarm.Version;
 
 using Ai = Common.Ai;
 

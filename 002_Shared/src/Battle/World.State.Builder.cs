@@ -1,4 +1,3 @@
-#if SERVER
 using System.Collections.Generic;
 using System.Linq;
 using System;
@@ -584,4 +583,3 @@ namespace Shared.Battle
     }
   }
 }
-#endif
