@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 
 
 namespace Shared.Battle

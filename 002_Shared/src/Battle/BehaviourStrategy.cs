@@ -1,4 +1,4 @@
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 using Geom2d;
 
 namespace Shared.Battle

@@ -1,4 +1,4 @@
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 
 namespace Shared.Battle
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 using Geom2d;
 using FMath = System.Math;
 

@@ -1,5 +1,5 @@
 using System;
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 using Geom2d;
 using FMath = System.Math;
 

@@ -5,7 +5,7 @@ using Common;
 using DBG;
 using IDLib;
 using Shared.Battle.Blueprints;
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 using DeltaTime = Common.DeltaTime;
 using IBinarySerializer = Shared.BinarySerializer.IBinarySerializer;
 using IDataStruct = Shared.BinarySerializer.IDataStruct;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Linq;
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 using Geom2d;
 using Shared.Battle;
 using Shared.Battle.Events;

@@ -5,7 +5,7 @@ using BattleMonitor;
 using System.Collections;
 using System;
 using System.Linq;
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 using Geom2d;
 using MapData;
 using Shared;

@@ -20,7 +20,7 @@ namespace Shared.Battle
                 {
                     if (_aliveUnits.Count > 0)
                     {
-                        IUnit unit = gj.UnitRepository.Interfaces.Find(_aliveUnits[0]);
+                        IUnit unit = _serverWorld.UnitRepository.Interfaces.Find(_aliveUnits[0]);
                         return unit.Position;
                     }
                     return _positionDeadLastUnit;
@@ -104,18 +104,18 @@ namespace Shared.Battle
                 // Each tick adds at most one level, so if the tick is late the missing level-ups
                 // arrive on later ticks, one per tick.
                 if (mNeedLevelup)
-                    if (gj.TickStart >= LastLevelupTime)
+                    if (_serverWorld.TickStart >= LastLevelupTime)
                     {
                         Level = Math.Min(LevelLimit, Level + 1);
                         LastLevelupTime += LevelupTimeout;
                     }
 
-                if (gj.TickStart.CompareTo(_nextWaveStartSpawnTime) >= 0)
+                if (_serverWorld.TickStart.CompareTo(_nextWaveStartSpawnTime) >= 0)
                 {
                     // Units come out one per tick at most, spaced by _unitSpawnPeriod.
                     // _spawnedUnitIndex picks the group and _spawnedUnitsCount counts units within
                     // that group.
-                    if (gj.TickStart.CompareTo(_nextUnitSpawnTime) >= 0 && _spawnData != null)
+                    if (_serverWorld.TickStart.CompareTo(_nextUnitSpawnTime) >= 0 && _spawnData != null)
                     {
                         UnitSpawnData spawnData = _spawnData[_spawnedUnitIndex];
                         // A group with UnitsCount 0 returns before the index moves on, so every
@@ -157,7 +157,7 @@ namespace Shared.Battle
 
                 // The revive key is the current tick plus ReviveTimeout, which is 4 s for a
                 // regular spawner and 0 for glyph and monster spawners.
-                _deadUnits[(int)unit.DescriptionId].Enqueue(gj.TickStart + ReviveTimeout, unit);
+                _deadUnits[(int)unit.DescriptionId].Enqueue(_serverWorld.TickStart + ReviveTimeout, unit);
 
                 _positionDeadLastUnit = unit.Position;
                 _aliveUnits.Remove(unit.Id);
@@ -192,7 +192,7 @@ namespace Shared.Battle
 
                 // The new delay is measured from now, so a time in the past gives a negative delay
                 // and the wave is due on the next tick.
-                InitTimers(gj.TickStart, (float)(time.Seconds - gj.TickStart.Seconds));
+                InitTimers(_serverWorld.TickStart, (float)(time.Seconds - _serverWorld.TickStart.Seconds));
 
                 if (SpawnerActivated != null)
                 {
@@ -228,7 +228,7 @@ namespace Shared.Battle
                     Log.e("Can't create unit, preset is null");
                     return;
                 }
-                UnitDescription ud = gj.Descriptions.GetUnitDescription(preset.UnitDescriptionID);
+                UnitDescription ud = _serverWorld.Descriptions.GetUnitDescription(preset.UnitDescriptionID);
                 if (ud == null)
                 {
                     Log.e("Can't create unit, unitDescription is null for descId " + preset.UnitDescriptionID);
@@ -243,12 +243,12 @@ namespace Shared.Battle
                 _deadUnits.TryGetValue((int)preset.UnitDescriptionID, out dpqueue);
                 // A queued corpse is revived only when its key is strictly earlier than the
                 // current tick. Otherwise a brand-new unit is built.
-                if (dpqueue != null && dpqueue.Count > 0 && dpqueue.TopKey() < gj.TickStart)
+                if (dpqueue != null && dpqueue.Count > 0 && dpqueue.TopKey() < _serverWorld.TickStart)
                 {
                     IUnit tmpunit = dpqueue.Dequeue();
                     // The revived unit keeps its old id and takes the spawner's current Level and
                     // the new position.
-                    unit = gj.FindUnit(tmpunit.Id);
+                    unit = _serverWorld.FindUnit(tmpunit.Id);
                     UnitDataDynamic unitDD = new UnitDataDynamic(position, new Rotation(viewAngle), ud, ud, Level, preset.Tag);
                     unit.OnConstructInit(unitDD);
                 }
@@ -257,9 +257,9 @@ namespace Shared.Battle
                     NewUnitDataProvider unitDataProvider = new NewUnitDataProvider(preset.StrategyType,
                         preset.StrategyTemplateId, position, viewAngle, ud, 0, new BattleTopology.PlayerRole(TeamId, 0), Level, preset.Tag, null, -1);
 
-                    unit = gj.UnitRepository.Construct(unitDataProvider.UnitSData, unitDataProvider.UnitDData, this, null);
+                    unit = _serverWorld.UnitRepository.Construct(unitDataProvider.UnitSData, unitDataProvider.UnitDData, this, null);
                 }
-                gj.SetStrategy(preset.StrategyType, preset.StrategyTemplateId, null, unit.Role, unit);
+                _serverWorld.SetStrategy(preset.StrategyType, preset.StrategyTemplateId, null, unit.Role, unit);
                 
                 _aliveUnits.Add(unit.Id);
 
@@ -271,7 +271,7 @@ namespace Shared.Battle
                 if (!mIsFirstUnitSpawned && ud.ClassType == UnitClassType.Minion)
                 {
                     mIsFirstUnitSpawned = true;
-                    gj.EventManager.Rise<Events.StartSpawnMinionsEvent>(new Events.StartSpawnMinionsEvent());
+                    _serverWorld.EventManager.Rise<Events.StartSpawnMinionsEvent>(new Events.StartSpawnMinionsEvent());
                 }
             }
 
@@ -554,7 +554,7 @@ namespace Shared.Battle
 
                 // The whole set is spawned once. After that, units are replaced one by one in
                 // PushCorpse.
-                if (mIsFirstUnitSpawned || _nextWaveStartSpawnTime.CompareTo(gj.TickStart) > 0) return;
+                if (mIsFirstUnitSpawned || _nextWaveStartSpawnTime.CompareTo(_serverWorld.TickStart) > 0) return;
 
                 if (totalUnitCount <= 0)
                 {
@@ -642,15 +642,15 @@ namespace Shared.Battle
 
             private IUnitImpl SpawnUnit(UnitPreset preset, Vector position)
             {
-                UnitDescription ud = gj.Descriptions.GetUnitDescription(preset.UnitDescriptionID);
+                UnitDescription ud = _serverWorld.Descriptions.GetUnitDescription(preset.UnitDescriptionID);
                 float viewAngle = (float)Math.PI * preset.ViewAngle / 180f;
 
                 NewUnitDataProvider unitDataProvider = new NewUnitDataProvider(preset.StrategyType,
                     preset.StrategyTemplateId, position, viewAngle, ud, 0, new BattleTopology.PlayerRole(TeamId, 0), Level, preset.Tag, null, -1);
 
-                IUnitImpl unit = gj.UnitRepository.Construct(unitDataProvider.UnitSData, unitDataProvider.UnitDData, this);
+                IUnitImpl unit = _serverWorld.UnitRepository.Construct(unitDataProvider.UnitSData, unitDataProvider.UnitDData, this);
                 
-                gj.SetStrategy(unitDataProvider.StrategyType, unitDataProvider.StrategyTemplateId, null, unitDataProvider.Role, unit);
+                _serverWorld.SetStrategy(unitDataProvider.StrategyType, unitDataProvider.StrategyTemplateId, null, unitDataProvider.Role, unit);
                 
                 mIsFirstUnitSpawned = true;
 
@@ -672,16 +672,16 @@ namespace Shared.Battle
             {
                 if (mNeedLevelup)
                 {
-                    if (gj.TickStart >= LastLevelupTime)
+                    if (_serverWorld.TickStart >= LastLevelupTime)
                     {
                         Level = Math.Min(LevelLimit, Level + 1);
                         LastLevelupTime += LevelupTimeout;
                     }
                 }
 
-                if (gj.TickStart.CompareTo(_nextWaveStartSpawnTime) >= 0)
+                if (_serverWorld.TickStart.CompareTo(_nextWaveStartSpawnTime) >= 0)
                 {
-                    int unitIndex = gj.Random.Next(0, _spawnData.Count);
+                    int unitIndex = _serverWorld.Random.Next(0, _spawnData.Count);
                     CreateUnit(_spawnData[unitIndex].UnitPreset, GetSpawnPosition(_spawnData[unitIndex].UnitPreset, _spawnInSomePlace));
                     // After a random pickup spawns, the next spawn is pushed very far off, so in
                     // practice only PushCorpse starts the timer again.
@@ -703,7 +703,7 @@ namespace Shared.Battle
             {
                 // Both overrides count from the current tick, so the gap between spawns begins at
                 // the event and not at the earlier schedule.
-                _nextWaveStartSpawnTime = gj.TickStart;
+                _nextWaveStartSpawnTime = _serverWorld.TickStart;
                 _nextWaveStartSpawnTime += DeltaTime.FromSeconds(_waveSpawnPeriod + delay);
                 _nextUnitSpawnTime = _nextWaveStartSpawnTime;
             }
@@ -724,14 +724,14 @@ namespace Shared.Battle
             {
                 if (mNeedLevelup)
                 {
-                    if (gj.TickStart >= LastLevelupTime)
+                    if (_serverWorld.TickStart >= LastLevelupTime)
                     {
                         Level = Math.Min(LevelLimit, Level + 1);
                         LastLevelupTime += LevelupTimeout;
                     }
                 }
 
-                if (gj.TickStart.CompareTo(_nextWaveStartSpawnTime) >= 0)
+                if (_serverWorld.TickStart.CompareTo(_nextWaveStartSpawnTime) >= 0)
                 {
                     // One monster comes out per tick until every entry in the spawn data is alive.
                     // Then spawning is put off until the whole camp has died.
@@ -762,7 +762,7 @@ namespace Shared.Battle
 
             protected override void UpdateTimers(float delay = 0)
             {
-                _nextWaveStartSpawnTime = gj.TickStart;
+                _nextWaveStartSpawnTime = _serverWorld.TickStart;
                 _nextWaveStartSpawnTime += DeltaTime.FromSeconds(_waveSpawnPeriod + delay);
                 _nextUnitSpawnTime = _nextWaveStartSpawnTime;
             }
@@ -792,12 +792,12 @@ namespace Shared.Battle
                     return;
                 }
 
-                if (gj.TickStart.CompareTo(_nextWaveStartSpawnTime) < 0)
+                if (_serverWorld.TickStart.CompareTo(_nextWaveStartSpawnTime) < 0)
                 {
                     return;
                 }
                 // Set through UpdateReviveTime. Time.Zero means there is no respawn wait.
-                if (gj.TickStart < mRespawnTime)
+                if (_serverWorld.TickStart < mRespawnTime)
                 {
                     return;
                 }
@@ -806,16 +806,16 @@ namespace Shared.Battle
 
                 for (int i = 0; i < this.Data.SpawnData.Count; i++)
                 {
-                    UnitDescription ud = gj.Descriptions.GetUnitDescription(this.Data.SpawnData[i].UnitPreset.UnitDescriptionID);
+                    UnitDescription ud = _serverWorld.Descriptions.GetUnitDescription(this.Data.SpawnData[i].UnitPreset.UnitDescriptionID);
                     UnitPreset preset = this.Data.SpawnData[i].UnitPreset;
                     float viewAngle = (float)System.Math.PI * preset.ViewAngle / 180f;
 
                     NewUnitDataProvider unitDataProvider = new NewUnitDataProvider(preset.StrategyType,
                         preset.StrategyTemplateId, GetSpawnPosition(preset, false), viewAngle, ud, 0, new BattleTopology.PlayerRole(TeamId, 0), Level, preset.Tag, null, -1);
 
-                    IUnitImpl unit = gj.UnitRepository.Construct(unitDataProvider.UnitSData, unitDataProvider.UnitDData, this);
+                    IUnitImpl unit = _serverWorld.UnitRepository.Construct(unitDataProvider.UnitSData, unitDataProvider.UnitDData, this);
                     
-                    gj.SetStrategy(unitDataProvider.StrategyType, unitDataProvider.StrategyTemplateId, null, unitDataProvider.Role, unit);
+                    _serverWorld.SetStrategy(unitDataProvider.StrategyType, unitDataProvider.StrategyTemplateId, null, unitDataProvider.Role, unit);
 
                     mIsFirstUnitSpawned = true;
 
@@ -861,7 +861,7 @@ namespace Shared.Battle
 
             private void RemoveInvulnerable(ID<SpawnPointData> SpawnPoint)
             {
-                var allUnits = gj.UnitRepository.All;
+                var allUnits = _serverWorld.UnitRepository.All;
                 int count = allUnits.Count;
                 for (int i = 0; i < count; ++i)
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BattleTopology;
 using DBG;
 using Geom2d;
 using Shared.Battle.LogicMessages;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BattleMonitorLib;
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 using DBG;
 using Geom2d;
 using Shared.BinarySerializer;

@@ -110,6 +110,7 @@ namespace Shared.Battle
         {
             ID<LogicImpact> TryApplyImpact(LogicImpact impact);
             bool RemoveImpact(ID<LogicImpact> impactId);
+            InteractionRule CanApplyImpact(LogicImpact impact);
 
             bool CanApplyStatus(BattleTopology.PlayerRole casterRole, Common.IBaseStatusSData statusData);
             void SetStatusImmunity(ID<LogicImpact> Id, IStatusCheckParams immunityParams);
@@ -117,18 +118,28 @@ namespace Shared.Battle
             void RemoveStatus(BaseStatus status);
             bool HasStatus(IStatusCheckParams statusParams, ID<IEntity> casterId);
             int GetStatusStackCount(string statusName);
+            BaseStatus GetStatus(AlgorithmID id, ID<IEntity> casterId);
+            BaseStatus GetStatus(ID<Algorithm> statusId);
+            BaseStatus GetSharedStatus(int sharedStatusId, ID<IEntity> casterId);
             void CancelStatus(Common.IStatusCheckParams statusParams, ID<Algorithm> callerStatusId);
             void CancelAllStatuses(bool excludeAlwaysAlive);
         }
 
         protected interface IUnitParameter
         {
+            bool HasValues { get; }
+
             void Suppress(ID<LogicImpact> id, bool suppressed);
+            void UpdateValue(bool force);
         }
 
         protected interface IUnitParameter<T> : IUnitParameter
         {
             T ActiveValue { get; }
+
+            void Push(ID<LogicImpact> impactId, T value);
+            IEnumerable<T> ActiveValues();
+            IEnumerable<UnitParameter<T>.ImpactValue> ActiveValuesRaw();
         }
 
         protected enum ParamUseMode
