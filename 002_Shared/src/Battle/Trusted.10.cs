@@ -5,7 +5,6 @@ using Date;
 
 using DBG;
 
-using Shared.Battle.Events;
 
 namespace Shared.Battle
 {

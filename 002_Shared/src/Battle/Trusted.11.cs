@@ -9,7 +9,6 @@ using static Shared.Battle.BattleTopology;
 using DeltaTime = Common.DeltaTime;
 using IBinarySerializer = Shared.BinarySerializer.IBinarySerializer;
 using IDataStruct = Shared.BinarySerializer.IDataStruct;
-using Mathf = UnityEngine.Mathf;
 using Number = Common.Number;
 using Number10 = Common.Number10;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DBC = DBDataCommon;
-using DBU = DBDataUtils;
 using Shared;
 using Geom2d;
 using System.Runtime.InteropServices;
@@ -701,7 +699,7 @@ namespace Shared.Battle
             private readonly DispatchFxAction[] mActions;
             private readonly ID<IEntity>[] mObjects;
 
-            private Battle.Time mStartTime;
+            private Time mStartTime;
             private DeltaTime mAge;
 
             public DispatchObjectSet(IUnitImpl caster, string abilityName, IServerWorld world, Trajectory trajectory, IList<DispatchFxActionData> dispatchFxActions, IActiveRunes activeRunes)

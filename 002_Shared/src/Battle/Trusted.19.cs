@@ -6,9 +6,7 @@ using System.Linq;
 using static Shared.Battle.BattleTopology;
 using Geom2d;
 using Shared.Battle;
-using Shared.Battle.Events;
 using Shared.Battle.LogicMessages;
-using Shared.Battle.Statistics;
 using Shared.Battle.DebugBlueprints;
 
 namespace Shared.Battle
@@ -711,7 +709,7 @@ namespace Shared.Battle
             /// <param name="killer">Убийца, кто сделал последний удар</param>
             /// <param name="target">Жертва, умертвленый юнит</param>
             /// <returns>Добавляемый экспириенс</returns>
-            private int GetKillExperience(Shared.Battle.IUnitImpl killer, Shared.Battle.IUnitImpl target)
+            private int GetKillExperience(IUnitImpl killer, IUnitImpl target)
             {
                 int killerTeam = killer.Role.TeamId;
 
@@ -779,7 +777,7 @@ namespace Shared.Battle
             /// <summary>
             /// Ищет присутствующих в убийстве юнитов
             /// </summary>
-            private void FindKillerAndAssistants(Shared.Battle.IUnitImpl killer, IUnitImpl target)
+            private void FindKillerAndAssistants(IUnitImpl killer, IUnitImpl target)
             {
                 // find "our" killer
                 mBand.Add(new GangMember(GangMember.GangRole.Killer, true, killer));

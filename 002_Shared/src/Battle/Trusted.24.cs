@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Shared.Battle.LogicMessages;
 using Shared.Protocol;
-using DBG = XInputDebug.DebugHelper;
-using Shared.Battle.Statistics;
 
 namespace Shared.Battle
 {

@@ -8,9 +8,7 @@ namespace Shared.Battle {
 
     using Ionic.Zlib;
     using Common;
-    using DBG = DebugBreakpoint;
     using Shared.Battle.Blueprints;
-    using Lg = Logging;
 
     public partial class Trusted : Common {
         /// collects logic information, for this purposes serializes and directs it on client

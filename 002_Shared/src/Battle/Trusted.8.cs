@@ -1,12 +1,11 @@
 using Geom2d;
 using Ionic.Zip;
-using Shared.Battle.Interface;using System.Linq;
+using System.Linq;
 using System;
 using System.IO;
 using System.Collections.Generic;
 using Shared.Battle.LogicMessages;
 using log4net;
-using Action = Shared.Battle.LogicMessages.Action;
 using Shared.Battle.Blueprints;
 using Stat = Core.Stats.Stat;
 using UnityEngine = UnityEngine;

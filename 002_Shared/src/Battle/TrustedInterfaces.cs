@@ -189,6 +189,53 @@ namespace Shared.Battle
         {
         }
 
+        public partial class UnitType
+        {
+            /// <summary>
+            /// Property ids of a unit value in a formula: the index in Properties.
+            /// </summary>
+            private enum PropIds
+            {
+                AbilityPower,
+                Damage,
+                Armor,
+                MagicResistance,
+                HealthRegeneration,
+                ArmorPenetration,
+                AttackSpeed,
+                MagicPenetration,
+                CooldownReduction,
+                Speed,
+                Health,
+                MaxHealth,
+                Owner,
+                CriticalStrikeChance,
+                CriticalStrikeDamage,
+                NoSelfMove,
+                NoForceMove,
+                NoAttack,
+                NoCast,
+                Blind,
+                Silence,
+                IsInBush,
+                VisibleInBush,
+                Freeze,
+                Hidden,
+                Invulnerable,
+                Untargetable,
+                Unaffectable,
+                Uncontrollable
+            }
+
+            /// <summary>
+            /// Function ids of a unit value in a formula: the index in Functions.
+            /// </summary>
+            private enum StatusFuncIds
+            {
+                StatusCount
+            }
+        }
+
         protected partial class Events
         {
             public interface IApplyStatusEvent : ILogicEvent
