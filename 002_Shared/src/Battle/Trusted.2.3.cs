@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Geom2d;
 
-using Date;
 
 using Shared;
 
