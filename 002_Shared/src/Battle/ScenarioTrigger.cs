@@ -10,7 +10,7 @@ namespace Shared.Battle
     public partial class Trusted
     {
         // PVE Quest triggers
-        protected class ScenarioTriggerAreaReached : ScenarioTrigger
+        protected partial class ScenarioTriggerAreaReached : ScenarioTrigger
         {
             #region Fields
 

@@ -19,6 +19,10 @@ namespace Shared.Battle
 
             protected abstract void Apply();
 
+            /// <summary>
+            /// The default null adds no overrides, because UnitRulesTable.Change ignores null rule
+            /// lists.
+            /// </summary>
             public virtual IEnumerable<int> RulesOverrides
             {
                 get { return null; }

@@ -964,11 +964,6 @@ namespace Shared.Battle
 
 		private partial class PVEActionShowDialog : ScenarioAction
 		{
-			private PVEDialog dialog;
-			private IPVEScenarioManager manager;
-			private bool dialogStarted;
-			private bool dialogEnd;
-
 			public PVEActionShowDialog()
 			{
 				Type = PVEActionType.ShowDialog;

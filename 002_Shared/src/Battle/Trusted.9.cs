@@ -8,7 +8,7 @@ using Shared.Battle.Blueprints;
 
 namespace Shared.Battle
 {
-    public class Trusted : Common
+    public partial class Trusted : Common
     {
         #region Action
         /// <summary>
@@ -458,7 +458,7 @@ namespace Shared.Battle
         }
         #endregion
         #region PVE Action
-        private class PVEActionShowDialog : ScenarioAction
+        private partial class PVEActionShowDialog : ScenarioAction
         {
             private PVEDialog dialog;
             private IPVEScenarioManager manager;
@@ -1141,12 +1141,8 @@ namespace Shared.Battle
             }
         }
 
-        protected class ScenarioTriggerAreaReached: ScenarioTrigger
+        protected partial class ScenarioTriggerAreaReached: ScenarioTrigger
         {
-   
-            IServerWorld mWorld;
-
-            ScenarioFunction _targetFunction;
         }
 
         #endregion

@@ -947,14 +947,6 @@ namespace Shared.Battle
 
             protected ILogicImpactOwner mImpactOwner;
 
-            /// <summary>
-            /// The default null adds no overrides, because UnitRulesTable.Change ignores null rule
-            /// lists.
-            /// </summary>
-            public virtual IEnumerable<int> RulesOverrides { get { return null; } }
-            
-            protected virtual bool NeedCheckRejectRules { get { return false; } }
-            
             protected void ConstructInternal(ImpactType type, ID<IEntity> casterId, ITrustedUnit target, ILogicImpactOwner owner)
             {
                 mType = type;
