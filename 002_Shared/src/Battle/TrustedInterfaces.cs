@@ -185,6 +185,19 @@ namespace Shared.Battle
         {
         }
 
+        /// <summary>
+        /// State of a PVE side quest. The UI names the running state Progress and the reached one
+        /// Complete: they are the same values.
+        /// </summary>
+        public enum PVEQuestState
+        {
+            InProgress = 0,
+            Done = 1,
+            Fail = 2,
+            Progress = InProgress,
+            Complete = Done
+        }
+
         protected interface IChangeHPEventValue : IIntValueDData
         {
         }
