@@ -24,7 +24,7 @@ namespace Shared.Battle
                 int flyTime;
                 int age;
 
-                public DispatchAvenger1(int unitIndex, int targetIndex, int flyTime, int age)
+                public DispatchAvenger1(int unitIndex, int targetIndex, int flyTime, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.targetIndex = targetIndex;

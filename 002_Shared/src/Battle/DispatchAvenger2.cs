@@ -29,7 +29,7 @@ namespace Shared.Battle
                 public bool affected;
                 public int age;
 
-                public DispatchAvenger2(int unitIndex, Vector2D position, bool affected, int age)
+                public DispatchAvenger2(int unitIndex, Vector2D position, bool affected, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.position = position;

@@ -34,7 +34,7 @@ namespace Shared.Battle
                 bool inJump;
                 int age;
 
-                public DispatchAvenger3(int unitIndex, Vector2D direction, Vector2D position, bool inJump, int age)
+                public DispatchAvenger3(int unitIndex, Vector2D direction, Vector2D position, bool inJump, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.direction = direction;

@@ -22,7 +22,7 @@ namespace Shared.Battle
                 public readonly int targetIndex;
                 int age;
 
-                public DispatchAvengerDefault3(int unitIndex, int targetIndex, int age)
+                public DispatchAvengerDefault3(int unitIndex, int targetIndex, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.targetIndex = targetIndex;

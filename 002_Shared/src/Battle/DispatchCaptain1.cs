@@ -26,7 +26,7 @@ namespace Shared.Battle
                 int age;
                 int hookAge;
 
-                public DispatchCaptain1(int unitIndex, Vector2D direction, int age, int hookAge, int targetIndex)
+                public DispatchCaptain1(int unitIndex, Vector2D direction, int age = 0, int hookAge = 0, int targetIndex = Int32.MinValue)
                 {
                     this.unitIndex = unitIndex;
                     this.direction = direction;

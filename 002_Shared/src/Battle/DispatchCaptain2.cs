@@ -25,7 +25,7 @@ namespace Shared.Battle
                 public readonly int unitIndex;
                 public int age;
 
-                public DispatchCaptain2(int unitIndex, int age)
+                public DispatchCaptain2(int unitIndex, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.age = age;

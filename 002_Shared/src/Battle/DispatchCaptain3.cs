@@ -23,7 +23,7 @@ namespace Shared.Battle
                 public int flyTime;
                 public int age;
 
-                public DispatchCaptain3(int unitIndex, Vector2D position, int flyTime, int age)
+                public DispatchCaptain3(int unitIndex, Vector2D position, int flyTime, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.position = position;

@@ -16,7 +16,7 @@ namespace Shared.Battle
                 public readonly int unitIndex;
                 public int age;
 
-                public DispatchCaptain31(int unitIndex, int age)
+                public DispatchCaptain31(int unitIndex, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.age = age;

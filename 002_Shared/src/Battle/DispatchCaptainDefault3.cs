@@ -25,7 +25,7 @@ namespace Shared.Battle
                 public readonly Vector2D direction;
                 int age;
 
-                public DispatchCaptainDefault3(int unitIndex, Vector2D direction, int age)
+                public DispatchCaptainDefault3(int unitIndex, Vector2D direction, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.direction = direction;

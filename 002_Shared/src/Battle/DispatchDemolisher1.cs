@@ -18,7 +18,7 @@ namespace Shared.Battle
                 public readonly int unitIndex;
                 int age;
 
-                public DispatchDemolisher1(int unitIndex, int age)
+                public DispatchDemolisher1(int unitIndex, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.age = age;
