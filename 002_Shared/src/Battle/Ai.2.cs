@@ -1,5 +1,4 @@
 using System;
-using Log;
 
 namespace Shared.Battle
 {

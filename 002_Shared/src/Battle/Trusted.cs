@@ -8,7 +8,6 @@ namespace Shared.Battle
     using DBG;
     using Geom2d;
     using IDLib;
-    using Log;
     using Protocol;
     using UnityEngine;
     using StrategyType = Common.StrategyType;
