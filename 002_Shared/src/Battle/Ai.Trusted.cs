@@ -14,7 +14,7 @@ namespace Shared.Battle {
 					public void Init(List<Ability> abilities, List<TDispatch> dispatches, List<BaseStatus> statuses) {
 						for (var i = 0; i < statuses.Count; i++) {
 							var status = statuses[i];
-							var c = status.DDataContext;
+							var c = ((IFatAlgorithmContextProvider)status).DDataContext;
 							// Statuses and dispatches are grouped under the instance id of their
 							// root owner, so they join the ability with the same instance id.
 							var aData = GetOrCreate(c.Root().Owner.InstanceId);
@@ -24,7 +24,7 @@ namespace Shared.Battle {
 
 						for (var i = 0; i < dispatches.Count; i++) {
 							var dispatch = dispatches[i];
-							var c = dispatch.DDataContext;
+							var c = ((IFatAlgorithmContextProvider)dispatch).DDataContext;
 							var aData = GetOrCreate(c.Root().Owner.InstanceId);
 							aData.abilityId = c.AbilityId;
 							aData.dispatches.Add(dispatch);
@@ -34,7 +34,7 @@ namespace Shared.Battle {
 							var ability = abilities[i];
 							var aData = GetOrCreate(ability.InstanceId);
 							aData.ability = ability;
-							aData.abilityId = ability.AbilityId;
+							aData.abilityId = ((IRoot)ability).AbilityId;
 						}
 
 						// The id lookup is cleared once the lists are grouped. The collected data

@@ -242,7 +242,7 @@ namespace Shared.Battle
 
 			public ResourceRequirements ResourceRequirements { get { return mTrustedLogicImpl.ResourceRequirements; } }
 
-			public Statistics.IBattleStatistics BattleStatistics { get { return mTrustedLogicImpl.StatEvents; } }
+			public Statistics.IBattleStatistics BattleStatistics { get { return ((IServerWorld)mTrustedLogicImpl).StatEvents; } }
 
 			/// <summary>
 			/// The trusted logic is destroyed before the shared data it was built on.

@@ -933,10 +933,10 @@ namespace Shared.Battle
             }
 
             #region ILifetime implementation
-            public Battle.Time Start { get; private set; }
+            public Time Start { get; private set; }
             public DeltaTime StartOffset { get; private set; }
             public DeltaTime LifeTime { get; private set; }
-            public Battle.Time End { get; private set; }
+            public Time End { get; private set; }
 
             public DeltaTime Age { get { return AgeToTime(mWorld.TickStart); } }
             /// <summary>
@@ -947,7 +947,7 @@ namespace Shared.Battle
             /// TimeToEnd is Zero once complete and Infinity while End is infinite. Otherwise it is
             /// measured from the start of the current tick.
             /// </summary>
-            public DeltaTime TimeToEnd { get { return IsComplete ? DeltaTime.Zero : End == Battle.Time.Infinity ? DeltaTime.Infinity : End - mWorld.TickStart; } }
+            public DeltaTime TimeToEnd { get { return IsComplete ? DeltaTime.Zero : End == Time.Infinity ? DeltaTime.Infinity : End - mWorld.TickStart; } }
 
             public bool IsComplete { get { return mWorld.TickStart >= End; } }
             public bool IsStarted { get { return StartOffset != DeltaTime.Infinity ? mWorld.TickStart >= Start + StartOffset : false; } }
@@ -956,7 +956,7 @@ namespace Shared.Battle
             /// Progress is age divided by LifeTime. For example, age 1 s over a lifetime of 4 s
             /// gives 0.25, and any time at or past End gives 1.
             /// </summary>
-            public float Progress(Battle.Time time)
+            public float Progress(Time time)
             {
                 return (float)(AgeToTime(time).Seconds / LifeTime.Seconds);
             }
@@ -966,7 +966,7 @@ namespace Shared.Battle
                 Init(from.Start, from.StartOffset, from.LifeTime);
             }
 
-            public void Init(Battle.Time start, DeltaTime startOffset, DeltaTime lifeTime)
+            public void Init(Time start, DeltaTime startOffset, DeltaTime lifeTime)
             {
                 LifeTime = lifeTime;
                 StartOffset = startOffset;
@@ -980,7 +980,7 @@ namespace Shared.Battle
                 CalcEnd();
             }
 
-            public void SetStart(Battle.Time startTime)
+            public void SetStart(Time startTime)
             {
                 Start = startTime;
                 CalcEnd();
@@ -998,7 +998,7 @@ namespace Shared.Battle
             /// </summary>
             private void CalcEnd()
             {
-                End = Battle.Time.CropInfinity(LifeTime, Battle.Time.CropInfinity(StartOffset, Start));
+                End = Time.CropInfinity(LifeTime, Time.CropInfinity(StartOffset, Start));
             }
 
             /// <summary>
@@ -1006,7 +1006,7 @@ namespace Shared.Battle
             /// Start 10 s with offset 2 s gives age 1 s at 13 s and -1 s at 11 s. Once time reaches
             /// End, age is the full LifeTime.
             /// </summary>
-            private DeltaTime AgeToTime(Battle.Time time)
+            private DeltaTime AgeToTime(Time time)
             {
                 if (time >= End)  // lifetime complete
                     return LifeTime;

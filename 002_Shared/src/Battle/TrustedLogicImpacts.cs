@@ -1015,8 +1015,6 @@ namespace Shared.Battle
             protected override void Restore()
             {
             }
-
-            protected abstract void Apply();
         }
     }
 }
