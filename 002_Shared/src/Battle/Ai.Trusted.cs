@@ -533,8 +533,8 @@ namespace Shared.Battle {
 					// Units from the Unit type index up to the first Creep index are scanned. On
 					// each team the one with the most max health is taken as its base and used as
 					// a lane end.
-					int firstUnitIndex = world.unitsIndexByType[(int)EntityType.Unit];
-					int maxUnitIndex = world.unitsIndexByType[(int)EntityType.Creep];
+					int firstUnitIndex = world.unitsIndexByType[(int)UnitType.Tower];
+					int maxUnitIndex = world.unitsIndexByType[(int)UnitType.Creep];
 					for (int i = firstUnitIndex; i < maxUnitIndex; i++) {
 						var unit = world.GetUnit(i);
 
@@ -644,7 +644,7 @@ namespace Shared.Battle {
 					}
 				}
 
-				public void SetTarget(Target target, int laneIndex) {
+				public void SetTarget(Target target, int laneIndex = 0) {
 					this.target = target;
 					this.laneIndex = laneIndex;
 				}

@@ -568,8 +568,8 @@ public static float CalcStateEstimation(int selfIndex, World world, StateWorld s
 {
     float estimation = 0;
     Unit self = world.GetUnit(selfIndex);
-    int indexMin = world.unitsIndexByType[(int)EntityType.Hero];
-    int indexMax = world.unitsIndexByType[(int)EntityType.Minion];
+    int indexMin = world.unitsIndexByType[(int)UnitType.Hero];
+    int indexMax = world.unitsIndexByType[(int)UnitType.Neutral];
     for (int i = indexMin; i < indexMax; i++) 
     {
         StateUnit u = state.GetUnit(i);
@@ -666,8 +666,8 @@ protected class StrategyHeroEmulator
         int allyCount=0;
         int enemyCount=0;
 
-        int indexMin = world.unitsIndexByType[(int)EntityType.Hero];
-        int indexMax = world.unitsIndexByType[(int)EntityType.Minion];
+        int indexMin = world.unitsIndexByType[(int)UnitType.Hero];
+        int indexMax = world.unitsIndexByType[(int)UnitType.Neutral];
         for (int i = indexMin; i < indexMax; i++) 
         {
             StateUnit u = state.GetUnit(i);
@@ -699,8 +699,8 @@ protected class StrategyHeroEmulator
         int targetIndex = -1; 
         float maxPriority = 0;
 
-        int indexMin = world.unitsIndexByType[(int)EntityType.Hero];
-        int indexMax = world.unitsIndexByType[(int)EntityType.Minion];
+        int indexMin = world.unitsIndexByType[(int)UnitType.Hero];
+        int indexMax = world.unitsIndexByType[(int)UnitType.Neutral];
         for (int i = indexMin; i < indexMax; i++) 
         {
             Unit unit = world.GetUnit(i);

@@ -57,8 +57,8 @@ namespace Shared.Battle
                     int demageCount = (age - OffsetTime) / DotDemageDelay - demageCountStart;
                     Unit selfCruise = world.GetUnit(unitIndex);
                     int start = world.unitsIndexByType[(int)UnitType.Hero];
-                    int end = world.unitsIndexByType[(int)UnitType.Crypt];
-                    // Only units whose indices fall in the hero range up to the crypt range are
+                    int end = world.unitsIndexByType[(int)UnitType.Neutral];
+                    // Only units whose indices fall in the hero range up to the neutral range are
                     // handled, so the field acts only on heroes.
                     for (int index = start; index < end; index++)
                     {
@@ -791,7 +791,7 @@ namespace Shared.Battle
                 private static HeroTarget[] SelectHeroTargets(Unit self, StateUnit selfState, World world, StateWorld state)
                 {
                     int start = world.unitsIndexByType[(int)UnitType.Hero];
-                    int end = world.unitsIndexByType[(int)UnitType.Crypt];
+                    int end = world.unitsIndexByType[(int)UnitType.Neutral];
                     ListGrowable<HeroTarget> list = new ListGrowable<HeroTarget>();
                     for (int index = start; index < end; index++)
                     {
@@ -1034,7 +1034,7 @@ namespace Shared.Battle
                     strategyEnemy2 = null;
                     strategyEnemy3 = null;
                     start = world.unitsIndexByType[(int)UnitType.Hero];
-                    end = world.unitsIndexByType[(int)UnitType.Crypt];
+                    end = world.unitsIndexByType[(int)UnitType.Neutral];
                     for (int index = start; index < end; index++)
                     {
                         if (index == selfIndex)

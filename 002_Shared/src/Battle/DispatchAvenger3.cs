@@ -73,8 +73,8 @@ namespace Shared.Battle
                         var rect = new RectangleOriented(rectPosition, smokeRectSize, direction);
 
                         var unitAffector = world.GetUnit(unitIndex);
-                        var heroesStateUnitStartIdx = world.unitsIndexByType[(int) EType.HERO_NOT_ARKHATI];
-                        var monstersStateUnitStopIdx = world.unitsIndexByType[(int) EType.MONSTER];
+                        var heroesStateUnitStartIdx = world.unitsIndexByType[(int) UnitType.Hero];
+                        var monstersStateUnitStopIdx = world.unitsIndexByType[(int) UnitType.Neutral];
                         for (int i = heroesStateUnitStartIdx; i < monstersStateUnitStopIdx; i++)
                         {
                             var target = world.GetUnit(i);
@@ -113,8 +113,8 @@ namespace Shared.Battle
                     rectPosition2 += position;
                     var rect2 = new RectangleOriented(rectPosition2, hitRectSize, direction);
                     var unitAffector2 = world.GetUnit(unitIndex);
-                    var heroesStateUnitStartIdx2 = world.unitsIndexByType[(int) EType.HERO_NOT_ARKHATI];
-                    var monstersStateUnitStopIdx2 = world.unitsIndexByType[(int) EType.MONSTER];
+                    var heroesStateUnitStartIdx2 = world.unitsIndexByType[(int) UnitType.Hero];
+                    var monstersStateUnitStopIdx2 = world.unitsIndexByType[(int) UnitType.Neutral];
                     for (int i = heroesStateUnitStartIdx2; i < monstersStateUnitStopIdx2; i++)
                     {
                         var target = world.GetUnit(i);

@@ -59,8 +59,8 @@ namespace Shared.Battle
                         var sector = new CircleSector(stateUnit.Position, SectorAngle, SectorRadius, direction);
                         // Only units from the first non-Arkhati hero index up to the monster index
                         // are checked.
-                        var heroesStateUnitStartIdx = world.unitsIndexByType[(int) EType.HERO_NOT_ARKHATI];
-                        var monstersStateUnitStopIdx = world.unitsIndexByType[(int) EType.MONSTER];
+                        var heroesStateUnitStartIdx = world.unitsIndexByType[(int) UnitType.Hero];
+                        var monstersStateUnitStopIdx = world.unitsIndexByType[(int) UnitType.Neutral];
                         for (int i = heroesStateUnitStartIdx; i < monstersStateUnitStopIdx; i++)
                         {
                             var target = world.GetUnit(i);

@@ -52,8 +52,8 @@ namespace Shared.Battle
                         var stateUnit = state.GetUnit(unitIndex);
                         // The caster's position is read at strike time from the look-ahead state.
                         var sector = new CircleSector(stateUnit.Position, SectorAngle, SectorRadius, direction);
-                        var heroesStateUnitStartIdx = world.unitsIndexByType[(int) EType.HERO_NOT_ARKHATI];
-                        var monstersStateUnitStopIdx = world.unitsIndexByType[(int) EType.MONSTER];
+                        var heroesStateUnitStartIdx = world.unitsIndexByType[(int) UnitType.Hero];
+                        var monstersStateUnitStopIdx = world.unitsIndexByType[(int) UnitType.Neutral];
                         // The scan covers indices from the non-Arkhati hero start up to the
                         // monster start.
                         for (int i = heroesStateUnitStartIdx; i < monstersStateUnitStopIdx; i++)
