@@ -401,9 +401,9 @@ namespace Shared.Battle {
                             var moveStatus = status as MoveStatus;
                             if (moveStatus == null)
                                 continue;
-                            // The caster is skipped, so only a Vanguard other than the caster can
+                            // The caster is skipped, so only a hero other than the caster can
                             // become the target of the clash.
-                            if (!moveStatus.Target.Unit.ClassType.Matches(UnitClassType.Vanguard))
+                            if (!moveStatus.Target.Unit.ClassType.Matches(UnitClassType.Hero))
                                 continue;
                             if (moveStatus.Target.Id.Equals(buildData.ability.Caster.UnitId))
                                 continue;
@@ -737,7 +737,7 @@ namespace Shared.Battle {
                         var moveStatus = status as MoveStatus;
                         if (moveStatus == null)
                             continue;
-                        if (!moveStatus.Target.ClassType.Matches(UnitClassType.Vanguard))
+                        if (!moveStatus.Target.ClassType.Matches(UnitClassType.Hero))
                             continue;
 
                         Vector2D otherDirection = WorldStateBuilder.Convert(moveStatus.Trajectory.Tangent);

@@ -479,7 +479,7 @@ namespace Shared.Battle
         
         bool visible = false;
         // NPCs are visible to every team, and every unit is visible to its own team.
-        if (u.ClassType.Matches(UnitClassType.Npc, false) || u.Role.TeamId == teamId)
+        if (u.ClassType.Matches(UnitClassType.Neutral, false) || u.Role.TeamId == teamId)
         {
           visible = true;
         }

@@ -15,7 +15,7 @@ namespace Shared.Battle
 
       private bool ComputeVisibility(IWorld world, IUnit u, bool unitInBush, int unitBushID, TeamData[] td, int teamId)
       {
-        if (u.ClassType.Matches(UnitClassType.Npc, false) || u.Role.TeamId == teamId || !unitInBush)
+        if (u.ClassType.Matches(UnitClassType.Neutral, false) || u.Role.TeamId == teamId || !unitInBush)
         {
           return true;
         }

@@ -49,7 +49,7 @@ namespace Shared.Battle
                 {
                     // Only units matching the Creep class are collected. The respawn flag passed
                     // to kill is false.
-                    var unitEnumerator = mWorld.Selector.SelectUnits(unit => unit.ClassType.Matches(UnitClassType.Creep)).GetEnumerator();
+                    var unitEnumerator = mWorld.Selector.SelectUnits(unit => unit.ClassType.Matches(UnitClassType.Minion)).GetEnumerator();
                     kill(unitEnumerator, false);
                     return base.Apply();
                 }

@@ -735,7 +735,7 @@ namespace Shared.Battle
                 }
 
 
-                if (target.ClassType.Matches(UnitClassType.Creep, false))
+                if (target.ClassType.Matches(UnitClassType.Minion, false))
                 {
                     // нету никаких героев ИЗ КОМАНДЫ КОТОРАЯ ПОЛУЧИТ ЭКСПИРИЕНС радом 
                     if (HeroesInBandCount() == 0 &&

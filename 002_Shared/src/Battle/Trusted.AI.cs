@@ -37,7 +37,7 @@ namespace Shared.Battle
                 protected override void Attaching(IUnit unit)
                 {
                     // A mismatch is only logged; the strategy is still attached.
-                    if (!unit.ClassType.Matches(UnitClassType.Creep, false))
+                    if (!unit.ClassType.Matches(UnitClassType.Minion, false))
                     {
                         global::Log.e("Attaching CreepAi to not a creep");
                     }
@@ -89,16 +89,16 @@ namespace Shared.Battle
                     agroStrategy.curTargetPriority = 2;
                     // The priority arrays are indexed by class type and sized to COUNT. Types not
                     // set here stay 0, the same as the explicit Creep entry.
-                    agroStrategy.targetTypesPriorities = new int[(int)UnitClassType.COUNT];
-                    agroStrategy.targetTypesPriorities[(int)UnitClassType.Hero] = 2;
+                    agroStrategy.targetTypesPriorities = new int[(int)UnitType.Other + 1];
+                    agroStrategy.targetTypesPriorities[(int)UnitType.Hero] = 2;
                     agroStrategy.targetTypesPriorities[(int)UnitClassType.None] = 1;
-                    agroStrategy.targetTypesPriorities[(int)UnitClassType.Creep] = 0;
-                    agroStrategy.sosTypedPriorities = new int[(int)UnitClassType.COUNT, (int)UnitClassType.COUNT];
-                    agroStrategy.sosTypedPriorities[(int)UnitClassType.Creep, (int)UnitClassType.Hero] = 3;
-                    agroStrategy.sosTypedPriorities[(int)UnitClassType.None, (int)UnitClassType.Hero] = 4;
-                    agroStrategy.sosTypedPriorities[(int)UnitClassType.Hero, (int)UnitClassType.Hero] = 5;
-                    agroStrategy.sosTypedPriorities[(int)UnitClassType.Hero, (int)UnitClassType.Creep] = 6;
-                    agroStrategy.sosTypedPriorities[(int)UnitClassType.Creep, (int)UnitClassType.Creep] = 7;
+                    agroStrategy.targetTypesPriorities[(int)UnitType.Creep] = 0;
+                    agroStrategy.sosTypedPriorities = new int[(int)UnitType.Other + 1, (int)UnitType.Other + 1];
+                    agroStrategy.sosTypedPriorities[(int)UnitType.Creep, (int)UnitType.Hero] = 3;
+                    agroStrategy.sosTypedPriorities[(int)UnitClassType.None, (int)UnitType.Hero] = 4;
+                    agroStrategy.sosTypedPriorities[(int)UnitType.Hero, (int)UnitType.Hero] = 5;
+                    agroStrategy.sosTypedPriorities[(int)UnitType.Hero, (int)UnitType.Creep] = 6;
+                    agroStrategy.sosTypedPriorities[(int)UnitType.Creep, (int)UnitType.Creep] = 7;
 
                     // Patrol joins the two behaviours: the creep follows its waypoints and uses
                     // the agro strategy for fighting.
@@ -147,7 +147,7 @@ namespace Shared.Battle
                 protected override void Attaching(IUnit unit)
                 {
                     // A mismatch is only logged; the tower strategy is still attached.
-                    if (!unit.ClassType.Matches(UnitClassType.Base, false))
+                    if (!unit.ClassType.Matches(UnitClassType.Tower, false))
                     {
                         global::Log.e("Attaching TowerAi to not a tower");
                     }
@@ -184,17 +184,17 @@ namespace Shared.Battle
                     agroStrategy.curTargetPriority = 6;
                     // Creep-kind priorities are indexed by TypeOfCreep and sized to COUNT. Kinds
                     // not set here stay 0.
-                    agroStrategy.creepTypesPriorities = new int[(int)MagicFarm.TypeOfCreep.COUNT];
-                    agroStrategy.creepTypesPriorities[(int)MagicFarm.TypeOfCreep.UnitArmory] = 4;
-                    agroStrategy.creepTypesPriorities[(int)MagicFarm.TypeOfCreep.Harvester] = 3;
-                    agroStrategy.creepTypesPriorities[(int)MagicFarm.TypeOfCreep.Mellee] = 2;
-                    agroStrategy.creepTypesPriorities[(int)MagicFarm.TypeOfCreep.Shooter] = 1;
-                    agroStrategy.targetTypesPriorities = new int[(int)UnitClassType.COUNT];
-                    agroStrategy.targetTypesPriorities[(int)UnitClassType.Base] = 5;
-                    agroStrategy.targetTypesPriorities[(int)UnitClassType.Hero] = 1;
-                    agroStrategy.targetTypesPriorities[(int)UnitClassType.Creep] = 0;
-                    agroStrategy.sosTypedPriorities = new int[(int)UnitClassType.COUNT, (int)UnitClassType.COUNT];
-                    agroStrategy.sosTypedPriorities[(int)UnitClassType.Creep, (int)UnitClassType.Creep] = 8;
+                    agroStrategy.creepTypesPriorities = new int[(int)CreepType.Other + 1];
+                    agroStrategy.creepTypesPriorities[(int)CreepType.Heavy] = 4;
+                    agroStrategy.creepTypesPriorities[(int)CreepType.Other] = 3;
+                    agroStrategy.creepTypesPriorities[(int)CreepType.Melee] = 2;
+                    agroStrategy.creepTypesPriorities[(int)CreepType.Range] = 1;
+                    agroStrategy.targetTypesPriorities = new int[(int)UnitType.Other + 1];
+                    agroStrategy.targetTypesPriorities[(int)UnitType.Tower] = 5;
+                    agroStrategy.targetTypesPriorities[(int)UnitType.Hero] = 1;
+                    agroStrategy.targetTypesPriorities[(int)UnitType.Creep] = 0;
+                    agroStrategy.sosTypedPriorities = new int[(int)UnitType.Other + 1, (int)UnitType.Other + 1];
+                    agroStrategy.sosTypedPriorities[(int)UnitType.Creep, (int)UnitType.Creep] = 8;
 
                     return agroStrategy;
                 }
@@ -231,8 +231,8 @@ namespace Shared.Battle
                         // Units in the world are grouped by class type, and unitsIndexByType holds
                         // each group's first index. The group's end is the next type's start, so
                         // only creeps are scanned and heroes never appear in either list.
-                        int i32_unitsIndexByTypeStart = stateData.world.unitsIndexByType[(int)UnitClassType.Creep];
-                        int i32_unitsIndexByTypeEnd = stateData.world.unitsIndexByType[(int)(UnitClassType.Creep + 1)];
+                        int i32_unitsIndexByTypeStart = stateData.world.unitsIndexByType[(int)UnitType.Creep];
+                        int i32_unitsIndexByTypeEnd = stateData.world.unitsIndexByType[(int)(UnitType.Creep + 1)];
                         for (int i32_unitIdx = i32_unitsIndexByTypeStart; i32_unitIdx < i32_unitsIndexByTypeEnd; ++i32_unitIdx)
                         {
                             var worldUnit = stateData.world.GetUnit(i32_unitIdx);

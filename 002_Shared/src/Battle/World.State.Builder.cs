@@ -446,7 +446,7 @@ namespace Shared.Battle
           if (classType.Matches(UnitClassType.Hero))
             return Common.Ai.UnitType.Hero;
 
-          if (classType.Matches(UnitClassType.Creep))
+          if (classType.Matches(UnitClassType.Minion))
             return Common.Ai.UnitType.Creep;
 
           if (classType.Matches(UnitClassType.Tower))
