@@ -385,7 +385,7 @@ namespace Shared.Battle {
 
                     int primalTickCount = 0;
                     // int.MinValue means no clash has been reached yet. -1 means the clash has
-                    // passed but no Vanguard mover was matched. Any value of zero or more is the
+                    // passed but no hero mover was matched. Any value of zero or more is the
                     // planner index of the unit that is being moved.
                     int targetTargetIndex = int.MinValue;
 
@@ -728,7 +728,7 @@ namespace Shared.Battle {
 
                     const float MinCollisionSquareLength = 0.8f;
                     
-                    // int.MinValue marks that no aligned Vanguard mover was found.
+                    // int.MinValue marks that no aligned hero mover was found.
                     int targetTargetIndex = int.MinValue;
                     for (int i = 0; i < buildData.statuses.Count; i++) {
                         var status = buildData.statuses[i];
