@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Diagnostics.Contracts;
 using System.Collections.Generic;
-using Common;
 using Geom2d;
 using Pathfinding;
 
@@ -127,7 +126,7 @@ namespace Shared.Battle {
 
 			protected class Resources : Common.Ai.IResources, ITrustedResources {
 				public readonly Common.Ai.GameConstants gConstants;
-				public readonly global::Common.Ai.Map[] maps;
+				public readonly Common.Ai.Map[] maps;
 				public readonly float[] mUnitsSizes;
 
 				private readonly Dictionary<int, AiTemplateDescData> strategyTemplates = new Dictionary<int, AiTemplateDescData>();
@@ -143,7 +142,7 @@ namespace Shared.Battle {
 					foreach (var data in templateDescriptions) {
 						strategyTemplates[data.templateId] = data;
 					}
-					maps = new global::Common.Ai.Map[mapData.NavMeshes.Graphs.Count];
+					maps = new Common.Ai.Map[mapData.NavMeshes.Graphs.Count];
 					mUnitsSizes = new float[mapData.NavMeshes.Graphs.Count];
 					int i = 0;
 					// maps[i] and mUnitsSizes[i] are filled in the same pass, so they stay in
@@ -292,7 +291,7 @@ namespace Shared.Battle {
 					});
 				}
 
-				public global::Common.Ai.Map Build() {
+				public Common.Ai.Map Build() {
 					return new Common.Ai.Map(radius, vList.ToArray(), eList.ToArray(), nList.ToArray());
 				}
 

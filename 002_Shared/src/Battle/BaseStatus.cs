@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Collections.Generic;
-using Common;
 
 namespace Shared.Battle {
 	public partial class Trusted : Common {

@@ -1,4 +1,3 @@
-using Common;
 using DBG;
 
 namespace Shared.Battle

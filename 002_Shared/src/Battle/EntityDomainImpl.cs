@@ -1,4 +1,3 @@
-using Common;
 using Geom2d;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

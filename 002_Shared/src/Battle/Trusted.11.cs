@@ -1,16 +1,12 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Common;
 using DBG;
 using IDLib;
 using Shared.Battle.Blueprints;
 using static Shared.Battle.BattleTopology;
-using DeltaTime = Common.DeltaTime;
 using IBinarySerializer = Shared.BinarySerializer.IBinarySerializer;
 using IDataStruct = Shared.BinarySerializer.IDataStruct;
-using Number = Common.Number;
-using Number10 = Common.Number10;
 
 namespace Shared.Battle
 {

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Common;
 
 namespace Shared.Battle {
 	public partial class Trusted : Common {

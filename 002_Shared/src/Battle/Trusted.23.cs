@@ -1,4 +1,3 @@
-using Common;
 using DBG;
 using System.Collections.Generic;
 using BattleMonitor;

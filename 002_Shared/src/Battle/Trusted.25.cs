@@ -7,7 +7,6 @@ namespace Shared.Battle {
     using BattleMonitorLib;
 
     using Ionic.Zlib;
-    using Common;
     using Shared.Battle.Blueprints;
 
     public partial class Trusted : Common {

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 
 using Geom2d;
-using Common;
 using Shared;
 
-using Ai = Common.Ai;
 
 namespace Shared.Battle
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
-using Common;
 using Geom2d;
 
 namespace Shared.Battle
