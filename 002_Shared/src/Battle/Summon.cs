@@ -173,11 +173,11 @@ namespace Shared.Battle
 				{
 					// Zero means no death time is set yet, so the spawner lives until PushCorpse
 					// or UpdateReviveTime sets one.
-					if (mTimeToSpawnerDie != Time.Zero && mWorld.TickStart >= mTimeToSpawnerDie)
+					if (mTimeToSpawnerDie != Time.Zero && _serverWorld.TickStart >= mTimeToSpawnerDie)
 					{
 						ReadyToDie();
 
-						var summon = mWorld.FindUnit(mSummonId);
+						var summon = _serverWorld.FindUnit(mSummonId);
 						if (summon != null)
 							summon.Existence.MarkForDestroy();
 					}
@@ -191,7 +191,7 @@ namespace Shared.Battle
 						return;
 					}
 
-					var description = mWorld.Descriptions.GetUnitDescription(mUnitDescriptionID);
+					var description = _serverWorld.Descriptions.GetUnitDescription(mUnitDescriptionID);
 					if (description == null)
 					{
 						DBG.Diagnostics.Assert(false, "UnitData description not found, Id: {0}", mUnitDescriptionID);
@@ -216,9 +216,9 @@ namespace Shared.Battle
 
 					// The spawner is passed as spawn owner, so the world reports the unit's corpse
 					// back through PushCorpse.
-					IUnitImpl newUnit = mWorld.UnitRepository.Construct(provider.UnitSData, provider.UnitDData, this, this);
+					IUnitImpl newUnit = _serverWorld.UnitRepository.Construct(provider.UnitSData, provider.UnitDData, this, this);
 
-					mWorld.SetStrategy(provider.StrategyType, -1, null, provider.Role, newUnit);
+					_serverWorld.SetStrategy(provider.StrategyType, -1, null, provider.Role, newUnit);
 
 					// The id is stored before restrictions are applied so a failure there cannot
 					// cause a second spawn.
@@ -234,7 +234,7 @@ namespace Shared.Battle
 				{
 					// Measured from the current tick: with a tick start of 100 s the spawner dies
 					// at 105 s.
-					mTimeToSpawnerDie = mWorld.TickStart + mSummonDieDelay;
+					mTimeToSpawnerDie = _serverWorld.TickStart + mSummonDieDelay;
 					return true;
 				}
 

@@ -364,7 +364,7 @@ namespace Shared.Battle
 					if (u2 == null) { u2 = Context.World.FindUnit(id2); }
 					if (u2 == null)
 					{
-						Common.DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id2);
+						DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id2);
 						return false;
 					}
 					// A unit without a spawner controller is never treated as summoned, so the
@@ -376,7 +376,7 @@ namespace Shared.Battle
 					if (u1 == null) { u1 = Context.World.FindUnit(id1); }
 					if (u1 == null)
 					{
-						Common.DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id1);
+						DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id1);
 						return false;
 					}
 					return (u1.TrustedSpawnerController != null) && (u1.TrustedSpawnerController.SpawnOwnerId == id2);
@@ -396,7 +396,7 @@ namespace Shared.Battle
 				if (unit == null) { unit = Context.World.FindUnit(id); }
 				if (unit == null)
 				{
-					Common.DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id);
+					DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id);
 					return false;
 				}
 
@@ -430,12 +430,12 @@ namespace Shared.Battle
 
 				if (u1 == null)
 				{
-					Common.DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id1);
+					DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id1);
 					return false;
 				}
 				if (u2 == null)
 				{
-					Common.DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id2);
+					DBG.Diagnostics.Assert(false, "UnitData is null, Id: {0}", id2);
 					return false;
 				}
 				BattleTopology topology = Context.World.Topology;
@@ -785,7 +785,7 @@ namespace Shared.Battle
 						int id = StaticDataFactory.Instance.GetAbilityId(name);
 						if (id < 0)
 						{
-							Common.DBG.Diagnostics.Assert(false, "Ability {0} not found", name);
+							DBG.Diagnostics.Assert(false, "Ability {0} not found", name);
 							mAbilityNotFound = true;
 							return false;
 						}
@@ -882,7 +882,7 @@ namespace Shared.Battle
 				if(staticData.Actions.IsValid)
 				{
 					mActions = AlgoFactory.Instance.Build<ActionSets.SimpleActionSet>(staticData.Actions, ContextProvider);
-					Common.DBG.Diagnostics.Assert(mActions != null);
+					DBG.Diagnostics.Assert(mActions != null);
 				}
 			}
 

@@ -1060,7 +1060,7 @@ namespace Shared.Battle
 
             protected void ConstructInternal(ID<IEntity> casterId, ITrustedUnit target, Time time, DeltaTime lifeTime, ILogicImpactOwner owner)
             {
-                ConstructInternal(ImpactType.Hide, casterId, target, animation: 0, propagate: true, owner: owner);
+                ConstructInternal(ImpactType.Hide, casterId, target, time, lifeTime, animation: 0, propagate: true, owner: owner);
             }
 
             /// <summary>

@@ -89,11 +89,11 @@ namespace Shared.Battle
                     // set here stay 0, the same as the explicit Creep entry.
                     agroStrategy.targetTypesPriorities = new int[(int)UnitType.Other + 1];
                     agroStrategy.targetTypesPriorities[(int)UnitType.Hero] = 2;
-                    agroStrategy.targetTypesPriorities[(int)UnitClassType.None] = 1;
+                    agroStrategy.targetTypesPriorities[(int)UnitType.Tower] = 1;
                     agroStrategy.targetTypesPriorities[(int)UnitType.Creep] = 0;
                     agroStrategy.sosTypedPriorities = new int[(int)UnitType.Other + 1, (int)UnitType.Other + 1];
                     agroStrategy.sosTypedPriorities[(int)UnitType.Creep, (int)UnitType.Hero] = 3;
-                    agroStrategy.sosTypedPriorities[(int)UnitClassType.None, (int)UnitType.Hero] = 4;
+                    agroStrategy.sosTypedPriorities[(int)UnitType.Tower, (int)UnitType.Hero] = 4;
                     agroStrategy.sosTypedPriorities[(int)UnitType.Hero, (int)UnitType.Hero] = 5;
                     agroStrategy.sosTypedPriorities[(int)UnitType.Hero, (int)UnitType.Creep] = 6;
                     agroStrategy.sosTypedPriorities[(int)UnitType.Creep, (int)UnitType.Creep] = 7;

@@ -74,6 +74,7 @@ namespace Shared.Battle
 
         protected interface IUnitProviderWrapper : IUnitProvider
         {
+            new IUnitImpl Unit { get; set; }
         }
 
         protected interface IUniversalTargetProvider : IDynamicData

@@ -582,12 +582,12 @@ namespace Shared.Battle
             /// mTillTime is derived from the start time and lifetime. Whether force movement is
             /// blocked is fixed here for the impact's whole life.
             /// </summary>
-            protected void ConstructInternal(ImpactType type, ID<IEntity> casterId, ITrustedUnit target, Time time, DeltaTime lifeTime, byte animation, bool restrictForceMoving, ILogicImpactOwner owner)
+            protected void ConstructInternal(ImpactType type, ID<IEntity> casterId, ITrustedUnit target, Time time, DeltaTime lifeTime, byte animation, bool propagate, ILogicImpactOwner owner)
             {
                 ConstructInternal(type, casterId, target, animation, false, owner);
 
                 mTillTime = Time.CropInfinity(time, lifeTime);
-                mRestrictForceMoving = restrictForceMoving;
+                mRestrictForceMoving = propagate;
             }
 
             protected override void Collect()
