@@ -73,6 +73,7 @@ namespace Shared.Battle
             private readonly T mDefaultValue;
             private readonly ParamUseMode mMode;
 
+            public UnitParameter() : this(null) { }
             public UnitParameter(SetValueDelegate setVal) : this(setVal, default(T)) { }
             /// <summary>
             /// The default mode is FirstUse, where the newest push wins.
