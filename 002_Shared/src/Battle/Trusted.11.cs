@@ -1,17 +1,12 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Common;
 using DBG;
 using IDLib;
 using Shared.Battle.Blueprints;
-using BattleTopology;
-using DeltaTime = Common.DeltaTime;
+using static Shared.Battle.BattleTopology;
 using IBinarySerializer = Shared.BinarySerializer.IBinarySerializer;
 using IDataStruct = Shared.BinarySerializer.IDataStruct;
-using Mathf = UnityEngine.Mathf;
-using Number = Common.Number;
-using Number10 = Common.Number10;
 
 namespace Shared.Battle
 {
@@ -50,7 +45,7 @@ namespace Shared.Battle
                 {
                     // Only units matching the Creep class are collected. The respawn flag passed
                     // to kill is false.
-                    var unitEnumerator = mWorld.Selector.SelectUnits(unit => unit.ClassType.Matches(UnitClassType.Creep)).GetEnumerator();
+                    var unitEnumerator = mWorld.Selector.SelectUnits(unit => unit.ClassType.Matches(UnitClassType.Minion)).GetEnumerator();
                     kill(unitEnumerator, false);
                     return base.Apply();
                 }

@@ -74,6 +74,7 @@ namespace Shared.Battle
 
         protected interface IUnitProviderWrapper : IUnitProvider
         {
+            new IUnitImpl Unit { get; set; }
         }
 
         protected interface IUniversalTargetProvider : IDynamicData
@@ -110,6 +111,7 @@ namespace Shared.Battle
         {
             ID<LogicImpact> TryApplyImpact(LogicImpact impact);
             bool RemoveImpact(ID<LogicImpact> impactId);
+            InteractionRule CanApplyImpact(LogicImpact impact);
 
             bool CanApplyStatus(BattleTopology.PlayerRole casterRole, Common.IBaseStatusSData statusData);
             void SetStatusImmunity(ID<LogicImpact> Id, IStatusCheckParams immunityParams);
@@ -117,18 +119,28 @@ namespace Shared.Battle
             void RemoveStatus(BaseStatus status);
             bool HasStatus(IStatusCheckParams statusParams, ID<IEntity> casterId);
             int GetStatusStackCount(string statusName);
+            BaseStatus GetStatus(AlgorithmID id, ID<IEntity> casterId);
+            BaseStatus GetStatus(ID<Algorithm> statusId);
+            BaseStatus GetSharedStatus(int sharedStatusId, ID<IEntity> casterId);
             void CancelStatus(Common.IStatusCheckParams statusParams, ID<Algorithm> callerStatusId);
             void CancelAllStatuses(bool excludeAlwaysAlive);
         }
 
         protected interface IUnitParameter
         {
+            bool HasValues { get; }
+
             void Suppress(ID<LogicImpact> id, bool suppressed);
+            void UpdateValue(bool force);
         }
 
         protected interface IUnitParameter<T> : IUnitParameter
         {
             T ActiveValue { get; }
+
+            void Push(ID<LogicImpact> impactId, T value);
+            IEnumerable<T> ActiveValues();
+            IEnumerable<UnitParameter<T>.ImpactValue> ActiveValuesRaw();
         }
 
         protected enum ParamUseMode
@@ -174,8 +186,68 @@ namespace Shared.Battle
         {
         }
 
+        /// <summary>
+        /// State of a PVE side quest. The UI names the running state Progress and the reached one
+        /// Complete: they are the same values.
+        /// </summary>
+        public enum PVEQuestState
+        {
+            InProgress = 0,
+            Done = 1,
+            Fail = 2,
+            Progress = InProgress,
+            Complete = Done
+        }
+
         protected interface IChangeHPEventValue : IIntValueDData
         {
+        }
+
+        public partial class UnitType
+        {
+            /// <summary>
+            /// Property ids of a unit value in a formula: the index in Properties.
+            /// </summary>
+            private enum PropIds
+            {
+                AbilityPower,
+                Damage,
+                Armor,
+                MagicResistance,
+                HealthRegeneration,
+                ArmorPenetration,
+                AttackSpeed,
+                MagicPenetration,
+                CooldownReduction,
+                Speed,
+                Health,
+                MaxHealth,
+                Owner,
+                CriticalStrikeChance,
+                CriticalStrikeDamage,
+                NoSelfMove,
+                NoForceMove,
+                NoAttack,
+                NoCast,
+                Blind,
+                Silence,
+                IsInBush,
+                VisibleInBush,
+                Freeze,
+                Hidden,
+                Invulnerable,
+                Untargetable,
+                Unaffectable,
+                Uncontrollable
+            }
+
+            /// <summary>
+            /// Function ids of a unit value in a formula: the index in Functions.
+            /// </summary>
+            private enum StatusFuncIds
+            {
+                StatusCount
+            }
         }
 
         protected partial class Events

@@ -582,12 +582,12 @@ namespace Shared.Battle
             /// mTillTime is derived from the start time and lifetime. Whether force movement is
             /// blocked is fixed here for the impact's whole life.
             /// </summary>
-            protected void ConstructInternal(ImpactType type, ID<IEntity> casterId, ITrustedUnit target, Time time, DeltaTime lifeTime, byte animation, bool restrictForceMoving, ILogicImpactOwner owner)
+            protected void ConstructInternal(ImpactType type, ID<IEntity> casterId, ITrustedUnit target, Time time, DeltaTime lifeTime, byte animation, bool propagate, ILogicImpactOwner owner)
             {
                 ConstructInternal(type, casterId, target, animation, false, owner);
 
                 mTillTime = Time.CropInfinity(time, lifeTime);
-                mRestrictForceMoving = restrictForceMoving;
+                mRestrictForceMoving = propagate;
             }
 
             protected override void Collect()
@@ -947,14 +947,6 @@ namespace Shared.Battle
 
             protected ILogicImpactOwner mImpactOwner;
 
-            /// <summary>
-            /// The default null adds no overrides, because UnitRulesTable.Change ignores null rule
-            /// lists.
-            /// </summary>
-            public virtual IEnumerable<int> RulesOverrides { get { return null; } }
-            
-            protected virtual bool NeedCheckRejectRules { get { return false; } }
-            
             protected void ConstructInternal(ImpactType type, ID<IEntity> casterId, ITrustedUnit target, ILogicImpactOwner owner)
             {
                 mType = type;
@@ -1023,8 +1015,6 @@ namespace Shared.Battle
             protected override void Restore()
             {
             }
-
-            protected abstract void Apply();
         }
     }
 }
