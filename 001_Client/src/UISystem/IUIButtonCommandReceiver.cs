@@ -1,4 +1,3 @@
-using BattleMonitorLib;
 using UISystem;
 using Utils;
 

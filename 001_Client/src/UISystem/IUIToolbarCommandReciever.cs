@@ -1,4 +1,3 @@
-using BattleMonitorLib;
 
 namespace UISystem
 {

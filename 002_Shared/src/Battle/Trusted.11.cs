@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using DBG;
-using IDLib;
 using Shared.Battle.Blueprints;
 using static Shared.Battle.BattleTopology;
 using IBinarySerializer = Shared.BinarySerializer.IBinarySerializer;

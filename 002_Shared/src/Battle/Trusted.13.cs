@@ -4,7 +4,6 @@ using System.Linq;
 using Shared;
 using Geom2d;
 using System.Runtime.InteropServices;
-using BattleMonitorLib;
 using System.Xml.Serialization;
 
 namespace Shared.Battle

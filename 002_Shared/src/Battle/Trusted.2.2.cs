@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using FSL;
+using Core = FSL.Core;
 
 namespace Shared.Battle
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BattleMonitorLib;
 using Shared;
 using Shared.Battle;
 using Shared.Pool;

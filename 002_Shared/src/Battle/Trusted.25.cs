@@ -4,7 +4,6 @@ namespace Shared.Battle {
     using System.Collections.Generic;
     using System.Linq;
 
-    using BattleMonitorLib;
 
     using Ionic.Zlib;
     using Shared.Battle.Blueprints;

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using Shared.Battle.LogicMessages;
 using log4net;
 using Shared.Battle.Blueprints;
-using Stat = Core.Stats.Stat;
 using UnityEngine = UnityEngine;
 
 namespace Shared.Battle

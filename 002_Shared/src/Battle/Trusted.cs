@@ -7,7 +7,6 @@ namespace Shared.Battle
     using BattleMonitor;
     using DBG;
     using Geom2d;
-    using IDLib;
     using Protocol;
     using UnityEngine;
     using StrategyType = Common.StrategyType;

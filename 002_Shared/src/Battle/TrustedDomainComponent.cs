@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BattleMonitorLib;
 using static Shared.Battle.BattleTopology;
 using DBG;
 using Geom2d;

@@ -3,7 +3,6 @@ using System.Linq;
 using System;
 using Shared.Battle;
 using Geom2d;
-using BattleMonitorLib;
 using System.Collections.ObjectModel;
 
 namespace Shared.Battle

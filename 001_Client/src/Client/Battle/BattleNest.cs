@@ -10,7 +10,6 @@ using Shared.Battle.Replay;
 using Diag = System.Diagnostics;
 using Network.Statistics;
 using Network.TinyHttp;
-using BattleMonitorLib;
 using Shared.Meta;
 
 namespace Client.Battle

@@ -10,7 +10,6 @@ namespace Client.UI {
     using Shared.Protocol;
     using Shared.Protocol.FriendRequest;
     using Shared.Protocol.PromoCodes;
-    using Standard.BattleMonitor.Logic.Location;
     using System;
     using UISystem;
     using UnityEngine;
