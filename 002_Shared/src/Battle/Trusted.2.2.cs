@@ -103,7 +103,7 @@ namespace Shared.Battle
 			}
 		}
 
-		public partial class UnitType : ISerializable, IType
+		public partial class UnitType : FSL.ISerializable, IType
 		{
 			public static readonly IType Instance = new UnitType();
 

@@ -8,7 +8,7 @@ namespace Shared.Battle
 {
     public partial class Trusted : Common
     {
-        public partial class UnitType : ISerializable, IType
+        public partial class UnitType : FSL.ISerializable, IType
         {
             /// <summary>
             /// Maps a property id to a unit stat or flag. A value that is not an ITrustedUnit, or
@@ -118,7 +118,7 @@ namespace Shared.Battle
             }
         }
 
-        protected class UnitValue : ISerializable, IValue
+        protected class UnitValue : FSL.ISerializable, IValue
         {
             private readonly IUnitProvider mUnitProvider;
             public UnitValue(IUnitProvider unitProvider)
