@@ -12,6 +12,31 @@ namespace Shared.Battle
 		{
 		}
 
+		/// <summary>
+		/// A logic info with its id from the world's source (or none, for a stub).
+		/// </summary>
+		protected class LogicInfo : ILogicInfo
+		{
+			protected LogicInfo(LogicInfoType infoType)
+			{
+				InfoType = infoType;
+				Id = ID<ILogicInfo>.Invalid;
+				OwnerId = ID<ILogicInfo>.Invalid;
+			}
+
+			protected LogicInfo(LogicInfoType infoType, IDSource<ILogicInfo> idSource, ID<ILogicInfo> ownerId)
+			{
+				InfoType = infoType;
+				Id = new ID<ILogicInfo>(idSource);
+				OwnerId = ownerId;
+			}
+
+			public ID<ILogicInfo> Id { get; private set; }
+			public ID<ILogicInfo> OwnerId { get; private set; }
+			public LogicInfoType InfoType { get; private set; }
+			public string Name { get; protected set; }
+		}
+
 		public interface IResourceData : IDataStruct
 		{
 		}

@@ -21,32 +21,6 @@ namespace Shared.Battle
 		}
 
 		////////////
-		public interface IVisualObjectBase
-		{
-			VisualType ObjectType { get; }
-			ID<IVisualObject> Id { get; }
-		}
-
-		////////////
-		public interface IVisualObjectUpdate : IVisualObjectBase
-		{
-		}
-
-		////////////
-		public interface IVisualObject : IVisualObjectBase, IVisualObjectUpdate
-		{
-			ID<IEntity> Owner { get; }
-			ResourceID ResourceId { get; }
-			bool IsChanged { get; }
-			void SetChanged();
-			void ClearChanged();
-
-			VisualObjectUpdateData CreateUpdateData();
-			bool Differ(IVisualObjectUpdate newObj);            
-			void Update(IVisualObjectUpdate update);
-		}
-
-		////////////
 		public interface IFxlObjectUpdate : IVisualObjectUpdate
 		{
 		}
@@ -57,13 +31,6 @@ namespace Shared.Battle
 		{
 			IFxObjectResData EffectData { get; }
 			float DirectionToCaster { get; }
-		}
-
-		////////////
-		public interface IUIObjectUpdate : IVisualObjectUpdate
-		{
-			Time LiveTillTime { get; }
-			byte Count { get; }
 		}
 
 

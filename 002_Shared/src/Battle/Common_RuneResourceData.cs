@@ -62,7 +62,7 @@ namespace Shared.Battle
     /// Same fields as RuneStaticData but on a ResourceData base; its Serialize is not defined here.
     /// </summary>
     [System.Runtime.InteropServices.Guid("5B84BF6E-A10E-41AB-ADF8-E195657C385A")]
-    protected abstract class RuneResourceData<T>: ResourceData, IDataStruct, IRuneResourceData<T>
+    protected abstract partial class RuneResourceData<T>: ResourceData, IDataStruct, IRuneResourceData<T>
     {
       public T BaseValue;
       public int Function;

@@ -605,6 +605,23 @@ namespace Shared.Battle
                 }
 
                 /// <summary>
+                /// Drops every record, telling OnBeforeRemove of each; the battle is over, so
+                /// they are not asked to be ready for destruction.
+                /// </summary>
+                public void ClearAll()
+                {
+                    if (OnBeforeRemove != null)
+                    {
+                        foreach (var entity in mEntities.ToArray())
+                        {
+                            OnBeforeRemove(entity);
+                        }
+                    }
+                    mEntities.Clear();
+                    mMap.Clear();
+                }
+
+                /// <summary>
                 /// Returns null for an unknown id.
                 /// </summary>
                 public TEntityData FindData(ID<IEntity> id)

@@ -3,9 +3,21 @@ using Shared.BinarySerializer;
 
 namespace Shared.Battle
 {
-    public interface IVisualObject : IVisualObjectBase
+    public interface IVisualObject : IVisualObjectBase, IVisualObjectUpdate
     {
         ID<IEntity> Owner { get; }
+        Common.ResourceID ResourceId { get; }
+        bool IsChanged { get; }
+        void SetChanged();
+        void ClearChanged();
+
+        Common.VisualObjectUpdateData CreateUpdateData();
+        bool Differ(IVisualObjectUpdate newObj);
+        void Update(IVisualObjectUpdate update);
+    }
+
+    public interface IVisualObjectUpdate : IVisualObjectBase
+    {
     }
 
     /// <summary>

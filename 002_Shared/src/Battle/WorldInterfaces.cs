@@ -40,6 +40,47 @@ namespace Shared.Battle
 	}
 
 	/// <summary>
+	/// A shape or value of the logic shown for debugging, owned by the info OwnerId.
+	/// </summary>
+	public interface ILogicInfo : ILogicInfoUpdate
+	{
+		ID<ILogicInfo> OwnerId { get; }
+		string Name { get; }
+	}
+
+	public interface ILogicGeometryUpdate : ILogicInfoUpdate
+	{
+		Geom2d.Vector Center { get; }
+		Geom2d.Vector Direction { get; }
+	}
+
+	public interface ILogicGeometry : ILogicInfo, ILogicGeometryUpdate
+	{
+	}
+
+	public interface IRectLogicGeometry : ILogicGeometry, IRectLogicGeometryUpdate
+	{
+	}
+
+	public interface ICircleLogicGeometryUpdate : ILogicInfoUpdate, ILogicGeometryUpdate
+	{
+		Geom2d.Circle Circle { get; }
+	}
+
+	public interface ICircleLogicGeometry : ILogicGeometry, ICircleLogicGeometryUpdate
+	{
+	}
+
+	public interface ICircleSectorLogicGeometryUpdate : ILogicInfoUpdate, ILogicGeometryUpdate
+	{
+		Geom2d.CircleSector Sector { get; }
+	}
+
+	public interface ICircleSectorLogicGeometry : ILogicGeometry, ICircleSectorLogicGeometryUpdate
+	{
+	}
+
+	/// <summary>
 	/// Kind of casting a unit is busy with.
 	/// </summary>
 	public enum AbilityCastType : byte
