@@ -2,11 +2,10 @@ using UISystem;
 using Client;
 using UnityEngine;
 using Shared;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle;
 using I2.Loc;
-using Shared.Battle.BattleTopology;
-using MobaFoundation;
+using static Shared.Battle.BattleTopology;
 
 /// <summary>
 /// After-battle scoreboard with the victory/defeat banner and a continue button that forwards to

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-using Date;
 
 using DBG;
 
-using Shared.Battle.Events;
 
 namespace Shared.Battle
 {

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Linq;
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 using Geom2d;
 using Shared.Battle;
-using Shared.Battle.Events;
 using Shared.Battle.LogicMessages;
-using Shared.Battle.Statistics;
 using Shared.Battle.DebugBlueprints;
 
 namespace Shared.Battle
@@ -711,7 +709,7 @@ namespace Shared.Battle
             /// <param name="killer">Убийца, кто сделал последний удар</param>
             /// <param name="target">Жертва, умертвленый юнит</param>
             /// <returns>Добавляемый экспириенс</returns>
-            private int GetKillExperience(Shared.Battle.IUnitImpl killer, Shared.Battle.IUnitImpl target)
+            private int GetKillExperience(IUnitImpl killer, IUnitImpl target)
             {
                 int killerTeam = killer.Role.TeamId;
 
@@ -737,7 +735,7 @@ namespace Shared.Battle
                 }
 
 
-                if (target.ClassType.Matches(UnitClassType.Creep, false))
+                if (target.ClassType.Matches(UnitClassType.Minion, false))
                 {
                     // нету никаких героев ИЗ КОМАНДЫ КОТОРАЯ ПОЛУЧИТ ЭКСПИРИЕНС радом 
                     if (HeroesInBandCount() == 0 &&
@@ -779,7 +777,7 @@ namespace Shared.Battle
             /// <summary>
             /// Ищет присутствующих в убийстве юнитов
             /// </summary>
-            private void FindKillerAndAssistants(Shared.Battle.IUnitImpl killer, IUnitImpl target)
+            private void FindKillerAndAssistants(IUnitImpl killer, IUnitImpl target)
             {
                 // find "our" killer
                 mBand.Add(new GangMember(GangMember.GangRole.Killer, true, killer));

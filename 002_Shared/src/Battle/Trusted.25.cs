@@ -7,10 +7,7 @@ namespace Shared.Battle {
     using BattleMonitorLib;
 
     using Ionic.Zlib;
-    using Common;
-    using DBG = DebugBreakpoint;
     using Shared.Battle.Blueprints;
-    using Lg = Logging;
 
     public partial class Trusted : Common {
         /// collects logic information, for this purposes serializes and directs it on client

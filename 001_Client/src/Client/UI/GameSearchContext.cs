@@ -13,7 +13,6 @@ using Shared.Meta.Cards;
 using Shared.Protocol.MetaData;
 using Client.JsonConfigs;
 using Client.iOS.Facebook.Menu;
-using NorveLor.Scripts.Utils;
 using IDLib;
 using Common.MetaGame;
 using Facebook.Unity;
