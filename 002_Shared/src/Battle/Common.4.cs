@@ -21,7 +21,7 @@ namespace Shared.Battle
         /// the supplied command set and no history is kept. Otherwise each tick's commands go into
         /// a pooled CommandSet, which stays in the history until the server approves its tick.
         /// </summary>
-        protected class Predictor : ICommandQueueReader, IPredictorHandler
+        protected class Predictor : ICommandQueueReader, ICommandSet, IPredictorHandler
         {
             bool mIsTrivialMode;
             ICommandSet mTrivialCommandSet;

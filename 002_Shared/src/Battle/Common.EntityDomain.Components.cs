@@ -6,15 +6,6 @@ namespace Shared.Battle
 {
 	public abstract partial class Common
 	{
-		/// <summary>
-		/// What an entity of the world is.
-		/// </summary>
-		protected enum EntityType : byte
-		{
-			Unit,
-			Dispatch,
-		}
-
 		partial class EntityDomain
 		{
 			/// <summary>

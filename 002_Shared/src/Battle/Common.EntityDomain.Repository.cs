@@ -123,7 +123,7 @@ namespace Shared.Battle
 
 				public IUnitParams UnitParams { get { return mData.UnitParams; } }
 
-				public IActiveRunes ActiveRunes { get { return mData.RunesComponent; } }
+				public Shared.Battle.IActiveRunes ActiveRunes { get { return mData.RunesComponent; } }
 
 				public Shared.Battle.Components.IAggroComponent Aggro { get { return mData.Aggro; } }
 

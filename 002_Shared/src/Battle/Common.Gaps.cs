@@ -37,6 +37,8 @@ namespace Shared.Battle
 			public string Name { get; protected set; }
 		}
 
+		protected delegate void AbilityCallback();
+
 		public interface IResourceData : IDataStruct
 		{
 		}

@@ -3,7 +3,7 @@ namespace Shared.Battle
 	public abstract partial class Common
 	{
 		/// Базовый интерфейс для доступа к данным сущностей
-		public interface IEntityList
+		protected interface IEntityList
 		{
 			/// Поиск данных, если не найдено, то будет NullObject
 			IDispatchData FindDispatch(ID<IDispatch> id);
@@ -12,7 +12,7 @@ namespace Shared.Battle
 		}
 		
 		////////////
-		public interface IAbilitySetDataInternal
+		protected interface IAbilitySetDataInternal
 		{
 			void Allocate();
 			void Release();

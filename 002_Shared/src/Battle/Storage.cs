@@ -174,6 +174,15 @@ public class StorageFolder : StorageItem
 }
 
 /// <summary>
+/// Data that is written to and read from a storage folder by name.
+/// </summary>
+public interface ISerializable
+{
+	void Deserialize(StorageFolder from);
+	void Serialize(StorageFolder to);
+}
+
+/// <summary>
 /// Reads a storage tree from its XML form (see StorageItem) into a root folder, which takes the
 /// name of the document's root folder.
 /// </summary>

@@ -19,6 +19,24 @@ namespace Shared.Battle
 	}
 
 	/// <summary>
+	/// Where an entity is drawn between two logic ticks.
+	/// </summary>
+	public interface IInterpolatedPosition
+	{
+		Geom2d.Vector InterpolatedPosition { get; }
+		Geom2d.Vector InterpolatedDirection { get; }
+	}
+
+	/// <summary>
+	/// What an entity of the world is.
+	/// </summary>
+	public enum EntityType : byte
+	{
+		Unit,
+		Dispatch,
+	}
+
+	/// <summary>
 	/// A dispatch (projectile, area effect) as logic and presentation see it.
 	/// </summary>
 	public interface IDispatch : IEntity
@@ -126,5 +144,22 @@ namespace Shared.Constants
 		UtilsPointCast,
 		UtilsPointGround,
 		UtilsPointMid,
+	}
+}
+
+namespace Shared.BinarySerializer
+{
+	/// <summary>
+	/// A serializer that reads.
+	/// </summary>
+	public interface IBinaryReader : IBinarySerializer
+	{
+	}
+
+	/// <summary>
+	/// A serializer that writes.
+	/// </summary>
+	public interface IBinaryWriter : IBinarySerializer
+	{
 	}
 }
