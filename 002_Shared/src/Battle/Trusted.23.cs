@@ -6,7 +6,6 @@ using System;
 using System.Linq;
 using static Shared.Battle.BattleTopology;
 using Geom2d;
-using MapData;
 using Shared;
 using XDebug;
 
@@ -539,7 +538,7 @@ namespace Shared.Battle
 				SharedData sharedData,
 				BattleScript battleScript,
 				ITrustedSideTransport transport,
-				MapData.MapData mapData,
+				MapData mapData,
 				Shared.Battle.Common.Descriptions descriptions,
 				IBattleServerMonitor monitor,
 				IEnumerable<AiTemplateDescData> templateDescriptions,
