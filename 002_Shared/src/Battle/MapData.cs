@@ -360,6 +360,7 @@ namespace Shared.Battle
 			data.MissionConstants = MissionConstants.Read(root.GetFolder("MissionConstants"));
 			data.RespawnCoefficients = RespawnCoefficients.Read(root.GetFolder("RespawnCoefficients"));
 			data.SpawnPointGraph = SpawnPointsGraph.Read(root.GetFolder("SpawnPointsGraph"));
+			data.NavMeshes = Pathfinding.NavMeshGraphSet.Read(root.GetFolder("NavMeshes"));
 			data.FogOfWar = (FogOfWarType)root.GetItemAsInt("FogOfWar");
 			var camera = root.GetFolder("Camera");
 			if (camera != null)
