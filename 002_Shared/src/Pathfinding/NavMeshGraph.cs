@@ -17,20 +17,20 @@ namespace Pathfinding
 		public NavMeshGraph(IEnumerable<ConvexPolygonNode> nodes)
 		{
 			mNodes = new List<ConvexPolygonNode>(nodes);
-			var sides = new Dictionary<KeyValuePair<Vector, Vector>, ConvexPolygonEdge>();
+			var sides = new Dictionary<(Vector, Vector), ConvexPolygonEdge>();
 			foreach (var node in mNodes)
 			{
 				for (int i = 0; i < node.EdgesCount; i++)
 				{
 					var edge = node.Edge(i);
 					ConvexPolygonEdge twin;
-					if (sides.TryGetValue(new KeyValuePair<Vector, Vector>(edge.End, edge.Start), out twin))
+					if (sides.TryGetValue((edge.End, edge.Start), out twin))
 					{
 						twin.OtherNode = node;
 						edge.OtherNode = twin.Node;
 					}
 					else
-						sides[new KeyValuePair<Vector, Vector>(edge.Start, edge.End)] = edge;
+						sides[(edge.Start, edge.End)] = edge;
 				}
 			}
 		}
