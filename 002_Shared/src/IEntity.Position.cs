@@ -2,7 +2,6 @@ namespace Shared.Battle
 {
     public partial interface IEntity
     {
-        EntityType EntityType { get; }
         Geom2d.Vector Position { get; }
         Geom2d.Vector Direction { get; }
     }

@@ -75,7 +75,7 @@ namespace Shared.BinarySerializer
         }
 
         public void Add(ref Time v) { v = Time.FromMiliseconds(ReadInt()); }
-        public void Add(ref TimeSpan v) { long ticks = 0; Add(ref ticks); v = new TimeSpan(ticks); }
+        public void Add(ref TimeSpan v) { Time start = Time.Zero; DeltaTime length = DeltaTime.Zero; Add(ref start); Add(ref length); v = new TimeSpan(start, length); }
         public void Add(ref DeltaTime v) { v = DeltaTime.FromMiliseconds(ReadInt()); }
 
         public void Add(ref Color32 c)
@@ -85,7 +85,7 @@ namespace Shared.BinarySerializer
         }
 
         public void Add(ref Geom2d.Vector v) { float x = 0, y = 0; Add(ref x); Add(ref y); v = new Geom2d.Vector(x, y); }
-        public void Add(ref Geom2d.Rect r) { Geom2d.Vector min = default, max = default; Add(ref min); Add(ref max); r = new Geom2d.Rect(min, max); }
+        public void Add(ref Geom2d.Rect r) { Add(ref r.X); Add(ref r.Y); Add(ref r.Width); Add(ref r.Height); }
         public void Add(ref Geom2d.Rotation v) { float angle = 0; Add(ref angle); v = new Geom2d.Rotation(angle); }
         public void Add(ref Geom3d.Vector3 v) { float x = 0, y = 0, z = 0; Add(ref x); Add(ref y); Add(ref z); v = new Geom3d.Vector3(x, y, z); }
         public void Add<T>(ref ID<T> v) { v = ID<T>.DeserializeFrom(ReadInt()); }

@@ -118,7 +118,7 @@ namespace Shared.BinarySerializer
         }
 
         public void Add(ref Time v) { WriteLength(v.MilliSeconds); }
-        public void Add(ref TimeSpan v) { var ticks = v.Ticks; Add(ref ticks); }
+        public void Add(ref TimeSpan v) { var start = v.Start; var length = v.Length; Add(ref start); Add(ref length); }
         public void Add(ref DeltaTime v) { WriteLength(v.MilliSeconds); }
 
         public void Add(ref Color32 c)
@@ -131,7 +131,7 @@ namespace Shared.BinarySerializer
         }
 
         public void Add(ref Geom2d.Vector v) { var x = v.x; var y = v.y; Add(ref x); Add(ref y); }
-        public void Add(ref Geom2d.Rect r) { var min = r.Min; var max = r.Max; Add(ref min); Add(ref max); }
+        public void Add(ref Geom2d.Rect r) { Add(ref r.X); Add(ref r.Y); Add(ref r.Width); Add(ref r.Height); }
         public void Add(ref Geom2d.Rotation v) { var angle = v.Angle; Add(ref angle); }
         public void Add(ref Geom3d.Vector3 v) { var x = v.x; var y = v.y; var z = v.z; Add(ref x); Add(ref y); Add(ref z); }
         public void Add<T>(ref ID<T> v) { WriteLength(v.SerializeTo()); }

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace Shared.Pool
 {
     /// <summary>
-    /// Pool of T per thread: Allocate takes a collected object (Restore) or makes a new one
-    /// (Initialize), Free collects it and keeps it for the next Allocate. An object freed from
+    /// Pool of T per thread: Allocate takes a collected object back into use (Restore) or makes a
+    /// new one (Initialize), Free collects it and keeps it for the next Allocate. An object freed from
     /// another thread goes back to the pool it came from.
     /// </summary>
     public sealed class ObjectPool<T> : IObjectPool, IPool where T : class, ICollectable, new()
@@ -41,7 +41,10 @@ namespace Shared.Pool
                 obj = new T();
                 obj.Initialize(pool);
             }
-            obj.Restore();
+            else
+            {
+                obj.Restore();
+            }
             return obj;
         }
 
