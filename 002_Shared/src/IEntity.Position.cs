@@ -5,5 +5,6 @@ namespace Shared.Battle
         EntityType EntityType { get; }
         Geom2d.Vector Position { get; }
         Geom2d.Vector Direction { get; }
+        IInterpolatedPosition Interpolation { get; }
     }
 }
