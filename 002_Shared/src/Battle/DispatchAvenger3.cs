@@ -34,7 +34,7 @@ namespace Shared.Battle
                 bool inJump;
                 int age;
 
-                public DispatchAvenger3(int unitIndex, Vector2D direction, Vector2D position, bool inJump, int age)
+                public DispatchAvenger3(int unitIndex, Vector2D direction, Vector2D position, bool inJump, int age = 0)
                 {
                     this.unitIndex = unitIndex;
                     this.direction = direction;
@@ -73,8 +73,8 @@ namespace Shared.Battle
                         var rect = new RectangleOriented(rectPosition, smokeRectSize, direction);
 
                         var unitAffector = world.GetUnit(unitIndex);
-                        var heroesStateUnitStartIdx = world.unitsIndexByType[(int) EType.HERO_NOT_ARKHATI];
-                        var monstersStateUnitStopIdx = world.unitsIndexByType[(int) EType.MONSTER];
+                        var heroesStateUnitStartIdx = world.unitsIndexByType[(int) UnitType.Hero];
+                        var monstersStateUnitStopIdx = world.unitsIndexByType[(int) UnitType.Neutral];
                         for (int i = heroesStateUnitStartIdx; i < monstersStateUnitStopIdx; i++)
                         {
                             var target = world.GetUnit(i);
@@ -113,8 +113,8 @@ namespace Shared.Battle
                     rectPosition2 += position;
                     var rect2 = new RectangleOriented(rectPosition2, hitRectSize, direction);
                     var unitAffector2 = world.GetUnit(unitIndex);
-                    var heroesStateUnitStartIdx2 = world.unitsIndexByType[(int) EType.HERO_NOT_ARKHATI];
-                    var monstersStateUnitStopIdx2 = world.unitsIndexByType[(int) EType.MONSTER];
+                    var heroesStateUnitStartIdx2 = world.unitsIndexByType[(int) UnitType.Hero];
+                    var monstersStateUnitStopIdx2 = world.unitsIndexByType[(int) UnitType.Neutral];
                     for (int i = heroesStateUnitStartIdx2; i < monstersStateUnitStopIdx2; i++)
                     {
                         var target = world.GetUnit(i);

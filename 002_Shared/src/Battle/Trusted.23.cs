@@ -1,11 +1,10 @@
-using Common;
 using DBG;
 using System.Collections.Generic;
 using BattleMonitor;
 using System.Collections;
 using System;
 using System.Linq;
-using BattleTopology;
+using static Shared.Battle.BattleTopology;
 using Geom2d;
 using MapData;
 using Shared;

@@ -1,4 +1,3 @@
-#if SERVER
 using System.Collections.Generic;
 using System.Linq;
 using System;
@@ -447,7 +446,7 @@ namespace Shared.Battle
           if (classType.Matches(UnitClassType.Hero))
             return Common.Ai.UnitType.Hero;
 
-          if (classType.Matches(UnitClassType.Creep))
+          if (classType.Matches(UnitClassType.Minion))
             return Common.Ai.UnitType.Creep;
 
           if (classType.Matches(UnitClassType.Tower))
@@ -584,4 +583,3 @@ namespace Shared.Battle
     }
   }
 }
-#endif

@@ -1,7 +1,7 @@
 using System;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.Battle;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 using UISystem;
 using UnityEngine;
 using System.Collections.Generic;
@@ -27,7 +27,7 @@ namespace Client.UI
 		};
 
 		public GUIHeroRosterScreenController(IHeroDescriptionProvider heroDescriptionProvider)
-			: base(null, Constants.WindowType.GUI_2_14_heroroster_screen)
+			: base(null, UISystem.Constants.WindowType.GUI_2_14_heroroster_screen)
 		{
 			this._heroDescriptionProvider = heroDescriptionProvider;
 		}
