@@ -118,9 +118,10 @@ namespace AssetBundles
 
         private static string GetStreamingAssetsPath()
         {
-            // Points inside the application archive rather than at a URL; LocalURL uses
-            // GetStreamingAssetsURL instead.
-            return Application.dataPath + "!assets";
+            // A file path rather than a URL, for AssetBundle.LoadFromFile; LocalURL uses
+            // GetStreamingAssetsURL instead. Android never loads from it: it reads every bundle
+            // through WWW.
+            return Application.streamingAssetsPath;
         }
 
         private static string GetStreamingAssetsURL()

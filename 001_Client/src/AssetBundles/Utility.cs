@@ -33,6 +33,8 @@ namespace AssetBundles
 					return "Windows";
 				case RuntimePlatform.OSXPlayer:
 					return "OSX";
+				case RuntimePlatform.LinuxPlayer:
+					return "Linux";
 				default:
 					return null;
 			}

@@ -66,6 +66,7 @@ namespace Network.Client
 		{
 			TYPE_NORMAL = 0,
 			TYPE_CLOSE_REASON,
+			DisconnectReason = TYPE_CLOSE_REASON,
 		}
 		public StatusCode status;
 		public CloseReason reason;
