@@ -9,7 +9,6 @@ using Shared.BinarySerializer;
 
 using Network;
 using Network.Client;
-using Network.Tools;
 
 public class ClientMetaNetworkHandler
 {

@@ -9,8 +9,6 @@ using Network;
 using Network.Client;
 
 using Common;
-using Common.Logic;
-using Common.Networking;
 using Common.MetaGame;
 
 using Client.CoreLoop;

@@ -7,10 +7,8 @@ using Common.MetaGame;
 using Network;
 using Network.Client;
 using Common;
-using Network.Tools;
 using Client.UI;
 using UISystem;
-using Common.Logic;
 
 using Client.CoreLoop;
 

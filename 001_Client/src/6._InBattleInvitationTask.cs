@@ -9,7 +9,6 @@ using Network;
 using Shared.Protocol;
 using Shared.BinarySerializer;
 using Common.MetaGame;
-using Common.Logic;
 using Shared.Meta;
 
 using Client.CoreLoop;

@@ -1,6 +1,5 @@
 using System;
 using Common.MetaGame;
-using Shared.BattleServer;
 using Shared.BinarySerializer;
 using Shared.Protocol;
 

@@ -2,7 +2,6 @@ using System;
 using Common.MetaGame;
 using Network.Client;
 using Network.Core;
-using Shared.BattleServer;
 using Shared.BinarySerializer;
 using Shared.Protocol;
 

@@ -13,6 +13,7 @@ namespace Services.PushNotifications
     using Shared.Protocol;
 
     using System;
+    using TimeSpan = System.TimeSpan;
     using System.Collections.Generic;
     using System.Text;
     using UnityEngine;
