@@ -23,9 +23,9 @@ namespace Client
         }
 
         protected EventData[] events;
-        protected Visual.AnimationController animationController;
+        protected global::Visual.AnimationController animationController;
         
-        public virtual void SetupAnimator(Visual.AnimationController animationController)
+        public virtual void SetupAnimator(global::Visual.AnimationController animationController)
         {
             this.animationController = animationController;
         }

@@ -6,7 +6,6 @@ using PigeonCoopToolkit.Effects.Trails;
 using Shared;
 using Shared.Battle;
 using static Shared.Battle.Common;
-using Shared.Battle.Fx;
 using Shared.Constants;
 using Shared.Pool;
 using UnityEngine;

@@ -6,10 +6,7 @@ using Network.Core;
 using Shared;
 using Shared.Battle;
 using static Shared.Battle.Common;
-using Shared.Battle.Replay;
 using Diag = System.Diagnostics;
-using Network.Statistics;
-using Network.TinyHttp;
 using BattleMonitorLib;
 using Shared.Meta;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Shared;
 using Shared.Battle;
 using Shared.Battle.Components;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Visual;

@@ -4,11 +4,7 @@ using Shared;
 using Shared.Battle;
 using static Shared.Battle.Common;
 using Shared.Battle.Components;
-using UI;
 using UnityEngine;
-using UseCases.BattleEffectMain;
-using UseCases.BattleEffectMain.Components;
-using UseCases.BattleEffectMain.Components.Dispatches.Move;
 using Utils;
 using Visual;
 

@@ -1,14 +1,13 @@
 using Shared.Battle.DebugBlueprints;
 using Client.Visual;
 using System;
-using Shared.Utils;
 using Shared;
 
 namespace Visual.DebugBlueprintTypeExecutor
 {
     public class GUIDebug : AbstractDebugBlueprintTypeExecutor
     {
-        public static DebugBlueprintType Type { get { return DebugBlueprintType.GUIDebug; } }
+        public static DebugBlueprintType Type { get { return DebugBlueprintType.GUI; } }
 
         public GUIDebug(GUIDebugDataHandler data)
         {

@@ -5,11 +5,7 @@ using Client.Control;
 using Core;
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Abilities;
 using Shared.Battle.Components;
-using Shared.Battle.ViewStates;
-using Shared.Project;
-using UI;
 using UnityEngine;
 
 namespace Client.Visual.Controllers

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Client.Battle;
 using Client.SharedInterfaces;
 using Client.Visual.Controllers;
-using Client.Visual.Il2CppInteops;
 using I2.Loc;
 using MobaUI;
 using Network.Client;
