@@ -1,4 +1,3 @@
-using Client.Session;
 using UISystem;
 using UnityEngine.EventSystems;
 

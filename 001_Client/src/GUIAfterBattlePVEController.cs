@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UISystem;
-using Shared.Battle.Trusted;
-using Shared.Battle.Trusted.PVEBattleScriptEvents;
+using static Shared.Battle.Trusted;
+using static Shared.Battle.Trusted.PVEBattleScriptEvents;
 
 public class GUIAfterBattlePVEController : BaseWindowController
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Client.Battle.Blueprints;
 using UISystem;
 using Shared.Meta;
 

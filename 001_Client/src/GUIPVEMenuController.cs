@@ -1,4 +1,3 @@
-using Client.Matchmaking;
 using Shared;
 using System;
 using Client;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System;
 using I2.Loc;
-using Exceptions;
 using static Shared.Battle.Common;
 using UISystem;
 using Shared.Battle;

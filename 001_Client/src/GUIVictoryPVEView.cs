@@ -1,7 +1,7 @@
 using System;
 using Client;
 using UnityEngine;
-using Shared.Battle.Trusted.PVEBattleScriptEvents;
+using static Shared.Battle.Trusted.PVEBattleScriptEvents;
 using UnityEngine.UI;
 
 public class GUIVictoryPVEView : GUIAfterBattlePVEView

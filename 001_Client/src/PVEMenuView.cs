@@ -1,4 +1,3 @@
-using Client.Matchmaking;
 using System;
 using Shared;
 using UnityEngine;

@@ -1,4 +1,4 @@
-using Shared.Battle.Trusted;
+using static Shared.Battle.Trusted;
 using UISystem;
 
 namespace MobaUI

@@ -11,7 +11,6 @@ using UISystem;
 using static UISystem.Constants;
 using UnityEngine;
 using UnityEngine.Events;
-using Logic.BattleAnalytics;
 
 namespace Client.CoreLoop
 {

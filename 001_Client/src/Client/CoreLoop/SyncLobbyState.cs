@@ -12,7 +12,6 @@ namespace Client.CoreLoop
     using Shared.Protocol;
     using UnityEngine;
     using UISystem;
-    using Shared.Protocol.BattleTeam;
     using I2.Loc;
 
     /// <summary>

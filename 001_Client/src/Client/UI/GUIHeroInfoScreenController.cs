@@ -2,7 +2,6 @@ namespace Client.UI
 {
     using Common.MetaGame;
     using I2.Loc;
-    using IDLib;
     using Network;
     using Network.Client;
     using Shared.Battle;

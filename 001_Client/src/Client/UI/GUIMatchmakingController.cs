@@ -1,8 +1,6 @@
 using System;
-using Client.Network;
 using Network;
 using Network.Client;
-using NewModules.Network.API;
 using UnityEngine;
 using UISystem;
 using Services.Statistic;

@@ -1,5 +1,4 @@
 namespace Client.UI {
-    using Battle.UI;
     using Common.MetaGame;
     using I2.Loc;
     using MobaUI;
@@ -8,9 +7,7 @@ namespace Client.UI {
     using Services.Statistic;
     using Shared.Battle;
     using Shared.Protocol;
-    using Shared.Protocol.FriendRequest;
     using Shared.Protocol.PromoCodes;
-    using Standard.BattleMonitor.Logic.Location;
     using System;
     using UISystem;
     using UnityEngine;

@@ -14,7 +14,6 @@ using I2.Loc;
 using Shared.BinarySerializer;
 
 using Shared.Protocol;
-using Client.JsonConfigs;
 
 using Common.MetaGame;
 

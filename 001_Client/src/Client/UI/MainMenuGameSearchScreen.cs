@@ -1,13 +1,10 @@
 using Client;
 using Client.UI;
 using Common.MetaGame;
-using Network.Client.Messages;
 using UISystem;
 using UnityEngine;
 using System;
-using UISystem.BaseControllers;
 using Shared.Meta;
-using Shared.Protocol.Client;
 using Shared.BinarySerializer;
 using Shared.Protocol;
 using I2.Loc;

@@ -1,6 +1,3 @@
-using Client.UI.Controllers.HeroUpgradeScreen;
-using ClientModel.Providers;
-using Meta;
 using Network.Client;
 using Shared.Meta;
 using static Shared.Meta.Purchases;
