@@ -9,6 +9,34 @@ namespace Shared
 
   using UnityEngine;
 
+  /// <summary>
+  /// One mission: its names, the arena id battles refer to it by, and the paths of its visual
+  /// scene, map data and unit descriptions. SceneName is derived from PathToVisualScene after
+  /// loading and is not stored.
+  /// </summary>
+  public class MissionInfo : IDataStruct
+  {
+    public string Name;
+    public string DisplayName;
+    public int ArenaID;
+    public string PathToVisualScene;
+    public string PathToMapData;
+    public string PathToUnitDescription;
+    public string SceneName = string.Empty;
+
+    public MissionInfo() { }
+    public bool Serialize(IBinarySerializer dst)
+    {
+      dst.Add(ref Name);
+      dst.Add(ref DisplayName);
+      dst.Add(ref ArenaID);
+      dst.Add(ref PathToVisualScene);
+      dst.Add(ref PathToMapData);
+      dst.Add(ref PathToUnitDescription);
+      return true;
+    }
+  }
+
   public class ChapterInfo : IDataStruct
   {
     public string Name;

@@ -3,6 +3,10 @@ using Color32 = UnityEngine.Color32;
 using Shared.Meta;
 using static Shared.Meta.Purchases;
 using Shared.Protocol;
+using PlayerContext = Shared.Protocol.PlayerContext;
+using Quests = Shared.Protocol.Quests;
+using PromoCodes = Shared.Protocol.PromoCodes;
+using Rewards = Shared.Protocol.Rewards;
 using System;
 using System.Collections.Generic;
 

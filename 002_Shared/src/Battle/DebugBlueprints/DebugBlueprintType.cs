@@ -8,6 +8,7 @@ namespace Shared.Battle.DebugBlueprints
         UnitSpawned,
         UnitKilled,
         HeroDps,
-        GUI
+        GUIDebug,
+        SendGUIParameter = GUIDebug
     }
 }

@@ -16,7 +16,7 @@ namespace Shared.Battle.DebugBlueprints
 	/// A logic message carrying one debug record: its type, then its data. A reader picks the
 	/// record's constructor by the type.
 	/// </summary>
-	public sealed class DebugUniversalBlueprint : LogicMessage
+	public sealed class DebugUniversalBlueprint : LogicMessages.BlueprintMessage
 	{
 		private static Dictionary<DebugBlueprintType, AbstractDebugUniversalBlueprintConstructor> sConstructors;
 
@@ -32,6 +32,19 @@ namespace Shared.Battle.DebugBlueprints
 		public IDebugDataHandler Data
 		{
 			get { return mData; }
+		}
+
+		/// <summary>
+		/// The record as its executor reads it; the message itself goes back to the pool.
+		/// </summary>
+		public IDebugDataHandler SafeHandler
+		{
+			get { return mData; }
+		}
+
+		public DebugBlueprintType Type
+		{
+			get { return mData.Type; }
 		}
 
 		public override bool Serialize(BinarySerializer.IBinarySerializer saver)
