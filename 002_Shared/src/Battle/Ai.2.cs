@@ -114,7 +114,7 @@ namespace Shared.Battle
 
             for (; ; )
             {
-              // Each pass either stops on Fail or Finish or descends one level, so the loop ends
+              // Each pass either stops on Fail or Success or descends one level, so the loop ends
               // once the tree runs out of branches.
               var result = scenarioTreeManager.ActualizeNode(root, new StrategyScenario(planStrategy), true);
               if (result == StrategyResult.Fail)
@@ -122,7 +122,7 @@ namespace Shared.Battle
                 root = null;
                 break;
               }
-              if (result == StrategyResult.Finish)
+              if (result == StrategyResult.Success)
               {
                 break;
               }
@@ -198,13 +198,13 @@ namespace Shared.Battle
 
           Unit unit = world.GetUnit(selfIndex);
           StateUnit unitState = state.GetUnit(selfIndex);
-          if (unitState.GetSlotState(unit.GetActiveSlot(AbilitySlotKind.CatHeal), state.time).readiness <= state.time)
+          if (unitState.GetSlotState(unit.GetActiveSlot(RegenSlotId), state.time).readiness <= state.time)
           {
             float healthPercent = unitState.Helth * 1.0f / unit.states.maxHealth;
             if (healthPercent < 0.7)
             {
               var target = new AbilityTarget(selfIndex, unitState.Position);
-              commandQueue.PushCommandAbility(selfIndex, AbilitySlotKind.CatHeal, target);
+              commandQueue.PushCommandAbility(selfIndex, RegenSlotId, target);
               return true;
             }
           }

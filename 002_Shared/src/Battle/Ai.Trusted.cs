@@ -200,11 +200,11 @@ namespace Shared.Battle {
 					return null;
 				}
 
-				public Common.Ai.IStrategy BuildCreepStrategy(BattleTopology.PlayerRole owner, Trusted.IUnitImpl unitImpl) {
+				public IStrategy BuildCreepStrategy(BattleTopology.PlayerRole owner, Trusted.IUnitImpl unitImpl) {
 					return new StrategyCreep(this, owner, unitImpl);
 				}
 
-				public Common.Ai.IStrategy BuildTowerStrategy(BattleTopology.PlayerRole owner, Trusted.IUnitImpl unitImpl) {
+				public IStrategy BuildTowerStrategy(BattleTopology.PlayerRole owner, Trusted.IUnitImpl unitImpl) {
 					return new StrategyTowerBot(this, owner, unitImpl);
 				}
 

@@ -14,6 +14,15 @@ namespace Shared.Battle
 			/// </summary>
 			protected const float EPS2 = 0.0001f;
 			public const int UnitTypesCount = 6;
+
+			/// <summary>
+			/// Status tag masks the AI looks for among a unit's statuses: bits of the tag part of
+			/// StatusFlags. A blinkable status is the root or slow a dash leaves on its target.
+			/// </summary>
+			protected enum STATUS_TAG : uint
+			{
+				TAG_BLINKABLE = 1 << (int)StatusFlags.RootAndSlow
+			}
 			
 			public static readonly Ai.IResources EmptyResources = new ResourcesEmpty();
 			

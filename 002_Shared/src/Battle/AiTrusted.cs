@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 
-using AiWorld = Shared.Battle.Common.Ai.World;
 
 namespace Shared.Battle {
     public partial class Trusted {
@@ -14,7 +13,7 @@ namespace Shared.Battle {
                 /// active window.
                 /// </summary>
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -54,14 +53,14 @@ namespace Shared.Battle {
                 /// Apply pushes a planned cast onto the state's dispatch stack and always reports
                 /// success.
                 /// </summary>
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     var dispatch = new DispatchAvengerDefault3(unitIndex, target.targetIndex);
                     state.dispatches.Push(dispatch);
                     return true;
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -94,14 +93,14 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     var dispatch = new DispatchAvenger1(unitIndex, target.targetIndex, -1);
                     state.dispatches.Push(dispatch);
                     return true;
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -147,14 +146,14 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     var dispatch = new DispatchAvenger2(unitIndex, target.targetPoint, false);
                     state.dispatches.Push(dispatch);
                     return true;
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -184,7 +183,7 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     StateUnit unit = state.GetUnit(unitIndex);
                     // The direction is a unit vector from the unit to the chosen point, and the
                     // cast starts at the unit's current position.
@@ -195,7 +194,7 @@ namespace Shared.Battle {
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -256,7 +255,7 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     StateUnit unit = state.GetUnit(unitIndex);
                     Vector2D direction = (target.targetPoint - unit.Position).Normalize();
                     DispatchAvenger31 dispatch = new DispatchAvenger31(unitIndex, direction, unit.Position, false);
@@ -265,7 +264,7 @@ namespace Shared.Battle {
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -320,7 +319,7 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     StateUnit unit = state.GetUnit(unitIndex);
                     var direction = (target.targetPoint - unit.Position).Normalize();
                     var dispatch = new DispatchCaptainDefault3(unitIndex, direction);
@@ -329,7 +328,7 @@ namespace Shared.Battle {
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -360,7 +359,7 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     StateUnit unit = state.GetUnit(unitIndex);
                     Vector2D direction = (target.targetPoint - unit.Position).Normalize();
                     var dispatch = new DispatchCaptain1(unitIndex, direction);
@@ -369,7 +368,7 @@ namespace Shared.Battle {
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -443,14 +442,14 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     var dispatch = new DispatchCaptain2(unitIndex);
                     state.dispatches.Push(dispatch);
                     return true;
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -477,7 +476,7 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     // -1 marks that there is no known despawn time for the follow-up projectile in
                     // a planned cast.
                     var dispatch = new DispatchCaptain3(unitIndex, target.targetPoint, -1);
@@ -486,7 +485,7 @@ namespace Shared.Battle {
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -531,14 +530,14 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     var dispatch = new DispatchCaptain31(unitIndex);
                     state.dispatches.Push(dispatch);
                     return true;
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     // An age of 400 ms or more counts as past the clash. The clash length is then
                     // taken off the age, so an age of 700 leaves 300 ms measured from the clash.
                     if (buildData.ability == null)
@@ -572,12 +571,12 @@ namespace Shared.Battle {
                 /// Apply has nothing to plan for the trap. It only reports success so the cast
                 /// counts as applied.
                 /// </summary>
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     return true;
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     // The caster id of the ability is the index the trap record is keyed to.
                     int holotrapIndex;
                     if (!idMap.TryGetValue(buildData.ability.Caster.UnitId, out holotrapIndex))
@@ -617,14 +616,14 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     var dispatch = new DispatchDemolisherDefault3(unitIndex, target.targetIndex);
                     state.dispatches.Push(dispatch);
                     return true;
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -655,14 +654,14 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     var dispatch = new DispatchDemolisher1(unitIndex);
                     state.dispatches.Push(dispatch);
                     return true;
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     if (buildData.ability == null)
                         return;
 
@@ -689,16 +688,16 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     StateUnit unit = state.GetUnit(unitIndex);
                     Vector2D direction = (target.targetPoint - unit.Position).Normalize();
-                    var dispatch = new DispatchDemolisher2(unitIndex, direction);
+                    var dispatch = new DispatchDemolisher2(unitIndex, direction, 0);
                     state.dispatches.Push(dispatch);
                     return true;
                 }
 
                 public void BuildDispatches(IServerWorld iWorld, List<IDispatch> dispatches, AbilityBuildData buildData,
-                                            Dictionary<ID<IEntity>, int> idMap, AiWorld world, StateUnit[] unitsStates) {
+                                            Dictionary<ID<IEntity>, int> idMap, World world, StateUnit[] unitsStates) {
                     // The move status is found by the caster's id on the status target, not by
                     // buildData.ability itself. The first status aimed at the caster ends the
                     // search, even if it is not a MoveStatus, and in that case nothing is emitted.
@@ -777,7 +776,7 @@ namespace Shared.Battle {
                 }
 
                 #region AbilityAbstract
-                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, AiWorld world) {
+                public bool Apply(int unitIndex, AbilityTarget target, StateWorld state, World world) {
                     StateUnit unit = state.GetUnit(unitIndex);
                     StateUnit primalTarget = state.GetUnit(target.targetIndex);
                     // This vector is not normalized. It is the offset to the target scaled by

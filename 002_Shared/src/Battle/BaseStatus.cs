@@ -200,13 +200,13 @@ namespace Shared.Battle {
 				CFlags flags = new CFlags(mStaticData.Flags);
 
 				// The stack limit is a rune parameter, worked out once here. The two flags decide
-				// whether adding a stack restarts the timer and whether stacks may be added after
-				// the status ends.
+				// whether adding a stack refreshes the timer and whether the stacks drop one at a
+				// time.
 				mStackableState = new StatusStackableState(
 					AlgoFactory.Instance.Build<ByteRuneParameter>(
 						mStaticData.MaxStackCount, fatAlgorithmContextProvider, false).Evaluate(),
-					flags.IsBit((byte)StatusFlag.NOT_UPDATE_START_TIME_ON_INCREASE_STACK),
-					flags.IsBit((byte)StatusFlag.NOT_INCREASE_STACK_AFTER_END_OF_STATUS));
+					flags.IsBit((byte)StatusFlags.Stack_Refreshable),
+					flags.IsBit((byte)StatusFlags.Stack_RemoveBy1));
 
 				ID<Algorithm> statusId = new ID<Algorithm>(Context.World);
 				mStatusInfo = new StatusInfo(
@@ -228,7 +228,7 @@ namespace Shared.Battle {
 
 					// The UI set is only created for hero targets. It starts at one stack, and its
 					// maximum is one unless the status is stackable.
-					if (mTarget.ClassType.Matches(UnitClassType.HERO) && mStaticData.UIActions != null && mStaticData.UIActions.Count > 0) {
+					if (mTarget.ClassType.Matches(UnitClassType.Hero) && mStaticData.UIActions != null && mStaticData.UIActions.Count > 0) {
 						mUIObjectSet = new UIObjectSet(
 							Context.Root().Owner.Name,
 							Context.World,
@@ -259,22 +259,22 @@ namespace Shared.Battle {
 
 			public bool IsControl()
 			{
-				return mStatusInfo.Flags.IsBit((byte)StatusFlag.CONTROL);
+				return mStatusInfo.Flags.IsBit((byte)StatusFlags.Control);
 			}
 
 			public bool IsMove()
 			{
-				return mStatusInfo.Flags.IsBit((byte)StatusFlag.MOVE);
+				return mStatusInfo.Flags.IsBit((byte)StatusFlags.Move);
 			}
 
 			public bool IsAlwaysAlive()
 			{
-				return mStatusInfo.Flags.IsBit((byte)StatusFlag.ALWAYS_ALIVE);
+				return mStatusInfo.Flags.IsBit((byte)StatusFlags.AlwaysAlive);
 			}
 
 			public bool IsUndispellable()
 			{
-				return mStatusInfo.Flags.IsBit((byte)StatusFlag.UNDISPELLABLE);
+				return mStatusInfo.Flags.IsBit((byte)StatusFlags.Undispellable);
 			}
 
 			public bool HasTags(uint tags)

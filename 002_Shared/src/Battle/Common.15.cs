@@ -31,7 +31,7 @@ namespace Shared.Battle
 
                     // A type left at 0 stays a valid target with the lowest positive rank. When
                     // prioritiesMasks is null, every type keeps 0.
-                    unitTypesPriority = new int[(int) UnitType.Count];
+                    unitTypesPriority = new int[UnitTypesCount];
 
                     if (prioritiesMasks != null)
                     {
@@ -106,7 +106,7 @@ namespace Shared.Battle
                         if (onlyHeroes && type != UnitType.Hero) continue;
                         // Units are grouped by type; unitsIndexByType[t] up to
                         // unitsIndexByType[t+1] is the half-open range of type t. The array needs
-                        // UnitType.Count + 1 entries.
+                        // UnitTypesCount + 1 entries.
                         int startIndex = world.unitsIndexByType[(int) type];
                         int endIndex = world.unitsIndexByType[(int) type + 1];
                         for (int i = startIndex; i < endIndex; i++)

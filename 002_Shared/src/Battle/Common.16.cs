@@ -41,6 +41,11 @@ namespace Shared.Battle
                 Teleporter = 6,
                 Avenger = 7,
                 Pitcher = 8,
+                Ursa = 9,
+                Witch = 10,
+                Priest = 11,
+                Rogue = 12,
+                Tinker = 13,
                 Red_Melee_Creep = 1000,
                 Red_Range_Creep = 1001,
                 Red_Heavy_Creep = 1002,
@@ -77,7 +82,8 @@ namespace Shared.Battle
                 Damage = 1 << 2,
                 Survival = 1 << 3,
                 Haste = 1 << 4,
-                Other = 1 << 5
+                Other = 1 << 5,
+                Any = Speed | Regen | Damage | Survival | Haste | Other
             }
 
             protected enum CreepType : byte

@@ -506,7 +506,7 @@ private StrategyResult EmulateNode(ScenarioTreeNode node, StrategyScenario selfS
             node.stateEstimation = CalcStateEstimation(selfStrategy.selfIndex, world,state);
             // Nodes whose phase is NovaFour or later get a fixed bonus of 3 on top of the state
             // estimation.
-            if (node.growRule.GetPhase() >= GrowPhase.NovaFour)
+            if (node.growRule.GetPhase() >= GrowRule.Phase.NovaFour)
                 node.stateEstimation += 3;
             // Each node stores only the change from its parent, so its value reflects its own move
             // and not the state it started from.
@@ -936,11 +936,11 @@ protected class StrategyScenario
             if (slt.readiness > timeTill)
                 return StrategyResult.Fail;
 
-            if (stage.GetAbilityType() == AbilityType.Active)                        
+            if (stage.GetAbilityType() == AbilityType.ToSelf)                        
             {
                 if (state.time >= slt.readiness)
                 {
-                    // An Active ability is cast on the hero itself, whatever the target index.
+                    // A self-cast ability is cast on the hero itself, whatever the target index.
                     commandQueue.PushCommandAbility(selfIndex, skillSynonim, new AbilityTarget(selfIndex, self.Position));
                     slotId = int.MinValue;
                 }

@@ -704,7 +704,7 @@ namespace Shared.Battle
 
                 /// <summary>
                 /// Queues casts for slots 1 to 3 from startPhase on, but only when the target is a
-                /// hero. A basic ability is checked against the attack slot's range, not its own
+                /// hero. A self-cast ability is checked against the attack slot's range, not its own
                 /// slot's range.
                 /// </summary>
                 private void AddCastPhases(int targetIndex, float priorityScale, Phase startPhase, int selfIndex, Unit self, StateUnit selfState, StateWorld state, World world)
@@ -727,7 +727,7 @@ namespace Shared.Battle
                             AbilitySlot slot = self.GetActiveSlot(slotSynonim);
                             StateSlot slotState = selfState.GetSlotState(slot, state.time);
                             IAbilityDescription desc = slot.GetAbilityDescription(slotState.stage);
-                            if (desc.GetAbilityType() == AbilityType.Basic)
+                            if (desc.GetAbilityType() == AbilityType.ToSelf)
                             {
                                 if (IsSlotRange(AttackSotId, dist2, unit, self, selfState, state))
                                 {
@@ -890,6 +890,15 @@ namespace Shared.Battle
                     CastThird2 = 21,
                     CastThird3 = 22,
                     COUNT,
+                    /// <summary>
+                    /// Phases of the lane plan that the visualizer and the estimation still name;
+                    /// the rule grows none of them, so they come after COUNT.
+                    /// </summary>
+                    ApproachOutpost,
+                    SearchEnemyMoveCreeps,
+                    BackMoveCreeps,
+                    End,
+                    NovaFour,
                 }
             }
 
@@ -969,7 +978,7 @@ namespace Shared.Battle
                     timeK = (float)Math.Pow(0.65, dt / 1000.0);
                     StateUnit selfState = state.GetUnit(selfIndex);
                     int start = world.unitsIndexByType[(int)UnitType.Tower];
-                    int end = world.unitsIndexByType[(int)UnitType.Healthstone];
+                    int end = world.unitsIndexByType[(int)UnitType.Creep];
                     strategyTower1 = null;
                     strategyTower2 = null;
                     Vector2D[] forts = new Vector2D[world.teams.Length];

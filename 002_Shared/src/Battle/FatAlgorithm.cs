@@ -451,7 +451,7 @@ namespace Shared.Battle
           if(unitInBush)
           {
             //dummy units in bush can not see another dummy units
-            if(u.ClassType.Matches((UnitClassMask.Critter | UnitClassMask.Flora | UnitClassMask.Pet), false))
+            if(u.ClassType.Matches((UnitClassType)UnitClassMask.IgnoreBush, false))
               unitInBush = false;
 
             // Units flagged VisibleInBush, like the classes above, count as outside any bush, so
@@ -584,7 +584,7 @@ namespace Shared.Battle
           if(unitInBush)
           {
             //dummy units in bush can not see another dummy units
-            if(u.ClassType.Matches((UnitClassMask.Critter | UnitClassMask.Flora | UnitClassMask.Pet), false))
+            if(u.ClassType.Matches((UnitClassType)UnitClassMask.IgnoreBush, false))
               unitInBush = false;
 
             if(u.UnitParams.VisibleInBush)

@@ -20,6 +20,7 @@ namespace Shared.Battle
 	public interface IUnit : IEntity
 	{
         bool IsAlive { get; }
+        ID<Common.IMovementUser> CollisionCacheId { get; }
 		BattleTopology.PlayerRole Role { get; }
 		UnitClassValue ClassType { get; }
         short DescriptionId { get; }

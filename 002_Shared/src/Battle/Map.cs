@@ -23,6 +23,92 @@ namespace Shared.Battle
         private readonly MinHeap open;
 
         /// <summary>
+        /// Builds the lookup tables over the mesh: node bounds sorted into x slabs and, inside
+        /// each, y slabs for NodeForPoint; and one search node per edge that has a node on either
+        /// side, linked to the edges of those nodes, for findAStar.
+        /// </summary>
+        public Map(float radius, Vertice[] vertices, NavMeshEdge[] edges, NavMeshNode[] navMesh)
+        {
+          this.radius = radius;
+          this.vertices = vertices;
+          this.edges = edges;
+          this.navMesh = navMesh;
+
+          navMeshBorders = new Rectangle[navMesh.Length];
+          List<NodeSide> xSides = new List<NodeSide>(navMesh.Length * 2);
+          for (int i = 0; i < navMesh.Length; i++)
+          {
+            navMeshBorders[i] = navMesh[i].GetBounds();
+            xSides.Add(new NodeSide(i, navMeshBorders[i].leftTop.x, false));
+            xSides.Add(new NodeSide(i, navMeshBorders[i].rightBottom.x, true));
+          }
+          List<Pair<float, int[]>> xAxis = GetNodexAxisSorted(xSides);
+          // The far side closes the last slab, so the search has an upper bound to stop at.
+          if (xAxis.Count > 0) xAxis.Add(new Pair<float, int[]>(xSides.Max(side => side.coordinate), new int[0]));
+          nodesSorted = new Pair<float, Pair<float, int[]>[]>[xAxis.Count];
+          for (int i = 0; i < xAxis.Count; i++)
+          {
+            int[] slab = xAxis[i].second;
+            List<NodeSide> ySides = new List<NodeSide>(slab.Length * 2);
+            foreach (int nodeIndex in slab)
+            {
+              ySides.Add(new NodeSide(nodeIndex, navMeshBorders[nodeIndex].leftTop.y, false));
+              ySides.Add(new NodeSide(nodeIndex, navMeshBorders[nodeIndex].rightBottom.y, true));
+            }
+            List<Pair<float, int[]>> yAxis = GetNodexAxisSorted(ySides);
+            if (yAxis.Count > 0) yAxis.Add(new Pair<float, int[]>(ySides.Max(side => side.coordinate), new int[0]));
+            nodesSorted[i] = new Pair<float, Pair<float, int[]>[]>(xAxis[i].first, yAxis.ToArray());
+          }
+
+          // A border seen from the node it is not reversed in leads to the left side of its edge,
+          // from the other node to the right side; findAStar picks the side by the same flag.
+          NavMeshNode[] left = new NavMeshNode[edges.Length];
+          NavMeshNode[] right = new NavMeshNode[edges.Length];
+          foreach (NavMeshNode node in navMesh)
+          {
+            foreach (NavMeshNodeBorder border in node.edges)
+            {
+              if (border.neighbor == null) continue;
+              if (border.reverse) right[border.Index] = border.neighbor;
+              else left[border.Index] = border.neighbor;
+            }
+          }
+
+          closed = new EdgeNode[edges.Length];
+          for (int i = 0; i < edges.Length; i++)
+          {
+            if (left[i] == null && right[i] == null) continue;
+            Vector2D middle = (edges[i].start.position + edges[i].end.position) * 0.5f;
+            closed[i] = new EdgeNode(i, middle, new EdgeNodeSide(left[i], NewLinks(left[i], i)), new EdgeNodeSide(right[i], NewLinks(right[i], i)));
+          }
+          for (int i = 0; i < closed.Length; i++)
+          {
+            if (closed[i] == null) continue;
+            FillLinks(closed[i].leftSide, closed[i]);
+            FillLinks(closed[i].rightSide, closed[i]);
+          }
+          open = new MinHeap(edges.Length);
+        }
+
+        private static EdgeNodeLink[] NewLinks(NavMeshNode node, int edgeIndex)
+        {
+          if (node == null) return new EdgeNodeLink[0];
+          return new EdgeNodeLink[node.edges.Count(border => border.neighbor != null && border.Index != edgeIndex)];
+        }
+
+        private void FillLinks(EdgeNodeSide side, EdgeNode from)
+        {
+          if (side.neighbor == null) return;
+          int k = 0;
+          foreach (NavMeshNodeBorder border in side.neighbor.edges)
+          {
+            if (border.neighbor == null || border.Index == from.edgeIndex) continue;
+            EdgeNode to = closed[border.Index];
+            side.links[k++] = new EdgeNodeLink(to, (to.middle - from.middle).Magnitude(), border.reverse);
+          }
+        }
+
+        /// <summary>
         /// Sweep over sorted entry and exit coordinates: each slab starting at a coordinate lists
         /// the nodes overlapping it. A degenerate empty slab at the same coordinate is replaced,
         /// and the final side is skipped since nothing lies beyond it.
@@ -141,8 +227,8 @@ namespace Shared.Battle
           var rightPoint = isRight ? edge.end : edge.start;
           var leftPoint = isRight ? edge.start : edge.end;
 
-          points.Add(new VInfo(rightPoint.position, right: true));
-          points.Add(new VInfo(leftPoint.position, right: false));
+          points.Add(new VInfo(rightPoint.position, isTop: true));
+          points.Add(new VInfo(leftPoint.position, isTop: false));
 
           endNode = endNode.prevNode;
 
@@ -154,28 +240,28 @@ namespace Shared.Battle
             if (edge.start == rightPoint)
             {
               leftPoint = edge.end;
-              points.Add(new VInfo(leftPoint.position, right: false));
+              points.Add(new VInfo(leftPoint.position, isTop: false));
             }
             else if (edge.start == leftPoint)
             {
               rightPoint = edge.end;
-              points.Add(new VInfo(rightPoint.position, right: true));
+              points.Add(new VInfo(rightPoint.position, isTop: true));
             }
             else if (edge.end == rightPoint)
             {
               leftPoint = edge.start;
-              points.Add(new VInfo(leftPoint.position, right: false));
+              points.Add(new VInfo(leftPoint.position, isTop: false));
             }
             else if (edge.end == leftPoint)
             {
               rightPoint = edge.start;
-              points.Add(new VInfo(rightPoint.position, right: true));
+              points.Add(new VInfo(rightPoint.position, isTop: true));
             }
 
           }
           // The start is added to both sides so the funnel closes at a single point.
-          points.Add(new VInfo(start, right: true));
-          points.Add(new VInfo(start, right: false));
+          points.Add(new VInfo(start, isTop: true));
+          points.Add(new VInfo(start, isTop: false));
           SimpleStupidFunnel(finish, points, path);
           // The funnel emits points from finish towards start; appending the start and reversing
           // yields start-to-finish order.

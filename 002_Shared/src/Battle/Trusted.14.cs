@@ -785,11 +785,11 @@ namespace Shared.Battle
                     {
                         headDamageEvent = true;
                         var caster = mContext.Caster.Unit;
-                        // Self damage is reported as an error except for pets. The damage is still
+                        // Self damage is reported as an error except for summoned units. The damage is still
                         // applied either way.
                         if (caster.Id == Target.Id)
                         {
-                            if (!Target.ClassType.Matches(UnitClassType.Pet))
+                            if (!Target.ClassType.Matches(UnitClassType.Summoned))
                                 Log.e("Damage from itself. TargetId = {0}, Status = [{1}, {2}], Ability = [{3}, {4}]\nPrimal Target: {5}",
                                       Target.Id,
                                       mStatus.AlgorithmId,
@@ -812,8 +812,8 @@ namespace Shared.Battle
                             out mana);
 
                         // Life steal through HealByStealingHP only happens when the target matches
-                        // the Ground class mask, using the hp and mana that ApplyDamage reported.
-                        if (Target.ClassType.Matches(UnitClassMask.Ground))
+                        // the UnitNotBuilding class mask, using the hp and mana that ApplyDamage reported.
+                        if (Target.ClassType.Matches((UnitClassType)UnitClassMask.UnitNotBuilding))
                             caster.TrustedUnitDefense.HealByStealingHP(hp, mana);
                     }
                     else

@@ -388,7 +388,7 @@ namespace Shared.Battle
 			private
 			bool CheckUnitClassType(UnitClassType flag, ID<IEntity> id, ref IUnitImpl unit)
 			{
-				if (flag == UnitClassType.None)
+				if (flag == UnitClassType.Unknown)
 				{
 					return true;
 				}
@@ -740,7 +740,7 @@ namespace Shared.Battle
 				{
 					// Bit 0 of the ability flags marks an attack. If the flag lookup fails, the
 					// check fails whatever the setting.
-					bool isAttack = flags.IsBit(0);
+					bool isAttack = CFlags.IsBit(flags, 0);
 					if ((mStaticData.AbilityIsAttack == TriggerCheckFlag.True && isAttack)
 						|| (mStaticData.AbilityIsAttack == TriggerCheckFlag.False && !isAttack))
 						return true;

@@ -636,7 +636,7 @@ namespace Shared.Battle
                         DBG.Diagnostics.Assert(false, "Target is null, Id: {0}", evt.TargetId);
                         continue;
                     }
-                    bool isBoss = targetUnit.ClassType.Matches(UnitClassType.SpecialCreep, false) && targetUnit.Tag.Contains("Roshan");
+                    bool isBoss = targetUnit.ClassType.Matches(UnitClassType.Neutral, false) && targetUnit.Tag.Contains("Roshan");
                     var targetClass = targetUnit.ClassType;
                     mWorld.StatEvents.AddEvent(new Statistics.ChangeHPEvent(evt.AffectorId, unit.Role, unit.ClassType
                         , evt.TargetId, targetUnit.Role, targetClass, mWorld.TickStart, evt.ChangeHP, 0, isBoss));

@@ -13,7 +13,7 @@ namespace Shared.Battle {
 				public override bool Evaluate()
 				{
 					return mUnitProvider != null && mUnitProvider.Unit != null &&
-						mUnitProvider.Unit.ClassType.Matches(UnitClassType.HERO);
+						mUnitProvider.Unit.ClassType.Matches(UnitClassType.Hero);
 				}
 			}
 			
@@ -28,7 +28,7 @@ namespace Shared.Battle {
 				public override bool Evaluate()
 				{
 					return mUnitProvider != null && mUnitProvider.Unit != null &&
-						mUnitProvider.Unit.ClassType.Matches(UnitClassType.MINION);
+						mUnitProvider.Unit.ClassType.Matches(UnitClassType.Minion);
 				}
 			}
 
@@ -42,9 +42,9 @@ namespace Shared.Battle {
 				
 				public override bool Evaluate()
 				{
-					// Only units whose class matches NEUTRAL_CREEP count as neutral.
+					// Only units whose class matches Neutral count as neutral.
 					return mUnitProvider != null && mUnitProvider.Unit != null &&
-						mUnitProvider.Unit.ClassType.Matches(UnitClassType.NEUTRAL_CREEP);
+						mUnitProvider.Unit.ClassType.Matches(UnitClassType.Neutral);
 				}
 			}
 			
@@ -78,7 +78,7 @@ namespace Shared.Battle {
 				public override bool Evaluate()
 				{
 					return mUnitProvider != null && mUnitProvider.Unit != null &&
-						mUnitProvider.Unit.ClassType.Matches(UnitClassType.TOWER);
+						mUnitProvider.Unit.ClassType.Matches(UnitClassType.Tower);
 				}
 			}
 			

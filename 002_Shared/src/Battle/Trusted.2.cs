@@ -550,10 +550,10 @@ namespace Shared.Battle
                                         IAbilityDescription newAbility = activeSlot.GetAbilityDescription(activeSlotState.stage);
                                         Single newAbilityRange = newAbility.GetRange();
                                         Single targRange2 = (targState.Position - thisUnitState.Position).Magnitude2();
-                                        // Area abilities are cast on self, so they skip the range
+                                        // Self-cast abilities are cast on self, so they skip the range
                                         // check; targeted ones need the target strictly within
                                         // range.
-                                        if (newAbility.GetAbilityType() != AbilityType.Area && targRange2 >= newAbilityRange*newAbilityRange)
+                                        if (newAbility.GetAbilityType() != AbilityType.ToSelf && targRange2 >= newAbilityRange*newAbilityRange)
                                             continue;
 
                                         Single newAbilityPriority = priorityNewAbilityBase;
@@ -567,7 +567,7 @@ namespace Shared.Battle
                                         }
                                         
                                         StrategyAttackByHumanInput newAbilityStrategy = BuildAttackStrategy();
-                                        if (newAbility.GetAbilityType() == AbilityType.Area)
+                                        if (newAbility.GetAbilityType() == AbilityType.ToSelf)
                                             newAbilityStrategy.AddAbilitySelf(i);
                                         else newAbilityStrategy.AddAbilityAttack(i);
                                         

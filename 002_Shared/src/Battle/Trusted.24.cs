@@ -362,12 +362,12 @@ namespace Shared.Battle
 
 			#region Unit events
             /// <summary>
-            /// Only units that match UnitClassType.Alive (non-strict) are reported to the monitor.
+            /// Only units that match the Unit mask (non-strict) are reported to the monitor.
             /// The void listener is set for every unit.
             /// </summary>
             private void OnAddUnit(IUnitData unitData)
             {
-                if (unitData.ClassType.Matches(UnitClassType.Alive, false))
+                if (unitData.ClassType.Matches(UnitClassValue.UnitMask, false))
                 {
                     mMonitor.UnitAdd(unitData.Role.TeamId, unitData.Role.PlayerIdInTeam, unitData.Id.SerializeTo());
                 }
@@ -400,11 +400,11 @@ namespace Shared.Battle
             }
 
             /// <summary>
-            /// The removal is reported to the monitor only for Alive units, matching OnAddUnit.
+            /// The removal is reported to the monitor only for units of the Unit mask, matching OnAddUnit.
             /// </summary>
             private void OnRemovingUnitImpl(IUnitImpl unit)
             {
-                if (unit.ClassType.Matches(UnitClassType.Alive, false))
+                if (unit.ClassType.Matches(UnitClassValue.UnitMask, false))
                 {
                     mMonitor.UnitRemove(unit.Id.SerializeTo());
                 }

@@ -790,7 +790,7 @@ namespace Shared.Battle {
                                     ++ownerSHStat.FragsMinion;
 
                                 uvTargetUnitClass = TargetUnitClass;
-                                if (uvTargetUnitClass.Matches(UnitClassType.Building))
+                                if (uvTargetUnitClass.Matches(UnitClassType.Tower))
                                     ++ownerSHStat.FragsBuilding;
 
                                 uvTargetUnitClass = TargetUnitClass;
@@ -814,7 +814,7 @@ namespace Shared.Battle {
                                     ++targetSHStat.KilledByCreep;
 
                                 uvoOwnerUnitClass = OwnerUnitClass;
-                                if (uvoOwnerUnitClass.Matches(UnitClassType.Building))
+                                if (uvoOwnerUnitClass.Matches(UnitClassType.Tower))
                                     ++targetSHStat.KilledByBuilding;
 
                                 uvoOwnerUnitClass = OwnerUnitClass;
@@ -853,7 +853,7 @@ namespace Shared.Battle {
                         // Hero, Roshan and building kills send a KillUnit blueprint. Its
                         // coordinates are the killer's position, not the target's, and it is
                         // skipped when either unit cannot be found.
-                        if (heroKilled || roshanKIlled || TargetUnitClass.Matches(UnitClassType.Building)) {
+                        if (heroKilled || roshanKIlled || TargetUnitClass.Matches(UnitClassType.Tower)) {
                             var ownerUnit = world.FindUnit(OwnerId);
                             targetUnit = targetUnit ?? world.FindUnit(TargetId);
 

@@ -1165,12 +1165,12 @@ namespace Shared.Battle
                     // One state set is shared by both passes, so the trigger set sees what the
                     // template triggers added. The template is always applied first.
                     HashSet<string> currentState = new HashSet<string>();
-                    this.AddTriggers(this.template, strategy, peaceStrategy, attackStrategy, mControlledUnit,
+                    AddTriggers(this.template, strategy, peaceStrategy, attackStrategy, mControlledUnit,
                         currentState);
                     // The trigger set is optional and is applied only when one was given.
                     if (this.triggerSet != null)
                     {
-                        this.AddTriggers(this.triggerSet, strategy, peaceStrategy, attackStrategy, mControlledUnit,
+                        AddTriggers(this.triggerSet, strategy, peaceStrategy, attackStrategy, mControlledUnit,
                             currentState);
                     }
                 }

@@ -132,10 +132,10 @@ namespace Shared.Battle
 
                         if (spawner != null && spawner.IsRoshanSpawner())
                         {
-                            int glyphIndex = GetNearestGlyph(selfState.Position, world, state, (short)(GlyphType.Damage | GlyphType.Shield));
+                            int glyphIndex = GetNearestGlyph(selfState.Position, world, state, (short)(GlyphType.Damage | GlyphType.Survival));
                             if (glyphIndex >= 0)
                             {
-                                // A Damage or Shield glyph is taken on the way to the Roshan
+                                // A Damage or Survival glyph is taken on the way to the Roshan
                                 // spawner only if it is nearer than twice the distance to that
                                 // spawner.
                                 float roshanRange = 2 * (selfState.Position - spawner.position).Magnitude2();
@@ -820,7 +820,7 @@ namespace Shared.Battle
 
                         if (spawner != null && spawner.IsRoshanSpawner())
                         {
-                            int glyphIndex = GetNearestGlyph(selfState.Position, world, state, (short)(GlyphType.Damage | GlyphType.Shield));
+                            int glyphIndex = GetNearestGlyph(selfState.Position, world, state, (short)(GlyphType.Damage | GlyphType.Survival));
                             if (glyphIndex >= 0)
                             {
                                 float roshanRange = 2 * (selfState.Position - spawner.position).Magnitude2();

@@ -531,11 +531,11 @@ namespace Shared.Battle
                         return target;
 
                     Circle autoAttackRange = new Circle(Owner.TrustedOwner.Position, autoAttackSlot.TargetSelector.GeomData.AttackRange);
-                    UnitClassValue requriedClass = new UnitClassValue(UnitClassType.Mistborn);
+                    UnitClassValue requriedClass = new UnitClassValue(UnitClassType.Hero);
                     IUnit bestWitch = null;
                     float bestScore = 0;
 
-                    // Candidates are Mistborn enemies that applied a status to one of this unit's
+                    // Candidates are Hero enemies that applied a status to one of this unit's
                     // teammates this tick and whose body touches the auto-attack range. The one
                     // with the highest priority score wins.
                     foreach (var evnt in mWorld.EventManager.Events<Events.ApplyStatusEvent>())

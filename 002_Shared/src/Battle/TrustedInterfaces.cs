@@ -39,6 +39,7 @@ namespace Shared.Battle
             string Tag { get; }
             int Level { get; }
             bool IsActive { get; }
+            Time LastMoveTime { get; }
             IUnitSpawner Spawner { get; }
             Common.IStrategy StrategyForSmartAI { get; }
 
