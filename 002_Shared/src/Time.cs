@@ -91,7 +91,7 @@ namespace Shared
             return new DeltaTime(milliSeconds);
         }
 
-        public static DeltaTime FromSeconds(float seconds)
+        public static DeltaTime FromSeconds(double seconds)
         {
             return new DeltaTime((int)Math.Round(seconds * 1000.0));
         }

@@ -15,6 +15,11 @@ namespace Shared.Battle
 			protected const float EPS2 = 0.0001f;
 			public const int UnitTypesCount = 6;
 
+			protected static class Global
+			{
+				public const float DegToRad = (float)(Math.PI / 180.0);
+			}
+
 			/// <summary>
 			/// Status tag masks the AI looks for among a unit's statuses: bits of the tag part of
 			/// StatusFlags. A blinkable status is the root or slow a dash leaves on its target.

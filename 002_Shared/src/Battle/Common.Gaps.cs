@@ -139,31 +139,31 @@ namespace Shared.Battle
 		{
 		}
 
-		protected interface ISkillShotTDispatchSData : IDataStruct, IStaticData
+		protected interface ISkillShotTDispatchSData : IMultiTargetTDispatchSData
 		{
 		}
 
-		protected interface ITargetChaseTDispatchSData : IDataStruct, IStaticData
+		protected interface ITargetChaseTDispatchSData : IFixedTargetTDispatchSData
 		{
 		}
 
-		protected interface ITDispatchMacroactionSData : IDataStruct, IStaticData
+		protected interface ITDispatchMacroactionSData : IActionSetSData
 		{
 		}
 
-		protected interface ITDispatchTickMacroactionSData : IDataStruct, IStaticData
+		protected interface ITDispatchTickMacroactionSData : ITDispatchMacroactionSData
 		{
 		}
 
-		protected interface IFDispatchMacroactionSData : IDataStruct, IStaticData
+		protected interface IFDispatchMacroactionSData : IActionSetSData
 		{
 		}
 
-		protected interface ITrajectoryNormalDDataSourceSData : IDataStruct, IStaticData
+		protected interface ITrajectoryNormalDDataSourceSData : ITrajectoryConstructorDDataSourceSData
 		{
 		}
 
-		protected interface ITranslatedTrajectoryDDataSourceSData : IDataStruct, IStaticData
+		protected interface ITranslatedTrajectoryDDataSourceSData : ITrajectoryConstructorDDataSourceSData
 		{
 		}
 

@@ -716,9 +716,9 @@ namespace Shared.Battle
                         _coldownDuration = from.GetItemAsDouble("Cooldown", 1d);
 
                     StorageFolder actionsFolder = from.GetFolder("Actions");
-                    if (actionsFolder != null && actionsFolder.Count > 0)
+                    if (actionsFolder != null && actionsFolder.Items.Count > 0)
                     {
-                        List<ScenarioAction> actions = new List<ScenarioAction>(actionsFolder.Count);
+                        List<ScenarioAction> actions = new List<ScenarioAction>(actionsFolder.Items.Count);
                         foreach (StorageFolder actionsFolderItem in actionsFolder.Items)
                         {
                             ScenarioAction scenarioAction = PVEObjectFactory.CreateAction(actionsFolderItem);

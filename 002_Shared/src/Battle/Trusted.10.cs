@@ -63,8 +63,8 @@ namespace Shared.Battle
                     if (_wayPoints == null)
                     {
                         _wayPoints = new List<Geom2d.Vector>();
-                        foreach (MapObjectData data in Data.WayPoints)
-                            _wayPoints.Add(data.Position);
+                        foreach (Geom2d.Vector position in Data.WayPoints)
+                            _wayPoints.Add(position);
                     }
                     return _wayPoints;
                 }

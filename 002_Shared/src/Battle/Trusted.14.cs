@@ -124,7 +124,7 @@ namespace Shared.Battle
                     // An animation id of zero means no animation; the logic impact is only built
                     // for a non-zero id.
                     if (mAnimation != 0)
-                        TryApplyLogicImpact(CustomAnimImpact.Construct(CasterId, Target, mAnimation));
+                        TryApplyLogicImpact(CustomAnimImpact.Construct(CasterId, Target, mAnimation, false));
                     return true;
                 }
             }
@@ -456,7 +456,7 @@ namespace Shared.Battle
                         return false;
                     // The trailing 4 is passed through to the total restriction impact as given.
                     TryApplyLogicImpact(TotalRestrictionImpact.Construct(ImpactType.Stun, CasterId, Target, time, lifeTime,
-                        4));
+                        4, false));
 
                     return true;
                 }
@@ -601,7 +601,7 @@ namespace Shared.Battle
                         // both or neither may run for each slot.
                         if (!String.IsNullOrEmpty(mData.Signal))
                             World.EmitAbilitiesSignal(Target.Id, mData.SlotType, slotTypeId, mData.Signal);
-                        if (mData.CompleteState != AbilityCompleteState.None)
+                        if (mData.CompleteState != AbilityCompleteState.Ignore)
                             World.CompleteAbilities(Target.Id, mData.SlotType, slotTypeId,
                                 mData.CompleteState == AbilityCompleteState.Done);
                     }
@@ -779,7 +779,7 @@ namespace Shared.Battle
                     {
                         headDamageEvent = false;
                         var totalHeal = (physical + magical);
-                        totalChange = Target.TrustedUnitDefense.Heal(totalHeal);
+                        totalChange = Target.TrustedUnitDefense.Heal(totalHeal, true);
                     }
                     else if (physical <= 0 && magical <= 0)
                     {

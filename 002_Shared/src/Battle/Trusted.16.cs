@@ -161,6 +161,17 @@ namespace Shared.Battle {
 				}
 
 				/// <summary>
+				/// The two units come from the two data sources of static data. With an optional
+				/// target, a negative second source leaves the target provider null.
+				/// </summary>
+				protected UnitsComparator(IPredicate2SData staticData, IFatAlgorithmContextProvider dynamicData, bool optionalTarget) :
+					this(staticData, dynamicData,
+						dynamicData.DDataContext.GetDData<IUnitProvider>(staticData.DataSource),
+						optionalTarget && staticData.DataSource2 < 0 ? null : dynamicData.DDataContext.GetDData<IUnitProvider>(staticData.DataSource2))
+				{
+				}
+
+				/// <summary>
 				/// Stores both providers as given. Evaluate in each subclass handles a null
 				/// provider by returning false.
 				/// </summary>

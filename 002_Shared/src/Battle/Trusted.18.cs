@@ -314,7 +314,7 @@ namespace Shared.Battle
 				// through ref, so each unit is fetched at most once per event.
 				ID<IEntity> idCaster = Context.Caster.UnitId;
 
-				// A None flag passes, True requires equal ids, and False requires different ids.
+				// An Ignore flag passes, True requires equal ids, and False requires different ids.
 				if (!CheckUnitsEquality(mStaticData.AffectorIsCaster, evt.AffectorId, idCaster))
 					return false;
 				if (!CheckUnitsEquality(mStaticData.TargetIsCaster, evt.TargetId, idCaster))
@@ -355,7 +355,7 @@ namespace Shared.Battle
 			{
 				// FirstIsOwner means the second unit was spawned by the first. SecondIsOwner means
 				// the reverse. Any other flag value fails the check.
-				if (flag == TriggerSummonOwnershipFlag.None)
+				if (flag == TriggerSummonOwnershipFlag.Ignore)
 				{
 					return true;
 				}
@@ -422,7 +422,7 @@ namespace Shared.Battle
 			{
 				// Both units are resolved only when a relation is actually required. A missing
 				// unit asserts and fails the check rather than passing it.
-				if (flag == TriggerCheckAntagonism.None)
+				if (flag == TriggerCheckAntagonism.Ignore)
 					return true;
 
 				if (u1 == null) { u1 = Context.World.FindUnit(id1); }
@@ -543,9 +543,9 @@ namespace Shared.Battle
 
 			bool CompateType(ChangeHPType checkTypes, ChangeHPType type)
 			{
-				// ChangeType is a bit mask. None accepts any type; otherwise any shared bit is
+				// ChangeType is a bit mask. No bits accept any type; otherwise any shared bit is
 				// enough.
-				if (checkTypes == ChangeHPType.None)
+				if (checkTypes == 0)
 					return true;
 
 				return ((checkTypes & type) > 0);
@@ -732,7 +732,7 @@ namespace Shared.Battle
 
 			bool CheckAbilityIsAttack(int abilityId)
 			{
-				if (mStaticData.AbilityIsAttack == TriggerCheckFlag.None)
+				if (mStaticData.AbilityIsAttack == TriggerCheckFlag.Ignore)
 					return true;
 
 				uint flags = 0;

@@ -67,7 +67,7 @@ namespace Shared.Battle
                    || (immuneParam.State == Common.StatusState.Positive && mWorld.Topology.IsAlly(casterRole, mOwner.Role)))
                 {
                     hasName = immuneParam.HasName(statusData.Name);
-                    hasFlags = (statusData.Flags & immuneParam.Tags) != Common.StatusFlags.None;
+                    hasFlags = (statusData.Flags & immuneParam.Tags) != 0;
                 }
                 return hasName || hasFlags;
             }
@@ -154,7 +154,7 @@ namespace Shared.Battle
                 // The rules change is registered before any suppression is recorded, so a
                 // suppressed newcomer still has its overrides stored and they are only disabled
                 // until its last suppressor goes.
-                mRules.Change(impactId: impactID, type: impact.Type, overridOn: impact.RulesOverrides);
+                mRules.Change(id: impactID, type: impact.Type, overrideRules: impact.RulesOverrides);
                 mImpacts.Add(item: impact);
                 if (suppressorImpacts != null)
                 {
@@ -162,7 +162,7 @@ namespace Shared.Battle
                     // the existing impacts that suppress it as its suppressor list.
                     NotifyAllParamsSupressImpact(impactID, true);
                     mSuppressors.Add(key: impactID, value: suppressorImpacts);
-                    mRules.DisableChanges(impactId: impactID);
+                    mRules.DisableChanges(id: impactID);
                 }
                 SuppressImpacts(idSuppressor: impactID, impacts: supressedImpacts);
                 return impactID;
@@ -183,7 +183,7 @@ namespace Shared.Battle
                 {
                     ID<LogicImpact> impactID = impacts[i];
                     NotifyAllParamsSupressImpact(impactID, true);
-                    mRules.DisableChanges(impactId: impactID);
+                    mRules.DisableChanges(id: impactID);
                     List<ID<LogicImpact>> suppressors;
                     if (!mSuppressors.TryGetValue(key: impactID, value: out suppressors))
                     {

@@ -372,7 +372,7 @@ namespace Shared.Battle
                 bool controlled = false;
                 foreach (var unit in MOBAUnits)
                 {
-                    if (!UnitClassValue.UnitMask.Matches(unit.ClassType, forTargeting: true))
+                    if (!UnitClassValue.UnitMask.Matches(unit.ClassType, absolute: true))
                         continue;
                     float distance = mWorld.GeometryManager.DistanceToUnitBody(tower, unit);
                     // Any such hero within one unit of the tower body counts as defending it, and
@@ -602,7 +602,7 @@ namespace Shared.Battle
                 {
                     foreach (UIObject obj in mObjects)
                     {
-                        obj.MarkForceDestroy(forceDestroy: true);
+                        obj.MarkForceDestroy(includeSelfControlled: true);
                     }
 
                     mObjects.Clear();

@@ -96,19 +96,19 @@ namespace Shared.Battle {
             /// </summary>
             Trusted.ITrustedRectLogicGeometry ITrustedLogicInfoCollector.GetRectGeometry(ID<ILogicInfo> ownerId)
             {
-                var newRectLogic = new TrustedRectLogic(parent: this, ownerId: ownerId);
+                var newRectLogic = new TrustedRectLogic(idSource: this, ownerId: ownerId);
                 mNew.Add(newRectLogic);
                 return newRectLogic;
             }
 
             Trusted.ITrustedCircleLogicGeometry ITrustedLogicInfoCollector.GetCircleGeometry(ID<ILogicInfo> ownerId) {
-                var newCircleLogic = new TrustedCircleLogic(parent: this, ownerId: ownerId);
+                var newCircleLogic = new TrustedCircleLogic(idSource: this, ownerId: ownerId);
                 mNew.Add(newCircleLogic);
                 return newCircleLogic;
             }
 
             Trusted.ITrustedCircleSectorLogicGeometry ITrustedLogicInfoCollector.GetCircleSectorGeometry(ID<ILogicInfo> ownerId) {
-                var newCircleSectorLogic = new TrustedCircleSectorLogic(parent: this, ownerId: ownerId);
+                var newCircleSectorLogic = new TrustedCircleSectorLogic(idSource: this, ownerId: ownerId);
                 mNew.Add(newCircleSectorLogic);
                 return newCircleSectorLogic;
             }
@@ -510,12 +510,12 @@ namespace Shared.Battle {
 
             /// <summary>
             /// The damage type must share a flag with the configured set. An attack then needs the
-            /// Enemy flag, anything else the Friend flag; a modifier with only Enemy never applies
+            /// Attack flag, anything else the Spell flag; a modifier with only Attack never applies
             /// when isAttack is false.
             /// </summary>
             public bool IsAcceptedAffection(bool isAttack, DamageModifyType damageType) {
                 if ((ModifyParams.DamageType & damageType) > 0)
-                    return isAttack ? (ModifyParams.Affection & EntityAffection.Enemy) > 0 : (ModifyParams.Affection & EntityAffection.Friend) > 0;
+                    return isAttack ? (ModifyParams.Affection & AbilityAffection.Attack) > 0 : (ModifyParams.Affection & AbilityAffection.Spell) > 0;
                 else
                     return false;
             }

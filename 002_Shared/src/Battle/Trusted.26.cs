@@ -134,7 +134,10 @@ namespace Shared.Battle
                 /// <summary>
                 /// Only debug
                 /// </summary>
-                public abstract void Serialize();
+                public virtual void Serialize()
+                {
+                    Log.d("{0}: owner {1}, role {2}, class {3}, time {4}", EventType, mOwnerId, mOwnerRole, mOwnerUnitClass, mTime);
+                }
 
                 // Sometimes there event processing leads to the immediate event evocation
                 // (ex: ExperienceEvent changes level that leads to a new event evocation, that must be processed faster

@@ -531,7 +531,7 @@ namespace Shared.Battle
                 var items = from.GetFolder("Items");
                 if(items != null)
                 {
-                    dialog.Items = new PVEDialogItem[items.Count];
+                    dialog.Items = new PVEDialogItem[items.Items.Count];
                     for (int i = 0, count = items.Items.Count; i < count; ++i)
                     {
                         var item = items.GetItem(i) as StorageFolder;
@@ -844,11 +844,11 @@ namespace Shared.Battle
                     return null;
                 folder = isDone ? folder.GetFolder("Done") : folder.GetFolder("Fail");
                 // A missing or empty Done or Fail folder leaves that array null rather than empty.
-                if(folder == null || folder.Count == 0)
+                if(folder == null || folder.Items.Count == 0)
                 {
                     return null;
                 }
-                int count = folder.Count;
+                int count = folder.Items.Count;
                 PVEQuestTriggerCondition[] result = new PVEQuestTriggerCondition[count];
                 for (int i = 0; i < count; i++)
                 {

@@ -131,6 +131,7 @@ namespace Shared.Battle
         {
             bool HasValues { get; }
 
+            void Remove(ID<LogicImpact> id);
             void Suppress(ID<LogicImpact> id, bool suppressed);
             void UpdateValue(bool force);
         }
