@@ -225,7 +225,7 @@ namespace Shared.Battle
 				}
 			}
 
-			public virtual Shared.Battle.Common.ILogicInfo GetData ()
+			public virtual Shared.Battle.ILogicInfo GetData ()
 			{
 				return this;
 			}
@@ -440,7 +440,7 @@ namespace Shared.Battle
 			public IUnitRepository mUnits;
 			public IDispatchRepository mDispatches;
 			public BaseCircleObjectSet<IUnitImpl> mUnitGeometrySelector;
-			public IObjectSelector<Shared.Battle.Common.IUnit> mBaseSelector;
+			public IObjectSelector<Shared.Battle.IUnit> mBaseSelector;
 			public IObjectSelector<IUnitImpl> mSelector;
 			public GeometryManager<IUnitImpl> mGeometryManager;
 			public List<AbstractCheatCode> mCheatCodes = new List<AbstractCheatCode> ();
@@ -466,19 +466,19 @@ namespace Shared.Battle
 			                       IServerWorld world, 
 			                       EntityDomainImpl.IUnitEventNotifier unitEventNotifier, 
 			                       IBattleServerMonitor monitor,
-			                       FogOfWarType fogOfWarType)
+			                       MapData.FogOfWarType fogOfWarType)
 			{
 				mBattleScript = battleScript;
 				mStatEvents = new Statistics.StatisticsEventManager (world);
 				mClients = new ClientDB (world, battleScript.Topology, monitor);
 				mUnits = EntityDomainImpl.ConstructUnitRepository (world, unitEventNotifier, baseUnits);
 				mDispatches = EntityDomainImpl.ConstructDispatchRepository (world, baseDispatches);
-				mBaseSelector = new ObjectSelector<Shared.Battle.Common.IUnit> (mUnits.Interfaces);
+				mBaseSelector = new ObjectSelector<Shared.Battle.IUnit> (mUnits.Interfaces);
 				mSelector = new ObjectSelector<IUnitImpl> (mUnits);
 				mGeometryManager = new GeometryManager<IUnitImpl> (mUnits.Interfaces, mDispatches.Interfaces);
 				// BrushOnly chooses the fog implementation that skips the distance check. Every
 				// other type uses full FogOfWar.
-				mFogOfWar = (fogOfWarType == FogOfWarType.BrushOnly) ? new FogOfWarNoDistanceCheck() : (IFogOfWar)new FogOfWar();
+				mFogOfWar = (fogOfWarType == MapData.FogOfWarType.BrushOnly) ? new FogOfWarNoDistanceCheck() : (IFogOfWar)new FogOfWar();
 				mHealthRegenerationSystem = new HealthRegenerationSystem ();
 				mXDebug = new Sender ();
 
@@ -623,7 +623,7 @@ namespace Shared.Battle
 			
 			#region IWorldView
 
-			Shared.Battle.Common.ID<LogicTick> IWorldView.TickId {
+			ID<LogicTick> IWorldView.TickId {
 				get {
 					return mSharedData.mTickId;
 				}
@@ -674,12 +674,12 @@ namespace Shared.Battle
 				}
 			}
 
-			Shared.Battle.Common.IUnit IWorldView.FindUnit (ID<IEntity> id)
+			Shared.Battle.IUnit IWorldView.FindUnit (ID<IEntity> id)
 			{
 				return mServerData.mUnits.Find (id);
 			}
 
-			Shared.Battle.Common.IDispatch IWorldView.FindDispatch (ID<IEntity> id)
+			Shared.Battle.IDispatch IWorldView.FindDispatch (ID<IEntity> id)
 			{
 				return mServerData.mDispatches.Find (id);
 			}
@@ -712,7 +712,7 @@ namespace Shared.Battle
 				}
 			}
 
-			Shared.Battle.Common.IObjectSelector<Shared.Battle.Common.IUnit> Shared.Battle.Common.IWorld.BaseSelector {
+			Shared.Battle.Common.IObjectSelector<Shared.Battle.IUnit> Shared.Battle.Common.IWorld.BaseSelector {
 				get {
 					return mServerData.mBaseSelector;
 				}

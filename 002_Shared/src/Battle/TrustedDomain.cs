@@ -6,7 +6,6 @@ using Shared.Battle.LogicMessages;
 using Shared.BinarySerializer;
 using Shared.Pool;
 using Shared.Protocol;
-using IWorld = Shared.Battle.Common.IWorld;
 using UnityEngine;
 using Random = System.Random;
 

@@ -7,7 +7,6 @@ using Shared.BinarySerializer;
 using Shared.Protocol;
 using UnityEngine;
 using Shared.Battle.LogicMessages;
-using IWorld = Shared.Battle.Common.IWorld;
 
 
 namespace Shared.Battle
