@@ -53,6 +53,13 @@ namespace Shared
 
         public static bool operator ==(ID<T> a, ID<T> b) { return a.mId == b.mId; }
         public static bool operator !=(ID<T> a, ID<T> b) { return a.mId != b.mId; }
+        public static bool operator <=(ID<T> a, ID<T> b) { return a.mId <= b.mId; }
+        public static bool operator >=(ID<T> a, ID<T> b) { return a.mId >= b.mId; }
+
+        /// <summary>
+        /// The id k steps further on, for ids counted in sequence (logic ticks).
+        /// </summary>
+        public static ID<T> operator +(ID<T> a, int k) { return DeserializeFrom(a.mId + k); }
 
         public int CompareTo(ID<T> other) { return mId.CompareTo(other.mId); }
         public bool Equals(ID<T> other) { return mId == other.mId; }

@@ -116,6 +116,7 @@ namespace Shared
         public static DeltaTime operator -(DeltaTime a) { return new DeltaTime(-a.mMilliSeconds); }
         public static DeltaTime operator *(int k, DeltaTime d) { return new DeltaTime(k * d.mMilliSeconds); }
         public static DeltaTime operator *(DeltaTime d, int k) { return new DeltaTime(k * d.mMilliSeconds); }
+        public static DeltaTime operator *(DeltaTime d, float k) { return new DeltaTime((int)Math.Round(d.mMilliSeconds * (double)k)); }
 
         public static bool operator ==(DeltaTime a, DeltaTime b) { return a.mMilliSeconds == b.mMilliSeconds; }
         public static bool operator !=(DeltaTime a, DeltaTime b) { return a.mMilliSeconds != b.mMilliSeconds; }

@@ -718,7 +718,6 @@ namespace Shared.Battle
 
 			private void UpdateSlotsCooldownModificator()
 			{
-				UpdateSlotsCooldownModificator(AbilitySlotType.AutoAttack);
 				UpdateSlotsCooldownModificator(AbilitySlotType.Active);
 			}
 

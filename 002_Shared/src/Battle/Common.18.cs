@@ -24,9 +24,9 @@ namespace Shared.Battle
                     // With no target, no cast command is pushed this tick.
                     if(newTarget == null)
                         return;
-                    // Towers attack only through basic slot 1. A missing slot, or one that cannot
+                    // Towers attack only through active slot 1. A missing slot, or one that cannot
                     // cast at the current server time, skips the attack.
-                    var slot = _context.Unit.AbilitySet.GetSlotInfo(AbilitySlotType.Basic, 1);
+                    var slot = _context.Unit.AbilitySet.GetSlotInfo(AbilitySlotType.Active, 1);
                     if(slot == null || !slot.CanCast(world.ServerTime))
                         return;
 

@@ -220,7 +220,7 @@ namespace Shared.Battle
                         /// </summary>
                         private IEntity FindEntity(ID<IEntity> id)
             {
-                var unit = mUnits.Find(id);
+                IEntity unit = mUnits.Find(id);
                 if (unit == null)
                 {
                     unit = mDispatches.Find(id);

@@ -67,7 +67,7 @@ namespace Shared.Battle
                 }
                 // Each lookup deserializes the stored bytes again, so callers get a new expression
                 // every time.
-                return BaseFactory.Instance.ExprDeserialize(funcData.InternaBytes);
+                return FSL.Serialization.BaseFactory.Instance.ExprDeserialize(funcData.InternaBytes);
             }
 
             /// <summary>

@@ -226,7 +226,7 @@ namespace Shared.Battle
       }
 
       /// <summary>
-      /// Computes a stat for the unit's current state. Only the Mobile model is supported; any
+      /// Computes a stat for the unit's current state. Only the PVP model is supported; any
       /// other model throws. Towers grow with team experience and monsters and summons with level.
       /// Any other class gets BaseValue alone. The growth part is always rounded up to a whole
       /// number. For example, with BaseValue 100, LevelGrowth 7 and level 2.5, a monster gets 100 +
@@ -234,14 +234,14 @@ namespace Shared.Battle
       /// </summary>
       public int Evaluate( GrowthModel model, float teamExp, float level, UnitClassValue unitType )
       {
-        if ( model != GrowthModel.Mobile )
+        if ( model != GrowthModel.PVP )
           throw new NotImplementedException( "non PVP RPG parameters are not implemented" );
         var result = this.BaseValue;
         // Tower is tested first, so a class that matches both Tower and Monster or Summon grows by
         // team experience only.
         if ( unitType.Matches( UnitClassType.Tower, false ) )
           result += (int)Math.Ceiling( this.TeamGrowth * teamExp );
-        else if ( unitType.Matches( UnitClassType.Monster, false ) || unitType.Matches( UnitClassType.Summon, false ) )
+        else if ( unitType.Matches( UnitClassType.Neutral, false ) || unitType.Matches( UnitClassType.Summoned, false ) )
           result += (int)Math.Ceiling( level * this.LevelGrowth );
         return result;
       }
@@ -291,12 +291,12 @@ namespace Shared.Battle
       /// </summary>
       public float Evaluate( GrowthModel model, float teamExp, float level, UnitClassValue unitType )
       {
-        if ( model != GrowthModel.Mobile )
+        if ( model != GrowthModel.PVP )
           throw new NotImplementedException( "non PVP RPG parameters are not implemented" );
         var result = this.BaseValue;
         if ( unitType.Matches( UnitClassType.Tower, false ) )
           result += (int)Math.Ceiling( this.TeamGrowth * teamExp );
-        else if ( unitType.Matches( UnitClassType.Monster, false ) || unitType.Matches( UnitClassType.Summon, false ) )
+        else if ( unitType.Matches( UnitClassType.Neutral, false ) || unitType.Matches( UnitClassType.Summoned, false ) )
           result += (int)Math.Ceiling( level * this.LevelGrowth );
         return result;
       }

@@ -367,11 +367,11 @@ namespace Shared.Battle
             /// <summary>
             /// Each flag is a bit in Flags. The bit index is the AbilityFlags value cast to byte.
             /// </summary>
-            bool IAbilityResData.IsAttack { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.IsAttack); } }
-            bool IAbilityResData.IsSelfMove { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.IsSelfMove); } }
-            bool IAbilityResData.IsPassive { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.IsPassive); } }
-            bool IAbilityResData.IsForceCast { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.IsForceCast); } }
-            bool IAbilityResData.IsAlwaysAlive { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.IsAlwaysAlive); } }
+            bool IAbilityResData.IsAttack { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.Attack); } }
+            bool IAbilityResData.IsSelfMove { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.SelfMove); } }
+            bool IAbilityResData.IsPassive { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.Passive); } }
+            bool IAbilityResData.IsForceCast { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.ForceCast); } }
+            bool IAbilityResData.IsAlwaysAlive { get { return CFlags.IsBit(Flags, (byte)AbilityFlags.AlwaysAlive); } }
             #endregion // IAbilityResData Members
 
             #region .ctor

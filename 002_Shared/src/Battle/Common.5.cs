@@ -275,7 +275,7 @@ namespace Shared.Battle
 					short count = 0;
 					saver.Add(ref count);
 					// A negative count read from the stream makes the array allocation throw.
-					priorities = new Common.UnitClassValue[count];
+					priorities = new UnitClassValue[count];
 					for(int i = 0; i < count; ++i)
 					{
 						byte priority = 0;

@@ -81,13 +81,13 @@ namespace Shared.Battle
 				{
 					// XOR flips the Dead bit, so this must only be called on a dead unit. On a
 					// living unit it would set the bit.
-					ClassType = new UnitClassValue((UnitClassType)((byte)mCurrentClassType.Value ^ (byte)UnitClassType.Dead));
+					ClassType = new UnitClassValue((UnitClassType)((byte)mCurrentClassType.Value ^ (byte)UnitClassType.Corpse));
 				}
 
 				public void UnitDied()
 				{
 					// OR makes repeated calls harmless, because the Dead bit just stays set.
-					ClassType = new UnitClassValue((UnitClassType)((byte)mCurrentClassType.Value | (byte)UnitClassType.Dead));
+					ClassType = new UnitClassValue((UnitClassType)((byte)mCurrentClassType.Value | (byte)UnitClassType.Corpse));
 				}
 
 				public UnitClassValue ClassType
@@ -784,7 +784,7 @@ namespace Shared.Battle
 					private void DeserializeNew(Shared.BinarySerializer.IBinarySerializer serializer)
 					{
 						// A type other than Fx or UI leaves data null, and AddNew ignores null.
-						byte type = (byte)VisualType.None;
+						byte type = (byte)VisualType.Unknown;
 						VisualObjectData data = null;
 
 						serializer.Add(ref type);
@@ -813,7 +813,7 @@ namespace Shared.Battle
 
 					private void DeserializeUpdate(Shared.BinarySerializer.IBinarySerializer serializer)
 					{
-						byte type = (byte)VisualType.None;
+						byte type = (byte)VisualType.Unknown;
 						VisualObjectUpdateData data = null;
 
 						serializer.Add(ref type);

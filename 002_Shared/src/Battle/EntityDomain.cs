@@ -33,7 +33,7 @@ namespace Shared.Battle
                 #endregion IEntityTimeComponent logic
             }
 
-            protected class RuneSetComponent : BaseComponent<UnitData>, Common.IActiveRunes
+            protected class RuneSetComponent : BaseComponent<UnitData>, IRuneSetComponent
             {
                 private IUnitRunesData mUnitRunesDesc;
                 private ReadOnlyCollection<KeyValuePair<int, string>> mIdByNameCollection;
@@ -193,7 +193,7 @@ namespace Shared.Battle
                 }
 
                 public Vector Position { get { return mPosition.Position; } }
-                public Vector Direction { get { return mPosition.Direction; } }
+                public Vector Direction { get { return mPosition.MoveDirection; } }
                 public Common.ResourceID EffectId { get { return mEffectId; } }
                 public UniversalTarget From { get { return mFrom; } }
                 public UniversalTarget To { get { return mTo; } }
@@ -329,9 +329,9 @@ namespace Shared.Battle
                 public UnitData(ID<IEntity> id, Time creationTime, IUnitDataProviderStatic unitData, IWorld world)
                     : base(id, creationTime, world, EntityType.Unit)
                 {
-                    // Units of the NpcUnmovable class get a position component that cannot move;
+                    // Units of an Unmovable class get a position component that cannot move;
                     // everything else gets the regular one.
-                    if (unitData.ClassType.Matches(UnitClassMask.NpcUnmovable))
+                    if (unitData.ClassType.Matches(UnitClassMask.Unmovable))
                         mPosition = new UnmovablePositionComponent(this, mEntityTime, world);
                     else
                         mPosition = new RegularPositionComponent(this, mEntityTime, world);
@@ -619,6 +619,19 @@ namespace Shared.Battle
                     }
                     mEntities.Clear();
                     mMap.Clear();
+                }
+
+                /// <summary>
+                /// Stores the record under its id and tells OnAdded; the id must not be present.
+                /// </summary>
+                public void Add(TEntityData entity)
+                {
+                    mEntities.Add(entity);
+                    mMap.Add(entity.Id, entity);
+                    if (OnAdded != null)
+                    {
+                        OnAdded(entity);
+                    }
                 }
 
                 /// <summary>

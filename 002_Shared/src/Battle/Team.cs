@@ -30,7 +30,7 @@ namespace Shared.Battle
                 {
                     // Only the two player-side teams count; every other index is environment or
                     // neutral.
-                    return index == (int) TeamId.GoodGuys || index == (int) TeamId.BadGuys;
+                    return index == (int) ETeamId.Left || index == (int) ETeamId.Right;
                 }
             }
         }

@@ -43,6 +43,14 @@ namespace Shared
 			return time >= mStart && time < End;
 		}
 
+		/// <summary>
+		/// The same span moved by delta.
+		/// </summary>
+		public static TimeSpan operator +(TimeSpan span, DeltaTime delta)
+		{
+			return new TimeSpan(span.mStart + delta, span.mLength);
+		}
+
 		public override string ToString()
 		{
 			return string.Format("[{0}, +{1}]", mStart, mLength.MilliSeconds);

@@ -15,9 +15,22 @@ namespace Shared.Battle
 			mValue = value;
 		}
 
+		public UnitClassValue(UnitClassMask value)
+			: this((UnitClassType)value)
+		{
+		}
+
 		public UnitClassType Value
 		{
 			get { return mValue; }
+		}
+
+		/// <summary>
+		/// Alive while the class has no Dead (Corpse) bit.
+		/// </summary>
+		public bool IsAlive
+		{
+			get { return ((UnitClassMask)mValue & UnitClassMask.Dead) == 0; }
 		}
 
 		/// <summary>
@@ -29,6 +42,11 @@ namespace Shared.Battle
 			if (absolute)
 				return classType != UnitClassType.Unknown && (classType & mValue) == classType;
 			return (classType & mValue) != 0;
+		}
+
+		public bool Matches(UnitClassMask classMask, bool absolute = false)
+		{
+			return Matches((UnitClassType)classMask, absolute);
 		}
 
 		public bool Matches(UnitClassValue classType, bool absolute = false)

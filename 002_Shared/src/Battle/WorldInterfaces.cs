@@ -48,6 +48,7 @@ namespace Shared.Battle
 	/// </summary>
 	public interface IActiveRunes
 	{
+		bool IsRuneEnabled(int runeId);
 	}
 
 	/// <summary>
@@ -55,6 +56,14 @@ namespace Shared.Battle
 	/// </summary>
 	public interface IAbilitySet
 	{
+		int[] GetSlotTypeIds(Common.AbilitySlotType slotType);
+
+		Common.IAbilitySlotInfo GetSlotInfo(Common.AbilitySlotType slotType, int slotTypeId);
+
+		/// <summary>
+		/// The slot standing in for the given one and till when, even when that time is past.
+		/// </summary>
+		int GetSynonimSlot(Common.AbilitySlotType slotType, int slotTypeId, out Time tillTime);
 	}
 
 	/// <summary>

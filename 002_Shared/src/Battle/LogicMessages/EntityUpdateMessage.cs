@@ -6,9 +6,10 @@ namespace Shared.Battle.LogicMessages
     {
         /// <summary>
         /// VoidData means it was built without a payload argument, SkippedData means the payload
-        /// was passed as null, and FullData means payload bytes are present.
+        /// was passed as null, and FullData means payload bytes are present. ItemChanged marks
+        /// changes applied at once, outside the stream of chunks; no message carries it.
         /// </summary>
-        public enum UpdateMode : int { VoidData, SkippedData, FullData }
+        public enum UpdateMode : int { VoidData, SkippedData, FullData, ItemChanged }
 
         private byte mChunkLength;
         private byte[] mRawData;
