@@ -62,7 +62,7 @@ namespace Shared.Battle {
                     range2 *= range2;
                     if (range2 >= (targetState.Position - selfState.Position).Magnitude2()) {                                    
                         Unit selfUnit = world.GetUnit(selfIndex);
-                        AbilityState abilityState = selfState.GetSlotState(selfUnit.GetActiveSlot(attackSlotId), state.time);                    
+                        StateSlot abilityState = selfState.GetSlotState(selfUnit.GetActiveSlot(attackSlotId), state.time);                    
                         // In range but the ability is not ready yet, so the unit still returns
                         // true and holds its position instead of moving.
                         if (state.time >= abilityState.readiness) {

@@ -668,7 +668,7 @@ namespace Shared.Battle
                     else
                     {
                         // The slot id is mapped to its active slot before readiness is read.
-                        int synSlot = self.GetActiveSlot(slotId);
+                        AbilitySlot synSlot = self.GetActiveSlot(slotId);
                         return selfState.GetSlotState(synSlot, state.time).readiness;
                     }
                 }

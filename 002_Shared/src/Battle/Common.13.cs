@@ -67,10 +67,10 @@ namespace Shared.Battle
                         int toDemage = target.Demage(Demage);
                         state.events.Push(new EventInterraction(unitIndex, targetIndex, -toDemage));
                         Unit unitV = world.GetUnit(unitIndex);
-                        // The scan covers the index range from the Common entry up to the Boss
+                        // The scan covers the index range from the Hero entry up to the Neutral
                         // entry of unitsIndexByType. The same range is used by every area effect
                         // in this file.
-                        int endCommon = world.unitsIndexByType[(int)Unit.Type.Common], idCommon = world.unitsIndexByType[(int)Unit.Type.Boss];
+                        int endCommon = world.unitsIndexByType[(int)UnitType.Hero], idCommon = world.unitsIndexByType[(int)UnitType.Neutral];
                         if(SlowAOERadius> 0) for(int aoeIndex = endCommon; aoeIndex < idCommon; aoeIndex++)
                         {
                             Unit unitA = world.GetUnit(aoeIndex);
@@ -197,7 +197,7 @@ namespace Shared.Battle
                         // stops at walls but keeps hitting around its current position.
                         if(unitV.map.NodeForPoint(unit.Position + offsset) != null) unit.Position += offsset;
 
-                        int endCommon = world.unitsIndexByType[(int)Unit.Type.Common], idCommon = world.unitsIndexByType[(int)Unit.Type.Boss];
+                        int endCommon = world.unitsIndexByType[(int)UnitType.Hero], idCommon = world.unitsIndexByType[(int)UnitType.Neutral];
                         for(int aoeIndex = endCommon; aoeIndex < idCommon; aoeIndex++)
                         {
                             Unit unitA = world.GetUnit(aoeIndex);
@@ -305,7 +305,7 @@ namespace Shared.Battle
                         CircleSector sector = new CircleSector(unitS.Position, SectorAngle, SectorRadius, direction);
                         float minFirstDistance = float.MaxValue, minSecondDistance = float.MaxValue;
                         int minFirstTarget = -1, minSecondTarget = -1;
-                        int endCommon = world.unitsIndexByType[(int)Unit.Type.Common], idCommon = world.unitsIndexByType[(int)Unit.Type.Boss];
+                        int endCommon = world.unitsIndexByType[(int)UnitType.Hero], idCommon = world.unitsIndexByType[(int)UnitType.Neutral];
                         for(int aoeIndex = endCommon; aoeIndex < idCommon; aoeIndex++)
                         {
                             Unit unitA = world.GetUnit(aoeIndex);
@@ -650,7 +650,7 @@ namespace Shared.Battle
                     // AttachRange later still gets the bomb.
                     if(targetIndex < 0)
                     {
-                        int endCommon = world.unitsIndexByType[(int)Unit.Type.Common], idCommon = world.unitsIndexByType[(int)Unit.Type.Boss];
+                        int endCommon = world.unitsIndexByType[(int)UnitType.Hero], idCommon = world.unitsIndexByType[(int)UnitType.Neutral];
                         for(int aoeIndex = endCommon; aoeIndex < idCommon; aoeIndex++)
                         {
                             Unit unitA = world.GetUnit(aoeIndex);
@@ -670,7 +670,7 @@ namespace Shared.Battle
                         // The explosion follows the attached unit, even if that unit has since
                         // died or become untargetable.
                         if(targetIndex >= 0) realPosition = state.GetUnit(targetIndex).Position;
-                        int endCommon = world.unitsIndexByType[(int)Unit.Type.Common], idCommon = world.unitsIndexByType[(int)Unit.Type.Boss];
+                        int endCommon = world.unitsIndexByType[(int)UnitType.Hero], idCommon = world.unitsIndexByType[(int)UnitType.Neutral];
                         for(int aoeIndex = endCommon; aoeIndex < idCommon; aoeIndex++)
                         {
                             Unit unitA = world.GetUnit(aoeIndex);
@@ -738,7 +738,7 @@ namespace Shared.Battle
                     // the tracked target.
                     bool isTouch = false;
                     Unit unitV = world.GetUnit(unitIndex);
-                    int endCommon = world.unitsIndexByType[(int)Unit.Type.Common], idCommon = world.unitsIndexByType[(int)Unit.Type.Boss];
+                    int endCommon = world.unitsIndexByType[(int)UnitType.Hero], idCommon = world.unitsIndexByType[(int)UnitType.Neutral];
                     for(int aoeIndex = endCommon; aoeIndex < idCommon; aoeIndex++)
                     {
                         Unit unitA = world.GetUnit(aoeIndex);
@@ -821,7 +821,7 @@ namespace Shared.Battle
                         offset.Rotate(direction);
                         offset += unitS.Position;
                         RectangleOriented rect = new RectangleOriented(offset, rectSize, direction);
-                        int endCommon = world.unitsIndexByType[(int)Unit.Type.Common], idCommon = world.unitsIndexByType[(int)Unit.Type.Boss];
+                        int endCommon = world.unitsIndexByType[(int)UnitType.Hero], idCommon = world.unitsIndexByType[(int)UnitType.Neutral];
                         for(int aoeIndex = endCommon; aoeIndex < idCommon; aoeIndex++)
                         {
                             Unit unitA = world.GetUnit(aoeIndex);
@@ -914,7 +914,7 @@ namespace Shared.Battle
                     if(age >= LifeTime) return false;
                     RectangleOriented rect = new RectangleOriented(position, rectSize, direction);
                     Unit unitV = world.GetUnit(unitIndex);
-                    int endCommon = world.unitsIndexByType[(int)Unit.Type.Common], idCommon = world.unitsIndexByType[(int)Unit.Type.Boss];
+                    int endCommon = world.unitsIndexByType[(int)UnitType.Hero], idCommon = world.unitsIndexByType[(int)UnitType.Neutral];
                     for(int aoeIndex = endCommon; aoeIndex < idCommon; aoeIndex++)
                     {
                         Unit unitA = world.GetUnit(aoeIndex);

@@ -56,7 +56,7 @@ namespace Shared.Battle
             return false;
           }
 
-          AbilitySlot slot = self.GetActiveSlot(AbilitySlotKind.Shot);
+          AbilitySlot slot = self.GetActiveSlot(SHOT_SLOT_ID);
           float attackRange = slot.GetAbilityDescription(0).GetRange();
 
           if (targetIndex >= 0)
@@ -141,7 +141,7 @@ namespace Shared.Battle
             StateUnit targetState = state.GetUnit(targetIndex);
             if (state.time >= selfState.GetSlotState(slot, state.time).readiness)
             {
-              commandQueue.PushCommandAbility(selfIndex, AbilitySlotKind.Shot, new AbilityTarget(targetIndex, targetState.Position));
+              commandQueue.PushCommandAbility(selfIndex, SHOT_SLOT_ID, new AbilityTarget(targetIndex, targetState.Position));
             }
             return true;
           }
@@ -152,9 +152,9 @@ namespace Shared.Battle
         private int FindTarget(float attackRange, Unit self, StateUnit selfState, World world, StateWorld state)
         {
           // Towers are assumed to occupy the unit index range from Tower up to, not including,
-          // TowerColossus.
+          // the next type.
           int beg = world.unitsIndexByType[(int)UnitType.Tower];
-          int end = world.unitsIndexByType[(int)UnitType.TowerColossus];
+          int end = world.unitsIndexByType[(int)UnitType.Tower + 1];
           for (int i = beg; i < end; i++)
           {
             Unit target = world.GetUnit(i);

@@ -59,7 +59,8 @@ namespace Shared.Battle
                 Hero,
                 Neutral,
                 Summoned,
-                Other
+                Other,
+                Count
             }
 
             protected enum AbilityType
@@ -331,7 +332,7 @@ namespace Shared.Battle
                 }
 
                 // DrawCircle
-                public void DrawCircle(byte zIndex, Vector2D point, float radius, Color color, bool isStroke)
+                public void DrawCircle(byte zIndex, Vector2D point, float radius, Color color, bool isStroke = false)
                 {
                     SendCommand(new CircleCmd(layer, zIndex, point, radius, color, isStroke));
                 }
@@ -346,6 +347,12 @@ namespace Shared.Battle
                 public void DrawText(byte zIndex, Vector2D center, string text, float size, Color color)
                 {
                     SendCommand(new TextCmd(layer, zIndex, center, text, size, color));
+                }
+
+                // Draw text of the default size (-1)
+                public void DrawText(byte zIndex, Vector2D center, string text, Color color)
+                {
+                    DrawText(zIndex, center, text, -1, color);
                 }
 
                 // Draw rectangle
@@ -613,6 +620,10 @@ namespace Shared.Battle
             // Client to connect with visualizer.
             protected class VisualizerClient
             {
+                // Layers: the scene, and the screen drawn over it.
+                public const byte DefaultPlane = 0;
+                public const byte TopScreenPlane = 1;
+
                 private Socket socket;
                 private bool paused;
 

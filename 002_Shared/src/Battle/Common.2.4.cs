@@ -624,7 +624,7 @@ namespace Shared.Battle
                     if (mStartWait == Time.Zero)
                     {
                         mStartWait = world.TickStart;
-                        mWaitDelta = DeltaTime.FromSeconds(2 * world.Random.NextDouble());
+                        mWaitDelta = DeltaTime.FromSeconds((float)(2 * world.Random.NextDouble()));
                         mStartWait += mWaitDelta;
                     }
 
@@ -647,7 +647,7 @@ namespace Shared.Battle
                             if (unit != null && unit.Health < unit.MaxHealth)
                             {
                                 var cmd = new UntrustedSideCommands.TryCastAbility(unit.Id, world.TickStart,
-                                                    AbilitySlotType.Active, 4, UniversalTarget.CreateEntity(unit.Id));
+                                                    AbilitySlotType.Active, 4, UniversalTarget.CreateEntity(unit.Id), -1);
 
                                 commandSet.Push(cmd);
                             }

@@ -890,6 +890,13 @@ namespace Shared.Battle
                     CastThird2 = 21,
                     CastThird3 = 22,
                     COUNT,
+
+                    // Phases the scenario tree visualizer colours nodes by; this grow rule does
+                    // not enter them, and they stay out of the COUNT-sized tables.
+                    ApproachOutpost,
+                    SearchEnemyMoveCreeps,
+                    BackMoveCreeps,
+                    End,
                 }
             }
 

@@ -125,9 +125,9 @@ namespace Shared.Battle
 						var normal = new Vector2D (Math.PI * 1.625);
 						var turn = new Vector2D (Math.PI * 0.375);
 
-						// The range runs from Tower1 up to Tower2 exclusive. The same bounds index
-						// aflameHeroesStack further down.
-						for (int i = world.unitsIndexByType[(int)UnitType.Tower1]; i < world.unitsIndexByType[(int)UnitType.Tower2]; ++i)
+						// The range runs over the towers, up to the next type exclusive. The same
+						// bounds index aflameHeroesStack further down.
+						for (int i = world.unitsIndexByType[(int)UnitType.Tower]; i < world.unitsIndexByType[(int)UnitType.Tower + 1]; ++i)
 						{
 							var unit = world.GetUnit(i);
 							var uS = worldState.GetUnit(i);
@@ -408,10 +408,10 @@ namespace Shared.Battle
 								vizualizer.BatchStart (id++);
 								d.DrawArc(2, dd.position, 5f, angle, 0.5235988f, colorArea, false, ArcType.Round);
 
-								for(int j = world.unitsIndexByType[(int)UnitType.Tower1]; j < world.unitsIndexByType[(int)UnitType.Tower2]; ++j) {
-									// Stacks are indexed from zero at the start of the Tower1
+								for(int j = world.unitsIndexByType[(int)UnitType.Tower]; j < world.unitsIndexByType[(int)UnitType.Tower + 1]; ++j) {
+									// Stacks are indexed from zero at the start of the Tower
 									// range, so j is offset by that start.
-									var stack = dd.aflameHeroesStack [j - world.unitsIndexByType [(int)UnitType.Tower1]].stack;
+									var stack = dd.aflameHeroesStack [j - world.unitsIndexByType [(int)UnitType.Tower]].stack;
 									if(stack > 0) {
 										var unit = world.GetUnit (j);
 										var uS = worldState.GetUnit (j);
