@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using FSL;
+using Core = FSL.Core;
 
 namespace Shared.Battle
 {
@@ -102,7 +103,7 @@ namespace Shared.Battle
 			}
 		}
 
-		public partial class UnitType : ISerializable, IType
+		public partial class UnitType : FSL.ISerializable, IType
 		{
 			public static readonly IType Instance = new UnitType();
 
