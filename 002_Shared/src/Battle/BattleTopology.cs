@@ -5,13 +5,6 @@ using Shared.Protocol;
 namespace Shared.Battle
 {
 	/// <summary>
-	/// The kind of a player's id (IDLong&lt;IClient&gt;).
-	/// </summary>
-	public interface IClient
-	{
-	}
-
-	/// <summary>
 	/// Who plays in a battle: the players of each team, by client id. Team 0 is the neutral team,
 	/// whose first player is the environment (the battle itself, controlling neutral units and
 	/// map dispatches); teams 1 and 2 are the sides. A role is a team and a place in it.
