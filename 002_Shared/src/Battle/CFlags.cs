@@ -1,15 +1,11 @@
 namespace Shared.Battle
 {
 	/// <summary>
-	/// A set of up to 32 flags kept as bits of a uint; a flag enum's value is its bit index.
+	/// A set of flags read from static data: bit n is flag n of the owner's flag enum.
 	/// </summary>
-	public class CFlags
+	public struct CFlags
 	{
 		private uint mFlags;
-
-		public CFlags()
-		{
-		}
 
 		public CFlags(uint flags)
 		{
@@ -21,30 +17,22 @@ namespace Shared.Battle
 			mFlags = flags;
 		}
 
-		public bool IsBit(byte bit)
+		public bool IsBit(int bit)
 		{
 			return IsBit(mFlags, bit);
 		}
 
 		/// <summary>
-		/// True when any of the bits of tags is set.
+		/// True when the set holds any of the flags of the mask.
 		/// </summary>
-		public bool Is(uint tags)
+		public bool Is(uint mask)
 		{
-			return (mFlags & tags) != 0;
+			return (mFlags & mask) != 0;
 		}
 
-		public static bool IsBit(uint flags, byte bit)
+		public static bool IsBit(uint flags, int bit)
 		{
 			return (flags & (1u << bit)) != 0;
-		}
-	}
-
-	public static class CFlagsExtensions
-	{
-		public static bool IsBit(this uint flags, byte bit)
-		{
-			return CFlags.IsBit(flags, bit);
 		}
 	}
 }

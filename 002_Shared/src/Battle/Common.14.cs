@@ -152,9 +152,9 @@ namespace Shared.Battle
         private int FindTarget(float attackRange, Unit self, StateUnit selfState, World world, StateWorld state)
         {
           // Towers are assumed to occupy the unit index range from Tower up to, not including,
-          // the next type.
+          // Creep.
           int beg = world.unitsIndexByType[(int)UnitType.Tower];
-          int end = world.unitsIndexByType[(int)UnitType.Tower + 1];
+          int end = world.unitsIndexByType[(int)UnitType.Creep];
           for (int i = beg; i < end; i++)
           {
             Unit target = world.GetUnit(i);

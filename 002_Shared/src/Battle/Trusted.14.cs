@@ -124,7 +124,7 @@ namespace Shared.Battle
                     // An animation id of zero means no animation; the logic impact is only built
                     // for a non-zero id.
                     if (mAnimation != 0)
-                        TryApplyLogicImpact(CustomAnimImpact.Construct(CasterId, Target, mAnimation));
+                        TryApplyLogicImpact(CustomAnimImpact.Construct(CasterId, Target, mAnimation, false));
                     return true;
                 }
             }
@@ -456,7 +456,7 @@ namespace Shared.Battle
                         return false;
                     // The trailing 4 is passed through to the total restriction impact as given.
                     TryApplyLogicImpact(TotalRestrictionImpact.Construct(ImpactType.Stun, CasterId, Target, time, lifeTime,
-                        4));
+                        4, false));
 
                     return true;
                 }
@@ -601,7 +601,7 @@ namespace Shared.Battle
                         // both or neither may run for each slot.
                         if (!String.IsNullOrEmpty(mData.Signal))
                             World.EmitAbilitiesSignal(Target.Id, mData.SlotType, slotTypeId, mData.Signal);
-                        if (mData.CompleteState != AbilityCompleteState.None)
+                        if (mData.CompleteState != AbilityCompleteState.Ignore)
                             World.CompleteAbilities(Target.Id, mData.SlotType, slotTypeId,
                                 mData.CompleteState == AbilityCompleteState.Done);
                     }
@@ -779,17 +779,17 @@ namespace Shared.Battle
                     {
                         headDamageEvent = false;
                         var totalHeal = (physical + magical);
-                        totalChange = Target.TrustedUnitDefense.Heal(totalHeal);
+                        totalChange = Target.TrustedUnitDefense.Heal(totalHeal, true);
                     }
                     else if (physical <= 0 && magical <= 0)
                     {
                         headDamageEvent = true;
                         var caster = mContext.Caster.Unit;
-                        // Self damage is reported as an error except for pets. The damage is still
+                        // Self damage is reported as an error except for summoned units. The damage is still
                         // applied either way.
                         if (caster.Id == Target.Id)
                         {
-                            if (!Target.ClassType.Matches(UnitClassType.Pet))
+                            if (!Target.ClassType.Matches(UnitClassType.Summoned))
                                 Log.e("Damage from itself. TargetId = {0}, Status = [{1}, {2}], Ability = [{3}, {4}]\nPrimal Target: {5}",
                                       Target.Id,
                                       mStatus.AlgorithmId,
@@ -812,8 +812,8 @@ namespace Shared.Battle
                             out mana);
 
                         // Life steal through HealByStealingHP only happens when the target matches
-                        // the Ground class mask, using the hp and mana that ApplyDamage reported.
-                        if (Target.ClassType.Matches(UnitClassMask.Ground))
+                        // the UnitNotBuilding class mask, using the hp and mana that ApplyDamage reported.
+                        if (Target.ClassType.Matches((UnitClassType)UnitClassMask.UnitNotBuilding))
                             caster.TrustedUnitDefense.HealByStealingHP(hp, mana);
                     }
                     else

@@ -96,19 +96,19 @@ namespace Shared.Battle {
             /// </summary>
             Trusted.ITrustedRectLogicGeometry ITrustedLogicInfoCollector.GetRectGeometry(ID<ILogicInfo> ownerId)
             {
-                var newRectLogic = new TrustedRectLogic(parent: this, ownerId: ownerId);
+                var newRectLogic = new TrustedRectLogic(idSource: this, ownerId: ownerId);
                 mNew.Add(newRectLogic);
                 return newRectLogic;
             }
 
             Trusted.ITrustedCircleLogicGeometry ITrustedLogicInfoCollector.GetCircleGeometry(ID<ILogicInfo> ownerId) {
-                var newCircleLogic = new TrustedCircleLogic(parent: this, ownerId: ownerId);
+                var newCircleLogic = new TrustedCircleLogic(idSource: this, ownerId: ownerId);
                 mNew.Add(newCircleLogic);
                 return newCircleLogic;
             }
 
             Trusted.ITrustedCircleSectorLogicGeometry ITrustedLogicInfoCollector.GetCircleSectorGeometry(ID<ILogicInfo> ownerId) {
-                var newCircleSectorLogic = new TrustedCircleSectorLogic(parent: this, ownerId: ownerId);
+                var newCircleSectorLogic = new TrustedCircleSectorLogic(idSource: this, ownerId: ownerId);
                 mNew.Add(newCircleSectorLogic);
                 return newCircleSectorLogic;
             }
@@ -510,12 +510,12 @@ namespace Shared.Battle {
 
             /// <summary>
             /// The damage type must share a flag with the configured set. An attack then needs the
-            /// Enemy flag, anything else the Friend flag; a modifier with only Enemy never applies
+            /// Attack flag, anything else the Spell flag; a modifier with only Attack never applies
             /// when isAttack is false.
             /// </summary>
             public bool IsAcceptedAffection(bool isAttack, DamageModifyType damageType) {
                 if ((ModifyParams.DamageType & damageType) > 0)
-                    return isAttack ? (ModifyParams.Affection & EntityAffection.Enemy) > 0 : (ModifyParams.Affection & EntityAffection.Friend) > 0;
+                    return isAttack ? (ModifyParams.Affection & AbilityAffection.Attack) > 0 : (ModifyParams.Affection & AbilityAffection.Spell) > 0;
                 else
                     return false;
             }
@@ -790,7 +790,7 @@ namespace Shared.Battle {
                                     ++ownerSHStat.FragsMinion;
 
                                 uvTargetUnitClass = TargetUnitClass;
-                                if (uvTargetUnitClass.Matches(UnitClassType.Building))
+                                if (uvTargetUnitClass.Matches(UnitClassType.Tower))
                                     ++ownerSHStat.FragsBuilding;
 
                                 uvTargetUnitClass = TargetUnitClass;
@@ -814,7 +814,7 @@ namespace Shared.Battle {
                                     ++targetSHStat.KilledByCreep;
 
                                 uvoOwnerUnitClass = OwnerUnitClass;
-                                if (uvoOwnerUnitClass.Matches(UnitClassType.Building))
+                                if (uvoOwnerUnitClass.Matches(UnitClassType.Tower))
                                     ++targetSHStat.KilledByBuilding;
 
                                 uvoOwnerUnitClass = OwnerUnitClass;
@@ -853,7 +853,7 @@ namespace Shared.Battle {
                         // Hero, Roshan and building kills send a KillUnit blueprint. Its
                         // coordinates are the killer's position, not the target's, and it is
                         // skipped when either unit cannot be found.
-                        if (heroKilled || roshanKIlled || TargetUnitClass.Matches(UnitClassType.Building)) {
+                        if (heroKilled || roshanKIlled || TargetUnitClass.Matches(UnitClassType.Tower)) {
                             var ownerUnit = world.FindUnit(OwnerId);
                             targetUnit = targetUnit ?? world.FindUnit(TargetId);
 
