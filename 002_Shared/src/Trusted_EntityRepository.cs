@@ -308,7 +308,7 @@ namespace Shared
                     /// </summary>
                     private class PolymorphState
                     {
-                        public readonly byte DeathAnimId = (byte)Common.Unit.UnitAnimState.Die;
+                        public readonly byte DeathAnimId = AnimationHelper.ID_DEATH;
                         public readonly short DescriptionID = -1;
                         public readonly short PrevDescriptionID = -1;
 
@@ -464,12 +464,12 @@ namespace Shared
                     #region Callbacks
 
                     /// <summary>
-                    /// Death by the spawner timer uses the TimeIsOut animation and reports byTimer
+                    /// Death by the spawner timer uses the second death animation and reports byTimer
                     /// as true to the notifier.
                     /// </summary>
                     private void OnDieByTimer()
                     {
-                        OnDie(true, (byte)AnimState.TimeIsOut);
+                        OnDie(true, AnimationHelper.ID_DEATH2);
                         KillMe(mRespawnable);
                     }
 
@@ -481,7 +481,7 @@ namespace Shared
                         }
                         else
                         {
-                            OnDie(false, mPolymorphState != null ? mPolymorphState.DeathAnimId : (byte)Common.Unit.UnitAnimState.Die);
+                            OnDie(false, mPolymorphState != null ? mPolymorphState.DeathAnimId : AnimationHelper.ID_DEATH);
                         }
                     }
 

@@ -556,13 +556,13 @@ namespace Shared.Battle
 				public ID<IEntity> CurrentTarget { get { return currentTarget; } }
 
 				/// <summary>
-				/// Takes the sets the trusted side computed this tick.
+				/// Takes the sets the trusted side computed this tick; null sets are empty (a dead unit).
 				/// </summary>
-				public void Update(float newRadius, IEnumerable<ID<IEntity>> newVisibleUnits, IEnumerable<ID<IEntity>> newPossibleTargets, ID<IEntity> newCurrentTarget)
+				public void UpdateData(float newRadius, IEnumerable<ID<IEntity>> newVisibleUnits, IEnumerable<ID<IEntity>> newPossibleTargets, ID<IEntity> newCurrentTarget)
 				{
 					radius = newRadius;
-					visibleUnits = new HashSet<ID<IEntity>>(newVisibleUnits);
-					possibleTargets = new HashSet<ID<IEntity>>(newPossibleTargets);
+					visibleUnits = newVisibleUnits == null ? new HashSet<ID<IEntity>>() : new HashSet<ID<IEntity>>(newVisibleUnits);
+					possibleTargets = newPossibleTargets == null ? new HashSet<ID<IEntity>>() : new HashSet<ID<IEntity>>(newPossibleTargets);
 					currentTarget = newCurrentTarget;
 					SetChanged();
 				}

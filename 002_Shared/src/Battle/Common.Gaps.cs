@@ -99,11 +99,11 @@ namespace Shared.Battle
 		{
 		}
 
-		protected interface IUnitParamSetComponent : IUnitParamSetComponentCore, IComponent<IUnitData>
+		protected interface IUnitParamSetComponent : IUnitParamSetComponentCore, IComponent<IUnitData>, IUnitParams
 		{
 		}
 
-		protected interface IAbilitySetComponent : IComponent<IUnitData>
+		protected interface IAbilitySetComponent : IComponent<IUnitData>, IAbilitySet
 		{
 		}
 

@@ -26,7 +26,7 @@ namespace Shared.Battle
 			protected bool Attack(IWorld world, ICommandSet commandSet, out bool needCloser)
 			{
 				needCloser = false;
-				IAbilitySlotInfo ai = mControlledUnit.AbilitySet.GetSlotInfo(AbilitySlotType.Attack, 0);
+				IAbilitySlotInfo ai = mControlledUnit.AbilitySet.GetSlotInfo(AbilitySlotType.Active, 0);
 				float distToTarget = DistanceToTarget();
 				// The fallback range is the controller's radius. An attack ability widens it to
 				// the larger of the two values.

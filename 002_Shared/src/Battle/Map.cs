@@ -227,8 +227,8 @@ namespace Shared.Battle
           var rightPoint = isRight ? edge.end : edge.start;
           var leftPoint = isRight ? edge.start : edge.end;
 
-          points.Add(new VInfo(rightPoint.position, isTop: true));
-          points.Add(new VInfo(leftPoint.position, isTop: false));
+          points.Add(new VInfo(rightPoint.position, right: true));
+          points.Add(new VInfo(leftPoint.position, right: false));
 
           endNode = endNode.prevNode;
 
@@ -240,28 +240,28 @@ namespace Shared.Battle
             if (edge.start == rightPoint)
             {
               leftPoint = edge.end;
-              points.Add(new VInfo(leftPoint.position, isTop: false));
+              points.Add(new VInfo(leftPoint.position, right: false));
             }
             else if (edge.start == leftPoint)
             {
               rightPoint = edge.end;
-              points.Add(new VInfo(rightPoint.position, isTop: true));
+              points.Add(new VInfo(rightPoint.position, right: true));
             }
             else if (edge.end == rightPoint)
             {
               leftPoint = edge.start;
-              points.Add(new VInfo(leftPoint.position, isTop: false));
+              points.Add(new VInfo(leftPoint.position, right: false));
             }
             else if (edge.end == leftPoint)
             {
               rightPoint = edge.start;
-              points.Add(new VInfo(rightPoint.position, isTop: true));
+              points.Add(new VInfo(rightPoint.position, right: true));
             }
 
           }
           // The start is added to both sides so the funnel closes at a single point.
-          points.Add(new VInfo(start, isTop: true));
-          points.Add(new VInfo(start, isTop: false));
+          points.Add(new VInfo(start, right: true));
+          points.Add(new VInfo(start, right: false));
           SimpleStupidFunnel(finish, points, path);
           // The funnel emits points from finish towards start; appending the start and reversing
           // yields start-to-finish order.

@@ -120,6 +120,26 @@ namespace Shared.Battle
 			get { return mPlayers.Keys; }
 		}
 
+		/// <summary>
+		/// How many heroes of each description the players bring, by hero description id.
+		/// </summary>
+		public IDictionary<short, int> GetPresentHeroesList()
+		{
+			var present = new Dictionary<short, int>();
+			foreach (PlayerData data in mPlayers.Values)
+			{
+				if (data == null)
+					continue;
+				foreach (PlayerHero hero in data.Heroes)
+				{
+					int count;
+					present.TryGetValue(hero.HeroId, out count);
+					present[hero.HeroId] = count + 1;
+				}
+			}
+			return present;
+		}
+
 		public bool Serialize(IBinarySerializer dst)
 		{
 			int count = mPlayers.Count;

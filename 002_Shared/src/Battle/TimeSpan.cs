@@ -44,6 +44,14 @@ namespace Shared
 		}
 
 		/// <summary>
+		/// The whole of span lies within this one.
+		/// </summary>
+		public bool Contains(TimeSpan span)
+		{
+			return span.mStart >= mStart && span.End <= End;
+		}
+
+		/// <summary>
 		/// The same span moved by delta.
 		/// </summary>
 		public static TimeSpan operator +(TimeSpan span, DeltaTime delta)

@@ -945,7 +945,7 @@ namespace Shared.Battle
 
                                 if ((availableHeroes?.CurrentHero) == mCaster)
                                     world.SendBluePrint(mCaster.Role,
-                                        TryCastResult.Construct(Data.Target, Data.SlotType, Data.SlotTypeId, Data.Period.Start, succeed));
+                                        TryCastResult.Construct(Data.AbilityTarget, Data.SlotType, Data.SlotTypeId, Data.Period.Start, succeed));
                             }
                         }
                     }

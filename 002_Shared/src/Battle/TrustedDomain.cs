@@ -107,7 +107,7 @@ namespace Shared.Battle
                     TimeToDesintegrate = TimeToLife == DeltaTime.Infinity ? Time.Infinity : ((IWorldView)world).TickStart + TimeToLife;
                 }
 
-                public event Action OnDieByTimer;
+                public event System.Action OnDieByTimer;
 
                 public ID<IEntity> SpawnOwnerId { get; private set; }
 

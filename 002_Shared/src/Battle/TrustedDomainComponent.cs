@@ -525,7 +525,7 @@ namespace Shared.Battle
                     if(!mNeedAutoAiming || mControllableHeroes.CurrentHeroId != Owner.Id)
                         return target;
                         
-                    var autoAttackSlot = mAbilitySet.GetSlotInfo(Common.AbilitySlotType.AutoAttack, 0);
+                    var autoAttackSlot = mAbilitySet.GetSlotInfo(Common.AbilitySlotType.Active, 0);
                     if (autoAttackSlot == null)
                         return target;
 

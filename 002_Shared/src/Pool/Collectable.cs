@@ -14,13 +14,20 @@ namespace Shared.Pool
 
         void ICollectable.Collect()
         {
+            IsCollected = true;
             Collect();
         }
 
         void ICollectable.Restore()
         {
+            IsCollected = false;
             Restore();
         }
+
+        /// <summary>
+        /// True from the time the object is collected until its pool hands it out again.
+        /// </summary>
+        public bool IsCollected { get; private set; }
 
         protected abstract void Collect();
         protected abstract void Restore();
@@ -32,7 +39,7 @@ namespace Shared.Pool
         {
             if (mOwner == null || !mOwner.Free(this))
             {
-                Collect();
+                ((ICollectable)this).Collect();
             }
         }
     }
