@@ -202,17 +202,17 @@ namespace Shared.Battle
 					}
 
 					var provider = new NewUnitDataProvider(
-						strategyType: mStrategy,
-						strategyPreset: 0,
-						pos: mPosition,
-						candidateViewAngle: mViewAngle,
+						strategy: mStrategy,
+						strategyTemplateId: 0,
+						position: mPosition,
+						viewAngle: mViewAngle,
 						description: description,
-						settingsID: 0,
+						skinId: 0,
 						role: new BattleTopology.PlayerRole(TeamId, 0),
 						level: Level,
-						ainame: string.Empty,
-						ownerActiveRunesData: mOwnerActiveRunesData,
-						controlIndex: -1);
+						tag: string.Empty,
+						runes: mOwnerActiveRunesData,
+						summonersPowerId: -1);
 
 					// The spawner is passed as spawn owner, so the world reports the unit's corpse
 					// back through PushCorpse.

@@ -283,7 +283,7 @@ namespace Shared.Battle
 
             var rUnitType = ConvertUnitType(unitClassType);
 
-            if (unitClassType.Matches(UnitClassType.Spawner))
+            if (unitClassType.Matches(UnitClassType.Glyph))
             {
               if (unitImpl.Tag.ToLower().Contains("fountain"))
               {
@@ -527,6 +527,44 @@ namespace Shared.Battle
           }
 
           return rAbility;
+        }
+
+        /// <summary>
+        /// A unit met for the first time: its AI description with one slot per active ability
+        /// slot (the stages, their reset timeouts and the global cooldown), its team, spawner,
+        /// summoner and the map for its size, and a state of its own that FillUnit fills.
+        /// </summary>
+        private Common.Ai.Unit BuildUnitAndState(IServerWorld iWorld, IUnitImpl unitImpl, Common.Ai.UnitDesc unitDesc, out Common.Ai.StateUnit unitState, Common.Ai.UnitType unitType)
+        {
+          Common.Ai.Spawner spawner = null;
+          if (unitImpl.Spawner != null)
+            spawnersMap.TryGetValue(unitImpl.Spawner.Id, out spawner);
+
+          ID<IEntity> ownerId = unitImpl.TrustedSpawnerController != null ? unitImpl.TrustedSpawnerController.SpawnOwnerId : ID<IEntity>.Invalid;
+
+          var summonersPowerSlot = unitImpl.AbilitySet.GetSlotInfo(Common.AbilitySlotType.SummonersPower, 0);
+          Common.Ai.IAbilityDescription summonersPower = null;
+          if (summonersPowerSlot != null && summonersPowerSlot.ItemsCount > 0)
+            summonersPower = GetAbilityDescription(iWorld, summonersPowerSlot.GetItem(0), unitImpl, unitType);
+
+          var unit = new Common.Ai.Unit(unitImpl.Tag, teams[unitImpl.Role.TeamId], spawner, aiResources.GetMap(unitImpl.Size), unitImpl, ownerId, unitDesc, unitType, summonersPower);
+
+          for (int i = 0; i < unit.activeSlots.Length; i++)
+          {
+            var slotInfo = unitImpl.AbilitySet.GetSlotInfo(Common.AbilitySlotType.Active, i);
+            var stages = new Common.Ai.IAbilityDescription[slotInfo.ItemsCount];
+            var resetCooldown = new int[slotInfo.ItemsCount];
+            for (int stage = 0; stage < stages.Length; stage++)
+            {
+              var item = slotInfo.GetItem(stage);
+              stages[stage] = GetAbilityDescription(iWorld, item, unitImpl, unitType);
+              resetCooldown[stage] = item.ActiveTimeout.MilliSeconds;
+            }
+            unit.activeSlots[i] = new Common.Ai.AbilitySlot(i, stages, resetCooldown, slotInfo.GlobalCooldown.MilliSeconds);
+          }
+
+          unitState = new Common.Ai.StateUnit(unit.activeSlots.Length);
+          return unit;
         }
 
         private void FillUnit(Common.Ai.Unit unit, Common.Ai.StateUnit unitState, IUnitImpl unitImpl)
