@@ -136,6 +136,14 @@ public class StorageFolder : StorageItem
 		return GetItem(name) as StorageFolder;
 	}
 
+	public int Count { get { return Items.Count; } }
+
+	public long GetItemAsInt64(string name, long defValue = 0)
+	{
+		var item = GetItem(name);
+		return item != null ? long.Parse(item.asString()) : defValue;
+	}
+
 	public int GetItemAsInt(string name, int defValue = 0)
 	{
 		var item = GetItem(name);
