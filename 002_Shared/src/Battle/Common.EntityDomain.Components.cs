@@ -558,7 +558,7 @@ namespace Shared.Battle
 				/// <summary>
 				/// Takes the sets the trusted side computed this tick.
 				/// </summary>
-				public void Update(float newRadius, IEnumerable<ID<IEntity>> newVisibleUnits, IEnumerable<ID<IEntity>> newPossibleTargets, ID<IEntity> newCurrentTarget)
+				public void UpdateData(float newRadius, IEnumerable<ID<IEntity>> newVisibleUnits, IEnumerable<ID<IEntity>> newPossibleTargets, ID<IEntity> newCurrentTarget)
 				{
 					radius = newRadius;
 					visibleUnits = new HashSet<ID<IEntity>>(newVisibleUnits);

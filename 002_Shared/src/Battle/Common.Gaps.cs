@@ -99,12 +99,13 @@ namespace Shared.Battle
 		{
 		}
 
-		protected interface IUnitParamSetComponent : IUnitParamSetComponentCore, IComponent<IUnitData>
+		protected interface IUnitParamSetComponent : IUnitParamSetComponentCore, IComponent<IUnitData>, IUnitParams
 		{
 		}
 
 		protected interface IAbilitySetComponent : IComponent<IUnitData>
 		{
+			IAbilitySlotInfo GetSlotInfo(AbilitySlotType slotType, int slotTypeId);
 		}
 
 		protected interface IAggroComponent : IComponent<IUnitData>, Components.IAggroComponent

@@ -394,7 +394,7 @@ namespace Geom2d
 		}
 
 		public T Owner { get; private set; }
-		public float Size { get; private set; }
+		public float Size { get; set; }
 		public Vector Position { get; set; }
 
 		public void Destroy()

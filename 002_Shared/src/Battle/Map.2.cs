@@ -128,17 +128,17 @@ namespace Shared.Battle
 
                 /// <summary>
                 /// Funnel corridor vertex. isTop says which of the two corridor walls the point
-                /// belongs to: the right one, as the path builder names it.
+                /// belongs to.
                 /// </summary>
                 private struct VInfo
                 {
                     public readonly Vector2D p;
                     public readonly bool isTop;
 
-                    public VInfo(Vector2D p, bool right)
+                    public VInfo(Vector2D p, bool isTop)
                     {
                         this.p = p;
-                        this.isTop = right;
+                        this.isTop = isTop;
                     }
                 }
 

@@ -120,6 +120,26 @@ namespace Shared.Battle
 			get { return mPlayers.Keys; }
 		}
 
+		/// <summary>
+		/// How many of each hero (by description id) the players bring.
+		/// </summary>
+		public Dictionary<short, int> GetPresentHeroesList()
+		{
+			var present = new Dictionary<short, int>();
+			foreach (var player in mPlayers.Values)
+			{
+				if (player == null)
+					continue;
+				foreach (var hero in player.Heroes)
+				{
+					int count;
+					present.TryGetValue(hero.HeroId, out count);
+					present[hero.HeroId] = count + 1;
+				}
+			}
+			return present;
+		}
+
 		public bool Serialize(IBinarySerializer dst)
 		{
 			int count = mPlayers.Count;

@@ -111,6 +111,8 @@ public class StorageFolder : StorageItem
 
 	public StorageItemList Items { get; private set; }
 
+	public int Count { get { return Items.Count; } }
+
 	internal override string Text { get { return null; } }
 
 	public void AddItem(StorageItem item)
@@ -140,6 +142,12 @@ public class StorageFolder : StorageItem
 	{
 		var item = GetItem(name);
 		return item != null ? item.asInt() : defValue;
+	}
+
+	public long GetItemAsInt64(string name, long defValue = 0)
+	{
+		var item = GetItem(name);
+		return item != null ? long.Parse(item.asString(), CultureInfo.InvariantCulture) : defValue;
 	}
 
 	public float GetItemAsFloat(string name, float defValue = 0)

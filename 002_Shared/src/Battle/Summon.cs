@@ -202,17 +202,17 @@ namespace Shared.Battle
 					}
 
 					var provider = new NewUnitDataProvider(
-						strategyType: mStrategy,
-						strategyPreset: 0,
-						pos: mPosition,
-						candidateViewAngle: mViewAngle,
-						description: description,
-						settingsID: 0,
-						role: new BattleTopology.PlayerRole(TeamId, 0),
-						level: Level,
-						ainame: string.Empty,
-						ownerActiveRunesData: mOwnerActiveRunesData,
-						controlIndex: -1);
+						mStrategy,
+						0,
+						mPosition,
+						mViewAngle,
+						description,
+						0,
+						new BattleTopology.PlayerRole(TeamId, 0),
+						Level,
+						string.Empty,
+						mOwnerActiveRunesData,
+						-1);
 
 					// The spawner is passed as spawn owner, so the world reports the unit's corpse
 					// back through PushCorpse.

@@ -51,6 +51,14 @@ namespace Shared
 			return new TimeSpan(span.mStart + delta, span.mLength);
 		}
 
+		/// <summary>
+		/// The whole of span lies inside this one.
+		/// </summary>
+		public bool Contains(TimeSpan span)
+		{
+			return span.mStart >= mStart && span.End <= End;
+		}
+
 		public override string ToString()
 		{
 			return string.Format("[{0}, +{1}]", mStart, mLength.MilliSeconds);

@@ -32,11 +32,11 @@ namespace Shared.Battle
 					// track.
 					vizD.DrawRect(0, new Vector2D(370, 10), new Vector2D(100, 10), VisualizerDrawer.Color.Gray, true);
 					// The left bar follows the team of self, while the right bar is always
-					// TeamId.Right. When self is on the right team, both bars show the same team.
+					// ETeamId.Right. When self is on the right team, both bars show the same team.
 					vizD.DrawRect(0, new Vector2D(370, 10), new Vector2D(worldState.GetStateTeam(self.team.index).progress, 10), VisualizerDrawer.Color.BlueLight, false);
 
 					vizD.DrawRect(0, new Vector2D(560, 10), new Vector2D(100, 10), VisualizerDrawer.Color.Gray, true);
-					vizD.DrawRect(0, new Vector2D(560, 10), new Vector2D(worldState.GetStateTeam(TeamId.Right).progress, 10), VisualizerDrawer.Color.RedLight, false);
+					vizD.DrawRect(0, new Vector2D(560, 10), new Vector2D(worldState.GetStateTeam((int)ETeamId.Right).progress, 10), VisualizerDrawer.Color.RedLight, false);
 
 					var d = vizualizer.GetSceneDrawer();
 					// Heroes occupy a contiguous index range that starts at their type's entry in

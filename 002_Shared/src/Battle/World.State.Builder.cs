@@ -283,7 +283,7 @@ namespace Shared.Battle
 
             var rUnitType = ConvertUnitType(unitClassType);
 
-            if (unitClassType.Matches(UnitClassType.Spawner))
+            if (unitClassType.Matches(UnitClassType.Glyph))
             {
               if (unitImpl.Tag.ToLower().Contains("fountain"))
               {
@@ -475,6 +475,43 @@ namespace Shared.Battle
           dispatches.Clear();
         }
 
+        /// <summary>
+        /// A new AI unit for unitImpl: its team by role, the spawner that spawned it, the map for
+        /// its size, the summoner that owns it, and one AI slot per active slot with an ability
+        /// description per combo stage; its state has a slot for each.
+        /// </summary>
+        private Common.Ai.Unit BuildUnitAndState(IServerWorld iWorld, IUnitImpl unitImpl, Common.Ai.UnitDesc unitDesc, out Common.Ai.StateUnit unitState, Common.Ai.UnitType unitType)
+        {
+          Common.Ai.Spawner spawner = null;
+          if (unitImpl.Spawner != null)
+            spawnersMap.TryGetValue(unitImpl.Spawner.Id, out spawner);
+
+          var ownerId = unitImpl.TrustedSpawnerController != null ? unitImpl.TrustedSpawnerController.SpawnOwnerId : ID<IEntity>.Invalid;
+
+          Common.Ai.IAbilityDescription summonersPower = null;
+          var summonersPowerSlot = unitImpl.AbilitySet.GetSlotInfo(Common.AbilitySlotType.SummonersPower, 0);
+          if (summonersPowerSlot != null)
+            summonersPower = GetAbilityDescription(iWorld, summonersPowerSlot.GetItem(summonersPowerSlot.ActiveItemId), unitImpl, unitType);
+
+          var unit = new Common.Ai.Unit(unitImpl.Tag, teams[unitImpl.Role.TeamId], spawner, aiResources.GetMap(unitImpl.Size), unitImpl, ownerId, unitDesc, unitType, summonersPower);
+
+          for (int i = 0; i < unit.activeSlots.Length; i++)
+          {
+            var slotInfo = unitImpl.AbilitySet.GetSlotInfo(Common.AbilitySlotType.Active, i);
+            var stages = new Common.Ai.IAbilityDescription[slotInfo.ItemsCount];
+            var resetCooldowns = new int[slotInfo.ItemsCount];
+            for (int stage = 0; stage < stages.Length; stage++)
+            {
+              var item = slotInfo.GetItem(stage);
+              stages[stage] = GetAbilityDescription(iWorld, item, unitImpl, unitType);
+              resetCooldowns[stage] = item.ActiveTimeout.MilliSeconds;
+            }
+            unit.activeSlots[i] = new Common.Ai.AbilitySlot(i, stages, resetCooldowns, slotInfo.GlobalCooldown.MilliSeconds);
+          }
+
+          unitState = new Common.Ai.StateUnit(unit.activeSlots.Length);
+          return unit;
+        }
 
 
 
