@@ -103,9 +103,8 @@ namespace Shared.Battle
 		{
 		}
 
-		protected interface IAbilitySetComponent : IComponent<IUnitData>
+		protected interface IAbilitySetComponent : IComponent<IUnitData>, IAbilitySet
 		{
-			IAbilitySlotInfo GetSlotInfo(AbilitySlotType slotType, int slotTypeId);
 		}
 
 		protected interface IAggroComponent : IComponent<IUnitData>, Components.IAggroComponent

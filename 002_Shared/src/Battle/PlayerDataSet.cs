@@ -121,16 +121,16 @@ namespace Shared.Battle
 		}
 
 		/// <summary>
-		/// How many of each hero (by description id) the players bring.
+		/// How many heroes of each description the players bring, by hero description id.
 		/// </summary>
-		public Dictionary<short, int> GetPresentHeroesList()
+		public IDictionary<short, int> GetPresentHeroesList()
 		{
 			var present = new Dictionary<short, int>();
-			foreach (var player in mPlayers.Values)
+			foreach (PlayerData data in mPlayers.Values)
 			{
-				if (player == null)
+				if (data == null)
 					continue;
-				foreach (var hero in player.Heroes)
+				foreach (PlayerHero hero in data.Heroes)
 				{
 					int count;
 					present.TryGetValue(hero.HeroId, out count);

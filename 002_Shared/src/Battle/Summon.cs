@@ -202,17 +202,17 @@ namespace Shared.Battle
 					}
 
 					var provider = new NewUnitDataProvider(
-						mStrategy,
-						0,
-						mPosition,
-						mViewAngle,
-						description,
-						0,
-						new BattleTopology.PlayerRole(TeamId, 0),
-						Level,
-						string.Empty,
-						mOwnerActiveRunesData,
-						-1);
+						strategy: mStrategy,
+						strategyTemplateId: 0,
+						position: mPosition,
+						viewAngle: mViewAngle,
+						description: description,
+						skinId: 0,
+						role: new BattleTopology.PlayerRole(TeamId, 0),
+						level: Level,
+						tag: string.Empty,
+						runes: mOwnerActiveRunesData,
+						summonersPowerId: -1);
 
 					// The spawner is passed as spawn owner, so the world reports the unit's corpse
 					// back through PushCorpse.

@@ -44,19 +44,19 @@ namespace Shared
 		}
 
 		/// <summary>
+		/// The whole of span lies within this one.
+		/// </summary>
+		public bool Contains(TimeSpan span)
+		{
+			return span.mStart >= mStart && span.End <= End;
+		}
+
+		/// <summary>
 		/// The same span moved by delta.
 		/// </summary>
 		public static TimeSpan operator +(TimeSpan span, DeltaTime delta)
 		{
 			return new TimeSpan(span.mStart + delta, span.mLength);
-		}
-
-		/// <summary>
-		/// The whole of span lies inside this one.
-		/// </summary>
-		public bool Contains(TimeSpan span)
-		{
-			return span.mStart >= mStart && span.End <= End;
 		}
 
 		public override string ToString()

@@ -6,7 +6,6 @@ using Shared.Battle.LogicMessages;
 using Shared.BinarySerializer;
 using Shared.Pool;
 using Shared.Protocol;
-using IWorld = Shared.Battle.Common.IWorld;
 using UnityEngine;
 using Random = System.Random;
 
@@ -108,7 +107,7 @@ namespace Shared.Battle
                     TimeToDesintegrate = TimeToLife == DeltaTime.Infinity ? Time.Infinity : ((IWorldView)world).TickStart + TimeToLife;
                 }
 
-                public event Action OnDieByTimer;
+                public event System.Action OnDieByTimer;
 
                 public ID<IEntity> SpawnOwnerId { get; private set; }
 

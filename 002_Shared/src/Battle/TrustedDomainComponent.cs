@@ -7,7 +7,6 @@ using Shared.BinarySerializer;
 using Shared.Protocol;
 using UnityEngine;
 using Shared.Battle.LogicMessages;
-using IWorld = Shared.Battle.Common.IWorld;
 
 
 namespace Shared.Battle
@@ -526,7 +525,7 @@ namespace Shared.Battle
                     if(!mNeedAutoAiming || mControllableHeroes.CurrentHeroId != Owner.Id)
                         return target;
                         
-                    var autoAttackSlot = mAbilitySet.GetSlotInfo(Common.AbilitySlotType.AutoAttack, 0);
+                    var autoAttackSlot = mAbilitySet.GetSlotInfo(Common.AbilitySlotType.Active, 0);
                     if (autoAttackSlot == null)
                         return target;
 

@@ -1,26 +1,28 @@
+using System;
+
 namespace Shared.Battle.DebugBlueprints
 {
     /// <summary>
-    /// The largest short and long outgoing and incoming damage per second of a hero. Writing it
-    /// marks the hero's counter as sent.
+    /// The highest short and long DPS a hero dealt and took. Writing it marks the cursor it was
+    /// built from as sent.
     /// </summary>
-    public class HeroDPSDebugBlueprint : IDebugDataHandler
+    public class HeroDPSDebugBlueprint : BinarySerializer.IDataStruct, IDebugDataHandler
     {
         private ID<IEntity> mHeroId;
         private float mMaxShortOutgoingDps;
         private float mMaxLongOutgoingDps;
         private float mMaxShortIncomingDps;
         private float mMaxLongIncomingDps;
-        private Trusted.HeroDps mSource;
+        private readonly Trusted.HeroDps mCursor;
 
-        public HeroDPSDebugBlueprint(ID<IEntity> heroId, Trusted.HeroDps dps)
+        public HeroDPSDebugBlueprint(ID<IEntity> heroId, Trusted.HeroDps cursor)
         {
             mHeroId = heroId;
-            mMaxShortOutgoingDps = dps.MaxShortOutgoingDps;
-            mMaxLongOutgoingDps = dps.MaxLongOutgoingDps;
-            mMaxShortIncomingDps = dps.MaxShortIncomingDps;
-            mMaxLongIncomingDps = dps.MaxLongIncomingDps;
-            mSource = dps;
+            mCursor = cursor;
+            mMaxShortOutgoingDps = cursor.MaxShortOutgoingDps;
+            mMaxLongOutgoingDps = cursor.MaxLongOutgoingDps;
+            mMaxShortIncomingDps = cursor.MaxShortIncomingDps;
+            mMaxLongIncomingDps = cursor.MaxLongIncomingDps;
         }
 
         public HeroDPSDebugBlueprint(BinarySerializer.IBinarySerializer saver)
@@ -35,8 +37,9 @@ namespace Shared.Battle.DebugBlueprints
             saver.Add(ref mMaxLongOutgoingDps);
             saver.Add(ref mMaxShortIncomingDps);
             saver.Add(ref mMaxLongIncomingDps);
-            if (mSource != null && !saver.isReader())
-                mSource.AfterSerialize();
+
+            if (mCursor != null)
+                mCursor.AfterSerialize();
             return true;
         }
 
@@ -53,6 +56,10 @@ namespace Shared.Battle.DebugBlueprints
 
         public class Constructor : AbstractDebugUniversalBlueprintConstructor
         {
+            public Constructor()
+            {
+            }
+
             public override IDebugDataHandler Construct(BinarySerializer.IBinarySerializer saver)
             {
                 return new HeroDPSDebugBlueprint(saver);

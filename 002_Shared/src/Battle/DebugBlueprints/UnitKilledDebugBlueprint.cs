@@ -1,9 +1,8 @@
+using System;
+
 namespace Shared.Battle.DebugBlueprints
 {
-    /// <summary>
-    /// A unit was killed; the record carries its id.
-    /// </summary>
-    public class UnitKilledDebugBlueprint : IDebugDataHandler
+    public class UnitKilledDebugBlueprint : BinarySerializer.IDataStruct, IDebugDataHandler
     {
         private ID<IEntity> mUnitId;
 
@@ -20,6 +19,7 @@ namespace Shared.Battle.DebugBlueprints
         bool BinarySerializer.IDataStruct.Serialize(BinarySerializer.IBinarySerializer saver)
         {
             saver.Add(ref mUnitId);
+
             return true;
         }
 
@@ -35,6 +35,10 @@ namespace Shared.Battle.DebugBlueprints
 
         public class Constructor : AbstractDebugUniversalBlueprintConstructor
         {
+            public Constructor()
+            {
+            }
+
             public override IDebugDataHandler Construct(BinarySerializer.IBinarySerializer saver)
             {
                 return new UnitKilledDebugBlueprint(saver);
