@@ -116,7 +116,7 @@ public class Gesture : MonoBehaviour,
     #endregion
 
     /*Utility method that iterates over all gesture recognizers and returns true if
-    at least one of the gesture recognizers is in a state other than PossibleToTrack.
+    at least one of the gesture recognizers is in a state other than Idle.
     **/
     public bool IsInteracting
     {
@@ -124,7 +124,7 @@ public class Gesture : MonoBehaviour,
         {
             for (int i = 0, imax = gestureRecognizers.Count; i < imax; i++)
             {
-                if (gestureRecognizers[i].State != SingleFingerGestureRecognizer.gestureState.PossibleToTrack)
+                if (gestureRecognizers[i].State != SingleFingerGestureRecognizer.StateT.Idle)
                 {
                     return true;
                 }

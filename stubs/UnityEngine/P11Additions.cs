@@ -23,3 +23,14 @@ namespace UnityEngine.UI
 		}
 	}
 }
+
+namespace UnityEngine
+{
+	public partial class AnimationCurve
+	{
+		public Keyframe this[int index]
+		{
+			get { return m_Keys[index]; }
+		}
+	}
+}

@@ -8,7 +8,6 @@ using Shared.BinarySerializer;
 using static Shared.Battle.Common;
 using Common.MetaGame;
 using Shared.Meta;
-using IDLib;
 using Shared.Protocol;
 
 

@@ -12,8 +12,6 @@ using UISystem;
 using Network.Core;
 using Network.Client;
 using Client.Visual;
-using Black;
-using Untrusted;
 using UISystem.Windows.Battle;
 
 namespace Client.Battle

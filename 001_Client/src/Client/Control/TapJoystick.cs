@@ -688,7 +688,7 @@ namespace Client.Control{
 					// Each internal state indexes a list of fallback states tried in order; the
 					// first one present in the config wins. The cast to int requires the map to
 					// cover every state value.
-					var fallbackStates = Constants.fallbackMap[(int)state];
+					var fallbackStates = Internal.Constants.fallbackMap[(int)state];
 					var count = fallbackStates.Length;
 					InternalJoystickState fallbackState;
 					for (var i = 0; i < count; i++) {
@@ -724,7 +724,7 @@ namespace Client.Control{
 			}
 
 			if (!found) {
-				var fallbackStates = Constants.fallbackMap[(int)state];
+				var fallbackStates = Internal.Constants.fallbackMap[(int)state];
 				var count = fallbackStates.Length;
 				InternalJoystickState fallbackState;
 				for (var w = 0; w < count; w++) {

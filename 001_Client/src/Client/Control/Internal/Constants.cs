@@ -15,12 +15,12 @@ namespace Client.Control.Internal
         public static Dictionary<int, int[]> fallbackMap = new Dictionary<int, int[]>
         {
             { (int)InternalJoystickState.Idle, idleFallback },
-            { (int)InternalJoystickState.Changed, idleFallback },
+            { (int)InternalJoystickState.Moved, idleFallback },
             { (int)InternalJoystickState.Pressed, pressedIdleFallback },
-            { (int)InternalJoystickState.ChangedCanCancel, pressedIdleFallback },
-            { (int)InternalJoystickState.PressedCanCancel, pressedIdleFallback },
-            { (int)InternalJoystickState.Tap, idleFallback },
-            { (int)InternalJoystickState.LongTap, disabledIdleFallback }
+            { (int)InternalJoystickState.CanCancel, pressedIdleFallback },
+            { (int)InternalJoystickState.LongPresses, pressedIdleFallback },
+            { (int)InternalJoystickState.Disabled, idleFallback },
+            { (int)InternalJoystickState.Locked, disabledIdleFallback }
         };
     }
 }

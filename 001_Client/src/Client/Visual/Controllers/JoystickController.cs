@@ -1,8 +1,6 @@
 using System;
-using Assets._DATA.Enums;
 using Client.Battle;
 using Client.Control;
-using Core;
 using Shared;
 using Shared.Battle;
 using Shared.Battle.Components;
