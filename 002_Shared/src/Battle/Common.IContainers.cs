@@ -3,7 +3,7 @@ namespace Shared.Battle
 	public abstract partial class Common
 	{
 		/// Базовый интерфейс для доступа к данным сущностей
-		public interface IEntityList
+		protected interface IEntityList
 		{
 			/// Поиск данных, если не найдено, то будет NullObject
 			IDispatchData FindDispatch(ID<IDispatch> id);
@@ -12,38 +12,12 @@ namespace Shared.Battle
 		}
 		
 		////////////
-		public interface IAbilitySetDataInternal
+		protected interface IAbilitySetDataInternal
 		{
 			void Allocate();
 			void Release();
 			void SetData(int index, AbilityData data);
 			void SetCallback(int index, AbilityCallback callback);
-		}
-
-		////////////
-		public interface IVisualObjectBase
-		{
-			VisualType ObjectType { get; }
-			ID<IVisualObject> Id { get; }
-		}
-
-		////////////
-		public interface IVisualObjectUpdate : IVisualObjectBase
-		{
-		}
-
-		////////////
-		public interface IVisualObject : IVisualObjectBase, IVisualObjectUpdate
-		{
-			ID<IEntity> Owner { get; }
-			ResourceID ResourceId { get; }
-			bool IsChanged { get; }
-			void SetChanged();
-			void ClearChanged();
-
-			VisualObjectUpdateData CreateUpdateData();
-			bool Differ(IVisualObjectUpdate newObj);            
-			void Update(IVisualObjectUpdate update);
 		}
 
 		////////////
@@ -57,13 +31,6 @@ namespace Shared.Battle
 		{
 			IFxObjectResData EffectData { get; }
 			float DirectionToCaster { get; }
-		}
-
-		////////////
-		public interface IUIObjectUpdate : IVisualObjectUpdate
-		{
-			Time LiveTillTime { get; }
-			byte Count { get; }
 		}
 
 

@@ -19,6 +19,24 @@ namespace Shared.Battle
 	}
 
 	/// <summary>
+	/// Where an entity is drawn between two logic ticks.
+	/// </summary>
+	public interface IInterpolatedPosition
+	{
+		Geom2d.Vector InterpolatedPosition { get; }
+		Geom2d.Vector InterpolatedDirection { get; }
+	}
+
+	/// <summary>
+	/// What an entity of the world is.
+	/// </summary>
+	public enum EntityType : byte
+	{
+		Unit,
+		Dispatch,
+	}
+
+	/// <summary>
 	/// A dispatch (projectile, area effect) as logic and presentation see it.
 	/// </summary>
 	public interface IDispatch : IEntity
@@ -36,6 +54,47 @@ namespace Shared.Battle
 	/// A unit's abilities as seen from outside the logic.
 	/// </summary>
 	public interface IAbilitySet
+	{
+	}
+
+	/// <summary>
+	/// A shape or value of the logic shown for debugging, owned by the info OwnerId.
+	/// </summary>
+	public interface ILogicInfo : ILogicInfoUpdate
+	{
+		ID<ILogicInfo> OwnerId { get; }
+		string Name { get; }
+	}
+
+	public interface ILogicGeometryUpdate : ILogicInfoUpdate
+	{
+		Geom2d.Vector Center { get; }
+		Geom2d.Vector Direction { get; }
+	}
+
+	public interface ILogicGeometry : ILogicInfo, ILogicGeometryUpdate
+	{
+	}
+
+	public interface IRectLogicGeometry : ILogicGeometry, IRectLogicGeometryUpdate
+	{
+	}
+
+	public interface ICircleLogicGeometryUpdate : ILogicInfoUpdate, ILogicGeometryUpdate
+	{
+		Geom2d.Circle Circle { get; }
+	}
+
+	public interface ICircleLogicGeometry : ILogicGeometry, ICircleLogicGeometryUpdate
+	{
+	}
+
+	public interface ICircleSectorLogicGeometryUpdate : ILogicInfoUpdate, ILogicGeometryUpdate
+	{
+		Geom2d.CircleSector Sector { get; }
+	}
+
+	public interface ICircleSectorLogicGeometry : ILogicGeometry, ICircleSectorLogicGeometryUpdate
 	{
 	}
 
@@ -85,5 +144,22 @@ namespace Shared.Constants
 		UtilsPointCast,
 		UtilsPointGround,
 		UtilsPointMid,
+	}
+}
+
+namespace Shared.BinarySerializer
+{
+	/// <summary>
+	/// A serializer that reads.
+	/// </summary>
+	public interface IBinaryReader : IBinarySerializer
+	{
+	}
+
+	/// <summary>
+	/// A serializer that writes.
+	/// </summary>
+	public interface IBinaryWriter : IBinarySerializer
+	{
 	}
 }

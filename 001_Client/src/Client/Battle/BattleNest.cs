@@ -7,7 +7,6 @@ using Shared;
 using Shared.Battle;
 using static Shared.Battle.Common;
 using Diag = System.Diagnostics;
-using BattleMonitorLib;
 using Shared.Meta;
 
 namespace Client.Battle
