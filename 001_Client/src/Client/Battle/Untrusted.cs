@@ -3568,7 +3568,7 @@ namespace Client.Battle
 					case Shared.Battle.DebugBlueprints.DebugBlueprintType.HeroDps:
 						constructor = new global::Visual.DebugBlueprintTypeExecutor.HeroDps.Constructor();
 						break;
-					case Shared.Battle.DebugBlueprints.DebugBlueprintType.GUI:
+					case Shared.Battle.DebugBlueprints.DebugBlueprintType.SendGUIParameter:
 						constructor = new global::Visual.DebugBlueprintTypeExecutor.GUIDebug.Constructor();
 						break;
 					default:

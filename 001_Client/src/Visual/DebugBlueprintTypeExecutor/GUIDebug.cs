@@ -7,7 +7,7 @@ namespace Visual.DebugBlueprintTypeExecutor
 {
     public class GUIDebug : AbstractDebugBlueprintTypeExecutor
     {
-        public static DebugBlueprintType Type { get { return DebugBlueprintType.GUI; } }
+        public static DebugBlueprintType Type { get { return DebugBlueprintType.GUIDebug; } }
 
         public GUIDebug(GUIDebugDataHandler data)
         {
