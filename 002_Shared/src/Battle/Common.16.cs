@@ -41,6 +41,11 @@ namespace Shared.Battle
                 Teleporter = 6,
                 Avenger = 7,
                 Pitcher = 8,
+                Ursa = 9,
+                Witch = 10,
+                Priest = 11,
+                Rogue = 12,
+                Tinker = 13,
                 Red_Melee_Creep = 1000,
                 Red_Range_Creep = 1001,
                 Red_Heavy_Creep = 1002,
@@ -59,7 +64,8 @@ namespace Shared.Battle
                 Hero,
                 Neutral,
                 Summoned,
-                Other
+                Other,
+                Count
             }
 
             protected enum AbilityType
@@ -77,7 +83,8 @@ namespace Shared.Battle
                 Damage = 1 << 2,
                 Survival = 1 << 3,
                 Haste = 1 << 4,
-                Other = 1 << 5
+                Other = 1 << 5,
+                Any = Speed | Regen | Damage | Survival | Haste | Other
             }
 
             protected enum CreepType : byte
@@ -331,7 +338,7 @@ namespace Shared.Battle
                 }
 
                 // DrawCircle
-                public void DrawCircle(byte zIndex, Vector2D point, float radius, Color color, bool isStroke)
+                public void DrawCircle(byte zIndex, Vector2D point, float radius, Color color, bool isStroke = false)
                 {
                     SendCommand(new CircleCmd(layer, zIndex, point, radius, color, isStroke));
                 }
@@ -346,6 +353,12 @@ namespace Shared.Battle
                 public void DrawText(byte zIndex, Vector2D center, string text, float size, Color color)
                 {
                     SendCommand(new TextCmd(layer, zIndex, center, text, size, color));
+                }
+
+                // Draw text of the default size (-1)
+                public void DrawText(byte zIndex, Vector2D center, string text, Color color)
+                {
+                    DrawText(zIndex, center, text, -1, color);
                 }
 
                 // Draw rectangle
@@ -613,6 +626,10 @@ namespace Shared.Battle
             // Client to connect with visualizer.
             protected class VisualizerClient
             {
+                // Layers: the scene, and the screen drawn over it.
+                public const byte DefaultPlane = 0;
+                public const byte TopScreenPlane = 1;
+
                 private Socket socket;
                 private bool paused;
 

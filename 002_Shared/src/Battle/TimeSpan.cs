@@ -43,6 +43,22 @@ namespace Shared
 			return time >= mStart && time < End;
 		}
 
+		/// <summary>
+		/// The whole of span lies within this one.
+		/// </summary>
+		public bool Contains(TimeSpan span)
+		{
+			return span.mStart >= mStart && span.End <= End;
+		}
+
+		/// <summary>
+		/// The same span moved by delta.
+		/// </summary>
+		public static TimeSpan operator +(TimeSpan span, DeltaTime delta)
+		{
+			return new TimeSpan(span.mStart + delta, span.mLength);
+		}
+
 		public override string ToString()
 		{
 			return string.Format("[{0}, +{1}]", mStart, mLength.MilliSeconds);

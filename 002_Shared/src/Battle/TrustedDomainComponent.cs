@@ -7,7 +7,6 @@ using Shared.BinarySerializer;
 using Shared.Protocol;
 using UnityEngine;
 using Shared.Battle.LogicMessages;
-using IWorld = Shared.Battle.Common.IWorld;
 
 
 namespace Shared.Battle
@@ -526,16 +525,16 @@ namespace Shared.Battle
                     if(!mNeedAutoAiming || mControllableHeroes.CurrentHeroId != Owner.Id)
                         return target;
                         
-                    var autoAttackSlot = mAbilitySet.GetSlotInfo(Common.AbilitySlotType.AutoAttack, 0);
+                    var autoAttackSlot = mAbilitySet.GetSlotInfo(Common.AbilitySlotType.Active, 0);
                     if (autoAttackSlot == null)
                         return target;
 
                     Circle autoAttackRange = new Circle(Owner.TrustedOwner.Position, autoAttackSlot.TargetSelector.GeomData.AttackRange);
-                    UnitClassValue requriedClass = new UnitClassValue(UnitClassType.Mistborn);
+                    UnitClassValue requriedClass = new UnitClassValue(UnitClassType.Hero);
                     IUnit bestWitch = null;
                     float bestScore = 0;
 
-                    // Candidates are Mistborn enemies that applied a status to one of this unit's
+                    // Candidates are Hero enemies that applied a status to one of this unit's
                     // teammates this tick and whose body touches the auto-attack range. The one
                     // with the highest priority score wins.
                     foreach (var evnt in mWorld.EventManager.Events<Events.ApplyStatusEvent>())

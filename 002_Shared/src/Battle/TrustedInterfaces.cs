@@ -39,6 +39,7 @@ namespace Shared.Battle
             string Tag { get; }
             int Level { get; }
             bool IsActive { get; }
+            Time LastMoveTime { get; }
             IUnitSpawner Spawner { get; }
             Common.IStrategy StrategyForSmartAI { get; }
 
@@ -130,6 +131,7 @@ namespace Shared.Battle
         {
             bool HasValues { get; }
 
+            void Remove(ID<LogicImpact> id);
             void Suppress(ID<LogicImpact> id, bool suppressed);
             void UpdateValue(bool force);
         }

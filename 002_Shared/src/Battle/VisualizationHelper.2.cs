@@ -32,11 +32,11 @@ namespace Shared.Battle
 					// track.
 					vizD.DrawRect(0, new Vector2D(370, 10), new Vector2D(100, 10), VisualizerDrawer.Color.Gray, true);
 					// The left bar follows the team of self, while the right bar is always
-					// TeamId.Right. When self is on the right team, both bars show the same team.
+					// ETeamId.Right. When self is on the right team, both bars show the same team.
 					vizD.DrawRect(0, new Vector2D(370, 10), new Vector2D(worldState.GetStateTeam(self.team.index).progress, 10), VisualizerDrawer.Color.BlueLight, false);
 
 					vizD.DrawRect(0, new Vector2D(560, 10), new Vector2D(100, 10), VisualizerDrawer.Color.Gray, true);
-					vizD.DrawRect(0, new Vector2D(560, 10), new Vector2D(worldState.GetStateTeam(TeamId.Right).progress, 10), VisualizerDrawer.Color.RedLight, false);
+					vizD.DrawRect(0, new Vector2D(560, 10), new Vector2D(worldState.GetStateTeam((int)ETeamId.Right).progress, 10), VisualizerDrawer.Color.RedLight, false);
 
 					var d = vizualizer.GetSceneDrawer();
 					// Heroes occupy a contiguous index range that starts at their type's entry in
@@ -125,9 +125,9 @@ namespace Shared.Battle
 						var normal = new Vector2D (Math.PI * 1.625);
 						var turn = new Vector2D (Math.PI * 0.375);
 
-						// The range runs from Tower1 up to Tower2 exclusive. The same bounds index
+						// The range runs from Tower up to Creep exclusive. The same bounds index
 						// aflameHeroesStack further down.
-						for (int i = world.unitsIndexByType[(int)UnitType.Tower1]; i < world.unitsIndexByType[(int)UnitType.Tower2]; ++i)
+						for (int i = world.unitsIndexByType[(int)UnitType.Tower]; i < world.unitsIndexByType[(int)UnitType.Creep]; ++i)
 						{
 							var unit = world.GetUnit(i);
 							var uS = worldState.GetUnit(i);
@@ -408,10 +408,10 @@ namespace Shared.Battle
 								vizualizer.BatchStart (id++);
 								d.DrawArc(2, dd.position, 5f, angle, 0.5235988f, colorArea, false, ArcType.Round);
 
-								for(int j = world.unitsIndexByType[(int)UnitType.Tower1]; j < world.unitsIndexByType[(int)UnitType.Tower2]; ++j) {
-									// Stacks are indexed from zero at the start of the Tower1
+								for(int j = world.unitsIndexByType[(int)UnitType.Tower]; j < world.unitsIndexByType[(int)UnitType.Creep]; ++j) {
+									// Stacks are indexed from zero at the start of the Tower
 									// range, so j is offset by that start.
-									var stack = dd.aflameHeroesStack [j - world.unitsIndexByType [(int)UnitType.Tower1]].stack;
+									var stack = dd.aflameHeroesStack [j - world.unitsIndexByType [(int)UnitType.Tower]].stack;
 									if(stack > 0) {
 										var unit = world.GetUnit (j);
 										var uS = worldState.GetUnit (j);
