@@ -82,7 +82,7 @@ namespace Shared.Protocol
 
 		public object CreateDataStruct(Type modelType)
 		{
-			if (modelType.IsAbstract || modelType.GetConstructor(Type.EmptyTypes) == null)
+			if (!typeof(IDataStruct).IsAssignableFrom(modelType) || modelType.IsAbstract || modelType.GetConstructor(Type.EmptyTypes) == null)
 				return null;
 			return Activator.CreateInstance(modelType);
 		}
