@@ -1,11 +1,14 @@
 namespace Shared.Battle
 {
     /// <summary>
-    /// Anything of the battle world that has an entity id. Its place in the world is declared in
-    /// IEntity.Position.cs.
+    /// Anything of the battle world that has an entity id: a unit or a dispatch, and where it is.
     /// </summary>
-    public partial interface IEntity
+    public interface IEntity
     {
         ID<IEntity> Id { get; }
+        EntityType EntityType { get; }
+        Geom2d.Vector Position { get; }
+        Geom2d.Vector Direction { get; }
+        IInterpolatedPosition Interpolation { get; }
     }
 }
