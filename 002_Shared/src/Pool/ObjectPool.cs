@@ -4,8 +4,8 @@ namespace Shared.Pool
 {
     /// <summary>
     /// Pool of T per thread: Allocate takes a collected object back into use (Restore) or makes a
-    /// new one (Initialize), Free collects it and keeps it for the next Allocate. An object freed from
-    /// another thread goes back to the pool it came from.
+    /// new one (Initialize), Free collects it and keeps it for this thread's next Allocate. A
+    /// released Collectable goes back to the pool that made it.
     /// </summary>
     public sealed class ObjectPool<T> : IObjectPool, IPool where T : class, ICollectable, new()
     {
