@@ -13,6 +13,11 @@ namespace Tests
 {
 	public class MetaRulesTests
 	{
+		public MetaRulesTests()
+		{
+			Shared.Battle.Common.RegistrateProtoModels();
+		}
+
 		[Fact]
 		public void PlayerResourcesAreZeroPositiveOrNegativeAndScale()
 		{

@@ -10,6 +10,12 @@ namespace Tests
 {
 	public class SharedProtocolTests
 	{
+		public SharedProtocolTests()
+		{
+			// As the client's InitState does before anything goes on the wire.
+			Shared.Battle.Common.RegistrateProtoModels();
+		}
+
 		[Fact]
 		public void MetaRequestCarryingAPurchaseIsReadBackEqual()
 		{
@@ -50,7 +56,6 @@ namespace Tests
 		[Fact]
 		public void BattleMessageTravelsUnderItsMessageCode()
 		{
-			Shared.Battle.Common.RegistrateProtoModels();
 			var wrapper = new MessageWrapper(MessageType.InformServerAboutClientPreparingProgress, new BattleLoadingProgress(new BattleTopology.PlayerRole(2, 1), 60));
 
 			var read = ProtocolSerializer.fromArray<MessageWrapper>(ProtocolSerializer.toArray(ref wrapper));

@@ -132,16 +132,10 @@ namespace Shared.BinarySerializer
                         return !mFailed;
                     case DataWriter.TagModelIndex:
                         var index = ReadInt();
-                        created = mFactory != null ? mFactory.CreateDataStruct(index) : null;
+                        created = mFactory.CreateDataStruct(index);
                         break;
                     case DataWriter.TagDeclaredType:
-                        created = CreateByType(typeof(T));
-                        break;
-                    case DataWriter.TagTypeName:
-                        string name = null;
-                        Add(ref name);
-                        var type = name != null ? Type.GetType(name) : null;
-                        created = type != null ? CreateByType(type) : null;
+                        created = mFactory.CreateDataStruct(typeof(T));
                         break;
                 }
                 if (!(created is T))
@@ -163,11 +157,6 @@ namespace Shared.BinarySerializer
             for (int i = 0; i < v.Length && res; i++)
                 res = Add(ref v[i]);
             return res;
-        }
-
-        object CreateByType(Type type)
-        {
-            return mFactory != null ? mFactory.CreateDataStruct(type) : Activator.CreateInstance(type);
         }
 
         int ReadInt()

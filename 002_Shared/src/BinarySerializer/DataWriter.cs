@@ -7,15 +7,15 @@ namespace Shared.BinarySerializer
 {
     /// <summary>
     /// Writing side of the serializer: values go little-endian into a growing buffer. Strings and
-    /// arrays carry an int length ahead (-1 for null). A data struct carries a tag byte ahead:
-    /// 0 null, 1 model index (int) from the factory, 2 the declared type, 3 a type name.
+    /// arrays carry an int length ahead (-1 for null). A data struct (a class) carries a tag byte
+    /// ahead: 0 null, 1 followed by its model index (int) when the factory writes indices and has
+    /// one for its type, else 2: read back as the declared type.
     /// </summary>
     public class DataWriter : IBinarySerializer
     {
         public const byte TagNull = 0;
         public const byte TagModelIndex = 1;
         public const byte TagDeclaredType = 2;
-        public const byte TagTypeName = 3;
 
         static readonly UTF8Encoding sEncoding = new UTF8Encoding(false);
 
@@ -188,17 +188,12 @@ namespace Shared.BinarySerializer
         void WriteTag(Type type, Type declaredType)
         {
             int? index = mFactory != null && mFactory.SerialiseModelIndex() ? mFactory.GetIndexForModel(type) : null;
-            byte tag = index.HasValue ? TagModelIndex : type == declaredType ? TagDeclaredType : TagTypeName;
+            byte tag = index.HasValue ? TagModelIndex : TagDeclaredType;
             Add(ref tag);
-            if (tag == TagModelIndex)
-            {
+            if (index.HasValue)
                 WriteLength(index.Value);
-            }
-            else if (tag == TagTypeName)
-            {
-                var name = type.FullName + ", " + type.Assembly.GetName().Name;
-                Add(ref name);
-            }
+            else if (type != declaredType)
+                Log.e("{0} has no model index and reads back as {1}", type, declaredType);
         }
 
         void WriteLength(int length)

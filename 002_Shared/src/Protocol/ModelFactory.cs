@@ -8,7 +8,7 @@ namespace Shared.Protocol
 	/// The protocol's model table. Append binds a message code (the model index written ahead of a
 	/// data struct) to a constructor; a code appended again takes the new constructor. Extend adds
 	/// a constructor that builds another type from a model of its FromType, found by
-	/// FindConstructor. Types with no code are created by type.
+	/// FindConstructor. A type with no code is created by type, as the declared type of its field.
 	/// </summary>
 	public class ModelFactory : IDataStructFactory
 	{
@@ -82,7 +82,7 @@ namespace Shared.Protocol
 
 		public object CreateDataStruct(Type modelType)
 		{
-			if (!typeof(IDataStruct).IsAssignableFrom(modelType) || modelType.IsAbstract || modelType.GetConstructor(Type.EmptyTypes) == null)
+			if (modelType.IsAbstract || modelType.GetConstructor(Type.EmptyTypes) == null)
 				return null;
 			return Activator.CreateInstance(modelType);
 		}
