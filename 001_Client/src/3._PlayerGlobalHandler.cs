@@ -4,7 +4,7 @@ using Shared;
 using Shared.BinarySerializer;
 using Shared.Protocol;
 using Shared.Meta;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 using Common.MetaGame;
 using Network;
 using Network.Client;

@@ -1,7 +1,7 @@
 using Services;
 using Services.Statistic;
 using Shared.Meta;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 
 namespace Client
 {

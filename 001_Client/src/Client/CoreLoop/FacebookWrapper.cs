@@ -5,7 +5,7 @@ using Client.UI;
 using Facebook.Unity;
 using I2.Loc;
 using Shared.Meta;
-using Shared.Meta.Rewards;
+using static Shared.Meta.Rewards;
 using Shared.Protocol;
 using Shared.Protocol.Rewards;
 using Network;

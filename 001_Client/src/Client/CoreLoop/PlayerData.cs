@@ -4,7 +4,7 @@ using Services.PushNotifications;
 using Services.Statistic;
 
 using Shared.Meta;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 
 using UnityEngine;
 

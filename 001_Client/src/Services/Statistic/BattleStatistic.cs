@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Shared;
-using Shared.Battle.Interfaces;
 using static Shared.Battle.Common;
 using Shared.Meta;
 

@@ -1,6 +1,5 @@
 using Shared;
 using static Shared.Battle.Common;
-using Shared.Battle.Interfaces;
 using Shared.Meta;
 using static UISystem.Constants;
 
