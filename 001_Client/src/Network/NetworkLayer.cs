@@ -15,9 +15,9 @@ namespace Network
 
         public override void Init()
         {
-            // Starts an internet reachability check against a public host; its Service call is
-            // driven from FixedUpdate.
-            mPingChecker = new PingChecker("google.com");
+            // Starts a reachability check against the host of the auth server the config names;
+            // its Service call is driven from FixedUpdate.
+            mPingChecker = new PingChecker(new Uri(MonoSingleton<Director>.Instance.GameConfig.AuthServerAddress.Get()).Host);
             mPingChecker.Start();
             // Keeps the network layer, and with it the connection, alive across scene loads.
             DontDestroyOnLoad(this);
