@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using Shared;
+using Constants = Shared.Constants;
 using Visual;
 
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Visual;
 using Visual.Tweens;
 using Shared;
+using Constants = Shared.Constants;
 
 /// <summary>
 /// Spawns one effect after a delay, places it from the caster's anchor, runs the chosen behavior,

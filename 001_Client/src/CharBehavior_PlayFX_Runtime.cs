@@ -1,6 +1,7 @@
 using UnityEngine;
 using Visual;
 using Shared;
+using Constants = Shared.Constants;
 using Visual.Tweens;
 
 /// <summary>

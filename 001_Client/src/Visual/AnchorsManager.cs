@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using Shared.DebugTools;
 using Shared.Constants;
 
 

@@ -64,7 +64,7 @@ namespace Shared.Battle
 		{
 		}
 
-		public interface IUntrustedSideTransportHandler : IBaseUnknown
+		public interface IUntrustedSideTransportHandler
 		{
 		}
 
@@ -99,11 +99,11 @@ namespace Shared.Battle
 		{
 		}
 
-		protected interface IUnitParamSetComponent : IUnitParamSetComponentCore, IComponent<IUnitData>, IUnitParams
+		protected interface IUnitParamSetComponent : IUnitParamSetComponentCore, IComponent<IUnitData>, Components.IUnitParamSetComponent
 		{
 		}
 
-		protected interface IAbilitySetComponent : IComponent<IUnitData>, IAbilitySet
+		protected interface IAbilitySetComponent : IComponent<IUnitData>, Components.IAbilitySetComponent
 		{
 		}
 

@@ -113,6 +113,8 @@ namespace Geom2d
 		public static Vector operator /(Vector a, float f) { return new Vector(a.x / f, a.y / f); }
 		public static bool operator ==(Vector a, Vector b) { return a.x == b.x && a.y == b.y; }
 		public static bool operator !=(Vector a, Vector b) { return !(a == b); }
+		// The client's view: the plane's x and y are the world's x and z, at ground height.
+		public static explicit operator UnityEngine.Vector3(Vector v) { return new UnityEngine.Vector3(v.x, 0f, v.y); }
 
 		public override bool Equals(object obj)
 		{

@@ -25,6 +25,8 @@ namespace Shared.Battle
 	{
 		Geom2d.Vector InterpolatedPosition { get; }
 		Geom2d.Vector InterpolatedDirection { get; }
+		Geom2d.Vector InterpolatedSpeed { get; }
+		DeltaTime InterpolationLag { get; }
 	}
 
 	/// <summary>

@@ -6,13 +6,12 @@ using Shared;
 using Shared.Battle;
 using static Shared.Battle.Common;
 using Shared.Battle.Components;
-using Shared.Battle.Trusted.BlueprintData;
 using Client.Utils;
 using UISystem;
 using Network.Core;
 using Network.Client;
 using Client.Visual;
-using UISystem.Windows.Battle;
+using static Client.Battle.Untrusted;
 
 namespace Client.Battle
 {

@@ -1,5 +1,5 @@
 using Shared.Battle;
-using Shared.Battle.Trusted.PVEBattleScriptEvents;
+using static Shared.Battle.Trusted.PVEBattleScriptEvents;
 namespace Client.Battle
 {
 	/// <summary>

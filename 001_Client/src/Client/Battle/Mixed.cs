@@ -14,7 +14,7 @@ using Shared.Pool;
 
 namespace Client.Battle
 {
-	public class Mixed : Common
+	public class Mixed : Shared.Battle.Common
 	{
 		public Mixed() 
 		{ }
@@ -31,7 +31,7 @@ namespace Client.Battle
 			return new AsyncPveBattleNest(playerID, missionInfo, selectedHeroes, battleEventListener, pveListener, lipProxy, battleId);
 		}
 
-		protected class AsyncBattle : Common.AnyBattle, IBattle, ISupportProfile
+		protected class AsyncBattle : Shared.Battle.Common.AnyBattle, IBattle, ISupportProfile
 		{
 			private BattleTopology.PlayerRole mUserRole;
 

@@ -160,6 +160,10 @@ namespace Client.Battle
 				}
 			}
 
+			protected override void OnProfiled(string canonicalName, double dTime)
+			{
+			}
+
 			protected override void OnTick()
 			{
 				mMonitor.Tick(mSharedData.mTickId.SerializeTo(), mSharedData.mTickTime.Start.MilliSeconds, mSharedData.mTickTime.Length.MilliSeconds);

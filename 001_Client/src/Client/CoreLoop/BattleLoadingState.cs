@@ -2,7 +2,6 @@ using Shared;
 using Shared.Meta;
 using Photon;
 using ExitGames.Client.Photon;
-using Network.MetaCommandConsts;
 using Network.Client;
 using Network;
 using Common.MetaGame;
@@ -13,7 +12,6 @@ using Client.Utils;
 using Client.UI;
 using I2.Loc;
 
-using Battle;
 
 namespace Client.CoreLoop
 {

@@ -3,7 +3,6 @@ using Client.CoreLoop;
 using Shared;
 using Shared.Meta;
 using Network.Client;
-using Network.MetaCommandConsts;
 using Client.UI;
 using I2.Loc;
 

@@ -1,6 +1,6 @@
 using System;
 using Geom2d;
-using Shared.Battle.MapData;
+using static Shared.Battle.MapData;
 using UnityEngine;
 
 namespace Client.Visual.Modules

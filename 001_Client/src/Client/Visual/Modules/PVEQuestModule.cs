@@ -1,5 +1,5 @@
 using MobaUI;
-using Shared.Battle.Trusted;
+using static Shared.Battle.Trusted;
 using UISystem;
 using UnityEngine;
 

@@ -12,7 +12,7 @@ using Shared.Battle.Blueprints;
 using Shared;
 using Shared.Battle.Components;
 using Shared.Pool;
-using Shared.Battle.BattleTopology;
+using static Shared.Battle.BattleTopology;
 
 namespace Client.Visual.Modules
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Client.Battle;
 using Shared.Battle;
-using Shared.DebugTools;
 using UISystem;
 
 namespace Client.Visual.Modules
@@ -138,13 +137,12 @@ namespace Client.Visual
     using Network.Client;
 
     using Battle;
-    using Battle.Untrusted;
+    using static Battle.Untrusted;
     using Shared;
     using Shared.Meta;
     using Shared.Constants;
-    using Shared.DebugTools;
-    using Shared.Battle.Common;
-    using Shared.Battle.MapData;
+    using static Shared.Battle.Common;
+    using static Shared.Battle.MapData;
     using Shared.Battle.Components;
     using Shared.Protocol;
 
@@ -153,7 +151,6 @@ namespace Client.Visual
     using System;
     using System.Collections.Generic;
 
-    using Debug = Shared.DebugTools.Debug;
 
     using Utils = global::Utils;
     using ClientConstants = global::Client.Constants;
