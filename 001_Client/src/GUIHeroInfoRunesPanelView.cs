@@ -202,8 +202,8 @@ public class GUIHeroInfoRunesPanelView : GUIHeroInfoPanelView, IRuneLevelDelegat
 				runeSlotInfo.orderInLevel = runesData[i].OrderInLevel;
 				runeSlotInfo.isRuneLocked = ! runesData[i].Enabled;
 				runeSlotInfo.runeIconPath = heroData.description.GetRuneIcon100(runeSlotInfo.level, runeSlotInfo.orderInLevel);
-				Shared.Color32 cg = runesData[i].RuneColor;
-				runeSlotInfo.runeColor = new Color((float)cg.R / 255f, (float)cg.G / 255f, (float)cg.B / 255f, (float)cg.A / 255f);
+				UnityEngine.Color32 cg = runesData[i].RuneColor;
+				runeSlotInfo.runeColor = new Color((float)cg.r / 255f, (float)cg.g / 255f, (float)cg.b / 255f, (float)cg.a / 255f);
 				runeSlotInfo.isRuneLevelLocked = false;
 				runeSlotInfo.runeUnlockCondition = string.Empty;
 				

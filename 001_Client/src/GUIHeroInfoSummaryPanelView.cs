@@ -258,8 +258,8 @@ public class GUIHeroInfoSummaryPanelView : GUIHeroInfoPanelView, ITabViewDelegat
 					runeSlotInfo.level = runesData[runeSlotInfo.runeID].Level;
 					runeSlotInfo.orderInLevel = runesData[runeSlotInfo.runeID].OrderInLevel;
 					runeSlotInfo.runeIconPath = heroData.description.GetRuneIcon100(runeSlotInfo.level, runeSlotInfo.orderInLevel);
-					Shared.Color32 cg = runesData[runeSlotInfo.runeID].RuneColor;
-					runeSlotInfo.runeColor = new Color((float)cg.R / 255f, (float)cg.G / 255f, (float)cg.B / 255f, (float)cg.A / 255f);
+					UnityEngine.Color32 cg = runesData[runeSlotInfo.runeID].RuneColor;
+					runeSlotInfo.runeColor = new Color((float)cg.r / 255f, (float)cg.g / 255f, (float)cg.b / 255f, (float)cg.a / 255f);
 					runeSlotInfo.isRuneLevelLocked = false;
 					runeSlotInfo.runeUnlockCondition = string.Empty;
 					runeSlotInfo.runeState = RuneState.Equiped;

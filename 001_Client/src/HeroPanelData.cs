@@ -2,10 +2,10 @@ using UnityEngine;
 using UISystem;
 using Client.UI;
 using Shared.Meta;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 
 using I2.Loc;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 /// <summary>
 /// Hero data sent to the active info panel. updatedSections marks which parts changed.

@@ -32,7 +32,7 @@ namespace Client.CoreLoop
 		public JoinBattleState BattleState;
 	}
 
-	public class LobbyState : BaseState<CoreLoopStateMachine, CoreLoopState>, ICoreLoopState, INetworkResponseListener, IParametrizedState<LobbyContext>
+	public class LobbyState : BaseState<CoreLoopStateMachine, CoreLoopState>, ICoreLoopState, Network.Client.INetworkResponseListener, IParametrizedState<LobbyContext>
 	{
 		/// <summary>
 		/// Marks a slot whose hero was removed. The slot keeps its place in _selectedHeroes so the

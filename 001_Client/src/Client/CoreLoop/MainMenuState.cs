@@ -5,7 +5,7 @@ using Services.Statistic;
 using Shared;
 using Shared.Meta;
 using static Shared.Battle.Common;
-using Shared.Meta.Quests.Client;
+using static Shared.Meta.Quests.Client;
 using I2.Loc;
 using UISystem;
 using static UISystem.Constants;

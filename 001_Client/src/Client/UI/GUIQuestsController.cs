@@ -6,7 +6,7 @@ using UISystem;
 
 using Shared;
 using static Shared.Battle.Common;
-using Shared.Meta.Quests.Client;
+using static Shared.Meta.Quests.Client;
 using Shared.Protocol.Quests;
 using Shared.Protocol.Rewards;
 

@@ -99,14 +99,14 @@ namespace Client.UI
 		/// <summary>
 		/// Converts 0-255 channels to Unity's 0-1 range, e.g. 128 becomes about 0.502.
 		/// </summary>
-		Color ColorFromSharedColor(Shared.Color32 color)
+		Color ColorFromSharedColor(UnityEngine.Color32 color)
 		{
 			return new Color
 			{
-				r = color.R / 255f,
-				g = color.G / 255f,
-				b = color.B / 255f,
-				a = color.A / 255f
+				r = color.r / 255f,
+				g = color.g / 255f,
+				b = color.b / 255f,
+				a = color.a / 255f
 			};
 		}
 	}

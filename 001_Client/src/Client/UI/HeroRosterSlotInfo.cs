@@ -15,8 +15,8 @@ namespace Client.UI
 		public string heroPortraitPath;
 		public string heroRoleIconPath;
 		public int heroPrice;
-		public Color32 backgroundColor;
-		public Color32 foregroundColor;
+		public UnityEngine.Color32 backgroundColor;
+		public UnityEngine.Color32 foregroundColor;
 		
 		public Action<short> onHeroSlotClick;
 	}

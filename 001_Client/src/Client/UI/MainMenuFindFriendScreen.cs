@@ -238,12 +238,12 @@ namespace Client.UI
         /// Wraps the player id in ObjectValueLong. The cast picks the IDataStruct overload rather
         /// than recursing into this one.
         /// </summary>
-        private void PlayerOperationRequest(PlayerSubCommand subCommand, long playerId, responseHandler handler)
+        private void PlayerOperationRequest(PlayerSubCommand subCommand, long playerId, Network.ClientMessage.responseHandler handler)
         {
             PlayerOperationRequest(subCommand, (IDataStruct)new ObjectValueLong(playerId), handler);
         }
 
-        private void PlayerOperationRequest(PlayerSubCommand subCommand, IDataStruct data = null, responseHandler handler = null)
+        private void PlayerOperationRequest(PlayerSubCommand subCommand, IDataStruct data = null, Network.ClientMessage.responseHandler handler = null)
         {
             // Every player operation goes out as a PLAYER meta-command, with the sub-command as a
             // byte, and the response is routed to the given handler.

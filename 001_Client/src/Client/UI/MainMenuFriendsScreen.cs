@@ -531,12 +531,12 @@ namespace Client.UI
 
         #region player action requests
 
-        private void PlayerOperationRequest(PlayerSubCommand subCommand, long playerId, responseHandler handler)
+        private void PlayerOperationRequest(PlayerSubCommand subCommand, long playerId, Network.ClientMessage.responseHandler handler)
         {
             PlayerOperationRequest(subCommand, (IDataStruct)new ObjectValueLong(playerId), handler);
         }
 
-        private void PlayerOperationRequest(PlayerSubCommand subCommand, IDataStruct data = null, responseHandler handler = null)
+        private void PlayerOperationRequest(PlayerSubCommand subCommand, IDataStruct data = null, Network.ClientMessage.responseHandler handler = null)
         {
             _contextHolder.network.SendQuery(MetaCommand.PLAYER, (byte)subCommand, data, this, false).ResponseHandler(handler);
         }

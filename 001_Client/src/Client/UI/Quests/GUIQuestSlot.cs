@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using TMPro;
 
 using Shared.Protocol.Rewards;
-using Shared.Meta.Quests.Client;
+using static Shared.Meta.Quests.Client;
 
 namespace Client.UI.Quests
 {
@@ -122,7 +122,7 @@ namespace Client.UI.Quests
 
                 switch (rewards[i].Type)
                 {
-                    case RewardType.ResourcesRU:
+                    case RewardType.Resources:
                         rewardSlots[i].Image = SmallRewardSlot.ImageForCurrency((RewardResourcesSubtype) rewards[i].Subtype);
                         break;
 
