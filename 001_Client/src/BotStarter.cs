@@ -11,18 +11,15 @@ using Shared.Meta;
 
 using Client;
 
-using Client.Meta;
 using Client.Battle;
 
 using Client.Bot;
 using Shared.Battle;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 using Network.Client;
 
 using Common.LogConsumers;
-
-using Log = Shared.Log;
 
 /// <summary>
 /// Unity entry point: reads settings, loads resources, runs mCyclesCount scenarios one after
@@ -134,6 +131,9 @@ public class BotStarter : MonoBehaviour, IStartupData
 	void Start()
 	{
 		InitLoggers();
+
+		Shared.Battle.Common.RegistrateProtoModels();
+		Client.Battle.Untrusted.ExtendProtoModels();
 
 		bool initCmd = false;
 

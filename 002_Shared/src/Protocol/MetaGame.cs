@@ -136,6 +136,7 @@ namespace Common.MetaGame
 		STATE = 6,
 		DROP = 7,
 		ACCEPTBATTLEREQ = 11,
+		SET_RUNES = 12,
 	}
 
 	/// <summary>
@@ -147,6 +148,8 @@ namespace Common.MetaGame
 		CHECK_TEAM = 8,
 		BATTLE_CHECK = 9,
 		RUNE_SET_CHECK = 10,
+		CREATE_TEAM = 13,
+		ACCEPT_STATE_FAILED = 14,
 	}
 
 	/// <summary>

@@ -24,7 +24,7 @@ namespace Cleint.Bot
         {
             var rq = new ObjectValueLong(this.mPlayerId);
 
-            mContext.Meta.SendQuery(MetaCommand.USERS, (ushort)FriendsProtocol.RequestMessages.BreakFriendship, rq, this).ResponseHandler(
+            mContext.Meta.SendQuery(MetaCommand.USERS, (byte)PlayerSubCommand.FRIENDSHIP_CANCEL_OR_REMOVE, rq, this).ResponseHandler(
             delegate (ClientMessage msg)
             {
                 // The target pid is appended to the format string before LogResponse fills in

@@ -3,10 +3,7 @@ using Network.Client;
 
 using Shared.Protocol;
 
-using Log = Shared.Log;
-using Shared.Protocol.Responses;
 using Shared.Meta;
-using Shared.Meta.Accounts;
 
 namespace Cleint.Bot
 {
@@ -23,7 +20,7 @@ namespace Cleint.Bot
 		{
 			mContext.Meta.SendQuery(
 				Common.MetaGame.MetaCommand.TEAM,
-				(int)Common.MetaGame.MetaQueries.CHECK_TEAM,
+				(byte)Common.MetaGame.MetaQueries.CHECK_TEAM,
 				null, 
 				this,
 				false, 0

@@ -23,7 +23,7 @@ namespace Cleint.Bot
         {
             var rq = new ObjectValueLong(this.mPlayerId);
 
-            mContext.Meta.SendQuery(MetaCommand.USERS, (ushort)FriendsProtocol.RequestMessages.PlayerFriendship, rq, this).ResponseHandler(
+            mContext.Meta.SendQuery(MetaCommand.USERS, (byte)PlayerSubCommand.FRIENDSHIP_REJECT, rq, this).ResponseHandler(
             delegate (ClientMessage msg)
             {
                 BaseBotMetaCommand.LogResponse("PlayerFriendship status={0}; pid={1}; to pid=" + this.mPlayerId, msg, mContext);

@@ -3,9 +3,7 @@ using Network.Client;
 
 using Shared.Protocol;
 
-using Log = Shared.Log;
-using Shared.Protocol.Responses;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Client.Bot
 {
@@ -22,7 +20,7 @@ namespace Client.Bot
 		{
 			mContext.Meta.SendQuery(
 				Common.MetaGame.MetaCommand.TEAM,
-				(int)Common.MetaGame.MetaQueries.ACCEPT_TEAM,
+				(byte)Common.MetaGame.MetaQueries.ACCEPT_TEAM,
 				null,
 				this, 
 				false,

@@ -1,7 +1,6 @@
 using Network;
 using Network.Client;
 
-using Log = Shared.Log;
 
 namespace Client.Bot
 {

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using Client.Battle;
-using Client.Battle.Untrusted;
+using static Client.Battle.Untrusted;
 using Shared;
 using Shared.Battle;
 using Shared.Battle.Components;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Client.Bot
 {

@@ -1,6 +1,6 @@
 using Client.Battle;
 using Network;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Client.Bot {
     /// <summary>

@@ -7,16 +7,11 @@ using Network;
 
 using Shared;
 using Shared.Battle;
-using Shared.Battle.Common;
-using Shared.Battle.Core;
-using Shared.Battle.Engine.IntegerMath;
+using static Shared.Battle.Common;
 using Shared.Protocol;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 
-using Log = Shared.Log;
 using Time = Shared.Time;
-using Shared.Meta.Heroes.StatusEffects;
-using Shared.Meta.Heroes.StatusEffects.PositiveEffects;
 
 
 namespace Client.Bot

@@ -3,8 +3,6 @@ using Network.Client;
 
 using Shared.Protocol;
 
-using Log = Shared.Log;
-using Shared.Protocol.Responses;
 
 namespace Client.Bot
 {
@@ -21,7 +19,7 @@ namespace Client.Bot
 		{
 			mContext.Meta.SendQuery(
 				Common.MetaGame.MetaCommand.TEAM,
-				(int)Common.MetaGame.MetaQueries.RUNE_SET_CHECK,
+				(byte)Common.MetaGame.MetaQueries.RUNE_SET_CHECK,
 				null, 
 				this,
 				false, 0

@@ -25,7 +25,7 @@ namespace Client.Bot
             }
 
             var rq = new ObjectValueLong(this.mPlayerId);
-            mContext.Meta.SendQuery(MetaCommand.USERS, (ushort)FriendsProtocol.RequestMessages.ConfirmFriendship, rq, this).ResponseHandler((msg) =>
+            mContext.Meta.SendQuery(MetaCommand.USERS, (byte)PlayerSubCommand.FRIENDSHIP_CONFIRM, rq, this).ResponseHandler((msg) =>
                                                                                                                                             {
                 BaseBotMetaCommand.LogResponse("ConfirmFriendship status={0}; pid={1}", msg, mContext);
             });

@@ -3,10 +3,9 @@ using Client.Battle;
 
 using Shared;
 using Shared.Battle;
-using Shared.MetaResponse;
 using Shared.Meta;
 using Shared.Protocol;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 
 namespace Client.Bot
 {

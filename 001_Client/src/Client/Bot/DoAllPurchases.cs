@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Shared;
 using Shared.BinarySerializer;
-using Shared.Meta.Purchases;
+using static Shared.Meta.Purchases;
 using Shared.Protocol;
 
 namespace Client.Bot
@@ -48,7 +48,7 @@ namespace Client.Bot
 
             public override void ProcessCommand()
             {
-                mContext.Meta.SendQuery(MetaCommand.PURCHASES, (ushort)PurchaseProtocol.RequestMessages.GetBoxes, null, this).ResponseHandler((response) =>
+                mContext.Meta.SendQuery(MetaCommand.PLAYER, (byte)PlayerSubCommand.GETALLPURCHASEBOXES, null, this).ResponseHandler((response) =>
                 {
                     if (!response.IsOk)
                     {
@@ -116,14 +116,14 @@ namespace Client.Bot
                 for (int i = 0; i < _boxes.Length; i++)
                 {
                     var b = _boxes[i];
-                    if (b.Item.ItemType != Item.Type.Hero)
+                    if (b.Item.ItemType != Item.Type.PurchaseHero)
                     {
                         continue;
                     }
 
                     // The hero id is read from the box item, not the box id; several boxes for the
                     // same hero share one set entry.
-                    var heroId = _boxes[i].Item.ParamAs<short>(Item.Param.HeroID);
+                    var heroId = _boxes[i].Item.ParamAs<short>(PurchaseHeroItemDescription.HERO_ID);
 
                     lock (_purchasingHeroes)
                     {
@@ -135,7 +135,7 @@ namespace Client.Bot
 
                     // Requests go out back to back without waiting, so responses may come in any
                     // order.
-                    mContext.Meta.SendQuery(MetaCommand.PURCHASES, (ushort)PurchaseProtocol.RequestMessages.Buy, req, this)
+                    mContext.Meta.SendQuery(MetaCommand.PURCHASES, 17, req, this)
                         .ResponseHandler(response =>
                         {
                             Log.i("{0} HeroID: {1}; Response: {2}", LOG_PREFIX, heroId, response.ResponseState);
@@ -212,7 +212,7 @@ namespace Client.Bot
                     return;
                 }
 
-                mContext.Meta.SendQuery(MetaCommand.PURCHASES, (ushort)PurchaseProtocol.RequestMessages.Buy, mRequest, this)
+                mContext.Meta.SendQuery(MetaCommand.PURCHASES, 17, mRequest, this)
                     .ResponseHandler((response) =>
                                                                 {
                     Log.i("{0} HeroID: {1}; RuneID: {2}; Response: {3}", LOG_PREFIX, mHeroId, mRuneId, response.ResponseState);
@@ -275,13 +275,13 @@ namespace Client.Bot
                 for (int i = 0; i < _boxes.Length; i++)
                 {
                     var b = _boxes[i];
-                    if (b.Item.ItemType != Item.Type.Rune)
+                    if (b.Item.ItemType != Item.Type.PurchaseRune)
                     {
                         continue;
                     }
 
-                    var heroId = b.Item.ParamAs<short>(Item.Param.HeroID);
-                    var runeId = b.Item.ParamAs<byte>(Item.Param.RuneID);
+                    var heroId = b.Item.ParamAs<short>(PurchaseRuneItemDescription.HERO_ID);
+                    var runeId = b.Item.ParamAs<byte>(PurchaseRuneItemDescription.RUNE_ID);
 
                     // Rune boxes for other heroes are skipped, so only this hero's runes are
                     // bought.
@@ -336,12 +336,12 @@ namespace Client.Bot
                 for (int i = 0; i < _boxes.Length; i++)
                 {
                     var b = _boxes[i];
-                    if (b.Item.ItemType != Item.Type.RuneSet)
+                    if (b.Item.ItemType != Item.Type.PurchaseRuneSet)
                     {
                         continue;
                     }
 
-                    var heroId = b.Item.ParamAs<short>(Item.Param.HeroID);
+                    var heroId = b.Item.ParamAs<short>(PurchaseRuneSetItemDescription.HERO_ID);
 
                     if (heroId != _heroId)
                     {
@@ -353,7 +353,7 @@ namespace Client.Bot
 
                     // All rune set requests are sent together; the callback receives only the hero
                     // id, so several sets for one hero are not told apart.
-                    mContext.Meta.SendQuery(MetaCommand.PURCHASES, (ushort)PurchaseProtocol.RequestMessages.Buy, req, this)
+                    mContext.Meta.SendQuery(MetaCommand.PURCHASES, 17, req, this)
                         .ResponseHandler(response =>
                              {
                                  Log.i("{0} HeroID: {1}; Response: {2}", LOG_PREFIX, _heroId, response.ResponseState);

@@ -40,7 +40,7 @@ namespace Client.Bot
             // that are never seen.
             var rq = new FriendListPartRequest(FriendListPartRequest.Type.All, 0, 15);
 
-            mContext.Meta.SendQuery(MetaCommand.USERS, (ushort)FriendsProtocol.RequestMessages.FriendListPart, rq, this).ResponseHandler(
+            mContext.Meta.SendQuery(MetaCommand.USERS, (byte)PlayerSubCommand.FRIENDSHIP_GET_PART, rq, this).ResponseHandler(
             delegate (ClientMessage msg)
             {
                 if (BaseBotMetaCommand.LogResponse("FriendListPartRequest status={0} for pid={1}", msg, mContext))
@@ -59,7 +59,7 @@ namespace Client.Bot
 
                         switch (frend.relationship)
                         {
-                            case FriendRequestStatus.USER_AUTH:
+                            case FriendRequestStatus.Incoming:
                                 // Only the first pending request a bot sees is rejected; every
                                 // later one is confirmed.
                                 if (this.mContext.Vars.GetVar(REJECT_TEST) == null)
@@ -73,7 +73,7 @@ namespace Client.Bot
                                     mContext.TaskQueue.AddTask(new Client.Bot.ConfirmFriendship(this.mContext, frend.playerId), DeltaTime.Zero);
                                 }
                                 break;
-                            case FriendRequestStatus.CONFIRMED:
+                            case FriendRequestStatus.Confirmed:
                                 // Only the first confirmed friend is broken; later confirmed
                                 // friends are kept.
                                 if (this.mContext.Vars.GetVar(BREAK_TEST) == null)

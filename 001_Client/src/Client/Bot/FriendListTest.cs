@@ -43,7 +43,7 @@ namespace Client.Bot
             // Searches by the name "Guest" followed by the id, which assumes nearby guest accounts
             // keep that default name.
             var rq = new PlayerNameRequest("Guest" + pid);
-            mContext.Meta.SendQuery(MetaCommand.USERS, (ushort)FriendsProtocol.RequestMessages.FindPlayerByName, rq, this).ResponseHandler((msg) =>
+            mContext.Meta.SendQuery(MetaCommand.USERS, (byte)PlayerSubCommand.PLAYER_FIND_BY_NAME, rq, this).ResponseHandler((msg) =>
                                                                                                                                                    {
                 BaseBotMetaCommand.LogResponse("FindPlayerByName reponse={0}; pid={1}; searchName=" + rq.playerName, msg, mContext);
                 if (msg.IsOk)

@@ -18,7 +18,7 @@ namespace Client.Bot
 
         public override void ProcessCommand()
         {
-            mContext.Meta.SendQuery(MetaCommand.USERS, (ushort)FriendsProtocol.RequestMessages.FriendGetStatistic, null, this).ResponseHandler(
+            mContext.Meta.SendQuery(MetaCommand.USERS, (byte)PlayerSubCommand.FRIENDSSTATISTIC, null, this).ResponseHandler(
             delegate (ClientMessage msg)
             {
                 BaseBotMetaCommand.LogResponse("GetFriendStatistic status={0}; pid={1}", msg, mContext);

@@ -18,7 +18,7 @@ namespace Client.Bot
 
         private void SendGetBattleNode()
         {
-            this.mContext.Meta.SendQuery(MetaCommand.BATTLE, (ushort)BattleProtocol.RequestMessages.RequestNode, null, this).ResponseHandler(
+            this.mContext.Meta.SendQuery(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null, this).ResponseHandler(
                 delegate (ClientMessage msg)
                 {
                     BaseBotMetaCommand.LogResponse("SendGetBattleNode status={0}; pid={1}", msg, mContext);

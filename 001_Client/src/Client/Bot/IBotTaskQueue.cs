@@ -6,6 +6,6 @@ namespace Client.Bot
 	/// </summary>
 	public interface IBotTaskQueue
 	{
-		void AddTask(BaseBotMetaCommand cmd, DeltaTime offset);
+		void AddTask(BaseBotMetaCommand cmd, DeltaTime offset = default(DeltaTime));
 	}
 }

@@ -9,7 +9,7 @@ namespace Client.Bot
     using Network.Client;
     using Shared;
     using Shared.Battle;
-    using Shared.Battle.Common;
+    using static Shared.Battle.Common;
     using Shared.BinarySerializer;
     using Shared.Meta;
     using Shared.Protocol;
@@ -46,17 +46,17 @@ namespace Client.Bot
             // this must happen before the join request is sent.
             mContext.Meta.CommandHandler.RegisterGlobalHandler(MetaCommand.BATTLE, this);
 
-            this.RegisterHandler((ushort)BattleProtocol.ResponseMessages.CreateTeam, this.CreateTeamCallback);
-            this.RegisterHandler((ushort)BattleProtocol.ResponseMessages.GetTeamState, this.CheckWaitingCallback);
-            this.RegisterHandler((ushort)BattleProtocol.ResponseMessages.ToBattleState, this.CheckWaitingCallback);
-            this.RegisterHandler((ushort)BattleProtocol.ResponseMessages.SetHero, this.CheckWaitingCallback);
-            this.RegisterHandler((ushort)BattleProtocol.ResponseMessages.CheckBattle, this.CheckWaitingCallback);
-            this.RegisterHandler((ushort)BattleProtocol.ResponseMessages.RequestNode, this.GetBattleNodeCallback);
-            this.RegisterHandler((ushort)BattleProtocol.ResponseMessages.AcceptStateFailed, this.AcceptStateFailed);
+            this.RegisterHandler((ushort)MetaQueries.CREATE_TEAM, this.CreateTeamCallback);
+            this.RegisterHandler((ushort)MetaQueries.CHECK_TEAM, this.CheckWaitingCallback);
+            this.RegisterHandler((ushort)MetaQueries.ACCEPT_TEAM, this.CheckWaitingCallback);
+            this.RegisterHandler((ushort)MetaQueries.RUNE_SET_CHECK, this.CheckWaitingCallback);
+            this.RegisterHandler((ushort)MetaQueries.BATTLE_CHECK, this.CheckWaitingCallback);
+            this.RegisterHandler((ushort)BattleSubCommand.ACCEPTBATTLEREQ, this.GetBattleNodeCallback);
+            this.RegisterHandler((ushort)MetaQueries.ACCEPT_STATE_FAILED, this.AcceptStateFailed);
 
-            this.RegisterFailHandler((ushort)BattleProtocol.ResponseMessages.GetTeamState, this.ErrorHandler);
-            this.RegisterFailHandler((ushort)BattleProtocol.ResponseMessages.ToBattleState, this.ErrorHandler);
-            this.RegisterFailHandler((ushort)BattleProtocol.ResponseMessages.SetHero, this.ErrorHandler);
+            this.RegisterFailHandler((ushort)MetaQueries.CHECK_TEAM, this.ErrorHandler);
+            this.RegisterFailHandler((ushort)MetaQueries.ACCEPT_TEAM, this.ErrorHandler);
+            this.RegisterFailHandler((ushort)MetaQueries.RUNE_SET_CHECK, this.ErrorHandler);
             
 
             // Sent last, after every handler is registered, so no early reply is missed.
@@ -65,7 +65,7 @@ namespace Client.Bot
 
         private void ResetCurrentState()
         {
-            mCurrentBattleState = JoinBattleState.State.Matchmaking;
+            mCurrentBattleState = JoinBattleState.State.Break;
         }
 
         private void ErrorHandler(Error error, IDataStruct data)
@@ -95,7 +95,7 @@ namespace Client.Bot
                 matchNow = false
             };
 
-            mContext.Meta.SendQuery(MetaCommand.BATTLE, (ushort)BattleProtocol.RequestMessages.JoinBattle, jail, this).ResponseHandler(
+            mContext.Meta.SendQuery(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, jail, this).ResponseHandler(
                 delegate (ClientMessage msg)
                 {
                     Log.i("JoinBattle Response {0} pid {1}", msg.ResponseState, mContext.PlayerID);
@@ -155,7 +155,7 @@ namespace Client.Bot
 
             switch (mCurrentBattleState)
             {
-                case JoinBattleState.State.TeamGathering:
+                case JoinBattleState.State.WaitAcceptTeam:
                     {
                         Log.i("Send AcceptTeam pid {0}", mContext.PlayerID);
 
@@ -173,7 +173,7 @@ namespace Client.Bot
                         this.mWaitAcceptTeamSend = true;
                         break;
                     }
-                case JoinBattleState.State.HeroSelection:
+                case JoinBattleState.State.WaitAcceptHeroes:
                     {
                         Log.i("Send SetHero pid {0}", mContext.PlayerID);
                         if (mWaitAcceptHeroesSend)
@@ -194,7 +194,7 @@ namespace Client.Bot
                         this.mWaitAcceptHeroesSend = true;
                         break;
                     }
-                case JoinBattleState.State.CodeCheck:
+                case JoinBattleState.State.WaitStartBattle:
                     {
                         Log.i("Send CheckBattle pid {0}", mContext.PlayerID);
 
@@ -202,7 +202,7 @@ namespace Client.Bot
                         break;
                     }
                 // Only the ready state requests the battle node; states not listed are ignored.
-                case JoinBattleState.State.ReadyMessage:
+                case JoinBattleState.State.ProcessBattle:
                     {
                         Log.i("ProcessBattle for {0}", mContext.PlayerID);
                         mContext.TaskQueue.AddTask(new GetBattleNode(mContext), mLongDelay);

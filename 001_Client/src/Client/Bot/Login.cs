@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Error = Common.MetaGame.Error;
-using DummyHttpException = HttpClient.DummyHttpException;
 
 using Facebook.MiniJSON;
 

@@ -22,7 +22,7 @@ namespace Client.Bot
         {
             var rq = new ObjectValueLong(this.mOfferPid);
 
-            mContext.Meta.SendQuery(MetaCommand.USERS, (ushort)FriendsProtocol.RequestMessages.OfferFriendship, rq, this).ResponseHandler(
+            mContext.Meta.SendQuery(MetaCommand.USERS, (byte)PlayerSubCommand.FRIENDSHIP_ADD, rq, this).ResponseHandler(
             delegate (ClientMessage msg)
             {
                 BaseBotMetaCommand.LogResponse("OfferFriendship status={0}; pid={1}; offerTo pid=" + this.mOfferPid, msg, mContext);

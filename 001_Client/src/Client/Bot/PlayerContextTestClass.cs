@@ -13,12 +13,12 @@ namespace Client.Bot
             mMetaNetwork = metaNetwork;
             mMetaNetwork.CommandHandler.RegisterGlobalHandler(Common.MetaGame.MetaCommand.PlayerContext, this);
 
-            RegisterHandler((ushort)Common.MetaGame.PlayerContextCommands.GetCommonData, _OnUpdateCommonData);
-            RegisterHandler((ushort)Common.MetaGame.PlayerContextCommands.GetHeroes, _OnUpdateHeroes);
-            RegisterHandler((ushort)Common.MetaGame.PlayerContextCommands.GetRuneSets, _OnUpdateRunes);
+            RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.COMMON, _OnUpdateCommonData);
+            RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.HEROES, _OnUpdateHeroes);
+            RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.HERORUNESETS, _OnUpdateRunes);
             // GetRuneSets is routed to _OnUpdateRunes and GetActiveRunes to _OnUpdateRuneSets;
             // each handler casts to its own type.
-            RegisterHandler((ushort)Common.MetaGame.PlayerContextCommands.GetActiveRunes, _OnUpdateRuneSets);
+            RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.HERORUNE, _OnUpdateRuneSets);
 
 
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using Client;
-using ClientCommands;
 using Network;
 using Common.MetaGame;
 using Shared.Protocol;

@@ -1,15 +1,11 @@
-using ClientCommands;
 using Network;
-using Network.ServerMessage;
 using Common.MetaGame;
 using Shared.Protocol;
 using Shared.Battle;
-using Shared.Battle.Common;
-using Shared.Battle.MapData;
+using static Shared.Battle.Common;
+using static Shared.Battle.MapData;
 using Shared.BinarySerializer;
 using Shared;
-using core;
-using buffers;
 using Shared.Meta;
 
 namespace Client.Bot
@@ -29,17 +25,17 @@ namespace Client.Bot
             playersResult[0] = new BattlePlayerResult()
             {
                 HeroDescriptionId = 1,
-                ResultType = BattleResultType.Victory
+                ResultType = BattleResultType.Win
             };
             playersResult[1] = new BattlePlayerResult()
             {
                 HeroDescriptionId = 2,
-                ResultType = BattleResultType.Victory
+                ResultType = BattleResultType.Win
             };
             playersResult[2] = new BattlePlayerResult()
             {
                 HeroDescriptionId = 3,
-                ResultType = BattleResultType.Victory
+                ResultType = BattleResultType.Win
             };
             
             SaveAsyncBattleResultRequest request = new SaveAsyncBattleResultRequest(BattleType.PvE,playersResult);
@@ -50,7 +46,7 @@ namespace Client.Bot
             }
 
             // The response is only logged, and there is no completion callback.
-            this.mContext.Meta.SendQuery(MetaCommand.PlayerActive, (ushort)BattleCommands.SaveAsyncBattleResult1v1, request, this, false).ResponseHandler(delegate(ClientMessage response)
+            this.mContext.Meta.SendQuery(MetaCommand.PlayerActive, 18, request, this, false).ResponseHandler(delegate(ClientMessage response)
             {
                 LogResponse("SaveBattleResult", response, this.mContext);
             });

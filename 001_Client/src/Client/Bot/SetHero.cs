@@ -4,10 +4,9 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using Network;
-using Shared.Battle.Common;
+using static Shared.Battle.Common;
 using Shared.BinarySerializer;
 using Shared.Protocol;
-using ClientCommands;
 using Common.MetaGame;
 
 namespace Client.Bot
@@ -33,7 +32,7 @@ namespace Client.Bot
                 heroId = hId
             };
 
-            mContext.Meta.SendQuery(MetaCommand.PlayerActive, (ushort)PlayerActiveCommand.SetHero, setHeroRequest, this, false)
+            mContext.Meta.SendQuery(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, setHeroRequest, this, false)
                 .ResponseHandler(delegate(ClientMessage msg)
                 {
                     LogResponse("SendSetHero status={0}; pid={1}", msg, mContext);
@@ -59,7 +58,7 @@ namespace Client.Bot
                 runeSetId =0
             };
 
-            mContext.Meta.SendQuery(MetaCommand.PlayerActive, (ushort)PlayerActiveCommand.SetRunes, setRunesRequest, this, false)
+            mContext.Meta.SendQuery(MetaCommand.BATTLE, (byte)BattleSubCommand.SET_RUNES, setRunesRequest, this, false)
                 .ResponseHandler(delegate (ClientMessage msg)
                 {
                     LogResponse("SendSetRunes status={0}; pid={1}", msg, mContext);

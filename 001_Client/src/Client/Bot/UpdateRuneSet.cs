@@ -1,4 +1,3 @@
-using Shared.Battle.SharedComponents.Logic;
 using Shared.Protocol;
 using Network;
 using Common.MetaGame;
@@ -41,7 +40,7 @@ namespace Client.Bot
                 runes = new byte[] { 2 }
             };
 
-            mContext.Meta.SendQuery(Common.MetaGame.MetaCommand.PlayerRuneSets, (ushort)RuneCommands.UpdateRuneSet, updateRuneSetRequest, this, false)
+            mContext.Meta.SendQuery(Common.MetaGame.MetaCommand.HeroInfo, 1, updateRuneSetRequest, this, false)
                 .ResponseHandler(delegate(ClientMessage msg)
                 {
                     // Reads the hero and set id back from the sent request, not from the response.
