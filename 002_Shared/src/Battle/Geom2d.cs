@@ -114,7 +114,10 @@ namespace Geom2d
 		public static bool operator ==(Vector a, Vector b) { return a.x == b.x && a.y == b.y; }
 		public static bool operator !=(Vector a, Vector b) { return !(a == b); }
 		// The client's view: the plane's x and y are the world's x and z, at ground height.
-		public static explicit operator UnityEngine.Vector3(Vector v) { return new UnityEngine.Vector3(v.x, 0f, v.y); }
+		public static implicit operator UnityEngine.Vector3(Vector v) { return new UnityEngine.Vector3(v.x, 0f, v.y); }
+		public static explicit operator Vector(UnityEngine.Vector3 v) { return new Vector(v.x, v.z); }
+		// On screen and minimap, x and y as they are.
+		public static implicit operator UnityEngine.Vector2(Vector v) { return new UnityEngine.Vector2(v.x, v.y); }
 
 		public override bool Equals(object obj)
 		{
