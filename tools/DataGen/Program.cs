@@ -1,0 +1,601 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Geom2d;
+using Shared;
+using Shared.Battle;
+using Shared.BinarySerializer;
+
+// Builds the data files a battle loads, through the project's own data classes and serializers,
+// into 001_Client/Assets/LogicResources/Runtime (or the folder given).
+class Gen : Trusted
+{
+	static string Root = UnityEngine.Application.dataPath + "/LogicResources/Runtime";
+
+	static void Main(string[] args)
+	{
+		if (args.Length > 0) Root = args[0];
+		Directory.CreateDirectory(Path.Combine(Root, "Data/MapData"));
+		Directory.CreateDirectory(Path.Combine(Root, "Data/Ai"));
+		Directory.CreateDirectory(Path.Combine(Root, "Logic/Blobs/Descriptions/Units"));
+
+		var abilities = new Abilities();
+		var units = BuildUnits(abilities);
+
+		WriteBlob(Path.Combine(Root, "Logic/Blobs/Descriptions/Units/HeroDescriptions.bytes"),
+			new UnitDescriptionsContainer { Units = units.Where(u => u.UnitClassType == UnitClassType.Hero).ToArray() }, new DataTypeDesc[0]);
+		WriteBlob(Path.Combine(Root, "Logic/Blobs/Descriptions/Units/Descriptions.bytes"),
+			new UnitDescriptionsContainer { Units = units.ToArray() }, new DataTypeDesc[0]);
+
+		abilities.WriteResources(Path.Combine(Root, "Logic/Blobs/resources.bytes"));
+		abilities.WriteAlgorithms(Path.Combine(Root, "Logic/Blobs/algorithms.bytes"));
+
+		WriteBlob(Path.Combine(Root, "Data/SummonersPower.bytes"), new SummonersPowerDataContainer
+		{
+			Data = new[]
+			{
+				new SummonersPowerData { Id = 1, Tag = "SP_Heal", Name = "Heal", Description = "Restores health.", Enabled = true, AccountLevel = 1 },
+				new SummonersPowerData { Id = 2, Tag = "SP_Flash", Name = "Flash", Description = "Blinks a short way.", Enabled = true, AccountLevel = 1 },
+			}
+		}, new DataTypeDesc[0]);
+
+		WriteBlob(Path.Combine(Root, "Data/MissionsData.bytes"), Missions(), new DataTypeDesc[0]);
+
+		WriteStorage(Path.Combine(Root, "Data/MapData/BattleScene_3x3.xml"), Map3x3(false));
+		WriteStorage(Path.Combine(Root, "Data/MapData/BattleScene_PVE_1.xml"), Map3x3(true));
+		WriteStorage(Path.Combine(Root, "Data/Ai/AiTemplates.xml"), AiTemplates());
+	}
+
+	// ---------------------------------------------------------------- blobs
+
+	static void WriteBlob<T>(string path, T container, DataTypeDesc[] desc, byte[] sections = null) where T : IDataStruct
+	{
+		var blob = new BlobData<T> { Container = container, DataDesc = desc };
+		var head = new DataStreamWriter();
+		blob.Serialize(head);
+		int headerSize = head.size;
+		if (sections != null)
+		{
+			foreach (var d in desc) d.StartDataPos += headerSize;
+			head = new DataStreamWriter();
+			blob.Serialize(head);
+		}
+		var bytes = head.GetByteData();
+		if (sections != null)
+			bytes = bytes.Concat(sections).ToArray();
+		File.WriteAllBytes(path, bytes);
+		Console.WriteLine("{0}: {1} bytes", path, bytes.Length);
+	}
+
+	/// <summary>
+	/// Records of the static and resource data, by data type; each type's records go into one
+	/// section after the header.
+	/// </summary>
+	class Sections
+	{
+		readonly SortedDictionary<int, List<byte[]>> mRecords = new SortedDictionary<int, List<byte[]>>();
+
+		/// <summary>
+		/// Adds the record and returns its 1-based data id within its type.
+		/// </summary>
+		public int Add(int dataTypeId, IDataStruct record)
+		{
+			List<byte[]> list;
+			if (!mRecords.TryGetValue(dataTypeId, out list))
+				mRecords[dataTypeId] = list = new List<byte[]>();
+			var w = new DataStreamWriter();
+			record.Serialize(w);
+			list.Add(w.GetByteData());
+			return list.Count;
+		}
+
+		public DataTypeDesc[] Build(out byte[] data)
+		{
+			var descs = new List<DataTypeDesc>();
+			var all = new List<byte>();
+			foreach (var pair in mRecords)
+			{
+				var desc = new DataTypeDesc { DataTypeId = pair.Key, DataCount = pair.Value.Count, StartDataPos = all.Count };
+				var records = new List<DataRecord>();
+				int pos = 0;
+				foreach (var r in pair.Value)
+				{
+					records.Add(new DataRecord { pos = pos, size = r.Length });
+					all.AddRange(r);
+					pos += r.Length;
+				}
+				desc.DataSize = pos;
+				desc.refDataPos = records.ToArray();
+				descs.Add(desc);
+			}
+			data = all.ToArray();
+			return descs.ToArray();
+		}
+	}
+
+	// ---------------------------------------------------------------- abilities
+
+	static T Blank<T>() where T : class
+	{
+		return (T)Activator.CreateInstance(typeof(T), new object[] { VoidSerializer.Instance });
+	}
+
+	class Abilities
+	{
+		public readonly Sections Resources = new Sections();
+		public readonly Sections Algorithms = new Sections();
+		readonly List<AbilityResourceRecord> mResourceRecords = new List<AbilityResourceRecord>();
+		readonly List<AbilityAlgorithmRecord> mAlgorithmRecords = new List<AbilityAlgorithmRecord>();
+		readonly Dictionary<string, int> mIds = new Dictionary<string, int>();
+
+		ResourceID Float(float value)
+		{
+			var d = Blank<FloatRuneResourceData>();
+			d.BaseValue = value;
+			return new ResourceID(1, Resources.Add(1, d));
+		}
+
+		ResourceID Seconds(float value)
+		{
+			var d = Blank<DeltaTimeRuneResourceData>();
+			d.BaseValue = DeltaTime.FromSeconds(value);
+			return new ResourceID(2, Resources.Add(2, d));
+		}
+
+		ResourceID IntValue(int value)
+		{
+			var d = Blank<IntRuneResourceData>();
+			d.BaseValue = value;
+			return new ResourceID(4, Resources.Add(4, d));
+		}
+
+		ResourceID Bool(bool value)
+		{
+			var d = Blank<BoolRuneResourceData>();
+			d.BaseValue = value;
+			return new ResourceID(5, Resources.Add(5, d));
+		}
+
+		/// <summary>
+		/// An ability by name: its cooldown, whom it targets and how far, its flags.
+		/// </summary>
+		public int Ability(string name, float cooldown, float range, UnitSide side, bool attack, AreaOfEffectType area = AreaOfEffectType.SingleTarget, float radius = 0)
+		{
+			int id;
+			if (mIds.TryGetValue(name, out id))
+				return id;
+			id = mIds.Count + 1;
+			mIds[name] = id;
+
+			var res = Blank<AbilityResData>();
+			res.Cooldown = Seconds(cooldown);
+			res.CISMR = Bool(false);
+			res.Flags = attack ? 1u : 0u;
+			res.TargetSelector = new TargetSelectorResData
+			{
+				UIData = new TargetSelectorUIResData { CircleAOERotationSpeed = Float(0) },
+				GeomData = new TargetSelectorGeomResData
+				{
+					AreaOfEffectType = area,
+					AreaOfTargetRadius = Float(radius),
+					AttackRange = Float(range),
+					MainAxisSize = Float(range),
+					SecondaryAxisSize = Float(radius),
+					SectorAngle = Float(90),
+					RadialOffset = Float(0),
+				},
+				UnitData = new TargetSelectorUnitResData
+				{
+					ClassMask = UnitClassValue.UnitMask,
+					Side = side,
+					Targetible = true,
+					Priorities = new[] { new UnitClassValue(UnitClassType.Hero), new UnitClassValue(UnitClassType.Minion), new UnitClassValue(UnitClassType.Tower) },
+					AutoCastRange = Float(range),
+					Range = Float(range),
+					HealthWeight = IntValue(1),
+					RangeWeight = IntValue(1),
+				},
+			};
+			var resId = new ResourceID(9, Resources.Add(9, res));
+
+			mResourceRecords.Add(new AbilityResourceRecord
+			{
+				Id = id, Name = name, ResId = resId,
+				UsedResourceIds = new ushort[0], UsedGuiResourceIds = new ushort[0], RegistraredSummonIds = new short[0],
+			});
+			mAlgorithmRecords.Add(new AbilityAlgorithmRecord
+			{
+				Id = id, Name = name, Flags = res.Flags, AlgId = AlgorithmID.Invalid, ContextId = AlgorithmID.Invalid,
+			});
+			return id;
+		}
+
+		public void WriteResources(string path)
+		{
+			var container = new ResourcesDataDesc
+			{
+				ResourceNames = new ResourceNameRecord[0],
+				GuiResourceNames = new ResourceNameRecord[0],
+				AnimNames = new[]
+				{
+					new AnimationNameRecord { Id = 1, Name = "Idle" },
+					new AnimationNameRecord { Id = 2, Name = "Run" },
+					new AnimationNameRecord { Id = 3, Name = "Death" },
+					new AnimationNameRecord { Id = 4, Name = "Stun" },
+					new AnimationNameRecord { Id = 5, Name = "Death2" },
+					new AnimationNameRecord { Id = 6, Name = "Revive" },
+					new AnimationNameRecord { Id = 7, Name = "Attack" },
+					new AnimationNameRecord { Id = 8, Name = "Cast" },
+				},
+				Abilities = mResourceRecords.ToArray(),
+			};
+			byte[] data;
+			var desc = Resources.Build(out data);
+			WriteBlob(path, container, desc, data);
+		}
+
+		public void WriteAlgorithms(string path)
+		{
+			byte[] data;
+			var desc = Algorithms.Build(out data);
+			WriteBlob(path, new AlgorythmsDataDesc { Abilities = mAlgorithmRecords.ToArray() }, desc, data);
+		}
+	}
+
+	// ---------------------------------------------------------------- units
+
+	static readonly string[] Heroes = { "Avenger", "Captain", "Demolisher", "Gunsmith", "Mercenary", "Psycho" };
+
+	static IntGrowParameter Int(int baseValue, int level, int team)
+	{
+		return new IntGrowParameter { BaseValue = baseValue, LevelGrowth = level, TeamGrowth = team };
+	}
+
+	static FloatGrowParameter Float(float baseValue, float level = 0, float team = 0)
+	{
+		return new FloatGrowParameter { BaseValue = baseValue, LevelGrowth = level, TeamGrowth = team };
+	}
+
+	static UnitDescriptionData Unit(short id, string name, UnitClassType classType, AbilitySlotData[] slots, int health, float damage, float size, float speed, float sight, UnitRuneItem[] runes, string model)
+	{
+		var skin = new UnitSkinData(0, "Default");
+		skin.SetData(UnitSkinDataKind.Model, model);
+		skin.SetData(UnitSkinDataKind.LobbyModel, model);
+		foreach (UnitSkinDataKind kind in new[] { UnitSkinDataKind.Icon64x64, UnitSkinDataKind.Icon116x116, UnitSkinDataKind.Icon220x220, UnitSkinDataKind.IconLobbyLarge, UnitSkinDataKind.IconFullPortrait })
+			skin.SetData(kind, "Icons/" + name);
+		return new UnitDescriptionData
+		{
+			DescriptionId = id,
+			Name = name,
+			DisplayName = name.Replace('_', ' '),
+			UnitClassType = classType,
+			CharacterRole = classType == UnitClassType.Hero ? (CharacterRole)(1 + id % 3) : CharacterRole.Undefined,
+			Abilities = new AbilitySetData(slots),
+			UnitLogicSize = size,
+			VisibilityRadius = sight,
+			BaseDeathExp = classType == UnitClassType.Hero ? 200 : 40,
+			ReviveTimeout = DeltaTime.FromSeconds(classType == UnitClassType.Hero ? 10 : 0),
+			Health = Int(health, classType == UnitClassType.Hero ? 80 : 20, classType == UnitClassType.Tower ? 100 : 0),
+			HealthRegenerationBase = classType == UnitClassType.Hero ? 2 : 0,
+			MagicResistance = Float(20, 1),
+			Armor = Float(20, 1),
+			AttackDamage = Float(damage, 4),
+			ArmorPenetration = Float(0),
+			CriticalStrikeChanceBase = 0.05f,
+			CriticalStrikeDamageBase = 2,
+			AttackSpeedBase = 1,
+			LifeStealBase = 0,
+			SpeedBase = speed,
+			AbilityPower = Float(0, 5),
+			MagicPenetration = Float(0),
+			SpellVampBase = 0,
+			UnitRunes = new UnitRunesData(runes),
+			FolderName = name,
+			BackgroundColor = new UnityEngine.Color32(40, 40, 60, 255),
+			ForegroundColor = new UnityEngine.Color32(230, 230, 230, 255),
+			mSkinData = new UnitSkinSetData(new[] { skin }),
+			mEquipment = new Equipment { Items = new EquipmentItemData[0] },
+		};
+	}
+
+	static AbilitySlotData Slot(int slotTypeId, bool combo, float globalCooldown, params AbilitySlotItemData[] items)
+	{
+		return new AbilitySlotData(AbilitySlotType.Active, slotTypeId, combo, DeltaTime.FromSeconds(globalCooldown), items, "", "");
+	}
+
+	static AbilitySlotItemData Item(int abilityId, string name, float activeTimeout = 0)
+	{
+		return new AbilitySlotItemData(abilityId, name, DeltaTime.FromSeconds(activeTimeout));
+	}
+
+	static List<UnitDescriptionData> BuildUnits(Abilities a)
+	{
+		var units = new List<UnitDescriptionData>();
+		a.Ability("SP_Heal", 60, 0, UnitSide.Self, false);
+		a.Ability("SP_Flash", 60, 6, UnitSide.Self, false, AreaOfEffectType.Direction);
+		for (int i = 0; i < Heroes.Length; i++)
+		{
+			string h = Heroes[i];
+			float range = i % 2 == 0 ? 2.5f : 6f;
+			var slots = new[]
+			{
+				Slot(0, true, 0.4f,
+					Item(a.Ability(h + "_Default", 0.8f, range, UnitSide.Enemy, true), h + "_Default", 2),
+					Item(a.Ability(h + "_Default2", 0.8f, range, UnitSide.Enemy, true), h + "_Default2", 2),
+					Item(a.Ability(h + "_Default3", 0.8f, range, UnitSide.Enemy, true), h + "_Default3", 2)),
+				Slot(1, false, 0, Item(a.Ability(h + "_1", 8, 7, UnitSide.Enemy, false, AreaOfEffectType.Direction, 1.5f), h + "_1")),
+				Slot(2, false, 0, Item(a.Ability(h + "_2", 12, 6, UnitSide.Enemy, false, AreaOfEffectType.CircleAOE, 3), h + "_2")),
+				Slot(3, false, 0, Item(a.Ability(h + "_3", 40, 8, UnitSide.Enemy, false, AreaOfEffectType.CircleAOE, 4), h + "_3")),
+			};
+			var runes = new[]
+			{
+				new UnitRuneItem(h + "_Rune_1", h + " rune I", "", 1, 0, new UnityEngine.Color32(200, 60, 60, 255), true, true, Guid.Empty),
+				new UnitRuneItem(h + "_Rune_2", h + " rune II", "", 2, 0, new UnityEngine.Color32(60, 200, 60, 255), true, false, Guid.Empty),
+				new UnitRuneItem(h + "_Rune_3", h + " rune III", "", 3, 0, new UnityEngine.Color32(60, 60, 200, 255), true, false, Guid.Empty),
+			};
+			units.Add(Unit((short)(i + 1), h, UnitClassType.Hero, slots, 600, 50, 0.6f, 5, 12, runes, "Heroes/" + h + "/" + h));
+		}
+
+		string[] creeps = { "Blue_Melee_Creep", "Blue_Range_Creep", "Red_Melee_Creep", "Red_Range_Creep" };
+		for (int i = 0; i < creeps.Length; i++)
+		{
+			bool ranged = creeps[i].Contains("Range");
+			var attack = a.Ability(ranged ? "Creep_Range_Default" : "Creep_Melee_Default", 1.2f, ranged ? 5 : 1.5f, UnitSide.Enemy, true);
+			units.Add(Unit((short)(101 + i), creeps[i], UnitClassType.Minion, new[] { Slot(0, false, 0, Item(attack, ranged ? "Creep_Range_Default" : "Creep_Melee_Default")) },
+				ranged ? 300 : 450, ranged ? 25 : 18, 0.5f, 4, 8, new UnitRuneItem[0], "Creeps/" + creeps[i]));
+		}
+
+		var tower = a.Ability("Tower_1", 1.5f, 8, UnitSide.Enemy, true);
+		units.Add(Unit(201, "Tower_1", UnitClassType.Tower, new[] { Slot(0, false, 0, Item(tower, "Tower_1")), Slot(1, false, 0, Item(tower, "Tower_1")) },
+			2500, 120, 1.5f, 0, 10, new UnitRuneItem[0], "Buildings/Tower_1"));
+		var baseAttack = a.Ability("Base_1", 1.5f, 8, UnitSide.Enemy, true);
+		units.Add(Unit(301, "Base_1", UnitClassType.Tower, new[] { Slot(0, false, 0, Item(baseAttack, "Base_1")), Slot(1, false, 0, Item(baseAttack, "Base_1")) },
+			4000, 150, 2.5f, 0, 10, new UnitRuneItem[0], "Buildings/Base_1"));
+		return units;
+	}
+
+	// ---------------------------------------------------------------- missions
+
+	static MissionsData Missions()
+	{
+		var pvp = new MissionInfo
+		{
+			Name = "BattleScene_3x3", DisplayName = "Three on three", ArenaID = 1,
+			PathToVisualScene = "Assets/Scenes/BattleScene_3x3.unity",
+			PathToMapData = "Assets/LogicResources/Runtime/Data/MapData/BattleScene_3x3.xml",
+			PathToUnitDescription = "Assets/LogicResources/Runtime/Logic/Blobs/Descriptions/Units/Descriptions.bytes",
+		};
+		var pve = new MissionInfo
+		{
+			Name = "BattleScene_PVE_1", DisplayName = "Hold the line", ArenaID = 2,
+			PathToVisualScene = "Assets/Scenes/BattleScene_PVE_1.unity",
+			PathToMapData = "Assets/LogicResources/Runtime/Data/MapData/BattleScene_PVE_1.xml",
+			PathToUnitDescription = "Assets/LogicResources/Runtime/Logic/Blobs/Descriptions/Units/Descriptions.bytes",
+		};
+		var pvpChapter = new ChapterInfo { Name = "PvP", Description = "Battles against players", Type = Shared.Meta.BattleType.SyncPVP, Uid = "pvp", MissionsInfo = new[] { pvp }, DependencyOnActs = new string[0] };
+		var pveChapter = new ChapterInfo { Name = "Act 1", Description = "The first missions", Type = Shared.Meta.BattleType.PvE, Uid = "act1", MissionsInfo = new[] { pve }, DependencyOnActs = new string[0] };
+		return new MissionsData
+		{
+			ChaptersInfo = new[] { pvpChapter, pveChapter },
+			DifficultiesList = new[]
+			{
+				new MissionsDifficultyInfo { Level = Shared.Meta.DifficultyLevel.Normal, ChaptersInfoList = new[] { pvpChapter, pveChapter } },
+			},
+		};
+	}
+
+	// ---------------------------------------------------------------- map
+
+	static StorageFolder Folder(string name, params StorageItem[] items)
+	{
+		var f = new StorageFolder(name);
+		foreach (var i in items) f.AddItem(i);
+		return f;
+	}
+
+	static StorageFolder SpawnPoint(int id, SpawnPointType type, int team, Vector position, Vector[] wayPoints, UnitSpawnData[] spawnData,
+		float startDelay = 0, float waveDelay = 0, float spawnDelay = 0)
+	{
+		var f = Folder("SpawnPoint",
+			new StorageInt("ID", id),
+			new StorageInt("SpawnPointType", (int)type),
+			new StorageInt("Team", team),
+			SerializationUtils.SerializeVector("Position", position));
+		var wp = new StorageFolder("WayPoints");
+		for (int i = 0; i < wayPoints.Length; i++)
+			wp.AddItem(SerializationUtils.SerializeVector("Point", wayPoints[i]));
+		f.AddItem(wp);
+		var sd = new StorageFolder("SpawnData");
+		foreach (var d in spawnData)
+		{
+			var unit = new StorageFolder("Unit");
+			d.Serialize(unit);
+			sd.AddItem(unit);
+		}
+		f.AddItem(sd);
+		f.AddItem(new StorageFloat("StartDelay", startDelay));
+		f.AddItem(new StorageFloat("WaveDelay", waveDelay));
+		f.AddItem(new StorageFloat("SpawnDelay", spawnDelay));
+		f.AddItem(new StorageBool("UseWaveDelayRespawnTime", false));
+		f.AddItem(new StorageBool("SpawnAllUnitsInSomePlace", false));
+		f.AddItem(new StorageFloat("LevelupTimeout", 0));
+		f.AddItem(new StorageInt("LevelLimit", 0));
+		return f;
+	}
+
+	static UnitSpawnData Preset(int team, short descriptionId, Vector offset, float viewAngle, StrategyType strategy, string tag, int count = 1)
+	{
+		var d = new UnitSpawnData(offset, viewAngle);
+		d.UnitsCount = count;
+		d.UnitPreset.PlayerRole = new BattleTopology.PlayerRole(team, 0);
+		d.UnitPreset.UnitDescriptionID = descriptionId;
+		d.UnitPreset.StrategyType = strategy;
+		d.UnitPreset.Tag = tag;
+		return d;
+	}
+
+	static StorageFolder NavMesh(float radius)
+	{
+		// Three convex parts along the lane, shrunk by the radius from the field's border
+		// (x -50..50, y -12..12): the two bases and the middle.
+		float l = -50 + radius, r = 50 - radius, b = -12 + radius, t = 12 - radius;
+		float[] xs = { l, -20, 20, r };
+		var nodes = new StorageFolder("Nodes");
+		for (int i = 0; i < 3; i++)
+		{
+			var points = Folder("Points",
+				SerializationUtils.SerializeVector("Point", new Vector(xs[i], b)),
+				SerializationUtils.SerializeVector("Point", new Vector(xs[i + 1], b)),
+				SerializationUtils.SerializeVector("Point", new Vector(xs[i + 1], t)),
+				SerializationUtils.SerializeVector("Point", new Vector(xs[i], t)));
+			nodes.AddItem(Folder("Node", new StorageInt("AreaID", i + 1), new StorageInt("AreaType", 0), points));
+		}
+		return Folder("Graph", new StorageFloat("Radius", radius), nodes);
+	}
+
+	static StorageFolder Map3x3(bool pve)
+	{
+		var spawners = new StorageFolder(MapDataBehaviourConstants.SPAWNERS_FOLDER_NAME);
+		int id = 1;
+		for (int team = 1; team <= 2; team++)
+		{
+			float side = team == 1 ? -1 : 1;
+			float facing = team == 1 ? 0 : 180;
+			int heroPoints = pve && team == 2 ? 0 : 3;
+			for (int p = 0; p < heroPoints; p++)
+			{
+				var presets = new UnitSpawnData[3];
+				for (int h = 0; h < 3; h++)
+					presets[h] = Preset(team, 0, new Vector(0, (h - 1) * 1.5f), facing, StrategyType.Undefined, "Hero");
+				spawners.AddItem(SpawnPoint(id++, SpawnPointType.Hero, team, new Vector(side * 44, (p - 1) * 4), new Vector[0], presets));
+			}
+			spawners.AddItem(SpawnPoint(id++, SpawnPointType.SingleUnit, team, new Vector(side * 47, 0), new Vector[0],
+				new[] { Preset(team, 301, Vector.Zero, facing, StrategyType.Tower, "Base_" + team) }));
+			spawners.AddItem(SpawnPoint(id++, SpawnPointType.SingleUnit, team, new Vector(side * 25, 0), new Vector[0],
+				new[] { Preset(team, 201, Vector.Zero, facing, StrategyType.Tower, "Tower_" + team) }));
+			short melee = (short)(team == 1 ? 101 : 103), ranged = (short)(team == 1 ? 102 : 104);
+			spawners.AddItem(SpawnPoint(id++, SpawnPointType.Regular, team, new Vector(side * 40, 0),
+				new[] { new Vector(side * 20, 0), new Vector(-side * 20, 0), new Vector(-side * 47, 0) },
+				new[]
+				{
+					Preset(team, melee, Vector.Zero, facing, StrategyType.Creep, "Creep", 2),
+					Preset(team, ranged, new Vector(-side * 1.5f, 0), facing, StrategyType.Creep, "Creep"),
+				}, 10, 30, 0.5f));
+		}
+
+		var root = new StorageFolder(MapDataBehaviourConstants.MAPDATA_FOLDER_NAME);
+		root.AddItem(spawners);
+		root.AddItem(new StorageInt("FogOfWar", 0));
+		root.AddItem(Folder("Camera", new StorageFloat("Alpha", 40), new StorageFloat("Beta", 270), new StorageFloat("Distance", 20), new StorageFloat("FOV", 26.9f)));
+		root.AddItem(Folder("MissionConstants",
+			new StorageFloat("AssistanceRadiusToGiveExp", 12),
+			new StorageFloat("AssistanceTimeToKill", 10),
+			new StorageFloat("IndirectAssistanceTimeToKill", 5),
+			new StorageFloat("HeroKillBallanceCoefficient", 0.1f),
+			new StorageFloat("TimedExperienceTimeout", 10),
+			new StorageInt("TimedExperienceValue", 5),
+			new StorageFloat("AiActivationStartBatlleTime", 5),
+			new StorageFloat("AiActivationDisconnectTime", 10),
+			new StorageFloat("PlayersCheckPeriod", 5),
+			new StorageFloat("PlayersInactivityPeriod", 60),
+			new StorageFloat("ShortDPSCounter", 3),
+			new StorageFloat("LongDPSCounter", 10),
+			Folder("TeamProgress", new StorageInt("Level", 0), new StorageInt("Level", 200), new StorageInt("Level", 500), new StorageInt("Level", 1000)),
+			Folder("SerialKilling", new StorageFloat("Coefficient", 1), new StorageFloat("Coefficient", 0.8f), new StorageFloat("Coefficient", 0.6f)),
+			Folder("DistancePriorityWeightTable",
+				Folder("Point", new StorageFloat("X", 0), new StorageFloat("Y", 1)),
+				Folder("Point", new StorageFloat("X", 10), new StorageFloat("Y", 0.2f))),
+			Folder("HealthPriorityWeightTable",
+				Folder("Point", new StorageFloat("X", 0), new StorageFloat("Y", 1)),
+				Folder("Point", new StorageFloat("X", 1), new StorageFloat("Y", 0.5f)))));
+		root.AddItem(Folder("RespawnCoefficients",
+			new StorageFloat("PrimaryRespawnTime", 5),
+			new StorageFloat("TeamProgressCoefficient", 2),
+			new StorageFloat("MidGameStartTime", 300),
+			new StorageFloat("BaseRespawnTimeCoefficient", 1),
+			new StorageFloat("CMCoefficient", 0.01f),
+			new StorageFloat("EndingRespawnTime", 30)));
+		root.AddItem(Folder("SpawnPointsGraph"));
+		root.AddItem(Folder("NavMeshes", NavMesh(0.5f), NavMesh(1.0f)));
+		if (pve)
+		{
+			// The player holds out for a minute: then the mission is won.
+			root.AddItem(Folder(MapDataBehaviourConstants.TRIGGERS_FOLDER_NAME,
+				Folder("Trigger",
+					new StorageInt("Type", (int)PVETriggerType.Timer),
+					new StorageInt("ID", 1),
+					new StorageBool("RunOnce", true),
+					new StorageFloat(ScenarioTriggerTimerConstants.ACTIVATION_TIME, 60),
+					Folder("Actions",
+						Folder("Action", new StorageInt("Type", (int)PVEActionType.LogMessage), new StorageFloat("TimeOffset", 0), new StorageString("MessageText", "The line held")),
+						Folder("Action", new StorageInt("Type", (int)PVEActionType.EndBattle), new StorageFloat("TimeOffset", 0), new StorageInt(ScenarioActionEndBattleConstants.RESULT, (int)EndBattleResult.Win))))));
+		}
+		return root;
+	}
+
+	// ---------------------------------------------------------------- AI templates
+
+	static StorageFolder AiTemplates()
+	{
+		var root = new StorageFolder(AiTemplateDescData.FN_TEMPLATE_LIST);
+		int id = 1;
+		foreach (var h in Heroes)
+		{
+			var t = new AiTemplateDescData
+			{
+				templateId = id++,
+				templateType = AiTemplateDescData.TemplateType.Template,
+				triggerSetId = 0,
+				name = h + "_PveCompany",
+				patronTag = "",
+				folowRange = 6,
+				canAttack = true,
+				atttackSlotId = 0,
+				agroRange = 8,
+				agroRangeBase = 8,
+				moveRange = 20,
+				receiveSOSRange = 10,
+				agroTime = 5000,
+				agroDpsDelay = 1000,
+				movementType = AiTemplateDescData.MovementType.Stand,
+				loopedWp = false,
+				useTargetPriorities = false,
+			};
+			var f = new StorageFolder(AiTemplateDescData.FN_TEMPLATE);
+			t.Serialize(f);
+			root.AddItem(f);
+		}
+		return root;
+	}
+
+	// ---------------------------------------------------------------- storage XML
+
+	static XElement ToXml(StorageItem item)
+	{
+		string kind;
+		if (item is StorageFolder)
+		{
+			var e = new XElement("folder", new XAttribute("name", item.Name ?? ""));
+			foreach (var child in ((StorageFolder)item).Items)
+				e.Add(ToXml(child));
+			return e;
+		}
+		if (item is StorageInt) kind = "int";
+		else if (item is StorageFloat) kind = "float";
+		else if (item is StorageDouble) kind = "double";
+		else if (item is StorageByte) kind = "byte";
+		else if (item is StorageBool) kind = "bool";
+		else if (item is StorageBinary) kind = "binary";
+		else kind = "string";
+		return new XElement(kind, new XAttribute("name", item.Name), new XAttribute("value", item.asString() ?? ""));
+	}
+
+	static void WriteStorage(string path, StorageFolder root)
+	{
+		var doc = new XDocument(ToXml(root));
+		doc.Save(path);
+		Console.WriteLine("{0}", path);
+	}
+}
