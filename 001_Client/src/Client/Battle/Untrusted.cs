@@ -3703,11 +3703,11 @@ namespace Client.Battle
 				}
 
 				// Each message is accepted only in its state, in this order: Connected,
-				// StartBattle, BeforeBattle, NotifyStart, InBattle, FinishBattle, AfterBattle.
+				// PrepareForBattle, BeforeBattle, StartBattle, InBattle, FinishBattle, AfterBattle.
 				// Anything else reports a protocol failure and stops the network.
 				switch (receivedMsg.messageType)
 				{
-					case MessageType.StartBattle:
+					case MessageType.PrepareForBattle:
 						DBG.Diagnostics.Assert(State == TransportState.Connected);
 						if (State == TransportState.Connected)
 						{
@@ -3721,7 +3721,7 @@ namespace Client.Battle
 							ProtocolFail(receivedMsg.messageType);
 						}
 						break;
-					case MessageType.BattleLoadingProgress:
+					case MessageType.InformClientAboutClientPreparingProgress:
 						DBG.Diagnostics.Assert(State == TransportState.BeforeBattle);
 						if (State == TransportState.BeforeBattle)
 						{
@@ -3732,7 +3732,7 @@ namespace Client.Battle
 							ProtocolFail(receivedMsg.messageType);
 						}
 						break;
-					case MessageType.NotifyStart:
+					case MessageType.StartBattle:
 						DBG.Diagnostics.Assert(State == TransportState.BeforeBattle);
 						if (State == TransportState.BeforeBattle)
 						{
@@ -3849,7 +3849,7 @@ namespace Client.Battle
 			{
 				if (State == TransportState.BeforeBattle)
 				{
-					SendMessage(MessageType.BattleReady, null);
+					SendMessage(MessageType.ReadyForBattle, null);
 				}
 				else
 				{
@@ -3936,7 +3936,7 @@ namespace Client.Battle
 			{
 				// The receipt is sent before the logic transport is detached, so commands produced
 				// after this are no longer forwarded.
-				SendMessage(MessageType.BattleReceiveResult, null);
+				SendMessage(MessageType.FinishBattleReceived, null);
 
 				mLogicTransport.OnNewClientCommandProduced -= this.SendLogicMessage;
 				mLogicTransport = null;
@@ -3978,7 +3978,7 @@ namespace Client.Battle
 				// The failure text is sent to the server before the connection stops.
 				string msg = string.Format("Received message '{0}' at state '{1}'", receivedMessageType, State);
 
-				SendMessage(MessageType.ClientProtocolFail, new ObjectValueString(msg));
+				SendMessage(MessageType.Error, new ObjectValueString(msg));
 				mNetwork.Stop();
 			}
 
@@ -4003,7 +4003,7 @@ namespace Client.Battle
 
 						if (mRole == role)
 						{
-							SendMessage(MessageType.ChangeBattleLoadingProgress, new BattleLoadingProgress(mRole, progress));
+							SendMessage(MessageType.InformServerAboutClientPreparingProgress, new BattleLoadingProgress(mRole, progress));
 						}
 					}
 				}
