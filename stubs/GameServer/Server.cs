@@ -1,4 +1,4 @@
-// Stand-in for the game's servers: holds the players and runs the auth and meta services.
+// Stand-in for the game's servers: holds the players and runs the auth, meta and battle services.
 namespace GameServer
 {
 	public class Server
@@ -6,13 +6,15 @@ namespace GameServer
 		public const string Host = "127.0.0.1";
 
 		public readonly Players Players = new Players();
+		public readonly BattleNode BattleNode;
 		readonly AuthHttp mAuth;
 
-		public Server(int httpPort, int metaPort)
+		public Server(int httpPort, int metaPort, int battlePort = 0)
 		{
 			HttpPort = httpPort;
 			MetaPort = metaPort;
 			mAuth = new AuthHttp(this);
+			BattleNode = new BattleNode(battlePort);
 		}
 
 		public int HttpPort { get; private set; }
@@ -29,11 +31,13 @@ namespace GameServer
 		public void Start()
 		{
 			mAuth.Start();
+			BattleNode.Start();
 		}
 
 		public void Stop()
 		{
 			mAuth.Stop();
+			BattleNode.Stop();
 		}
 	}
 }
