@@ -3877,7 +3877,8 @@ namespace Client.Battle
 
 				mBattleDesc = data;
 				mRole = data.Role;
-				mLoadingProgress[mRole] = 0;
+				foreach (var role in BattleTopology.FromProtocolModel(data.Topology).Enumerate())
+					mLoadingProgress[role] = 0;
 
 				MissionsData missionsData = ResourceSystem.LoadMissionData();
 				MissionInfo info = missionsData.GetMissionInfoByArenaID(data.ArenaId);
