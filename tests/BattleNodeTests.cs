@@ -37,9 +37,19 @@ namespace Tests
 			mNode.Stop();
 		}
 
-		static KeyValuePair<long, PlayerData>[] Team(long playerId, short heroId)
+		/// <summary>
+		/// A one-to-one battle as the meta makes it: players 101 and 102 with a hero each, and what each is told.
+		/// </summary>
+		Dictionary<long, AcceptBattleResponse> CreateBattle(long battleId)
 		{
-			return new[] { new KeyValuePair<long, PlayerData>(playerId, new PlayerData(1, 1, heroId, 0, null, "Player" + playerId, 1, null, 0, "", "", 0, 0, 0, 0)) };
+			var answers = new Dictionary<long, AcceptBattleResponse>();
+			var teams = new[] { 101L, 102L }.Select(id =>
+			{
+				answers[id] = new AcceptBattleResponse(battleId, BattleNode.Application, "127.0.0.1:" + mNode.Port, Guid.NewGuid().ToString("N"));
+				return new[] { (id, answers[id].token, new PlayerData(1, 1, (short)(id - 100), 0, null, "Player" + id, 1, null, 0, "", "", 0, 0, 0, 0)) };
+			}).ToArray();
+			mNode.CreateBattle(battleId, PvpArena, teams);
+			return answers;
 		}
 
 		static void ServiceUntil(Func<bool> done, params Peer[] peers)
@@ -102,11 +112,9 @@ namespace Tests
 		[Fact]
 		public void TwoPlayersGetTheirBattleOverTheProtocolAndItsResult()
 		{
-			var battle = mNode.CreateBattle(PvpArena, Team(101, 1), Team(102, 2));
+			var battle = CreateBattle(7);
 			var a = new Peer(101, battle[101]);
 			var b = new Peer(102, battle[102]);
-			Assert.Equal(battle[101].battleId, battle[102].battleId);
-			Assert.NotEqual(battle[101].token, battle[102].token);
 
 			ServiceUntil(() => a.Received.Count > 0 && b.Received.Count > 0, a, b);
 			var description = Assert.IsType<BattleDescription>(a.Received[0].messageData);
@@ -161,7 +169,7 @@ namespace Tests
 		[Fact]
 		public void AWrongTokenIsRefused()
 		{
-			var battle = mNode.CreateBattle(PvpArena, Team(101, 1), Team(102, 2));
+			var battle = CreateBattle(7);
 			var wrong = new AcceptBattleResponse(battle[101].battleId, battle[101].battleNode, battle[101].battleHost, battle[102].token);
 			var peer = new Peer(101, wrong);
 			ServiceUntil(() => peer.Disconnected.HasValue, peer);

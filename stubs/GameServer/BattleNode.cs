@@ -1,6 +1,6 @@
 // Stand-in for the game's battle node: hosts synchronous PvP battles run by the project's own Trusted.SyncServer.
-// CreateBattle gives each player an AcceptBattleResponse{battleId, battleNode, battleHost, token}; the client connects over
-// the Photon replacement, acknowledges with its token and speaks the MessageWrapper sequence of the client's SyncBattleNest:
+// CreateBattle takes a battle the meta made, with the token it gave each player (AcceptBattleResponse{battleId, battleNode,
+// battleHost, token}); the client connects over the Photon replacement, acknowledges with its token and speaks the MessageWrapper sequence of the client's SyncBattleNest:
 // PrepareForBattle (BattleDescription), loading progress both ways, ReadyForBattle, StartBattle, ClientLogicData and
 // ServerLogicData each tick, FinishBattle (BattleResult), FinishBattleReceived. Battles tick on the node's thread at a
 // fixed step; BattleFinished reports each result.
@@ -49,7 +49,6 @@ namespace GameServer
 		MissionsData mMissions;
 		SummonersPowerDescriptions mSummonersPower;
 		List<AiTemplateDescData> mTemplates;
-		long mLastBattleId;
 		Thread mThread;
 		volatile bool mStopped;
 
@@ -97,25 +96,22 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// A battle on the arena's mission for the teams (first team 1, then team 2), each player id with his heroes;
-		/// the answer for each player, by id.
+		/// A battle under the meta's id on the arena's mission for the teams (first team 1, then team 2): each player's
+		/// id, the token the meta gave him for the battle (AcceptBattleResponse.token) and his heroes.
 		/// </summary>
-		public Dictionary<long, AcceptBattleResponse> CreateBattle(int arenaId, params KeyValuePair<long, PlayerData>[][] teams)
+		public void CreateBattle(long battleId, int arenaId, params (long PlayerId, string Token, PlayerData Data)[][] teams)
 		{
 			// Throws for an arena no mission is on.
 			mMissions.GetMissionInfoByArenaID(arenaId);
 			var ids = new List<IDLong<IClient>[]> { new[] { BattleTopology.ENVIRONMENT_ID } };
 			foreach (var team in teams)
-				ids.Add(team.Select(p => IDLong<IClient>.DeserializeFrom(p.Key)).ToArray());
-			var battle = new Battle(this, Interlocked.Increment(ref mLastBattleId), arenaId, new BattleTopology(ids));
-
-			var answers = new Dictionary<long, AcceptBattleResponse>();
+				ids.Add(team.Select(p => IDLong<IClient>.DeserializeFrom(p.PlayerId)).ToArray());
+			var battle = new Battle(this, battleId, arenaId, new BattleTopology(ids));
 			foreach (var player in teams.SelectMany(t => t))
 			{
-				var seat = new Seat(battle, player.Key, battle.Topology.GetPlayerRole(IDLong<IClient>.DeserializeFrom(player.Key)), Players.NewSecret());
-				battle.Players.Add(seat.Role, player.Value);
+				var seat = new Seat(battle, player.PlayerId, battle.Topology.GetPlayerRole(IDLong<IClient>.DeserializeFrom(player.PlayerId)), player.Token);
+				battle.Players.Add(seat.Role, player.Data);
 				battle.Seats.Add(seat);
-				answers.Add(player.Key, new AcceptBattleResponse(battle.Id, Application, Server.Host + ":" + Port, seat.Token));
 			}
 			mInbox.Enqueue(() =>
 			{
@@ -123,7 +119,6 @@ namespace GameServer
 				foreach (var seat in battle.Seats)
 					mSeats.Add(seat.Token, seat);
 			});
-			return answers;
 		}
 
 		void Run()
