@@ -22,7 +22,7 @@ namespace Tests
 	{
 		const int PvpArena = 1;
 
-		readonly BattleNode mNode = new BattleNode(0);
+		readonly BattleNode mNode = new BattleNode(0, System.IO.Path.GetDirectoryName(UnityEngine.Application.dataPath));
 		readonly List<BattleResult> mResults = new List<BattleResult>();
 
 		public BattleNodeTests()

@@ -40,6 +40,7 @@ namespace GameServer
 		const string Blobs = "Assets/LogicResources/Runtime/Logic/Blobs/";
 
 		readonly PeerListener mListener;
+		readonly string mDataDir;
 		/// <summary>
 		/// Work from the connection threads and the meta, done in order on the node's thread.
 		/// </summary>
@@ -57,9 +58,13 @@ namespace GameServer
 		/// </summary>
 		public event Action<BattleResult> BattleFinished;
 
-		public BattleNode(int port)
+		/// <summary>
+		/// dataDir holds the client's Assets (the battle data).
+		/// </summary>
+		public BattleNode(int port, string dataDir)
 		{
 			mListener = new PeerListener(IPAddress.Loopback, port, this);
+			mDataDir = dataDir;
 		}
 
 		public int Port
@@ -211,14 +216,14 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// A path of the Client's assets ("Assets/..."), as the missions give them.
+		/// A path of the client's assets ("Assets/..."), as the missions give them.
 		/// </summary>
-		static string Asset(string path)
+		string Asset(string path)
 		{
-			return Path.Combine(Path.GetDirectoryName(UnityEngine.Application.dataPath), path);
+			return Path.Combine(mDataDir, path);
 		}
 
-		static Descriptions LoadDescriptions(string path)
+		Descriptions LoadDescriptions(string path)
 		{
 			var descriptions = new Descriptions();
 			descriptions.SetDescriptionsData(path, File.ReadAllBytes(Asset(path)));
@@ -416,9 +421,9 @@ namespace GameServer
 			{
 				MissionInfo mission = mNode.mMissions.GetMissionInfoByArenaID(ArenaId);
 				var descriptions = new Descriptions();
-				descriptions.AddDescriptions(HeroDescriptions, LoadDescriptions(HeroDescriptions).UnitDescriptions, true);
-				descriptions.AddDescriptions(mission.PathToUnitDescription, LoadDescriptions(mission.PathToUnitDescription).UnitDescriptions, true);
-				MapData map = MapData.CreateFromXDoc(XDocument.Load(Asset(mission.PathToMapData)));
+				descriptions.AddDescriptions(HeroDescriptions, mNode.LoadDescriptions(HeroDescriptions).UnitDescriptions, true);
+				descriptions.AddDescriptions(mission.PathToUnitDescription, mNode.LoadDescriptions(mission.PathToUnitDescription).UnitDescriptions, true);
+				MapData map = MapData.CreateFromXDoc(XDocument.Load(mNode.Asset(mission.PathToMapData)));
 
 				mServer = new SyncServer((BattleScript)ConstructBasicBattleScript(Topology), this, map, descriptions, mNode.mTemplates, Players,
 					mNode.mSummonersPower, new Profiler());

@@ -14,7 +14,7 @@ namespace GameServer
 			HttpPort = httpPort;
 			MetaPort = metaPort;
 			mAuth = new AuthHttp(this);
-			BattleNode = new BattleNode(battlePort);
+			BattleNode = new BattleNode(battlePort, System.IO.Path.GetDirectoryName(UnityEngine.Application.dataPath));
 		}
 
 		public int HttpPort { get; private set; }
