@@ -65,7 +65,7 @@ namespace GameServer
 				string path = ctx.Request.Url.AbsolutePath.TrimEnd('/');
 				if (path == "/create_guest" && ctx.Request.HttpMethod == "GET")
 				{
-					Player p = mServer.Players.CreateGuest(ctx.Request.QueryString["device"]);
+					Player p = mServer.Players.CreateGuest(ctx.Request.QueryString["device"], mServer.Catalog);
 					body = new Dictionary<string, object> { { "sessionId", p.SessionId }, { "playerId", p.Id } };
 				}
 				else if (path == "/login" && ctx.Request.HttpMethod == "POST")

@@ -1,9 +1,24 @@
-// Stand-in for the game's servers: the players, kept in memory.
+// Stand-in for the game's servers: the players and what each owns, kept in memory.
 using System;
 using System.Collections.Generic;
+using Shared.Meta;
+using Shared.Protocol;
+using Shared.Protocol.PlayerContext;
 
 namespace GameServer
 {
+	public class HeroState
+	{
+		public short Id;
+		public short Level = 1;
+		public int Experience;
+		/// <summary>
+		/// Bought rune ids (indexes into the hero's rune descriptions), the default ones included.
+		/// </summary>
+		public readonly SortedSet<byte> Runes = new SortedSet<byte>();
+		public readonly List<HeroRuneSet> RuneSets = new List<HeroRuneSet>();
+	}
+
 	public class Player
 	{
 		public long Id;
@@ -14,12 +29,33 @@ namespace GameServer
 		/// </summary>
 		public string Key;
 		public string Name;
+		public PlayerResources Balance;
+		public short Level = 1;
+		public int Experience;
+		public int SessionOrderId;
+		public readonly SortedDictionary<short, HeroState> Heroes = new SortedDictionary<short, HeroState>();
+		public readonly Dictionary<long, FriendRequestStatus> Friends = new Dictionary<long, FriendRequestStatus>();
+		public PlatformType Platform;
+		public StatisticIdRequest Statistic;
+		public int SyncPvpWins;
+		public int SyncPvpDefeats;
+		public int SyncPvpLeaves;
+
+		/// <summary>
+		/// The open meta connection, null while offline.
+		/// </summary>
+		public MetaSession Session;
+		/// <summary>
+		/// The matchmaking queue entry or battle lobby the player is in, null when in neither.
+		/// </summary>
+		public Lobby Lobby;
 	}
 
 	public class Players
 	{
 		readonly Dictionary<long, Player> mById = new Dictionary<long, Player>();
 		readonly Dictionary<string, Player> mBySession = new Dictionary<string, Player>();
+		readonly Dictionary<string, Player> mByName = new Dictionary<string, Player>(StringComparer.OrdinalIgnoreCase);
 		long mLastId;
 
 		/// <summary>
@@ -27,7 +63,7 @@ namespace GameServer
 		/// </summary>
 		public readonly object Sync = new object();
 
-		public Player CreateGuest(string device)
+		public Player CreateGuest(string device, Catalog catalog)
 		{
 			lock (Sync)
 			{
@@ -36,8 +72,12 @@ namespace GameServer
 				p.SessionId = NewSecret();
 				p.Device = device;
 				p.Name = "Guest" + p.Id;
+				p.Balance = new PlayerResources(Catalog.GuestBalance);
+				if (catalog.Heroes.Count > 0)
+					catalog.GiveHero(p, catalog.StarterHero);
 				mById.Add(p.Id, p);
 				mBySession.Add(p.SessionId, p);
+				mByName.Add(p.Name, p);
 				return p;
 			}
 		}
@@ -57,6 +97,31 @@ namespace GameServer
 			{
 				Player p;
 				return mById.TryGetValue(id, out p) ? p : null;
+			}
+		}
+
+		public Player ByName(string name)
+		{
+			lock (Sync)
+			{
+				Player p;
+				return name != null && mByName.TryGetValue(name, out p) ? p : null;
+			}
+		}
+
+		public List<Player> All()
+		{
+			lock (Sync)
+				return new List<Player>(mById.Values);
+		}
+
+		public void Rename(Player p, string name)
+		{
+			lock (Sync)
+			{
+				mByName.Remove(p.Name);
+				p.Name = name;
+				mByName.Add(name, p);
 			}
 		}
 

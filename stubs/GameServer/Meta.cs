@@ -1,0 +1,351 @@
+// Stand-in for the game's meta server: answers each meta request (Shared's MetaMessageRequest) with a
+// MetaMessageResponse of the same command and sub-command, per player state kept in memory, and pushes
+// the player context after the acknowledge and on each change.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Common.MetaGame;
+using Shared.BinarySerializer;
+using Shared.Meta;
+using Shared.Protocol;
+using Shared.Protocol.PlayerContext;
+using Shared.Protocol.Quests;
+using static Shared.Meta.Purchases;
+
+namespace GameServer
+{
+	public partial class Meta
+	{
+		// Sub-commands the callers send as numbers, or under names Shared does not hold yet.
+		const byte ConfigMeta = 18, ConfigPushId = 7;
+		const byte AuthContext = 5, AuthClientInfo = 8, AuthStatisticId = 7;
+		const byte CommonUpdatePlayerName = 3;
+		const byte QuestsGetSlots = 4, QuestsCheckSlots = 5;
+		const byte PurchasesBuy = 17;
+		const byte HeroesUpdateRuneSet = 1;
+
+		readonly Server mServer;
+
+		public Meta(Server server)
+		{
+			mServer = server;
+		}
+
+		Players Players
+		{
+			get { return mServer.Players; }
+		}
+
+		Catalog Catalog
+		{
+			get { return mServer.Catalog; }
+		}
+
+		/// <summary>
+		/// One GAME_DATA payload of an acknowledged connection.
+		/// </summary>
+		public void Handle(MetaSession session, byte[] data)
+		{
+			var request = data == null ? null : ProtocolSerializer.fromArray<MetaMessageRequest>(data);
+			if (request == null)
+			{
+				Console.Error.WriteLine("Meta: player {0} sent a message that does not read", session.Player.Id);
+				return;
+			}
+			lock (Players.Sync)
+			{
+				IDataStruct answer = null;
+				Error state;
+				try
+				{
+					state = Dispatch(session.Player, request, ref answer);
+				}
+				catch (Exception e)
+				{
+					Console.Error.WriteLine("Meta: {0}.{1} of player {2}: {3}", request.Command, request.SubCommand, session.Player.Id, e);
+					state = Error.SERVER_ERROR;
+				}
+				session.Send(request.Command, request.SubCommand, state, answer);
+			}
+		}
+
+		Error Dispatch(Player p, MetaMessageRequest request, ref IDataStruct answer)
+		{
+			byte sub = request.SubCommand;
+			switch (request.Command)
+			{
+				case MetaCommand.COMMAND_CONFIG:
+					return sub == ConfigMeta || sub == ConfigPushId ? Error.OK : Error.BAD_REQUEST;
+				case MetaCommand.COMMAND_AUTHENTICATION:
+					return Authentication(p, sub, request.Data);
+				case MetaCommand.PLAYER_OPERATION:
+					return PlayerOperation(p, (PlayerSubCommand)sub, request.Data, ref answer);
+				case MetaCommand.COMMON:
+					return CommonCommand(p, sub, request.Data, ref answer);
+				case MetaCommand.PURCHASES:
+					return sub == PurchasesBuy ? Buy(p, request.Data as PlayerPurchaseRequest) : Error.BAD_REQUEST;
+				case MetaCommand.HEROES:
+					return sub == HeroesUpdateRuneSet ? UpdateRuneSet(p, request.Data as UpdateRuneSetRequest) : Error.BAD_REQUEST;
+				case MetaCommand.QUESTS:
+					return Quests(p, sub, request.Data, ref answer);
+				case MetaCommand.QUERY:
+					return sub == (byte)QueryID.QI_BATTLE_INFO ? BattleInfo(p, ref answer) : Error.BAD_REQUEST;
+				case MetaCommand.BATTLE:
+					return Battle(p, sub, request.Data, ref answer);
+				case MetaCommand.Service:
+				case MetaCommand.UpdateNetworkStat:
+					// Push ids, geo pings and network statistics are taken and not kept.
+					return Error.OK;
+				default:
+					return Error.BAD_REQUEST;
+			}
+		}
+
+		#region Context
+		/// <summary>
+		/// Sent once the connection is acknowledged: everything the client keeps of the player.
+		/// </summary>
+		public void PushContext(Player p)
+		{
+			p.SessionOrderId++;
+			var session = p.Session;
+			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.STARTUPDATA,
+				new StartupData(CommonData(p), HeroesData(p, p.Heroes.Values), Catalog.RequiredHeroLevelsPerRuneLevel));
+			foreach (var hero in p.Heroes.Values)
+				session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNE, new HeroActiveRunes(hero.Id, Catalog.ToRunes(hero.Runes).Items));
+			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS, new HeroRuneSets(p.Heroes.Values.SelectMany(h => h.RuneSets).ToArray()));
+			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.PLAYERQUESTS, new Shared.Protocol.PlayerContext.Quests());
+		}
+
+		void PushCommon(Player p)
+		{
+			if (p.Session != null)
+				p.Session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.COMMON, CommonData(p));
+		}
+
+		Shared.Protocol.PlayerContext.Common CommonData(Player p)
+		{
+			var c = new Shared.Protocol.PlayerContext.Common();
+			c.PlayerName = p.Name;
+			c.BattleId = p.Lobby != null && p.Lobby.BattleId != 0 ? p.Lobby.BattleId : 0;
+			c.WaitMakeTeam = p.Lobby != null && p.Lobby.BattleId == 0;
+			c.SessionOrderId = p.SessionOrderId;
+			c.GemsBalance = p.Balance.GemsValue;
+			c.CoinsBalance = p.Balance.CoinsValue;
+			c.UncomBalance = p.Balance.UncomValue;
+			c.RareBalance = p.Balance.RareValue;
+			c.FacebookId = string.Empty;
+			c.SyncPvpWins = p.SyncPvpWins;
+			c.SyncPvpDefeats = p.SyncPvpDefeats;
+			c.SyncPvpLeaves = p.SyncPvpLeaves;
+			c.Level = p.Level;
+			c.Experience = p.Experience;
+			c.ExperienceStartLevel = (p.Level - 1) * 1000;
+			c.ExperienceEndLevel = p.Level * 1000;
+			return c;
+		}
+
+		Heroes HeroesData(Player p, IEnumerable<HeroState> heroes)
+		{
+			return new Heroes(heroes.Select(h => new Hero(h.Id, h.Level, Catalog.RunesLevel(h), h.Experience, (h.Level - 1) * 500, h.Level * 500)).ToArray());
+		}
+		#endregion
+
+		Error Authentication(Player p, byte sub, IDataStruct data)
+		{
+			switch (sub)
+			{
+				case AuthContext:
+					return Error.OK;
+				case AuthClientInfo:
+					var info = data as ClientInfoRequest;
+					if (info == null || !info.Validate())
+						return Error.BAD_REQUEST;
+					p.Platform = info.Platform;
+					return Error.OK;
+				case AuthStatisticId:
+					var statistic = data as StatisticIdRequest;
+					if (statistic == null || !statistic.Validate())
+						return Error.BAD_REQUEST;
+					p.Statistic = statistic;
+					return Error.OK;
+			}
+			return Error.BAD_REQUEST;
+		}
+
+		Error CommonCommand(Player p, byte sub, IDataStruct data, ref IDataStruct answer)
+		{
+			switch (sub)
+			{
+				case (byte)CommonSubCommand.GETTIME:
+					answer = new ObjectValueLong(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+					return Error.OK;
+				case CommonUpdatePlayerName:
+					return Rename(p, data as PlayerNameRequest);
+			}
+			return Error.BAD_REQUEST;
+		}
+
+		Error Rename(Player p, PlayerNameRequest request)
+		{
+			if (request == null || !request.Validate())
+				return Error.PlayerIncorrectName;
+			Player other = Players.ByName(request.playerName);
+			if (other != null && other != p)
+				return Error.PlayerAlreadyExists;
+			Players.Rename(p, request.playerName);
+			PushCommon(p);
+			return Error.OK;
+		}
+
+		#region Purchases
+		/// <summary>
+		/// Buys a box at one of its prices with the player's in-game currencies.
+		/// </summary>
+		Error Buy(Player p, PlayerPurchaseRequest request)
+		{
+			if (request == null || !request.Validate())
+				return Error.BAD_REQUEST;
+			Box box = Catalog.FindBox(request.purchaseBoxId);
+			Price price = box == null ? null : box.Prices.FirstOrDefault(x => x.Id == request.priceId);
+			if (price == null)
+				return Error.BAD_REQUEST;
+
+			short heroId = box.Item.ParamAs<short>(PurchaseHeroItemDescription.HERO_ID);
+			HeroState hero;
+			p.Heroes.TryGetValue(heroId, out hero);
+			byte runeId = 0;
+			switch (box.Item.ItemType)
+			{
+				case Item.Type.PurchaseHero:
+					if (hero != null)
+						return Error.HasPurchased;
+					break;
+				case Item.Type.PurchaseRune:
+					if (hero == null)
+						return Error.HeroNotExist;
+					runeId = box.Item.ParamAs<byte>(PurchaseRuneItemDescription.RUNE_ID);
+					if (hero.Runes.Contains(runeId))
+						return Error.HasPurchased;
+					if (!CanBuyRune(hero, runeId))
+						return Error.NotAvailableItems;
+					break;
+				case Item.Type.PurchaseRuneSet:
+					if (hero == null)
+						return Error.HeroNotExist;
+					if (hero.RuneSets.Count >= Catalog.MaxRuneSets)
+						return Error.NotAvailableItems;
+					break;
+				default:
+					return Error.BAD_REQUEST;
+			}
+
+			var balance = new PlayerResources(p.Balance.GemsValue - price.GemsValue, p.Balance.CoinsValue - price.CoinsValue,
+				p.Balance.UncomValue - price.UncomValue, p.Balance.RareValue - price.RareValue);
+			if (balance.IsNegative())
+				return Error.NotAvailableItems;
+			p.Balance = balance;
+
+			var session = p.Session;
+			switch (box.Item.ItemType)
+			{
+				case Item.Type.PurchaseHero:
+					hero = Catalog.GiveHero(p, heroId);
+					session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HEROES, HeroesData(p, new[] { hero }));
+					session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNE, new HeroActiveRunes(heroId, Catalog.ToRunes(hero.Runes).Items));
+					session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS, new HeroRuneSets(hero.RuneSets.ToArray()));
+					break;
+				case Item.Type.PurchaseRune:
+					hero.Runes.Add(runeId);
+					session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNE, new HeroActiveRunes(heroId, new[] { new Rune(runeId) }));
+					session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HEROES, HeroesData(p, new[] { hero }));
+					break;
+				case Item.Type.PurchaseRuneSet:
+					var set = new HeroRuneSet(heroId, (short)hero.RuneSets.Count, "Set " + (hero.RuneSets.Count + 1), false, Catalog.ToRunes(new byte[0]));
+					hero.RuneSets.Add(set);
+					session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS, new HeroRuneSets(new[] { set }));
+					break;
+			}
+			PushCommon(p);
+			return Error.OK;
+		}
+
+		/// <summary>
+		/// A rune is bought level by level: every rune of the lower levels first, and the hero at the
+		/// level its rune level asks for.
+		/// </summary>
+		bool CanBuyRune(HeroState hero, byte runeId)
+		{
+			var runes = Catalog.Runes(hero.Id);
+			if (runeId >= runes.Count || !runes[runeId].Enabled)
+				return false;
+			int level = runes[runeId].Level;
+			if (level > Catalog.RequiredHeroLevelsPerRuneLevel.Length || hero.Level < Catalog.RequiredHeroLevelsPerRuneLevel[level - 1])
+				return false;
+			return Catalog.RunesLevel(hero) >= level - 1;
+		}
+		#endregion
+
+		/// <summary>
+		/// Saves a rune set of an owned hero: owned runes only, one per rune level; a default set makes
+		/// the others not default.
+		/// </summary>
+		Error UpdateRuneSet(Player p, UpdateRuneSetRequest request)
+		{
+			if (request == null || !request.validate())
+				return Error.BAD_REQUEST;
+			HeroState hero;
+			if (!p.Heroes.TryGetValue(request.heroId, out hero))
+				return Error.HeroNotExist;
+			if (request.runeSetId >= hero.RuneSets.Count)
+				return Error.NotAvailableItems;
+			var runes = Catalog.Runes(hero.Id);
+			byte[] ids = request.runes ?? new byte[0];
+			if (ids.Any(r => !hero.Runes.Contains(r)) || ids.Select(r => runes[r].Level).Distinct().Count() != ids.Length)
+				return Error.BAD_REQUEST;
+
+			var changed = new List<HeroRuneSet>();
+			if (request.isDefault)
+			{
+				foreach (var other in hero.RuneSets.Where(s => s.IsDefault && s.Id != request.runeSetId))
+				{
+					other.IsDefault = false;
+					changed.Add(other);
+				}
+			}
+			var set = hero.RuneSets[request.runeSetId];
+			set.Name = request.name;
+			set.IsDefault = request.isDefault;
+			set.Runes = Catalog.ToRunes(ids);
+			changed.Add(set);
+			p.Session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS, new HeroRuneSets(changed.ToArray()));
+			return Error.OK;
+		}
+
+		/// <summary>
+		/// The project ships no quest data, so the slots are empty; the daily slots revive at midnight UTC.
+		/// </summary>
+		Error Quests(Player p, byte sub, IDataStruct data, ref IDataStruct answer)
+		{
+			var slots = new SlotsInfo
+			{
+				DailySlotsReviveTime = (int)new DateTimeOffset(DateTime.UtcNow.Date.AddDays(1)).ToUnixTimeSeconds(),
+				DailySlotInfos = new SlotInfo[0],
+				SlotInfos = new SlotInfo[0],
+			};
+			switch (sub)
+			{
+				case QuestsGetSlots:
+					answer = new GetSlotsInfoResponse { Slots = slots };
+					return Error.OK;
+				case QuestsCheckSlots:
+					var request = data as CheckSlotsRequest;
+					if (request == null || !request.Validate())
+						return Error.BAD_REQUEST;
+					// No slot of the request is held by the player.
+					return Error.BAD_REQUEST;
+			}
+			return Error.BAD_REQUEST;
+		}
+	}
+}
