@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Client.Bot;
@@ -9,6 +10,7 @@ using Facebook.MiniJSON;
 using HttpClient;
 using Network.Client;
 using Network.Core;
+using Shared.Battle;
 using Shared.BinarySerializer;
 using Shared.Protocol;
 using UnityEngine;
@@ -58,31 +60,67 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Takes the meta messages a ClientNetwork receives.
+		/// A guest created by the bot's CreateGuest, logged in through the client's HttpClient, on a meta
+		/// connection of its own (Shared's ClientNetwork) that takes the meta messages it receives.
 		/// </summary>
-		class Received : IRCallProcessor
+		class MetaClient : IRCallProcessor, IDisposable
 		{
-			public readonly List<MetaMessageResponse> Messages = new List<MetaMessageResponse>();
+			public long PlayerId;
+			public readonly ClientNetwork Network;
+			public readonly List<MetaMessageResponse> Received = new List<MetaMessageResponse>();
+
+			public MetaClient()
+			{
+				string sessionId = null;
+				new CreateGuest((id, session, sender) => { PlayerId = id; sessionId = session; }, (error, sender) => Assert.Fail(error));
+				StepUntil(() => sessionId != null);
+
+				Dictionary<string, object> login = null;
+				var request = new Dictionary<string, object> { { "sessionId", sessionId }, { "protocol", ProtocolVersion.PROTOCOL_HASH }, { "resource", "" }, { "client", "0.0.1" } };
+				MonoSingleton<HttpClient.HttpClient>.Instance.sendPOST("login", Json.Serialize(request), r => login = (Dictionary<string, object>)Json.Deserialize(r.getContent()));
+				StepUntil(() => login != null);
+
+				Network = new ClientNetwork(PlayerId, 10000);
+				Network.SetRCallProcessor(this);
+				bool acknowledged = false;
+				Network.OnConnectionAcknowledge = () => acknowledged = true;
+				string error;
+				Assert.True(Network.ConnectToFrontServer(login["host"] + ":" + login["port"], (string)login["srv"], (string)login["key"], out error), error);
+				StepUntil(() => { Network.Service(); return acknowledged; });
+			}
 
 			void IRCallProcessor.ProcessRCall(IEndPoint endPoint, byte[] data)
 			{
-				Messages.Add(ProtocolSerializer.fromArray<MetaMessageResponse>(data));
+				Received.Add(ProtocolSerializer.fromArray<MetaMessageResponse>(data));
 			}
-		}
 
-		static MetaMessageResponse Query(ClientNetwork meta, Received received, MetaCommand command, byte subCommand, IDataStruct data)
-		{
-			var request = new MetaMessageRequest(data, command, subCommand);
-			meta.Send(ProtocolSerializer.toArray(ref request));
-			MetaMessageResponse answer = null;
-			StepUntil(() =>
+			/// <summary>
+			/// The first message of that command and sub-command, waited for and taken.
+			/// </summary>
+			public MetaMessageResponse Take(MetaCommand command, byte subCommand)
 			{
-				meta.Service();
-				answer = received.Messages.Find(m => m.Command == command && m.SubCommand == subCommand);
-				return answer != null;
-			});
-			received.Messages.Remove(answer);
-			return answer;
+				MetaMessageResponse answer = null;
+				StepUntil(() =>
+				{
+					Network.Service();
+					answer = Received.Find(m => m.Command == command && m.SubCommand == subCommand);
+					return answer != null;
+				});
+				Received.Remove(answer);
+				return answer;
+			}
+
+			public MetaMessageResponse Query(MetaCommand command, byte subCommand, IDataStruct data)
+			{
+				var request = new MetaMessageRequest(data, command, subCommand);
+				Network.Send(ProtocolSerializer.toArray(ref request));
+				return Take(command, subCommand);
+			}
+
+			public void Dispose()
+			{
+				Network.Stop();
+			}
 		}
 
 		/// <summary>
@@ -92,49 +130,88 @@ namespace Tests
 		[Fact]
 		public void AGuestLogsInAcknowledgesRenamesAndBuysAHeroBox()
 		{
-			long playerId = 0;
-			string sessionId = null;
-			new CreateGuest((id, session, sender) => { playerId = id; sessionId = session; }, (error, sender) => Assert.Fail(error));
-			StepUntil(() => sessionId != null);
-
-			Dictionary<string, object> login = null;
-			var request = new Dictionary<string, object> { { "sessionId", sessionId }, { "protocol", ProtocolVersion.PROTOCOL_HASH }, { "resource", "" }, { "client", "0.0.1" } };
-			MonoSingleton<HttpClient.HttpClient>.Instance.sendPOST("login", Json.Serialize(request), r => login = (Dictionary<string, object>)Json.Deserialize(r.getContent()));
-			StepUntil(() => login != null);
-
-			var meta = new ClientNetwork(playerId, 10000);
-			var received = new Received();
-			meta.SetRCallProcessor(received);
-			bool acknowledged = false;
-			meta.OnConnectionAcknowledge = () => acknowledged = true;
-			string error;
-			Assert.True(meta.ConnectToFrontServer(login["host"] + ":" + login["port"], (string)login["srv"], (string)login["key"], out error), error);
-			try
+			using (var client = new MetaClient())
 			{
-				StepUntil(() => { meta.Service(); return acknowledged && received.Messages.Count > 0; });
-				var startup = (Shared.Protocol.PlayerContext.StartupData)received.Messages[0].Data;
-				Assert.Equal("Guest" + playerId, startup.CommonData.PlayerName);
+				var startup = (Shared.Protocol.PlayerContext.StartupData)client.Take(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.STARTUPDATA).Data;
+				Assert.Equal("Guest" + client.PlayerId, startup.CommonData.PlayerName);
 				int coins = startup.CommonData.CoinsBalance;
 
-				Assert.Equal(Error.OK, Query(meta, received, MetaCommand.COMMON, 3, new PlayerNameRequest("Hero" + playerId)).State);
-				Assert.Equal(Error.PlayerIncorrectName, Query(meta, received, MetaCommand.COMMON, 3, new PlayerNameRequest(" x")).State);
+				Assert.Equal(Error.OK, client.Query(MetaCommand.COMMON, 3, new PlayerNameRequest("Hero" + client.PlayerId)).State);
+				Assert.Equal(Error.PlayerIncorrectName, client.Query(MetaCommand.COMMON, 3, new PlayerNameRequest(" x")).State);
 
-				var boxes = ((AllBoxes)Query(meta, received, MetaCommand.PLAYER, (byte)PlayerSubCommand.GETALLPURCHASEBOXES, null).Data).Boxes;
+				var boxes = ((AllBoxes)client.Query(MetaCommand.PLAYER, (byte)PlayerSubCommand.GETALLPURCHASEBOXES, null).Data).Boxes;
 				var owned = startup.HeroesData.Items[0].Id;
 				var heroBoxes = Array.FindAll(boxes, b => b.Item.ItemType == Item.Type.PurchaseHero && b.Item.ParamAs<short>(PurchaseHeroItemDescription.HERO_ID) != owned);
 				Price price = heroBoxes[0].Prices[0];
-				Assert.Equal(Error.OK, Query(meta, received, MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).State);
-				var common = (Shared.Protocol.PlayerContext.Common)received.Messages.FindLast(m => m.Data is Shared.Protocol.PlayerContext.Common).Data;
-				Assert.Equal("Hero" + playerId, common.PlayerName);
+				Assert.Equal(Error.OK, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).State);
+				var common = (Shared.Protocol.PlayerContext.Common)client.Received.FindLast(m => m.Data is Shared.Protocol.PlayerContext.Common).Data;
+				Assert.Equal("Hero" + client.PlayerId, common.PlayerName);
 				Assert.Equal(coins - price.CoinsValue, common.CoinsBalance);
 				Assert.True(common.CoinsBalance < heroBoxes[1].Prices[0].CoinsValue);
 
-				Assert.Equal(Error.NotAvailableItems, Query(meta, received, MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[1].Id, heroBoxes[1].Prices[0].Id)).State);
-				Assert.Equal(Error.HasPurchased, Query(meta, received, MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).State);
+				Assert.Equal(Error.NotAvailableItems, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[1].Id, heroBoxes[1].Prices[0].Id)).State);
+				Assert.Equal(Error.HasPurchased, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).State);
 			}
-			finally
+		}
+
+		/// <summary>
+		/// Two players queued for a duel make a team, accept it, pick heroes they own and each get the
+		/// battle node with a token of its own.
+		/// </summary>
+		[Fact]
+		public void TwoPlayersJoinADuelAcceptPickHeroesAndGetTheirBattleNode()
+		{
+			using (var a = new MetaClient())
+			using (var b = new MetaClient())
 			{
-				meta.Stop();
+				var join = new JoinBattleRequest(BattleScriptType.Duel, false);
+				Assert.Equal(Error.OK, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).State);
+				Assert.Equal(Error.noBattle, a.Query(MetaCommand.BATTLE, (byte)MetaQueries.CHECK_TEAM, null).State);
+				Assert.Equal(Error.OK, b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).State);
+				var team = (CreateTeamInfo)a.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM).Data;
+				Assert.Equal(team.battleId, ((CreateTeamInfo)b.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM).Data).battleId);
+
+				var accepted = a.Query(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_TEAM, null);
+				Assert.Equal(JoinBattleState.State.WaitAcceptTeam, ((JoinBattleState)accepted.Data).state);
+				Assert.Equal(JoinBattleState.State.WaitAcceptHeroes, ((JoinBattleState)b.Query(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_TEAM, null).Data).state);
+				Assert.Equal(Error.BATTLE_NOT_READY, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).State);
+
+				short owned = mServer.Players.ById(a.PlayerId).Heroes.Keys.First();
+				short notOwned = mServer.Catalog.Heroes.Keys.First(h => h != owned);
+				Assert.Equal(Error.HeroNotExist, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.VIEW_HERO, new SetHeroRequest { heroId = notOwned }).State);
+				Assert.Equal(Error.OK, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = owned }).State);
+				var picked = b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = owned });
+				Assert.Equal(JoinBattleState.State.ProcessBattle, ((JoinBattleState)picked.Data).state);
+
+				var nodeA = (AcceptBattleResponse)a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).Data;
+				var nodeB = (AcceptBattleResponse)b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).Data;
+				Assert.Equal(team.battleId, nodeA.battleId);
+				Assert.Equal(mServer.BattleHost, nodeA.battleHost);
+				Assert.Equal(nodeA.battleNode, nodeB.battleNode);
+				Assert.NotEqual(nodeA.token, nodeB.token);
+			}
+		}
+
+		/// <summary>
+		/// A team not accepted by all in time breaks up: who accepted waits in the queue again, who did
+		/// not is out.
+		/// </summary>
+		[Fact]
+		public void ATeamNotAcceptedInTimeRequeuesOnlyWhoAccepted()
+		{
+			mServer.TeamAcceptTime = TimeSpan.Zero;
+			using (var a = new MetaClient())
+			using (var b = new MetaClient())
+			{
+				var join = new JoinBattleRequest(BattleScriptType.Duel, false);
+				a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join);
+				b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join);
+				a.Query(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_TEAM, null);
+
+				Assert.True(((ObjectValueBoolean)a.Take(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_STATE_FAILED).Data).value);
+				Assert.False(((ObjectValueBoolean)b.Take(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_STATE_FAILED).Data).value);
+				Assert.Equal(Error.OK, b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).State);
+				Assert.NotNull(b.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM));
 			}
 		}
 
