@@ -256,7 +256,7 @@ namespace Client
             // Blobs are reloaded before unit descriptions, which are reloaded with the default
             // path.
             Trusted.SetAlgorythmsBlobData(new UnityBlobDataProvider("algorithms.bytes"));
-            Common.SetResorcesBlobData(new UnityBlobDataProvider("resources.bytes").GetData());
+            Shared.Battle.Common.SetResorcesBlobData(new UnityBlobDataProvider("resources.bytes").GetData());
 
             LoadUnitsDescriptions(null);
         }

@@ -18,6 +18,7 @@ namespace Shared.Protocol
     /// </summary>
     public enum MatchMakerBasketType
     {
+        Unknown = -1,
         Common = 0,
         FirstBattle = 1,
         Beginner = 2,

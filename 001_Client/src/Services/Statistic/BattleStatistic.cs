@@ -69,7 +69,7 @@ namespace Services.Statistic
 						var heroRune = heroDescription.UnitRunes.Runes[hero.Runes[i]];
 						var tag = $"rune{heroRune.Level}";
 						if (param.ContainsKey(tag))
-							Services.Log.e("Error while prepare runes usage statistics. tag={0}, value={1}", tag, param[tag]);
+							Log.e("Error while prepare runes usage statistics. tag={0}, value={1}", tag, param[tag]);
 
 						param[tag] = $"{heroRune.Tag}:{heroRune.Name}";
 					}
@@ -95,7 +95,7 @@ namespace Services.Statistic
 			{
 				if (result.PlayerResults[i].PlayerId == playerId)
 				{
-					status = result.PlayerResults[i].ResultType == BattleResultType.WIN;
+					status = result.PlayerResults[i].ResultType == BattleResultType.Win;
 					teamId = result.PlayerResults[i].TeamId;
 					descId = result.PlayerResults[i].HeroDescriptionId;
 					if (status)
@@ -125,7 +125,7 @@ namespace Services.Statistic
 				var heroRune = heroDescription.UnitRunes.Runes[playerHero.Runes[i]];
 				var tag = $"rune{heroRune.Level}";
 				if (param.ContainsKey(tag))
-					Services.Log.e("Error while prepare runes usage statistics. tag={0}, value={1}", tag, param[tag]);
+					Log.e("Error while prepare runes usage statistics. tag={0}, value={1}", tag, param[tag]);
 
 				param[tag] = $"{heroRune.Tag}:{heroRune.Name}";
 			}
@@ -152,7 +152,7 @@ namespace Services.Statistic
 			{
 				if (result.PlayerResults[i].PlayerId == playerId)
 				{
-					status = result.PlayerResults[i].ResultType == BattleResultType.WIN;
+					status = result.PlayerResults[i].ResultType == BattleResultType.Win;
 					teamId = result.PlayerResults[i].TeamId;
 					if (status)
 						break;
@@ -192,7 +192,7 @@ namespace Services.Statistic
 					var heroRune = heroDescription.UnitRunes.Runes[playerHero.Runes[j]];
 					var tag = $"rune{heroRune.Level}";
 					if (param.ContainsKey(tag))
-						Services.Log.e("Error while prepare runes usage statistics. tag={0}, value={1}", tag, param[tag]);
+						Log.e("Error while prepare runes usage statistics. tag={0}, value={1}", tag, param[tag]);
 
 					param[tag] = $"{heroRune.Tag}:{heroRune.Name}";
 				}

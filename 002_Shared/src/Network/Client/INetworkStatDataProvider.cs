@@ -6,5 +6,6 @@ namespace Network.Client
 	public interface INetworkStatDataProvider
 	{
 		NetworkStatData NetworkStatData { get; }
+		string HostName { get; }
 	}
 }
