@@ -1,9 +1,66 @@
+using System;
+using System.Collections.Generic;
+using Client;
+using Services.Statistic;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
 	public class CoreLoopTests
 	{
+		class BundleLoads : IAssetStatistic
+		{
+			public readonly List<string> Finished = new List<string>();
+
+			public void BeginBundleLoad(bool fromInet, string name, bool isWiFi)
+			{
+			}
+
+			public void EndBundleLoad(bool status, bool fromInet, string name, bool isWiFi, ulong sizeInBytes, float progress)
+			{
+				Finished.Add(name);
+			}
+		}
+
+		static void StepUntil(Func<bool> done, float seconds = 20f)
+		{
+			for (float t = 0f; !done(); t += 0.05f)
+			{
+				Assert.True(t < seconds, "timed out");
+				EngineLoop.Step(0.05f);
+				System.Threading.Thread.Sleep(1);
+			}
+		}
+
+		/// <summary>
+		/// With no bundles URL the bundles are local: the manifest, the runtime info and then the
+		/// bundles of a ball are read from the streaming assets, and the data the states load comes
+		/// out of them.
+		/// </summary>
+		[Fact]
+		public void ResourceSystemLoadsABallOfTheShippedBundlesAndTheDataInIt()
+		{
+			EngineLoop.Reset();
+			var loads = new BundleLoads();
+			ResourceSystem.Initialize(null, loads);
+			StepUntil(() => ResourceSystem.Instance.IsReady);
+			Assert.Equal("1", ResourceSystem.Instance.Version);
+
+			bool loaded = false;
+			ResourceSystem.Instance.LoadBundleBall("START", () => loaded = true);
+			StepUntil(() => loaded);
+			Assert.True(ResourceSystem.Instance.IsBundleBallAvailable("START"));
+			Assert.False(ResourceSystem.Instance.IsBundleBallAvailable("MAIN"));
+			Assert.Contains("logic", loads.Finished);
+
+			Assert.NotNull(ResourceSystem.LoadMissionData());
+			Assert.NotNull(ResourceSystem.Instance.LoadMapData("Assets/LogicResources/Runtime/Data/MapData/BattleScene_3x3.xml"));
+			ResourceSystem.RefreshImportantResourceHash();
+			Assert.Equal(32, ResourceSystem.Instance.ImportantResourceHash.Length);
+			Assert.Null(ResourceSystem.Instance.LoadAsset<TextAsset>("Assets/LogicResources/Runtime/Data/Nothing.bytes"));
+		}
+
 		/// <summary>
 		/// The external config is a list of entries each for a client version range; the first range
 		/// that holds the build version (both ends included) is applied, later ones are not.
