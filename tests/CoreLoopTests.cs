@@ -56,6 +56,8 @@ namespace Tests
 
 			Assert.NotNull(ResourceSystem.LoadMissionData());
 			Assert.NotNull(ResourceSystem.Instance.LoadMapData("Assets/LogicResources/Runtime/Data/MapData/BattleScene_3x3.xml"));
+			ResourceSystem.ReloadBlobs();
+			Assert.NotEmpty(ResourceSystem.LoadUnitsDescriptions(null).UnitDescriptions);
 			ResourceSystem.RefreshImportantResourceHash();
 			Assert.Equal(32, ResourceSystem.Instance.ImportantResourceHash.Length);
 			Assert.Null(ResourceSystem.Instance.LoadAsset<TextAsset>("Assets/LogicResources/Runtime/Data/Nothing.bytes"));
