@@ -18,6 +18,7 @@ namespace Network.Client
             Unknown = -1,
             Connected = 0,
             Disconnected = 1,
+            NO_CHECK_OBJECT = 2,
         }
 
 
