@@ -11,6 +11,8 @@ using HttpClient;
 using Network.Client;
 using Network.Core;
 using Shared.Battle;
+using Shared.Meta;
+using Shared.Protocol.Rewards;
 using Shared.BinarySerializer;
 using Shared.Protocol;
 using UnityEngine;
@@ -212,6 +214,32 @@ namespace Tests
 				Assert.False(((ObjectValueBoolean)b.Take(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_STATE_FAILED).Data).value);
 				Assert.Equal(Error.OK, b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).State);
 				Assert.NotNull(b.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM));
+			}
+		}
+
+		/// <summary>
+		/// An async battle's result is rewarded from the server's Rewards.xml: the base reward always, the
+		/// win reward only on a win, the hero experience to the hero played.
+		/// </summary>
+		[Fact]
+		public void AnAsyncBattleResultGetsTheWinRewardOnlyOnAWin()
+		{
+			using (var client = new MetaClient())
+			{
+				var player = mServer.Players.ById(client.PlayerId);
+				short hero = player.Heroes.Keys.First();
+				int coins = player.Balance.CoinsValue;
+				var win = new BattlePlayerResult { PlayerId = client.PlayerId, ResultType = BattleResultType.Win, HeroDescriptionId = hero };
+				var won = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, 18, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { win })).Data;
+				var defeat = new BattlePlayerResult { PlayerId = client.PlayerId, ResultType = BattleResultType.Defeat, HeroDescriptionId = hero };
+				var lost = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, 18, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { defeat })).Data;
+
+				Assert.NotEmpty(won.Rewards.WinRewards);
+				Assert.Empty(lost.Rewards.WinRewards);
+				Func<Shared.Protocol.Rewards.RewardInfo[], int> soft = r => r.Where(x => x.Type == RewardType.Resources && x.Subtype == (short)RewardResourcesSubtype.Soft).Sum(x => x.Value);
+				Assert.Equal(coins + 2 * soft(won.Rewards.BaseRewards) + soft(won.Rewards.WinRewards), player.Balance.CoinsValue);
+				Assert.Contains(won.Rewards.BaseRewards, x => x.Type == RewardType.HeroExperience && x.Subtype == hero);
+				Assert.NotEqual(won.BattleId, lost.BattleId);
 			}
 		}
 

@@ -25,10 +25,12 @@ namespace GameServer
 		const byte HeroesUpdateRuneSet = 1;
 
 		readonly Server mServer;
+		readonly Rewards.IDescriptions mRewards;
 
 		public Meta(Server server)
 		{
 			mServer = server;
+			mRewards = new Rewards.XmlReader(AppContext.BaseDirectory).Read();
 		}
 
 		Players Players
@@ -92,6 +94,8 @@ namespace GameServer
 					return sub == (byte)QueryID.QI_BATTLE_INFO ? BattleInfo(p, ref answer) : Error.BAD_REQUEST;
 				case MetaCommand.BATTLE:
 					return Battle(p, sub, request.Data, ref answer);
+				case MetaCommand.GAME_OPERATION:
+					return Game(p, sub, request.Data, ref answer);
 				case MetaCommand.Service:
 				case MetaCommand.UpdateNetworkStat:
 					// Push ids, geo pings and network statistics are taken and not kept.

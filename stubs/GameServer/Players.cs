@@ -40,6 +40,10 @@ namespace GameServer
 		public int SyncPvpWins;
 		public int SyncPvpDefeats;
 		public int SyncPvpLeaves;
+		/// <summary>
+		/// The rewards of the last synchronous battle, until the client asks for them.
+		/// </summary>
+		public Shared.Protocol.Rewards.RewardsResponse LastRewards;
 
 		/// <summary>
 		/// The open meta connection, null while offline.
