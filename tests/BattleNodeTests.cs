@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Common.MetaGame;
 using GameServer;
 using Network.Client;
 using Network.Core;
@@ -16,40 +19,47 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The battle node of the game server stand-in, started here on a free port, and its clients.
+	/// The battle node of the game server stand-in, started here on free ports, and its clients.
 	/// </summary>
 	public class BattleNodeTests : Trusted, IDisposable
 	{
-		const int PvpArena = 1;
-
-		readonly BattleNode mNode = new BattleNode(0, System.IO.Path.GetDirectoryName(UnityEngine.Application.dataPath));
-		readonly List<BattleResult> mResults = new List<BattleResult>();
+		readonly GameServer.Server mServer;
 
 		public BattleNodeTests()
 		{
 			UnityEngine.EngineLoop.Reset();
-			mNode.BattleFinished += r => { lock (mResults) mResults.Add(r); };
-			mNode.Start();
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int httpPort = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			mServer = new GameServer.Server(httpPort, 0, 0);
+			mServer.Start();
 		}
 
 		public void Dispose()
 		{
-			mNode.Stop();
+			mServer.Stop();
 		}
 
 		/// <summary>
-		/// A one-to-one battle as the meta makes it: players 101 and 102 with a hero each, and what each is told.
+		/// Two guests in a duel lobby as the meta's matchmaking leaves it once both picked their hero, handed to the
+		/// battle node; what each is told to connect with (AcceptBattleResponse).
 		/// </summary>
-		Dictionary<long, AcceptBattleResponse> CreateBattle(long battleId)
+		Dictionary<long, AcceptBattleResponse> StartDuel(out GameServer.Player a, out GameServer.Player b)
 		{
-			var answers = new Dictionary<long, AcceptBattleResponse>();
-			var teams = new[] { 101L, 102L }.Select(id =>
+			var players = new[] { mServer.Players.CreateGuest("a", mServer.Catalog), mServer.Players.CreateGuest("b", mServer.Catalog) };
+			var lobby = new Lobby { BattleId = 7, Type = BattleScriptType.Duel, State = JoinBattleState.State.ProcessBattle, Players = players.ToList() };
+			lobby.Teams = players.Select((p, t) => new BattleTeam((byte)t, new[] { new BattleTeam.Player(p.Id, false) }, 0)).ToArray();
+			foreach (var p in players)
 			{
-				answers[id] = new AcceptBattleResponse(battleId, BattleNode.Application, "127.0.0.1:" + mNode.Port, Guid.NewGuid().ToString("N"));
-				return new[] { (id, answers[id].token, new PlayerData(1, 1, (short)(id - 100), 0, null, "Player" + id, 1, null, 0, "", "", 0, 0, 0, 0)) };
-			}).ToArray();
-			mNode.CreateBattle(battleId, PvpArena, teams);
-			return answers;
+				lobby.Selected[p.Id] = p.Heroes.Keys.First();
+				lobby.Tokens[p.Id] = GameServer.Players.NewSecret();
+				p.Lobby = lobby;
+			}
+			Assert.True(mServer.StartBattle(lobby));
+			a = players[0];
+			b = players[1];
+			return players.ToDictionary(p => p.Id, p => new AcceptBattleResponse(lobby.BattleId, mServer.BattleApplication, mServer.BattleHost, lobby.Tokens[p.Id]));
 		}
 
 		static void ServiceUntil(Func<bool> done, params Peer[] peers)
@@ -110,18 +120,19 @@ namespace Tests
 		}
 
 		[Fact]
-		public void TwoPlayersGetTheirBattleOverTheProtocolAndItsResult()
+		public void TwoPlayersOfADuelPlayItOverTheProtocolAndTheMetaCountsItsResult()
 		{
-			var battle = CreateBattle(7);
-			var a = new Peer(101, battle[101]);
-			var b = new Peer(102, battle[102]);
+			GameServer.Player playerA, playerB;
+			var battle = StartDuel(out playerA, out playerB);
+			var a = new Peer(playerA.Id, battle[playerA.Id]);
+			var b = new Peer(playerB.Id, battle[playerB.Id]);
 
 			ServiceUntil(() => a.Received.Count > 0 && b.Received.Count > 0, a, b);
 			var description = Assert.IsType<BattleDescription>(a.Received[0].messageData);
 			Assert.Equal(MessageType.PrepareForBattle, a.Received[0].messageType);
-			Assert.Equal(PvpArena, description.ArenaId);
+			Assert.Equal(1, description.ArenaId);
 			var topology = BattleTopology.FromProtocolModel(description.Topology);
-			Assert.Equal(topology.GetPlayerRole(IDLong<IClient>.DeserializeFrom(101)), description.Role);
+			Assert.Equal(topology.GetPlayerRole(IDLong<IClient>.DeserializeFrom(playerA.Id)), description.Role);
 			Assert.Equal(2, description.PlayersData.PlayerRoles.Count());
 			var roleB = Assert.IsType<BattleDescription>(b.Received[0].messageData).Role;
 			Assert.NotEqual(description.Role.TeamId, roleB.TeamId);
@@ -154,11 +165,14 @@ namespace Tests
 			a.Send(MessageType.ClientLogicData, tick);
 			ServiceUntil(() => a.Data<BattleResult>(MessageType.FinishBattle).Any() && b.Data<BattleResult>(MessageType.FinishBattle).Any(), a, b);
 			var result = a.Data<BattleResult>(MessageType.FinishBattle).Single();
-			Assert.Equal(battle[101].battleId, result.BattleId);
+			Assert.Equal(7, result.BattleId);
 			Assert.Equal(description.Role.TeamId, result.WinnerTeamId);
 			Assert.Equal(BattleType.SYNC_PVP, result.BattleType);
-			lock (mResults)
-				Assert.Equal(result.BattleId, Assert.Single(mResults).BattleId);
+			// The meta counts it for each and rewards him; both are free to queue again.
+			ServiceUntil(() => playerA.Lobby == null && playerB.Lobby == null, a, b);
+			Assert.Equal(1, playerA.SyncPvpWins);
+			Assert.Equal(1, playerB.SyncPvpDefeats);
+			Assert.NotEmpty(playerA.LastRewards.WinRewards);
 
 			// The receipt closes the connection as finished.
 			a.Send(MessageType.FinishBattleReceived, null);
@@ -169,9 +183,11 @@ namespace Tests
 		[Fact]
 		public void AWrongTokenIsRefused()
 		{
-			var battle = CreateBattle(7);
-			var wrong = new AcceptBattleResponse(battle[101].battleId, battle[101].battleNode, battle[101].battleHost, battle[102].token);
-			var peer = new Peer(101, wrong);
+			GameServer.Player playerA, playerB;
+			var battle = StartDuel(out playerA, out playerB);
+			var wrong = battle[playerA.Id];
+			wrong.token = battle[playerB.Id].token;
+			var peer = new Peer(playerA.Id, wrong);
 			ServiceUntil(() => peer.Disconnected.HasValue, peer);
 			Assert.False(peer.Acknowledged);
 			Assert.Equal(CloseReason.UNSPECIFIED_ERROR, peer.Disconnected.Value.reason);

@@ -1,7 +1,9 @@
-// Stand-in for the game's servers: holds the players and runs the auth and meta services.
+// Stand-in for the game's servers: holds the players and runs the auth, meta and battle services.
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using Shared.Battle;
 
 namespace GameServer
 {
@@ -12,6 +14,7 @@ namespace GameServer
 		public readonly Players Players = new Players();
 		public readonly Catalog Catalog;
 		public readonly Meta Meta;
+		public readonly BattleNode BattleNode;
 		readonly AuthHttp mAuth;
 		readonly MetaServer mMetaServer;
 		Timer mTimer;
@@ -24,15 +27,30 @@ namespace GameServer
 		{
 			Shared.Battle.Common.RegistrateProtoModels();
 			HttpPort = httpPort;
-			BattlePort = battlePort;
-			Catalog = new Catalog(dataDir ?? FindDataDir());
+			dataDir = dataDir ?? FindDataDir();
+			Catalog = new Catalog(dataDir);
 			Meta = new Meta(this);
 			mAuth = new AuthHttp(this);
 			mMetaServer = new MetaServer(this, metaPort);
+			BattleNode = new BattleNode(battlePort, dataDir);
+			BattleNode.BattleFinished += result =>
+			{
+				Player p = Players.All().FirstOrDefault(x => x.Lobby != null && x.Lobby.BattleId == result.BattleId);
+				if (p != null)
+					Meta.FinishBattle(p.Lobby, result.PlayerResults);
+			};
+			StartBattle = lobby =>
+			{
+				BattleNode.CreateBattle(lobby.BattleId, PvpArena, lobby.Teams.Select(t => t.players.Select(x => Seat(lobby, x.id)).ToArray()).ToArray());
+				return true;
+			};
 		}
 
 		public int HttpPort { get; private set; }
-		public int BattlePort { get; private set; }
+		public int BattlePort
+		{
+			get { return BattleNode.Port; }
+		}
 
 		public int MetaPort
 		{
@@ -57,7 +75,7 @@ namespace GameServer
 
 		public string BattleApplication
 		{
-			get { return "Battle"; }
+			get { return BattleNode.Application; }
 		}
 
 		/// <summary>
@@ -69,12 +87,30 @@ namespace GameServer
 		/// <summary>
 		/// Hands a lobby whose heroes are picked to the battle node; true once the node holds the battle.
 		/// </summary>
-		public Func<Lobby, bool> StartBattle = lobby => true;
+		public Func<Lobby, bool> StartBattle;
+
+		/// <summary>
+		/// The PvP mission's arena: the synchronous battles are fought on it.
+		/// </summary>
+		const int PvpArena = 1;
+
+		/// <summary>
+		/// A player of a lobby for the battle node: his token, and the hero he chose at its level with his runes.
+		/// </summary>
+		(long, string, PlayerData) Seat(Lobby lobby, long playerId)
+		{
+			Player p = Players.ById(playerId);
+			short hero = lobby.Selected[playerId];
+			byte[] runes;
+			lobby.Runes.TryGetValue(playerId, out runes);
+			return (playerId, lobby.Tokens[playerId], new PlayerData(p.Level, p.Heroes[hero].Level, hero, 0, runes, p.Name, 1, null, 0, "", "", 0, 0, 0, 0));
+		}
 
 		public void Start()
 		{
 			mAuth.Start();
 			mMetaServer.Start();
+			BattleNode.Start();
 			mTimer = new Timer(_ => Meta.Tick(), null, 1000, 1000);
 		}
 
@@ -83,6 +119,7 @@ namespace GameServer
 			mTimer.Dispose();
 			mMetaServer.Stop();
 			mAuth.Stop();
+			BattleNode.Stop();
 		}
 
 		static string FindDataDir()
