@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Geom2d;
 using Pathfinding;
+using Shared;
 using Shared.Battle;
 using Xunit;
 
 namespace Tests
 {
-	public class BattleAiTests : Trusted
+	public class BattleAiTests : BattleHarness
 	{
 		protected class Probe : AiTrusted
 		{
@@ -31,6 +33,90 @@ namespace Tests
 			var graph = new NavMeshGraph(new[] { Square(0, 0, 10), Square(10, 0, 10), Square(10, 10, 10) });
 			var path = Probe.FindPath(graph, new Vector(2, 8), new Vector(18, 18));
 			Assert.Equal(new[] { new Vector(2, 8), new Vector(10, 10), new Vector(18, 18) }, path);
+		}
+
+		/// <summary>
+		/// Heroes led by the normal AI, as the client gives every hero of an async battle an AI
+		/// configuration (the player takes over the current one).
+		/// </summary>
+		static void AiHeroes(MapData map)
+		{
+			foreach (var point in map.SpawnPoints.Where(p => p.SpawnPointType == SpawnPointType.Hero))
+				foreach (var data in point.SpawnData)
+					data.UnitPreset.StrategyType = StrategyType.AiStrategyNormal;
+		}
+
+		static IUnitImpl[] Heroes(TrustedBattle battle)
+		{
+			var heroes = battle.World.UnitRepository.All.Where(u => u.ClassType.Matches(UnitClassType.Hero)).ToList();
+			return new[] { heroes.Single(u => u.Role == battle.Role), heroes.Single(u => u.Role != battle.Role) };
+		}
+
+		static IEnumerable<IUnitImpl> Targets(TrustedBattle battle, IUnitImpl caster, int from = 0)
+		{
+			return battle.Player.Casts.Skip(from).Where(c => c.Key == caster.Id).Select(c => battle.World.FindUnit(c.Value.TargetAsEntity)).Distinct();
+		}
+
+		[Fact]
+		public void AiHeroWalksTheLaneAndGoesForItsEnemies()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2, AiHeroes);
+			battle.Tick(Step);
+			var heroes = Heroes(battle);
+			var playerSpawn = heroes[0].Position;
+			var botSpawn = heroes[1].Position;
+
+			battle.Run(DeltaTime.FromSeconds(25));
+			// The bot's hero has walked the lane from its base past the middle, casting only at
+			// the player's team on the way; the player's own hero waits for the player.
+			Assert.InRange(heroes[1].Position.x, -25f, 0f);
+			Assert.True(botSpawn.x > 40);
+			var targets = Targets(battle, heroes[1]).ToList();
+			Assert.NotEmpty(targets);
+			Assert.All(targets, t => Assert.Equal(1, t.Role.TeamId));
+			Assert.Equal(playerSpawn, heroes[0].Position);
+		}
+
+		[Fact]
+		public void MinionsAndTowersGoForTheirEnemies()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2, AiHeroes);
+			battle.Run(DeltaTime.FromSeconds(25));
+			var minions = battle.World.UnitRepository.All.Where(u => u.ClassType.Matches(UnitClassType.Minion)).ToList();
+			Assert.NotEmpty(minions);
+			foreach (var minion in minions)
+				Assert.All(Targets(battle, minion), t => Assert.NotEqual(minion.Role.TeamId, t.Role.TeamId));
+			Assert.Contains(minions, m => Targets(battle, m).Any());
+			// The first tower of the player's team shoots at the bot's hero come into its range.
+			var tower = battle.World.UnitRepository.All.Single(u => u.Tag == "Tower_1");
+			Assert.Contains(Heroes(battle)[1], Targets(battle, tower));
+		}
+
+		[Fact]
+		public void TauntMakesTheAiHeroGoForTheTaunterWhileItLasts()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2, AiHeroes);
+			battle.Run(DeltaTime.FromSeconds(21));
+			int from = battle.Player.Casts.Count;
+			battle.Run(DeltaTime.FromSeconds(1));
+			var bot = Heroes(battle)[1];
+			var taunter = battle.World.UnitRepository.All.Where(u => u.ClassType.Matches(UnitClassType.Minion) && u.Role.TeamId == 1 && u.IsAlive)
+				.OrderByDescending(u => u.Position.x).First();
+			Assert.DoesNotContain(taunter, Targets(battle, bot, from));
+
+			// The impact a taunt status applies hands the hero to a strategy led by the taunter.
+			from = battle.Player.Casts.Count;
+			float distance = Vector.Distance(bot.Position, taunter.Position);
+			var impact = bot.LogicSet.TryApplyImpact(BehaviourImpact.Construct(ImpactType.Taunt, taunter.Id, bot, new TauntStrategy(bot.Role, taunter), 0));
+			battle.Run(DeltaTime.FromSeconds(3));
+			Assert.True(Vector.Distance(bot.Position, taunter.Position) < distance - 5);
+			Assert.Equal(new[] { taunter }, Targets(battle, bot, from));
+
+			// When it ends, the hero's own AI picks its targets again.
+			from = battle.Player.Casts.Count;
+			bot.LogicSet.RemoveImpact(impact);
+			battle.Run(DeltaTime.FromSeconds(3));
+			Assert.Contains(Targets(battle, bot, from), t => t != taunter);
 		}
 	}
 }

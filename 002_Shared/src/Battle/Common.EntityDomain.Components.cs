@@ -108,7 +108,7 @@ namespace Shared.Battle
 
 				/// <summary>
 				/// Kept within 0..MaxHealth; reaching 0 kills the unit, rising above 0 from dead
-				/// revives it.
+				/// revives it. A unit being set up (health still 0) is neither.
 				/// </summary>
 				public int Health
 				{
@@ -120,8 +120,8 @@ namespace Shared.Battle
 						{
 							mHealth = health;
 							SetChanged();
+							UpdateAlive();
 						}
-						UpdateAlive();
 					}
 				}
 

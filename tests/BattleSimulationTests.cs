@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Geom2d;
+using Shared;
+using Shared.Battle;
+using Xunit;
+using TimeSpan = Shared.TimeSpan;
+
+namespace Tests
+{
+	/// <summary>
+	/// Battles of the shipped missions, built as the client's Mixed.AsyncBattle builds them: the
+	/// trusted logic over one SharedData and Predictor, linked to the player by an in-process
+	/// transport. The player's side is the program's own server-side stand-in for the untrusted
+	/// logic (UntrustedLogicRemote), which here sends the commands a test gives it.
+	/// </summary>
+	public class BattleHarness : Trusted
+	{
+		public static readonly IDLong<IClient> PlayerId = IDLong<IClient>.DeserializeFrom(7);
+		public static readonly DeltaTime Step = DeltaTime.FromMiliseconds(50);
+
+		class BlobProvider : BlobDataProvider
+		{
+			public BlobProvider(byte[] data) { Init(data); }
+		}
+
+		/// <summary>As the client's VoidTransport: the player is the one client, sharing the battle's data.</summary>
+		class Transport : ITrustedSideTransport
+		{
+			readonly BattleTopology.PlayerRole mRole;
+			Action<BattleTopology.PlayerRole> mOnConnect = delegate { };
+			public Transport(BattleTopology.PlayerRole role) { mRole = role; }
+			public event Action<BattleTopology.PlayerRole> OnConnect { add { mOnConnect += value; } remove { mOnConnect -= value; } }
+			public event Action<BattleTopology.PlayerRole> OnDisconnect { add { } remove { } }
+			public bool IsSharedTransport { get { return true; } }
+			public IEnumerable<IClientInfo> EnumerateClientInfo(IWorld provider) { yield break; }
+			public IEnumerable<BattleTopology.PlayerRole> EnumerateClients() { yield return mRole; }
+			public void SendTickData() { }
+			public void SendEvent(BattleTopology.PlayerRole receiver, LogicMessage msg) { }
+			public void BroadcastEvent(LogicMessage msg) { }
+			public void Close() { }
+			public TImplementation QueryImplementator<TImplementation>() where TImplementation : class { return this as TImplementation; }
+			public void FakeConnect() { mOnConnect(mRole); }
+		}
+
+		/// <summary>
+		/// The player's side: pushes the commands given to it in the tick's span, and keeps every
+		/// command the tick carries to the trusted side (its own and the AI's).
+		/// </summary>
+		protected class PlayerSide : UntrustedLogicRemote
+		{
+			readonly Predictor mCommands;
+			readonly List<Func<TimeSpan, ICommand>> mPending = new List<Func<TimeSpan, ICommand>>();
+			public readonly List<KeyValuePair<Command.CommandType, ID<IEntity>>> Sent = new List<KeyValuePair<Command.CommandType, ID<IEntity>>>();
+			public readonly List<KeyValuePair<ID<IEntity>, UniversalTarget>> Casts = new List<KeyValuePair<ID<IEntity>, UniversalTarget>>();
+			public Func<TimeSpan> Tick;
+
+			public PlayerSide(Predictor commands) { mCommands = commands; }
+
+			public void Move(ID<IEntity> unit, Vector delta)
+			{
+				mPending.Add(span => new UntrustedSideCommands.MoveTo(unit, span, delta));
+			}
+
+			public void Cheat(ID<IEntity> caster, BattleTopology.PlayerRole role, string line)
+			{
+				mPending.Add(span => new UntrustedSideCommands.Cheat(caster, span.Start, role, caster, line, 1));
+			}
+
+			public override void ProcessStrategies()
+			{
+				foreach (var command in mPending)
+					((ICommandSet)mCommands).Push(command(Tick()));
+				mPending.Clear();
+			}
+
+			public override void SendCommands()
+			{
+				foreach (var command in ((ICommandQueueReader)mCommands).ShowAll())
+				{
+					Sent.Add(new KeyValuePair<Command.CommandType, ID<IEntity>>(command.Type, command.Target));
+					var cast = command.GetCore<TryCastAbilityCommand>();
+					if (cast != null)
+						Casts.Add(new KeyValuePair<ID<IEntity>, UniversalTarget>(cast.Caster, cast.AbilityTarget));
+				}
+			}
+		}
+
+		protected class TrustedBattle : AnyBattle
+		{
+			public readonly BattleTopology.PlayerRole Role;
+			public readonly PlayerSide Player;
+
+			public TrustedBattle(IBattleScript battleScript, BattleTopology.PlayerRole role, MapData mapData, Descriptions descriptions,
+				IEnumerable<AiTemplateDescData> templates, PlayerDataSet players, SummonersPowerDescriptions summonersPower)
+			{
+				Role = role;
+				var transport = new Transport(role);
+				var commandSet = new SizelessCommandSet();
+				commandSet.Init(new IDSourceImpl<ICommand>());
+				var predictor = new Predictor(commandSet);
+				mSharedData = new SharedData(battleScript.Topology, mapData, predictor);
+				mTrustedLogic = ConstructTrustedLogic(battleScript, mSharedData, transport, mapData, descriptions, true,
+					BattleMonitor.Manager.AssumeServerRole(), templates, players, summonersPower, null);
+				Player = new PlayerSide(predictor) { Tick = () => mSharedData.mTickTime };
+				mUntrustedLogic = Player;
+				SetWorld(mTrustedLogic.World);
+				transport.FakeConnect();
+			}
+
+			public IServerWorld World { get { return (IServerWorld)mWorld; } }
+			public int Winner { get { return mSharedData.mStatSummary.WinnerTeamId; } }
+
+			public void Run(DeltaTime time)
+			{
+				for (int ms = 0; ms < time.MilliSeconds && !IsFinished; ms += Step.MilliSeconds)
+					Tick(Step);
+			}
+
+			protected override void OnProfiled(string canonicalName, double dTime) { }
+		}
+
+		static string Asset(string path)
+		{
+			return Path.Combine(Path.GetDirectoryName(UnityEngine.Application.dataPath), path);
+		}
+
+		/// <summary>
+		/// A battle of the mission with the player's hero, loaded as the client's AsyncBattleNest
+		/// loads it; in PvP the async opponent brings a bot hero.
+		/// </summary>
+		protected static TrustedBattle Battle(Shared.Meta.BattleType type, short playerHero, short botHero, Action<MapData> adjust = null)
+		{
+			var missions = MissionsData.CreateFromBytes(File.ReadAllBytes(Asset(MissionsData.PathToMissionsData)));
+			bool pvp = type == Shared.Meta.BattleType.PVP;
+			var mission = pvp ? missions.GetMissionInfoByArenaID(1) : missions.GetAllMissionsByBattleType(type).Single();
+			const string blobs = "Assets/LogicResources/Runtime/Logic/Blobs/";
+			SetResorcesBlobData(File.ReadAllBytes(Asset(blobs + RESOURCES_BLOB_NAME)));
+			SetAlgorythmsBlobData(new BlobProvider(File.ReadAllBytes(Asset(blobs + ALGORITHMS_BLOB_NAME))));
+			var descriptions = new Descriptions();
+			descriptions.SetDescriptionsData(mission.PathToUnitDescription, File.ReadAllBytes(Asset(mission.PathToUnitDescription)));
+			var map = MapData.CreateFromXDoc(XDocument.Load(Asset(mission.PathToMapData)));
+			if (adjust != null)
+				adjust(map);
+			var summonersPower = SummonersPowerDescriptions.Create(File.ReadAllBytes(Asset(SummonersPowerConstants.SUMMONERS_POWER_BLOB_PATH)));
+			var templates = AiTemplateDescData.CreateFromXDoc(XDocument.Load(Asset(AiTemplateDescData.RESOURCES_PATH + "/AiTemplates.xml")));
+
+			var topology = pvp ? BattleTopology.AsyncPVPTopology(PlayerId) : BattleTopology.AsyncPVETopology(PlayerId);
+			var role = topology.GetPlayerRole(PlayerId);
+			var players = new PlayerDataSet();
+			players.Add(role, new PlayerData(1, 1, playerHero, 0, null, "Player", 1, AiConfiguration.PracticePlayerConfig(), 0, "", "", 0, 0, 0, 0));
+			if (pvp)
+				players.Add(topology.GetPlayerRole(BattleTopology.ASYNC_OPPONENT_ID), new PlayerData(1, 1, botHero, 0, null, "Bot", 1, AiConfiguration.PracticeBotsConfig(), 0, "", "", 0, 0, 0, 0));
+			var script = pvp ? ConstructBasicBattleScript(topology) : ConstructPVEBattleScript(topology, new PveListener());
+			return new TrustedBattle(script, role, map, descriptions, templates, players, summonersPower);
+		}
+
+		class PveListener : IPVEBattleScriptExtension
+		{
+			public void Init(IPVEBattleScript pveBattleScript) { }
+			public void Send(PVEBattleScriptEvent evt) { }
+		}
+
+		protected static IUnitImpl Unit(TrustedBattle battle, Func<IUnitImpl, bool> match)
+		{
+			return battle.World.UnitRepository.All.Single(u => match(u));
+		}
+
+	}
+
+	public class BattleSimulationTests : BattleHarness
+	{
+		[Fact]
+		public void AsyncPvpBattleRunsTickByTickToItsEnd()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			var spawn = hero.Position;
+			Assert.True(hero.ClassType.Matches(UnitClassType.Hero));
+			Assert.Single(battle.World.UnitRepository.All, u => u.ClassType.Matches(UnitClassType.Hero) && u.Role != battle.Role);
+
+			// Ordered to move along x, 0.2 a tick: 20 ticks take it 4 further.
+			for (int i = 0; i < 20; i++)
+			{
+				battle.Player.Move(hero.Id, new Vector(0.2f, 0));
+				battle.Tick(Step);
+			}
+			Assert.Equal(spawn.x + 4, hero.Position.x, 3);
+
+			// Minions of both teams come out of their spawn points.
+			battle.Run(DeltaTime.FromSeconds(10));
+			foreach (int team in new[] { 1, 2 })
+				Assert.Contains(battle.World.UnitRepository.All, u => u.ClassType.Matches(UnitClassType.Minion) && u.Role.TeamId == team);
+
+			// Killed, the hero lies as a corpse, then comes back alive at its spawn point.
+			battle.Player.Cheat(hero.Id, battle.Role, "/cmd killentity self");
+			battle.Tick(Step);
+			battle.Tick(Step);
+			Assert.False(hero.IsAlive);
+			Assert.True(hero.ClassType.Matches(UnitClassType.Corpse));
+			battle.Run(DeltaTime.FromSeconds(30));
+			Assert.True(hero.IsAlive);
+			Assert.Same(hero, battle.World.FindUnit(hero.Id));
+			Assert.Equal(spawn, hero.Position);
+
+			// The player's console ends the battle with a win: finished, the player's team won.
+			battle.Player.Cheat(hero.Id, battle.Role, "/cmd win");
+			battle.Run(DeltaTime.FromSeconds(1));
+			Assert.True(battle.IsFinished);
+			Assert.Equal(battle.Role.TeamId, battle.Winner);
+		}
+
+		[Fact]
+		public void PveMissionRunsItsScenarioToItsEnd()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PvE, 1, 0);
+			battle.Run(DeltaTime.FromSeconds(59));
+			Assert.False(battle.IsFinished);
+			// The mission's timer trigger fires at 60 s: its actions log and end the battle, won.
+			battle.Run(DeltaTime.FromSeconds(2));
+			Assert.True(battle.IsFinished);
+			Assert.Equal(1, battle.Winner);
+		}
+
+		[Fact]
+		public void MoveForAUnitThatCannotMoveItselfIsRefused()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var tower = Unit(battle, u => u.Tag == "Tower_2");
+			var position = tower.Position;
+			for (int i = 0; i < 10; i++)
+			{
+				battle.Player.Move(tower.Id, new Vector(-0.2f, 0));
+				battle.Tick(Step);
+			}
+			Assert.Equal(position, tower.Position);
+		}
+	}
+}
