@@ -78,7 +78,8 @@ class Gen : Trusted
 		readonly SortedDictionary<int, List<byte[]>> mRecords = new SortedDictionary<int, List<byte[]>>();
 
 		/// <summary>
-		/// Adds the record and returns its 1-based data id within its type.
+		/// Adds the record and returns its 1-based data id within its type; a record equal to
+		/// one already added gets that one's id.
 		/// </summary>
 		public int Add(int dataTypeId, IDataStruct record)
 		{
@@ -87,7 +88,11 @@ class Gen : Trusted
 				mRecords[dataTypeId] = list = new List<byte[]>();
 			var w = new DataStreamWriter();
 			record.Serialize(w);
-			list.Add(w.GetByteData());
+			var bytes = w.GetByteData();
+			int same = list.FindIndex(r => r.SequenceEqual(bytes));
+			if (same >= 0)
+				return same + 1;
+			list.Add(bytes);
 			return list.Count;
 		}
 
@@ -159,9 +164,10 @@ class Gen : Trusted
 		}
 
 		/// <summary>
-		/// An ability by name: its cooldown, whom it targets and how far, its flags.
+		/// An ability by name: its cooldown, whom it targets and how far, its flags, and what it
+		/// does to its target (hp taken, or given back when it is cast on the caster).
 		/// </summary>
-		public int Ability(string name, float cooldown, float range, UnitSide side, bool attack, AreaOfEffectType area = AreaOfEffectType.SingleTarget, float radius = 0)
+		public int Ability(string name, float cooldown, float range, UnitSide side, bool attack, int hp, AreaOfEffectType area = AreaOfEffectType.SingleTarget, float radius = 0)
 		{
 			int id;
 			if (mIds.TryGetValue(name, out id))
@@ -207,9 +213,242 @@ class Gen : Trusted
 			});
 			mAlgorithmRecords.Add(new AbilityAlgorithmRecord
 			{
-				Id = id, Name = name, Flags = res.Flags, AlgId = AlgorithmID.Invalid, ContextId = AlgorithmID.Invalid,
+				Id = id, Name = name, Flags = res.Flags, AlgId = Algorithm(name, cooldown, range, side, attack, hp, area, radius), ContextId = Context(None, None),
 			});
 			return id;
+		}
+
+		// ------------------------------------------------------------ algorithms
+		//
+		// What the trusted side builds a cast from: the ability (its timings and constants), one
+		// macroaction that creates a dispatch at the hit moment, the dispatch that finds the
+		// target(s), and on each target a status whose impact changes hp by the ability's
+		// constant. Dynamic data are found by their place in each context: an ability's context
+		// holds the primal target (0) and the caster (1); a dispatch's context takes copies of
+		// those, then its own current position and current target, then its trajectory; a
+		// status's context holds its target, its life time, then its hp change.
+
+		static readonly AlgorithmID[] None = new AlgorithmID[0];
+		int mFatIds;
+
+		AlgorithmID Alg(int typeCode, int dataType, StaticData data)
+		{
+			return new AlgorithmID(typeCode, Algorithms.Add(dataType, data));
+		}
+
+		AlgorithmID RuneBool(bool value)
+		{
+			var d = Blank<BoolRuneStaticData>();
+			d.BaseValue = value;
+			return Alg(101, 5, d);
+		}
+
+		AlgorithmID RuneByte(byte value)
+		{
+			var d = Blank<ByteRuneStaticData>();
+			d.BaseValue = value;
+			return Alg(102, 3, d);
+		}
+
+		AlgorithmID RuneSeconds(float value)
+		{
+			var d = Blank<DeltaTimeRuneStaticData>();
+			d.BaseValue = DeltaTime.FromSeconds(value);
+			return Alg(103, 2, d);
+		}
+
+		AlgorithmID RuneFloat(float value)
+		{
+			var d = Blank<FloatRuneStaticData>();
+			d.BaseValue = value;
+			return Alg(104, 1, d);
+		}
+
+		AlgorithmID RuneInt(int value)
+		{
+			var d = Blank<IntRuneStaticData>();
+			d.BaseValue = value;
+			return Alg(105, 4, d);
+		}
+
+		AlgorithmID True()
+		{
+			return Alg(89, 85, Blank<PredicateSData>());
+		}
+
+		AlgorithmID Context(AlgorithmID[] fromParent, AlgorithmID[] own)
+		{
+			var d = Blank<FatAlgorithmContextSData>();
+			d.ContextDDataProvidersParentContext = fromParent;
+			d.ContextDDataProvidersCurrentContext = own;
+			return Alg(34, 41, d);
+		}
+
+		AlgorithmID CopyOfParents(int dataId)
+		{
+			var d = Blank<DDataCopySData>();
+			d.DataStreamId = dataId;
+			return Alg(26, 35, d);
+		}
+
+		AlgorithmID PointAt(int targetId)
+		{
+			var d = Blank<PointTrajectoryDDataSourceSData>();
+			d.GeomProviderId = targetId;
+			d.LifeTime = RuneSeconds(0);
+			d.FixedPosition = true;
+			return Alg(21, 28, d);
+		}
+
+		T Fat<T>(string name) where T : FatAlgorithmSData
+		{
+			var d = Blank<T>();
+			d.Name = name;
+			d.Id = ID<IFatAlgorithmSData>.DeserializeFrom(++mFatIds);
+			d.CustomSlots = new SlotSData[0];
+			return d;
+		}
+
+		AlgorithmID Create(int typeCode, AlgorithmID fat, AlgorithmID context)
+		{
+			var d = Blank<ActionsSData.CreateFatAlgorithmSData>();
+			d.Predicate = True();
+			d.FatAlgorithm = fat;
+			d.FatAlgorithmContext = context;
+			return Alg(typeCode, 21, d);
+		}
+
+		/// <summary>
+		/// Creates, on the unit at targetId of the creating context, a status that changes its
+		/// hp once by the ability's constant 0: taken, or given when heal.
+		/// </summary>
+		AlgorithmID HpStatus(string name, int targetId, bool heal)
+		{
+			var source = Blank<HPChangeByConstantsDDataSourceSData>();
+			source.PhysicalPartConstId = 0;
+			source.MagicalPartConstId = -1;
+			source.IsPositive = heal;
+			var change = Blank<ChangeHPSData>();
+			change.ChangeHpDataSource = 2;
+			change.ChangeType = ChangeHPType.Direct;
+			var holder = Blank<InstantaneousImpactHolderSData>();
+			holder.Impact = Alg(68, 66, change);
+			holder.OneTime = true;
+			holder.Period = RuneSeconds(0);
+			var status = Fat<BaseStatusSData>(name);
+			status.TargetDData = targetId;
+			status.SharedStatusId = -1;
+			status.Ttl = RuneSeconds(0);
+			status.TtlSourceId = -1;
+			status.PredicatesAndImpactsHolders = new[] { new AlgorithmIdsPair { First = True(), Second = Alg(77, 61, holder) } };
+			status.FxActions = new FxActionData[0];
+			status.UIActions = new UIActionData[0];
+			status.MaxStackCount = RuneByte(0);
+			return Create(13, Alg(108, 92, status), Context(None, new[] { Alg(28, 25, source) }));
+		}
+
+		AlgorithmID OnTarget(AlgorithmID action)
+		{
+			var d = Blank<ActionSetsSData.TDispatchMacroactionSData>();
+			d.Actions = new[] { action };
+			return Alg(8, 16, d);
+		}
+
+		/// <summary>
+		/// A dispatch that hits the primal target's unit at once.
+		/// </summary>
+		AlgorithmID SingleTarget(string name, bool heal)
+		{
+			var d = Fat<InstantaneousFixedTargetTDispatchSData>(name);
+			d.TrajectoryProviderId = 3;
+			d.DispatchFxActions = new DispatchFxActionData[0];
+			d.ActionList = new[] { OnTarget(HpStatus(name, 2, heal)) };
+			d.TargetDDataId = 0;
+			return Create(14, Alg(112, 98, d), Context(new[] { CopyOfParents(0) }, new[] { PointAt(0) }));
+		}
+
+		/// <summary>
+		/// A dispatch that hits at once every enemy of the caster in a circle at the primal
+		/// target, or in a box from it along its direction.
+		/// </summary>
+		AlgorithmID Area(string name, AreaOfEffectType area, float range, float radius)
+		{
+			AlgorithmID geom;
+			if (area == AreaOfEffectType.CircleAOE)
+			{
+				var circle = Blank<CircleGeomPredicateSData>();
+				circle.TrajectoryProviderId = 4;
+				circle.Dx = RuneFloat(0);
+				circle.Dy = RuneFloat(0);
+				circle.Radius = RuneFloat(radius);
+				geom = Alg(83, 77, circle);
+			}
+			else
+			{
+				var box = Blank<RectGeomPredicateSData>();
+				box.TrajectoryProviderId = 4;
+				box.Dx = RuneFloat(0);
+				box.Dy = RuneFloat(0);
+				box.Rotation = RuneFloat(0);
+				box.Width = RuneFloat(range);
+				box.Height = RuneFloat(radius);
+				geom = Alg(85, 79, box);
+			}
+			var enemy = Blank<Predicate2SData>();
+			enemy.DataSource = 1;
+			enemy.DataSource2 = 3;
+			var d = Fat<InstantaneousMultiTargetTDispatchSData>(name);
+			d.TrajectoryProviderId = 4;
+			d.DispatchFxActions = new DispatchFxActionData[0];
+			d.ActionList = new[] { OnTarget(HpStatus(name, 3, false)) };
+			d.PriorityPredicates = new[] { Alg(98, 84, enemy) };
+			d.GeomPredicate = geom;
+			d.MaxUnitsCount = RuneInt(-1);
+			d.TargetsDistanceSort = DistanceSortType.Ignore;
+			return Create(14, Alg(113, 97, d), Context(new[] { CopyOfParents(0), CopyOfParents(1) }, new[] { PointAt(0) }));
+		}
+
+		AlgorithmID Algorithm(string name, float cooldown, float range, UnitSide side, bool attack, int hp, AreaOfEffectType area, float radius)
+		{
+			// A blink (the summoner's Flash) would move the caster by a move status along its own
+			// trajectory; that is not written, so its cast is refused.
+			if (side == UnitSide.Self && area != AreaOfEffectType.SingleTarget)
+				return AlgorithmID.Invalid;
+
+			AlgorithmID hit;
+			if (side == UnitSide.Self)
+				hit = HpStatus(name, 1, true);
+			else if (area == AreaOfEffectType.SingleTarget)
+				hit = SingleTarget(name, false);
+			else
+				hit = Area(name, area, range, radius);
+
+			var macro = Blank<ActionSetsSData.AbilityMacroactionSData>();
+			macro.Actions = new[] { hit };
+			macro.RunCount = RuneInt(1);
+			macro.Predicate = True();
+			macro.StartOffset = RuneSeconds(0.3f);
+			macro.Period = RuneSeconds(0);
+
+			var constant = Blank<BaseConstantSData>();
+			constant.Value = RuneFloat(hp);
+			constant.Name = "HP";
+
+			var d = Fat<BasicRangeAbilitySData>(name);
+			d.ActionList = new[] { Alg(4, 13, macro) };
+			d.ConstantsList = new[] { Alg(18, 26, constant) };
+			d.Variables = new int[0];
+			d.VariableNames = new string[0];
+			d.RotateToTarget = RuneBool(side != UnitSide.Self);
+			d.CoolDown = RuneSeconds(cooldown);
+			d.CastAnimation = (byte)(attack ? 7 : 8);
+			d.CastDuration = RuneSeconds(0.4f);
+			d.LifeTime = RuneSeconds(0.5f);
+			d.FxActions = new FxActionData[0];
+			d.Flags = attack ? 1u : 0u;
+			d.Functions = new CompiledFunctionData[0];
+			d.AttackRange = RuneFloat(range);
+			return Alg(1, 10, d);
 		}
 
 		public void WriteResources(string path)
@@ -313,8 +552,8 @@ class Gen : Trusted
 	static List<UnitDescriptionData> BuildUnits(Abilities a)
 	{
 		var units = new List<UnitDescriptionData>();
-		a.Ability("SP_Heal", 60, 0, UnitSide.Self, false);
-		a.Ability("SP_Flash", 60, 6, UnitSide.Self, false, AreaOfEffectType.Direction);
+		a.Ability("SP_Heal", 60, 0, UnitSide.Self, false, 150);
+		a.Ability("SP_Flash", 60, 6, UnitSide.Self, false, 0, AreaOfEffectType.Direction);
 		for (int i = 0; i < Heroes.Length; i++)
 		{
 			string h = Heroes[i];
@@ -322,12 +561,12 @@ class Gen : Trusted
 			var slots = new[]
 			{
 				Slot(0, true, 0.4f,
-					Item(a.Ability(h + "_Default", 0.8f, range, UnitSide.Enemy, true), h + "_Default", 2),
-					Item(a.Ability(h + "_Default2", 0.8f, range, UnitSide.Enemy, true), h + "_Default2", 2),
-					Item(a.Ability(h + "_Default3", 0.8f, range, UnitSide.Enemy, true), h + "_Default3", 2)),
-				Slot(1, false, 0, Item(a.Ability(h + "_1", 8, 7, UnitSide.Enemy, false, AreaOfEffectType.Direction, 1.5f), h + "_1")),
-				Slot(2, false, 0, Item(a.Ability(h + "_2", 12, 6, UnitSide.Enemy, false, AreaOfEffectType.CircleAOE, 3), h + "_2")),
-				Slot(3, false, 0, Item(a.Ability(h + "_3", 40, 8, UnitSide.Enemy, false, AreaOfEffectType.CircleAOE, 4), h + "_3")),
+					Item(a.Ability(h + "_Default", 0.8f, range, UnitSide.Enemy, true, 50), h + "_Default", 2),
+					Item(a.Ability(h + "_Default2", 0.8f, range, UnitSide.Enemy, true, 60), h + "_Default2", 2),
+					Item(a.Ability(h + "_Default3", 0.8f, range, UnitSide.Enemy, true, 80), h + "_Default3", 2)),
+				Slot(1, false, 0, Item(a.Ability(h + "_1", 8, 7, UnitSide.Enemy, false, 90, AreaOfEffectType.Direction, 1.5f), h + "_1")),
+				Slot(2, false, 0, Item(a.Ability(h + "_2", 12, 6, UnitSide.Enemy, false, 110, AreaOfEffectType.CircleAOE, 3), h + "_2")),
+				Slot(3, false, 0, Item(a.Ability(h + "_3", 40, 8, UnitSide.Enemy, false, 200, AreaOfEffectType.CircleAOE, 4), h + "_3")),
 			};
 			var runes = new[]
 			{
@@ -342,15 +581,15 @@ class Gen : Trusted
 		for (int i = 0; i < creeps.Length; i++)
 		{
 			bool ranged = creeps[i].Contains("Range");
-			var attack = a.Ability(ranged ? "Creep_Range_Default" : "Creep_Melee_Default", 1.2f, ranged ? 5 : 1.5f, UnitSide.Enemy, true);
+			var attack = a.Ability(ranged ? "Creep_Range_Default" : "Creep_Melee_Default", 1.2f, ranged ? 5 : 1.5f, UnitSide.Enemy, true, ranged ? 25 : 18);
 			units.Add(Unit((short)(101 + i), creeps[i], UnitClassType.Minion, new[] { Slot(0, false, 0, Item(attack, ranged ? "Creep_Range_Default" : "Creep_Melee_Default")) },
 				ranged ? 300 : 450, ranged ? 25 : 18, 0.5f, 4, 8, new UnitRuneItem[0], "Creeps/" + creeps[i]));
 		}
 
-		var tower = a.Ability("Tower_1", 1.5f, 8, UnitSide.Enemy, true);
+		var tower = a.Ability("Tower_1", 1.5f, 8, UnitSide.Enemy, true, 120);
 		units.Add(Unit(201, "Tower_1", UnitClassType.Tower, new[] { Slot(0, false, 0, Item(tower, "Tower_1")), Slot(1, false, 0, Item(tower, "Tower_1")) },
 			2500, 120, 1.5f, 0, 10, new UnitRuneItem[0], "Buildings/Tower_1"));
-		var baseAttack = a.Ability("Base_1", 1.5f, 8, UnitSide.Enemy, true);
+		var baseAttack = a.Ability("Base_1", 1.5f, 8, UnitSide.Enemy, true, 150);
 		units.Add(Unit(301, "Base_1", UnitClassType.Tower, new[] { Slot(0, false, 0, Item(baseAttack, "Base_1")), Slot(1, false, 0, Item(baseAttack, "Base_1")) },
 			4000, 150, 2.5f, 0, 10, new UnitRuneItem[0], "Buildings/Base_1"));
 		return units;
