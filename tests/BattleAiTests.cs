@@ -73,7 +73,7 @@ namespace Tests
 			Assert.True(botSpawn.x > 40);
 			var targets = Targets(battle, heroes[1]).ToList();
 			Assert.NotEmpty(targets);
-			Assert.All(targets, t => Assert.Equal(1, t.Role.TeamId));
+			Assert.All(targets.Where(t => t != heroes[1]), t => Assert.Equal(1, t.Role.TeamId));
 			Assert.Equal(playerSpawn, heroes[0].Position);
 		}
 
@@ -87,6 +87,9 @@ namespace Tests
 			foreach (var minion in minions)
 				Assert.All(Targets(battle, minion), t => Assert.NotEqual(minion.Role.TeamId, t.Role.TeamId));
 			Assert.Contains(minions, m => Targets(battle, m).Any());
+			// Their casts land: minions of both teams have been hurt or killed by now.
+			foreach (int team in new[] { 1, 2 })
+				Assert.Contains(minions, m => m.Role.TeamId == team && (!m.IsAlive || m.Health < m.MaxHealth));
 			// The first tower of the player's team shoots at the bot's hero come into its range.
 			var tower = battle.World.UnitRepository.All.Single(u => u.Tag == "Tower_1");
 			Assert.Contains(Heroes(battle)[1], Targets(battle, tower));

@@ -39,8 +39,15 @@ namespace Tests
 			public IEnumerable<IClientInfo> EnumerateClientInfo(IWorld provider) { yield break; }
 			public IEnumerable<BattleTopology.PlayerRole> EnumerateClients() { yield return mRole; }
 			public void SendTickData() { }
-			public void SendEvent(BattleTopology.PlayerRole receiver, LogicMessage msg) { }
-			public void BroadcastEvent(LogicMessage msg) { }
+			public readonly List<bool> CastResults = new List<bool>();
+			public void SendEvent(BattleTopology.PlayerRole receiver, LogicMessage msg) { BroadcastEvent(msg); }
+			public void BroadcastEvent(LogicMessage msg)
+			{
+				// Messages come from pools: what is tested is read as they are sent.
+				var cast = msg as Shared.Battle.Blueprints.TryCastResult;
+				if (cast != null)
+					CastResults.Add(cast.Succeed);
+			}
 			public void Close() { }
 			public TImplementation QueryImplementator<TImplementation>() where TImplementation : class { return this as TImplementation; }
 			public void FakeConnect() { mOnConnect(mRole); }
@@ -63,6 +70,11 @@ namespace Tests
 			public void Move(ID<IEntity> unit, Vector delta)
 			{
 				mPending.Add(span => new UntrustedSideCommands.MoveTo(unit, span, delta));
+			}
+
+			public void Cast(ID<IEntity> caster, IAbilitySlotInfo slot, ID<IEntity> target)
+			{
+				mPending.Add(span => new UntrustedSideCommands.TryCastAbility(caster, span.Start, slot.SlotType, slot.SlotTypeId, UniversalTarget.CreateEntity(target), slot.AbilityId));
 			}
 
 			public void Cheat(ID<IEntity> caster, BattleTopology.PlayerRole role, string line)
@@ -93,12 +105,14 @@ namespace Tests
 		{
 			public readonly BattleTopology.PlayerRole Role;
 			public readonly PlayerSide Player;
+			public readonly List<bool> CastResults;
 
 			public TrustedBattle(IBattleScript battleScript, BattleTopology.PlayerRole role, MapData mapData, Descriptions descriptions,
 				IEnumerable<AiTemplateDescData> templates, PlayerDataSet players, SummonersPowerDescriptions summonersPower)
 			{
 				Role = role;
 				var transport = new Transport(role);
+				CastResults = transport.CastResults;
 				var commandSet = new SizelessCommandSet();
 				commandSet.Init(new IDSourceImpl<ICommand>());
 				var predictor = new Predictor(commandSet);
@@ -195,6 +209,26 @@ namespace Tests
 			battle.Run(DeltaTime.FromSeconds(10));
 			foreach (int team in new[] { 1, 2 })
 				Assert.Contains(battle.World.UnitRepository.All, u => u.ClassType.Matches(UnitClassType.Minion) && u.Role.TeamId == team);
+
+			// Walked up to the nearest enemy, the hero strikes it with its attack: the enemy loses
+			// health. Struck again at once, the attack is still cooling down: refused.
+			var attack = hero.AbilitySet.GetSlotInfo(AbilitySlotType.Active, 0);
+			var enemy = battle.World.UnitRepository.All.Where(u => u.IsAlive && battle.World.Topology.IsEnemy(hero.Role, u.Role))
+				.OrderBy(u => Vector.Distance(u.Position, hero.Position)).First();
+			for (int i = 0; i < 400 && Vector.Distance(enemy.Position, hero.Position) > attack.TargetSelector.GeomData.AttackRange; i++)
+			{
+				var way = enemy.Position - hero.Position;
+				battle.Player.Move(hero.Id, way.Normalized() * Math.Min(way.Magnitude(), hero.Speed * Step.Seconds));
+				battle.Tick(Step);
+			}
+			int health = enemy.Health;
+			battle.Player.Cast(hero.Id, attack, enemy.Id);
+			battle.Tick(Step);
+			Assert.False(attack.CanCast(battle.World.TickEnd));
+			battle.Player.Cast(hero.Id, attack, enemy.Id);
+			battle.Run(DeltaTime.FromSeconds(1));
+			Assert.Equal(new[] { true, false }, battle.CastResults);
+			Assert.True(enemy.Health < health);
 
 			// Killed, the hero lies as a corpse, then comes back alive at its spawn point.
 			battle.Player.Cheat(hero.Id, battle.Role, "/cmd killentity self");
