@@ -19,6 +19,10 @@ namespace GameServer
 		public long BattleId;
 		public BattleScriptType Type;
 		public bool MatchNow;
+		/// <summary>
+		/// BATTLE (the bots, the lobby) or GAME_OPERATION (the menu's game search): the pushes go the same way.
+		/// </summary>
+		public MetaCommand JoinedWith = MetaCommand.BATTLE;
 		public JoinBattleState.State State;
 		public BattleTeam[] Teams;
 		public List<Player> Players = new List<Player>();
@@ -51,7 +55,7 @@ namespace GameServer
 			return type == BattleScriptType.Duel ? 1 : 3;
 		}
 
-		Error Battle(Player p, byte sub, IDataStruct data, ref IDataStruct answer)
+		Error Battle(Player p, byte sub, IDataStruct data, ref IDataStruct answer, MetaCommand joinedWith = MetaCommand.BATTLE)
 		{
 			Lobby lobby = p.Lobby;
 			if (lobby != null && lobby.BattleId != 0)
@@ -64,7 +68,7 @@ namespace GameServer
 						return Error.BAD_REQUEST;
 					if (lobby != null)
 						return InLobby(p, ref answer);
-					p.Lobby = new Lobby { Type = join.locationId, MatchNow = join.matchNow };
+					p.Lobby = new Lobby { Type = join.locationId, MatchNow = join.matchNow, JoinedWith = joinedWith };
 					mQueue.Add(p);
 					answer = new JoinBattleResponse { res = true };
 					Match(p.Lobby.Type, join.matchNow);
@@ -217,7 +221,7 @@ namespace GameServer
 				mQueue.Remove(x);
 				x.Lobby = lobby;
 				if (x.Session != null)
-					x.Session.Push(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM, info);
+					x.Session.Push(x.Lobby.JoinedWith, x.Lobby.JoinedWith == MetaCommand.BATTLE ? (byte)MetaQueries.CREATE_TEAM : (byte)GameSubCommand.createTeam, info);
 				PushCommon(x);
 			}
 		}
@@ -270,11 +274,12 @@ namespace GameServer
 			foreach (var x in l.Players)
 			{
 				bool requeue = x != leaver && (leaver != null || l.Accepted.Contains(x.Id));
-				x.Lobby = requeue ? new Lobby { Type = l.Type, MatchNow = l.MatchNow } : null;
+				var command = x.Lobby.JoinedWith;
+				x.Lobby = requeue ? new Lobby { Type = l.Type, MatchNow = l.MatchNow, JoinedWith = command } : null;
 				if (requeue)
 					mQueue.Add(x);
 				if (x.Session != null)
-					x.Session.Push(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_STATE_FAILED, new ObjectValueBoolean(requeue));
+					x.Session.Push(command, command == MetaCommand.BATTLE ? (byte)MetaQueries.ACCEPT_STATE_FAILED : (byte)GameSubCommand.acceptBattleStateFailed, new ObjectValueBoolean(requeue));
 				PushCommon(x);
 			}
 			Match(l.Type, false);

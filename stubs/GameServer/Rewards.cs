@@ -22,6 +22,18 @@ namespace GameServer
 		{
 			switch (sub)
 			{
+				// The menu's game search: the team flow of BATTLE under its own numbers.
+				case (byte)GameSubCommand.joinBattle:
+					return Battle(p, (byte)BattleSubCommand.JOIN, data, ref answer, MetaCommand.GAME_OPERATION);
+				case (byte)GameSubCommand.joinBattleWithGroup:
+					return Error.GROUP_NOT_FOUND;
+				case (byte)GameSubCommand.leaveBattle:
+					return Battle(p, (byte)BattleSubCommand.DROP, data, ref answer);
+				case (byte)GameSubCommand.acceptBattle:
+					return Battle(p, (byte)BattleSubCommand.ACCEPT_TEAM, data, ref answer);
+				case (byte)GameSubCommand.waitBattleState:
+				case (byte)GameSubCommand.checkFinishBattleLobby:
+					return Battle(p, (byte)BattleSubCommand.STATE, data, ref answer);
 				case GameNewBattleId:
 					answer = new ObjectValueLong(++mLastBattleId);
 					return Error.OK;
