@@ -27,6 +27,7 @@ namespace GameServer
 						p.Friends.Count(f => f.Value == FriendRequestStatus.Confirmed && Status(Players.ById(f.Key)) != FriendOnlineStatus.Offline),
 						p.Friends.Any(f => f.Value == FriendRequestStatus.Incoming));
 					return Error.OK;
+				case PlayerSubCommand.FRIENDS:
 				case PlayerSubCommand.FRIENDSHIP_GET_PART:
 					return FriendListPart(p, data as FriendListPartRequest, ref answer);
 				case PlayerSubCommand.PLAYER_FIND_BY_NAME:
@@ -37,10 +38,10 @@ namespace GameServer
 					answer = Info(p, found);
 					return Error.OK;
 				case PlayerSubCommand.FRIEND_GET_INFO:
-					Player other = target == null ? null : Players.ById(target.value);
-					if (other == null)
-						return Error.action_không_thành_công_user_not_found;
-					answer = Info(p, other);
+					var ids = data as GetPlayerInfoRequest;
+					if (ids == null || !ids.validate())
+						return Error.BAD_REQUEST;
+					answer = new FriendListPartResponce(ids.players.Select(id => Players.ById(id)).Where(x => x != null).Select(x => Info(p, x)).ToArray());
 					return Error.OK;
 				case PlayerSubCommand.FRIENDSHIP_ADD:
 					return OfferFriendship(p, target);
