@@ -1,4 +1,5 @@
 using System;
+using TimeSpan = System.TimeSpan;
 
 using Shared;
 using Shared.BinarySerializer;

@@ -11,6 +11,7 @@ using Shared.BinarySerializer;
 using Common.MetaGame;
 using Shared.Meta;
 
+using Client;
 using Client.CoreLoop;
 
 
@@ -128,7 +129,7 @@ public class InBattleInvitationTask : SheduledTask
         if(sendReject)
         {
             NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.PLAYER, 16, 
-                                                        new ObjectValueLong(mInviteData.playerId));
+                                                        new ObjectValueLong(mInviteData.playerId), null);
         }
     }
 
@@ -149,7 +150,7 @@ public class InBattleInvitationTask : SheduledTask
         Locked = true;
 
         NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.PLAYER, 15, 
-                                                    new ObjectValueLong(mInviteData.playerId)).ResponseHandler((msg) =>
+                                                    new ObjectValueLong(mInviteData.playerId), null).ResponseHandler((msg) =>
         {
             if(!msg.IsOk)
             {
@@ -205,6 +206,6 @@ public class InBattleInvitationTask : SheduledTask
 
         var alert = GUIAlertController.CreateErrorAlert(title, error, I2.Loc.ScriptLocalization.common.ok_button_text, () => Done(false));
 
-        WindowsPool.Instance.ShowWindow(alert, Constants.WindowsPriority.Blocker);
+        WindowsPool.Instance.ShowWindow(alert, UISystem.Constants.WindowsPriority.Blocker);
     }
 }

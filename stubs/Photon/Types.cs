@@ -31,6 +31,7 @@ namespace ExitGames.Client.Photon
 		DisconnectByServer = 2041,
 		DisconnectByServerUserLimit = 2042,
 		DisconnectByServerLogic = 2043,
+		TimeoutDisconnect = 1040,
 	}
 
 	public interface IPhotonPeerListener

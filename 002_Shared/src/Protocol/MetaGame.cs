@@ -170,6 +170,22 @@ namespace Common.MetaGame
 	}
 
 	/// <summary>
+	/// The async battle results storage's spelling of GAME_OPERATION sub-commands.
+	/// </summary>
+	public enum ArenaMessages : byte
+	{
+		SAVE_ASYNC_BATTLE_RESULT = 18,
+	}
+
+	/// <summary>
+	/// Sub-commands of Meta: account actions.
+	/// </summary>
+	public enum ServerAction : byte
+	{
+		FacebokSetAccount = 1,
+	}
+
+	/// <summary>
 	/// Sub-commands of PLAYER_OPERATION: friends and friend groups.
 	/// </summary>
 	public enum PlayerSubCommand : byte

@@ -632,6 +632,7 @@ namespace Shared.Protocol
             /// Break is 0, so a default-constructed state reads as Break.
             /// </summary>
             Break = 0,
+            REJECTED_BY_SERVER = Break,
 
             WaitAcceptTeam,
             WaitAcceptHeroes,

@@ -347,7 +347,7 @@ namespace Client.CoreLoop
                     StateMachine.SwitchState(CoreLoopState.Loading, false);
                 }
             });
-            WindowsPool.Instance.ShowWindow(alert, Constants.WindowsPriority.Blocker);
+            WindowsPool.Instance.ShowWindow(alert, UISystem.Constants.WindowsPriority.Blocker);
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace Client.CoreLoop
             serverShutdownAlertController = new ServerShutdownAlertController(turnOnDate, _context.PushNotificationManager.NotificationsSettingState);
             serverShutdownAlertController.OnShouldRefresh = onServerShutdownAlertShouldRefresh;
             serverShutdownAlertController.OnShouldRequestPushNotifications = onServerShutdownPushNotificationsEnable;
-            WindowsPool.Instance.ShowWindow(serverShutdownAlertController, Constants.WindowsPriority.Blocker);
+            WindowsPool.Instance.ShowWindow(serverShutdownAlertController, UISystem.Constants.WindowsPriority.Blocker);
         }
 
         private void onServerShutdownAlertShouldRefresh()

@@ -89,7 +89,7 @@ namespace Client.CoreLoop
 				{
 					_delayedLogin = false;
 					IsLoginRequestInProgress = true;
-					MonoSingleton<WindowsPool>.Instance.ShowWindow(_alert, Constants.WindowsPriority.Blocker);
+					MonoSingleton<WindowsPool>.Instance.ShowWindow(_alert, UISystem.Constants.WindowsPriority.Blocker);
 					HandleRequestCount();
 				}
 				_onInit();
@@ -99,7 +99,7 @@ namespace Client.CoreLoop
 		public void ShowLoginRequest(bool isFirstRequest, Action accessCallback = null, Action cancelCallback = null)
 		{
 			if(_alert == null)
-				_alert = new GUIAlertController(null, Constants.WindowType.GUI_Alert);
+				_alert = new GUIAlertController(null, UISystem.Constants.WindowType.GUI_Alert);
 
 
 			string message = string.Empty;
@@ -131,7 +131,7 @@ namespace Client.CoreLoop
 			if(FB.IsInitialized)
 			{
 				IsLoginRequestInProgress = true;
-				MonoSingleton<WindowsPool>.Instance.ShowWindow(_alert, Constants.WindowsPriority.Blocker);
+				MonoSingleton<WindowsPool>.Instance.ShowWindow(_alert, UISystem.Constants.WindowsPriority.Blocker);
                 HandleRequestCount();
 			}
 			else
@@ -269,7 +269,7 @@ namespace Client.CoreLoop
 				{
 					_delayedLogin = false;
 					IsLoginRequestInProgress = true;
-					MonoSingleton<WindowsPool>.Instance.ShowWindow(_alert, Constants.WindowsPriority.Blocker);
+					MonoSingleton<WindowsPool>.Instance.ShowWindow(_alert, UISystem.Constants.WindowsPriority.Blocker);
 					HandleRequestCount();
 				}
 			}
@@ -366,7 +366,7 @@ namespace Client.CoreLoop
 				return;
 			}
 
-			Network.NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.Meta, (short)ServerAction.FacebokSetAccount, request, this)
+			Network.NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.Meta, (byte)ServerAction.FacebokSetAccount, request, this)
 				.ResponseHandler( response => {
 					if(response.IsOk)
 					{

@@ -36,7 +36,7 @@ namespace Client.CoreLoop
 
         private void OnLevelWasLoaded(string levelName)
         {
-            _guiLoadingScreenController = new GUILoadingScreenController(null, Constants.WindowType.GUI_1_2_loading_screen);
+            _guiLoadingScreenController = new GUILoadingScreenController(null, UISystem.Constants.WindowType.GUI_1_2_loading_screen);
             WindowsPool.Instance.ShowWindow(_guiLoadingScreenController);
 
             // If the resource system is not ready yet, Update starts the bundle download once it

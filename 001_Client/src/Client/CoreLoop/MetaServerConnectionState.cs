@@ -64,7 +64,7 @@ namespace Client.CoreLoop
                     // without retrying.
                     StateMachine.SwitchState(_nextState, false);
                    });
-                WindowsPool.Instance.ShowWindow(alert, Constants.WindowsPriority.Blocker);
+                WindowsPool.Instance.ShowWindow(alert, UISystem.Constants.WindowsPriority.Blocker);
             }
         }
         

@@ -277,6 +277,13 @@ namespace Network.Client
             _deferredUnregisterLocalHandler.Add(new KeyValuePair<int, INetworkResponseListener>(subCommand, owner));
         }
 
+        private void DeferredRegisterLocal(int subCommand, INetworkResponseListener owner, responseResultHandlerDelegate handler)
+        {
+            if (_deferredRegisterLocalHandler == null)
+                _deferredRegisterLocalHandler = new List<KeyValuePair<int, KeyValuePair<INetworkResponseListener, responseResultHandlerDelegate>>>();
+            _deferredRegisterLocalHandler.Add(new KeyValuePair<int, KeyValuePair<INetworkResponseListener, responseResultHandlerDelegate>>(subCommand, new KeyValuePair<INetworkResponseListener, responseResultHandlerDelegate>(owner, handler)));
+        }
+
         private void ProcessDeferredRegisterLocal()
         {
             if (_deferredRegisterLocalHandler == null || _deferredRegisterLocalHandler.Count == 0)
@@ -285,6 +292,7 @@ namespace Network.Client
             {
                 RegisterLocalCommandHandler(registerHandler.Key, registerHandler.Value.Key, registerHandler.Value.Value);
             }
+            _deferredRegisterLocalHandler.Clear();
         }
 
         private successHandlerDelegate GetHandler(int subCommand)

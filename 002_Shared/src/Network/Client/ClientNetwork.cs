@@ -68,6 +68,13 @@ namespace Network.Client
 			TYPE_CLOSE_REASON,
 			DisconnectReason = TYPE_CLOSE_REASON,
 		}
+		/// <summary>
+		/// The peer's statuses under the names the client's disconnect handling uses.
+		/// </summary>
+		public static class StatusConnection
+		{
+			public const StatusCode ConnectionTimedOut = StatusCode.TimeoutDisconnect;
+		}
 		public StatusCode status;
 		public CloseReason reason;
 		public Type type;
