@@ -5,6 +5,7 @@ using Visual;
 using Visual.Tweens;
 using Shared;
 using Constants = Shared.Constants;
+using Time = UnityEngine.Time;
 
 /// <summary>
 /// Spawns one effect after a delay, places it from the caster's anchor, runs the chosen behavior,

@@ -2,6 +2,7 @@ using UnityEngine;
 using Visual;
 using Shared;
 using Constants = Shared.Constants;
+using Time = UnityEngine.Time;
 using Visual.Tweens;
 
 /// <summary>

@@ -114,12 +114,12 @@ public class FollowTransform
     {
         switch (LookDirection)
         {
-            case FxLookDirection.Right:
-                // Faces the effect sideways relative to the caster direction, offset by 90 degrees
-                // either way.
+            case FxLookDirection.FromCaster:
+                // Faces the effect away from or toward the caster: the logic angle turned into the
+                // view's yaw, offset by 90 degrees either way.
                 mOwner.SetDirection(-DirectionToCaster - 90);
                 break;
-            case FxLookDirection.Left:
+            case FxLookDirection.ToCaster:
                 mOwner.SetDirection(-DirectionToCaster + 90);
                 break;
             case FxLookDirection.None:

@@ -166,7 +166,7 @@ namespace Client {
 				{
 					var res = results.BattleResult(0);
 					var sendReq = new SaveAsyncBattleResultRequest(res.BattleType, res.PlayerResults);
-					var msg = meta.SendQuery(MetaCommand.ARENA, (int)ArenaMessages.SAVE_ASYNC_BATTLE_RESULT, sendReq, this, shouldShowLoadingScreen: false);
+					var msg = meta.SendQuery(MetaCommand.ARENA, (int)ArenaMessages.SAVE_ASYNC_BATTLE_RESULT, sendReq, this, showProgress: false);
 					if (msg != null)
 					{
 						msg.ResponseHandler(msg1 => {

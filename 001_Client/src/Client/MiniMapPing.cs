@@ -53,16 +53,16 @@ namespace Client
             // Any ping type not listed here stays white.
             switch (ping)
             {
-                case PingNotification.WARNING:
+                case PingNotification.Warning:
                     color = _warningColor;
                     break;
-                case PingNotification.ATTACK:
+                case PingNotification.Attack:
                     color = _attackColor;
                     break;
-                case PingNotification.DEFENCE:
+                case PingNotification.Defence:
                     color = _defencecColor;
                     break;
-                case PingNotification.ROSHAN:
+                case PingNotification.Roshan:
                     color = _roshanColor;
                     break;
             }

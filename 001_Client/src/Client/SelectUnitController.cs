@@ -88,7 +88,7 @@ namespace Client
                     if (_buttons[_unitSet[i]].IsDead)
                     {
                         Shared.Time result = default(Shared.Time);
-                        World.RespawnTimes.RespawnTimeForUnit(_unitSet[i], ref result);
+                        World.RespawnTimes.RespawnTimeForUnit(_unitSet[i], out result);
 
                         // Seconds left until respawn, rounded up so 0.2 s shows as 1.
                         _buttons[_unitSet[i]].Text.text = (Mathf.CeilToInt((float)(result - World.TickEnd).Seconds)).ToString();
@@ -128,7 +128,7 @@ namespace Client
 
                 if (unitDescription != null)
                 {
-                    var imageSprite = ResourceSystem.Instance.LoadAsset<Sprite>(unitDescription.GetSkinData(UnitSkinDataKind.Avatar, 0));
+                    var imageSprite = ResourceSystem.Instance.LoadAsset<Sprite>(unitDescription.GetSkinData(UnitSkinDataKind.Icon116x116, 0));
 
                     AddHero(unitSet[i], imageSprite);
                 }
@@ -191,7 +191,7 @@ namespace Client
                     _buttons[id].SetDeadState();
 
                     Shared.Time result = default(Shared.Time);
-                    World.RespawnTimes.RespawnTimeForUnit(id, ref result);
+                    World.RespawnTimes.RespawnTimeForUnit(id, out result);
                     _buttons[id].Text.text = (Mathf.CeilToInt((float)(result - World.TickEnd).Seconds)).ToString();
                 }
                 else

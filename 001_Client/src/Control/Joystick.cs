@@ -146,12 +146,12 @@ namespace Control
         }
 
         /// <summary>
-        /// Cancels every button from ATTACK up to BUTTON_4 before switching state, which relies on
+        /// Cancels every button from ATTACK up to SPECIAL before switching state, which relies on
         /// those enum values being consecutive.
         /// </summary>
         public void DisableJoystick(bool isDisable)
         {
-            for (var buttonType = JoystickButtonType.ATTACK; buttonType <= JoystickButtonType.BUTTON_4; buttonType++)
+            for (var buttonType = JoystickButtonType.ATTACK; buttonType <= JoystickButtonType.SPECIAL; buttonType++)
                 RaiseButtonEvent(JoystickButtonEventArgs.EventType.CancelPressed, buttonType, 0f, Vector.Zero);
 
             if (isDisable)

@@ -222,9 +222,9 @@ namespace Control {
         }
 
         public void DisableJoystick(bool isDisable) {
-            // This relies on ATTACK through SPECIAL_3 being contiguous in the enum. Every button
+            // This relies on ATTACK through SPECIAL being contiguous in the enum. Every button
             // in that range gets CancelPressed, whether the joystick is being enabled or disabled.
-            for (var btn = JoystickButtonType.ATTACK; btn <= JoystickButtonType.SPECIAL_3; btn++) {
+            for (var btn = JoystickButtonType.ATTACK; btn <= JoystickButtonType.SPECIAL; btn++) {
                 RaiseButtonEvent(JoystickButtonEventArgs.EventType.CancelPressed, btn, 0, Vector.Zero);
             }
             if (isDisable) {

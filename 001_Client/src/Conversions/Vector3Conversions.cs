@@ -46,7 +46,7 @@ namespace Conversions
 					platform = PlatformType.Android;
 				    break;
 				case RuntimePlatform.IPhonePlayer:
-					platform = PlatformType.iOS;
+					platform = PlatformType.Ios;
 					break;
                 default:
 					platform = PlatformType.Unknown;

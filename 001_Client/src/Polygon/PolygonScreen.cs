@@ -117,7 +117,7 @@ namespace Polygon
         {
             if(arg)
             {
-                WindowsPool.Instance.ShowWindow(_cameraPresetController, Constants.WindowsPriority.Blocker);
+                WindowsPool.Instance.ShowWindow(_cameraPresetController, UISystem.Constants.WindowsPriority.Blocker);
             }
             else
             {

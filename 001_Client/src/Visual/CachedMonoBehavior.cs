@@ -3,15 +3,16 @@ using UnityEngine;
 namespace Visual
 {
 	/// <summary>
-	/// Keeps the transform and the position, rotation and scale set on it: subclasses set them in
-	/// OnUpdate and they are written to the transform once, after it (in LateUpdate when mLateUpdate
-	/// is set), or at once by ApplyPosition.
+	/// Keeps the transform, its animator and the position, rotation and scale set on it: subclasses
+	/// set them in OnUpdate and they are written to the transform once, after it (in LateUpdate when
+	/// mLateUpdate is set), or at once by ApplyPosition.
 	/// </summary>
 	public abstract class CachedMonoBehavior : MonoBehaviour
 	{
 		protected bool mLateUpdate;
 
 		private Transform mTransform;
+		private Animator mAnimator;
 		private Vector3 mPosition;
 		private Quaternion mRotation;
 		private Vector3 mScale;
@@ -47,6 +48,28 @@ namespace Visual
 		{
 			get { return mScaleSet ? mScale : CachedTransform.localScale; }
 			set { mScale = value; mScaleSet = true; }
+		}
+
+		public Animator CachedAnimator
+		{
+			get
+			{
+				if (mAnimator == null)
+				{
+					mAnimator = GetComponentInChildren<Animator>();
+				}
+				return mAnimator;
+			}
+		}
+
+		public Transform FindChild(string childName)
+		{
+			return CachedTransform.Find(childName);
+		}
+
+		public void AddChild(Transform child)
+		{
+			child.SetParent(CachedTransform, false);
 		}
 
 		public int ChildCount

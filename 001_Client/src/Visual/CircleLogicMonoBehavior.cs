@@ -13,7 +13,7 @@ namespace Visual
 
     private void Awake()
     {
-      InfoType = LogicInfoType.CIRCLE;
+      InfoType = LogicInfoType.CircleGeometry;
     }
 
     public void Init(ICircleLogicGeometry from)
@@ -28,7 +28,7 @@ namespace Visual
 
       Circle = from.Circle;
 
-      Radius = Circle.r;
+      Radius = Circle.Radius;
       // The offset from Center is rotated by minus this angle, so dX and dY are expressed in the
       // object's own frame.
       float cropAngle = this.Direction.ToDegreesAngle;

@@ -16,7 +16,7 @@ namespace Visual
 
     private void Awake()
     {
-      InfoType = LogicInfoType.SECTOR;
+      InfoType = LogicInfoType.CircleSectorGeometry;
     }
 
     public void Init(ICircleSectorLogicGeometry from)

@@ -194,9 +194,8 @@ namespace Visual
 
         private void ShowTargetSelector(Transform anchor, ITargetSelector targetSelector)
         {
-            // Selectors with no area-of-effect type show no selector marker, only the optional
-            // area.
-            if (targetSelector.Data.GeomData.AreaOfEffectType == AreaOfEffectType.None)
+            // Single-target selectors show no selector marker, only the optional area.
+            if (targetSelector.Data.GeomData.AreaOfEffectType == AreaOfEffectType.SingleTarget)
             {
                 return;
             }

@@ -105,12 +105,11 @@ namespace Visual
 		{
 			set
 			{
-				// Story, destroyable, building and aesthetic units never show the HP bar. Only
-				// hero, minion, scalable, boss and minotaur units advance their emitter each
-				// frame. Visibility is reapplied at once so the change takes effect without
-				// waiting for another Visible change.
-				uiVisible = !value.Matches(UnitClassMask.Story | UnitClassMask.Destroyable | UnitClassMask.Building | UnitClassMask.Aesthetic, false);
-				shouldUpdateEmitter = value.Matches(UnitClassMask.Hero | UnitClassMask.Minion | UnitClassMask.Scalable | UnitClassMask.Boss | UnitClassMask.Minotaur, false);
+				// Glyphs and supervisors (not units) never show the HP bar. Only units that are
+				// not buildings advance their emitter each frame. Visibility is reapplied at once
+				// so the change takes effect without waiting for another Visible change.
+				uiVisible = !value.Matches(UnitClassMask.NotAUnit, false);
+				shouldUpdateEmitter = value.Matches(UnitClassMask.UnitNotBuilding, false);
 				
 				updateVisibility();
 			}
@@ -489,13 +488,9 @@ namespace Visual
 
 		private void checkTouchCollider(UnitClassValue value)
 		{
-			// Only these classes get a touch area. A 1.5 unit box centred 1 unit up is added only
+			// Only units that are not buildings get a touch area. A 1.5 unit box centred 1 unit up is added only
 			// when no collider exists anywhere below the unit.
-			if (value.Matches(UnitClassMask.Hero |
-				UnitClassMask.Minion |
-				UnitClassMask.Scalable |
-				UnitClassMask.Boss |
-				UnitClassMask.Minotaur, false))
+			if (value.Matches(UnitClassMask.UnitNotBuilding, false))
 			{
 				Collider collider = GetComponentInChildren<Collider>();
 				if (collider == null)

@@ -43,6 +43,10 @@ namespace Shared.Battle
 	/// </summary>
 	public interface IDispatch : IEntity
 	{
+		Common.IDispatchResData EffectData { get; }
+		UniversalTarget From { get; }
+		UniversalTarget To { get; }
+		float Progress { get; }
 	}
 
 	/// <summary>

@@ -9,7 +9,7 @@ namespace Shared.BinarySerializer
     /// Reading side of the serializer: the format DataWriter writes. A read past the end of the
     /// data fails the data struct being read (Add returns false) and leaves the value at default.
     /// </summary>
-    public class DataReader : IBinarySerializer
+    public class DataReader : IBinaryReader
     {
         static readonly UTF8Encoding sEncoding = new UTF8Encoding(false);
 

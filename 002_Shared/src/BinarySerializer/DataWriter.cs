@@ -11,7 +11,7 @@ namespace Shared.BinarySerializer
     /// ahead: 0 null, 1 followed by its model index (int) when the factory writes indices and has
     /// one for its type, else 2: read back as the declared type.
     /// </summary>
-    public class DataWriter : IBinarySerializer
+    public class DataWriter : IBinaryWriter
     {
         public const byte TagNull = 0;
         public const byte TagModelIndex = 1;

@@ -12,6 +12,7 @@ using Network.Core;
 using Network.Client;
 using Client.Visual;
 using static Client.Battle.Untrusted;
+using Time = UnityEngine.Time;
 
 namespace Client.Battle
 {
@@ -773,10 +774,10 @@ namespace Client.Battle
 			Geom2d.Vector findSpawnPositionByRole(BattleTopology.PlayerRole role)
 			{
 				// If the role has no hero spawn point, this returns the default vector.
-				for (int i = 0, l = _context.mapData.SpawnPoints.Length; i < l; i++)
+				for (int i = 0, l = _context.mapData.SpawnPoints.Count; i < l; i++)
 				{
 					var sp = _context.mapData.SpawnPoints[i];
-					if (sp.Team == role.TeamId && sp.SpawnPointType == SpawnPointType.HERO)
+					if (sp.Team == role.TeamId && sp.SpawnPointType == SpawnPointType.Hero)
 					{
 						return sp.Position;
 					}
@@ -795,7 +796,7 @@ namespace Client.Battle
 			{
 				sendStatistics();
 
-				Shared.Meta.BattleResultType resultType = Shared.Meta.BattleResultType.RESULT_NONE;
+				Shared.Meta.BattleResultType resultType = Shared.Meta.BattleResultType.Unknown;
 				IDLong<IClient> id = _context.topology.GetPlayerID(_context.clientRole);
 				// If this client's id has no entry, the result shown stays RESULT_NONE.
 				for (int i = 0, l = _context.battleResult.PlayerResults.Length; i < l; i++)
@@ -1244,9 +1245,9 @@ namespace Client.Battle
 			private void planPreloadResourcesOld(Dictionary<string, PrefabPreloadInfo> prefabsToLoad)
 			{
 				// Enemy creeps
-				for (int i = 0; i < _context.mapData.SpawnPoints.Length; i++)
+				for (int i = 0; i < _context.mapData.SpawnPoints.Count; i++)
 				{
-					if (_context.mapData.SpawnPoints[i].SpawnPointType == SpawnPointType.HERO) continue;
+					if (_context.mapData.SpawnPoints[i].SpawnPointType == SpawnPointType.Hero) continue;
 
 					for (int u = 0; u < _context.mapData.SpawnPoints[i].SpawnData.Count; u++)
 					{
@@ -1283,7 +1284,7 @@ namespace Client.Battle
 
 				if (unit.ClassType == UnitClassType.Hero)
 				{
-					string icon = unit.GetSkinData(UnitSkinDataKind.IconRole);
+					string icon = unit.GetIconRolePath();
 					if (icon != null)
 					{
 						safeAdd(icon, PrefabPreloadInfo.PrefabPool.UI, 1, prefabs, false);
@@ -1297,7 +1298,7 @@ namespace Client.Battle
 
 				if (loadBattle)
 				{
-					safeAdd(unit.GetSkinData(UnitSkinDataKind.Unit), PrefabPreloadInfo.PrefabPool.Battle, count, prefabs, true);
+					safeAdd(unit.GetSkinData(UnitSkinDataKind.Model), PrefabPreloadInfo.PrefabPool.Battle, count, prefabs, true);
 				}
 
 				// Creep and hero abilities
@@ -1544,7 +1545,7 @@ namespace Client.Battle
 				{
 					name = uDesc.DisplayName;
 
-					tex = ResourceSystem.Instance.LoadAsset<Sprite>(uDesc.GetSkinData(UnitSkinDataKind.Icon));
+					tex = ResourceSystem.Instance.LoadAsset<Sprite>(uDesc.GetSkinData(UnitSkinDataKind.Icon116x116));
 					roleTex = ResourceSystem.Instance.LoadAsset<Sprite>(uDesc.GetIconRolePath());
 					if (runes != null)
 					{
@@ -1563,8 +1564,8 @@ namespace Client.Battle
 								return;
 							}
 
-							Shared.Color32 rColor = uDesc.UnitRunes.Runes[runes[r]].RuneColor;
-							runeColors[r] = new UnityEngine.Color(rColor.R / 255f, rColor.G / 255f, rColor.B / 255f, rColor.A / 255f);
+							UnityEngine.Color32 rColor = uDesc.UnitRunes.Runes[runes[r]].RuneColor;
+							runeColors[r] = new UnityEngine.Color(rColor.r / 255f, rColor.g / 255f, rColor.b / 255f, rColor.a / 255f);
 
 							int runeLevel = uDesc.UnitRunes.Runes[runes[r]].Level;
 							int runeOrderInLevel = uDesc.UnitRunes.Runes[runes[r]].OrderInLevel;

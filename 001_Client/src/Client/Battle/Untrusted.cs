@@ -23,14 +23,14 @@ namespace Client.Battle
 		{
 			JoystickButtonType butonType = JoystickButtonType.NONE;
 
-			if (slotType == AbilitySlotType.DEFAULT)
+			if (slotType == AbilitySlotType.Active)
 			{
 				if (slotId >= 0 && slotId <= 3)
 				{
 					butonType = (JoystickButtonType)slotId;
 				}
 			}
-			else if (slotType == AbilitySlotType.SPECIAL)
+			else if (slotType == AbilitySlotType.Special)
 			{
 				if (slotId == 0)
 				{
@@ -46,17 +46,17 @@ namespace Client.Battle
 			slotTypeId = -1;
 			if (buttonType == JoystickButtonType.NONE)
 			{
-				return AbilitySlotType.NONE;
+				return AbilitySlotType.Invalid;
 			}
 			else if (buttonType == JoystickButtonType.SPECIAL)
 			{
 				slotTypeId = 0;
-				return AbilitySlotType.SPECIAL;
+				return AbilitySlotType.Special;
 			}
 			else
 			{
 				slotTypeId = (int)buttonType;
-				return AbilitySlotType.DEFAULT;
+				return AbilitySlotType.Active;
 			}
 		}
 
@@ -332,7 +332,7 @@ namespace Client.Battle
 							
 							// Fraction of the current chunk already shown. With a chunk starting
 							// at 1000 ms, 50 ms long, and a view time of 1020 ms, t is 0.4.
-							float t = (mInterpolator.ViewTime - mCurChunkTimeSpan.Start) / mCurChunkTimeSpan.Length;
+							float t = (mInterpolator.ViewTime - mCurChunkTimeSpan.Start).Seconds / mCurChunkTimeSpan.Length.Seconds;
 
 							// Round t to [0;1]
 
@@ -363,10 +363,10 @@ namespace Client.Battle
 
 				private void ReceiveData(Shared.Battle.LogicMessages.EntityUpdateMessage.UpdateMode updateMode, DeltaTime chunkLength, byte[] data)
 				{
-					// Data that is not InstantChanges is queued and applied in ApplyData once the
-					// view time reaches it. InstantChanges are applied at once and start a new
+					// Data that is not ItemChanged is queued and applied in ApplyData once the
+					// view time reaches it. ItemChanged data is applied at once and start a new
 					// span at the end of the current one.
-					if(updateMode != Shared.Battle.LogicMessages.EntityUpdateMessage.UpdateMode.InstantChanges)
+					if(updateMode != Shared.Battle.LogicMessages.EntityUpdateMessage.UpdateMode.ItemChanged)
 					{
 						mChunkList.Enqueue(new Chunk(chunkLength, data));
 					}
@@ -945,7 +945,7 @@ namespace Client.Battle
 					{
 						int slotTypeId = -1;
 						AbilitySlotType slotType = Untrusted.GetSlot(actionType, out slotTypeId);
-						if (slotType == AbilitySlotType.NONE)
+						if (slotType == AbilitySlotType.Invalid)
 						{
 							continue;
 						}
@@ -970,7 +970,7 @@ namespace Client.Battle
 
 				_microAI = new MicroAI();
 
-				_microAI.Init(unit, new TargetFinder(mControlledUnit, UnitSide.Mixed), new DefaultPriorityFilter());
+				_microAI.Init(unit, new TargetFinder(mControlledUnit, UnitSide.All), new DefaultPriorityFilter());
 
 
 				_microAI.AddState(HumanInputState.End, new HumanInputEndState(_microAI));
@@ -989,7 +989,7 @@ namespace Client.Battle
 				{
 					int slotTypeId = -1;
 					AbilitySlotType slotType = Untrusted.GetSlot(actionType, out slotTypeId);
-					if (slotType == AbilitySlotType.NONE)
+					if (slotType == AbilitySlotType.Invalid)
 					{
 						continue;
 					}
@@ -1062,7 +1062,7 @@ namespace Client.Battle
 							{
 								int slotTypeId = -1;
 								AbilitySlotType slotType = Untrusted.GetSlot(_microAI.ActiveActionType, out slotTypeId);
-								if (slotType != AbilitySlotType.NONE)
+								if (slotType != AbilitySlotType.Invalid)
 								{
 									IAbilitySlotInfo info = mControlledUnit.AbilitySet.GetSlotInfo(slotType, slotTypeId);
 
@@ -1159,7 +1159,7 @@ namespace Client.Battle
 			private bool IsUniversalTargetValid(UniversalTarget target, IAbilitySlotInfo slotInfo)
 			{
 				bool validTarget = true;
-				if (target.Type == UniversalTarget.UniversalTargetType.Unit && slotInfo != null)
+				if (target.Type == UniversalTarget.UniversalTargetType.Entity && slotInfo != null)
 				{
 					IUnit targetUnit = _world.FindUnit(target.TargetAsEntity);
 					validTarget = _microAI.IsTargetValid(targetUnit, mControlledUnit, slotInfo.TargetSelector.UnitData.Range, slotInfo.TargetSelector.UnitData.Side, slotInfo.TargetSelector.UnitData.Priorities, slotInfo.TargetSelector.UnitData.Targetable, _world);
@@ -1199,7 +1199,7 @@ namespace Client.Battle
 
 				if (res)
 				{
-					mControlledUnit.AbilitySet.GetSynonimSlot(slotType, slotTypeId, ref abilityReplaceTime);
+					mControlledUnit.AbilitySet.GetSynonimSlot(slotType, slotTypeId, out abilityReplaceTime);
 
 					// A replacement time is stored only while it is still in the future and not
 					// already recorded.
@@ -1252,7 +1252,7 @@ namespace Client.Battle
 				int slotTypeId = -1;
 				AbilitySlotType slotType = Untrusted.GetSlot(actionType, out slotTypeId);
 
-				if (slotType == AbilitySlotType.NONE)
+				if (slotType == AbilitySlotType.Invalid)
 				{
 					return;
 				}
@@ -1275,7 +1275,7 @@ namespace Client.Battle
 				int slotTypeId = -1;
 				AbilitySlotType slotType = Untrusted.GetSlot(actionType, out slotTypeId);
 
-				if (slotType == AbilitySlotType.NONE)
+				if (slotType == AbilitySlotType.Invalid)
 				{
 					return false;
 				}
@@ -1382,9 +1382,9 @@ namespace Client.Battle
 					return AbilityActionResult.None;
 				}
 
-				if (arg.Event == JoystickButtonEventArgs.EventType.Pressed)
+				if (arg.Event == JoystickButtonEventArgs.EventType.Changed)
 				{
-					// Pressed only aims the selector for preview; nothing is queued until a later
+					// Changed only aims the selector for preview; nothing is queued until a later
 					// event.
 					abilitySelector.AimFromJoystickData(_world, mControlledUnit, power, direction);
 					return new AbilityActionResult(active, true, abilitySelector, null);
@@ -1453,7 +1453,7 @@ namespace Client.Battle
 					_microAI.CurrentAbilitySelector = _targetSelectors[(int)_microAI.ActiveActionType];
 					_microAI.IsActionAvailable = CalculateActionAbility(_microAI.ActiveActionType);
 
-					if (_microAI.IsActionAvailable && args.State == DefaultAttackButtonEventArgs.AttackButtonState.Pressed)
+					if (_microAI.IsActionAvailable && args.State == DefaultAttackButtonEventArgs.AttackButtonState.Start)
 					{
 						_microAI.MicroAITarget.TryResetWeakTarget(_world.TickStart);
 					}
@@ -1559,10 +1559,10 @@ namespace Client.Battle
 						
 						if (isEnemyVisible)
 						{
-							IAbilitySlotInfo info = mControlledUnit.AbilitySet.GetSlotInfo(AbilitySlotType.DEFAULT, 0);
+							IAbilitySlotInfo info = mControlledUnit.AbilitySet.GetSlotInfo(AbilitySlotType.Active, 0);
 							float range = _microAI.TargetFindRange(mControlledUnit, info, _microAI.MicroAITarget.StrongTarget != null, _microAI.IsAutoattaking);
 
-							UnitClassValue unitClassMask = new UnitClassValue(UnitClassType.ENEMY_TARGETABLE_ALL);
+							UnitClassValue unitClassMask = new UnitClassValue(UnitClassMask.Unit);
 
 							if (_autoAttackUnitID.IsValid)
 							{
@@ -1573,7 +1573,7 @@ namespace Client.Battle
 									// search uses the minion mask instead of all enemy targets.
 									if (autoAttackUnit.ClassType.Matches(UnitClassType.Minion, false))
 									{
-										unitClassMask = new UnitClassValue(UnitClassType.MINION_TARGETABLE_ALL);
+										unitClassMask = new UnitClassValue(UnitClassType.Minion);
 									}
 								}
 							}
@@ -2084,7 +2084,7 @@ namespace Client.Battle
 			public bool IsTargetSideCompare(UnitSide unitSideInAbility, UnitSide targetSide)
 			{
 				bool isTargetValid = false;
-				if (unitSideInAbility == UnitSide.Mixed)
+				if (unitSideInAbility == UnitSide.All)
 				{
 					isTargetValid = true;
 				}
@@ -2128,7 +2128,7 @@ namespace Client.Battle
 				IAbilitySlotInfo info = null;
 				int slotTypeId = -1;
 				AbilitySlotType slotType = Untrusted.GetSlot(activeActionType, out slotTypeId);
-				if (slotType != AbilitySlotType.NONE)
+				if (slotType != AbilitySlotType.Invalid)
 				{
 					info = Owner.AbilitySet.GetSlotInfo(slotType, slotTypeId);
 				}

@@ -132,7 +132,7 @@ namespace Client.CoreLoop
                         _guiBattleLoadingScreenController = new GUIBattleLoadingPVPScreenController(null, _stateContext.Type);
                     else
                         _guiBattleLoadingScreenController = new GUIBattleLoadingPVEScreenController(null);
-                    WindowsPool.Instance.ShowWindow(_guiBattleLoadingScreenController, Constants.WindowsPriority.High);
+                    WindowsPool.Instance.ShowWindow(_guiBattleLoadingScreenController, UISystem.Constants.WindowsPriority.High);
 
 					stage = Stage.BattleLoadingSceneLoaded;
 				}
@@ -252,7 +252,7 @@ namespace Client.CoreLoop
 			if (exitReason == BattleStateMachine.ExitReason.ServerFatalError)
 			{
 				GUIAlertController gui = GUIAlertController.CreateErrorAlert(ScriptLocalization.errors.battleserver_connection_failed_title, ScriptLocalization.errors.battleserver_connection_failed_text, ScriptLocalization.common.cancel_button_text, AfterBattleCheck);
-				WindowsPool.Instance.ShowWindow(gui, Constants.WindowsPriority.Blocker);
+				WindowsPool.Instance.ShowWindow(gui, UISystem.Constants.WindowsPriority.Blocker);
 				return;
 			}
 			

@@ -92,7 +92,7 @@ namespace Client.CoreLoop
 					checkRewardsFromServer();
 				};
 				GUIAlertController alertController = GUIAlertController.CreateErrorAlert(ScriptLocalization.errors.server_connection_failed_title, ScriptLocalization.errors.server_connection_failed_text, ScriptLocalization.common.ok_button_text, alertClickHandler);
-				MonoSingleton<WindowsPool>.Instance.ShowWindow(alertController, Constants.WindowsPriority.Blocker);
+				MonoSingleton<WindowsPool>.Instance.ShowWindow(alertController, UISystem.Constants.WindowsPriority.Blocker);
 				break;
 			}
 			case BattleStateMachine.ExitReason.Manual:

@@ -46,7 +46,7 @@ namespace Client.Visual
                 _lastMoveTime = Time.Zero;
                 // With the immediate event, the current config value is applied at once, so the
                 // enable flag is set before the first Update.
-                Director.Instance.GameConfig.UseAutoattack.Bind(OnAutoattackValueChanged, fireImmediateEvent: true);
+                Director.Instance.GameConfig.UseAutoattack.Bind(OnAutoattackValueChanged, executeCallbackOnBinding: true);
             }
 
             public void Detach()

@@ -94,11 +94,11 @@ namespace Client.Visual
             {
                 // The keys are copied first, because RemoveDispatch changes the dictionary and
                 // enumerating it directly would throw.
-                var list = Pool.Lists<ID<IEntity>>.Allocate();
+                var list = Shared.Pool.Lists<ID<IEntity>>.Allocate();
                 list.AddRange(dispatchBehaviours.Keys);
                 foreach (var id in list)
                     RemoveDispatch(id, true);
-                Pool.Lists<ID<IEntity>>.Free(ref list);
+                Shared.Pool.Lists<ID<IEntity>>.Free(ref list);
             }
 
             public void RefreshDispatchProgress(IDispatch dispatch, IDispatchProgressComponent component)

@@ -84,9 +84,9 @@ namespace Client.Visual.Controllers
 
         public void RefreshParamSet(IUnitParams component)
         {
-            // Walks every button from ATTACK to ABILITY_5, so this depends on those enum values
+            // Walks every button from ATTACK to SPECIAL, so this depends on those enum values
             // being contiguous.
-            for (JoystickButtonType jt = JoystickButtonType.ATTACK; jt <= JoystickButtonType.ABILITY_5; jt++)
+            for (JoystickButtonType jt = JoystickButtonType.ATTACK; jt <= JoystickButtonType.SPECIAL; jt++)
             {
                 // A null params component blocks all buttons. Blind blocks only attack, and
                 // Silence blocks only the abilities.

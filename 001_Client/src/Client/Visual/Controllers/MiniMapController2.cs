@@ -10,6 +10,8 @@ using Shared.Battle.Components;
 using Shared.Pool;
 using UnityEngine;
 using UISystem;
+using Rect = UnityEngine.Rect;
+using Time = UnityEngine.Time;
 
 namespace Client.Visual.Controllers
 {
@@ -65,10 +67,8 @@ namespace Client.Visual.Controllers
         #endregion
 
         #region Constants
-        private static UnitClassValue CLASS_TYPE_MASK = new UnitClassValue(UnitClassMask.HeroAlive |
-                                                                           UnitClassMask.HeroDead |
-                                                                           UnitClassMask.Lane |
-                                                                           UnitClassMask.Roshan);
+        private static UnitClassValue CLASS_TYPE_MASK = new UnitClassValue(UnitClassMask.Unit |
+                                                                           UnitClassMask.DeadHero);
         #endregion
 
         #region Attributes
@@ -367,7 +367,7 @@ namespace Client.Visual.Controllers
             IUnit unit = world.FindUnit(towerPing.Target);
             if (unit != null)
             {
-                pingPosition(PingNotification.Defense, unit.Position);
+                pingPosition(PingNotification.Defence, unit.Position);
             }
         }
 
@@ -746,7 +746,7 @@ namespace Client.Visual.Controllers
                     float outlineScaleY = outlineScale * sprite.textureRect.height / mapView.IconsSet.transform.localScale.y;
                     PlanarBillboardSet.BillboardType outlineType = mapView.IconsSet.RegisterBillboardType(outlineScaleX, outlineScaleY, sprite, color, 1);
 
-                    Sprite icon = ResourceSystem.Instance.LoadAsset<Sprite>(unitDescription.GetSkinData(UnitSkinDataKind.Minimap));
+                    Sprite icon = ResourceSystem.Instance.LoadAsset<Sprite>(unitDescription.GetSkinData(UnitSkinDataKind.Icon64x64));
                     // Hero portraits are always 48 units, whatever the size of their source
                     // sprite.
                     PlanarBillboardSet.BillboardType iconType = mapView.IconsSet.RegisterBillboardType(48f / mapView.IconsSet.transform.localScale.x,
@@ -791,7 +791,7 @@ namespace Client.Visual.Controllers
 
         private void onDefensePing()
         {
-            OnPing(PingNotification.Defense);
+            OnPing(PingNotification.Defence);
         }
 
         private void onWarningPing()
@@ -801,7 +801,7 @@ namespace Client.Visual.Controllers
 
         private void onRoshanPing()
         {
-            OnPing(PingNotification.RoshanPing);
+            OnPing(PingNotification.Roshan);
         }
 
         private void onCatchAllTouches()

@@ -223,12 +223,12 @@ namespace Client.Visual.Modules
                 _pveDialogs = new PVEDialogsModule();
                 _pveDialogs.OnDialogHidden += onDialogHidden;
 
-                Scoreboard = new ScoreboardWidgetController(null, WindowType.ScoreBoardWidget, showGold: false);
+                Scoreboard = new ScoreboardWidgetController(null, WindowType.ScoreBoardWidget, isActiveExpirience: false);
             }
 
             if (battleType == BattleType.AVA || battleType == BattleType.GVG)
             {
-                Scoreboard = new ScoreboardWidgetController(null, WindowType.ScoreBoardWidget, showGold: true);
+                Scoreboard = new ScoreboardWidgetController(null, WindowType.ScoreBoardWidget, isActiveExpirience: true);
                 Scoreboard.OpenScoreboardEvent += OnOpenScoreBoardClicked;
 
                 AnnounceMessage = new AnnounceWidgetController(WindowType.AnnounceWidget, battleType == BattleType.AVA);
@@ -259,8 +259,8 @@ namespace Client.Visual.Modules
             // return only when the debug button is toggled again.
             if (isDisable == false)
             {
-                WindowsPool.Instance.ShowWindow(_debugButton, Constants.WindowsPriority.Blocker);
-                WindowsPool.Instance.ShowWindow(PerfomanceWidgetController, Constants.WindowsPriority.Blocker);
+                WindowsPool.Instance.ShowWindow(_debugButton, UISystem.Constants.WindowsPriority.Blocker);
+                WindowsPool.Instance.ShowWindow(PerfomanceWidgetController, UISystem.Constants.WindowsPriority.Blocker);
             }
             else
             {
@@ -274,7 +274,7 @@ namespace Client.Visual.Modules
 
         void OnClickShowInGameSettings()
         {
-            WindowsPool.Instance.ShowWindow(InGameSettings, Constants.WindowsPriority.High);
+            WindowsPool.Instance.ShowWindow(InGameSettings, UISystem.Constants.WindowsPriority.High);
         }
 
         void OnClickDebugButton()
@@ -282,9 +282,9 @@ namespace Client.Visual.Modules
             _isShowDebug = !_isShowDebug;
             if (_isShowDebug)
             {
-                WindowsPool.Instance.ShowWindow(_cameraPresetController, Constants.WindowsPriority.Blocker);
-                WindowsPool.Instance.ShowWindow(_joystickSelector, Constants.WindowsPriority.Blocker);
-                WindowsPool.Instance.ShowWindow(_changeNetworkQuality, Constants.WindowsPriority.Blocker);
+                WindowsPool.Instance.ShowWindow(_cameraPresetController, UISystem.Constants.WindowsPriority.Blocker);
+                WindowsPool.Instance.ShowWindow(_joystickSelector, UISystem.Constants.WindowsPriority.Blocker);
+                WindowsPool.Instance.ShowWindow(_changeNetworkQuality, UISystem.Constants.WindowsPriority.Blocker);
             }
             else
             {
@@ -297,14 +297,14 @@ namespace Client.Visual.Modules
 
         public void OnBattleEnter()
         {
-            WindowsPool.Instance.ShowWindow(Joystick, Constants.WindowsPriority.Low);
+            WindowsPool.Instance.ShowWindow(Joystick, UISystem.Constants.WindowsPriority.Low);
             WindowsPool.Instance.ShowWindow(_unitSelector);
             WindowsPool.Instance.ShowWindow(Scoreboard);
 
             if (miniMap2 != null)
                 WindowsPool.Instance.ShowWindow(miniMap2);
             if (catchAllTouches != null)
-                WindowsPool.Instance.ShowWindow(catchAllTouches, Constants.WindowsPriority.Low);
+                WindowsPool.Instance.ShowWindow(catchAllTouches, UISystem.Constants.WindowsPriority.Low);
 
             WindowsPool.Instance.ShowWindow(_settingsButton);
             if (_wifiController != null)
@@ -410,10 +410,10 @@ namespace Client.Visual.Modules
             {
                 if (value != null)
                 {
-                    // Refreshes every button from ATTACK to ABILITY_5 on assignment. RefreshSlot
+                    // Refreshes every button from ATTACK to SPECIAL on assignment. RefreshSlot
                     // writes into _abilitySlotReplaceTime, so ChangePlayerUnit allocates that
                     // array before assigning.
-                    for (JoystickButtonType actionType = JoystickButtonType.ATTACK; actionType <= JoystickButtonType.ABILITY_5; ++actionType)
+                    for (JoystickButtonType actionType = JoystickButtonType.ATTACK; actionType <= JoystickButtonType.SPECIAL; ++actionType)
                         RefreshSlot(value, actionType);
                 }
 
@@ -451,7 +451,7 @@ namespace Client.Visual.Modules
             const int slotCount = 5;
             // The replace-time array is rebuilt on every unit change, so pending slot switches
             // from the previous unit are dropped. Update indexes it by JoystickButtonType, so the
-            // enum values from ATTACK to ABILITY_5 must stay below this count.
+            // enum values from ATTACK to SPECIAL must stay below this count.
             _abilitySlotReplaceTime = new Time[slotCount];
 
             Shared.ID<IEntity> controlledUnitID = playerUnit == null ? ID<IEntity>.Invalid : playerUnit.Id;
@@ -583,7 +583,7 @@ namespace Client.Visual.Modules
         {
             if (_abilitySet != null)
             {
-                for (JoystickButtonType actionType = JoystickButtonType.ATTACK; actionType <= JoystickButtonType.ABILITY_5; ++actionType)
+                for (JoystickButtonType actionType = JoystickButtonType.ATTACK; actionType <= JoystickButtonType.SPECIAL; ++actionType)
                 {
                     // A non-zero entry marks a slot whose synonym ability expires at that time;
                     // once the tick start passes it, the entry is cleared and the slot refreshed,
@@ -597,10 +597,10 @@ namespace Client.Visual.Modules
                 }
 
                 IAbilitySlotInfo slotInfo = null;
-                for (JoystickButtonType secondAction = JoystickButtonType.ATTACK; secondAction <= JoystickButtonType.ABILITY_5; ++secondAction)
+                for (JoystickButtonType secondAction = JoystickButtonType.ATTACK; secondAction <= JoystickButtonType.SPECIAL; ++secondAction)
                 {
                     var slotIndex = -1;
-                    AbilitySlotType slotType = secondAction.GetSlot(out slotIndex);
+                    AbilitySlotType slotType = Untrusted.GetSlot(secondAction, out slotIndex);
                     if (slotType == AbilitySlotType.Invalid)
                         continue;
 
@@ -625,12 +625,12 @@ namespace Client.Visual.Modules
 
         void RefreshSlot(IAbilitySet abilityset, JoystickButtonType actionType)
         {
-            // NONE and anything beyond ABILITY_5 have no ability slot.
-            if (actionType <= JoystickButtonType.NONE || actionType > JoystickButtonType.ABILITY_5)
+            // NONE and anything beyond SPECIAL have no ability slot.
+            if (actionType <= JoystickButtonType.NONE || actionType > JoystickButtonType.SPECIAL)
                 return;
 
             var slotIndex = -1;
-            AbilitySlotType slotType = actionType.GetSlot(out slotIndex);
+            AbilitySlotType slotType = Untrusted.GetSlot(actionType, out slotIndex);
 
             if (slotType == AbilitySlotType.Invalid)
                 return;
@@ -679,11 +679,11 @@ namespace Client.Visual.Modules
             var rotation = Quaternion.Euler(0, cameraModule.Camera.transform.rotation.eulerAngles.y, 0);
             direction = rotation * direction;
 
-            // ChangedCanCancel is downgraded to ChangedNotCanCancel before it is forwarded, so the
+            // ChangedCanCancel is downgraded to Changed before it is forwarded, so the
             // handlers never see the cancellable variant. The final check below relies on this
             // mapping to keep the selector visible while the stick is being dragged.
             var joystickEvent = arg.Event == JoystickButtonEventArgs.EventType.ChangedCanCancel
-                ? JoystickButtonEventArgs.EventType.ChangedNotCanCancel
+                ? JoystickButtonEventArgs.EventType.Changed
                 : arg.Event;
 
             arg = new JoystickButtonEventArgs(joystickEvent, arg.ButtonType, new Geom2d.Vector(direction.x, direction.z), arg.Power);
@@ -709,7 +709,7 @@ namespace Client.Visual.Modules
 
             // Any event other than an ongoing drag clears the selector, including one just shown
             // above.
-            if (arg.Event != JoystickButtonEventArgs.EventType.ChangedNotCanCancel)
+            if (arg.Event != JoystickButtonEventArgs.EventType.Changed)
                 _targetSelectorManager.HideTargetSelector();
         }
 

@@ -65,7 +65,7 @@ namespace Client.Visual.Modules
 					var controlledDesc = Descriptions.GetUnitDescription (ControlledUnitDescriptionId);
 
 					currentItem.CharacterName = controlledDesc.DisplayName;
-					currentItem.ImagePath = controlledDesc.GetSkinData(Shared.Battle.Common.UnitSkinDataKind.Posture, 0);
+					currentItem.ImagePath = controlledDesc.GetSkinData(Shared.Battle.Common.UnitSkinDataKind.IconFullPortrait, 0);
 				}
 
 				if (prevItem.ControlledUnit) 
@@ -73,7 +73,7 @@ namespace Client.Visual.Modules
 					var controlledDesc = Descriptions.GetUnitDescription (ControlledUnitDescriptionId);
 
 					prevItem.CharacterName = controlledDesc.DisplayName;
-					prevItem.ImagePath = controlledDesc.GetSkinData(Shared.Battle.Common.UnitSkinDataKind.Posture, 0);
+					prevItem.ImagePath = controlledDesc.GetSkinData(Shared.Battle.Common.UnitSkinDataKind.IconFullPortrait, 0);
 				}
 				View.SetItems (prevItem, currentItem);
 				MonoSingleton<WindowsPool>.Instance.ShowWindow(this, UISystem.Constants.WindowsPriority.Blocker);

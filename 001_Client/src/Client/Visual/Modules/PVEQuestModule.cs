@@ -22,7 +22,7 @@ namespace Client.Visual.Modules
 
 		public PVEQuestModule()
 		{
-			mPveSideQuestsWidgetController = new PVESideQuestsWidgetController(null,Constants.WindowType.PVESideQuests);
+			mPveSideQuestsWidgetController = new PVESideQuestsWidgetController(null,UISystem.Constants.WindowType.PVESideQuests);
 		}
 
 		#endregion // Constructor
@@ -33,7 +33,7 @@ namespace Client.Visual.Modules
 		{
 			Log.i("Quest state: {0}. {1} - {2}/{3}", info.State, info.ProgressInfo, info.CurrValue, info.MaxValue);
 			// The window is shown before the data is pushed, at blocker priority.
-			MonoSingleton<WindowsPool>.Instance.ShowWindow(mPveSideQuestsWidgetController, Constants.WindowsPriority.Blocker);
+			MonoSingleton<WindowsPool>.Instance.ShowWindow(mPveSideQuestsWidgetController, UISystem.Constants.WindowsPriority.Blocker);
 			mPveSideQuestsWidgetController.UpdateQuestInfo(info);
 		}
 

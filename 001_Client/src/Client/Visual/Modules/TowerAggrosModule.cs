@@ -105,13 +105,13 @@ namespace Client.Visual.Modules
 		{
 			// Keys are copied first because RemoveUnit changes the dictionary, and changing it
 			// while enumerating it throws.
-			var keys = Pool.Lists<ID<IEntity>>.Allocate();
+			var keys = Shared.Pool.Lists<ID<IEntity>>.Allocate();
 			keys.AddRange(towerAggroBehaviours.Keys);
 
 			foreach (ID<IEntity> key in keys)
 				RemoveUnit(key);
 				
-			Pool.Lists<ID<IEntity>>.Free(ref keys);
+			Shared.Pool.Lists<ID<IEntity>>.Free(ref keys);
 		}
 		
 		public void ConnectToBattle(IWorldView world)

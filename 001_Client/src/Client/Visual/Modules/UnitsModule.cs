@@ -381,8 +381,8 @@ namespace Client.Visual.Modules
 						unitBehaviour.SetupUnitRole(role);
 
 						var unit = world.FindUnit(unitBehaviourData.Key);
-						var unitClassType = UnitClassType.Invisible;
-						// A unit missing from the world is shown as Invisible rather than failing.
+						var unitClassType = UnitClassType.Unknown;
+						// A unit missing from the world is shown as Unknown rather than failing.
 						if (unit != null)
 								unitClassType = unit.ClassType.Value;
 
@@ -493,9 +493,9 @@ namespace Client.Visual.Modules
 				}
 
 
-				// Transform targets follow the live behaviour; any other type takes a snapshot of
+				// Entity targets follow the live behaviour; any other type takes a snapshot of
 				// position and rotation.
-				if (target.Type == UniversalTarget.UniversalTargetType.Transform)
+				if (target.Type == UniversalTarget.UniversalTargetType.Entity)
 				{
 					return new TransformLike(targetUnitBehaviour);
 				}
@@ -525,7 +525,7 @@ namespace Client.Visual.Modules
 
 				Transform anchor = targetUnitBehaviour.AnchorsManager.GetAnchor(anchorType);
 
-				if (target.Type == UniversalTarget.UniversalTargetType.Transform)
+				if (target.Type == UniversalTarget.UniversalTargetType.Entity)
 				{
 					return new TransformLike(anchor);
 				}
@@ -554,7 +554,7 @@ namespace Client.Visual.Modules
 			}
 
 			// Only skin index 0 is used for the prefab path.
-			string path = unitDescription.GetSkinData(UnitSkinDataKind.Path, 0);
+			string path = unitDescription.GetSkinData(UnitSkinDataKind.Model, 0);
 			behaviour = pool.SpawnAndReturnComponent<UnitBehaviour>(path, true);
 
 			if (behaviour != null)
