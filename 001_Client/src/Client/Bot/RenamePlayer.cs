@@ -1,4 +1,3 @@
-using ClientCommands;
 using Network;
 using Common.MetaGame;
 using Shared.Protocol;
@@ -28,7 +27,7 @@ namespace Client.Bot
 
             PlayerNameRequest renamePlayer = new PlayerNameRequest(string.Format("TestBot{0}", mContext.PlayerID));
 
-            mContext.Meta.SendQuery(MetaCommand.Player, (ushort)PlayerCommands.Rename, renamePlayer, this, false)
+            mContext.Meta.SendQuery(MetaCommand.COMMON, (byte)MetaMethod.UPDATE_PLAYER_NAME, renamePlayer, this, false)
                 .ResponseHandler(delegate(ClientMessage msg)
                 {
                     Log.i("PlayerRename; response = {0}", msg.ResponseState);

@@ -24,7 +24,7 @@ namespace Client.Bot.Quests
             CheckSlotsRequest checkSlotsRequest = new CheckSlotsRequest { slotIds = new int[] { _slotId } };
 
             // The request carries a single slot id.
-            mContext.Meta.SendQuery(MetaCommand.Quest, (ushort)QuestCommands.CheckSlots, checkSlotsRequest, this, false)
+            mContext.Meta.SendQuery(MetaCommand.Quest, (byte)MetaMethod.CHECK_SLOTS, checkSlotsRequest, this, false)
                 .ResponseHandler(delegate(ClientMessage responseCheckSlots)
                 {
                     LogResponse("Quests.CheckSlots", responseCheckSlots, this.mContext);

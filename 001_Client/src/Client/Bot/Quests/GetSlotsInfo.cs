@@ -24,7 +24,7 @@ namespace Client.Bot.Quests
         public override void ProcessCommand()
         {
             // No request body is sent.
-            mContext.Meta.SendQuery(MetaCommand.Quest, (ushort)QuestCommands.GetSlotsInfo, null, this, false)
+            mContext.Meta.SendQuery(MetaCommand.Quest, (byte)Shared.Protocol.MetaMethod.GET_SLOTS, null, this, false)
                 .ResponseHandler(delegate(ClientMessage responseGetSlotsInfo)
                 {
                     LogResponse("Quests.GetSlotsInfo", responseGetSlotsInfo, this.mContext);
