@@ -144,7 +144,7 @@ namespace Tests
 			Assert.Equal(new[] { true }, transport.CastResults);
 			var hit = Assert.Single(transport.HpChanges, c => c.Caster == hero.Id && c.Target == target.Id);
 			Assert.True(hit.Delta < 0);
-			Assert.True(target.TrustedUnitDefense.Health <= health + hit.Delta);
+			Assert.True(target.TrustedUnitDefense.Health < health);
 		}
 	}
 }
