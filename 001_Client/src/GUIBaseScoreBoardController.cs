@@ -377,7 +377,7 @@ public class GUIBaseScoreBoardController : BaseWindowController
 			World.Descriptions.UnitDescriptions.TryGetValue(unit.DescriptionId, out desc);
 
 			unitIcon = ResourceSystem.Instance.LoadAsset<Sprite>(
-                desc.GetSkinData(UnitSkinDataKind.UploadIcon50, 0));
+                desc.GetSkinData(UnitSkinDataKind.Icon64x64, 0));
 
             userScoreView.SetupIcon(unitIcon);
             userScoreView.DisableRunes();

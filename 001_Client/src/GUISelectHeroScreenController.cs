@@ -505,19 +505,19 @@ public class GUISelectHeroScreenController : BaseWindowController, IScrollViewDa
         var tmpList = new List<HeroLobbyInfo>();
         foreach (var unit in Descriptions.UnitDescriptions)
         {
-            if (unit.Value.ClassType == UnitClassType.Character)
+            if (unit.Value.ClassType == UnitClassType.Hero)
             {
                 var unitInfo = new HeroLobbyInfo()
                 {
                     DescriptionId = unit.Key,
                     HeroName = unit.Value.DisplayName,
-                    PrefabPath = unit.Value.GetSkinData(UnitSkinDataKind.Prefab, 0),
-                    IconPath = unit.Value.GetSkinData(UnitSkinDataKind.Thumbnail, 0),
+                    PrefabPath = unit.Value.GetSkinData(UnitSkinDataKind.LobbyModel, 0),
+                    IconPath = unit.Value.GetSkinData(UnitSkinDataKind.Icon116x116, 0),
                     RoleIconPath = unit.Value.GetIconRolePath(),
                     AbilitiesInfo = new HeroLobbyInfo.AbilityInfo[4],
                 };
 
-                // Tracks the last matched SlotTypeId. A basic attack (SlotType BasicAttack,
+                // Tracks the last matched SlotTypeId. A basic attack (SlotType Active,
                 // SlotTypeId 0) is written to AbilitiesInfo[lastKey], the entry after the last
                 // matched ability. For example, if slots 1 to 3 matched, it goes to index 3, the
                 // fourth entry.
@@ -528,7 +528,7 @@ public class GUISelectHeroScreenController : BaseWindowController, IScrollViewDa
                 {
                     int slotTypeId = -1;
                     AbilitySlotType abilitySlot = Client.Battle.Untrusted.GetSlot(joystickButtonType, out slotTypeId);
-                    if (abilitySlot == AbilitySlotType.Summoner)
+                    if (abilitySlot == AbilitySlotType.SummonersPower)
                     {
                         continue;
                     }
@@ -545,7 +545,7 @@ public class GUISelectHeroScreenController : BaseWindowController, IScrollViewDa
                             lastKey = abilitySlotData.SlotTypeId;
                         }
 
-                        if (abilitySlotData.SlotType == AbilitySlotType.BasicAttack && abilitySlotData.SlotTypeId == 0)
+                        if (abilitySlotData.SlotType == AbilitySlotType.Active && abilitySlotData.SlotTypeId == 0)
                         {
                             unitInfo.AbilitiesInfo[lastKey].AbilityIconPath = unit.Value.GetAbilityIcon(abilitySlotData.SlotTypeId);
                             unitInfo.AbilitiesInfo[lastKey].AbilityOverviewHeader = abilitySlotData.OverviewHeader;

@@ -54,7 +54,7 @@ namespace Client.UI {
 		private void processResponse() {
 
 			for (int i = 0, count = rewardsResponse.BaseRewards.Length; i < count; i++) {
-				if(rewardsResponse.BaseRewards[i].Type == RewardType.EXPERIENCE){
+				if(rewardsResponse.BaseRewards[i].Type == RewardType.HeroExperience){
 					Log.d ("HERO REWARD {0}", rewardsResponse.BaseRewards[i].Subtype);
 				}
 			}
@@ -62,7 +62,7 @@ namespace Client.UI {
 			{
                 for (int i = 0, count = rewardsResponse.WinRewards.Length; i < count; i ++)
                 {
-                    if (rewardsResponse.WinRewards[i].Type == RewardType.EXPERIENCE)
+                    if (rewardsResponse.WinRewards[i].Type == RewardType.HeroExperience)
                     {
                         Log.d("HERO WIN REWARD {0}", rewardsResponse.WinRewards[i].Subtype);
                     }
@@ -78,10 +78,10 @@ namespace Client.UI {
 			foreach (var reward in rewardsResponse.BaseRewards){
 
 				switch (reward.Type) {
-				case RewardType.EXPERIENCE:
+				case RewardType.HeroExperience:
 					experienceRewards.Add(new HeroRewardInfo() {Reward = reward});
 					break;
-				case RewardType.CURRENCY:
+				case RewardType.Resources:
 					currencyRewards.Add(reward);
 					break;
 				default:
@@ -98,7 +98,7 @@ namespace Client.UI {
 					bool found = false;
 
 					switch (reward.Type) {
-					case RewardType.EXPERIENCE:
+					case RewardType.HeroExperience:
 						for (int j = 0, count = experienceRewards.Count; j < count; j++) {
 							if (experienceRewards[j].Reward.Subtype == reward.Subtype) {
 								// This changes the RewardInfo object that came from the response,
@@ -112,7 +112,7 @@ namespace Client.UI {
 							experienceRewards.Add(new HeroRewardInfo() {Reward = reward});
 						}
 						break;
-					case RewardType.CURRENCY:
+					case RewardType.Resources:
 						for (int j = 0, count = currencyRewards.Count; j < count; j++) {
 							if (currencyRewards[j].Subtype == reward.Subtype) {
 								currencyRewards[j].Value += reward.Value;
@@ -142,7 +142,7 @@ namespace Client.UI {
 
 					if (rewardsResponse.RewardedHeroes[n].Id == subtype) {
 						string path = heroDescriptions.GetUnitDescription(subtype).GetSkinData(
-							UnitSkinDataKind.HUD_GUI, 0);
+							UnitSkinDataKind.Icon64x64, 0);
 						
 						// Replaced with a new object rather than updated in place; the reward
 						// itself is carried over.

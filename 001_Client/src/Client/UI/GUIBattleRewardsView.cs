@@ -30,7 +30,7 @@ namespace Client.UI {
 			for (int i = 0; i < count; i++) {
 				currencyRewardSlots[i].gameObject.SetActive(true);
 
-				if (currencyRewards [i].Type == RewardType.CURRENCY) {
+				if (currencyRewards [i].Type == RewardType.Resources) {
 					// The subtype is narrowed through byte before the enum cast, so only its low 8
 					// bits select the currency.
 					currencyRewardSlots [i].Image = SmallRewardSlot.ImageForCurrency(

@@ -137,7 +137,7 @@ namespace Client.UI
 
       headerView.SetTextSlotText(description.DisplayName);
 
-      StartCoroutine(_heroOverviewPanel.ShowModel(description.GetSkinData(UnitSkinDataKind.Game, 0)));
+      StartCoroutine(_heroOverviewPanel.ShowModel(description.GetSkinData(UnitSkinDataKind.LobbyModel, 0)));
     }
 
     public void UpdateCurrencyInfo(int uncomValue, int rareValue)

@@ -202,7 +202,7 @@ namespace Client.UI
 					info.heroLevel = _heroData[i].Level;
 					info.heroPower = 42;
 					info.heroName = unitDescription.DisplayName;
-					info.heroPortraitPath = unitDescription.GetSkinData(UnitSkinDataKind.Portrait, 0);
+					info.heroPortraitPath = unitDescription.GetSkinData(UnitSkinDataKind.IconFullPortrait, 0);
 					info.heroRoleIconPath = unitDescription.GetIconRolePath();
 					info.backgroundColor = unitDescription.BackgroundColor;
 					info.foregroundColor = unitDescription.ForegroundColor;
@@ -227,7 +227,7 @@ namespace Client.UI
 				info.heroLevel = 0;
 				info.heroPower = 42;
 				info.heroName = unitDescription.DisplayName;
-				info.heroPortraitPath = unitDescription.GetSkinData(UnitSkinDataKind.Portrait, 0);
+				info.heroPortraitPath = unitDescription.GetSkinData(UnitSkinDataKind.IconFullPortrait, 0);
 				info.heroRoleIconPath = unitDescription.GetIconRolePath();
 				info.backgroundColor = unitDescription.BackgroundColor;
 				info.foregroundColor = unitDescription.ForegroundColor;

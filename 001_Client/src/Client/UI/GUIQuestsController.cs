@@ -185,7 +185,7 @@ namespace Client.UI
         /// </summary>
         Sprite IHeroIconProvider.IconForHero(short heroID)
         {
-            return ResourceSystem.Instance.LoadAsset<Sprite>(_heroDescriptions.GetUnitDescription(heroID).GetSkinData(UnitSkinDataKind.hire_icon));
+            return ResourceSystem.Instance.LoadAsset<Sprite>(_heroDescriptions.GetUnitDescription(heroID).GetSkinData(UnitSkinDataKind.Icon64x64));
         }
 
 

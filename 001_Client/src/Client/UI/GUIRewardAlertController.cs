@@ -28,10 +28,10 @@ namespace Client.UI
 		/// ConvertItemsToRewards.
 		/// </summary>
 		private static Dictionary<string, RewardResourcesSubtype> resourceMap = new Dictionary<string, RewardResourcesSubtype>() {
-			{ "Coins",	RewardResourcesSubtype.Coins },
-			{ "Gems", 	RewardResourcesSubtype.Gems },
+			{ "Coins",	RewardResourcesSubtype.Soft },
+			{ "Gems", 	RewardResourcesSubtype.Hard },
 			{ "Rare", 	RewardResourcesSubtype.Rare },
-			{ "Uncom",	RewardResourcesSubtype.Common }
+			{ "Uncom",	RewardResourcesSubtype.Uncom }
 		};
 
 		public GUIRewardAlertController(UIData data, UISystem.Constants.WindowType type)
@@ -80,7 +80,7 @@ namespace Client.UI
 			{
 				switch(item.ItemType)
 				{
-				case Shared.Meta.Purchases.Item.Type.Resource:
+				case Shared.Meta.Purchases.Item.Type.PurchaseResources:
 				{
 					for(int i=0; i<item.ItemParams.Length; i++)
 					{
@@ -88,7 +88,7 @@ namespace Client.UI
 						if(item.ItemParams[i].LongValue == 0)
 							continue;
 						RewardInfo info = new RewardInfo();
-						info.Type = RewardType.Currency;
+						info.Type = RewardType.Resources;
 						// The long amount is cast to int and wraps beyond int.MaxValue.
 						info.Value = (int)item.ItemParams[i].LongValue;
 						info.Subtype = (short)resourceMap[item.ItemParams[i].Name];
@@ -96,13 +96,13 @@ namespace Client.UI
 					}
 					break;
 				}
-				case Shared.Meta.Purchases.Item.Type.CardInstance:
+				case Shared.Meta.Purchases.Item.Type.PurchaseHero:
 				{
 					for(int i=0; i<item.ItemParams.Length; i++)
 					{
 						RewardInfo info = new RewardInfo();
-						info.Type = RewardType.Card;
-						// Cards carry no quantity; the card identifier is stored in Subtype, cast
+						info.Type = RewardType.Hero;
+						// Hero cards carry no quantity; the hero id is stored in Subtype, cast
 						// down to short.
 						info.Value = -1;
 						info.Subtype = (short)item.ItemParams[i].LongValue;

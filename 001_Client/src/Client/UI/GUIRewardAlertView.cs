@@ -41,19 +41,18 @@ namespace Client.UI
 				slot = pool.SpawnAndReturnComponent<SmallRewardSlot>(this._rewardSlotPath);
 				switch (rewards[i].Type)
 				{
-				case RewardType.Currency:
+				case RewardType.Resources:
 					slot.Image = SmallRewardSlot.ImageForCurrency((RewardResourcesSubtype)rewards[i].Subtype);
 				break;
-				case RewardType.Card:
 				case RewardType.Hero:
-					// Cards and heroes both use the hero icon, looked up by Subtype.
+					// Heroes, also those of purchased hero cards, use the hero icon, looked up by Subtype.
 					slot.Image = iconProvider.IconForHero(rewards[i].Subtype);
 					break;
 				default:
 					Log.e("new reward type");
 					break;
 				}
-				// For cards this sets a quantity of -1, as built by ConvertItemsToRewards.
+				// For hero cards this sets a quantity of -1, as built by ConvertItemsToRewards.
 				slot.Quantity = rewards[i].Value;
 				slot.transform.SetParent(this._trRewardPanel, false);
 				_rewardSlots.Add(slot);

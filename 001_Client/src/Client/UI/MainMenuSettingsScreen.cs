@@ -24,7 +24,7 @@ namespace Client.UI
 			var unitDescription = _contextHolder.heroInfoProvider.HeroDescription.GetUnitDescription(heroID);
 
 			// Skin index 0 is the icon variant used for every hero here.
-			var resource = unitDescription.GetSkinData(UnitSkinDataKind.Icon, 0);
+			var resource = unitDescription.GetSkinData(UnitSkinDataKind.Icon64x64, 0);
 			var sprite = ResourceSystem.Instance.LoadAsset<Sprite>(resource);
 
 			return sprite;

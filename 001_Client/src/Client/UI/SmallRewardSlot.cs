@@ -48,7 +48,7 @@ namespace Client.UI
 
             switch (subType)
             {
-                case RewardResourcesSubtype.Gold:
+                case RewardResourcesSubtype.Soft:
                     bundle = "Assets/_DATA/GUI/icons/currencies/gui_currency_soft_150.png";
                     break;
 
@@ -60,7 +60,7 @@ namespace Client.UI
                     bundle = "Assets/_DATA/GUI/icons/currencies/gui_currency_rare_150.png";
                     break;
 
-                case RewardResourcesSubtype.Uncommon:
+                case RewardResourcesSubtype.Uncom:
                     bundle = "Assets/_DATA/GUI/icons/currencies/gui_currency_uncommon_150.png";
                     break;
             }
