@@ -8,6 +8,7 @@ using Client.Bot;
 using Common.MetaGame;
 using Facebook.MiniJSON;
 using HttpClient;
+using Network;
 using Network.Client;
 using Network.Core;
 using Shared.Battle;
@@ -62,14 +63,38 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A guest created by the bot's CreateGuest, logged in through the client's HttpClient, on a meta
-		/// connection of its own (Shared's ClientNetwork) that takes the meta messages it receives.
+		/// Keeps what a meta network's global handler of a command is given.
 		/// </summary>
-		class MetaClient : IRCallProcessor, IDisposable
+		class Kept : AbstractHandler
+		{
+			public readonly List<MetaMessageResponse> Messages = new List<MetaMessageResponse>();
+
+			public Kept(MetaNetwork net) : base(net)
+			{
+			}
+
+			public override bool Handle(MetaCommand command, int subCommand, IDataStruct response)
+			{
+				Messages.Add(new MetaMessageResponse(response, command, (byte)subCommand, Error.OK));
+				return true;
+			}
+
+			public override bool HandleFail(MetaCommand command, int subCommand, Error code, IDataStruct response)
+			{
+				Messages.Add(new MetaMessageResponse(response, command, (byte)subCommand, code));
+				return true;
+			}
+		}
+
+		/// <summary>
+		/// A guest created by the bot's CreateGuest, logged in through the client's HttpClient, on the
+		/// client's MetaNetwork connected as the bot's Login connects it.
+		/// </summary>
+		class MetaClient : INetworkResponseListener, IDisposable
 		{
 			public long PlayerId;
-			public readonly ClientNetwork Network;
-			public readonly List<MetaMessageResponse> Received = new List<MetaMessageResponse>();
+			public readonly MetaNetwork Meta;
+			readonly Kept mKept;
 
 			public MetaClient()
 			{
@@ -82,46 +107,52 @@ namespace Tests
 				MonoSingleton<HttpClient.HttpClient>.Instance.sendPOST("login", Json.Serialize(request), r => login = (Dictionary<string, object>)Json.Deserialize(r.getContent()));
 				StepUntil(() => login != null);
 
-				Network = new ClientNetwork(PlayerId, 10000);
-				Network.SetRCallProcessor(this);
+				Meta = MonoSingleton<NetworkLayer>.Instance.CreateMetaNetwork(PlayerId);
+				mKept = new Kept(Meta);
+				Meta.CommandHandler.RegisterGlobalHandler(MetaCommand.PLAYER_CONTEXT, mKept);
+				Meta.CommandHandler.RegisterGlobalHandler(MetaCommand.BATTLE, mKept);
 				bool acknowledged = false;
-				Network.OnConnectionAcknowledge = () => acknowledged = true;
+				Meta.OnConnectionAcknowledge = () => acknowledged = true;
 				string error;
-				Assert.True(Network.ConnectToFrontServer(login["host"] + ":" + login["port"], (string)login["srv"], (string)login["key"], out error), error);
-				StepUntil(() => { Network.Service(); return acknowledged; });
-			}
-
-			void IRCallProcessor.ProcessRCall(IEndPoint endPoint, byte[] data)
-			{
-				Received.Add(ProtocolSerializer.fromArray<MetaMessageResponse>(data));
+				Assert.True(Meta.ConnectToFrontServer(login["host"] + ":" + login["port"], login["srv"].ToString(), login["key"].ToString(), out error), error);
+				StepUntil(() => { Meta.Service(); return acknowledged; });
 			}
 
 			/// <summary>
-			/// The first message of that command and sub-command, waited for and taken.
+			/// The pushes kept of that command and sub-command.
 			/// </summary>
-			public MetaMessageResponse Take(MetaCommand command, byte subCommand)
+			public List<IDataStruct> Pushed(MetaCommand command, byte subCommand)
 			{
-				MetaMessageResponse answer = null;
-				StepUntil(() =>
-				{
-					Network.Service();
-					answer = Received.Find(m => m.Command == command && m.SubCommand == subCommand);
-					return answer != null;
-				});
-				Received.Remove(answer);
-				return answer;
+				return mKept.Messages.Where(m => m.Command == command && m.SubCommand == subCommand).Select(m => m.Data).ToList();
 			}
 
-			public MetaMessageResponse Query(MetaCommand command, byte subCommand, IDataStruct data)
+			/// <summary>
+			/// The first push of that command and sub-command, waited for and taken.
+			/// </summary>
+			public IDataStruct Take(MetaCommand command, byte subCommand)
 			{
-				var request = new MetaMessageRequest(data, command, subCommand);
-				Network.Send(ProtocolSerializer.toArray(ref request));
-				return Take(command, subCommand);
+				MetaMessageResponse pushed = null;
+				StepUntil(() =>
+				{
+					Meta.Service();
+					pushed = mKept.Messages.Find(m => m.Command == command && m.SubCommand == subCommand);
+					return pushed != null;
+				});
+				mKept.Messages.Remove(pushed);
+				return pushed.Data;
+			}
+
+			public ClientMessage Query(MetaCommand command, byte subCommand, IDataStruct data)
+			{
+				ClientMessage answer = null;
+				Meta.SendQuery(command, subCommand, data, this).ResponseHandler(m => answer = m);
+				StepUntil(() => { Meta.Service(); return answer != null; });
+				return answer;
 			}
 
 			public void Dispose()
 			{
-				Network.Stop();
+				Meta.Stop();
 			}
 		}
 
@@ -134,25 +165,25 @@ namespace Tests
 		{
 			using (var client = new MetaClient())
 			{
-				var startup = (Shared.Protocol.PlayerContext.StartupData)client.Take(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.STARTUPDATA).Data;
+				var startup = (Shared.Protocol.PlayerContext.StartupData)client.Take(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.STARTUPDATA);
 				Assert.Equal("Guest" + client.PlayerId, startup.CommonData.PlayerName);
 				int coins = startup.CommonData.CoinsBalance;
 
-				Assert.Equal(Error.OK, client.Query(MetaCommand.COMMON, 3, new PlayerNameRequest("Hero" + client.PlayerId)).State);
-				Assert.Equal(Error.PlayerIncorrectName, client.Query(MetaCommand.COMMON, 3, new PlayerNameRequest(" x")).State);
+				Assert.Equal(Error.OK, client.Query(MetaCommand.COMMON, 3, new PlayerNameRequest("Hero" + client.PlayerId)).ResponseState);
+				Assert.Equal(Error.PlayerIncorrectName, client.Query(MetaCommand.COMMON, 3, new PlayerNameRequest(" x")).ResponseState);
 
-				var boxes = ((AllBoxes)client.Query(MetaCommand.PLAYER, (byte)PlayerSubCommand.GETALLPURCHASEBOXES, null).Data).Boxes;
+				var boxes = ((AllBoxes)client.Query(MetaCommand.PLAYER, (byte)PlayerSubCommand.GETALLPURCHASEBOXES, null).ResponseData).Boxes;
 				var owned = startup.HeroesData.Items[0].Id;
 				var heroBoxes = Array.FindAll(boxes, b => b.Item.ItemType == Item.Type.PurchaseHero && b.Item.ParamAs<short>(PurchaseHeroItemDescription.HERO_ID) != owned);
 				Price price = heroBoxes[0].Prices[0];
-				Assert.Equal(Error.OK, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).State);
-				var common = (Shared.Protocol.PlayerContext.Common)client.Received.FindLast(m => m.Data is Shared.Protocol.PlayerContext.Common).Data;
+				Assert.Equal(Error.OK, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).ResponseState);
+				var common = (Shared.Protocol.PlayerContext.Common)client.Pushed(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.COMMON).Last();
 				Assert.Equal("Hero" + client.PlayerId, common.PlayerName);
 				Assert.Equal(coins - price.CoinsValue, common.CoinsBalance);
 				Assert.True(common.CoinsBalance < heroBoxes[1].Prices[0].CoinsValue);
 
-				Assert.Equal(Error.NotAvailableItems, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[1].Id, heroBoxes[1].Prices[0].Id)).State);
-				Assert.Equal(Error.HasPurchased, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).State);
+				Assert.Equal(Error.NotAvailableItems, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[1].Id, heroBoxes[1].Prices[0].Id)).ResponseState);
+				Assert.Equal(Error.HasPurchased, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).ResponseState);
 			}
 		}
 
@@ -167,26 +198,26 @@ namespace Tests
 			using (var b = new MetaClient())
 			{
 				var join = new JoinBattleRequest(BattleScriptType.Duel, false);
-				Assert.Equal(Error.OK, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).State);
-				Assert.Equal(Error.noBattle, a.Query(MetaCommand.BATTLE, (byte)MetaQueries.CHECK_TEAM, null).State);
-				Assert.Equal(Error.OK, b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).State);
-				var team = (CreateTeamInfo)a.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM).Data;
-				Assert.Equal(team.battleId, ((CreateTeamInfo)b.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM).Data).battleId);
+				Assert.Equal(Error.OK, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).ResponseState);
+				Assert.Equal(Error.noBattle, a.Query(MetaCommand.BATTLE, (byte)MetaQueries.CHECK_TEAM, null).ResponseState);
+				Assert.Equal(Error.OK, b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).ResponseState);
+				var team = (CreateTeamInfo)a.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM);
+				Assert.Equal(team.battleId, ((CreateTeamInfo)b.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM)).battleId);
 
 				var accepted = a.Query(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_TEAM, null);
-				Assert.Equal(JoinBattleState.State.WaitAcceptTeam, ((JoinBattleState)accepted.Data).state);
-				Assert.Equal(JoinBattleState.State.WaitAcceptHeroes, ((JoinBattleState)b.Query(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_TEAM, null).Data).state);
-				Assert.Equal(Error.BATTLE_NOT_READY, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).State);
+				Assert.Equal(JoinBattleState.State.WaitAcceptTeam, ((JoinBattleState)accepted.ResponseData).state);
+				Assert.Equal(JoinBattleState.State.WaitAcceptHeroes, ((JoinBattleState)b.Query(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_TEAM, null).ResponseData).state);
+				Assert.Equal(Error.BATTLE_NOT_READY, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).ResponseState);
 
 				short owned = mServer.Players.ById(a.PlayerId).Heroes.Keys.First();
 				short notOwned = mServer.Catalog.Heroes.Keys.First(h => h != owned);
-				Assert.Equal(Error.HeroNotExist, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.VIEW_HERO, new SetHeroRequest { heroId = notOwned }).State);
-				Assert.Equal(Error.OK, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = owned }).State);
+				Assert.Equal(Error.HeroNotExist, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.VIEW_HERO, new SetHeroRequest { heroId = notOwned }).ResponseState);
+				Assert.Equal(Error.OK, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = owned }).ResponseState);
 				var picked = b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = owned });
-				Assert.Equal(JoinBattleState.State.ProcessBattle, ((JoinBattleState)picked.Data).state);
+				Assert.Equal(JoinBattleState.State.ProcessBattle, ((JoinBattleState)picked.ResponseData).state);
 
-				var nodeA = (AcceptBattleResponse)a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).Data;
-				var nodeB = (AcceptBattleResponse)b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).Data;
+				var nodeA = (AcceptBattleResponse)a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).ResponseData;
+				var nodeB = (AcceptBattleResponse)b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).ResponseData;
 				Assert.Equal(team.battleId, nodeA.battleId);
 				Assert.Equal(mServer.BattleHost, nodeA.battleHost);
 				Assert.Equal(nodeA.battleNode, nodeB.battleNode);
@@ -210,9 +241,9 @@ namespace Tests
 				b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join);
 				a.Query(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_TEAM, null);
 
-				Assert.True(((ObjectValueBoolean)a.Take(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_STATE_FAILED).Data).value);
-				Assert.False(((ObjectValueBoolean)b.Take(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_STATE_FAILED).Data).value);
-				Assert.Equal(Error.OK, b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).State);
+				Assert.True(((ObjectValueBoolean)a.Take(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_STATE_FAILED)).value);
+				Assert.False(((ObjectValueBoolean)b.Take(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_STATE_FAILED)).value);
+				Assert.Equal(Error.OK, b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).ResponseState);
 				Assert.NotNull(b.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM));
 			}
 		}
@@ -230,9 +261,9 @@ namespace Tests
 				short hero = player.Heroes.Keys.First();
 				int coins = player.Balance.CoinsValue;
 				var win = new BattlePlayerResult { PlayerId = client.PlayerId, ResultType = BattleResultType.Win, HeroDescriptionId = hero };
-				var won = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, 18, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { win })).Data;
+				var won = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, 18, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { win })).ResponseData;
 				var defeat = new BattlePlayerResult { PlayerId = client.PlayerId, ResultType = BattleResultType.Defeat, HeroDescriptionId = hero };
-				var lost = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, 18, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { defeat })).Data;
+				var lost = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, 18, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { defeat })).ResponseData;
 
 				Assert.NotEmpty(won.Rewards.WinRewards);
 				Assert.Empty(lost.Rewards.WinRewards);
