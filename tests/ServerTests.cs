@@ -169,8 +169,8 @@ namespace Tests
 				Assert.Equal("Guest" + client.PlayerId, startup.CommonData.PlayerName);
 				int coins = startup.CommonData.CoinsBalance;
 
-				Assert.Equal(Error.OK, client.Query(MetaCommand.COMMON, 3, new PlayerNameRequest("Hero" + client.PlayerId)).ResponseState);
-				Assert.Equal(Error.PlayerIncorrectName, client.Query(MetaCommand.COMMON, 3, new PlayerNameRequest(" x")).ResponseState);
+				Assert.Equal(Error.OK, client.Query(MetaCommand.COMMON, (byte)MetaMethod.UPDATE_PLAYER_NAME, new PlayerNameRequest("Hero" + client.PlayerId)).ResponseState);
+				Assert.Equal(Error.PlayerIncorrectName, client.Query(MetaCommand.COMMON, (byte)MetaMethod.UPDATE_PLAYER_NAME, new PlayerNameRequest(" x")).ResponseState);
 
 				var boxes = ((AllBoxes)client.Query(MetaCommand.PLAYER, (byte)PlayerSubCommand.GETALLPURCHASEBOXES, null).ResponseData).Boxes;
 				var owned = startup.HeroesData.Items[0].Id;
@@ -261,9 +261,9 @@ namespace Tests
 				short hero = player.Heroes.Keys.First();
 				int coins = player.Balance.CoinsValue;
 				var win = new BattlePlayerResult { PlayerId = client.PlayerId, ResultType = BattleResultType.Win, HeroDescriptionId = hero };
-				var won = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, 18, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { win })).ResponseData;
+				var won = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, (byte)ArenaMessages.SAVE_ASYNC_BATTLE_RESULT, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { win })).ResponseData;
 				var defeat = new BattlePlayerResult { PlayerId = client.PlayerId, ResultType = BattleResultType.Defeat, HeroDescriptionId = hero };
-				var lost = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, 18, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { defeat })).ResponseData;
+				var lost = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, (byte)ArenaMessages.SAVE_ASYNC_BATTLE_RESULT, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { defeat })).ResponseData;
 
 				Assert.NotEmpty(won.Rewards.WinRewards);
 				Assert.Empty(lost.Rewards.WinRewards);

@@ -16,11 +16,9 @@ namespace GameServer
 {
 	public partial class Meta
 	{
-		// Sub-commands the callers send as numbers, or under names Shared does not hold yet.
+		// Sub-commands the callers send as numbers.
 		const byte ConfigMeta = 18, ConfigPushId = 7;
 		const byte AuthContext = 5, AuthClientInfo = 8, AuthStatisticId = 7;
-		const byte CommonUpdatePlayerName = 3;
-		const byte QuestsGetSlots = 4, QuestsCheckSlots = 5;
 		const byte PurchasesBuy = 17;
 		const byte HeroesUpdateRuneSet = 1;
 
@@ -96,6 +94,8 @@ namespace GameServer
 					return Battle(p, sub, request.Data, ref answer);
 				case MetaCommand.GAME_OPERATION:
 					return Game(p, sub, request.Data, ref answer);
+				case MetaCommand.Meta:
+					return sub == (byte)ServerAction.FacebokSetAccount ? SetFacebookAccount(p, request.Data as SetFacebookAccountRequest) : Error.BAD_REQUEST;
 				case MetaCommand.Service:
 				case MetaCommand.UpdateNetworkStat:
 					// Push ids, geo pings and network statistics are taken and not kept.
@@ -138,7 +138,7 @@ namespace GameServer
 			c.CoinsBalance = p.Balance.CoinsValue;
 			c.UncomBalance = p.Balance.UncomValue;
 			c.RareBalance = p.Balance.RareValue;
-			c.FacebookId = string.Empty;
+			c.FacebookId = p.FacebookId ?? string.Empty;
 			c.SyncPvpWins = p.SyncPvpWins;
 			c.SyncPvpDefeats = p.SyncPvpDefeats;
 			c.SyncPvpLeaves = p.SyncPvpLeaves;
@@ -184,7 +184,7 @@ namespace GameServer
 				case (byte)CommonSubCommand.GETTIME:
 					answer = new ObjectValueLong(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 					return Error.OK;
-				case CommonUpdatePlayerName:
+				case (byte)MetaMethod.UPDATE_PLAYER_NAME:
 					return Rename(p, data as PlayerNameRequest);
 			}
 			return Error.BAD_REQUEST;
@@ -198,6 +198,24 @@ namespace GameServer
 			if (other != null && other != p)
 				return Error.PlayerAlreadyExists;
 			Players.Rename(p, request.playerName);
+			PushCommon(p);
+			return Error.OK;
+		}
+
+		/// <summary>
+		/// Binds the player to a Facebook account; the first binding gets the registration reward.
+		/// </summary>
+		Error SetFacebookAccount(Player p, SetFacebookAccountRequest request)
+		{
+			if (request == null || !request.Validate())
+				return Error.BAD_REQUEST;
+			if (string.IsNullOrEmpty(p.FacebookId) && mRewards.Registration != null && mRewards.Registration.Facebook != null)
+			{
+				var r = mRewards.Registration.Facebook;
+				p.Balance = new PlayerResources(p.Balance.GemsValue + r.GemsValue, p.Balance.CoinsValue + r.CoinsValue,
+					p.Balance.UncomValue + r.UncomValue, p.Balance.RareValue + r.RareValue);
+			}
+			p.FacebookId = request.UserId;
 			PushCommon(p);
 			return Error.OK;
 		}
@@ -339,10 +357,10 @@ namespace GameServer
 			};
 			switch (sub)
 			{
-				case QuestsGetSlots:
+				case (byte)MetaMethod.GET_SLOTS:
 					answer = new GetSlotsInfoResponse { Slots = slots };
 					return Error.OK;
-				case QuestsCheckSlots:
+				case (byte)MetaMethod.CHECK_SLOTS:
 					var request = data as CheckSlotsRequest;
 					if (request == null || !request.Validate())
 						return Error.BAD_REQUEST;

@@ -37,6 +37,7 @@ namespace GameServer
 		public readonly Dictionary<long, FriendRequestStatus> Friends = new Dictionary<long, FriendRequestStatus>();
 		public PlatformType Platform;
 		public StatisticIdRequest Statistic;
+		public string FacebookId;
 		public int SyncPvpWins;
 		public int SyncPvpDefeats;
 		public int SyncPvpLeaves;

@@ -16,7 +16,7 @@ namespace GameServer
 	public partial class Meta
 	{
 		// GAME_OPERATION sub-commands the client sends as numbers.
-		const byte GameSummonersPower = 13, GameBattleRewards = 17, GameSaveAsyncResult = 18, GameNewBattleId = 19;
+		const byte GameSummonersPower = 13, GameBattleRewards = 17, GameNewBattleId = 19;
 
 		Error Game(Player p, byte sub, IDataStruct data, ref IDataStruct answer)
 		{
@@ -44,7 +44,7 @@ namespace GameServer
 					if (power.heroDescriptionId != 0 && !p.Heroes.ContainsKey(power.heroDescriptionId))
 						return Error.HeroNotExist;
 					return Error.OK;
-				case GameSaveAsyncResult:
+				case (byte)ArenaMessages.SAVE_ASYNC_BATTLE_RESULT:
 					var save = data as SaveAsyncBattleResultRequest;
 					if (save == null || !save.Validate() || save.Results.Any(r => r.PlayerId != p.Id))
 						return Error.BAD_REQUEST;
