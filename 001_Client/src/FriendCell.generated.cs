@@ -187,7 +187,7 @@ public class FriendCell : UIScrollViewCell
             // than None uses the request color over the online or offline color.
             case Shared.Protocol.FriendOnlineStatus.Online:
                 {
-                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.None)
+                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.Confirmed)
                         _imgCellBG.color = _clrOnlineBG;
                     else
                         _imgCellBG.color = _clrRequestBG;
@@ -201,7 +201,7 @@ public class FriendCell : UIScrollViewCell
                 break;
             case Shared.Protocol.FriendOnlineStatus.InGroup:
                 {
-                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.None)
+                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.Confirmed)
                         _imgCellBG.color = _clrOnlineBG;
                     else
                         _imgCellBG.color = _clrRequestBG;
@@ -214,10 +214,10 @@ public class FriendCell : UIScrollViewCell
                 }
                 break;
             // Finding a game and being in battle share one label and the in-game color.
-            case Shared.Protocol.FriendOnlineStatus.FindingGame:
-            case Shared.Protocol.FriendOnlineStatus.InBattle:
+            case Shared.Protocol.FriendOnlineStatus.InAsyncBattle:
+            case Shared.Protocol.FriendOnlineStatus.InSyncBattle:
                 {
-                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.None)
+                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.Confirmed)
                         _imgCellBG.color = _clrOnlineBG;
                     else
                         _imgCellBG.color = _clrRequestBG;
@@ -230,9 +230,9 @@ public class FriendCell : UIScrollViewCell
                 }
                 break;
             // Away is drawn with the offline colors but gets its own label.
-            case Shared.Protocol.FriendOnlineStatus.Away:
+            case Shared.Protocol.FriendOnlineStatus.RecentlyOnline:
                 {
-                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.None)
+                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.Confirmed)
                         _imgCellBG.color = _clrOfflineBG;
                     else
                         _imgCellBG.color = _clrRequestBG;
@@ -246,7 +246,7 @@ public class FriendCell : UIScrollViewCell
                 break;
             case Shared.Protocol.FriendOnlineStatus.Offline:
                 {
-                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.None)
+                    if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.Confirmed)
                         _imgCellBG.color = _clrOfflineBG;
                     else
                         _imgCellBG.color = _clrRequestBG;
@@ -294,27 +294,27 @@ public class FriendCell : UIScrollViewCell
     {
         switch (_data.Relationship)
         {
-            case Shared.Protocol.FriendRequestStatus.None:
+            case Shared.Protocol.FriendRequestStatus.Confirmed:
                 _lblRequestStatus.SetText(string.Empty);
                 _btnAccept.gameObject.SetActive(false);
                 _btnInvite.gameObject.SetActive(false);
                 _btnDelete.gameObject.SetActive(true);
                 break;
-            // Outcoming shows accept and the confirm text, while Incoming only waits; accept is
-            // shown only for Outcoming.
-            case Shared.Protocol.FriendRequestStatus.Outcoming:
+            // A request the player received shows accept and the confirm text; a request the
+            // player sent only waits for the answer.
+            case Shared.Protocol.FriendRequestStatus.Incoming:
                 _lblRequestStatus.SetText(I2.Loc.ScriptLocalization.Get("friends_screen/confirm_friend_request_status"));
                 _btnAccept.gameObject.SetActive(true);
                 _btnInvite.gameObject.SetActive(false);
                 _btnDelete.gameObject.SetActive(true);
                 break;
-            case Shared.Protocol.FriendRequestStatus.Incoming:
+            case Shared.Protocol.FriendRequestStatus.Outgoing:
                 _lblRequestStatus.SetText(I2.Loc.ScriptLocalization.Get("friends_screen/waiting_for_answer_status"));
                 _btnAccept.gameObject.SetActive(false);
                 _btnInvite.gameObject.SetActive(false);
                 _btnDelete.gameObject.SetActive(true);
                 break;
-            case Shared.Protocol.FriendRequestStatus.CanAdd:
+            case Shared.Protocol.FriendRequestStatus.Undefined:
                 _lblRequestStatus.SetText(string.Empty);
                 _btnAccept.gameObject.SetActive(false);
                 _btnInvite.gameObject.SetActive(true);

@@ -390,7 +390,7 @@ public class GUIBaseScoreBoardController : BaseWindowController
                     var col = desc.UnitRunes.Runes[i].RuneColor;
                     // Rune colour channels are bytes 0..255 scaled to Unity's 0..1 range, e.g. 128
                     // becomes about 0.502.
-                    Color color = new Color(col.R/255.0f, col.G/255.0f, col.B/255.0f, col.A/255.0f);
+                    Color color = new Color(col.r/255.0f, col.g/255.0f, col.b/255.0f, col.a/255.0f);
                     string icon =
                         desc.GetRuneIcon50(desc.UnitRunes.Runes[i].Level, desc.UnitRunes.Runes[i].OrderInLevel);
                     userScoreView.AddRune(icon, color, runeSelected);

@@ -182,9 +182,9 @@ public class GUIHeroInfoSummaryPanelView : GUIHeroInfoPanelView, ITabViewDelegat
 			{
 				abilityData = abilities.Slots[i];
 	
-				// Tab 3 shows the first rally point slot with SlotTypeId 0. If there is none, the
+				// Tab 3 shows the first rally point (Special) slot with SlotTypeId 0. If there is none, the
 				// tab keeps its earlier text and icon, and its name stays null.
-				if(abilityData.SlotType == AbilitySlotType.Rallypoint && abilityData.SlotTypeId == 0)
+				if(abilityData.SlotType == AbilitySlotType.Special && abilityData.SlotTypeId == 0)
 				{
 					_abilitiesDescription[3] = abilityData.Overview;
 					_abilitiesName[3] = abilityData.OverviewHeader;

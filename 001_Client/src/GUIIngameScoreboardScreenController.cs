@@ -75,7 +75,7 @@ public class GUIIngameScoreboardScreenController : GUIBaseScoreBoardController
                 }
             }
         }
-        else if ((classType.Value == UnitClassType.Unit) && _deadHero.Contains(id))
+        else if ((classType.Value == UnitClassType.Hero) && _deadHero.Contains(id))
         {
             _deadHero.Remove(id);
 
@@ -140,7 +140,7 @@ public class GUIIngameScoreboardScreenController : GUIBaseScoreBoardController
 
         if (World != null)
         {
-            World.RespawnTimes.RespawnTimeForUnit(id, ref time);
+            World.RespawnTimes.RespawnTimeForUnit(id, out time);
             _boards[id].SetRevieveTime(Mathf.CeilToInt((float)(time - World.TickEnd).Seconds));
         }
     }

@@ -9,7 +9,7 @@ using UISystem;
 /// </summary>
 public class GUIPVEMenuController : BaseWindowController
 {
-    public GUIPVEMenuController() : base(null, Constants.WindowType.PVEMenu) { }
+    public GUIPVEMenuController() : base(null, UISystem.Constants.WindowType.PVEMenu) { }
     private PVEMenuView _localView;
     public System.Action<MissionInfo> OnMissionClicked = (a) => { };
     public System.Action OnBackClicked = () => { };

@@ -209,9 +209,9 @@ namespace MobaUI
             }
             else if ((slayerDescription.ClassType == UnitClassType.Hero) && (killedDescription.ClassType != UnitClassType.Hero))
             {
-                // A Roshan-class kill with no "Roshan" in the tag leaves messageData null, so this
+                // A neutral kill with no "Roshan" in the tag leaves messageData null, so this
                 // method returns false.
-                if (killedDescription.ClassType == UnitClassType.Roshan)
+                if (killedDescription.ClassType == UnitClassType.Neutral)
                 {
                     if (KilledTag.Contains("Roshan"))
                     {

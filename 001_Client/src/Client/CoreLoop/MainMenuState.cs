@@ -617,7 +617,7 @@ namespace Client.CoreLoop
 			var request = new Shared.Protocol.PlayerNameRequest(newName);
 
 			MonoSingleton<Network.NetworkLayer>.Instance.MetaNetwork
-				.SendQuery(Common.MetaGame.MetaCommand.COMMON, (uint)Shared.Protocol.MetaMethod.UPDATE_PLAYER_NAME, request, this)
+				.SendQuery(Common.MetaGame.MetaCommand.COMMON, (byte)Shared.Protocol.MetaMethod.UPDATE_PLAYER_NAME, request, this)
 				.ResponseHandler(msg =>
 					{
 						Log.i("PlayerRename; response = {0}", msg.ResponseState);

@@ -63,7 +63,7 @@ namespace Client.CoreLoop
 
             // Asks for the current state right away instead of waiting for the first scheduled
             // poll.
-            CheckRequest((byte)BSState.WAIT_START_PICK);
+            CheckRequest((byte)BattleSubCommand.CHECK_HERO);
 
             // The server is polled every 1.5 seconds until Exit unschedules it.
             Director.Instance.Scheduler.ScheduleUpdate(RegularCheck,1.5f);
@@ -116,14 +116,14 @@ namespace Client.CoreLoop
         {
             if (_stateContext.BattleState != null)
             {
-                if (_stateContext.BattleState.state == JoinBattleState.State.WAIT_START_PICK)
+                if (_stateContext.BattleState.state == JoinBattleState.State.WaitAcceptHeroes)
                 {
-                    CheckRequest((byte)BSState.WAIT_START_PICK);
+                    CheckRequest((byte)BattleSubCommand.CHECK_HERO);
                 }
 
-                if (_stateContext.BattleState.state == JoinBattleState.State.WAIT_START_BATTLE)
+                if (_stateContext.BattleState.state == JoinBattleState.State.WaitStartBattle)
                 {
-                    CheckRequest((byte)BSState.WAIT_START_BATTLE);
+                    CheckRequest((byte)MetaQueries.BATTLE_CHECK);
                 }
             }
         }
@@ -182,7 +182,7 @@ namespace Client.CoreLoop
 
             SetRunesRequest req = new SetRunesRequest();
             req.runeSetId = selectedRuneSetID;
-            NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.BATTLE, (byte)BSCommand.SET_RUNES, req, this).ResponseHandler((runeMsg) =>
+            NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.BATTLE, (byte)BattleSubCommand.SET_RUNES, req, this).ResponseHandler((runeMsg) =>
                 {
                     Log.i(runeMsg.ResponseState + string.Empty);
                 });
@@ -192,7 +192,7 @@ namespace Client.CoreLoop
         {
             SetHeroRequest req = new SetHeroRequest();
             req.heroId = (short)heroID;
-            NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.BATTLE, (byte)BSCommand.SET_HERO, req, this).ResponseHandler((msg) =>
+            NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, req, this).ResponseHandler((msg) =>
             {
                 // When another player has taken the hero, the selection is undone and the last
                 // known server state is redrawn once the alert is dismissed.
@@ -294,7 +294,7 @@ namespace Client.CoreLoop
 
         private void ProcessBattle()
         {
-            NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.BATTLE, (byte)BSCommand.ACCEPT_BATTLE, null, this).ResponseHandler((msg) =>
+            NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null, this).ResponseHandler((msg) =>
             {
                 Log.i("Error = " + msg.ResponseState);
                 if (msg.IsOk)
@@ -315,7 +315,7 @@ namespace Client.CoreLoop
             _guiSelectHeroScreenController.SelectedHeroChanged(id, _playersId.IndexOf(_context.PlayerData.PlayerID.Get()), false, true);
             SetHeroRequest req = new SetHeroRequest();
             req.heroId = (short)id;
-            NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.BATTLE, (byte)BSCommand.VIEW_HERO, req, this).ResponseHandler((msg) =>
+            NetworkLayer.Instance.MetaNetwork.SendQuery(MetaCommand.BATTLE, (byte)BattleSubCommand.VIEW_HERO, req, this).ResponseHandler((msg) =>
             {
                 if (msg.ResponseState == Error.HERO_BUSY)
                 {
@@ -357,14 +357,14 @@ namespace Client.CoreLoop
             {
                 _stateContext.BattleState = battleState;
 
-                // NONE means the battle start was cancelled, so the player goes back to the main
+                // Break means the battle start was cancelled, so the player goes back to the main
                 // menu.
-                if (_stateContext.BattleState.state == JoinBattleState.State.NONE)
+                if (_stateContext.BattleState.state == JoinBattleState.State.Break)
                 {
                     Log.e("Battle start breaked, retry");
                     HandleBreakState(false);
                 }
-                else if (_stateContext.BattleState.state == JoinBattleState.State.WAIT_START_PICK)
+                else if (_stateContext.BattleState.state == JoinBattleState.State.WaitAcceptHeroes)
                 {
                     Log.i("CheckHero");
                     // The team list is taken from the first state that carries it, which keeps
@@ -376,7 +376,7 @@ namespace Client.CoreLoop
                     //submit hero selecting
                     HandleWaitAcceptHeroes(_stateContext.BattleState.heroConfirmTime, battleState.playerViewHero, battleState.playerSelectHero);
                 }
-                else if (_stateContext.BattleState.state == JoinBattleState.State.WAIT_START_BATTLE)
+                else if (_stateContext.BattleState.state == JoinBattleState.State.WaitStartBattle)
                 {
                     Log.i("WaitStartBattle");
                     if (_playersId.Count == 0)
@@ -385,7 +385,7 @@ namespace Client.CoreLoop
                     }
                     HandleWaitAcceptHeroes(_stateContext.BattleState.heroConfirmTime,battleState.playerViewHero,battleState.playerSelectHero);
                 }
-                else if (_stateContext.BattleState.state == JoinBattleState.State.ACCEPT_BATTLE) //все готовы
+                else if (_stateContext.BattleState.state == JoinBattleState.State.ProcessBattle) //все готовы
                 {
                     Log.i("ProcessBattle");
                     ProcessBattle();

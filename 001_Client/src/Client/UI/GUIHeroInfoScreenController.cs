@@ -268,7 +268,7 @@ namespace Client.UI
             for (int i = 0; i < _purchasesData.Length; ++i)
             {
                 box = _purchasesData[i];
-                if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.HeroBuy)
+                if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.PurchaseHero)
                 {
                     continue;
                 }
@@ -296,7 +296,7 @@ namespace Client.UI
             for (int i = 0; i < _purchasesData.Length; ++i)
             {
                 box = _purchasesData[i];
-                if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.HeroBuy)
+                if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.PurchaseHero)
                 {
                     continue;
                 }
@@ -845,7 +845,7 @@ namespace Client.UI
                     for (int i = 0; i < _purchasesData.Length; ++i)
                     {
                         box = _purchasesData[i];
-                        if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.HeroBuy)
+                        if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.PurchaseHero)
                         {
                             continue;
                         }
@@ -1000,7 +1000,7 @@ namespace Client.UI
                 for (int i = 0; i < _purchasesData.Length; ++i)
                 {
                     box = _purchasesData[i];
-                    if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.RuneBuy)
+                    if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.PurchaseRune)
                     {
                         continue;
                     }
@@ -1035,7 +1035,7 @@ namespace Client.UI
             for (int i = 0; i < _purchasesData.Length; ++i)
             {
                 box = _purchasesData[i];
-                if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.RuneBuy)
+                if (box.Item.ItemType != Shared.Meta.Purchases.Item.Type.PurchaseRune)
                 {
                     continue;
                 }

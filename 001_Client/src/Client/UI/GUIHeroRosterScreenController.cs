@@ -20,7 +20,7 @@ namespace Client.UI
 		private List<HeroRosterSlotInfo> _slotsInfo = null;
 		private HeroData[] _heroData = null;
 		private Box[] _purchasesData = null;
-		private CharacterRole _filterRole = CharacterRole.ALL;
+		private CharacterRole _filterRole = CharacterRole.Undefined;
 		private readonly IHeroDescriptionProvider _heroDescriptionProvider;
 
 		public Action<short> OnHeroCardClicked = (short a) => {
@@ -41,16 +41,16 @@ namespace Client.UI
 			switch (tabNumber)
 			{
 				case 0:
-					this._filterRole = CharacterRole.ALL;
+					this._filterRole = CharacterRole.Undefined;
 					break;
 				case 1:
-					this._filterRole = CharacterRole.DAMAGEDEALER;
+					this._filterRole = CharacterRole.Assasin;
 					break;
 				case 2:
-					this._filterRole = CharacterRole.STRIKER;
+					this._filterRole = CharacterRole.Warrior;
 					break;
 				case 3:
-					this._filterRole = CharacterRole.SUPPORT;
+					this._filterRole = CharacterRole.Specialist;
 					break;
 
 			}
@@ -116,7 +116,7 @@ namespace Client.UI
 		public override void ShowWindow(int priority)
 		{
 			base.ShowWindow(priority);
-			_filterRole = CharacterRole.ALL;
+			_filterRole = CharacterRole.Undefined;
 			_screenView = (View as GUIHeroRosterScreenView);
 			_screenView.heroScrollView.Setup(this, this);
 			_screenView.Show(_screenView.transform.GetSiblingIndex());
@@ -168,7 +168,7 @@ namespace Client.UI
 			{
 				if (keyValue.Value.ClassType == UnitClassType.Hero)
 				{					
-					if (_filterRole == CharacterRole.ALL || _filterRole == keyValue.Value.CharacterRole)
+					if (_filterRole == CharacterRole.Undefined || _filterRole == keyValue.Value.CharacterRole)
 					{						
 						slotsWithoutHeroes.Add(keyValue.Key);					
 					}
@@ -189,7 +189,7 @@ namespace Client.UI
 					// without a null check.
 					UnitDescription unitDescription = _heroDescriptionProvider.HeroDescription.GetUnitDescription(_heroData[i].ID);				
 
-					if (_filterRole != CharacterRole.ALL && _filterRole != unitDescription.CharacterRole)
+					if (_filterRole != CharacterRole.Undefined && _filterRole != unitDescription.CharacterRole)
 					{						
 						continue; 
 					}					
@@ -217,7 +217,7 @@ namespace Client.UI
 			{
 				UnitDescription unitDescription = _heroDescriptionProvider.HeroDescription.GetUnitDescription(slotsWithoutHeroes[i]);
 
-				if (_filterRole != CharacterRole.ALL && _filterRole != unitDescription.CharacterRole)
+				if (_filterRole != CharacterRole.Undefined && _filterRole != unitDescription.CharacterRole)
 				{					
 					continue; 
 				}				
@@ -242,7 +242,7 @@ namespace Client.UI
 					for (int p = 0; p < _purchasesData.Length; p++)
 					{
 						boxForHero = _purchasesData[p];
-						if (boxForHero.Item.ItemType != Shared.Meta.Purchases.Item.Type.Hero)
+						if (boxForHero.Item.ItemType != Shared.Meta.Purchases.Item.Type.PurchaseHero)
 						{							
 							continue;
 						}

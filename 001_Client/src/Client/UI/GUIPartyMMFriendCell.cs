@@ -90,7 +90,7 @@ namespace Client.UI
             // An unhandled status leaves colors and text from the row's previous data.
             switch (data.OnlineStatus)
             {
-                case FriendOnlineStatus.Lobby:
+                case FriendOnlineStatus.Online:
                     _imgCellBG.color = _clrOnlineBG;
                     _lblPlayerName.color = _clrNameOnline;
                     _lblPlayerLevel.color = _clrNameOnline;
@@ -100,7 +100,7 @@ namespace Client.UI
                     _imgPlayerStatus.color = _clrStatusOnline;
                     break;
 
-                case FriendOnlineStatus.Group:
+                case FriendOnlineStatus.InGroup:
                     _imgCellBG.color = _clrOnlineBG;
                     _lblPlayerName.color = _clrNameOnline;
                     _lblPlayerLevel.color = _clrNameOnline;
@@ -110,8 +110,8 @@ namespace Client.UI
                     _imgPlayerStatus.color = _clrStatusInGame;
                     break;
 
-                case FriendOnlineStatus.Matchmaking:
-                case FriendOnlineStatus.MatchmakingSingle:
+                case FriendOnlineStatus.InSyncBattle:
+                case FriendOnlineStatus.InAsyncBattle:
                     _imgCellBG.color = _clrOnlineBG;
                     _lblPlayerName.color = _clrNameOnline;
                     _lblPlayerLevel.color = _clrNameOnline;
@@ -121,7 +121,7 @@ namespace Client.UI
                     _imgPlayerStatus.color = _clrStatusInGame;
 			        break;
 
-                case FriendOnlineStatus.Away:
+                case FriendOnlineStatus.RecentlyOnline:
 			        _imgCellBG.color = _clrOnlineBG;
 			        _lblPlayerName.color = _clrNameOnline;
                     _lblPlayerLevel.color = _clrNameOnline;
@@ -172,7 +172,7 @@ namespace Client.UI
         bool UpdateInviteBtnState(PartyMMCellData cellData)
         {
             return cellData.InviteStatus == FriendInviteStatus.None &&
-                (cellData.OnlineStatus == FriendOnlineStatus.Lobby || cellData.OnlineStatus == FriendOnlineStatus.Away);
+                (cellData.OnlineStatus == FriendOnlineStatus.Online || cellData.OnlineStatus == FriendOnlineStatus.RecentlyOnline);
         }
 
         void OnButtonInviteClick(View button)

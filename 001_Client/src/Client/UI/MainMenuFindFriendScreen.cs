@@ -194,11 +194,11 @@ namespace Client.UI
             switch (data.Relationship)
             {
 
-                case FriendRequestStatus.REQUEST_FRIEND:
+                case FriendRequestStatus.Confirmed:
                     ShowWarningAlert(ScriptLocalization.warnings.player_in_list_title, string.Format(ScriptLocalization.warnings.player_in_list_text, data.Name), null);
                     return false;
 
-                case FriendRequestStatus.REQUEST_SENT:
+                case FriendRequestStatus.Outgoing:
                     ShowWarningAlert(ScriptLocalization.warnings.invitation_sent_title, string.Format(ScriptLocalization.warnings.invitation_sent_text, data.Name), null);
                     return false;
             }

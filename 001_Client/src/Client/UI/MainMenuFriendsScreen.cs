@@ -120,7 +120,7 @@ namespace Client.UI
         {
             // Only incoming requests (REQUEST_CONFIRM) can be confirmed. For any other
             // relationship the click is ignored.
-            if (data.Relationship == FriendRequestStatus.REQUEST_CONFIRM)
+            if (data.Relationship == FriendRequestStatus.Incoming)
                 ConfirmFriendshipRequest(data.Id);
         }
 
@@ -130,12 +130,12 @@ namespace Client.UI
             // rejected. Other states do nothing.
             switch (data.Relationship)
             {
-                case FriendRequestStatus.REQUEST_FRIEND:
-                case FriendRequestStatus.REQUEST_SENT:
+                case FriendRequestStatus.Confirmed:
+                case FriendRequestStatus.Outgoing:
                     BreakFriendshipRequest(data.Id);
                     break;
 
-                case FriendRequestStatus.REQUEST_CONFIRM:
+                case FriendRequestStatus.Incoming:
                     RejectFriendshipRequest(data.Id);
                     break;
             }
@@ -198,24 +198,24 @@ namespace Client.UI
             int weight = 0;
             switch (status)
             {
-                case FriendOnlineStatus.ONLINE:
+                case FriendOnlineStatus.Online:
                     weight = 0;
                     break;
 
-                case FriendOnlineStatus.LOBBY                           :
-                case FriendOnlineStatus.READY_TO_BATTLE                 :
+                case FriendOnlineStatus.InGroup                           :
+                case FriendOnlineStatus.InAsyncBattle                 :
                     weight = 1;
                     break;
 
-                case FriendOnlineStatus.IN_BATTLE                       :
+                case FriendOnlineStatus.InSyncBattle                       :
                     weight = 2;
                     break;
 
-                case FriendOnlineStatus.OFFLINE                         :
+                case FriendOnlineStatus.Offline                         :
                     weight = 3;
                     break;
 
-                case FriendOnlineStatus.UNKNOWN                         :
+                case FriendOnlineStatus.Undefined                         :
                     weight = 4;
                     break;
 
@@ -235,15 +235,15 @@ namespace Client.UI
             int weight = 0;
             switch (status)
             {
-                case FriendRequestStatus.REQUEST_CONFIRM:
+                case FriendRequestStatus.Incoming:
                     weight = 0;
                     break;
 
-                case FriendRequestStatus.REQUEST_FRIEND:
+                case FriendRequestStatus.Confirmed:
                     weight = 1;
                     break;
 
-                case FriendRequestStatus.REQUEST_SENT:
+                case FriendRequestStatus.Outgoing:
                     weight = 2;
                     break;
 
@@ -263,7 +263,7 @@ namespace Client.UI
         {
             const PlayerSubCommand  opCode = PlayerSubCommand.FRIENDSHIP_GET_PART;
             FriendListPartRequest  request = new FriendListPartRequest();
-            request.type = FriendListPartRequest.Type.FRIENDS;
+            request.type = FriendListPartRequest.Type.All;
             // Offset and limit are sent as shorts, so an offset above 32767 would wrap around.
             request.offset = (short)offset;
             request.limit = (short)limit;
@@ -357,7 +357,7 @@ namespace Client.UI
                 FriendData data = _friendsData[index];
                 if (data.Id == playerId)
                 {
-                    data.Relationship = FriendRequestStatus.REQUEST_FRIEND;
+                    data.Relationship = FriendRequestStatus.Confirmed;
 
                     UpdateFriendItem(index);
                     break;
@@ -400,16 +400,16 @@ namespace Client.UI
             for (int index = 0; index < friendsCount; index++)
             {
                 FriendData data = _friendsData[index];
-                if (data.Relationship != FriendRequestStatus.REQUEST_FRIEND)
+                if (data.Relationship != FriendRequestStatus.Confirmed)
                     continue;
 
                 count++;
                 switch (data.OnlineStatus)
                 {
-                    case FriendOnlineStatus.ONLINE:
-                    case FriendOnlineStatus.LOBBY:
-                    case FriendOnlineStatus.IN_BATTLE:
-                    case FriendOnlineStatus.READY_TO_BATTLE:
+                    case FriendOnlineStatus.Online:
+                    case FriendOnlineStatus.InGroup:
+                    case FriendOnlineStatus.InSyncBattle:
+                    case FriendOnlineStatus.InAsyncBattle:
                         online++;
                         break;
 

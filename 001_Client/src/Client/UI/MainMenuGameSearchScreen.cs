@@ -155,7 +155,7 @@ namespace Client.UI
 
 		private void HandleMatchMakeStart(MatchMakerBasketType basketType, long avgWaitTime)
 		{
-			_contextHolder.statistics.MatchMaker.BeginMatchmaking(Shared.Meta.BattleType.getGame, basketType,  avgWaitTime);
+			_contextHolder.statistics.MatchMaker.BeginMatchmaking(Shared.Meta.BattleType.Quick, basketType,  avgWaitTime);
 		}
 
 		#region MatchMake
@@ -293,9 +293,9 @@ namespace Client.UI
 		{
 			if(_screenContext.BattleState != null)
 			{
-				if (_screenContext.BattleState.state == JoinBattleState.State.waitAccept)
+				if (_screenContext.BattleState.state == JoinBattleState.State.WaitAcceptTeam)
 					CheckRequest((byte)GameSubCommand.waitBattleState);
-				if (_screenContext.BattleState.state == JoinBattleState.State.waitTeams)
+				if (_screenContext.BattleState.state == JoinBattleState.State.WaitAcceptHeroes)
 					CheckRequest((byte)GameSubCommand.checkFinishBattleLobby);
 			}
 		}
@@ -370,18 +370,18 @@ namespace Client.UI
 			if(_screenContext.BattleState == null || _screenContext.BattleState.Equal(battleState) == false)
 			{
 				_screenContext.BattleState = battleState;
-				if(_screenContext.BattleState.state == JoinBattleState.State.cancelled)
+				if(_screenContext.BattleState.state == JoinBattleState.State.Break)
 				{
 					Log.e("Battle start breaked, retry");
 					HandleBreakState(false);
-				} else if (_screenContext.BattleState.state == JoinBattleState.State.waitAccept)
+				} else if (_screenContext.BattleState.state == JoinBattleState.State.WaitAcceptTeam)
 				{
 					// Seconds left to accept: for example, a confirm time 20 s after the server's
 					// current time gives 20.
 					TimeSpan acceptTime = Shared.UnixTime.UnixTimeToDateTime(_screenContext.BattleState.teamConfirmTime) - serverTime;
 					Log.i("WaitAcceptTeam");
 					HandleAcceptState((int)acceptTime.TotalSeconds, _screenContext.BattleState.playerAcceptTeam, MAX_PLAYERS_COUNT);
-				}else if (_screenContext.BattleState.state == JoinBattleState.State.waitTeams)
+				}else if (_screenContext.BattleState.state == JoinBattleState.State.WaitAcceptHeroes)
 				{
 					_delayedScreenExit = () => 
 					{

@@ -332,7 +332,7 @@ namespace Client.UI
                 {
                     // A member leaving a group we created is shown as rejected for 20 seconds. In
                     // a group we joined the cell returns to not_invited at once.
-                    RemoveFromParty(res.playerId, _createGroup ? Shared.Protocol.FriendInviteStatus.invite_rejected : Shared.Protocol.FriendInviteStatus.not_invited);
+                    RemoveFromParty(res.playerId, _createGroup ? Shared.Protocol.FriendInviteStatus.Rejected : Shared.Protocol.FriendInviteStatus.None);
                 }
             }
         }
@@ -352,8 +352,8 @@ namespace Client.UI
                 // Slot -1 takes the first empty slot. Invite status is cleared because the friend
                 // is now a member.
                 TryAddPlayerToPartyList(-1, res.value);
-                SetInviteStatus(res.value, Shared.Protocol.FriendInviteStatus.not_invited);
-                SetOnlineState(res.value, Shared.Protocol.FriendOnlineStatus.AFK);
+                SetInviteStatus(res.value, Shared.Protocol.FriendInviteStatus.None);
+                SetOnlineState(res.value, Shared.Protocol.FriendOnlineStatus.RecentlyOnline);
             }
         }
 
@@ -367,7 +367,7 @@ namespace Client.UI
                     return;
                 // Only the holder tracks invite states, so members ignore rejection pushes.
                 if (IsGroupHolder)
-                    SetInviteStatus(res.value, Shared.Protocol.FriendInviteStatus.invite_rejected);
+                    SetInviteStatus(res.value, Shared.Protocol.FriendInviteStatus.Rejected);
             }
         }
 
@@ -444,10 +444,10 @@ namespace Client.UI
                 var info = _friends[index];
                 switch (info.OnlineStatus)
                 {
-                    case Shared.Protocol.FriendOnlineStatus.MATCHMAKING:
-                    case Shared.Protocol.FriendOnlineStatus.ONLINE:
-                    case Shared.Protocol.FriendOnlineStatus.AFK:
-                    case Shared.Protocol.FriendOnlineStatus.IN_BATTLE:
+                    case Shared.Protocol.FriendOnlineStatus.Online:
+                    case Shared.Protocol.FriendOnlineStatus.InAsyncBattle:
+                    case Shared.Protocol.FriendOnlineStatus.RecentlyOnline:
+                    case Shared.Protocol.FriendOnlineStatus.InSyncBattle:
                         {
                             ++onlineCount;
                         }
@@ -481,7 +481,7 @@ namespace Client.UI
         private void RequestFriendsRecursive(List<PartyMMCellData> targetList, int limit = 15, int offset = 0)
         {
             var request = new Shared.Protocol.FriendListPartRequest();
-            request.type = Shared.Protocol.FriendListPartRequest.Type.get_friends;
+            request.type = Shared.Protocol.FriendListPartRequest.Type.All;
             request.offset = (short)offset;
             request.limit = (short)limit;
 
@@ -569,7 +569,7 @@ namespace Client.UI
                 var item = appendInfo[i];
                 if (item == null)
                     continue;
-                targetList.Add(PartyMMCellData.CreateFrom(item));
+                targetList.Add(PartyMMCellData.CreateFrom(item, Shared.Protocol.FriendInviteStatus.None));
             }
         }
 
@@ -600,7 +600,7 @@ namespace Client.UI
 
                 // A friend with no live timeout reverts to not_invited, so statuses fall back once
                 // their time ends.
-                Shared.Protocol.FriendInviteStatus inviteStatus = Shared.Protocol.FriendInviteStatus.not_invited;
+                Shared.Protocol.FriendInviteStatus inviteStatus = Shared.Protocol.FriendInviteStatus.None;
 
                 for (int timeoutIdx = 0; timeoutIdx < friendTimeoutsCount; timeoutIdx++)
                 {
@@ -633,12 +633,12 @@ namespace Client.UI
             {
                 // Lower weight sorts first. IN_BATTLE shares a rank with ONLINE. States not listed
                 // get their numeric value plus 100, keeping them after all listed ones.
-                case Shared.Protocol.FriendOnlineStatus.MATCHMAKING: weight = 0; break;
-                case Shared.Protocol.FriendOnlineStatus.QUICKPLAY: weight = 1; break;
-                case Shared.Protocol.FriendOnlineStatus.IN_BATTLE:
-                case Shared.Protocol.FriendOnlineStatus.ONLINE: weight = 2; break;
-                case Shared.Protocol.FriendOnlineStatus.AFK: weight = 3; break;
-                case Shared.Protocol.FriendOnlineStatus.FULL_PARTY: weight = 4; break;
+                case Shared.Protocol.FriendOnlineStatus.Online: weight = 0; break;
+                case Shared.Protocol.FriendOnlineStatus.Undefined: weight = 1; break;
+                case Shared.Protocol.FriendOnlineStatus.InSyncBattle:
+                case Shared.Protocol.FriendOnlineStatus.InAsyncBattle: weight = 2; break;
+                case Shared.Protocol.FriendOnlineStatus.RecentlyOnline: weight = 3; break;
+                case Shared.Protocol.FriendOnlineStatus.InGroup: weight = 4; break;
                 default: weight = ((int)status) + 100; break;
             }
             return weight;
@@ -668,28 +668,28 @@ namespace Client.UI
                         case Common.MetaGame.Error.FRIEND_GROUP_INVITE_NOT_A_FRIEND:
                         case Common.MetaGame.Error.FRIEND_GROUP_INVITE_NOT_ONLINE:
                             {
-                                SetInviteStatus(playerID, Shared.Protocol.FriendInviteStatus.invite_rejected);
+                                SetInviteStatus(playerID, Shared.Protocol.FriendInviteStatus.Rejected);
                             }
                             break;
 
                         case Common.MetaGame.Error.FRIEND_GROUP_INVITE_GROUP_IS_FULL:
-                            SetOnlineState(playerID, Shared.Protocol.FriendOnlineStatus.FULL_PARTY);
+                            SetOnlineState(playerID, Shared.Protocol.FriendOnlineStatus.InGroup);
                             break;
                         // The server's E_ERROR reply is taken to mean the friend is in battle.
                         case Common.MetaGame.Error.CRITICAL_ERROR: //E_ERROR in response
-                            SetOnlineState(playerID, Shared.Protocol.FriendOnlineStatus.IN_BATTLE);
+                            SetOnlineState(playerID, Shared.Protocol.FriendOnlineStatus.InSyncBattle);
                             break;
                         case Common.MetaGame.Error.OK:
-                            SetInviteStatus(playerID, Shared.Protocol.FriendInviteStatus.waiting_confirmation);
+                            SetInviteStatus(playerID, Shared.Protocol.FriendInviteStatus.Pending);
                             break;
                         // An invite that is already pending is shown as AFK rather than as an
                         // error.
                         case Common.MetaGame.Error.FRIEND_GROUP_ALREADY_INVITED:
-                            SetOnlineState(playerID, Shared.Protocol.FriendOnlineStatus.AFK);
+                            SetOnlineState(playerID, Shared.Protocol.FriendOnlineStatus.RecentlyOnline);
                             break;
                         default:
                             ShowErrorAlert(I2.Loc.ScriptLocalization.errors.cant_complete_request_text);
-                            SetInviteStatus(playerID, Shared.Protocol.FriendInviteStatus.invite_rejected);
+                            SetInviteStatus(playerID, Shared.Protocol.FriendInviteStatus.Rejected);
                             break;
                     }
                 }
@@ -698,7 +698,7 @@ namespace Client.UI
 
         private void SetInviteStatus(long playerID, Shared.Protocol.FriendInviteStatus status)
         {
-            Shared.Protocol.FriendOnlineStatus onlineStatus = Shared.Protocol.FriendOnlineStatus.OFFLINE;
+            Shared.Protocol.FriendOnlineStatus onlineStatus = Shared.Protocol.FriendOnlineStatus.Offline;
             bool wasFound = false;
 
             int friendsCount = _friends.Count;
@@ -733,7 +733,7 @@ namespace Client.UI
             // not_invited removes any existing timeout and adds none. If there is no entry, the
             // switch below still applies the 20-second default and stores a not_invited entry,
             // which only reasserts the default.
-            if (inviteStatus == Shared.Protocol.FriendInviteStatus.not_invited)
+            if (inviteStatus == Shared.Protocol.FriendInviteStatus.None)
             {
                 bufferLength = _friendStatusTimeouts.Count;
                 for (int index = 0; index < bufferLength; index++)
@@ -748,14 +748,14 @@ namespace Client.UI
 
             switch (inviteStatus)
             {
-                case Shared.Protocol.FriendInviteStatus.waiting_confirmation:
+                case Shared.Protocol.FriendInviteStatus.Pending:
                     // A waiting invite for any state other than MATCHMAKING or QUICKPLAY returns
                     // without an entry, and a stale entry for that player is left in place.
-                    if (onlineStatus == Shared.Protocol.FriendOnlineStatus.MATCHMAKING)
+                    if (onlineStatus == Shared.Protocol.FriendOnlineStatus.Online)
                     {
                         timeoutTime = CONFIRM_INVITE_ONLINE_TIMEOUT;
                     }
-                    else if (onlineStatus == Shared.Protocol.FriendOnlineStatus.QUICKPLAY)
+                    else if (onlineStatus == Shared.Protocol.FriendOnlineStatus.Undefined)
                     {
                         timeoutTime = CONFIRM_INVITE_OFFLINE_TIMEOUT;
                     }
@@ -819,7 +819,7 @@ namespace Client.UI
                     }
                     else
                     {
-                        RemoveFromParty(playerID, Shared.Protocol.FriendInviteStatus.invite_rejected);
+                        RemoveFromParty(playerID, Shared.Protocol.FriendInviteStatus.Rejected);
                     }
                 }
             );
@@ -1053,7 +1053,7 @@ namespace Client.UI
             var info = new Shared.Protocol.FriendInfo();
             info.playerId = _contextHolder.playerData.PlayerID.Get();
             info.name = _contextHolder.playerData.CommonData.Get().PlayerName;
-            info.relationship = Shared.Protocol.FriendRequestStatus.confirmed;
+            info.relationship = Shared.Protocol.FriendRequestStatus.Confirmed;
             return info;
         }
 
@@ -1106,7 +1106,7 @@ namespace Client.UI
             {
                 var tmpData = new PartyMMCellData();
                 tmpData.Level = 1;
-                tmpData.InviteStatus = Shared.Protocol.FriendInviteStatus.not_invited;
+                tmpData.InviteStatus = Shared.Protocol.FriendInviteStatus.None;
                 tmpData.OnlineStatus = (Shared.Protocol.FriendOnlineStatus)(byte)random.Next(6);
                 tmpData.Relationship = (Shared.Protocol.FriendRequestStatus)(short)random.Next(4);
 

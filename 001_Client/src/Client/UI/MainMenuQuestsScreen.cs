@@ -30,7 +30,7 @@ namespace Client.UI
 		void IQuestsProvider.GetSlots(Action<Shared.Protocol.Quests.SlotsInfo> action)
 		{
 			var request = _contextHolder.network.SendQuery(Common.MetaGame.MetaCommand.QUESTS, 
-			                              (uint)Shared.Protocol.MetaMethod.GET_SLOTS, 
+			                              (byte)Shared.Protocol.MetaMethod.GET_SLOTS, 
 			                              null, 
 			                              this);
 
@@ -74,7 +74,7 @@ namespace Client.UI
 			request.slotIds = new int[]{ slotID };
 
 			var message= _contextHolder.network.SendQuery(Common.MetaGame.MetaCommand.QUESTS,
-			                              (uint)Shared.Protocol.MetaMethod.CHECK_SLOTS,
+			                              (byte)Shared.Protocol.MetaMethod.CHECK_SLOTS,
 			                              request,
 			                              this);
 
