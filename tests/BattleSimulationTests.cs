@@ -117,6 +117,9 @@ namespace Tests
 				commandSet.Init(new IDSourceImpl<ICommand>());
 				var predictor = new Predictor(commandSet);
 				mSharedData = new SharedData(battleScript.Topology, mapData, predictor);
+				// The world's Random is seeded from the clock (crits, spawn picks, wandering): a
+				// fixed seed makes every run of a test the same battle.
+				mSharedData.mRandom = new Random(1);
 				mTrustedLogic = ConstructTrustedLogic(battleScript, mSharedData, transport, mapData, descriptions, true,
 					BattleMonitor.Manager.AssumeServerRole(), templates, players, summonersPower, null);
 				Player = new PlayerSide(predictor) { Tick = () => mSharedData.mTickTime };
