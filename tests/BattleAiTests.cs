@@ -35,17 +35,6 @@ namespace Tests
 			Assert.Equal(new[] { new Vector(2, 8), new Vector(10, 10), new Vector(18, 18) }, path);
 		}
 
-		/// <summary>
-		/// Heroes led by the normal AI, as the client gives every hero of an async battle an AI
-		/// configuration (the player takes over the current one).
-		/// </summary>
-		static void AiHeroes(MapData map)
-		{
-			foreach (var point in map.SpawnPoints.Where(p => p.SpawnPointType == SpawnPointType.Hero))
-				foreach (var data in point.SpawnData)
-					data.UnitPreset.StrategyType = StrategyType.AiStrategyNormal;
-		}
-
 		static IUnitImpl[] Heroes(TrustedBattle battle)
 		{
 			var heroes = battle.World.UnitRepository.All.Where(u => u.ClassType.Matches(UnitClassType.Hero)).ToList();
@@ -60,7 +49,7 @@ namespace Tests
 		[Fact]
 		public void AiHeroWalksTheLaneAndGoesForItsEnemies()
 		{
-			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2, AiHeroes);
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
 			battle.Tick(Step);
 			var heroes = Heroes(battle);
 			var playerSpawn = heroes[0].Position;
@@ -80,7 +69,7 @@ namespace Tests
 		[Fact]
 		public void MinionsAndTowersGoForTheirEnemies()
 		{
-			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2, AiHeroes);
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
 			battle.Run(DeltaTime.FromSeconds(25));
 			var minions = battle.World.UnitRepository.All.Where(u => u.ClassType.Matches(UnitClassType.Minion)).ToList();
 			Assert.NotEmpty(minions);
@@ -98,7 +87,7 @@ namespace Tests
 		[Fact]
 		public void TauntMakesTheAiHeroGoForTheTaunterWhileItLasts()
 		{
-			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2, AiHeroes);
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
 			battle.Run(DeltaTime.FromSeconds(21));
 			int from = battle.Player.Casts.Count;
 			battle.Run(DeltaTime.FromSeconds(1));

@@ -33,7 +33,7 @@ namespace Tests
 			public IEnumerable<IClientInfo> EnumerateClientInfo(IWorld provider) { yield break; }
 			public IEnumerable<BattleTopology.PlayerRole> EnumerateClients() { yield return Client; }
 			public void SendTickData() { }
-			public void SendEvent(BattleTopology.PlayerRole receiver, LogicMessage msg) { Keep(msg); }
+			public void SendEvent(BattleTopology.PlayerRole receiver, LogicMessage msg) { if (receiver == Client) Keep(msg); }
 			public void BroadcastEvent(LogicMessage msg) { Keep(msg); }
 			public void Close() { }
 			public TImplementation QueryImplementator<TImplementation>() where TImplementation : class { return this as TImplementation; }

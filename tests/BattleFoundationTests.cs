@@ -134,7 +134,8 @@ namespace Tests
 			foreach (int team in new[] { 1, 2 })
 				Assert.Equal(3, map.SpawnPoints.Count(p => p.SpawnPointType == SpawnPointType.Hero && p.Team == team));
 			Assert.NotEmpty(map.NavMeshes.Graphs);
-			Assert.Null(map.TriggersData);
+			// A destroyed base of either team ends the battle.
+			Assert.Equal(2, map.TriggersData.Items.Count);
 
 			// The heroes the abilities of the code are written for.
 			var descriptions = LoadDescriptions(pvp.PathToUnitDescription);
@@ -167,12 +168,13 @@ namespace Tests
 				var tag = point.SpawnData[0].UnitPreset.Tag;
 				Assert.Equal(point.Position, units.Single(u => u.Tag == tag).Position);
 			}
-			// One hero for each of the two players, at the first hero point of its team.
+			// One hero for each of the two players, at the first hero point of its team (its AI has
+			// taken one step in the tick at most).
 			foreach (int team in new[] { 1, 2 })
 			{
 				var point = map.SpawnPoints.First(p => p.SpawnPointType == SpawnPointType.Hero && p.Team == team);
 				var hero = units.Single(u => u.ClassType.Matches(UnitClassType.Hero) && u.Role.TeamId == team);
-				Assert.Equal(point.Position + point.SpawnData[0].UnitPreset.PositionOffset, hero.Position);
+				Assert.InRange(Vector.Distance(point.Position + point.SpawnData[0].UnitPreset.PositionOffset, hero.Position), 0, hero.Speed * 0.05f + 0.001f);
 			}
 		}
 

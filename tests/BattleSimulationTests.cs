@@ -40,7 +40,7 @@ namespace Tests
 			public IEnumerable<BattleTopology.PlayerRole> EnumerateClients() { yield return mRole; }
 			public void SendTickData() { }
 			public readonly List<bool> CastResults = new List<bool>();
-			public void SendEvent(BattleTopology.PlayerRole receiver, LogicMessage msg) { BroadcastEvent(msg); }
+			public void SendEvent(BattleTopology.PlayerRole receiver, LogicMessage msg) { if (receiver == mRole) BroadcastEvent(msg); }
 			public void BroadcastEvent(LogicMessage msg)
 			{
 				// Messages come from pools: what is tested is read as they are sent.
@@ -149,7 +149,7 @@ namespace Tests
 		/// A battle of the mission with the player's hero, loaded as the client's AsyncBattleNest
 		/// loads it; in PvP the async opponent brings a bot hero.
 		/// </summary>
-		protected static TrustedBattle Battle(Shared.Meta.BattleType type, short playerHero, short botHero, Action<MapData> adjust = null)
+		protected static TrustedBattle Battle(Shared.Meta.BattleType type, short playerHero, short botHero)
 		{
 			var missions = MissionsData.CreateFromBytes(File.ReadAllBytes(Asset(MissionsData.PathToMissionsData)));
 			bool pvp = type == Shared.Meta.BattleType.PVP;
@@ -160,8 +160,6 @@ namespace Tests
 			var descriptions = new Descriptions();
 			descriptions.SetDescriptionsData(mission.PathToUnitDescription, File.ReadAllBytes(Asset(mission.PathToUnitDescription)));
 			var map = MapData.CreateFromXDoc(XDocument.Load(Asset(mission.PathToMapData)));
-			if (adjust != null)
-				adjust(map);
 			var summonersPower = SummonersPowerDescriptions.Create(File.ReadAllBytes(Asset(SummonersPowerConstants.SUMMONERS_POWER_BLOB_PATH)));
 			var templates = AiTemplateDescData.CreateFromXDoc(XDocument.Load(Asset(AiTemplateDescData.RESOURCES_PATH + "/AiTemplates.xml")));
 
@@ -244,8 +242,13 @@ namespace Tests
 			Assert.Same(hero, battle.World.FindUnit(hero.Id));
 			Assert.Equal(spawn, hero.Position);
 
-			// The player's console ends the battle with a win: finished, the player's team won.
-			battle.Player.Cheat(hero.Id, battle.Role, "/cmd win");
+			// The player's console destroys the enemy's base: the map's end trigger finishes the
+			// battle a few seconds later, the player's team won.
+			var enemyBase = Unit(battle, u => u.Tag == "Base_2");
+			battle.Player.Cheat(hero.Id, battle.Role, "/cmd finishbattle enemy");
+			battle.Run(DeltaTime.FromSeconds(4));
+			Assert.False(enemyBase.IsAlive);
+			Assert.False(battle.IsFinished);
 			battle.Run(DeltaTime.FromSeconds(1));
 			Assert.True(battle.IsFinished);
 			Assert.Equal(battle.Role.TeamId, battle.Winner);

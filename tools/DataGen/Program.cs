@@ -707,7 +707,7 @@ class Gen : Trusted
 			{
 				var presets = new UnitSpawnData[3];
 				for (int h = 0; h < 3; h++)
-					presets[h] = Preset(team, 0, new Vector(0, (h - 1) * 1.5f), facing, StrategyType.Undefined, "Hero");
+					presets[h] = Preset(team, 0, new Vector(0, (h - 1) * 1.5f), facing, StrategyType.AiStrategyNormal, "Hero");
 				spawners.AddItem(SpawnPoint(id++, SpawnPointType.Hero, team, new Vector(side * 44, (p - 1) * 4), new Vector[0], presets));
 			}
 			spawners.AddItem(SpawnPoint(id++, SpawnPointType.SingleUnit, team, new Vector(side * 47, 0), new Vector[0],
@@ -770,6 +770,21 @@ class Gen : Trusted
 					Folder("Actions",
 						Folder("Action", new StorageInt("Type", (int)PVEActionType.LogMessage), new StorageFloat("TimeOffset", 0), new StorageString("MessageText", "The line held")),
 						Folder("Action", new StorageInt("Type", (int)PVEActionType.EndBattle), new StorageFloat("TimeOffset", 0), new StorageInt(ScenarioActionEndBattleConstants.RESULT, (int)EndBattleResult.Win))))));
+		}
+		else
+		{
+			// A destroyed base ends the battle: the other team wins. A trigger becomes active
+			// only with an action, so each logs the fall.
+			var triggers = new StorageFolder(MapDataBehaviourConstants.TRIGGERS_FOLDER_NAME);
+			for (int team = 1; team <= 2; team++)
+				triggers.AddItem(Folder("Trigger",
+					new StorageInt("Type", (int)PVETriggerType.PVPBattleEnd),
+					new StorageInt("ID", team),
+					new StorageBool("RunOnce", true),
+					new StorageString("TargetUnitTag", "Base_" + team),
+					Folder("Actions",
+						Folder("Action", new StorageInt("Type", (int)PVEActionType.LogMessage), new StorageFloat("TimeOffset", 0), new StorageString("MessageText", "Base_" + team + " destroyed")))));
+			root.AddItem(triggers);
 		}
 		return root;
 	}
