@@ -111,6 +111,8 @@ namespace Tests
 				mKept = new Kept(Meta);
 				Meta.CommandHandler.RegisterGlobalHandler(MetaCommand.PLAYER_CONTEXT, mKept);
 				Meta.CommandHandler.RegisterGlobalHandler(MetaCommand.BATTLE, mKept);
+				Meta.CommandHandler.RegisterGlobalHandler(MetaCommand.PLAYER_OPERATION, mKept);
+				Meta.CommandHandler.RegisterGlobalHandler(MetaCommand.GAME_OPERATION, mKept);
 				bool acknowledged = false;
 				Meta.OnConnectionAcknowledge = () => acknowledged = true;
 				string error;
@@ -245,6 +247,48 @@ namespace Tests
 				Assert.False(((ObjectValueBoolean)b.Take(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_STATE_FAILED)).value);
 				Assert.Equal(Error.OK, b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join).ResponseState);
 				Assert.NotNull(b.Take(MetaCommand.BATTLE, (byte)MetaQueries.CREATE_TEAM));
+			}
+		}
+
+		/// <summary>
+		/// Two players become friends and a group; the group searched for by its leader from the menu
+		/// plays in one team, placed by the group before the solo players queued after it.
+		/// </summary>
+		[Fact]
+		public void AFriendGroupSearchingTogetherPlaysInOneTeam()
+		{
+			var all = new List<MetaClient>();
+			try
+			{
+				for (int i = 0; i < 6; i++)
+					all.Add(new MetaClient());
+				MetaClient c = all[0], d = all[1], a = all[2], b = all[3];
+				Assert.Equal(Error.FRIEND_GROUP_INVITE_NOT_A_FRIEND, a.Query(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIEND_GROUP_INVITE, new ObjectValueLong(b.PlayerId)).ResponseState);
+				Assert.Equal(Error.OK, a.Query(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIENDSHIP_ADD, new ObjectValueLong(b.PlayerId)).ResponseState);
+				Assert.Equal(Error.OK, b.Query(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIENDSHIP_CONFIRM, new ObjectValueLong(a.PlayerId)).ResponseState);
+				Assert.Equal(Error.OK, a.Query(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIEND_GROUP_INVITE, new ObjectValueLong(b.PlayerId)).ResponseState);
+				Assert.Equal(a.PlayerId, ((FriendGroupInviteData)b.Take(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.GROUPINVITEREQ)).playerId);
+				Assert.Equal(Error.OK, b.Query(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIEND_GROUP_CONFIRM_INVITE, new ObjectValueLong(a.PlayerId)).ResponseState);
+				Assert.Equal(b.PlayerId, ((ObjectValueLong)a.Take(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIEND_GROUP_CONFIRM_INVITE)).value);
+
+				var join = new JoinBattleRequest(BattleScriptType.pvp, false);
+				c.Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.joinBattle, join);
+				d.Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.joinBattle, join);
+				Assert.Equal(Error.OK, a.Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.joinBattleWithGroup, join).ResponseState);
+				b.Take(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.FIND_GAME);
+				all[4].Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.joinBattle, join);
+				all[5].Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.joinBattle, join);
+
+				var teams = ((CreateTeamInfo)a.Take(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.createTeam)).teams;
+				var groupTeam = Array.Find(teams, t => t.players.Any(x => x.id == a.PlayerId));
+				Assert.Contains(groupTeam.players, x => x.id == b.PlayerId && x.inGroup);
+				Assert.Equal(a.PlayerId, groupTeam.friendGroupLeaderId);
+				Assert.Equal(6, teams.Sum(t => t.getPlayerCount()));
+			}
+			finally
+			{
+				foreach (var client in all)
+					client.Dispose();
 			}
 		}
 

@@ -50,7 +50,7 @@ namespace GameServer
 				case PlayerSubCommand.FRIENDSHIP_CANCEL_OR_REMOVE:
 					return AnswerFriendship(p, sub, target);
 			}
-			return Error.BAD_REQUEST;
+			return FriendGroup(p, sub, data, ref answer);
 		}
 
 		Error FriendListPart(Player p, FriendListPartRequest request, ref IDataStruct answer)
@@ -128,6 +128,8 @@ namespace GameServer
 		{
 			if (p == null || p.Session == null)
 				return FriendOnlineStatus.Offline;
+			if (p.Group != null)
+				return FriendOnlineStatus.InGroup;
 			if (p.Lobby != null && p.Lobby.State == JoinBattleState.State.ProcessBattle)
 				return FriendOnlineStatus.InSyncBattle;
 			return FriendOnlineStatus.Online;

@@ -23,6 +23,10 @@ namespace GameServer
 		/// BATTLE (the bots, the lobby) or GAME_OPERATION (the menu's game search): the pushes go the same way.
 		/// </summary>
 		public MetaCommand JoinedWith = MetaCommand.BATTLE;
+		/// <summary>
+		/// The friend group queued together, which plays in one team.
+		/// </summary>
+		public Group Group;
 		public JoinBattleState.State State;
 		public BattleTeam[] Teams;
 		public List<Player> Players = new List<Player>();
@@ -33,6 +37,10 @@ namespace GameServer
 		public readonly Dictionary<long, short> Selected = new Dictionary<long, short>();
 		public readonly Dictionary<long, byte[]> Runes = new Dictionary<long, byte[]>();
 		public readonly Dictionary<long, string> Tokens = new Dictionary<long, string>();
+		/// <summary>
+		/// The queue entries the players came from.
+		/// </summary>
+		public readonly Dictionary<long, Lobby> Tickets = new Dictionary<long, Lobby>();
 
 		public BattleTeam TeamOf(long playerId)
 		{
@@ -203,7 +211,15 @@ namespace GameServer
 		void Match(BattleScriptType type, bool now)
 		{
 			int size = TeamSize(type);
-			var waiting = mQueue.Where(x => x.Lobby.Type == type).Take(size * 2).ToList();
+			// A friend group queued together goes into one team; the others fill in queue order.
+			var teams = new[] { new List<Player>(), new List<Player>() };
+			foreach (var unit in mQueue.Where(x => x.Lobby.Type == type).GroupBy(x => (object)x.Lobby.Group ?? x))
+			{
+				var team = teams.FirstOrDefault(t => t.Count + unit.Count() <= size);
+				if (team != null)
+					team.AddRange(unit);
+			}
+			var waiting = teams[0].Concat(teams[1]).ToList();
 			if (waiting.Count < size * 2 && !now)
 				return;
 
@@ -212,16 +228,19 @@ namespace GameServer
 			lobby.Teams = new BattleTeam[2];
 			for (byte t = 0; t < 2; t++)
 			{
-				var members = waiting.Skip(t * size).Take(size).Select(x => new BattleTeam.Player(x.Id, false)).ToArray();
-				lobby.Teams[t] = new BattleTeam(t, members, 0);
+				Group group = teams[t].Select(x => x.Lobby.Group).FirstOrDefault(g => g != null);
+				var members = teams[t].Select(x => new BattleTeam.Player(x.Id, x.Lobby.Group != null)).ToArray();
+				lobby.Teams[t] = new BattleTeam(t, members, group == null ? 0 : group.Members[0].Id);
 			}
 			var info = new CreateTeamInfo(lobby.Teams, lobby.BattleId, type, lobby.TeamConfirmTime, waiting.Count < size * 2, MatchMakerBasketType.Common);
 			foreach (var x in waiting)
 			{
 				mQueue.Remove(x);
+				lobby.Tickets[x.Id] = x.Lobby;
 				x.Lobby = lobby;
+				var command = lobby.Tickets[x.Id].JoinedWith;
 				if (x.Session != null)
-					x.Session.Push(x.Lobby.JoinedWith, x.Lobby.JoinedWith == MetaCommand.BATTLE ? (byte)MetaQueries.CREATE_TEAM : (byte)GameSubCommand.createTeam, info);
+					x.Session.Push(command, command == MetaCommand.BATTLE ? (byte)MetaQueries.CREATE_TEAM : (byte)GameSubCommand.createTeam, info);
 				PushCommon(x);
 			}
 		}
@@ -274,8 +293,9 @@ namespace GameServer
 			foreach (var x in l.Players)
 			{
 				bool requeue = x != leaver && (leaver != null || l.Accepted.Contains(x.Id));
-				var command = x.Lobby.JoinedWith;
-				x.Lobby = requeue ? new Lobby { Type = l.Type, MatchNow = l.MatchNow, JoinedWith = command } : null;
+				Lobby ticket = l.Tickets[x.Id];
+				var command = ticket.JoinedWith;
+				x.Lobby = requeue ? ticket : null;
 				if (requeue)
 					mQueue.Add(x);
 				if (x.Session != null)

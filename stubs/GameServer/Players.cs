@@ -54,6 +54,10 @@ namespace GameServer
 		/// The matchmaking queue entry or battle lobby the player is in, null when in neither.
 		/// </summary>
 		public Lobby Lobby;
+		/// <summary>
+		/// The friend group the player is in, null when in none.
+		/// </summary>
+		public Group Group;
 	}
 
 	public class Players

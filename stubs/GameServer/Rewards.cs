@@ -26,7 +26,7 @@ namespace GameServer
 				case (byte)GameSubCommand.joinBattle:
 					return Battle(p, (byte)BattleSubCommand.JOIN, data, ref answer, MetaCommand.GAME_OPERATION);
 				case (byte)GameSubCommand.joinBattleWithGroup:
-					return Error.GROUP_NOT_FOUND;
+					return JoinWithGroup(p, data, ref answer);
 				case (byte)GameSubCommand.leaveBattle:
 					return Battle(p, (byte)BattleSubCommand.DROP, data, ref answer);
 				case (byte)GameSubCommand.acceptBattle:
