@@ -182,7 +182,7 @@ namespace ExitGames.Client.Photon
 					TimestampOfLastSocketReceive = SupportClass.GetTickCount();
 				}
 				// Readable with nothing to read: the server closed the connection.
-				if (mSocket.Available == 0 && mSocket.Poll(0, SelectMode.SelectRead))
+				if (mSocket.Poll(0, SelectMode.SelectRead) && mSocket.Available == 0)
 					mLost = true;
 			}
 			catch (SocketException)
