@@ -34,3 +34,12 @@ namespace UnityEngine
 		}
 	}
 }
+
+namespace UnityEngine
+{
+	// As in the engine, a canvas lives on a RectTransform.
+	[RequireComponent(typeof(RectTransform))]
+	public sealed partial class Canvas
+	{
+	}
+}

@@ -50,7 +50,6 @@ namespace Client {
 
         /// <summary>
         /// Returns a pooled instance when one is free, otherwise loads and instantiates the prefab.
-        /// Returns null when the prefab does not load.
         /// </summary>
         public GameObject Spawn(string prefabPath) {
             GameObject result = null;
@@ -66,13 +65,12 @@ namespace Client {
             } else {
                 startMeasure();
                 var prefab = ResourceSystem.Instance.LoadAsset<GameObject>(prefabPath);
-                if (prefab != null) {
-                    result = Instantiate(prefab);
-                    // The marker stores the prefab path, so Despawn can find the right stack
-                    // without the caller passing it.
-                    var belongsToPool = result.GetOrAddComponent<BelongsToPool>();
-                    belongsToPool.PrefabPath = prefabPath;
-                }
+                // Prefabs are not shipped: a blank placeholder stands in for one that is not there.
+                result = prefab != null ? Instantiate(prefab) : PrefabPlaceholder.Create(prefabPath);
+                // The marker stores the prefab path, so Despawn can find the right stack
+                // without the caller passing it.
+                var belongsToPool = result.GetOrAddComponent<BelongsToPool>();
+                belongsToPool.PrefabPath = prefabPath;
                 var ticks = endMeasure();
                 recordInstantiateTicks(prefabPath, endMeasure());
                 if (LogPoolMiss && Application.isEditor) {
@@ -93,7 +91,7 @@ namespace Client {
             if (result != null) {
                 T component = result.GetComponent<T>();
                 if (component == null) {
-                    if (autoCreate) {
+                    if (autoCreate || result.GetComponent<PrefabPlaceholder>() != null) {
                         component = result.AddComponent<T>();
                     } else {
                         Log.e("Missing component {0} on prefab {1}", typeof(T), pathToPrefab);

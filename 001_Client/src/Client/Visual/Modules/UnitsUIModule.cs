@@ -556,9 +556,14 @@ namespace Client.Visual
 
         private Camera findUICamera()
         {
-            // Needs a root object named UICamera; the GetComponent call runs without checking that
-            // the object was found.
+            // Needs a root object named UICamera. Scenes are not shipped: a blank placeholder with
+            // a camera stands in for it when the UI scene has none.
             var cameraGameObject = GameObject.Find("/UICamera");
+            if (cameraGameObject == null)
+            {
+                cameraGameObject = PrefabPlaceholder.Create("UICamera");
+                cameraGameObject.AddComponent<Camera>();
+            }
             return cameraGameObject.GetComponent<Camera>();
         }
 
