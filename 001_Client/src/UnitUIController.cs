@@ -10,7 +10,7 @@ using UnityEngine;
 /// </summary>
 public class UnitUIController : BaseWindowController
 {
-    public UnitUIController() : base(null, Constants.WindowType.UnitUI)
+    public UnitUIController() : base(null, UISystem.Constants.WindowType.UnitUI)
     {
     }
 

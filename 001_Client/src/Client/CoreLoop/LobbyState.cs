@@ -25,7 +25,7 @@ namespace Client.CoreLoop
 
 		public BattleType Type;
 
-		public PlayerData SelectedHeroes;
+		public Shared.Battle.PlayerData SelectedHeroes;
 
 		public long BattleId;
 
@@ -73,7 +73,7 @@ namespace Client.CoreLoop
 			ResourceSystem.Instance.LoadLevel("__Lobby", false);
 			_selectedHeroes.Clear();
 			// Placeholder team, so SelectedHeroes is never null before the player accepts.
-			_stateContext.SelectedHeroes = new PlayerData(1, 1, 3, 0, null, "<PlayerName>", 0, null, 1, string.Empty, string.Empty, 0, 0, 0, 0);
+			_stateContext.SelectedHeroes = new Shared.Battle.PlayerData(1, 1, 3, 0, null, "<PlayerName>", 0, null, 1, string.Empty, string.Empty, 0, 0, 0, 0);
 			if (MonoSingleton<NetworkLayer>.Instance.IsMetaConnected)
 			{
 				// The battle id arrives later. Statistics sent before the reply carry the id
@@ -154,9 +154,9 @@ namespace Client.CoreLoop
 		/// Builds one PlayerData from the non-empty slots, in slot order. The first hero fills the
 		/// constructor and later heroes are added to Heroes. Returns null if every slot is empty.
 		/// </summary>
-		protected PlayerData CreatePlayerData(bool sendPowers)
+		protected Shared.Battle.PlayerData CreatePlayerData(bool sendPowers)
 		{
-			PlayerData playerData = null;
+			Shared.Battle.PlayerData playerData = null;
 			short num = 0;
 			string playerName = _context.PlayerData.CommonData.Get().PlayerName;
 			for (int i = 0; i < _selectedHeroes.Count; i++)
@@ -168,7 +168,7 @@ namespace Client.CoreLoop
 					if (playerData == null)
 					{
 						CommonData commonData = _context.PlayerData.CommonData.Get();
-						playerData = new PlayerData(commonData.PlayerLevel, GetPlayerHeroLevel(num), num, 0, _guiSelectHeroScreenController.GetSelectedRunes(num), playerName, summonerPowerID, null, 0, _context.PlayerData.CommonData.Get().FacebookID, string.Empty, 0, 0, 0, 0);
+						playerData = new Shared.Battle.PlayerData(commonData.PlayerLevel, GetPlayerHeroLevel(num), num, 0, _guiSelectHeroScreenController.GetSelectedRunes(num), playerName, summonerPowerID, null, 0, _context.PlayerData.CommonData.Get().FacebookID, string.Empty, 0, 0, 0, 0);
 					}
 					else
 					{
@@ -253,12 +253,12 @@ namespace Client.CoreLoop
 		protected virtual void SummonerPowerChanged(short heroId, short summonerPowerID)
 		{
 			_guiSelectHeroScreenController.UpdateSelectedSummonerPower(summonerPowerID);
-			_context.StatisticProv.SummonersPower.EndSpChange(_stateContext.Type, _stateContext.BattleId, (int)heroId, false, _context.SummonersPower.GetSummonersPower(summonerPowerID));
+			_context.StatisticProv.SummonersPower.EndSpChange(_stateContext.Type, _stateContext.BattleId, heroId, false, _context.SummonersPower.GetSummonersPower(summonerPowerID));
 		}
 
 		protected virtual void SummonerPowerBeginChange(short heroId)
 		{
-			_context.StatisticProv.SummonersPower.BeginSpChange(_stateContext.Type, _stateContext.BattleId, (int)heroId);
+			_context.StatisticProv.SummonersPower.BeginSpChange(_stateContext.Type, _stateContext.BattleId, heroId);
 		}
 
 		/// <summary>
@@ -400,7 +400,7 @@ namespace Client.CoreLoop
 					// Uses the echoed request data rather than the captured request to update the
 					// local power set.
 					_context.PlayerData.HeroesPowersSet.Get().SetHeroSpell(setSummonersPowerRequest2.heroDescriptionId, setSummonersPowerRequest2.battleType, setSummonersPowerRequest2.powerDescriptionId);
-					_context.StatisticProv.SummonersPower.EndSpChange(setSPReq.battleType, _stateContext.BattleId, (int)setSPReq.heroDescriptionId, true, _context.SummonersPower.GetSummonersPower(setSPReq.powerDescriptionId));
+					_context.StatisticProv.SummonersPower.EndSpChange(setSPReq.battleType, _stateContext.BattleId, setSPReq.heroDescriptionId, true, _context.SummonersPower.GetSummonersPower(setSPReq.powerDescriptionId));
 				}
 			});
 		}
@@ -408,7 +408,7 @@ namespace Client.CoreLoop
 		protected void SendSetHeroStatistic(int heroId, bool bAdded, int totalCount, BattleType battleType, long battleId)
 		{
 			StatisticExtraDataFlags statFlags = StatisticExtraDataFlags.PlayerId | StatisticExtraDataFlags.PlayerName | StatisticExtraDataFlags.SessionOrderId;
-			IDictionary<string, object> dictionary = new Dictionary<string, object>();
+			Dictionary<string, object> dictionary = new Dictionary<string, object>();
 			dictionary.Add("battleType", battleType.ToString());
 			dictionary.Add("battleId", battleId);
 			dictionary.Add("heroId", heroId);
@@ -424,7 +424,7 @@ namespace Client.CoreLoop
 			// SendEndBattleLobbyStatistic pops to get durationMs.
 			_context.StatisticProv.CommonStatistic.PushTimeTracking("endBattleLobby" + text);
 			StatisticExtraDataFlags statFlags = StatisticExtraDataFlags.PlayerId | StatisticExtraDataFlags.PlayerName | StatisticExtraDataFlags.SessionOrderId;
-			IDictionary<string, object> dictionary = new Dictionary<string, object>();
+			Dictionary<string, object> dictionary = new Dictionary<string, object>();
 			dictionary.Add("battleType", text);
 			dictionary.Add("durationMs", 0);
 			dictionary.Add("battleId", battleId);
@@ -435,7 +435,7 @@ namespace Client.CoreLoop
 		{
 			BattleType battleType = type;
 			StatisticExtraDataFlags statFlags = StatisticExtraDataFlags.PlayerId | StatisticExtraDataFlags.PlayerName | StatisticExtraDataFlags.SessionOrderId;
-			IDictionary<string, object> dictionary = new Dictionary<string, object>();
+			Dictionary<string, object> dictionary = new Dictionary<string, object>();
 			dictionary.Add("battleType", battleType);
 			// The key is built the same way as in the begin call (enum name appended), so the two
 			// match.

@@ -401,7 +401,7 @@ namespace Client.CoreLoop
             {
                 if (_timeToStart > 0)
                 {
-                    _timeToStart -= Time.deltaTime;
+                    _timeToStart -= UnityEngine.Time.deltaTime;
                     _guiSelectHeroScreenController.SetTimeToStart(_timeToStart);
                     // This fires once, on the frame the countdown crosses zero; after that the
                     // outer check is false.
