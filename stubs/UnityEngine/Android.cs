@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (not rebuilt): AndroidJavaObject. The player is not an Android one and
-// has no Java runtime, so making one fails, as it does on every other platform.
+// Stand-in for the Unity engine (not rebuilt): AndroidJavaObject, the bridge to the device's Java SDKs.
+// The device is not rebuilt: an object is made, takes every call and answers the default value.
 using System;
 
 namespace UnityEngine
@@ -8,7 +8,6 @@ namespace UnityEngine
 	{
 		public AndroidJavaObject(string className, params object[] args)
 		{
-			throw new Exception("AndroidJavaObject: no Java runtime on this platform, class " + className);
 		}
 
 		public void Call(string methodName, params object[] args)

@@ -14,7 +14,7 @@ namespace UnityPlayer
 {
 	public class Player
 	{
-		public string ScenePath = "Assets/Scenes/Main.unity";
+		public string ScenePath = "Assets/Scenes/startup.unity";
 		public List<string> Components = new List<string>();
 		public int Frames = -1;
 		public float Seconds = -1f;
