@@ -62,8 +62,17 @@ namespace UnityPlayer
 					foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 					{
 						RuntimeInitializeOnLoadMethodAttribute attr = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-						if (attr != null && types.Contains(attr.loadType))
+						if (attr == null || !types.Contains(attr.loadType))
+							continue;
+						// As the engine does, an exception of a script is logged and the player goes on.
+						try
+						{
 							m.Invoke(null, null);
+						}
+						catch (TargetInvocationException e)
+						{
+							UnityEngine.Debug.LogException(e.InnerException);
+						}
 					}
 			}
 		}
