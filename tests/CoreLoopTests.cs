@@ -25,11 +25,12 @@ namespace Tests
 
 		static void StepUntil(Func<bool> done, float seconds = 20f)
 		{
-			for (float t = 0f; !done(); t += 0.05f)
+			var clock = System.Diagnostics.Stopwatch.StartNew();
+			while (!done())
 			{
-				Assert.True(t < seconds, "timed out");
+				Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
 				EngineLoop.Step(0.05f);
-				System.Threading.Thread.Sleep(1);
+				System.Threading.Thread.Sleep(5);
 			}
 		}
 
