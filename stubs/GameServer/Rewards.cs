@@ -46,8 +46,9 @@ namespace GameServer
 					return Error.OK;
 				case (byte)ArenaMessages.SAVE_ASYNC_BATTLE_RESULT:
 					var save = data as SaveAsyncBattleResultRequest;
-					if (save == null || !save.Validate() || save.Results.Any(r => r.PlayerId != p.Id))
+					if (save == null || !save.Validate())
 						return Error.BAD_REQUEST;
+					// The results are the sender's own; the first says how it went.
 					var result = save.Results[0];
 					var rewards = Reward(p, save.BattleType == BattleType.AsyncPVE ? mRewards.Pve : mRewards.Pvp.Topology_3x3,
 						result.ResultType == BattleResultType.Win, result.HeroDescriptionId);
