@@ -78,7 +78,7 @@ namespace Client.Bot
                     // server acknowledges.
                     mContext.Meta.OnConnectionAcknowledge = delegate()
                     {
-                        Log.i("+++ Connect pid={0} to META", client);
+                        Log.i("+++ Connect pid={0} to META", mContext.PlayerID);
                         mCallback.Invoke(this);
                     };
                 }
