@@ -6,8 +6,8 @@ root = sys.argv[1]                      # 001_Client
 platform = sys.argv[2]                  # Linux
 out = os.path.join(root, 'Assets', 'StreamingAssets', 'AssetBundles', platform)
 os.makedirs(out, exist_ok=True)
-bundles = {'logic': ['Assets/LogicResources'], 'sound': ['Assets/_DATA/Prefabs/Sound']}
-balls = [('START', ['logic', 'sound']), ('MAIN', ['logic', 'sound']), ('_All_', ['logic', 'sound'])]
+bundles = {'logic': ['Assets/LogicResources'], 'sound': ['Assets/_DATA/Prefabs/Sound'], 'battle': ['Assets/_DATA/GUI/ingame']}
+balls = [('START', ['logic', 'sound', 'battle']), ('MAIN', ['logic', 'sound', 'battle']), ('_All_', ['logic', 'sound', 'battle'])]
 
 def write_zip(path, entries):
     with zipfile.ZipFile(path, 'w', zipfile.ZIP_STORED) as z:

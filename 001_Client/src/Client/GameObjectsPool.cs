@@ -91,7 +91,9 @@ namespace Client {
             if (result != null) {
                 T component = result.GetComponent<T>();
                 if (component == null) {
-                    if (autoCreate || result.GetComponent<PrefabPlaceholder>() != null) {
+                    if (result.GetComponent<PrefabPlaceholder>() != null) {
+                        component = (T)PrefabPlaceholder.Add(result, typeof(T));
+                    } else if (autoCreate) {
                         component = result.AddComponent<T>();
                     } else {
                         Log.e("Missing component {0} on prefab {1}", typeof(T), pathToPrefab);

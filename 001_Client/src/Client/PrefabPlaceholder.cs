@@ -1,15 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 
 namespace Client {
     /// <summary>
-    /// Prefabs are not shipped: a blank object named after a prefab that is not there stands in for
-    /// it, and takes the component a caller asks the prefab for.
+    /// Prefabs are not shipped: an object stands in for one that is not there. Where the prefab is
+    /// described in plain form (its name, then one component type a line) the placeholder holds those
+    /// components, else it is blank. A component put on a placeholder gets, as a prefab would hold
+    /// them, a child object for each serialized component or GameObject field, built the same way.
     /// </summary>
     public class PrefabPlaceholder : MonoBehaviour {
+        const BindingFlags DeclaredFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
         public static GameObject Create(string prefabPath) {
-            var go = new GameObject(System.IO.Path.GetFileNameWithoutExtension(prefabPath));
+            var description = ResourceSystem.Instance.LoadAsset<TextAsset>(prefabPath);
+            string[] lines = description != null ? description.text.Split('\n') : new[] { System.IO.Path.GetFileNameWithoutExtension(prefabPath) };
+            var go = new GameObject(lines[0].Trim());
             go.AddComponent<PrefabPlaceholder>();
+            for (int i = 1; i < lines.Length; i++) {
+                Type type = FindType(lines[i].Trim());
+                if (type != null) {
+                    Add(go, type);
+                }
+            }
             return go;
+        }
+
+        /// <summary>
+        /// The fields are filled before the component wakes, as the engine fills a prefab's.
+        /// </summary>
+        public static Component Add(GameObject go, Type type) {
+            bool active = go.activeSelf;
+            go.SetActive(false);
+            var component = go.GetComponent(type) ?? Build(go, type, new List<Type>());
+            go.SetActive(active);
+            return component;
+        }
+
+        static Component Build(GameObject go, Type type, List<Type> building) {
+            Component component = go.GetComponent(type) ?? go.AddComponent(type);
+            building.Add(type);
+            for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Component); t = t.BaseType) {
+                foreach (FieldInfo field in t.GetFields(DeclaredFields)) {
+                    Type fieldType = field.FieldType;
+                    bool serialized = field.IsPublic || field.GetCustomAttribute<SerializeField>() != null;
+                    bool buildable = fieldType == typeof(GameObject) || (typeof(Component).IsAssignableFrom(fieldType) && !fieldType.IsAbstract);
+                    if (!serialized || !buildable || building.Contains(fieldType) || field.GetValue(component) as UnityEngine.Object != null) {
+                        continue;
+                    }
+                    var child = new GameObject(field.Name);
+                    child.transform.SetParent(go.transform, false);
+                    field.SetValue(component, fieldType == typeof(GameObject) ? (object)child : Build(child, fieldType, building));
+                }
+            }
+            building.RemoveAt(building.Count - 1);
+            return component;
+        }
+
+        static Type FindType(string name) {
+            if (name.Length == 0) {
+                return null;
+            }
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies()) {
+                Type type = assembly.GetType(name);
+                if (type != null) {
+                    return type;
+                }
+            }
+            return null;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace Client.Battle
 					butonType = (JoystickButtonType)slotId;
 				}
 			}
-			else if (slotType == AbilitySlotType.Special)
+			else if (slotType == AbilitySlotType.SummonersPower)
 			{
 				if (slotId == 0)
 				{
@@ -51,7 +51,7 @@ namespace Client.Battle
 			else if (buttonType == JoystickButtonType.SPECIAL)
 			{
 				slotTypeId = 0;
-				return AbilitySlotType.Special;
+				return AbilitySlotType.SummonersPower;
 			}
 			else
 			{

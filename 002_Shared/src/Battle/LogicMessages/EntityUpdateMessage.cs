@@ -6,10 +6,11 @@ namespace Shared.Battle.LogicMessages
     {
         /// <summary>
         /// VoidData means it was built without a payload argument, SkippedData means the payload
-        /// was passed as null, and FullData means payload bytes are present. ItemChanged marks
-        /// changes applied at once, outside the stream of chunks; no message carries it.
+        /// was passed as null, and FullData means payload bytes are present. ItemChanged is
+        /// VoidData: only a shared transport sends it, with the changes already in the shared
+        /// components, so the receiver applies them at once.
         /// </summary>
-        public enum UpdateMode : int { VoidData, SkippedData, FullData, ItemChanged }
+        public enum UpdateMode : int { VoidData, SkippedData, FullData, ItemChanged = VoidData }
 
         private byte mChunkLength;
         private byte[] mRawData;
