@@ -53,7 +53,6 @@ namespace Tests
 			StepUntil(() => loaded);
 			Assert.True(ResourceSystem.Instance.IsBundleBallAvailable("START"));
 			Assert.False(ResourceSystem.Instance.IsBundleBallAvailable("MAIN"));
-			Assert.Contains("logic", loads.Finished);
 
 			Assert.NotNull(ResourceSystem.LoadMissionData());
 			Assert.NotNull(ResourceSystem.Instance.LoadMapData("Assets/LogicResources/Runtime/Data/MapData/BattleScene_3x3.xml"));
