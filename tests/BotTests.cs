@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Client.Bot;
+using Shared;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The bots as the player program starts them: BotStarter on its own command line, against the game
+	/// server stand-in started here on free ports.
+	/// </summary>
+	public class BotTests
+	{
+		static int FreePort()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		/// <summary>
+		/// The player program with BotStarter in the bot scene and the given command line after the
+		/// host's options; stdout and stderr go to output as they come.
+		/// </summary>
+		static Process StartBots(int seconds, StringBuilder output, params string[] botArgs)
+		{
+			var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "UnityPlayer.exe" : "UnityPlayer"));
+			foreach (string a in new[] { "--scene", "Assets/BotScene.unity", "--component", "BotStarter", "--seconds", seconds.ToString() }.Concat(botArgs))
+				psi.ArgumentList.Add(a);
+			psi.RedirectStandardOutput = true;
+			psi.RedirectStandardError = true;
+			Process p = Process.Start(psi);
+			DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+			p.OutputDataReceived += add;
+			p.ErrorDataReceived += add;
+			p.BeginOutputReadLine();
+			p.BeginErrorReadLine();
+			return p;
+		}
+
+		static string RunBots(int seconds, params string[] botArgs)
+		{
+			var output = new StringBuilder();
+			using (Process p = StartBots(seconds, output, botArgs))
+				p.WaitForExit();
+			lock (output)
+				return output.ToString();
+		}
+
+		/// <summary>
+		/// Log lines that begin with text (each message carries its stack trace on the lines after it).
+		/// </summary>
+		static int Count(StringBuilder output, string text)
+		{
+			lock (output)
+				return output.ToString().Split('\n').Count(line => line.StartsWith(text));
+		}
+
+		/// <summary>
+		/// Every delay key with the given seconds; the meta disconnect comes after metaDisconnect seconds.
+		/// </summary>
+		static string[] Delays(int seconds, int metaDisconnect)
+		{
+			return Enum.GetNames(typeof(BotStarter.DELAY_TEST))
+				.SelectMany(n => new[] { n, (n == "meta_disconnect" ? metaDisconnect : seconds).ToString() }).ToArray();
+		}
+
+		/// <summary>
+		/// Two bots: guests, login, rename, purchases and friends on the meta; matchmaking to a duel they
+		/// both start on the battle node. When the servers go away their battles end and the program
+		/// quits by itself; with no server at all the bot's guest creation fails and it quits as well.
+		/// </summary>
+		[Fact]
+		public void TwoBotsRunTheMetaTestsAndStartTheirDuelThenQuitWhenTheServersGo()
+		{
+			var server = new GameServer.Server(FreePort(), 0, 0);
+			server.HeroSelectTime = System.TimeSpan.FromSeconds(20);
+			server.Start();
+			string host = "http://127.0.0.1:" + server.HttpPort + "/";
+			var output = new StringBuilder();
+			bool stopped = false;
+			try
+			{
+				using (Process p = StartBots(150, output, new[] { "bots", "2", "cycles", "1", "test", "meta,battle", "mode", "mode_exact", "host", host }.Concat(Delays(1, 120)).ToArray()))
+				{
+					var clock = Stopwatch.StartNew();
+					while (Count(output, "OnBattleStarted") < 2 && !p.HasExited && clock.Elapsed.TotalSeconds < 120)
+						Thread.Sleep(200);
+					Thread.Sleep(2000);
+					server.Stop();
+					stopped = true;
+					Assert.True(p.WaitForExit(60000), "the bots did not quit");
+				}
+				string log = output.ToString();
+				Assert.Equal(2, Count(output, "Guest account created"));
+				Assert.Equal(2, Count(output, "+++ Connect pid="));
+				Assert.Equal(2, Count(output, "PlayerRename; response = "));
+				Assert.Contains("PlayerName = 'TestBot1'", log);
+				Assert.Contains("PlayerName = 'TestBot2'", log);
+				Assert.Equal(2, Count(output, "[PURCHASE] Retrieved"));
+				Assert.Contains("[PURCHASE HEROES] HeroID:", log);
+				Assert.True(Count(output, "OfferFriendship status=") > 0);
+				Assert.True(Count(output, "Received ") >= 2);
+				Assert.Equal(2, Count(output, "+++Cool, JoinBattle proceeded"));
+				Assert.Equal(2, Count(output, "OnBattleStarted"));
+				Assert.Contains("Bot finished!", log);
+			}
+			finally
+			{
+				if (!stopped)
+					server.Stop();
+			}
+
+			output = new StringBuilder();
+			using (Process p = StartBots(60, output, new[] { "bots", "1", "cycles", "1", "test", "meta,battle", "mode", "mode_exact", "host", host }.Concat(Delays(1, 120)).ToArray()))
+				p.WaitForExit();
+			Assert.Equal(1, Count(output, "Error: HTTP Error occured"));
+			Assert.Equal(0, Count(output, "Guest account created"));
+			Assert.Equal(1, Count(output, "Bot finished!"));
+		}
+
+		/// <summary>
+		/// bots and cycles are required, else nothing starts; the other keys are read as given, so a
+		/// missing one stops the start naming it.
+		/// </summary>
+		[Fact]
+		public void AMissingKeyStopsTheStart()
+		{
+			string output = RunBots(3, new[] { "cycles", "1", "test", "meta", "mode", "mode_exact", "host", "http://127.0.0.1:1/" }.Concat(Delays(1, 10)).ToArray());
+			Assert.Contains("Cant parse cmd line", output);
+			Assert.DoesNotContain("Started bots count", output);
+
+			output = RunBots(3, new[] { "bots", "1", "cycles", "1", "test", "meta", "host", "http://127.0.0.1:1/" }.Concat(Delays(1, 10)).ToArray());
+			Assert.Contains("'mode'", output);
+			Assert.DoesNotContain("Started bots count", output);
+		}
+
+		/// <summary>
+		/// In flex mode each delay is drawn within 30 % of its base (10 s gives 7 to 13 s); exact mode
+		/// gives the base itself.
+		/// </summary>
+		[Fact]
+		public void FlexModeDrawsTheDelayWithinThirtyPercentOfItsBase()
+		{
+			EngineLoop.Reset();
+			BotStarter starter = new GameObject("BotStarter").AddComponent<BotStarter>();
+			FieldInfo mode = typeof(BotStarter).GetField("mTestMode", BindingFlags.NonPublic | BindingFlags.Instance);
+			var delays = (Dictionary<BotStarter.DELAY_TEST, DeltaTime>)typeof(BotStarter).GetField("mTestTime", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(starter);
+			delays[BotStarter.DELAY_TEST.rename] = DeltaTime.FromSeconds(10);
+			IStartupData data = starter;
+
+			mode.SetValue(starter, BotStarter.TEST_MODE_ENUM.mode_flex);
+			int[] drawn = Enumerable.Range(0, 500).Select(_ => data.TestOffset(BotStarter.DELAY_TEST.rename).MilliSeconds).ToArray();
+			Assert.All(drawn, ms => Assert.InRange(ms, 7000, 12999));
+			Assert.True(drawn.Min() < 8000 && drawn.Max() > 12000);
+
+			mode.SetValue(starter, BotStarter.TEST_MODE_ENUM.mode_exact);
+			Assert.Equal(10000, data.TestOffset(BotStarter.DELAY_TEST.rename).MilliSeconds);
+		}
+	}
+}
