@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Client;
 using Client.Battle;
@@ -64,6 +65,15 @@ namespace Tests
 			UiViews.Build<PerformanceWidgetView>(root, "PerformanceWidget");
 			UiViews.Build<GUIWifiView>(root, "WifiSignal");
 			UiViews.Build<UISystem.View>(root, "UnitsUIWindow");
+			UiViews.Build<PVEDialogView>(root, "PVEDialog");
+			UiViews.Build<GUIScoreBoardView>(root, "ScoreBoardWidget");
+			UiViews.Build<MobaUI.SideQuestsWidgetView>(root, "PVESideQuests");
+			UiViews.Build<MobaUI.AnnounceWidgetView>(root, "AnnounceWidget");
+			var boards = new Dictionary<string, int> { { "RightTeamBoards", 3 }, { "LeftTeamBoards", 3 } };
+			UiViews.Build<GUIIngameScoreboardScreenView>(root, "GUI_4_4_scoreboard", boards);
+			UiViews.Build<GUIScoreboardAfterbattleScreenView>(root, "GUI_4_7_scoreboardafterbattle", boards);
+			UiViews.Build<Client.UI.MiniMapView2>(root, "MiniMap2");
+			UiViews.Build<CatchAllTouchesView>(root, "CatchAllTouches");
 			// The scriptable objects the prefabs refer to (the joysticks' configs) are assets of their own.
 			foreach (MonoBehaviour behaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
 				for (Type t = behaviour.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -165,6 +175,44 @@ namespace Tests
 			Step(battle, 5);
 
 			Assert.True(Geom2d.Vector.Distance(start, hero.Position) > 2f, "the hero stayed at " + start);
+		}
+
+		[Fact]
+		public void PveBattleStartsAndTicksThroughTheBattleStateMachine()
+		{
+			var battle = StartLocalBattle(BattleType.PVE_SCENARIO, "BattleScene_PVE_1");
+			Step(battle, 100);
+
+			Assert.Equal(BattleStateType.Battle, battle.CurrentStateType);
+			Assert.NotEmpty(UnityEngine.Object.FindObjectsOfType<Visual.UnitBehaviour>());
+		}
+
+		/// <summary>
+		/// The in-game settings' cheat line wins the battle: the logic finishes it, the result
+		/// reaches the state machine, and continuing from the results screen exits the battle as
+		/// finished.
+		/// </summary>
+		[Fact]
+		public void AsyncPvpBattleEndsWithItsResult()
+		{
+			var battle = StartLocalBattle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			BattleStateMachine.ExitReason? exit = null;
+			battle.OnExit = reason => exit = reason;
+			Step(battle, 25);
+
+			IBlueprintViewer viewer = ViewerOf(battle);
+			viewer.HUD.InGameSettings.CheatEnterDelegate("/cmd win");
+			for (int i = 0; i < 100 && battle.CurrentStateType == BattleStateType.Battle; i++)
+				Step(battle, 1);
+
+			Assert.Equal(BattleStateType.BattleFinished, battle.CurrentStateType);
+			// One result a hero; the player's are wins.
+			var mine = battle.BattleResult.PlayerResults.Where(r => r.PlayerId == 7).ToList();
+			Assert.NotEmpty(mine);
+			Assert.All(mine, r => Assert.Equal(BattleResultType.Win, r.ResultType));
+			ViewerOf(battle).OnContinueAfterBattleResults();
+			Step(battle, 2);
+			Assert.Equal(BattleStateMachine.ExitReason.BattleFinished, exit);
 		}
 	}
 }

@@ -6,8 +6,8 @@ namespace Shared.Meta
 	/// Flags, so several battle types can be combined in one mask.
 	/// The callers name the same type in several ways; each spelling is an alias of the one value:
 	/// a synchronous PvP battle on a battle server (matchmade solo, in a party or team vs team), an
-	/// asynchronous PvP battle against bots run on the client, a PvE mission run on the client.
-	/// AVA (all against all) and HEROES_BOSS are modes of their own that nothing starts yet.
+	/// asynchronous PvP battle against bots run on the client (the battle HUD's AVA, versus AI), a
+	/// PvE mission run on the client. HEROES_BOSS is a mode of its own that nothing starts yet.
 	/// </summary>
 	[Flags]
 	public enum BattleType : byte
@@ -31,6 +31,7 @@ namespace Shared.Meta
 		PvPWithClient = AsyncPVP,
 		Tutorial = AsyncPVP,
 		tutorial = AsyncPVP,
+		AVA = AsyncPVP,
 
 		AsyncPVE = 4,
 		PVE = AsyncPVE,
@@ -42,7 +43,6 @@ namespace Shared.Meta
 		Co_Op_PvE = AsyncPVE,
 		SimpleTraining = AsyncPVE,
 
-		AVA = 8,
 		HEROES_BOSS = 16,
 	}
 }
