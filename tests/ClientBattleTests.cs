@@ -214,5 +214,35 @@ namespace Tests
 			Step(battle, 2);
 			Assert.Equal(BattleStateMachine.ExitReason.BattleFinished, exit);
 		}
+
+		/// <summary>
+		/// The in-game scoreboard's boards show the kills and deaths the battle's statistics report:
+		/// an enemy hero killed (by the settings' cheat line) counts one death on his board.
+		/// </summary>
+		[Fact]
+		public void TheScoreboardShowsTheDeathsTheBattleReports()
+		{
+			var battle = StartLocalBattle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = ((IBlueprintViewer)ViewerOf(battle)).HUD;
+			var world = UiViews.Field<IWorldView>(hud, "_world");
+			IUnit enemy = null;
+			for (int id = 1; enemy == null; id++)
+			{
+				IUnit unit = world.FindUnit(ID<IEntity>.DeserializeFrom(id));
+				if (unit != null && unit.ClassType.Matches(UnitClassType.Hero) && unit.Role.TeamId == (int)TeamIndex.Right)
+					enemy = unit;
+			}
+			UISystem.WindowsPool.Instance.ShowWindow(hud.GuiIngameScoreboardScreenController);
+			var boards = UiViews.Field<Dictionary<ID<IEntity>, UIUserScoreControlView>>(hud.GuiIngameScoreboardScreenController, "_boards");
+			Assert.Equal("0", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_death").text);
+
+			hud.InGameSettings.CheatEnterDelegate("/cmd killentity " + enemy.Id);
+			Step(battle, 10);
+
+			Assert.False(enemy.IsAlive);
+			Assert.Equal("1", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_death").text);
+			Assert.Equal("0", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_kills").text);
+		}
 	}
 }
