@@ -20,8 +20,17 @@ using static Shared.Battle.Common;
 
 namespace Tests
 {
-	public class ClientBattleTests
+	public class ClientBattleTests : IDisposable
 	{
+		/// <summary>
+		/// The bundles a battle loads stay with the process-wide bundle manager; the next test gets
+		/// a fresh one, as a fresh start of the game would.
+		/// </summary>
+		public void Dispose()
+		{
+			typeof(AssetBundles.AssetBundlesManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+		}
+
 		class NoStatistic : IBattleStatistic
 		{
 			public void BeginBattle(PlayerData player, BattleType type, long battleId, int teamId, Descriptions AllDescriptions, SummonersPowerDescriptions summonersPower, INetworkStatDataProvider statData) { }
