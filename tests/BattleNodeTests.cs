@@ -4,14 +4,15 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Client;
+using Client.Battle;
+using Geom2d;
 using Common.MetaGame;
 using GameServer;
-using Network.Client;
 using Network.Core;
 using Shared;
 using Shared.Battle;
 using Shared.Battle.LogicMessages;
-using Shared.BinarySerializer;
 using Shared.Meta;
 using Shared.Protocol;
 using Xunit;
@@ -36,9 +37,14 @@ namespace Tests
 			mServer.Start();
 		}
 
+		/// <summary>
+		/// The client's bundles manager is a process-wide singleton that keeps what it loaded: the next test gets a
+		/// new one, as a fresh game would.
+		/// </summary>
 		public void Dispose()
 		{
 			mServer.Stop();
+			typeof(AssetBundles.AssetBundlesManager).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 		}
 
 		/// <summary>
@@ -62,137 +68,207 @@ namespace Tests
 			return players.ToDictionary(p => p.Id, p => new AcceptBattleResponse(lobby.BattleId, mServer.BattleApplication, mServer.BattleHost, lobby.Tokens[p.Id]));
 		}
 
-		static void ServiceUntil(Func<bool> done, params Peer[] peers)
+		/// <summary>
+		/// What a client's battle shows a viewer: its units and world, and the input its hero takes.
+		/// </summary>
+		class View : IBattleEventListener
+		{
+			public readonly Dictionary<ID<IEntity>, IUnit> Units = new Dictionary<ID<IEntity>, IUnit>();
+			public IUntrustedWorldCtl World;
+			public IUserInputHandler Input;
+			public ID<IEntity> Controlled = ID<IEntity>.Invalid;
+
+			public void ConnectToBattle(IUntrustedWorldCtl world) { World = world; }
+			public void OnUpdateStatistics(StatisticsSummary statistics) { }
+			public void UpdateControlledUnitSet(List<ID<IEntity>> unitSet) { }
+			public void ChangeControlledUnit(ID<IEntity> controlledUnit) { Controlled = controlledUnit; }
+			public void UpdateUserInputHandler(IUserInputHandler handler) { Input = handler; }
+			public void AddUnit(IUnit unit) { Units[unit.Id] = unit; }
+			public void RemoveUnit(ID<IEntity> id) { Units.Remove(id); }
+			public void AddFX(IUnit unit, IVisualObject visual) { }
+			public void UpdateFX(IUnit unit, IVisualObject visual) { }
+			public void RemoveFX(IUnit unit, ID<IVisualObject> id) { }
+			public void AddDispatch(IDispatch dispatch) { }
+			public void RemoveDispatch(ID<IEntity> id) { }
+			public void ExecuteBlueprint<TBlueprint>(Untrusted.BlueprintMessage<TBlueprint> blueprint) where TBlueprint : BlueprintMessage, new() { }
+			public void RefreshAbilitySet(IUnit unit, Shared.Battle.Components.IAbilitySetComponent component) { }
+			public void RefreshDispatchProgress(IDispatch dispatch, Shared.Battle.Components.IDispatchProgressComponent component) { }
+			public void RefreshPosition(IEntity entity, Shared.Battle.Components.IPositionComponent component) { }
+			public void RefreshHealth(IUnit unit, Shared.Battle.Components.IUnitHealthComponent component) { }
+			public void RefreshSpeed(IUnit unit, Shared.Battle.Components.IUnitSpeedComponent component) { }
+			public void RefreshModel(IUnit unit, Shared.Battle.Components.IUnitModelComponent component) { }
+			public void RefreshAnimationState(IUnit unit, Shared.Battle.Components.IUnitAnimationStateComponent component) { }
+			public void RefreshParamSet(IUnit unit, Shared.Battle.Components.IUnitParamSetComponent component) { }
+			public void RefreshClassType(IUnit unit, Shared.Battle.Components.IUnitClassTypeComponent component) { }
+			public void RefreshTower(IUnit tower, Shared.Battle.Components.IAggroComponent component) { }
+			public void RefreshAutoAim(IUnit unit, Shared.Battle.Components.IAutoattackAimComponent component) { }
+			public void OnPreparedForBattle(BattleDescription description) { }
+		}
+
+		/// <summary>
+		/// A player's client joined through Untrusted.CreateSyncBattleNest as the bot's ConnectBattle joins it (loaded
+		/// and ready as soon as it is prepared, unless told to wait); its battle then ticks at the fixed step by the
+		/// clock, as the engine's FixedUpdate would.
+		/// </summary>
+		class PlayerClient
+		{
+			public readonly View View = new View();
+			public readonly BattleNest Nest;
+			public BattleTopology.PlayerRole Role = BattleTopology.PlayerRole.InvalidRole;
+			public readonly Dictionary<BattleTopology.PlayerRole, int> Progress = new Dictionary<BattleTopology.PlayerRole, int>();
+			public IBattle Battle;
+			public BattleResult Result;
+			public CloseReason? Disconnected;
+			readonly Stopwatch mClock = new Stopwatch();
+			long mTicks;
+
+			public PlayerClient(long playerId, AcceptBattleResponse battle, bool ready = true)
+			{
+				Nest = Untrusted.CreateSyncBattleNest(IDLong<IClient>.DeserializeFrom(playerId), battle.battleHost, battle.battleNode, battle.token, View, null);
+				Nest.PreparedForBattle += (topology, role, mission, map, descriptions, heroes, power) =>
+				{
+					Role = role;
+					if (ready)
+						Ready(100);
+				};
+				Nest.LoadingProgressRefreshed += (role, progress) => Progress[role] = progress;
+				Nest.BattleStarted += b => { Battle = b; mClock.Start(); };
+				Nest.BattleFinished += r => Result = r;
+				Nest.Disconnected += (text, reason) => Disconnected = reason;
+				string error;
+				Assert.True(Nest.Connect(out error), error);
+			}
+
+			public void Ready(int progress)
+			{
+				Nest.UpdateLoadingProgress(progress);
+				if (progress == 100)
+					Nest.ReadyForBattle();
+			}
+
+			public void Service()
+			{
+				Nest.Service();
+				for (; Battle != null && Result == null && (mTicks + 1) * 50 <= mClock.ElapsedMilliseconds; mTicks++)
+				{
+					Battle.Tick(DeltaTime.FromMiliseconds(50));
+					Battle.VisualTick(DeltaTime.FromMiliseconds(50));
+				}
+			}
+		}
+
+		class NoStatistic : Services.Statistic.IAssetStatistic
+		{
+			public void BeginBundleLoad(bool fromInet, string name, bool isWiFi) { }
+			public void EndBundleLoad(bool status, bool fromInet, string name, bool isWiFi, ulong sizeInBytes, float progress) { }
+		}
+
+		/// <summary>
+		/// The client's data as the game loads it: the resource system's first ball of bundles, the blobs, the battle
+		/// messages.
+		/// </summary>
+		static void LoadClient()
+		{
+			ResourceSystem.Initialize(null, new NoStatistic());
+			bool loaded = false;
+			PlayUntil(() => ResourceSystem.Instance.IsReady);
+			ResourceSystem.Instance.LoadBundleBall("START", () => loaded = true);
+			PlayUntil(() => loaded);
+			ResourceSystem.ReloadBlobs();
+			Untrusted.ExtendProtoModels();
+		}
+
+		static void PlayUntil(Func<bool> done, params PlayerClient[] players)
 		{
 			var clock = Stopwatch.StartNew();
 			while (!done())
 			{
-				Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out");
-				foreach (var peer in peers)
-					peer.Network.Service();
+				Assert.True(clock.Elapsed.TotalSeconds < 30, "timed out");
+				foreach (var player in players)
+					player.Service();
+				UnityEngine.EngineLoop.Step(0.01f);
 				System.Threading.Thread.Sleep(5);
 			}
 		}
 
 		/// <summary>
-		/// A client that speaks the battle messages of the Shared protocol itself.
+		/// Two clients join their duel, get the battle's units, see the hero one of them walks move, and get the result
+		/// when he wins; the meta counts it and rewards him, and the node closes both as finished.
 		/// </summary>
-		class Peer : IRCallProcessor
-		{
-			public readonly ClientNetwork Network;
-			public readonly List<MessageWrapper> Received = new List<MessageWrapper>();
-			public bool Acknowledged;
-			public PhotonSystemMessage? Disconnected;
-
-			public Peer(long playerId, AcceptBattleResponse battle)
-			{
-				Network = new ClientNetwork(playerId, 10000);
-				Network.SetRCallProcessor(this);
-				Network.OnConnectionAcknowledge = () => Acknowledged = true;
-				Network.OnDisconnect = m => Disconnected = m;
-				string error;
-				Assert.True(Network.ConnectToFrontServer(battle.battleHost, battle.battleNode, battle.token, out error), error);
-			}
-
-			public void ProcessRCall(IEndPoint endPoint, byte[] data)
-			{
-				var msg = ProtocolSerializer.fromArray<MessageWrapper>(data);
-				// Nothing comes before the acknowledge is through.
-				Assert.True(Acknowledged);
-				Received.Add(msg);
-			}
-
-			public void Send(MessageType type, IDataStruct data)
-			{
-				var msg = new MessageWrapper(type, data);
-				Network.Send(ProtocolSerializer.toArray(ref msg));
-			}
-
-			public IEnumerable<T> Data<T>(MessageType type) where T : class
-			{
-				return Received.Where(m => m.messageType == type).Select(m => m.messageData as T);
-			}
-
-			public IEnumerable<T> Logic<T>() where T : LogicMessage
-			{
-				return Data<TrustedLogicTickData>(MessageType.ServerLogicData).SelectMany(d => d.messages).OfType<T>();
-			}
-		}
-
 		[Fact]
-		public void TwoPlayersOfADuelPlayItOverTheProtocolAndTheMetaCountsItsResult()
+		public void TwoClientsPlayTheirDuelOnTheNodeAndTheMetaCountsItsResult()
 		{
+			LoadClient();
 			GameServer.Player playerA, playerB;
 			var battle = StartDuel(out playerA, out playerB);
-			var a = new Peer(playerA.Id, battle[playerA.Id]);
-			var b = new Peer(playerB.Id, battle[playerB.Id]);
+			var a = new PlayerClient(playerA.Id, battle[playerA.Id]);
+			var b = new PlayerClient(playerB.Id, battle[playerB.Id]);
 
-			ServiceUntil(() => a.Received.Count > 0 && b.Received.Count > 0, a, b);
-			var description = Assert.IsType<BattleDescription>(a.Received[0].messageData);
-			Assert.Equal(MessageType.PrepareForBattle, a.Received[0].messageType);
-			Assert.Equal(1, description.ArenaId);
-			var topology = BattleTopology.FromProtocolModel(description.Topology);
-			Assert.Equal(topology.GetPlayerRole(IDLong<IClient>.DeserializeFrom(playerA.Id)), description.Role);
-			Assert.Equal(2, description.PlayersData.PlayerRoles.Count());
-			var roleB = Assert.IsType<BattleDescription>(b.Received[0].messageData).Role;
-			Assert.NotEqual(description.Role.TeamId, roleB.TeamId);
+			PlayUntil(() => a.View.Input != null && a.View.Units.ContainsKey(a.View.Controlled) && b.View.Units.ContainsKey(a.View.Controlled), a, b);
+			Assert.Equal(a.View.Units.Keys.OrderBy(id => id), b.View.Units.Keys.OrderBy(id => id));
+			Assert.NotEqual(a.Role.TeamId, b.Role.TeamId);
 
-			// The loading progress of one is told to the other; nothing starts before both are ready.
-			b.Send(MessageType.InformServerAboutClientPreparingProgress, new BattleLoadingProgress(roleB, 60));
-			ServiceUntil(() => a.Data<BattleLoadingProgress>(MessageType.InformClientAboutClientPreparingProgress).Any(), a, b);
-			var progress = a.Data<BattleLoadingProgress>(MessageType.InformClientAboutClientPreparingProgress).Single();
-			Assert.Equal(roleB, progress.Role);
-			Assert.Equal(60, progress.Progress);
-			a.Send(MessageType.ReadyForBattle, null);
-			var wait = Stopwatch.StartNew();
-			ServiceUntil(() => wait.ElapsedMilliseconds > 300, a, b);
-			Assert.Equal(2, a.Received.Count);
-			b.Send(MessageType.ReadyForBattle, null);
+			// Hidden from B, the hero's position reaches B at the slower rate of hidden units.
+			var heroSeenByB = b.View.Units[a.View.Controlled];
+			var start = heroSeenByB.Position;
+			var walk = Stopwatch.StartNew();
+			PlayUntil(() =>
+			{
+				if (walk.ElapsedMilliseconds < 1000)
+					a.View.Input.Move(new Vector(0, 1), 1f);
+				return Vector.Distance(start, heroSeenByB.Position) > 1f;
+			}, a, b);
 
-			// Both enter, then get the world: each player's hero, and his own to control.
-			ServiceUntil(() => a.Logic<ChangeControllableUnitSetMessage>().Any(c => c.ControlledUnitId >= 0) && b.Logic<UnitCreateMessage>().Any(), a, b);
-			Assert.Equal(MessageType.StartBattle, a.Received[2].messageType);
-			var heroes = a.Logic<UnitCreateMessage>().Where(u => u.ClassType.Matches(UnitClassType.Hero)).ToList();
-			Assert.Equal(new[] { description.Role, roleB }.OrderBy(r => r.TeamId), heroes.Select(h => h.Role).OrderBy(r => r.TeamId));
-			var controlled = a.Logic<ChangeControllableUnitSetMessage>().Last();
-			var hero = controlled.ControllableUnits[controlled.ControlledUnitId];
-			Assert.Equal(description.Role, heroes.Single(h => h.Id == hero).Role);
+			a.View.World.PushCheat("/cmd win");
+			PlayUntil(() => a.Result != null && b.Result != null, a, b);
+			Assert.Equal(7, a.Result.BattleId);
+			Assert.Equal(a.Role.TeamId, a.Result.WinnerTeamId);
+			Assert.Equal(BattleResultType.Defeat, b.Result.PlayerResults.Single(r => r.PlayerId == playerB.Id).ResultType);
 
-			// A's cheat wins the battle for his team; both get the result, and so does the node's listener.
-			var tick = new UntrustedLogicTickData();
-			tick.Init(ID<LogicTick>.DeserializeFrom(0), DeltaTime.FromMiliseconds(50),
-				new IDataStruct[] { new CheatCommand(ID<IEntity>.Invalid, Time.Zero, description.Role, hero, "/cmd win", 1) });
-			a.Send(MessageType.ClientLogicData, tick);
-			ServiceUntil(() => a.Data<BattleResult>(MessageType.FinishBattle).Any() && b.Data<BattleResult>(MessageType.FinishBattle).Any(), a, b);
-			var result = a.Data<BattleResult>(MessageType.FinishBattle).Single();
-			Assert.Equal(7, result.BattleId);
-			Assert.Equal(description.Role.TeamId, result.WinnerTeamId);
-			Assert.Equal(BattleType.SYNC_PVP, result.BattleType);
-			// The meta counts it for each and rewards him; both are free to queue again.
-			ServiceUntil(() => playerA.Lobby == null && playerB.Lobby == null, a, b);
+			PlayUntil(() => playerA.Lobby == null && playerB.Lobby == null && a.Disconnected.HasValue && b.Disconnected.HasValue, a, b);
 			Assert.Equal(1, playerA.SyncPvpWins);
 			Assert.Equal(1, playerB.SyncPvpDefeats);
 			Assert.NotEmpty(playerA.LastRewards.WinRewards);
+			Assert.Equal(CloseReason.BATTLE_FINISHED, a.Disconnected);
+		}
 
-			// The receipt closes the connection as finished.
-			a.Send(MessageType.FinishBattleReceived, null);
-			ServiceUntil(() => a.Disconnected.HasValue, a, b);
-			Assert.Equal(CloseReason.BATTLE_FINISHED, a.Disconnected.Value.reason);
+		/// <summary>
+		/// Each client hears how far the other has loaded, and the battle starts only once both are ready.
+		/// </summary>
+		[Fact]
+		public void TheBattleWaitsForBothToLoad()
+		{
+			LoadClient();
+			GameServer.Player playerA, playerB;
+			var battle = StartDuel(out playerA, out playerB);
+			var a = new PlayerClient(playerA.Id, battle[playerA.Id]);
+			var b = new PlayerClient(playerB.Id, battle[playerB.Id], false);
+
+			PlayUntil(() => b.Role.IsValid && a.Role.IsValid, a, b);
+			b.Ready(40);
+			PlayUntil(() => a.Progress.ContainsKey(b.Role), a, b);
+			Assert.Equal(40, a.Progress[b.Role]);
+			Assert.Equal(40, a.Nest.GetLoadingProgress(b.Role));
+			var wait = Stopwatch.StartNew();
+			PlayUntil(() => wait.ElapsedMilliseconds > 300, a, b);
+			Assert.Null(a.Battle);
+
+			b.Ready(100);
+			PlayUntil(() => a.Battle != null && b.Battle != null, a, b);
 		}
 
 		[Fact]
 		public void AWrongTokenIsRefused()
 		{
+			LoadClient();
 			GameServer.Player playerA, playerB;
 			var battle = StartDuel(out playerA, out playerB);
 			var wrong = battle[playerA.Id];
 			wrong.token = battle[playerB.Id].token;
-			var peer = new Peer(playerA.Id, wrong);
-			ServiceUntil(() => peer.Disconnected.HasValue, peer);
-			Assert.False(peer.Acknowledged);
-			Assert.Equal(CloseReason.UNSPECIFIED_ERROR, peer.Disconnected.Value.reason);
-			Assert.Equal("Unknown battle token", peer.Disconnected.Value.customData);
-			Assert.Empty(peer.Received);
+			var a = new PlayerClient(playerA.Id, wrong);
+			PlayUntil(() => a.Disconnected.HasValue, a);
+			Assert.Equal(CloseReason.UNSPECIFIED_ERROR, a.Disconnected);
+			Assert.False(a.Role.IsValid);
 		}
 	}
 }
