@@ -1,9 +1,10 @@
 // Stand-in for the game's battle node: hosts synchronous PvP battles run by the project's own Trusted.SyncServer.
-// CreateBattle takes a battle the meta made, with the token it gave each player (AcceptBattleResponse{battleId, battleNode,
-// battleHost, token}); the client connects over the Photon replacement, acknowledges with its token and speaks the MessageWrapper sequence of the client's SyncBattleNest:
-// PrepareForBattle (BattleDescription), loading progress both ways, ReadyForBattle, StartBattle, ClientLogicData and
-// ServerLogicData each tick, FinishBattle (BattleResult), FinishBattleReceived. Battles tick on the node's thread at a
-// fixed step; BattleFinished reports each result.
+// CreateBattle takes a battle the meta made, with the token it gave each player (AcceptBattleResponse{battleId,
+// battleNode, battleHost, token}); the client connects over the Photon replacement, acknowledges with its token and
+// speaks the MessageWrapper sequence of the client's SyncBattleNest: PrepareForBattle (BattleDescription), loading
+// progress both ways, ReadyForBattle, StartBattle, ClientLogicData and ServerLogicData each tick, FinishBattle
+// (BattleResult), FinishBattleReceived. Battles tick on the node's thread at a fixed step; BattleFinished reports each
+// result.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -36,7 +37,6 @@ namespace GameServer
 		/// </summary>
 		static readonly DeltaTime Step = DeltaTime.FromMiliseconds(50);
 
-		const string HeroDescriptions = "Assets/LogicResources/Runtime/Logic/Blobs/Descriptions/Units/HeroDescriptions.bytes";
 		const string Blobs = "Assets/LogicResources/Runtime/Logic/Blobs/";
 
 		readonly PeerListener mListener;
@@ -73,7 +73,7 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// Loads the battle data of the Client's assets and starts listening and ticking.
+		/// Loads the battle data of the client's assets and starts listening and ticking.
 		/// </summary>
 		public void Start()
 		{
@@ -287,6 +287,7 @@ namespace GameServer
 			public readonly List<Seat> Seats = new List<Seat>();
 			SyncServer mServer;
 			readonly Stopwatch mClock = new Stopwatch();
+			long mStartedAt;
 			long mTicks;
 			Action<BattleTopology.PlayerRole> mOnConnect = delegate { };
 			Action<BattleTopology.PlayerRole> mOnDisconnect = delegate { };
@@ -415,13 +416,11 @@ namespace GameServer
 				}
 			}
 
-			long mStartedAt;
-
 			void Begin()
 			{
 				MissionInfo mission = mNode.mMissions.GetMissionInfoByArenaID(ArenaId);
 				var descriptions = new Descriptions();
-				descriptions.AddDescriptions(HeroDescriptions, mNode.LoadDescriptions(HeroDescriptions).UnitDescriptions, true);
+				descriptions.AddDescriptions(Catalog.HeroDescriptionsPath, mNode.LoadDescriptions(Catalog.HeroDescriptionsPath).UnitDescriptions, true);
 				descriptions.AddDescriptions(mission.PathToUnitDescription, mNode.LoadDescriptions(mission.PathToUnitDescription).UnitDescriptions, true);
 				MapData map = MapData.CreateFromXDoc(XDocument.Load(mNode.Asset(mission.PathToMapData)));
 
