@@ -43,6 +43,8 @@ namespace Tests
 		public void ResourceSystemLoadsABallOfTheShippedBundlesAndTheDataInIt()
 		{
 			EngineLoop.Reset();
+			// The bundle manager is a process-wide singleton: a fresh one, as at start-up.
+			typeof(AssetBundles.AssetBundlesManager).GetField("instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
 			var loads = new BundleLoads();
 			ResourceSystem.Initialize(null, loads);
 			StepUntil(() => ResourceSystem.Instance.IsReady);
