@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Client;
+using Client.CoreLoop;
 using Client.UI;
+using Shared.Meta;
 using Services.Statistic;
 using TMPro;
 using UISystem;
@@ -37,10 +39,14 @@ namespace Tests
 		/// A fresh engine with the root UI panel, its views built under it inactive as a scene holds
 		/// them, and the resource system the controllers load their icons through.
 		/// </summary>
-		public static GameObject RootPanel(Action<Transform> buildViews)
+		public static void Engine()
 		{
 			EngineLoop.Reset();
 			ResourceSystem.Initialize(null, new NoStatistic());
+		}
+
+		public static GameObject RootPanel(Action<Transform> buildViews)
+		{
 			GameObject root = new GameObject(UISystem.Constants.RootPanelName, typeof(RectTransform));
 			root.SetActive(false);
 			root.AddComponent<Canvas>();
@@ -50,15 +56,60 @@ namespace Tests
 			return root;
 		}
 
-		public static T Build<T>(Transform parent, string name, Dictionary<string, int> counts = null) where T : Component
+		public static void StepUntil(Func<bool> done, int seconds = 20)
 		{
-			return (T)Build(typeof(T), name, parent, counts ?? new Dictionary<string, int>(), new List<Type>());
+			var clock = System.Diagnostics.Stopwatch.StartNew();
+			while (!done())
+			{
+				Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
+				EngineLoop.Step(0.02f);
+				System.Threading.Thread.Sleep(2);
+			}
 		}
 
-		static Component Build(Type type, string name, Transform parent, Dictionary<string, int> counts, List<Type> building)
+		/// <summary>
+		/// The resource system with the shipped bundles of the START and MAIN balls loaded from the
+		/// streaming assets, as the Loading state leaves it.
+		/// </summary>
+		public static void LoadBundles()
+		{
+			StepUntil(() => ResourceSystem.Instance.IsReady);
+			int loaded = 0;
+			ResourceSystem.Instance.LoadBundleBall("START", () => loaded++);
+			ResourceSystem.Instance.LoadBundleBall("MAIN", () => loaded++);
+			StepUntil(() => loaded == 2);
+		}
+
+		/// <summary>
+		/// Leaves built cells in the scene's pool under the prefab path a list spawns them from.
+		/// </summary>
+		public static void Pool<T>(string prefabPath, int count, Dictionary<string, int> counts = null) where T : Component
+		{
+			GameObjectsPool pool = GameObjectsPool.InstanceForScene(UnityEngine.SceneManagement.SceneManager.GetActiveScene());
+			for (int i = 0; i < count; i++)
+			{
+				T cell = Build<T>(null, typeof(T).Name, counts);
+				cell.gameObject.AddComponent<BelongsToPool>().PrefabPath = prefabPath;
+				pool.Despawn(cell.gameObject);
+			}
+		}
+
+		/// <summary>
+		/// A field named in types gets the subclass a prefab holds there (e.g. the ResetableScrollRect
+		/// of a dynamic list).
+		/// </summary>
+		public static T Build<T>(Transform parent, string name, Dictionary<string, int> counts = null, Dictionary<string, Type> types = null) where T : Component
+		{
+			return (T)Build(typeof(T), name, parent, counts ?? new Dictionary<string, int>(), types ?? new Dictionary<string, Type>(), new List<Type>());
+		}
+
+		static Component Build(Type type, string name, Transform parent, Dictionary<string, int> counts, Dictionary<string, Type> types, List<Type> building)
 		{
 			GameObject go = new GameObject(name, typeof(RectTransform));
-			go.transform.SetParent(parent, false);
+			if (parent != null)
+				go.transform.SetParent(parent, false);
+			else
+				go.SetActive(false);
 			Component component = typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
 			building.Add(type);
 			for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -66,7 +117,27 @@ namespace Tests
 				foreach (FieldInfo field in t.GetFields(DeclaredFields))
 				{
 					Type element = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
-					if ((!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null) || !Buildable(element) || building.Contains(element))
+					Type built;
+					if (types.TryGetValue(field.Name, out built))
+						element = built;
+					if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)
+						continue;
+					if (!Buildable(element))
+					{
+						// As the engine deserializes them: strings empty, arrays empty, serializable
+						// classes (events, settings) constructed.
+						if (field.GetValue(component) == null)
+						{
+							if (field.FieldType == typeof(string))
+								field.SetValue(component, string.Empty);
+							else if (field.FieldType.IsArray)
+								field.SetValue(component, Array.CreateInstance(element, 0));
+							else if (field.FieldType.IsClass && field.FieldType.IsSerializable && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
+								field.SetValue(component, Activator.CreateInstance(field.FieldType));
+						}
+						continue;
+					}
+					if (building.Contains(element))
 						continue;
 					if (field.FieldType.IsArray)
 					{
@@ -75,21 +146,21 @@ namespace Tests
 							count = 1;
 						Array items = Array.CreateInstance(element, count);
 						for (int i = 0; i < count; i++)
-							items.SetValue(Child(element, field.Name + i, go.transform, counts, building), i);
+							items.SetValue(Child(element, field.Name + i, go.transform, counts, types, building), i);
 						field.SetValue(component, items);
 					}
 					else
-						field.SetValue(component, Child(element, field.Name, go.transform, counts, building));
+						field.SetValue(component, Child(element, field.Name, go.transform, counts, types, building));
 				}
 			}
 			building.RemoveAt(building.Count - 1);
 			return component;
 		}
 
-		static object Child(Type type, string name, Transform parent, Dictionary<string, int> counts, List<Type> building)
+		static object Child(Type type, string name, Transform parent, Dictionary<string, int> counts, Dictionary<string, Type> types, List<Type> building)
 		{
 			if (type != typeof(GameObject))
-				return Build(type, name, parent, counts, building);
+				return Build(type, name, parent, counts, types, building);
 			GameObject go = new GameObject(name, typeof(RectTransform));
 			go.transform.SetParent(parent, false);
 			return go;
@@ -111,10 +182,20 @@ namespace Tests
 			throw new ArgumentException(name);
 		}
 
-		/// <summary>A tap as the event system delivers it: only an active, interactable button calls its listeners.</summary>
+		/// <summary>
+		/// A tap as the event system delivers it: only an active, interactable button calls its
+		/// listeners, and an exception of a listener is logged, as the engine logs it.
+		/// </summary>
 		public static void Click(Component button)
 		{
-			button.GetComponent<Button>().OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+			try
+			{
+				button.GetComponent<Button>().OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+			}
+			catch (Exception e)
+			{
+				Debug.LogException(e);
+			}
 		}
 	}
 
@@ -124,6 +205,7 @@ namespace Tests
 		public void ErrorAlertShowsItsTextAndItsButtonHidesItAndCallsBack()
 		{
 			GUIAlertView view = null;
+			UiViews.Engine();
 			UiViews.RootPanel(root => view = UiViews.Build<GUIAlertView>(root, UISystem.Constants.WindowType.GUI_Alert.ToString()));
 			Assert.False(view.gameObject.activeSelf);
 
@@ -144,6 +226,53 @@ namespace Tests
 
 			UiViews.Click(UiViews.Field<UIButtonView>(view, "_btnCancel"));
 			Assert.Equal(1, calls);
+		}
+	
+		/// <summary>
+		/// The lobby as the core loop enters it for an async PvP battle: its scene loads, the hero
+		/// select screen lists the heroes, three taps fill the team and unlock the ready button, and
+		/// ready goes to BattleLoading with the three heroes.
+		/// </summary>
+		[Fact]
+		public void HeroSelectPicksThreeHeroesAndGoesToBattleLoading()
+		{
+			UiViews.Engine();
+			UiViews.LoadBundles();
+			var sm = new CoreLoopStateMachine(new SheduledTaskQueue());
+			sm.StatisticProv = new Statistic(sm.PlayerData);
+			sm.SummonersPower = ResourceSystem.LoadSummonersPowerData();
+			var playerData = (Client.CoreLoop.PlayerData)sm.PlayerData;
+			playerData.commonData.Set(new CommonData { PlayerName = "Tester", PlayerLevel = 1 });
+			playerData.heroesPowersSet.Set(new HeroesPowers());
+			var lobby = new LobbyState(sm);
+			sm.AddState(CoreLoopState.Lobby, lobby);
+			sm.AddState(CoreLoopState.BattleLoading, new BattleLoadingState(sm));
+			sm.SwitchStateWithParameters(CoreLoopState.Lobby, new LobbyContext { Type = BattleType.ASYNC_PVP, SceneName = "BattleScene_3x3" });
+			Assert.Equal("__Lobby", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+
+			GUISelectHeroScreenView view = null;
+			UiViews.RootPanel(root => view = UiViews.Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
+				new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } }));
+			LobbyHeroScrollView list = UiViews.Field<LobbyHeroScrollView>(view, "_heroesScrollView");
+			typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(list, new[] { new ScrollCellPrefab { key = "main", path = "Assets/Lobby/HeroCell.prefab" } });
+			UiViews.Pool<LobbyCell>("Assets/Lobby/HeroCell.prefab", 8);
+			UiViews.Pool<LobbyTeammateCell>(Client.Constants.LobbyTeammateCellPath, 3);
+			sm.OnLevelWasLoaded("__Lobby");
+			EngineLoop.Step(0.02f);
+
+			Assert.True(view.gameObject.activeSelf);
+			LobbyCell[] cells = UiViews.Field<ScrollRect>(list, "_scroll").content.GetComponentsInChildren<LobbyCell>();
+			Assert.True(cells.Length >= 3);
+			Assert.False(view.BtnContinue.Enable);
+			for (int i = 0; i < 3; i++)
+				((IPointerDownHandler)cells[i]).OnPointerDown(new PointerEventData(null));
+			Assert.True(view.BtnContinue.Enable);
+
+			UiViews.Click(view.BtnContinue);
+			Assert.Equal(CoreLoopState.BattleLoading, sm.CurrentStateType);
+			var selected = (LobbyContext)typeof(LobbyState).GetField("_stateContext", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(lobby);
+			Assert.Equal(new[] { cells[0].CellData.DescriptionId, cells[1].CellData.DescriptionId, cells[2].CellData.DescriptionId },
+				selected.SelectedHeroes.Heroes.ConvertAll(hero => hero.HeroId).ToArray());
 		}
 	}
 }
