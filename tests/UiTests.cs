@@ -68,16 +68,15 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The resource system with the shipped bundles of the START and MAIN balls loaded from the
-		/// streaming assets, as the Loading state leaves it.
+		/// The resource system with the shipped bundles of the START ball (a new player's) loaded
+		/// from the streaming assets.
 		/// </summary>
 		public static void LoadBundles()
 		{
 			StepUntil(() => ResourceSystem.Instance.IsReady);
-			int loaded = 0;
-			ResourceSystem.Instance.LoadBundleBall("START", () => loaded++);
-			ResourceSystem.Instance.LoadBundleBall("MAIN", () => loaded++);
-			StepUntil(() => loaded == 2);
+			bool loaded = false;
+			ResourceSystem.Instance.LoadBundleBall("START", () => loaded = true);
+			StepUntil(() => loaded);
 		}
 
 		/// <summary>
