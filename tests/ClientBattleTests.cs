@@ -92,15 +92,6 @@ namespace Tests
 			new GameObject("UICamera").AddComponent<Camera>();
 		}
 
-		static void StepUntil(Func<bool> done, float seconds = 20f)
-		{
-			for (float t = 0f; !done(); t += 0.05f)
-			{
-				Assert.True(t < seconds, "timed out");
-				EngineLoop.Step(0.05f);
-			}
-		}
-
 		/// <summary>One frame as the core loop gives it to the battle: logic ticks at the fixed step, then the view.</summary>
 		static void Step(BattleStateMachine battle, int frames)
 		{
@@ -119,11 +110,9 @@ namespace Tests
 		/// </summary>
 		static BattleStateMachine StartLocalBattle(BattleType type, string sceneName)
 		{
+			UiViews.Engine();
 			UiViews.RootPanel(BattleUiViews);
-			StepUntil(() => ResourceSystem.Instance.IsReady);
-			bool loaded = false;
-			ResourceSystem.Instance.LoadBundleBall("START", () => loaded = true);
-			StepUntil(() => loaded);
+			UiViews.LoadBundles();
 			ResourceSystem.ReloadBlobs();
 			Shared.Battle.Common.RegistrateProtoModels();
 			Untrusted.ExtendProtoModels();

@@ -25,11 +25,12 @@ namespace Tests
 
 		static void StepUntil(Func<bool> done, float seconds = 20f)
 		{
-			for (float t = 0f; !done(); t += 0.05f)
+			var clock = System.Diagnostics.Stopwatch.StartNew();
+			while (!done())
 			{
-				Assert.True(t < seconds, "timed out");
+				Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
 				EngineLoop.Step(0.05f);
-				System.Threading.Thread.Sleep(1);
+				System.Threading.Thread.Sleep(5);
 			}
 		}
 
@@ -42,6 +43,8 @@ namespace Tests
 		public void ResourceSystemLoadsABallOfTheShippedBundlesAndTheDataInIt()
 		{
 			EngineLoop.Reset();
+			// The bundle manager is a process-wide singleton: a fresh one, as at start-up.
+			typeof(AssetBundles.AssetBundlesManager).GetField("instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
 			var loads = new BundleLoads();
 			ResourceSystem.Initialize(null, loads);
 			StepUntil(() => ResourceSystem.Instance.IsReady);
