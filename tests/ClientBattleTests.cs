@@ -12,6 +12,9 @@ using Services.Statistic;
 using Shared;
 using Shared.Battle;
 using Shared.Meta;
+using Shared.Protocol;
+using Common.MetaGame;
+using Network.Core;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -241,6 +244,108 @@ namespace Tests
 			Assert.False(enemy.IsAlive);
 			Assert.Equal("1", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_death").text);
 			Assert.Equal("0", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_kills").text);
+		}
+
+		/// <summary>
+		/// The second player of a duel, speaking the battle messages himself: ready as soon as he
+		/// is told of the battle.
+		/// </summary>
+		class Opponent : IRCallProcessor
+		{
+			public readonly ClientNetwork Network;
+
+			public Opponent(long playerId, AcceptBattleResponse battle)
+			{
+				Network = new ClientNetwork(playerId, 10000);
+				Network.SetRCallProcessor(this);
+				string error;
+				Assert.True(Network.ConnectToFrontServer(battle.battleHost, battle.battleNode, battle.token, out error), error);
+			}
+
+			public void ProcessRCall(Network.Core.IEndPoint endPoint, byte[] data)
+			{
+				var msg = ProtocolSerializer.fromArray<MessageWrapper>(data);
+				if (msg.messageType == MessageType.PrepareForBattle)
+				{
+					var ready = new MessageWrapper(MessageType.ReadyForBattle, null);
+					Network.Send(ProtocolSerializer.toArray(ref ready));
+				}
+			}
+		}
+
+		/// <summary>
+		/// A synchronous PvP battle: the state machine connects through the sync battle nest to the
+		/// battle node of the server stand-in, loads once the node has prepared the battle, plays it
+		/// from the node's ticks and ends with the node's result.
+		/// </summary>
+		[Fact]
+		public void SyncPvpBattleIsPlayedOnTheBattleNode()
+		{
+			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			listener.Start();
+			int httpPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			var server = new GameServer.Server(httpPort, 0, 0);
+			server.Start();
+			try
+			{
+				UiViews.Engine();
+				UiViews.RootPanel(BattleUiViews);
+				UiViews.LoadBundles();
+				ResourceSystem.ReloadBlobs();
+				Untrusted.ExtendProtoModels();
+
+				var players = new[] { server.Players.CreateGuest("a", server.Catalog), server.Players.CreateGuest("b", server.Catalog) };
+				var lobby = new GameServer.Lobby { BattleId = 9, Type = BattleScriptType.Duel, State = JoinBattleState.State.ProcessBattle, Players = players.ToList() };
+				lobby.Teams = players.Select((p, t) => new BattleTeam((byte)t, new[] { new BattleTeam.Player(p.Id, false) }, 0)).ToArray();
+				foreach (var p in players)
+				{
+					lobby.Selected[p.Id] = p.Heroes.Keys.First();
+					lobby.Tokens[p.Id] = GameServer.Players.NewSecret();
+					p.Lobby = lobby;
+				}
+				Assert.True(server.StartBattle(lobby));
+				var opponent = new Opponent(players[1].Id, new AcceptBattleResponse(9, server.BattleApplication, server.BattleHost, lobby.Tokens[players[1].Id]));
+
+				var battle = new BattleStateMachine(ResourceSystem.LoadMissionData(), new NoStatistic());
+				bool started = false;
+				battle.OnReadyToLoadBattle = () => battle.LoadBattle();
+				battle.OnStartBattle = () => started = true;
+				battle.Connect(IDLong<IClient>.DeserializeFrom(players[0].Id),
+					new ServerInfo { ServerAddress = server.BattleHost, ServerName = server.BattleApplication, ServerKey = lobby.Tokens[players[0].Id] });
+				var clock = System.Diagnostics.Stopwatch.StartNew();
+				while (!started && clock.Elapsed.TotalSeconds < 20)
+				{
+					opponent.Network.Service();
+					Step(battle, 1);
+					System.Threading.Thread.Sleep(2);
+				}
+				Assert.True(started, "battle state " + battle.CurrentStateType);
+
+				var hud = ((IBlueprintViewer)ViewerOf(battle)).HUD;
+				for (int i = 0; i < 50; i++)
+				{
+					opponent.Network.Service();
+					Step(battle, 1);
+					System.Threading.Thread.Sleep(2);
+				}
+				Assert.NotNull(UiViews.Field<IUnit>(hud, "playerUnit"));
+
+				hud.InGameSettings.CheatEnterDelegate("/cmd win");
+				while (battle.CurrentStateType == BattleStateType.Battle && clock.Elapsed.TotalSeconds < 30)
+				{
+					opponent.Network.Service();
+					Step(battle, 1);
+					System.Threading.Thread.Sleep(2);
+				}
+				Assert.Equal(BattleStateType.BattleFinished, battle.CurrentStateType);
+				Assert.Equal(9, battle.BattleResult.BattleId);
+				Assert.Equal(BattleResultType.Win, battle.BattleResult.PlayerResults.Single(r => r.PlayerId == players[0].Id).ResultType);
+			}
+			finally
+			{
+				server.Stop();
+			}
 		}
 	}
 }
