@@ -178,6 +178,41 @@ namespace Tests
 			Assert.True(Geom2d.Vector.Distance(start, hero.Position) > 2f, "the hero stayed at " + start);
 		}
 
+		/// <summary>
+		/// A drag on an ability button aims the ability and the release casts it: the logic puts
+		/// the hero's ability slot on its cooldown.
+		/// </summary>
+		[Fact]
+		public void AbilityButtonDragCastsTheAbility()
+		{
+			var battle = StartLocalBattle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			IUnit hero = UiViews.Field<IUnit>(UiViews.Field<IUserInputHandler>(((IBlueprintViewer)ViewerOf(battle)).HUD, "_userInputHandler"), "mControlledUnit");
+			var panel = UnityEngine.Object.FindObjectOfType<JoystickView>().ControlPanel;
+			var buttons = UiViews.Field<TapJoystick[]>(panel.ButtonPanel, "_abilityButtons");
+
+			var casts = new List<string>();
+			for (int button = (int)JoystickButtonType.BUTTON_1; button <= (int)JoystickButtonType.BUTTON_3; button++)
+			{
+				IAbilitySlotInfo slot = hero.AbilitySet.GetSlotInfo(AbilitySlotType.Active, button);
+				Shared.Time before = slot.Readiness;
+				IPointerDownHandler gestures = UiViews.Field<GestureController>(buttons[button], "_gController");
+				Vector2 at = buttons[button].transform.position;
+				gestures.OnPointerDown(new PointerEventData(null) { pointerId = 2, position = at });
+				for (int i = 1; i <= 20; i++)
+				{
+					((IDragHandler)gestures).OnDrag(new PointerEventData(null) { pointerId = 2, position = at + new Vector2(5f * i, 0f) });
+					Step(battle, 1);
+				}
+				((IPointerUpHandler)gestures).OnPointerUp(new PointerEventData(null) { pointerId = 2, position = at + new Vector2(100f, 0f) });
+				Step(battle, 40);
+				casts.Add(slot.AbilityId + ": " + before + " -> " + slot.Readiness);
+				if (slot.Readiness > before)
+					return;
+			}
+			Assert.Fail("no ability went on cooldown: " + string.Join(", ", casts));
+		}
+
 		[Fact]
 		public void PveBattleStartsAndTicksThroughTheBattleStateMachine()
 		{
