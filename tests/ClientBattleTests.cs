@@ -382,5 +382,135 @@ namespace Tests
 				server.Stop();
 			}
 		}
+
+		/// <summary>
+		/// The animation test scene (the Polygon state's level) as it is laid out: the polygon, its
+		/// screen, two spawn points, a hero prefab with an animator, the cameras and the input.
+		/// </summary>
+		static Polygon.Polygon PolygonScene(GameObject hero)
+		{
+			var scene = new GameObject("Polygon");
+			scene.SetActive(false);
+			var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+			camera.AddComponent<Camera>();
+			camera.AddComponent<CameraControl2>();
+			camera.AddComponent<PolygonCameraControl>();
+			camera.transform.SetParent(scene.transform, false);
+			var screen = UiViews.Build<Polygon.PolygonScreen>(scene.transform, "PolygonScreen");
+			// The pick widget's prototype entry is a toggle.
+			UiViews.Field<MobaUI.TextableItem>(UiViews.Field<Polygon.SelectPrefabWidget>(screen, "_selectPrefabWidget"), "_prototypeToggle").gameObject.AddComponent<Toggle>();
+			// The clip time slider's adapter sits on a slider.
+			UiViews.Field<MobaUI.SliderAdapter>(UiViews.Field<Polygon.ClippedAnimationsWidget>(screen, "_clippedAnimationsWidget"), "_slider").gameObject.AddComponent<Slider>();
+			UiViews.Build<Polygon.PolygonInputController>(scene.transform, "PolygonInputController");
+			UiViews.Build<GroundManager>(scene.transform, "GroundManager");
+			var spawner = UiViews.Build<Polygon.Spawner>(scene.transform, "Spawner");
+			var points = UiViews.Field<List<Polygon.Spawner.SpawnPointData>>(spawner, "_spawnPoints");
+			for (int i = 0; i < 2; i++)
+			{
+				var point = UiViews.Build<Polygon.SpawnPoint>(spawner.transform, "SpawnPoint" + i);
+				point.transform.position = new Vector3(5f * i, 0f, 0f);
+				points.Add(new Polygon.Spawner.SpawnPointData(i, point, null));
+			}
+			var storage = UiViews.Build<Polygon.AnimationPolygonObjectsStorage>(scene.transform, "DataStorage");
+			storage.HeroesPrefabs = new List<Polygon.AnimationPolygonObjectsStorage.PrefabData>
+			{
+				new Polygon.AnimationPolygonObjectsStorage.PrefabData(hero.name, hero, null, new RuntimeAnimatorController(), null),
+			};
+			var polygon = UiViews.Build<Polygon.Polygon>(scene.transform, "Main");
+			scene.SetActive(true);
+			return polygon;
+		}
+
+		/// <summary>
+		/// The animation test scene: the hero picked on its screen is spawned at the current
+		/// spawn point, and a drag on its blob joystick walks him away from it.
+		/// </summary>
+		[Fact]
+		public void PolygonSpawnsThePickedHeroAndWalksHimOnTheJoystick()
+		{
+			UiViews.Engine();
+			// The hero prefab, as an asset loaded for the scene: an active object outside it.
+			var hero = new GameObject("Avenger");
+			hero.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
+			var polygon = PolygonScene(hero);
+			// The blended animation type: the clipped one plays its current animation (none until
+			// its Start) as the model is set up, and the engine stand-in's Animator.StringToHash
+			// throws on a null name where the engine hashes it as empty.
+			typeof(Polygon.Polygon).GetField("_animationType", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(polygon, Polygon.AnimationType.Blended);
+			EngineLoop.Step(Frame);
+
+			// The screen lists the storage's heroes in its pick widget; one is picked and accepted.
+			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
+			Assert.True(pick.gameObject.activeSelf);
+			Toggle entry = pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger");
+			entry.group = UiViews.Field<ToggleGroup>(pick, "_toggleGroup");
+			entry.isOn = true;
+			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
+			EngineLoop.Step(Frame);
+
+			var spawner = UnityEngine.Object.FindObjectOfType<Polygon.Spawner>();
+			Polygon.ModelController model = spawner.CurrentModelController;
+			Assert.NotNull(model);
+			Assert.Equal("Avenger", model.Name);
+			Vector3 start = model.transform.position;
+			Assert.Equal(UiViews.Field<List<Polygon.Spawner.SpawnPointData>>(spawner, "_spawnPoints")[spawner.CurrentPoint].SpawnPoint.transform.position, start);
+
+			var joystick = UnityEngine.Object.FindObjectOfType<Control.BlobJoystick>();
+			joystick.OnPointerDown(new PointerEventData(null) { pointerId = 1, position = new Vector2(300f, 300f) });
+			for (int i = 1; i <= 30; i++)
+			{
+				joystick.OnDrag(new PointerEventData(null) { pointerId = 1, position = new Vector2(300f + 10f * i, 300f) });
+				EngineLoop.Step(Frame);
+			}
+			joystick.OnPointerUp(new PointerEventData(null) { pointerId = 1, position = new Vector2(600f, 300f) });
+			EngineLoop.Step(Frame);
+			EngineLoop.Step(Frame);
+
+			// A drag to the right walks him to the right of the camera the joystick steers by.
+			Vector3 right = UiViews.Field<Transform>(joystick, "_cameraTransform").TransformDirection(Vector3.right);
+			right.y = 0f;
+			Vector3 walked = model.transform.position - start;
+			Assert.True(walked.magnitude > 1f, "the hero stayed at " + start);
+			Assert.True(Vector3.Dot(walked.normalized, right.normalized) > 0.9f, "the hero walked " + walked + ", the camera's right is " + right);
+			// Released, the joystick stops the hero and his idle animation plays again.
+			Assert.Equal("Idle", model.CurrentAnimationController.CurrentAnimation);
+			Assert.True(model.GetComponent<Animator>().GetBool("Idle"));
+		}
+
+		/// <summary>The state the core loop falls back to; it only records its entries.</summary>
+		class RecordingState : BaseState<Client.CoreLoop.CoreLoopStateMachine, Client.CoreLoop.CoreLoopState>
+		{
+			public int Entered;
+			public RecordingState(Client.CoreLoop.CoreLoopStateMachine context) : base(context) { }
+			public override void Enter() { Entered++; }
+		}
+
+		/// <summary>
+		/// The core loop's Polygon state loads the animation test level, and the level's return
+		/// button takes the core loop back towards the main menu (without a meta connection, by way
+		/// of the Loading state).
+		/// </summary>
+		[Fact]
+		public void PolygonStateLoadsTheLevelAndItsReturnButtonLeavesIt()
+		{
+			UiViews.Engine();
+			UiViews.LoadBundles();
+			var sm = new Client.CoreLoop.CoreLoopStateMachine(new SheduledTaskQueue());
+			var loading = new RecordingState(sm);
+			sm.AddState(Client.CoreLoop.CoreLoopState.Polygon, new Client.CoreLoop.PolygonState(sm));
+			sm.AddState(Client.CoreLoop.CoreLoopState.Loading, loading);
+			sm.SwitchState(Client.CoreLoop.CoreLoopState.Polygon);
+			Assert.Equal("Polygon", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+
+			var hero = new GameObject("Avenger");
+			hero.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
+			PolygonScene(hero);
+			EngineLoop.Step(Frame);
+			sm.OnLevelWasLoaded("Polygon");
+
+			UiViews.Click(UiViews.Field<Button>(UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>(), "_returnButton"));
+			Assert.Equal(1, loading.Entered);
+			Assert.Equal(Client.CoreLoop.CoreLoopState.Loading, sm.CurrentStateType);
+		}
 	}
 }
