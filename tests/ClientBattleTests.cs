@@ -512,5 +512,57 @@ namespace Tests
 			Assert.Equal(1, loading.Entered);
 			Assert.Equal(Client.CoreLoop.CoreLoopState.Loading, sm.CurrentStateType);
 		}
+
+		/// <summary>
+		/// The billboard set's dev scene: two sprites of one atlas registered as billboard types,
+		/// three billboards circling on the set's plane; each rendering of the set writes their
+		/// quads into its mesh around where they are.
+		/// </summary>
+		[Fact]
+		public void PlanarBillboardSetTestMovesItsBillboardsInTheSetsMesh()
+		{
+			UiViews.Engine();
+			var atlas = new Texture2D(256, 256) { name = "atlas" };
+			var scene = new GameObject("BillboardScene");
+			scene.SetActive(false);
+			var set = new GameObject("BillboardSet");
+			set.transform.SetParent(scene.transform, false);
+			set.AddComponent<MeshRenderer>();
+			set.AddComponent<MeshFilter>();
+			var behaviour = set.AddComponent<PlanarBillboardSetBehaviour>();
+			var test = scene.AddComponent<PlanarBillboardSetTest>();
+			test.BillboardSet = behaviour;
+			test.sprite1 = Sprite.Create(atlas, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
+			test.sprite2 = Sprite.Create(atlas, new Rect(64f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+			scene.SetActive(true);
+
+			// The engine calls OnRenderObject after the camera has rendered the frame; the stand-in
+			// renders nothing, so the test calls it.
+			MethodInfo render = typeof(PlanarBillboardSetBehaviour).GetMethod("OnRenderObject", BindingFlags.Instance | BindingFlags.NonPublic);
+			List<Vector3> Quads()
+			{
+				render.Invoke(behaviour, null);
+				Mesh mesh = set.GetComponent<MeshFilter>().mesh;
+				return new List<Vector3>((List<Vector3>)typeof(Mesh).GetField("m_Vertices", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mesh));
+			}
+
+			EngineLoop.Step(Frame);
+			Assert.True(behaviour.enabled);
+			List<Vector3> first = Quads();
+			// Two pools of five slots, four vertices a slot.
+			Assert.Equal(40, first.Count);
+			// The third billboard (of the second type, slot 5) sits on its ellipse around (0.5, 0.5).
+			Vector3 centre = (first[20] + first[23]) / 2f;
+			Assert.InRange(centre.x, 0.19f, 0.81f);
+			Assert.InRange(centre.y, 0.39f, 0.61f);
+			Assert.Equal(32f / 1f, first[21].x - first[20].x, 3);
+
+			for (int i = 0; i < 25; i++)
+				EngineLoop.Step(Frame);
+			List<Vector3> later = Quads();
+			Assert.NotEqual(first[20], later[20]);
+			// The first type's color (red) is packed into the quads' z.
+			Assert.Equal(254f / 255f, later[0].z, 3);
+		}
 	}
 }
