@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Client;
 using Client.Battle;
@@ -11,6 +12,9 @@ using Services.Statistic;
 using Shared;
 using Shared.Battle;
 using Shared.Meta;
+using Shared.Protocol;
+using Common.MetaGame;
+using Network.Core;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -19,8 +23,17 @@ using static Shared.Battle.Common;
 
 namespace Tests
 {
-	public class ClientBattleTests
+	public class ClientBattleTests : IDisposable
 	{
+		/// <summary>
+		/// The bundles a battle loads stay with the process-wide bundle manager; the next test gets
+		/// a fresh one, as a fresh start of the game would.
+		/// </summary>
+		public void Dispose()
+		{
+			typeof(AssetBundles.AssetBundlesManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+		}
+
 		class NoStatistic : IBattleStatistic
 		{
 			public void BeginBattle(PlayerData player, BattleType type, long battleId, int teamId, Descriptions AllDescriptions, SummonersPowerDescriptions summonersPower, INetworkStatDataProvider statData) { }
@@ -64,6 +77,15 @@ namespace Tests
 			UiViews.Build<PerformanceWidgetView>(root, "PerformanceWidget");
 			UiViews.Build<GUIWifiView>(root, "WifiSignal");
 			UiViews.Build<UISystem.View>(root, "UnitsUIWindow");
+			UiViews.Build<PVEDialogView>(root, "PVEDialog");
+			UiViews.Build<GUIScoreBoardView>(root, "ScoreBoardWidget");
+			UiViews.Build<MobaUI.SideQuestsWidgetView>(root, "PVESideQuests");
+			UiViews.Build<MobaUI.AnnounceWidgetView>(root, "AnnounceWidget");
+			var boards = new Dictionary<string, int> { { "RightTeamBoards", 3 }, { "LeftTeamBoards", 3 } };
+			UiViews.Build<GUIIngameScoreboardScreenView>(root, "GUI_4_4_scoreboard", boards);
+			UiViews.Build<GUIScoreboardAfterbattleScreenView>(root, "GUI_4_7_scoreboardafterbattle", boards);
+			UiViews.Build<Client.UI.MiniMapView2>(root, "MiniMap2");
+			UiViews.Build<CatchAllTouchesView>(root, "CatchAllTouches");
 			// The scriptable objects the prefabs refer to (the joysticks' configs) are assets of their own.
 			foreach (MonoBehaviour behaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
 				for (Type t = behaviour.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -71,15 +93,6 @@ namespace Tests
 						if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && field.GetValue(behaviour) == null)
 							field.SetValue(behaviour, Asset(field.FieldType));
 			new GameObject("UICamera").AddComponent<Camera>();
-		}
-
-		static void StepUntil(Func<bool> done, float seconds = 20f)
-		{
-			for (float t = 0f; !done(); t += 0.05f)
-			{
-				Assert.True(t < seconds, "timed out");
-				EngineLoop.Step(0.05f);
-			}
 		}
 
 		/// <summary>One frame as the core loop gives it to the battle: logic ticks at the fixed step, then the view.</summary>
@@ -100,11 +113,9 @@ namespace Tests
 		/// </summary>
 		static BattleStateMachine StartLocalBattle(BattleType type, string sceneName)
 		{
+			UiViews.Engine();
 			UiViews.RootPanel(BattleUiViews);
-			StepUntil(() => ResourceSystem.Instance.IsReady);
-			bool loaded = false;
-			ResourceSystem.Instance.LoadBundleBall("START", () => loaded = true);
-			StepUntil(() => loaded);
+			UiViews.LoadBundles();
 			ResourceSystem.ReloadBlobs();
 			Shared.Battle.Common.RegistrateProtoModels();
 			Untrusted.ExtendProtoModels();
@@ -165,6 +176,393 @@ namespace Tests
 			Step(battle, 5);
 
 			Assert.True(Geom2d.Vector.Distance(start, hero.Position) > 2f, "the hero stayed at " + start);
+		}
+
+		/// <summary>
+		/// A drag on an ability button aims the ability and the release casts it: the logic puts
+		/// the hero's ability slot on its cooldown.
+		/// </summary>
+		[Fact]
+		public void AbilityButtonDragCastsTheAbility()
+		{
+			var battle = StartLocalBattle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			IUnit hero = UiViews.Field<IUnit>(UiViews.Field<IUserInputHandler>(((IBlueprintViewer)ViewerOf(battle)).HUD, "_userInputHandler"), "mControlledUnit");
+			var panel = UnityEngine.Object.FindObjectOfType<JoystickView>().ControlPanel;
+			var buttons = UiViews.Field<TapJoystick[]>(panel.ButtonPanel, "_abilityButtons");
+
+			var casts = new List<string>();
+			for (int button = (int)JoystickButtonType.BUTTON_1; button <= (int)JoystickButtonType.BUTTON_3; button++)
+			{
+				IAbilitySlotInfo slot = hero.AbilitySet.GetSlotInfo(AbilitySlotType.Active, button);
+				Shared.Time before = slot.Readiness;
+				IPointerDownHandler gestures = UiViews.Field<GestureController>(buttons[button], "_gController");
+				Vector2 at = buttons[button].transform.position;
+				gestures.OnPointerDown(new PointerEventData(null) { pointerId = 2, position = at });
+				for (int i = 1; i <= 20; i++)
+				{
+					((IDragHandler)gestures).OnDrag(new PointerEventData(null) { pointerId = 2, position = at + new Vector2(5f * i, 0f) });
+					Step(battle, 1);
+				}
+				((IPointerUpHandler)gestures).OnPointerUp(new PointerEventData(null) { pointerId = 2, position = at + new Vector2(100f, 0f) });
+				Step(battle, 40);
+				casts.Add(slot.AbilityId + ": " + before + " -> " + slot.Readiness);
+				if (slot.Readiness > before)
+					return;
+			}
+			Assert.Fail("no ability went on cooldown: " + string.Join(", ", casts));
+		}
+
+		[Fact]
+		public void PveBattleStartsAndTicksThroughTheBattleStateMachine()
+		{
+			var battle = StartLocalBattle(BattleType.PVE_SCENARIO, "BattleScene_PVE_1");
+			Step(battle, 100);
+
+			Assert.Equal(BattleStateType.Battle, battle.CurrentStateType);
+			Assert.NotEmpty(UnityEngine.Object.FindObjectsOfType<Visual.UnitBehaviour>());
+		}
+
+		/// <summary>
+		/// The in-game settings' cheat line wins the battle: the logic finishes it, the result
+		/// reaches the state machine, and continuing from the results screen exits the battle as
+		/// finished.
+		/// </summary>
+		[Fact]
+		public void AsyncPvpBattleEndsWithItsResult()
+		{
+			var battle = StartLocalBattle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			BattleStateMachine.ExitReason? exit = null;
+			battle.OnExit = reason => exit = reason;
+			Step(battle, 25);
+
+			IBlueprintViewer viewer = ViewerOf(battle);
+			viewer.HUD.InGameSettings.CheatEnterDelegate("/cmd win");
+			for (int i = 0; i < 100 && battle.CurrentStateType == BattleStateType.Battle; i++)
+				Step(battle, 1);
+
+			Assert.Equal(BattleStateType.BattleFinished, battle.CurrentStateType);
+			// One result a hero; the player's are wins.
+			var mine = battle.BattleResult.PlayerResults.Where(r => r.PlayerId == 7).ToList();
+			Assert.NotEmpty(mine);
+			Assert.All(mine, r => Assert.Equal(BattleResultType.Win, r.ResultType));
+			ViewerOf(battle).OnContinueAfterBattleResults();
+			Step(battle, 2);
+			Assert.Equal(BattleStateMachine.ExitReason.BattleFinished, exit);
+		}
+
+		/// <summary>
+		/// The in-game scoreboard's boards show the kills and deaths the battle's statistics report:
+		/// an enemy hero killed (by the settings' cheat line) counts one death on his board.
+		/// </summary>
+		[Fact]
+		public void TheScoreboardShowsTheDeathsTheBattleReports()
+		{
+			var battle = StartLocalBattle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = ((IBlueprintViewer)ViewerOf(battle)).HUD;
+			var world = UiViews.Field<IWorldView>(hud, "_world");
+			IUnit enemy = null;
+			for (int id = 1; enemy == null; id++)
+			{
+				IUnit unit = world.FindUnit(ID<IEntity>.DeserializeFrom(id));
+				if (unit != null && unit.ClassType.Matches(UnitClassType.Hero) && unit.Role.TeamId == (int)TeamIndex.Right)
+					enemy = unit;
+			}
+			UISystem.WindowsPool.Instance.ShowWindow(hud.GuiIngameScoreboardScreenController);
+			var boards = UiViews.Field<Dictionary<ID<IEntity>, UIUserScoreControlView>>(hud.GuiIngameScoreboardScreenController, "_boards");
+			Assert.Equal("0", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_death").text);
+
+			hud.InGameSettings.CheatEnterDelegate("/cmd killentity " + enemy.Id);
+			Step(battle, 10);
+
+			Assert.False(enemy.IsAlive);
+			Assert.Equal("1", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_death").text);
+			Assert.Equal("0", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_kills").text);
+		}
+
+		/// <summary>
+		/// The second player of a duel, speaking the battle messages himself: ready as soon as he
+		/// is told of the battle.
+		/// </summary>
+		class Opponent : IRCallProcessor
+		{
+			public readonly ClientNetwork Network;
+
+			public Opponent(long playerId, AcceptBattleResponse battle)
+			{
+				Network = new ClientNetwork(playerId, 10000);
+				Network.SetRCallProcessor(this);
+				string error;
+				Assert.True(Network.ConnectToFrontServer(battle.battleHost, battle.battleNode, battle.token, out error), error);
+			}
+
+			public void ProcessRCall(Network.Core.IEndPoint endPoint, byte[] data)
+			{
+				var msg = ProtocolSerializer.fromArray<MessageWrapper>(data);
+				if (msg.messageType == MessageType.PrepareForBattle)
+				{
+					var ready = new MessageWrapper(MessageType.ReadyForBattle, null);
+					Network.Send(ProtocolSerializer.toArray(ref ready));
+				}
+			}
+		}
+
+		/// <summary>
+		/// A synchronous PvP battle: the state machine connects through the sync battle nest to the
+		/// battle node of the server stand-in, loads once the node has prepared the battle, plays it
+		/// from the node's ticks and ends with the node's result.
+		/// </summary>
+		[Fact]
+		public void SyncPvpBattleIsPlayedOnTheBattleNode()
+		{
+			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			listener.Start();
+			int httpPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			var server = new GameServer.Server(httpPort, 0, 0);
+			server.Start();
+			try
+			{
+				UiViews.Engine();
+				UiViews.RootPanel(BattleUiViews);
+				UiViews.LoadBundles();
+				ResourceSystem.ReloadBlobs();
+				Untrusted.ExtendProtoModels();
+
+				var players = new[] { server.Players.CreateGuest("a", server.Catalog), server.Players.CreateGuest("b", server.Catalog) };
+				var lobby = new GameServer.Lobby { BattleId = 9, Type = BattleScriptType.Duel, State = JoinBattleState.State.ProcessBattle, Players = players.ToList() };
+				lobby.Teams = players.Select((p, t) => new BattleTeam((byte)t, new[] { new BattleTeam.Player(p.Id, false) }, 0)).ToArray();
+				foreach (var p in players)
+				{
+					lobby.Selected[p.Id] = p.Heroes.Keys.First();
+					lobby.Tokens[p.Id] = GameServer.Players.NewSecret();
+					p.Lobby = lobby;
+				}
+				Assert.True(server.StartBattle(lobby));
+				var opponent = new Opponent(players[1].Id, new AcceptBattleResponse(9, server.BattleApplication, server.BattleHost, lobby.Tokens[players[1].Id]));
+
+				var battle = new BattleStateMachine(ResourceSystem.LoadMissionData(), new NoStatistic());
+				bool started = false;
+				battle.OnReadyToLoadBattle = () => battle.LoadBattle();
+				battle.OnStartBattle = () => started = true;
+				battle.Connect(IDLong<IClient>.DeserializeFrom(players[0].Id),
+					new ServerInfo { ServerAddress = server.BattleHost, ServerName = server.BattleApplication, ServerKey = lobby.Tokens[players[0].Id] });
+				var clock = System.Diagnostics.Stopwatch.StartNew();
+				while (!started && clock.Elapsed.TotalSeconds < 20)
+				{
+					opponent.Network.Service();
+					Step(battle, 1);
+					System.Threading.Thread.Sleep(2);
+				}
+				Assert.True(started, "battle state " + battle.CurrentStateType);
+
+				var hud = ((IBlueprintViewer)ViewerOf(battle)).HUD;
+				for (int i = 0; i < 50; i++)
+				{
+					opponent.Network.Service();
+					Step(battle, 1);
+					System.Threading.Thread.Sleep(2);
+				}
+				Assert.NotNull(UiViews.Field<IUnit>(hud, "playerUnit"));
+
+				hud.InGameSettings.CheatEnterDelegate("/cmd win");
+				while (battle.CurrentStateType == BattleStateType.Battle && clock.Elapsed.TotalSeconds < 30)
+				{
+					opponent.Network.Service();
+					Step(battle, 1);
+					System.Threading.Thread.Sleep(2);
+				}
+				Assert.Equal(BattleStateType.BattleFinished, battle.CurrentStateType);
+				Assert.Equal(9, battle.BattleResult.BattleId);
+				Assert.Equal(BattleResultType.Win, battle.BattleResult.PlayerResults.Single(r => r.PlayerId == players[0].Id).ResultType);
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
+
+		/// <summary>
+		/// The animation test scene (the Polygon state's level) as it is laid out: the polygon, its
+		/// screen, two spawn points, a hero prefab with an animator, the cameras and the input.
+		/// </summary>
+		static Polygon.Polygon PolygonScene(GameObject hero)
+		{
+			var scene = new GameObject("Polygon");
+			scene.SetActive(false);
+			var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+			camera.AddComponent<Camera>();
+			camera.AddComponent<CameraControl2>();
+			camera.AddComponent<PolygonCameraControl>();
+			camera.transform.SetParent(scene.transform, false);
+			var screen = UiViews.Build<Polygon.PolygonScreen>(scene.transform, "PolygonScreen");
+			// The pick widget's prototype entry is a toggle.
+			UiViews.Field<MobaUI.TextableItem>(UiViews.Field<Polygon.SelectPrefabWidget>(screen, "_selectPrefabWidget"), "_prototypeToggle").gameObject.AddComponent<Toggle>();
+			// The clip time slider's adapter sits on a slider.
+			UiViews.Field<MobaUI.SliderAdapter>(UiViews.Field<Polygon.ClippedAnimationsWidget>(screen, "_clippedAnimationsWidget"), "_slider").gameObject.AddComponent<Slider>();
+			UiViews.Build<Polygon.PolygonInputController>(scene.transform, "PolygonInputController");
+			UiViews.Build<GroundManager>(scene.transform, "GroundManager");
+			var spawner = UiViews.Build<Polygon.Spawner>(scene.transform, "Spawner");
+			var points = UiViews.Field<List<Polygon.Spawner.SpawnPointData>>(spawner, "_spawnPoints");
+			for (int i = 0; i < 2; i++)
+			{
+				var point = UiViews.Build<Polygon.SpawnPoint>(spawner.transform, "SpawnPoint" + i);
+				point.transform.position = new Vector3(5f * i, 0f, 0f);
+				points.Add(new Polygon.Spawner.SpawnPointData(i, point, null));
+			}
+			var storage = UiViews.Build<Polygon.AnimationPolygonObjectsStorage>(scene.transform, "DataStorage");
+			storage.HeroesPrefabs = new List<Polygon.AnimationPolygonObjectsStorage.PrefabData>
+			{
+				new Polygon.AnimationPolygonObjectsStorage.PrefabData(hero.name, hero, null, new RuntimeAnimatorController(), null),
+			};
+			var polygon = UiViews.Build<Polygon.Polygon>(scene.transform, "Main");
+			scene.SetActive(true);
+			return polygon;
+		}
+
+		/// <summary>
+		/// The animation test scene: the hero picked on its screen is spawned at the current
+		/// spawn point, and a drag on its blob joystick walks him away from it.
+		/// </summary>
+		[Fact]
+		public void PolygonSpawnsThePickedHeroAndWalksHimOnTheJoystick()
+		{
+			UiViews.Engine();
+			// The hero prefab, as an asset loaded for the scene: an active object outside it.
+			var hero = new GameObject("Avenger");
+			hero.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
+			var polygon = PolygonScene(hero);
+			// The blended animation type: the clipped one plays its current animation (none until
+			// its Start) as the model is set up, and the engine stand-in's Animator.StringToHash
+			// throws on a null name where the engine hashes it as empty.
+			typeof(Polygon.Polygon).GetField("_animationType", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(polygon, Polygon.AnimationType.Blended);
+			EngineLoop.Step(Frame);
+
+			// The screen lists the storage's heroes in its pick widget; one is picked and accepted.
+			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
+			Assert.True(pick.gameObject.activeSelf);
+			Toggle entry = pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger");
+			entry.group = UiViews.Field<ToggleGroup>(pick, "_toggleGroup");
+			entry.isOn = true;
+			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
+			EngineLoop.Step(Frame);
+
+			var spawner = UnityEngine.Object.FindObjectOfType<Polygon.Spawner>();
+			Polygon.ModelController model = spawner.CurrentModelController;
+			Assert.NotNull(model);
+			Assert.Equal("Avenger", model.Name);
+			Vector3 start = model.transform.position;
+			Assert.Equal(UiViews.Field<List<Polygon.Spawner.SpawnPointData>>(spawner, "_spawnPoints")[spawner.CurrentPoint].SpawnPoint.transform.position, start);
+
+			var joystick = UnityEngine.Object.FindObjectOfType<Control.BlobJoystick>();
+			joystick.OnPointerDown(new PointerEventData(null) { pointerId = 1, position = new Vector2(300f, 300f) });
+			for (int i = 1; i <= 30; i++)
+			{
+				joystick.OnDrag(new PointerEventData(null) { pointerId = 1, position = new Vector2(300f + 10f * i, 300f) });
+				EngineLoop.Step(Frame);
+			}
+			joystick.OnPointerUp(new PointerEventData(null) { pointerId = 1, position = new Vector2(600f, 300f) });
+			EngineLoop.Step(Frame);
+			EngineLoop.Step(Frame);
+
+			// A drag to the right walks him to the right of the camera the joystick steers by.
+			Vector3 right = UiViews.Field<Transform>(joystick, "_cameraTransform").TransformDirection(Vector3.right);
+			right.y = 0f;
+			Vector3 walked = model.transform.position - start;
+			Assert.True(walked.magnitude > 1f, "the hero stayed at " + start);
+			Assert.True(Vector3.Dot(walked.normalized, right.normalized) > 0.9f, "the hero walked " + walked + ", the camera's right is " + right);
+			// Released, the joystick stops the hero and his idle animation plays again.
+			Assert.Equal("Idle", model.CurrentAnimationController.CurrentAnimation);
+			Assert.True(model.GetComponent<Animator>().GetBool("Idle"));
+		}
+
+		/// <summary>The state the core loop falls back to; it only records its entries.</summary>
+		class RecordingState : BaseState<Client.CoreLoop.CoreLoopStateMachine, Client.CoreLoop.CoreLoopState>
+		{
+			public int Entered;
+			public RecordingState(Client.CoreLoop.CoreLoopStateMachine context) : base(context) { }
+			public override void Enter() { Entered++; }
+		}
+
+		/// <summary>
+		/// The core loop's Polygon state loads the animation test level, and the level's return
+		/// button takes the core loop back towards the main menu (without a meta connection, by way
+		/// of the Loading state).
+		/// </summary>
+		[Fact]
+		public void PolygonStateLoadsTheLevelAndItsReturnButtonLeavesIt()
+		{
+			UiViews.Engine();
+			UiViews.LoadBundles();
+			var sm = new Client.CoreLoop.CoreLoopStateMachine(new SheduledTaskQueue());
+			var loading = new RecordingState(sm);
+			sm.AddState(Client.CoreLoop.CoreLoopState.Polygon, new Client.CoreLoop.PolygonState(sm));
+			sm.AddState(Client.CoreLoop.CoreLoopState.Loading, loading);
+			sm.SwitchState(Client.CoreLoop.CoreLoopState.Polygon);
+			Assert.Equal("Polygon", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+
+			var hero = new GameObject("Avenger");
+			hero.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
+			PolygonScene(hero);
+			EngineLoop.Step(Frame);
+			sm.OnLevelWasLoaded("Polygon");
+
+			UiViews.Click(UiViews.Field<Button>(UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>(), "_returnButton"));
+			Assert.Equal(1, loading.Entered);
+			Assert.Equal(Client.CoreLoop.CoreLoopState.Loading, sm.CurrentStateType);
+		}
+
+		/// <summary>
+		/// The billboard set's dev scene: two sprites of one atlas registered as billboard types,
+		/// three billboards circling on the set's plane; each rendering of the set writes their
+		/// quads into its mesh around where they are.
+		/// </summary>
+		[Fact]
+		public void PlanarBillboardSetTestMovesItsBillboardsInTheSetsMesh()
+		{
+			UiViews.Engine();
+			var atlas = new Texture2D(256, 256) { name = "atlas" };
+			var scene = new GameObject("BillboardScene");
+			scene.SetActive(false);
+			var set = new GameObject("BillboardSet");
+			set.transform.SetParent(scene.transform, false);
+			set.AddComponent<MeshRenderer>();
+			set.AddComponent<MeshFilter>();
+			var behaviour = set.AddComponent<PlanarBillboardSetBehaviour>();
+			var test = scene.AddComponent<PlanarBillboardSetTest>();
+			test.BillboardSet = behaviour;
+			test.sprite1 = Sprite.Create(atlas, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
+			test.sprite2 = Sprite.Create(atlas, new Rect(64f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+			scene.SetActive(true);
+
+			// The engine calls OnRenderObject after the camera has rendered the frame; the stand-in
+			// renders nothing, so the test calls it.
+			MethodInfo render = typeof(PlanarBillboardSetBehaviour).GetMethod("OnRenderObject", BindingFlags.Instance | BindingFlags.NonPublic);
+			List<Vector3> Quads()
+			{
+				render.Invoke(behaviour, null);
+				Mesh mesh = set.GetComponent<MeshFilter>().mesh;
+				return new List<Vector3>((List<Vector3>)typeof(Mesh).GetField("m_Vertices", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mesh));
+			}
+
+			EngineLoop.Step(Frame);
+			Assert.True(behaviour.enabled);
+			List<Vector3> first = Quads();
+			// Two pools of five slots, four vertices a slot.
+			Assert.Equal(40, first.Count);
+			// The third billboard (of the second type, slot 5) sits on its ellipse around (0.5, 0.5).
+			Vector3 centre = (first[20] + first[23]) / 2f;
+			Assert.InRange(centre.x, 0.19f, 0.81f);
+			Assert.InRange(centre.y, 0.39f, 0.61f);
+			Assert.Equal(32f / 1f, first[21].x - first[20].x, 3);
+
+			for (int i = 0; i < 25; i++)
+				EngineLoop.Step(Frame);
+			List<Vector3> later = Quads();
+			Assert.NotEqual(first[20], later[20]);
+			// The first type's color (red) is packed into the quads' z.
+			Assert.Equal(254f / 255f, later[0].z, 3);
 		}
 	}
 }
