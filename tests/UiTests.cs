@@ -42,6 +42,8 @@ namespace Tests
 		public static void Engine()
 		{
 			EngineLoop.Reset();
+			// The bundle manager is a process-wide singleton: a fresh one, as at start-up.
+			typeof(AssetBundles.AssetBundlesManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			ResourceSystem.Initialize(null, new NoStatistic());
 		}
 
