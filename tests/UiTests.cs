@@ -36,8 +36,7 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A fresh engine with the root UI panel, its views built under it inactive as a scene holds
-		/// them, and the resource system the controllers load their icons through.
+		/// A fresh engine, and the resource system the controllers load their icons through.
 		/// </summary>
 		public static void Engine()
 		{
@@ -47,7 +46,20 @@ namespace Tests
 			ResourceSystem.Initialize(null, new NoStatistic());
 		}
 
+		/// <summary>
+		/// A fresh engine whose scene holds the root UI panel with the views buildViews makes.
+		/// </summary>
 		public static GameObject RootPanel(Action<Transform> buildViews)
+		{
+			Engine();
+			return ScenePanel(buildViews);
+		}
+
+		/// <summary>
+		/// The root UI panel of a scene just loaded, its views built under it inactive as a scene
+		/// holds them.
+		/// </summary>
+		public static GameObject ScenePanel(Action<Transform> buildViews)
 		{
 			GameObject root = new GameObject(UISystem.Constants.RootPanelName, typeof(RectTransform));
 			root.SetActive(false);
@@ -206,7 +218,6 @@ namespace Tests
 		public void ErrorAlertShowsItsTextAndItsButtonHidesItAndCallsBack()
 		{
 			GUIAlertView view = null;
-			UiViews.Engine();
 			UiViews.RootPanel(root => view = UiViews.Build<GUIAlertView>(root, UISystem.Constants.WindowType.GUI_Alert.ToString()));
 			Assert.False(view.gameObject.activeSelf);
 
@@ -252,7 +263,7 @@ namespace Tests
 			Assert.Equal("__Lobby", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
 
 			GUISelectHeroScreenView view = null;
-			UiViews.RootPanel(root => view = UiViews.Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
+			UiViews.ScenePanel(root => view = UiViews.Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
 				new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } }));
 			LobbyHeroScrollView list = UiViews.Field<LobbyHeroScrollView>(view, "_heroesScrollView");
 			typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(list, new[] { new ScrollCellPrefab { key = "main", path = "Assets/Lobby/HeroCell.prefab" } });
