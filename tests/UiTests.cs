@@ -41,6 +41,7 @@ namespace Tests
 		public static void Engine()
 		{
 			EngineLoop.Reset();
+			PlayerPrefs.DeleteAll();
 			// The bundle manager is a process-wide singleton: a fresh one, as at start-up.
 			typeof(AssetBundles.AssetBundlesManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			ResourceSystem.Initialize(null, new NoStatistic());
@@ -105,6 +106,35 @@ namespace Tests
 				cell.gameObject.AddComponent<BelongsToPool>().PrefabPath = prefabPath;
 				pool.Despawn(cell.gameObject);
 			}
+		}
+
+		/// <summary>
+		/// The main menu screen with one bottom button of each section, laid out in its bar, as its
+		/// prefab holds them.
+		/// </summary>
+		public static GUIMainMenuScreenView MainMenuView(Transform root)
+		{
+			var types = (MainMenuButtonType[])Enum.GetValues(typeof(MainMenuButtonType));
+			var view = Build<GUIMainMenuScreenView>(root, UISystem.Constants.WindowType.GUI_MainMenu.ToString(), new Dictionary<string, int> { { "buttons", types.Length } });
+			for (int i = 0; i < types.Length; i++)
+			{
+				typeof(GUIMainMenuStateButtonView).GetField("_type", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(view.buttons[i], types[i]);
+				view.buttons[i].gameObject.AddComponent<LayoutElement>();
+			}
+			return view;
+		}
+
+		/// <summary>
+		/// The home screen: its mode cards carry their intro animation, the party card inside its own.
+		/// </summary>
+		public static GUIMenuHomeScreenView HomeView(Transform root)
+		{
+			var card = typeof(GUIMainMenuCardButtonView);
+			var view = Build<GUIMenuHomeScreenView>(root, UISystem.Constants.WindowType.GUI_2_0_mainmenu_screen.ToString(), null,
+				new Dictionary<string, Type> { { "BtnMainmenuToSyncSolo", card }, { "BtnMainmenuToSyncParty", card }, { "BtnMainmenuToASync", card }, { "BtnMainmenuToCampaign", card } });
+			foreach (UIButtonView button in new[] { view.BtnMainmenuToSyncParty, view.BtnMainmenuToASync, view.BtnMainmenuToCampaign })
+				button.gameObject.AddComponent<DG.Tweening.DOTweenAnimation>();
+			return view;
 		}
 
 		/// <summary>
@@ -285,6 +315,46 @@ namespace Tests
 			var selected = (LobbyContext)typeof(LobbyState).GetField("_stateContext", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(lobby);
 			Assert.Equal(new[] { cells[0].CellData.DescriptionId, cells[1].CellData.DescriptionId, cells[2].CellData.DescriptionId },
 				selected.SelectedHeroes.Heroes.ConvertAll(hero => hero.HeroId).ToArray());
+		}
+	
+		/// <summary>
+		/// The main menu as the core loop enters it in the start scene (a returning player, no meta
+		/// connection): the home screen's async card leads to the lobby of an async PvP battle, and
+		/// its campaign card (a release build) to the lobby of the PvE mission.
+		/// </summary>
+		[Fact]
+		public void HomeScreenAsyncAndCampaignCardsLeadToTheLobbyOfThatBattle()
+		{
+			foreach (bool campaign in new[] { false, true })
+			{
+				UiViews.Engine();
+				var sm = new CoreLoopStateMachine(new SheduledTaskQueue());
+				// The services as InitState sets them up (outside a game scene it goes no further).
+				sm.AddState(CoreLoopState.Init, new InitState(sm));
+				sm.SetStartState(CoreLoopState.Init);
+				UiViews.LoadBundles();
+				((Client.CoreLoop.PlayerData)sm.PlayerData).commonData.Set(new CommonData { PlayerName = "Tester", PlayerLevel = 1 });
+				var lobby = new LobbyState(sm);
+				sm.AddState(CoreLoopState.MainMenu, new MainMenuState(sm));
+				sm.AddState(CoreLoopState.Lobby, lobby);
+				GUIMenuHomeScreenView home = null;
+				UiViews.ScenePanel(root =>
+				{
+					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
+					UiViews.MainMenuView(root);
+					home = UiViews.HomeView(root);
+				});
+				sm.OnLevelWasLoaded("startup");
+				sm.SwitchState(CoreLoopState.MainMenu);
+				EngineLoop.Step(0.02f);
+				Assert.True(home.gameObject.activeSelf);
+
+				UiViews.Click(campaign ? home.BtnMainmenuToCampaign : home.BtnMainmenuToASync);
+				Assert.Equal(CoreLoopState.Lobby, sm.CurrentStateType);
+				var context = (LobbyContext)typeof(LobbyState).GetField("_stateContext", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(lobby);
+				Assert.Equal(campaign ? BattleType.AsyncPVE : BattleType.AsyncPVP, context.Type);
+				Assert.Equal(campaign ? "BattleScene_a1e4_S1_SpaceBase_D" : "BattleScene_3x3", context.SceneName);
+			}
 		}
 	}
 }
