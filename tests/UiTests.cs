@@ -242,6 +242,90 @@ namespace Tests
 		}
 	}
 
+	/// <summary>
+	/// The core loop as MonoCoreLoop runs it, from the start against the server stand-in on free
+	/// ports. Each scene the states load holds a root UI panel with the views views(sceneName, root)
+	/// builds, and the loaded-level message reaches the core loop as the engine sends it.
+	/// </summary>
+	sealed class CoreLoopRun : IDisposable
+	{
+		public readonly GameServer.Server Server;
+		public readonly CoreLoopStateMachine Machine;
+		readonly MonoCoreLoop mLoop;
+		readonly Action<string, Transform> mViews;
+
+		public CoreLoopRun(Action<string, Transform> views)
+		{
+			UiViews.Engine();
+			PlayerPrefs.DeleteAll();
+			mViews = views;
+			Server = new GameServer.Server(FreePort(), 0, 0);
+			Server.Start();
+			// The player starts in the game's start scene, as the README's run does.
+			UnityEngine.SceneManagement.SceneManager.LoadScene("Assets/Scenes/startup.unity");
+			UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
+			// The sound engine's initializer lives through the run (its prefab is not shipped).
+			UnityEngine.Object.DontDestroyOnLoad(new GameObject("WwiseGlobal").AddComponent<AkInitializer>());
+			mLoop = new GameObject("MonoCoreLoop").AddComponent<MonoCoreLoop>();
+			typeof(MonoCoreLoop).GetMethod("Init", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mLoop, null);
+			Machine = (CoreLoopStateMachine)typeof(MonoCoreLoop).GetField("_coreLoopSM", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mLoop);
+			// The config's auth server is the one the README starts; the test's is on a free port.
+			MonoSingleton<HttpClient.HttpClient>.Instance.SetUrlRoot("http://127.0.0.1:" + Server.HttpPort + "/");
+		}
+
+		readonly Queue<string> mLoadedScenes = new Queue<string>();
+
+		/// <summary>
+		/// A scene's objects wake and the loaded-level message arrives on the frame after the load,
+		/// as in the engine; the stand-in loads at once, so the message waits for the next step.
+		/// </summary>
+		void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+		{
+			mLoadedScenes.Enqueue(scene.name);
+		}
+
+		public void StepUntil(Func<bool> done, int seconds = 30)
+		{
+			var clock = System.Diagnostics.Stopwatch.StartNew();
+			while (true)
+			{
+				while (mLoadedScenes.Count > 0)
+				{
+					string scene = mLoadedScenes.Dequeue();
+					UiViews.ScenePanel(root => mViews(scene, root));
+					typeof(MonoCoreLoop).GetMethod("OnLevelWasLoaded", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mLoop, new object[] { 0 });
+				}
+				if (done())
+					return;
+				Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
+				EngineLoop.Step(0.02f);
+				System.Threading.Thread.Sleep(2);
+			}
+		}
+
+		public void StepUntil(CoreLoopState state)
+		{
+			StepUntil(() => Machine.CurrentStateType.Equals(state));
+		}
+
+		public void Dispose()
+		{
+			UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnSceneLoaded;
+			if (Network.NetworkLayer.Exists)
+				Network.NetworkLayer.Instance.CloseAllConnections();
+			Server.Stop();
+		}
+
+		static int FreePort()
+		{
+			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+	}
+
 	public class UiTests
 	{
 		[Fact]
@@ -356,5 +440,40 @@ namespace Tests
 				Assert.Equal(campaign ? "BattleScene_a1e4_S1_SpaceBase_D" : "BattleScene_3x3", context.SceneName);
 			}
 		}
-	}
+			/// <summary>
+		/// A new player enters the main menu with the rename dialog: a 2-letter name is refused
+		/// there, and a 3-12 letter/digit name goes to the meta stand-in, which takes it.
+		/// </summary>
+		[Fact]
+		public void RenameDialogRefusesTwoLettersAndSendsAValidNameToTheMeta()
+		{
+			MsgBoxInputView dialog = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+				{
+					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
+					UiViews.MainMenuView(root);
+					UiViews.HomeView(root);
+					dialog = UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
+				}
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				run.StepUntil(() => dialog != null && dialog.gameObject.activeSelf);
+				InputField input = UiViews.Field<InputField>(dialog, "_inputField");
+				TextMeshProUGUI message = UiViews.Field<TextMeshProUGUI>(dialog, "_message");
+
+				input.text = "Ab";
+				UiViews.Click(UiViews.Field<Button>(dialog, "_confirmButton"));
+				Assert.Equal(I2.Loc.ScriptLocalization.Get("setup_name_dialog/name_invalid_length"), message.text);
+				Assert.True(dialog.gameObject.activeSelf);
+
+				input.text = "Hero42";
+				UiViews.Click(UiViews.Field<Button>(dialog, "_confirmButton"));
+				run.StepUntil(() => !dialog.gameObject.activeSelf);
+				Assert.Contains(run.Server.Players.All(), player => player.Name == "Hero42");
+			}
+		}
+		}
 }
