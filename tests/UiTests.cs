@@ -138,8 +138,8 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A field named in types gets the subclass a prefab holds there (e.g. the ResetableScrollRect
-		/// of a dynamic list).
+		/// A field named in types gets the subclass a prefab holds there where the field's type takes
+		/// it (e.g. the ResetableScrollRect of a dynamic list).
 		/// </summary>
 		public static T Build<T>(Transform parent, string name, Dictionary<string, int> counts = null, Dictionary<string, Type> types = null) where T : Component
 		{
@@ -161,7 +161,7 @@ namespace Tests
 				{
 					Type element = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
 					Type built;
-					if (types.TryGetValue(field.Name, out built))
+					if (types.TryGetValue(field.Name, out built) && element.IsAssignableFrom(built))
 						element = built;
 					if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)
 						continue;
@@ -301,6 +301,11 @@ namespace Tests
 				EngineLoop.Step(0.02f);
 				System.Threading.Thread.Sleep(2);
 			}
+		}
+
+		public GameServer.Player Me
+		{
+			get { return Server.Players.ById(Machine.PlayerData.PlayerID.Get()); }
 		}
 
 		public void StepUntil(CoreLoopState state)
@@ -475,5 +480,59 @@ namespace Tests
 				Assert.Contains(run.Server.Players.All(), player => player.Name == "Hero42");
 			}
 		}
+		
+		/// <summary>
+		/// The friends screen opened from the main menu's bar lists what the meta stand-in answers:
+		/// the request the player received first, with its accept button, then the friend; the
+		/// accept confirms the friendship on the meta.
+		/// </summary>
+		[Fact]
+		public void FriendsScreenFillsFromTheMetasFriendList()
+		{
+			GUIMainMenuScreenView menu = null;
+			FriendsView friends = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+				{
+					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
+					menu = UiViews.MainMenuView(root);
+					UiViews.HomeView(root);
+					UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
+					friends = UiViews.Build<FriendsView>(root, UISystem.Constants.WindowType.FriendsWindow.ToString(), null,
+						new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
+					typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(UiViews.Field<FriendScrollView>(friends, "_scroll"),
+						new[] { new ScrollCellPrefab { key = "friend", path = "Assets/Friends/FriendCell.prefab" } });
+					UiViews.Pool<FriendCell>("Assets/Friends/FriendCell.prefab", 4);
+				}
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				run.StepUntil(() => friends != null);
+				GameServer.Player friend, asking;
+				lock (run.Server.Players.Sync)
+				{
+					friend = run.Server.Players.CreateGuest("friend-device", run.Server.Catalog);
+					friend.Name = "Friend";
+					asking = run.Server.Players.CreateGuest("asking-device", run.Server.Catalog);
+					asking.Name = "Asking";
+					run.Me.Friends[friend.Id] = friend.Friends[run.Me.Id] = Shared.Protocol.FriendRequestStatus.Confirmed;
+					run.Me.Friends[asking.Id] = Shared.Protocol.FriendRequestStatus.Incoming;
+					asking.Friends[run.Me.Id] = Shared.Protocol.FriendRequestStatus.Outgoing;
+				}
+
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Friends));
+				ScrollRect list = UiViews.Field<ScrollRect>(UiViews.Field<FriendScrollView>(friends, "_scroll"), "_scroll");
+				run.StepUntil(() => list.content.GetComponentsInChildren<FriendCell>().Length == 2);
+				FriendCell[] cells = list.content.GetComponentsInChildren<FriendCell>();
+				Assert.Equal("Asking", UiViews.Field<TextMeshProUGUI>(cells[0], "_lblPlayerName").text);
+				Assert.True(UiViews.Field<UIButtonView>(cells[0], "_btnAccept").gameObject.activeSelf);
+				Assert.Equal("Friend", UiViews.Field<TextMeshProUGUI>(cells[1], "_lblPlayerName").text);
+				Assert.False(UiViews.Field<UIButtonView>(cells[1], "_btnAccept").gameObject.activeSelf);
+
+				UiViews.Click(UiViews.Field<UIButtonView>(cells[0], "_btnAccept"));
+				run.StepUntil(() => run.Me.Friends[asking.Id] == Shared.Protocol.FriendRequestStatus.Confirmed);
+			}
 		}
+	}
 }

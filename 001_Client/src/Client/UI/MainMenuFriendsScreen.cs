@@ -118,7 +118,7 @@ namespace Client.UI
 
         private void HandleWillConfirmFriend(FriendData data)
         {
-            // Only incoming requests (REQUEST_CONFIRM) can be confirmed. For any other
+            // Only incoming requests can be confirmed. For any other
             // relationship the click is ignored.
             if (data.Relationship == FriendRequestStatus.Incoming)
                 ConfirmFriendshipRequest(data.Id);
