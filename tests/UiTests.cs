@@ -534,5 +534,43 @@ namespace Tests
 				run.StepUntil(() => run.Me.Friends[asking.Id] == Shared.Protocol.FriendRequestStatus.Confirmed);
 			}
 		}
+	
+		/// <summary>
+		/// The quests screen opened from the main menu's bar shows what the meta stand-in answers to
+		/// its slots query: no slot today, so the status tells when the daily slots come back.
+		/// </summary>
+		[Fact]
+		public void QuestsScreenFillsFromTheMetasSlots()
+		{
+			GUIMainMenuScreenView menu = null;
+			Client.UI.Quests.GUIQuestsView quests = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+				{
+					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
+					menu = UiViews.MainMenuView(root);
+					UiViews.HomeView(root);
+					UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
+					quests = UiViews.Build<Client.UI.Quests.GUIQuestsView>(root, UISystem.Constants.WindowType.GUI_2_8_dailyquests_screen.ToString(), null,
+						new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
+					typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(quests.ScrollView, new[] {
+						new ScrollCellPrefab { key = "slot", path = "Assets/Quests/QuestSlot.prefab" },
+						new ScrollCellPrefab { key = "separator", path = "Assets/Quests/Separator.prefab" } });
+					UiViews.Pool<Client.UI.Quests.GUIQuestSlot>("Assets/Quests/QuestSlot.prefab", 2);
+					UiViews.Pool<HeroRosterSeparator>("Assets/Quests/Separator.prefab", 2);
+				}
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				run.StepUntil(() => quests != null);
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Quests));
+				run.StepUntil(() => quests.gameObject.activeSelf && quests.StatusLabel.text != I2.Loc.ScriptLocalization.Get("daily_quests_screen/loading_status") && quests.StatusLabel.text.Length > 0);
+
+				Assert.True(quests.StatusLabel.gameObject.activeSelf);
+				Assert.False(quests.ScrollView.gameObject.activeSelf);
+				Assert.Matches(@"^Come back in \d+h \d+m for 0 more quests$", quests.StatusLabel.text);
+			}
+		}
 	}
 }
