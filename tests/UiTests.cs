@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Client;
 using Client.CoreLoop;
@@ -570,6 +571,56 @@ namespace Tests
 				Assert.True(quests.StatusLabel.gameObject.activeSelf);
 				Assert.False(quests.ScrollView.gameObject.activeSelf);
 				Assert.Matches(@"^Come back in \d+h \d+m for 0 more quests$", quests.StatusLabel.text);
+			}
+		}
+	
+		/// <summary>
+		/// After an async battle the meta stand-in saves its result and answers the rewards; the
+		/// rewards screen the core loop opens shows them (base and win coins in one slot, the hero's
+		/// experience), and its button returns to the main menu.
+		/// </summary>
+		[Fact]
+		public void RewardsScreenShowsTheSavedBattlesRewardsAndReturnsToTheMenu()
+		{
+			GUIBattleRewardsView rewards = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+				{
+					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
+					UiViews.MainMenuView(root);
+					UiViews.HomeView(root);
+					UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
+				}
+				if (scene == "BattleRewards")
+					rewards = UiViews.Build<GUIBattleRewardsView>(root, UISystem.Constants.WindowType.BattleRewards.ToString(),
+						new Dictionary<string, int> { { "currencyRewardSlots", 2 } });
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				short hero = run.Me.Heroes.Keys.First();
+				Shared.Protocol.SaveAsyncBattleResultResponse saved = null;
+				var win = new Shared.Meta.BattlePlayerResult { PlayerId = run.Me.Id, ResultType = Shared.Meta.BattleResultType.Win, HeroDescriptionId = hero };
+				Network.NetworkLayer.Instance.MetaNetwork.SendQuery(Common.MetaGame.MetaCommand.Game, (byte)Common.MetaGame.ArenaMessages.SAVE_ASYNC_BATTLE_RESULT,
+					new Shared.Protocol.SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { win }), run.Machine)
+					.ResponseHandler(msg => saved = (Shared.Protocol.SaveAsyncBattleResultResponse)msg.ResponseData);
+				run.StepUntil(() => saved != null);
+				Func<Shared.Protocol.Rewards.RewardType, short, int> sum = (type, subtype) => saved.Rewards.BaseRewards.Concat(saved.Rewards.WinRewards).Where(x => x.Type == type && x.Subtype == subtype).Sum(x => x.Value);
+				int coins = sum(Shared.Protocol.Rewards.RewardType.Resources, (short)Shared.Protocol.Rewards.RewardResourcesSubtype.Soft);
+				int experience = sum(Shared.Protocol.Rewards.RewardType.HeroExperience, hero);
+				Assert.True(coins > 0 && experience > 0);
+				run.Machine.lastBattleRewardsResponse = saved.Rewards;
+				run.Machine.SwitchState(CoreLoopState.BattleRewards);
+				run.StepUntil(() => rewards != null && rewards.gameObject.activeSelf);
+
+				SmallRewardSlot coinSlot = UiViews.Field<SmallRewardSlot[]>(rewards, "currencyRewardSlots")[0];
+				Assert.True(coinSlot.gameObject.activeSelf);
+				Assert.Equal(coins.ToString(), UiViews.Field<TMPro.TextMeshProUGUI>(coinSlot, "quantityLabel").text);
+				Client.UI.Quests.ExperienceRewardSlot heroSlot = UiViews.Field<Client.UI.Quests.ExperienceRewardSlot[]>(rewards, "experienceRewardSlots")[0];
+				Assert.Equal(string.Format("+{0}xp", experience), UiViews.Field<TMPro.TextMeshProUGUI>(heroSlot, "experienceLabel").text);
+
+				UiViews.Click(rewards.ProceedButton);
+				run.StepUntil(CoreLoopState.MainMenu);
 			}
 		}
 	}
