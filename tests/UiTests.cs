@@ -623,5 +623,39 @@ namespace Tests
 				run.StepUntil(CoreLoopState.MainMenu);
 			}
 		}
-	}
+	
+		/// <summary>
+		/// The home screen's quick card opens the matchmaking search of a synchronous battle: the
+		/// search window shows and the meta stand-in has the player queued for a team.
+		/// </summary>
+		[Fact]
+		public void HomeScreenQuickCardQueuesTheSynchronousBattleSearchOnTheMeta()
+		{
+			GUIMenuHomeScreenView home = null;
+			GUIMatchMakingView search = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+				{
+					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
+					UiViews.MainMenuView(root);
+					home = UiViews.HomeView(root);
+					UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
+					search = UiViews.Build<GUIMatchMakingView>(root, UISystem.Constants.WindowType.GUI_search_battle_screen.ToString());
+					UiViews.Build<GUIAcceptBattleView>(root, UISystem.Constants.WindowType.GUI_accept_battle_screen.ToString());
+				}
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				run.StepUntil(() => home != null && home.gameObject.activeSelf);
+				Assert.Null(run.Me.Lobby);
+
+				UiViews.Click(home.BtnMainmenuToSyncSolo);
+				run.StepUntil(() => run.Me.Lobby != null);
+				Assert.True(search.gameObject.activeSelf);
+				Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
+				Assert.Equal(Shared.Battle.BattleScriptType.pvp, run.Me.Lobby.Type);
+			}
+		}
+}
 }
