@@ -139,6 +139,16 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// The views the start scene holds for the main menu: background, menu bar, home screen and
+		/// the new player's name dialog.
+		/// </summary>
+		public static (GUIMainMenuScreenView menu, GUIMenuHomeScreenView home, MsgBoxInputView rename) MenuViews(Transform root)
+		{
+			Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
+			return (MainMenuView(root), HomeView(root), Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString()));
+		}
+
+		/// <summary>
 		/// A field named in types gets the subclass a prefab holds there where the field's type takes
 		/// it (e.g. the ResetableScrollRect of a dynamic list).
 		/// </summary>
@@ -428,12 +438,7 @@ namespace Tests
 				sm.AddState(CoreLoopState.MainMenu, new MainMenuState(sm));
 				sm.AddState(CoreLoopState.Lobby, lobby);
 				GUIMenuHomeScreenView home = null;
-				UiViews.ScenePanel(root =>
-				{
-					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
-					UiViews.MainMenuView(root);
-					home = UiViews.HomeView(root);
-				});
+				UiViews.ScenePanel(root => home = UiViews.MenuViews(root).home);
 				sm.OnLevelWasLoaded("startup");
 				sm.SwitchState(CoreLoopState.MainMenu);
 				EngineLoop.Step(0.02f);
@@ -457,12 +462,7 @@ namespace Tests
 			using (var run = new CoreLoopRun((scene, root) =>
 			{
 				if (scene == "startup")
-				{
-					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
-					UiViews.MainMenuView(root);
-					UiViews.HomeView(root);
-					dialog = UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
-				}
+					dialog = UiViews.MenuViews(root).rename;
 			}))
 			{
 				run.StepUntil(CoreLoopState.MainMenu);
@@ -496,10 +496,7 @@ namespace Tests
 			{
 				if (scene == "startup")
 				{
-					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
-					menu = UiViews.MainMenuView(root);
-					UiViews.HomeView(root);
-					UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
+					menu = UiViews.MenuViews(root).menu;
 					friends = UiViews.Build<FriendsView>(root, UISystem.Constants.WindowType.FriendsWindow.ToString(), null,
 						new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
 					typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(UiViews.Field<FriendScrollView>(friends, "_scroll"),
@@ -549,10 +546,7 @@ namespace Tests
 			{
 				if (scene == "startup")
 				{
-					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
-					menu = UiViews.MainMenuView(root);
-					UiViews.HomeView(root);
-					UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
+					menu = UiViews.MenuViews(root).menu;
 					quests = UiViews.Build<Client.UI.Quests.GUIQuestsView>(root, UISystem.Constants.WindowType.GUI_2_8_dailyquests_screen.ToString(), null,
 						new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
 					typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(quests.ScrollView, new[] {
@@ -586,12 +580,7 @@ namespace Tests
 			using (var run = new CoreLoopRun((scene, root) =>
 			{
 				if (scene == "startup")
-				{
-					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
-					UiViews.MainMenuView(root);
-					UiViews.HomeView(root);
-					UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
-				}
+					UiViews.MenuViews(root);
 				if (scene == "BattleRewards")
 					rewards = UiViews.Build<GUIBattleRewardsView>(root, UISystem.Constants.WindowType.BattleRewards.ToString(),
 						new Dictionary<string, int> { { "currencyRewardSlots", 2 } });
@@ -637,10 +626,7 @@ namespace Tests
 			{
 				if (scene == "startup")
 				{
-					UiViews.Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
-					UiViews.MainMenuView(root);
-					home = UiViews.HomeView(root);
-					UiViews.Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString());
+					home = UiViews.MenuViews(root).home;
 					search = UiViews.Build<GUIMatchMakingView>(root, UISystem.Constants.WindowType.GUI_search_battle_screen.ToString());
 					UiViews.Build<GUIAcceptBattleView>(root, UISystem.Constants.WindowType.GUI_accept_battle_screen.ToString());
 				}
