@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Client;
 using Client.CoreLoop;
@@ -36,16 +37,31 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A fresh engine with the root UI panel, its views built under it inactive as a scene holds
-		/// them, and the resource system the controllers load their icons through.
+		/// A fresh engine, and the resource system the controllers load their icons through.
 		/// </summary>
 		public static void Engine()
 		{
 			EngineLoop.Reset();
+			PlayerPrefs.DeleteAll();
+			// The bundle manager is a process-wide singleton: a fresh one, as at start-up.
+			typeof(AssetBundles.AssetBundlesManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			ResourceSystem.Initialize(null, new NoStatistic());
 		}
 
+		/// <summary>
+		/// A fresh engine whose scene holds the root UI panel with the views buildViews makes.
+		/// </summary>
 		public static GameObject RootPanel(Action<Transform> buildViews)
+		{
+			Engine();
+			return ScenePanel(buildViews);
+		}
+
+		/// <summary>
+		/// The root UI panel of a scene just loaded, its views built under it inactive as a scene
+		/// holds them.
+		/// </summary>
+		public static GameObject ScenePanel(Action<Transform> buildViews)
 		{
 			GameObject root = new GameObject(UISystem.Constants.RootPanelName, typeof(RectTransform));
 			root.SetActive(false);
@@ -94,8 +110,47 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A field named in types gets the subclass a prefab holds there (e.g. the ResetableScrollRect
-		/// of a dynamic list).
+		/// The main menu screen with one bottom button of each section, laid out in its bar, as its
+		/// prefab holds them.
+		/// </summary>
+		public static GUIMainMenuScreenView MainMenuView(Transform root)
+		{
+			var types = (MainMenuButtonType[])Enum.GetValues(typeof(MainMenuButtonType));
+			var view = Build<GUIMainMenuScreenView>(root, UISystem.Constants.WindowType.GUI_MainMenu.ToString(), new Dictionary<string, int> { { "buttons", types.Length } });
+			for (int i = 0; i < types.Length; i++)
+			{
+				typeof(GUIMainMenuStateButtonView).GetField("_type", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(view.buttons[i], types[i]);
+				view.buttons[i].gameObject.AddComponent<LayoutElement>();
+			}
+			return view;
+		}
+
+		/// <summary>
+		/// The home screen: its mode cards carry their intro animation, the party card inside its own.
+		/// </summary>
+		public static GUIMenuHomeScreenView HomeView(Transform root)
+		{
+			var card = typeof(GUIMainMenuCardButtonView);
+			var view = Build<GUIMenuHomeScreenView>(root, UISystem.Constants.WindowType.GUI_2_0_mainmenu_screen.ToString(), null,
+				new Dictionary<string, Type> { { "BtnMainmenuToSyncSolo", card }, { "BtnMainmenuToSyncParty", card }, { "BtnMainmenuToASync", card }, { "BtnMainmenuToCampaign", card } });
+			foreach (UIButtonView button in new[] { view.BtnMainmenuToSyncParty, view.BtnMainmenuToASync, view.BtnMainmenuToCampaign })
+				button.gameObject.AddComponent<DG.Tweening.DOTweenAnimation>();
+			return view;
+		}
+
+		/// <summary>
+		/// The views the start scene holds for the main menu: background, menu bar, home screen and
+		/// the new player's name dialog.
+		/// </summary>
+		public static (GUIMainMenuScreenView menu, GUIMenuHomeScreenView home, MsgBoxInputView rename) MenuViews(Transform root)
+		{
+			Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
+			return (MainMenuView(root), HomeView(root), Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString()));
+		}
+
+		/// <summary>
+		/// A field named in types gets the subclass a prefab holds there where the field's type takes
+		/// it (e.g. the ResetableScrollRect of a dynamic list).
 		/// </summary>
 		public static T Build<T>(Transform parent, string name, Dictionary<string, int> counts = null, Dictionary<string, Type> types = null) where T : Component
 		{
@@ -117,7 +172,7 @@ namespace Tests
 				{
 					Type element = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
 					Type built;
-					if (types.TryGetValue(field.Name, out built))
+					if (types.TryGetValue(field.Name, out built) && element.IsAssignableFrom(built))
 						element = built;
 					if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)
 						continue;
@@ -198,13 +253,101 @@ namespace Tests
 		}
 	}
 
+	/// <summary>
+	/// The core loop as MonoCoreLoop runs it, from the start against the server stand-in on free
+	/// ports. Each scene the states load holds a root UI panel with the views views(sceneName, root)
+	/// builds, and the loaded-level message reaches the core loop as the engine sends it.
+	/// </summary>
+	sealed class CoreLoopRun : IDisposable
+	{
+		public readonly GameServer.Server Server;
+		public readonly CoreLoopStateMachine Machine;
+		readonly MonoCoreLoop mLoop;
+		readonly Action<string, Transform> mViews;
+
+		public CoreLoopRun(Action<string, Transform> views)
+		{
+			UiViews.Engine();
+			PlayerPrefs.DeleteAll();
+			mViews = views;
+			Server = new GameServer.Server(FreePort(), 0, 0);
+			Server.Start();
+			// The player starts in the game's start scene, as the README's run does.
+			UnityEngine.SceneManagement.SceneManager.LoadScene("Assets/Scenes/startup.unity");
+			UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
+			// The sound engine's initializer lives through the run (its prefab is not shipped).
+			UnityEngine.Object.DontDestroyOnLoad(new GameObject("WwiseGlobal").AddComponent<AkInitializer>());
+			mLoop = new GameObject("MonoCoreLoop").AddComponent<MonoCoreLoop>();
+			typeof(MonoCoreLoop).GetMethod("Init", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mLoop, null);
+			Machine = (CoreLoopStateMachine)typeof(MonoCoreLoop).GetField("_coreLoopSM", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mLoop);
+			// The config's auth server is the one the README starts; the test's is on a free port.
+			MonoSingleton<HttpClient.HttpClient>.Instance.SetUrlRoot("http://127.0.0.1:" + Server.HttpPort + "/");
+		}
+
+		readonly Queue<string> mLoadedScenes = new Queue<string>();
+
+		/// <summary>
+		/// A scene's objects wake and the loaded-level message arrives on the frame after the load,
+		/// as in the engine; the stand-in loads at once, so the message waits for the next step.
+		/// </summary>
+		void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+		{
+			mLoadedScenes.Enqueue(scene.name);
+		}
+
+		public void StepUntil(Func<bool> done, int seconds = 30)
+		{
+			var clock = System.Diagnostics.Stopwatch.StartNew();
+			while (true)
+			{
+				while (mLoadedScenes.Count > 0)
+				{
+					string scene = mLoadedScenes.Dequeue();
+					UiViews.ScenePanel(root => mViews(scene, root));
+					typeof(MonoCoreLoop).GetMethod("OnLevelWasLoaded", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mLoop, new object[] { 0 });
+				}
+				if (done())
+					return;
+				Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
+				EngineLoop.Step(0.02f);
+				System.Threading.Thread.Sleep(2);
+			}
+		}
+
+		public GameServer.Player Me
+		{
+			get { return Server.Players.ById(Machine.PlayerData.PlayerID.Get()); }
+		}
+
+		public void StepUntil(CoreLoopState state)
+		{
+			StepUntil(() => Machine.CurrentStateType.Equals(state));
+		}
+
+		public void Dispose()
+		{
+			UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnSceneLoaded;
+			if (Network.NetworkLayer.Exists)
+				Network.NetworkLayer.Instance.CloseAllConnections();
+			Server.Stop();
+		}
+
+		static int FreePort()
+		{
+			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+	}
+
 	public class UiTests
 	{
 		[Fact]
 		public void ErrorAlertShowsItsTextAndItsButtonHidesItAndCallsBack()
 		{
 			GUIAlertView view = null;
-			UiViews.Engine();
 			UiViews.RootPanel(root => view = UiViews.Build<GUIAlertView>(root, UISystem.Constants.WindowType.GUI_Alert.ToString()));
 			Assert.False(view.gameObject.activeSelf);
 
@@ -250,7 +393,7 @@ namespace Tests
 			Assert.Equal("__Lobby", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
 
 			GUISelectHeroScreenView view = null;
-			UiViews.RootPanel(root => view = UiViews.Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
+			UiViews.ScenePanel(root => view = UiViews.Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
 				new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } }));
 			LobbyHeroScrollView list = UiViews.Field<LobbyHeroScrollView>(view, "_heroesScrollView");
 			typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(list, new[] { new ScrollCellPrefab { key = "main", path = "Assets/Lobby/HeroCell.prefab" } });
@@ -273,5 +416,232 @@ namespace Tests
 			Assert.Equal(new[] { cells[0].CellData.DescriptionId, cells[1].CellData.DescriptionId, cells[2].CellData.DescriptionId },
 				selected.SelectedHeroes.Heroes.ConvertAll(hero => hero.HeroId).ToArray());
 		}
-	}
+	
+		/// <summary>
+		/// The main menu as the core loop enters it in the start scene (a returning player, no meta
+		/// connection): the home screen's async card leads to the lobby of an async PvP battle, and
+		/// its campaign card (a release build) to the lobby of the PvE mission.
+		/// </summary>
+		[Fact]
+		public void HomeScreenAsyncAndCampaignCardsLeadToTheLobbyOfThatBattle()
+		{
+			foreach (bool campaign in new[] { false, true })
+			{
+				UiViews.Engine();
+				var sm = new CoreLoopStateMachine(new SheduledTaskQueue());
+				// The services as InitState sets them up (outside a game scene it goes no further).
+				sm.AddState(CoreLoopState.Init, new InitState(sm));
+				sm.SetStartState(CoreLoopState.Init);
+				UiViews.LoadBundles();
+				((Client.CoreLoop.PlayerData)sm.PlayerData).commonData.Set(new CommonData { PlayerName = "Tester", PlayerLevel = 1 });
+				var lobby = new LobbyState(sm);
+				sm.AddState(CoreLoopState.MainMenu, new MainMenuState(sm));
+				sm.AddState(CoreLoopState.Lobby, lobby);
+				GUIMenuHomeScreenView home = null;
+				UiViews.ScenePanel(root => home = UiViews.MenuViews(root).home);
+				sm.OnLevelWasLoaded("startup");
+				sm.SwitchState(CoreLoopState.MainMenu);
+				EngineLoop.Step(0.02f);
+				Assert.True(home.gameObject.activeSelf);
+
+				UiViews.Click(campaign ? home.BtnMainmenuToCampaign : home.BtnMainmenuToASync);
+				Assert.Equal(CoreLoopState.Lobby, sm.CurrentStateType);
+				var context = (LobbyContext)typeof(LobbyState).GetField("_stateContext", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(lobby);
+				Assert.Equal(campaign ? BattleType.AsyncPVE : BattleType.AsyncPVP, context.Type);
+				Assert.Equal(campaign ? "BattleScene_a1e4_S1_SpaceBase_D" : "BattleScene_3x3", context.SceneName);
+			}
+		}
+			/// <summary>
+		/// A new player enters the main menu with the rename dialog: a 2-letter name is refused
+		/// there, and a 3-12 letter/digit name goes to the meta stand-in, which takes it.
+		/// </summary>
+		[Fact]
+		public void RenameDialogRefusesTwoLettersAndSendsAValidNameToTheMeta()
+		{
+			MsgBoxInputView dialog = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+					dialog = UiViews.MenuViews(root).rename;
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				run.StepUntil(() => dialog != null && dialog.gameObject.activeSelf);
+				InputField input = UiViews.Field<InputField>(dialog, "_inputField");
+				TextMeshProUGUI message = UiViews.Field<TextMeshProUGUI>(dialog, "_message");
+
+				input.text = "Ab";
+				UiViews.Click(UiViews.Field<Button>(dialog, "_confirmButton"));
+				Assert.Equal(I2.Loc.ScriptLocalization.Get("setup_name_dialog/name_invalid_length"), message.text);
+				Assert.True(dialog.gameObject.activeSelf);
+
+				input.text = "Hero42";
+				UiViews.Click(UiViews.Field<Button>(dialog, "_confirmButton"));
+				run.StepUntil(() => !dialog.gameObject.activeSelf);
+				Assert.Contains(run.Server.Players.All(), player => player.Name == "Hero42");
+			}
+		}
+		
+		/// <summary>
+		/// The friends screen opened from the main menu's bar lists what the meta stand-in answers:
+		/// the request the player received first, with its accept button, then the friend; the
+		/// accept confirms the friendship on the meta.
+		/// </summary>
+		[Fact]
+		public void FriendsScreenFillsFromTheMetasFriendList()
+		{
+			GUIMainMenuScreenView menu = null;
+			FriendsView friends = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+				{
+					menu = UiViews.MenuViews(root).menu;
+					friends = UiViews.Build<FriendsView>(root, UISystem.Constants.WindowType.FriendsWindow.ToString(), null,
+						new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
+					typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(UiViews.Field<FriendScrollView>(friends, "_scroll"),
+						new[] { new ScrollCellPrefab { key = "friend", path = "Assets/Friends/FriendCell.prefab" } });
+					UiViews.Pool<FriendCell>("Assets/Friends/FriendCell.prefab", 4);
+				}
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				run.StepUntil(() => friends != null);
+				GameServer.Player friend, asking;
+				lock (run.Server.Players.Sync)
+				{
+					friend = run.Server.Players.CreateGuest("friend-device", run.Server.Catalog);
+					friend.Name = "Friend";
+					asking = run.Server.Players.CreateGuest("asking-device", run.Server.Catalog);
+					asking.Name = "Asking";
+					run.Me.Friends[friend.Id] = friend.Friends[run.Me.Id] = Shared.Protocol.FriendRequestStatus.Confirmed;
+					run.Me.Friends[asking.Id] = Shared.Protocol.FriendRequestStatus.Incoming;
+					asking.Friends[run.Me.Id] = Shared.Protocol.FriendRequestStatus.Outgoing;
+				}
+
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Friends));
+				ScrollRect list = UiViews.Field<ScrollRect>(UiViews.Field<FriendScrollView>(friends, "_scroll"), "_scroll");
+				run.StepUntil(() => list.content.GetComponentsInChildren<FriendCell>().Length == 2);
+				FriendCell[] cells = list.content.GetComponentsInChildren<FriendCell>();
+				Assert.Equal("Asking", UiViews.Field<TextMeshProUGUI>(cells[0], "_lblPlayerName").text);
+				Assert.True(UiViews.Field<UIButtonView>(cells[0], "_btnAccept").gameObject.activeSelf);
+				Assert.Equal("Friend", UiViews.Field<TextMeshProUGUI>(cells[1], "_lblPlayerName").text);
+				Assert.False(UiViews.Field<UIButtonView>(cells[1], "_btnAccept").gameObject.activeSelf);
+
+				UiViews.Click(UiViews.Field<UIButtonView>(cells[0], "_btnAccept"));
+				run.StepUntil(() => run.Me.Friends[asking.Id] == Shared.Protocol.FriendRequestStatus.Confirmed);
+			}
+		}
+	
+		/// <summary>
+		/// The quests screen opened from the main menu's bar shows what the meta stand-in answers to
+		/// its slots query: no slot today, so the status tells when the daily slots come back.
+		/// </summary>
+		[Fact]
+		public void QuestsScreenFillsFromTheMetasSlots()
+		{
+			GUIMainMenuScreenView menu = null;
+			Client.UI.Quests.GUIQuestsView quests = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+				{
+					menu = UiViews.MenuViews(root).menu;
+					quests = UiViews.Build<Client.UI.Quests.GUIQuestsView>(root, UISystem.Constants.WindowType.GUI_2_8_dailyquests_screen.ToString(), null,
+						new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
+					typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(quests.ScrollView, new[] {
+						new ScrollCellPrefab { key = "slot", path = "Assets/Quests/QuestSlot.prefab" },
+						new ScrollCellPrefab { key = "separator", path = "Assets/Quests/Separator.prefab" } });
+					UiViews.Pool<Client.UI.Quests.GUIQuestSlot>("Assets/Quests/QuestSlot.prefab", 2);
+					UiViews.Pool<HeroRosterSeparator>("Assets/Quests/Separator.prefab", 2);
+				}
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				run.StepUntil(() => quests != null);
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Quests));
+				run.StepUntil(() => quests.gameObject.activeSelf && quests.StatusLabel.text != I2.Loc.ScriptLocalization.Get("daily_quests_screen/loading_status") && quests.StatusLabel.text.Length > 0);
+
+				Assert.True(quests.StatusLabel.gameObject.activeSelf);
+				Assert.False(quests.ScrollView.gameObject.activeSelf);
+				Assert.Matches(@"^Come back in \d+h \d+m for 0 more quests$", quests.StatusLabel.text);
+			}
+		}
+	
+		/// <summary>
+		/// After an async battle the meta stand-in saves its result and answers the rewards; the
+		/// rewards screen the core loop opens shows them (base and win coins in one slot, the hero's
+		/// experience), and its button returns to the main menu.
+		/// </summary>
+		[Fact]
+		public void RewardsScreenShowsTheSavedBattlesRewardsAndReturnsToTheMenu()
+		{
+			GUIBattleRewardsView rewards = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+					UiViews.MenuViews(root);
+				if (scene == "BattleRewards")
+					rewards = UiViews.Build<GUIBattleRewardsView>(root, UISystem.Constants.WindowType.BattleRewards.ToString(),
+						new Dictionary<string, int> { { "currencyRewardSlots", 2 } });
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				short hero = run.Me.Heroes.Keys.First();
+				Shared.Protocol.SaveAsyncBattleResultResponse saved = null;
+				var win = new Shared.Meta.BattlePlayerResult { PlayerId = run.Me.Id, ResultType = Shared.Meta.BattleResultType.Win, HeroDescriptionId = hero };
+				Network.NetworkLayer.Instance.MetaNetwork.SendQuery(Common.MetaGame.MetaCommand.Game, (byte)Common.MetaGame.ArenaMessages.SAVE_ASYNC_BATTLE_RESULT,
+					new Shared.Protocol.SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { win }), run.Machine)
+					.ResponseHandler(msg => saved = (Shared.Protocol.SaveAsyncBattleResultResponse)msg.ResponseData);
+				run.StepUntil(() => saved != null);
+				Func<Shared.Protocol.Rewards.RewardType, short, int> sum = (type, subtype) => saved.Rewards.BaseRewards.Concat(saved.Rewards.WinRewards).Where(x => x.Type == type && x.Subtype == subtype).Sum(x => x.Value);
+				int coins = sum(Shared.Protocol.Rewards.RewardType.Resources, (short)Shared.Protocol.Rewards.RewardResourcesSubtype.Soft);
+				int experience = sum(Shared.Protocol.Rewards.RewardType.HeroExperience, hero);
+				Assert.True(coins > 0 && experience > 0);
+				run.Machine.lastBattleRewardsResponse = saved.Rewards;
+				run.Machine.SwitchState(CoreLoopState.BattleRewards);
+				run.StepUntil(() => rewards != null && rewards.gameObject.activeSelf);
+
+				SmallRewardSlot coinSlot = UiViews.Field<SmallRewardSlot[]>(rewards, "currencyRewardSlots")[0];
+				Assert.True(coinSlot.gameObject.activeSelf);
+				Assert.Equal(coins.ToString(), UiViews.Field<TMPro.TextMeshProUGUI>(coinSlot, "quantityLabel").text);
+				Client.UI.Quests.ExperienceRewardSlot heroSlot = UiViews.Field<Client.UI.Quests.ExperienceRewardSlot[]>(rewards, "experienceRewardSlots")[0];
+				Assert.Equal(string.Format("+{0}xp", experience), UiViews.Field<TMPro.TextMeshProUGUI>(heroSlot, "experienceLabel").text);
+
+				UiViews.Click(rewards.ProceedButton);
+				run.StepUntil(CoreLoopState.MainMenu);
+			}
+		}
+	
+		/// <summary>
+		/// The home screen's quick card opens the matchmaking search of a synchronous battle: the
+		/// search window shows and the meta stand-in has the player queued for a team.
+		/// </summary>
+		[Fact]
+		public void HomeScreenQuickCardQueuesTheSynchronousBattleSearchOnTheMeta()
+		{
+			GUIMenuHomeScreenView home = null;
+			GUIMatchMakingView search = null;
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+				{
+					home = UiViews.MenuViews(root).home;
+					search = UiViews.Build<GUIMatchMakingView>(root, UISystem.Constants.WindowType.GUI_search_battle_screen.ToString());
+					UiViews.Build<GUIAcceptBattleView>(root, UISystem.Constants.WindowType.GUI_accept_battle_screen.ToString());
+				}
+			}))
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				run.StepUntil(() => home != null && home.gameObject.activeSelf);
+				Assert.Null(run.Me.Lobby);
+
+				UiViews.Click(home.BtnMainmenuToSyncSolo);
+				run.StepUntil(() => run.Me.Lobby != null);
+				Assert.True(search.gameObject.activeSelf);
+				Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
+				Assert.Equal(Shared.Battle.BattleScriptType.pvp, run.Me.Lobby.Type);
+			}
+		}
+}
 }
