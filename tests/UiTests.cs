@@ -256,7 +256,7 @@ namespace Tests
 	/// <summary>
 	/// The core loop as MonoCoreLoop runs it, from the start against the server stand-in on free
 	/// ports. Each scene the states load holds a root UI panel with the views views(sceneName, root)
-	/// builds, and the loaded-level message reaches the core loop as the engine sends it.
+	/// builds before the engine sends the loaded-level message on the next frame.
 	/// </summary>
 	sealed class CoreLoopRun : IDisposable
 	{
@@ -273,10 +273,8 @@ namespace Tests
 			Server = new GameServer.Server(FreePort(), 0, 0);
 			Server.Start();
 			// The player starts in the game's start scene, as the README's run does.
-			UnityEngine.SceneManagement.SceneManager.LoadScene("Assets/Scenes/startup.unity");
+			UnityEngine.SceneManagement.SceneManager.SetActiveScenePath("Assets/Scenes/startup.unity");
 			UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
-			// The sound engine's initializer lives through the run (its prefab is not shipped).
-			UnityEngine.Object.DontDestroyOnLoad(new GameObject("WwiseGlobal").AddComponent<AkInitializer>());
 			mLoop = new GameObject("MonoCoreLoop").AddComponent<MonoCoreLoop>();
 			typeof(MonoCoreLoop).GetMethod("Init", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mLoop, null);
 			Machine = (CoreLoopStateMachine)typeof(MonoCoreLoop).GetField("_coreLoopSM", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mLoop);
@@ -287,8 +285,8 @@ namespace Tests
 		readonly Queue<string> mLoadedScenes = new Queue<string>();
 
 		/// <summary>
-		/// A scene's objects wake and the loaded-level message arrives on the frame after the load,
-		/// as in the engine; the stand-in loads at once, so the message waits for the next step.
+		/// A loaded scene's views are built before the next step, which sends the loaded-level message;
+		/// the run is not done before that step.
 		/// </summary>
 		void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
 		{
@@ -300,13 +298,13 @@ namespace Tests
 			var clock = System.Diagnostics.Stopwatch.StartNew();
 			while (true)
 			{
+				bool loaded = mLoadedScenes.Count > 0;
 				while (mLoadedScenes.Count > 0)
 				{
 					string scene = mLoadedScenes.Dequeue();
 					UiViews.ScenePanel(root => mViews(scene, root));
-					typeof(MonoCoreLoop).GetMethod("OnLevelWasLoaded", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mLoop, new object[] { 0 });
 				}
-				if (done())
+				if (!loaded && done())
 					return;
 				Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
 				EngineLoop.Step(0.02f);

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (not rebuilt): the player loop. It keeps the live GameObjects, sends the
-// MonoBehaviour messages (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy)
-// found by reflection, runs coroutines and Invoke timers, and destroys objects at the end of a frame.
+// MonoBehaviour messages (Awake, OnEnable, OnLevelWasLoaded, Start, FixedUpdate, Update, LateUpdate,
+// OnDisable, OnDestroy) found by reflection, runs coroutines and Invoke timers, and destroys objects at the end of a frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -44,6 +44,7 @@ namespace UnityEngine
 		static readonly List<Timer> s_Timers = new List<Timer>();
 		static readonly List<KeyValuePair<Object, float>> s_PendingDestroy = new List<KeyValuePair<Object, float>>();
 		static readonly Dictionary<Type, Dictionary<string, MethodInfo>> s_Methods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
+		static readonly Queue<int> s_LoadedLevels = new Queue<int>();
 		static float s_FixedAccumulator;
 
 		/// <summary>Set by Application.Quit; the host stops stepping once it is set.</summary>
@@ -101,7 +102,7 @@ namespace UnityEngine
 
 		internal static void ComponentAdded(Component c)
 		{
-			if (c is MonoBehaviour && c.gameObject.activeInHierarchy)
+			if (c is MonoBehaviour && c.gameObject.activeInHierarchy && !c.gameObject.m_IsAsset)
 				Activate((MonoBehaviour)c);
 		}
 
@@ -170,10 +171,19 @@ namespace UnityEngine
 			}
 		}
 
+		/// <summary>A level loaded singly: its message goes out at the start of the next frame, as the load ends there.</summary>
+		internal static void LevelLoaded(int level)
+		{
+			s_LoadedLevels.Enqueue(level);
+		}
+
 		/// <summary>Runs one frame of deltaTime seconds.</summary>
 		public static void Step(float deltaTime)
 		{
 			Time.BeginFrame(deltaTime);
+
+			for (int n = s_LoadedLevels.Count; n > 0; n--)
+				Broadcast("OnLevelWasLoaded", s_LoadedLevels.Dequeue());
 
 			foreach (MonoBehaviour b in LiveBehaviours())
 			{
@@ -408,7 +418,7 @@ namespace UnityEngine
 			s_States.Remove(c);
 		}
 
-		/// <summary>Sends a message with no argument to every live MonoBehaviour (OnApplicationQuit, OnApplicationPause...).</summary>
+		/// <summary>Sends a message to every live MonoBehaviour (OnApplicationQuit, OnApplicationPause, OnLevelWasLoaded...).</summary>
 		public static void Broadcast(string message, object arg = null)
 		{
 			foreach (MonoBehaviour b in LiveBehaviours())
@@ -434,6 +444,7 @@ namespace UnityEngine
 			s_Routines.Clear();
 			s_Timers.Clear();
 			s_PendingDestroy.Clear();
+			s_LoadedLevels.Clear();
 			QuitRequested = false;
 			Time.Reset();
 			UnityEngine.SceneManagement.SceneManager.Reset();

@@ -9,6 +9,7 @@ namespace UnityEngine
 	{
 		internal readonly List<Component> m_Components = new List<Component>();
 		internal bool m_ActiveSelf = true;
+		internal bool m_IsAsset;
 		internal SceneManagement.Scene m_Scene = SceneManagement.SceneManager.GetActiveScene();
 		Transform m_Transform;
 
@@ -25,6 +26,22 @@ namespace UnityEngine
 			this.name = name;
 			m_Transform = (Transform)AddComponentRaw(typeof(Transform));
 			EngineLoop.Register(this);
+			foreach (Type t in components)
+				AddComponent(t);
+		}
+
+		/// <summary>A prefab asset: in no scene and not in the player loop, so its behaviours never wake; Instantiate makes live copies.</summary>
+		internal static GameObject Asset(string name, IEnumerable<Type> components)
+		{
+			return new GameObject(name, components, true);
+		}
+
+		GameObject(string name, IEnumerable<Type> components, bool asset)
+		{
+			this.name = name;
+			m_IsAsset = asset;
+			m_Scene = new SceneManagement.Scene();
+			m_Transform = (Transform)AddComponentRaw(typeof(Transform));
 			foreach (Type t in components)
 				AddComponent(t);
 		}

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (not rebuilt): scenes are named and empty. The loaded scenes are kept in a
 // list; every GameObject belongs to one (the active scene when it was made, or DontDestroyOnLoad). Loading
-// a scene singly unloads the others, destroying their objects; loading it additively keeps them.
+// a scene singly unloads the others, destroying their objects; loading it additively keeps them. A level
+// loaded singly sends the MonoBehaviour message OnLevelWasLoaded on the next frame.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -122,6 +123,8 @@ namespace UnityEngine.SceneManagement
 				SetActiveScene(scene);
 				Time.LevelLoaded();
 			}
+			if (mode == LoadSceneMode.Single)
+				EngineLoop.LevelLoaded(scene.buildIndex);
 			sceneLoaded?.Invoke(scene, mode);
 		}
 
