@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Client;
+using Client.CoreLoop;
+using Client.UI;
 using Services.Statistic;
+using UISystem;
 using UnityEngine;
 using Xunit;
 
@@ -95,6 +99,98 @@ namespace Tests
 			}
 			Assert.Equal(local, config.AuthServerAddress.Get());
 			Assert.False(config.DevelopersBuild.Get());
+		}
+
+		/// <summary>
+		/// With the auth server not running, creating the guest fails: Authorization shows the error
+		/// alert, and its button starts again from Loading, which comes back to Authorization and
+		/// tries again.
+		/// </summary>
+		[Fact]
+		public void AuthorizationWithoutTheAuthServerAlertsAndItsButtonRetriesFromLoading()
+		{
+			GUIAlertView alert = null;
+			using (var run = new CoreLoopRun((scene, root) => alert = UiViews.Build<GUIAlertView>(root, UISystem.Constants.WindowType.GUI_Alert.ToString())))
+			{
+				var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+				closed.Start();
+				string nobody = "http://127.0.0.1:" + ((System.Net.IPEndPoint)closed.LocalEndpoint).Port + "/";
+				closed.Stop();
+				MonoSingleton<HttpClient.HttpClient>.Instance.SetUrlRoot(nobody);
+
+				run.StepUntil(() => alert != null && alert.gameObject.activeSelf);
+				Assert.Equal(CoreLoopState.Authorization, run.Machine.CurrentStateType);
+				GUIAlertView first = alert;
+				UiViews.Click(UiViews.Field<UIButtonView>(alert, "_btnCancel"));
+				Assert.Equal(CoreLoopState.Loading, run.Machine.CurrentStateType);
+				// The loading scene's reload took the HTTP client with it; the next one asks nobody too.
+				MonoSingleton<HttpClient.HttpClient>.Instance.SetUrlRoot(nobody);
+				run.StepUntil(() => alert != first && alert.gameObject.activeSelf);
+				Assert.Equal(CoreLoopState.Authorization, run.Machine.CurrentStateType);
+				Assert.True(string.IsNullOrEmpty(run.Machine.PlayerData.PlayerToken.Get()));
+			}
+		}
+
+		/// <summary>
+		/// Loading picks the bundle set: before the meta connection a first launch loads the START
+		/// ball only and a later launch all bundles (MAIN); a later launch that the meta still counts
+		/// as a new player goes back to Loading for the START ball before the main menu.
+		/// </summary>
+		[Fact]
+		public void LoadingLoadsTheStartBallForANewPlayerAndAllBundlesOtherwise()
+		{
+			foreach (bool firstLaunch in new[] { true, false })
+			{
+				using (var run = new CoreLoopRun((scene, root) => { }))
+				{
+					((Client.CoreLoop.PlayerData)run.Machine.PlayerData).isFirstLaunch.Set(firstLaunch);
+					run.StepUntil(CoreLoopState.Authorization);
+					Assert.Equal(firstLaunch, ResourceSystem.Instance.IsBundleBallAvailable("START"));
+					Assert.Equal(!firstLaunch, ResourceSystem.Instance.AreAllBundlesAvailable());
+					if (!firstLaunch)
+					{
+						run.StepUntil(CoreLoopState.MetaServerConnect);
+						run.StepUntil(CoreLoopState.Loading);
+						// The loading scene's reload took the HTTP client with it: the new one asks the test's server too.
+						MonoSingleton<HttpClient.HttpClient>.Instance.SetUrlRoot("http://127.0.0.1:" + run.Server.HttpPort + "/");
+					}
+					run.StepUntil(CoreLoopState.MainMenu);
+					Assert.True(run.Machine.IsNewPlayer());
+					Assert.True(ResourceSystem.Instance.IsBundleBallAvailable("START"));
+				}
+			}
+		}
+
+		/// <summary>
+		/// The maintenance answer's day schedules (UTC start "HH:MM", duration in hours): inside a
+		/// window the server should be up, so no maintenance alert; before a later start today the
+		/// alert counts down to it; past every window to the first start tomorrow.
+		/// </summary>
+		[Fact]
+		public void MaintenanceScheduleGivesTheNextStartOrNoAlertInsideAWindow()
+		{
+			UiViews.Engine();
+			var sm = new CoreLoopStateMachine(new SheduledTaskQueue());
+			// The services as InitState sets them up (outside a game scene it goes no further).
+			sm.AddState(CoreLoopState.Init, new InitState(sm));
+			sm.SetStartState(CoreLoopState.Init);
+			UiViews.ScenePanel(root => UiViews.Build<ServerShutdownAlertView>(root, UISystem.Constants.WindowType.ServerShutdownAlert.ToString()));
+			var auth = new AuthorizationState(sm);
+			const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+			Func<string, DateTime?> alertUntil = schedules =>
+			{
+				var content = (Dictionary<string, object>)Facebook.MiniJSON.Json.Deserialize("{\"desc\":\"Server maintenance\",\"code\":-100,\"dayschedules\":" + schedules + "}");
+				if (!(bool)typeof(AuthorizationState).GetMethod("showServerMaintehnanceError", Private).Invoke(auth, new object[] { content }))
+					return null;
+				object alert = typeof(AuthorizationState).GetField("serverShutdownAlertController", Private).GetValue(auth);
+				return (DateTime)typeof(ServerShutdownAlertController).GetField("turnOnDate", Private).GetValue(alert);
+			};
+			DateTime today = DateTime.UtcNow.Date;
+
+			Assert.Null(alertUntil("[{\"start\":\"00:00\",\"duration\":24}]"));
+			Assert.Equal(today.AddDays(1), alertUntil("[{\"start\":\"00:00\",\"duration\":0},{\"start\":\"00:30\",\"duration\":0}]"));
+			if (DateTime.UtcNow.Hour < 23)
+				Assert.Equal(today.AddHours(23).AddMinutes(30), alertUntil("[{\"start\":\"00:00\",\"duration\":0},{\"start\":\"23:30\",\"duration\":1}]"));
 		}
 	}
 }

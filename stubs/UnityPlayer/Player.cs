@@ -1,6 +1,7 @@
 // Stand-in for the Unity player (the host program, not rebuilt): it loads the game's scripts assembly,
 // opens the named (empty) scene, calls every [RuntimeInitializeOnLoadMethod], adds the components that a
-// scene would hold, and steps the engine stand-in's player loop until it is told to stop.
+// scene would hold (and the objects every scene holds, to each scene the game opens), and steps the engine
+// stand-in's player loop until it is told to stop.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -16,6 +17,7 @@ namespace UnityPlayer
 	{
 		public string ScenePath = "Assets/Scenes/startup.unity";
 		public List<string> Components = new List<string>();
+		public List<string> SceneObjects = new List<string>();
 		public int Frames = -1;
 		public float Seconds = -1f;
 		public float FrameTime = 1f / 60f;
@@ -32,6 +34,7 @@ namespace UnityPlayer
 				{
 					case "--scene": p.ScenePath = next; i++; break;
 					case "--component": p.Components.Add(next); i++; break;
+					case "--scene-object": p.SceneObjects.Add(next); i++; break;
 					case "--frames": p.Frames = int.Parse(next); i++; break;
 					case "--seconds": p.Seconds = float.Parse(next, System.Globalization.CultureInfo.InvariantCulture); i++; break;
 				}
@@ -88,6 +91,18 @@ namespace UnityPlayer
 			throw new ArgumentException("No component type " + name);
 		}
 
+		/// <summary>Makes in a scene each object that every scene holds, given as NAME:TYPE,TYPE... (the scenes are not written).</summary>
+		void AddSceneObjects(Assembly[] assemblies, Scene scene)
+		{
+			Assembly[] all = assemblies.Concat(new[] { typeof(GameObject).Assembly }).ToArray();
+			foreach (string spec in SceneObjects)
+			{
+				string[] parts = spec.Split(':');
+				GameObject go = new GameObject(parts[0], parts[1].Split(',').Select(n => FindType(all, n)).ToArray());
+				SceneManager.MoveGameObjectToScene(go, scene);
+			}
+		}
+
 		/// <summary>Opens the scene as the engine does before the first frame.</summary>
 		public void Boot()
 		{
@@ -95,6 +110,8 @@ namespace UnityPlayer
 			CallInitializers(assemblies, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen);
 			SceneManager.SetActiveScenePath(ScenePath);
 			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
+			AddSceneObjects(assemblies, SceneManager.GetActiveScene());
+			SceneManager.sceneLoaded += (scene, mode) => AddSceneObjects(assemblies, scene);
 			foreach (string name in Components)
 			{
 				Type type = FindType(assemblies, name);
