@@ -149,6 +149,20 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// The lobby scene's hero select screen, its hero list's cells and team slots in the pool.
+		/// </summary>
+		public static GUISelectHeroScreenView SelectHeroView(Transform root)
+		{
+			var view = Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
+				new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
+			typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Field<LobbyHeroScrollView>(view, "_heroesScrollView"),
+				new[] { new ScrollCellPrefab { key = "main", path = "Assets/Lobby/HeroCell.prefab" } });
+			Pool<LobbyCell>("Assets/Lobby/HeroCell.prefab", 8);
+			Pool<LobbyTeammateCell>(Client.Constants.LobbyTeammateCellPath, 3);
+			return view;
+		}
+
+		/// <summary>
 		/// A field named in types gets the subclass a prefab holds there where the field's type takes
 		/// it (e.g. the ResetableScrollRect of a dynamic list).
 		/// </summary>
@@ -393,12 +407,8 @@ namespace Tests
 			Assert.Equal("__Lobby", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
 
 			GUISelectHeroScreenView view = null;
-			UiViews.ScenePanel(root => view = UiViews.Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
-				new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } }));
+			UiViews.ScenePanel(root => view = UiViews.SelectHeroView(root));
 			LobbyHeroScrollView list = UiViews.Field<LobbyHeroScrollView>(view, "_heroesScrollView");
-			typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(list, new[] { new ScrollCellPrefab { key = "main", path = "Assets/Lobby/HeroCell.prefab" } });
-			UiViews.Pool<LobbyCell>("Assets/Lobby/HeroCell.prefab", 8);
-			UiViews.Pool<LobbyTeammateCell>(Client.Constants.LobbyTeammateCellPath, 3);
 			sm.OnLevelWasLoaded("__Lobby");
 			EngineLoop.Step(0.02f);
 
@@ -615,32 +625,55 @@ namespace Tests
 	
 		/// <summary>
 		/// The home screen's quick card opens the matchmaking search of a synchronous battle: the
-		/// search window shows and the meta stand-in has the player queued for a team.
+		/// search window shows and the meta stand-in queues the player; a developer build's force
+		/// start makes the match at once, and the accepted match leads to the sync lobby.
 		/// </summary>
 		[Fact]
-		public void HomeScreenQuickCardQueuesTheSynchronousBattleSearchOnTheMeta()
+		public void HomeScreenQuickCardSearchesTheSynchronousBattleAndLeadsToItsLobby()
 		{
 			GUIMenuHomeScreenView home = null;
 			GUIMatchMakingView search = null;
+			GUIAcceptBattleView accept = null;
+			GUISelectHeroScreenView select = null;
 			using (var run = new CoreLoopRun((scene, root) =>
 			{
 				if (scene == "startup")
 				{
 					home = UiViews.MenuViews(root).home;
 					search = UiViews.Build<GUIMatchMakingView>(root, UISystem.Constants.WindowType.GUI_search_battle_screen.ToString());
-					UiViews.Build<GUIAcceptBattleView>(root, UISystem.Constants.WindowType.GUI_accept_battle_screen.ToString());
+					accept = UiViews.Build<GUIAcceptBattleView>(root, UISystem.Constants.WindowType.GUI_accept_battle_screen.ToString());
+					UiViews.Pool<AcceptBattlePlayer>(Client.Constants.PlayerAcceptBattleCellPath, 6);
 				}
+				if (scene == "__Lobby")
+					select = UiViews.SelectHeroView(root);
 			}))
 			{
 				run.StepUntil(CoreLoopState.MainMenu);
 				run.StepUntil(() => home != null && home.gameObject.activeSelf);
 				Assert.Null(run.Me.Lobby);
+				// A developer build's search window has the force start (the config outlives the test).
+				var developersBuild = (BindType<bool>)Director.Instance.GameConfig.DevelopersBuild;
+				bool wasDevelopersBuild = developersBuild.Get();
+				developersBuild.Set(true);
+				try
+				{
+					UiViews.Click(home.BtnMainmenuToSyncSolo);
+					run.StepUntil(() => run.Me.Lobby != null);
+					Assert.True(search.gameObject.activeSelf);
+					Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
+					Assert.Equal(Shared.Battle.BattleScriptType.pvp, run.Me.Lobby.Type);
 
-				UiViews.Click(home.BtnMainmenuToSyncSolo);
-				run.StepUntil(() => run.Me.Lobby != null);
-				Assert.True(search.gameObject.activeSelf);
-				Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
-				Assert.Equal(Shared.Battle.BattleScriptType.pvp, run.Me.Lobby.Type);
+					UiViews.Click(UiViews.Field<UIButtonView>(search, "_btnForceStart"));
+					run.StepUntil(() => accept.gameObject.activeSelf);
+					UiViews.Click(UiViews.Field<UIButtonView>(accept, "_btnAccept"));
+					run.StepUntil(() => select != null && select.gameObject.activeSelf);
+					Assert.Equal(CoreLoopState.SyncLobby, run.Machine.CurrentStateType);
+					Assert.Equal(Shared.Protocol.JoinBattleState.State.WaitAcceptHeroes, run.Me.Lobby.State);
+				}
+				finally
+				{
+					developersBuild.Set(wasDevelopersBuild);
+				}
 			}
 		}
 }

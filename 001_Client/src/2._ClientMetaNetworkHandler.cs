@@ -51,12 +51,13 @@ public class ClientMetaNetworkHandler
 			return;
 		}
 
-        // All four handlers share the same PlayerData and task queue, so their updates land in one
+        // All the handlers share the same PlayerData and task queue, so their updates land in one
         // place.
         net.CommandHandler.RegisterGlobalHandler(MetaCommand.BATTLE, new BattleGlobalHandler(net, _playerData, _taskQueue));
         net.CommandHandler.RegisterGlobalHandler(MetaCommand.PLAYER_CONTEXT, new PlayerContextGlobalHandler(net, _playerData, _taskQueue));
         net.CommandHandler.RegisterGlobalHandler(MetaCommand.PLAYER, new PlayerGlobalHandler(net, _playerData, _taskQueue));
         net.CommandHandler.RegisterGlobalHandler(MetaCommand.COMMON, new CommonGlobalHandler(net, _playerData, _taskQueue));
+        net.CommandHandler.RegisterGlobalHandler(MetaCommand.GAME_OPERATION, new GameGlobalHandler(net, _playerData, _taskQueue));
     }
 
     /// <summary>

@@ -184,7 +184,7 @@ public class FriendCell : UIScrollViewCell
         switch (incomData.OnlineStatus)
         {
             // Background color is the same for every status: a row with any relationship other
-            // than None uses the request color over the online or offline color.
+            // than Confirmed uses the request color over the online or offline color.
             case Shared.Protocol.FriendOnlineStatus.Online:
                 {
                     if (incomData.Relationship == Shared.Protocol.FriendRequestStatus.Confirmed)

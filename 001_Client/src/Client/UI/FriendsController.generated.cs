@@ -42,7 +42,7 @@ namespace Client.UI
 
         /// <summary>
         /// Invite is ignored in this window; Full-state cells show the invite button only for the
-        /// CanAdd relationship.
+        /// Undefined relationship (not a friend).
         /// </summary>
         void IFriendCellDelegate.OnButtonInviteClicked(FriendData data)
         {

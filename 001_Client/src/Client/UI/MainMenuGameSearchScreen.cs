@@ -286,7 +286,7 @@ namespace Client.UI
 		#endregion
 		#region WaitBattle
 		/// <summary>
-		/// Only waitAccept and waitTeams are polled; other states rely on pushed commands or
+		/// Only WaitAcceptTeam and WaitAcceptHeroes are polled; other states rely on pushed commands or
 		/// responses.
 		/// </summary>
 		protected void RegularBattleCheck()
