@@ -625,8 +625,8 @@ namespace Tests
 	
 		/// <summary>
 		/// The home screen's quick card opens the matchmaking search of a synchronous battle: the
-		/// search window shows and the meta stand-in queues the player; a developer build's force
-		/// start makes the match at once, and the accepted match leads to the sync lobby.
+		/// search window shows the meta's average wait and the meta queues the player; a developer
+		/// build's force start makes the match at once, and the accepted match leads to the sync lobby.
 		/// </summary>
 		[Fact]
 		public void HomeScreenQuickCardSearchesTheSynchronousBattleAndLeadsToItsLobby()
@@ -662,6 +662,8 @@ namespace Tests
 					Assert.True(search.gameObject.activeSelf);
 					Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
 					Assert.Equal(Shared.Battle.BattleScriptType.pvp, run.Me.Lobby.Type);
+					// The meta's matchmaking figures: the queue's average wait (not timed by the stand-in).
+					run.StepUntil(() => UiViews.Field<TextMeshProUGUI>(search, "_lblAvgWaitingTime").text == "00 : 00");
 
 					UiViews.Click(UiViews.Field<UIButtonView>(search, "_btnForceStart"));
 					run.StepUntil(() => accept.gameObject.activeSelf);

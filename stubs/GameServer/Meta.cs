@@ -97,8 +97,12 @@ namespace GameServer
 				case MetaCommand.Meta:
 					return sub == (byte)ServerAction.FacebokSetAccount ? SetFacebookAccount(p, request.Data as SetFacebookAccountRequest) : Error.BAD_REQUEST;
 				case MetaCommand.Service:
+					// Push ids and geo pings are taken and not kept.
+					return Error.OK;
 				case MetaCommand.UpdateNetworkStat:
-					// Push ids, geo pings and network statistics are taken and not kept.
+					// The matchmaking window's figures: players on, players in battle, the queue (its wait is not timed).
+					answer = new OnlineStatisticsResponse(Players.All().Count(x => x.Session != null), Players.All().Count(x => x.Lobby != null && x.Lobby.State == JoinBattleState.State.ProcessBattle),
+						new MatchmakerStatData.MatchmakerHoarder(MatchMakerBasketType.Common, mQueue.Count, 0));
 					return Error.OK;
 				default:
 					return Error.BAD_REQUEST;
