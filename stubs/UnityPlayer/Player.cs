@@ -81,7 +81,7 @@ namespace UnityPlayer
 		{
 			foreach (Assembly a in assemblies)
 			{
-				Type t = a.GetType(name) ?? a.GetTypes().FirstOrDefault(x => x.Name == name || x.FullName == name);
+				Type t = a.GetType(name) ?? a.GetTypes().FirstOrDefault(x => (x.Name == name || x.FullName == name) && typeof(Component).IsAssignableFrom(x));
 				if (t != null)
 					return t;
 			}
@@ -95,11 +95,17 @@ namespace UnityPlayer
 			CallInitializers(assemblies, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen);
 			SceneManager.SetActiveScenePath(ScenePath);
 			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
+			// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder),
+			// and wake together once all are on it.
+			GameObject held = null;
 			foreach (string name in Components)
 			{
-				Type type = FindType(assemblies, name);
-				new GameObject(type.Name).AddComponent(type);
+				Type type = FindType(assemblies.Append(typeof(GameObject).Assembly).ToArray(), name);
+				held = held ?? new GameObject(type.Name);
+				held.SetActive(false);
+				Client.PrefabPlaceholder.Add(held, type);
 			}
+			held?.SetActive(true);
 			CallInitializers(assemblies, RuntimeInitializeLoadType.AfterSceneLoad);
 		}
 
