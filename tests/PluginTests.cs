@@ -2,6 +2,7 @@ using System.Reflection;
 using I2.Loc;
 using UISystem;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -37,6 +38,32 @@ namespace Tests
 				EngineLoop.Step(0.02f);
 			Assert.Equal(Vector3.one, image.rectTransform.localScale);
 			Assert.True(image.enabled);
+		}
+
+		/// <summary>
+		/// A press on the tap joystick shows its touch ripple: the ripple's scale tween runs over
+		/// the player loop's frames to its end value, and its OnComplete returns the ripple to the
+		/// scene's pool.
+		/// </summary>
+		[Fact]
+		public void JoystickTouchRippleTweensToItsEndAndItsOnCompleteDespawnsIt()
+		{
+			UiViews.Engine();
+			GameObject go = new GameObject("Joystick", typeof(RectTransform));
+			var joystick = (Control.JoystickWithTap)Client.PrefabPlaceholder.Add(go, typeof(Control.JoystickWithTap));
+			joystick.Init(null, new GameObject("Main Camera").AddComponent<Camera>(), new GameObject("UICamera").AddComponent<Camera>());
+
+			joystick.OnPointerDown(new PointerEventData(null) { pointerId = 0, position = new Vector2(100f, 100f) });
+			Image ripple = go.GetComponentInChildren<Client.BelongsToPool>().GetComponent<Image>();
+			EngineLoop.Step(0.1f);
+			Assert.InRange(ripple.transform.localScale.x, 0.1f, 1.99f);
+			Assert.True(ripple.gameObject.activeSelf);
+			for (int i = 0; i < 15; i++)
+				EngineLoop.Step(0.02f);
+
+			Assert.Equal(new Vector3(2f, 2f, 2f), ripple.transform.localScale);
+			Assert.False(ripple.gameObject.activeSelf);
+			Assert.Equal(1, Client.GameObjectsPool.InstanceForScene(go.scene).FreeObjectsCount(Client.Constants.TouchIndicatorPrefabPath));
 		}
 	}
 }
