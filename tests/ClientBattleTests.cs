@@ -224,31 +224,56 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The in-game settings' cheat line wins the battle: the logic finishes it, the result
-		/// reaches the state machine, and continuing from the results screen exits the battle as
-		/// finished.
+		/// A local battle (async PvP, PVE) as the core loop plays it: BattleLoading loads and starts
+		/// it, Battle runs it, and when it is won (by the settings' cheat line) and the results
+		/// screen is left, the player's result is saved to the meta stand-in, whose rewards take the
+		/// core loop to BattleRewards.
 		/// </summary>
-		[Fact]
-		public void AsyncPvpBattleEndsWithItsResult()
+		[Theory]
+		[InlineData(BattleType.AsyncPVP, "BattleScene_3x3", "BattleLoading", "BattleUI")]
+		[InlineData(BattleType.AsyncPVE, "BattleScene_PVE_1", "BattleLoading_PVE", "BattleUI_PVE")]
+		public void LocalBattleOfTheCoreLoopSavesItsResultAndGoesToTheRewards(BattleType type, string map, string loadingScene, string uiScene)
 		{
-			var battle = StartLocalBattle(BattleType.SINGLE_PVP, "BattleScene_3x3");
-			BattleStateMachine.ExitReason? exit = null;
-			battle.OnExit = reason => exit = reason;
-			Step(battle, 25);
+			using (var run = new CoreLoopRun((scene, root) =>
+			{
+				if (scene == "startup")
+					UiViews.MenuViews(root);
+				if (scene == loadingScene && type == BattleType.AsyncPVP)
+					UiViews.Build<GUIBattleLoadingScreenView>(root, UISystem.Constants.WindowType.GUI_3_5_loading_screen.ToString(),
+						new Dictionary<string, int> { { "BlueTeam", 3 }, { "RedTeam", 3 } });
+				if (scene == loadingScene && type == BattleType.AsyncPVE)
+					UiViews.Build<GUIBattleLoadingPVEScreenView>(root, UISystem.Constants.WindowType.GUI_3_5_1_loading_pve_screen.ToString());
+				if (scene == uiScene)
+					BattleUiViews(root);
+				if (scene == uiScene && type == BattleType.AsyncPVE)
+					UiViews.Build<GUIAfterBattlePVEView>(root, UISystem.Constants.WindowType.GUI_4_5_victory_screen.ToString());
+				if (scene == "BattleRewards")
+					UiViews.Build<Client.UI.GUIBattleRewardsView>(root, UISystem.Constants.WindowType.BattleRewards.ToString(), new Dictionary<string, int> { { "currencyRewardSlots", 2 } });
+			}))
+			{
+				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
+				int coins = run.Me.Balance.CoinsValue;
+				// The team as the lobby hands it on: the player's three picked heroes, each with the
+				// summoner's power 1.
+				var team = new Shared.Battle.PlayerData(1, 1, 1, 0, null, "Guest1", 1, null, 0, string.Empty, string.Empty, 0, 0, 0, 0);
+				team.Heroes.Add(new PlayerHero(2, 0, 1, null, 1, null));
+				team.Heroes.Add(new PlayerHero(3, 0, 1, null, 1, null));
+				run.Machine.SwitchStateWithParameters(Client.CoreLoop.CoreLoopState.BattleLoading,
+					new Client.CoreLoop.BattleLoadingContext { Type = type, SceneName = map, SelectedHeroes = team });
+				run.StepUntil(Client.CoreLoop.CoreLoopState.Battle);
+				BattleStateMachine battle = run.Machine.BattleStateMachine;
+				run.StepUntil(() => battle.CurrentStateType == BattleStateType.Battle);
+				for (int i = 0; i < 25; i++)
+					EngineLoop.Step(Frame);
 
-			IBlueprintViewer viewer = ViewerOf(battle);
-			viewer.HUD.InGameSettings.CheatEnterDelegate("/cmd win");
-			for (int i = 0; i < 100 && battle.CurrentStateType == BattleStateType.Battle; i++)
-				Step(battle, 1);
+				((IBlueprintViewer)ViewerOf(battle)).HUD.InGameSettings.CheatEnterDelegate("/cmd win");
+				run.StepUntil(() => battle.CurrentStateType == BattleStateType.BattleFinished);
+				ViewerOf(battle).OnContinueAfterBattleResults();
+				run.StepUntil(Client.CoreLoop.CoreLoopState.BattleRewards);
 
-			Assert.Equal(BattleStateType.BattleFinished, battle.CurrentStateType);
-			// One result a hero; the player's are wins.
-			var mine = battle.BattleResult.PlayerResults.Where(r => r.PlayerId == 7).ToList();
-			Assert.NotEmpty(mine);
-			Assert.All(mine, r => Assert.Equal(BattleResultType.Win, r.ResultType));
-			ViewerOf(battle).OnContinueAfterBattleResults();
-			Step(battle, 2);
-			Assert.Equal(BattleStateMachine.ExitReason.BattleFinished, exit);
+				Assert.NotEmpty(run.Machine.lastBattleRewardsResponse.WinRewards);
+				Assert.True(run.Me.Balance.CoinsValue > coins);
+			}
 		}
 
 		/// <summary>
