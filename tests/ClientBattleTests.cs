@@ -589,5 +589,24 @@ namespace Tests
 			// The first type's color (red) is packed into the quads' z.
 			Assert.Equal(254f / 255f, later[0].z, 3);
 		}
+
+		/// <summary>
+		/// A dev-scene behaviour as UnityPlayer --component starts it: its object holds what the
+		/// scene would give it (the billboard set with the mesh parts it requires, two sprites of
+		/// one atlas), so its Start registers both billboard types and its Update moves them.
+		/// </summary>
+		[Fact]
+		public void UnityPlayerStartsADevSceneBehaviourWithWhatItsSceneHolds()
+		{
+			EngineLoop.Reset();
+			UnityPlayer.Player.FromArgs(new[] { "--scene", "Assets/DevScenes/PlanarBillboardSetTest.unity", "--component", "PlanarBillboardSetTest" }).Boot();
+			var test = UnityEngine.Object.FindObjectOfType<PlanarBillboardSetTest>();
+			for (int i = 0; i < 5; i++)
+				EngineLoop.Step(Frame);
+
+			Assert.True(test.BillboardSet.enabled);
+			Assert.NotNull(UiViews.Field<PlanarBillboardSet.BillboardType>(test, "type2"));
+			Assert.NotNull(UiViews.Field<PlanarBillboardSet.Billboard>(test, "billboard3"));
+		}
 	}
 }
