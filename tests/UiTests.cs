@@ -461,7 +461,7 @@ namespace Tests
 				Assert.Equal(campaign ? "BattleScene_a1e4_S1_SpaceBase_D" : "BattleScene_3x3", context.SceneName);
 			}
 		}
-			/// <summary>
+		/// <summary>
 		/// A new player enters the main menu with the rename dialog: a 2-letter name is refused
 		/// there, and a 3-12 letter/digit name goes to the meta stand-in, which takes it.
 		/// </summary>
