@@ -65,8 +65,8 @@ namespace Client {
             } else {
                 startMeasure();
                 var prefab = ResourceSystem.Instance.LoadAsset<GameObject>(prefabPath);
-                // Prefabs are not shipped: a blank placeholder stands in for one that is not there.
-                result = prefab != null ? Instantiate(prefab) : PrefabPlaceholder.Create(prefabPath);
+                // Prefabs are not shipped: a placeholder stands in for one that is not there or that is one.
+                result = prefab != null && prefab.GetComponent<PrefabPlaceholder>() == null ? Instantiate(prefab) : PrefabPlaceholder.Create(prefabPath);
                 // The marker stores the prefab path, so Despawn can find the right stack
                 // without the caller passing it.
                 var belongsToPool = result.GetOrAddComponent<BelongsToPool>();
