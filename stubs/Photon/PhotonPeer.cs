@@ -19,7 +19,6 @@ namespace ExitGames.Client.Photon
 		Task mConnectTask;
 		string mAppId;
 		bool mLost;
-		bool mDisconnectPending;
 		int mLastPing;
 		byte[] mReceiveBuffer = new byte[64 * 1024];
 		int mReceived;
@@ -63,7 +62,6 @@ namespace ExitGames.Client.Photon
 			ServerAddress = serverAddress;
 			mAppId = applicationName ?? string.Empty;
 			mLost = false;
-			mDisconnectPending = false;
 			mReceived = 0;
 			mIncoming.Clear();
 			mOutgoing.Clear();
@@ -82,7 +80,7 @@ namespace ExitGames.Client.Photon
 			if (PeerState == PeerStateValue.Disconnected)
 				return;
 			Close();
-			mDisconnectPending = true;
+			mListener.OnStatusChanged(StatusCode.Disconnect);
 		}
 
 		public bool OpCustom(byte customOpCode, Dictionary<byte, object> customOpParameters, bool sendReliable)
@@ -95,12 +93,6 @@ namespace ExitGames.Client.Photon
 
 		public void Service()
 		{
-			// As Photon does, a Disconnect() is reported by the next Service().
-			if (mDisconnectPending)
-			{
-				mDisconnectPending = false;
-				mListener.OnStatusChanged(StatusCode.Disconnect);
-			}
 			if (PeerState == PeerStateValue.Disconnected)
 				return;
 
