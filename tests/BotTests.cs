@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -129,6 +131,63 @@ namespace Tests
 			Assert.Equal(1, Count(output, "Error: HTTP Error occured"));
 			Assert.Equal(0, Count(output, "Guest account created"));
 			Assert.Equal(1, Count(output, "Bot finished!"));
+		}
+
+		/// <summary>
+		/// The node's battles end as the map's trigger ends one when a base falls: the trusted world finishes it with
+		/// the winner team, on the node's thread.
+		/// </summary>
+		static void FinishBattles(GameServer.Server server, int winnerTeam)
+		{
+			const BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
+			var inbox = (ConcurrentQueue<Action>)typeof(GameServer.BattleNode).GetField("mInbox", own).GetValue(server.BattleNode);
+			inbox.Enqueue(() =>
+			{
+				foreach (object battle in (IEnumerable)typeof(GameServer.BattleNode).GetField("mBattles", own).GetValue(server.BattleNode))
+				{
+					object sync = battle.GetType().GetField("mServer", own).GetValue(battle);
+					object world = sync.GetType().GetField("mTrustedLogicImpl", own).GetValue(sync);
+					world.GetType().GetMethod("FinishBattle").Invoke(world, new object[] { winnerTeam });
+				}
+			});
+		}
+
+		/// <summary>
+		/// Two bots on the battle stage alone play their duel until the node ends it: each gets the result and
+		/// disconnects, then the program quits by itself; the meta counts one win and one defeat.
+		/// </summary>
+		[Fact]
+		public void TwoBotsPlayTheirDuelToItsEndThenQuit()
+		{
+			var server = new GameServer.Server(FreePort(), 0, 0);
+			server.HeroSelectTime = System.TimeSpan.FromSeconds(20);
+			server.Start();
+			var output = new StringBuilder();
+			try
+			{
+				string host = "http://127.0.0.1:" + server.HttpPort + "/";
+				using (Process p = StartBots(150, output, new[] { "bots", "2", "cycles", "1", "test", "battle", "mode", "mode_exact", "host", host }.Concat(Delays(1, 140)).ToArray()))
+				{
+					var clock = Stopwatch.StartNew();
+					while (Count(output, "OnBattleStarted") < 2 && !p.HasExited && clock.Elapsed.TotalSeconds < 120)
+						Thread.Sleep(200);
+					Assert.Equal(2, Count(output, "OnBattleStarted"));
+					// The heroes are in the world after the first ticks; a battle over before them has no result to count.
+					Thread.Sleep(2000);
+					FinishBattles(server, 1);
+					Assert.True(p.WaitForExit(60000), "the bots did not quit");
+				}
+				Assert.Equal(2, Count(output, "OnBattleFinished"));
+				Assert.Equal(2, Count(output, "Warning: OnDisconnected"));
+				Assert.Equal(1, Count(output, "Bot finished!"));
+				var players = server.Players.All().ToArray();
+				Assert.Equal(1, players.Sum(x => x.SyncPvpWins));
+				Assert.Equal(1, players.Sum(x => x.SyncPvpDefeats));
+			}
+			finally
+			{
+				server.Stop();
+			}
 		}
 
 		/// <summary>
