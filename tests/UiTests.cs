@@ -149,6 +149,20 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// The lobby scene's hero select screen, its hero list's cells and team slots in the pool.
+		/// </summary>
+		public static GUISelectHeroScreenView SelectHeroView(Transform root)
+		{
+			var view = Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
+				new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
+			typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Field<LobbyHeroScrollView>(view, "_heroesScrollView"),
+				new[] { new ScrollCellPrefab { key = "main", path = "Assets/Lobby/HeroCell.prefab" } });
+			Pool<LobbyCell>("Assets/Lobby/HeroCell.prefab", 8);
+			Pool<LobbyTeammateCell>(Client.Constants.LobbyTeammateCellPath, 3);
+			return view;
+		}
+
+		/// <summary>
 		/// A field named in types gets the subclass a prefab holds there where the field's type takes
 		/// it (e.g. the ResetableScrollRect of a dynamic list).
 		/// </summary>
@@ -256,7 +270,7 @@ namespace Tests
 	/// <summary>
 	/// The core loop as MonoCoreLoop runs it, from the start against the server stand-in on free
 	/// ports. Each scene the states load holds a root UI panel with the views views(sceneName, root)
-	/// builds, and the loaded-level message reaches the core loop as the engine sends it.
+	/// builds before the engine sends the loaded-level message on the next frame.
 	/// </summary>
 	sealed class CoreLoopRun : IDisposable
 	{
@@ -273,10 +287,8 @@ namespace Tests
 			Server = new GameServer.Server(FreePort(), 0, 0);
 			Server.Start();
 			// The player starts in the game's start scene, as the README's run does.
-			UnityEngine.SceneManagement.SceneManager.LoadScene("Assets/Scenes/startup.unity");
+			UnityEngine.SceneManagement.SceneManager.SetActiveScenePath("Assets/Scenes/startup.unity");
 			UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
-			// The sound engine's initializer lives through the run (its prefab is not shipped).
-			UnityEngine.Object.DontDestroyOnLoad(new GameObject("WwiseGlobal").AddComponent<AkInitializer>());
 			mLoop = new GameObject("MonoCoreLoop").AddComponent<MonoCoreLoop>();
 			typeof(MonoCoreLoop).GetMethod("Init", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mLoop, null);
 			Machine = (CoreLoopStateMachine)typeof(MonoCoreLoop).GetField("_coreLoopSM", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mLoop);
@@ -287,8 +299,8 @@ namespace Tests
 		readonly Queue<string> mLoadedScenes = new Queue<string>();
 
 		/// <summary>
-		/// A scene's objects wake and the loaded-level message arrives on the frame after the load,
-		/// as in the engine; the stand-in loads at once, so the message waits for the next step.
+		/// A loaded scene's views are built before the next step, which sends the loaded-level message;
+		/// the run is not done before that step.
 		/// </summary>
 		void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
 		{
@@ -300,13 +312,13 @@ namespace Tests
 			var clock = System.Diagnostics.Stopwatch.StartNew();
 			while (true)
 			{
+				bool loaded = mLoadedScenes.Count > 0;
 				while (mLoadedScenes.Count > 0)
 				{
 					string scene = mLoadedScenes.Dequeue();
 					UiViews.ScenePanel(root => mViews(scene, root));
-					typeof(MonoCoreLoop).GetMethod("OnLevelWasLoaded", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mLoop, new object[] { 0 });
 				}
-				if (done())
+				if (!loaded && done())
 					return;
 				Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
 				EngineLoop.Step(0.02f);
@@ -393,12 +405,8 @@ namespace Tests
 			Assert.Equal("__Lobby", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
 
 			GUISelectHeroScreenView view = null;
-			UiViews.ScenePanel(root => view = UiViews.Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
-				new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } }));
+			UiViews.ScenePanel(root => view = UiViews.SelectHeroView(root));
 			LobbyHeroScrollView list = UiViews.Field<LobbyHeroScrollView>(view, "_heroesScrollView");
-			typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(list, new[] { new ScrollCellPrefab { key = "main", path = "Assets/Lobby/HeroCell.prefab" } });
-			UiViews.Pool<LobbyCell>("Assets/Lobby/HeroCell.prefab", 8);
-			UiViews.Pool<LobbyTeammateCell>(Client.Constants.LobbyTeammateCellPath, 3);
 			sm.OnLevelWasLoaded("__Lobby");
 			EngineLoop.Step(0.02f);
 
@@ -451,7 +459,7 @@ namespace Tests
 				Assert.Equal(campaign ? "BattleScene_a1e4_S1_SpaceBase_D" : "BattleScene_3x3", context.SceneName);
 			}
 		}
-			/// <summary>
+		/// <summary>
 		/// A new player enters the main menu with the rename dialog: a 2-letter name is refused
 		/// there, and a 3-12 letter/digit name goes to the meta stand-in, which takes it.
 		/// </summary>
@@ -615,32 +623,57 @@ namespace Tests
 	
 		/// <summary>
 		/// The home screen's quick card opens the matchmaking search of a synchronous battle: the
-		/// search window shows and the meta stand-in has the player queued for a team.
+		/// search window shows the meta's average wait and the meta queues the player; a developer
+		/// build's force start makes the match at once, and the accepted match leads to the sync lobby.
 		/// </summary>
 		[Fact]
-		public void HomeScreenQuickCardQueuesTheSynchronousBattleSearchOnTheMeta()
+		public void HomeScreenQuickCardSearchesTheSynchronousBattleAndLeadsToItsLobby()
 		{
 			GUIMenuHomeScreenView home = null;
 			GUIMatchMakingView search = null;
+			GUIAcceptBattleView accept = null;
+			GUISelectHeroScreenView select = null;
 			using (var run = new CoreLoopRun((scene, root) =>
 			{
 				if (scene == "startup")
 				{
 					home = UiViews.MenuViews(root).home;
 					search = UiViews.Build<GUIMatchMakingView>(root, UISystem.Constants.WindowType.GUI_search_battle_screen.ToString());
-					UiViews.Build<GUIAcceptBattleView>(root, UISystem.Constants.WindowType.GUI_accept_battle_screen.ToString());
+					accept = UiViews.Build<GUIAcceptBattleView>(root, UISystem.Constants.WindowType.GUI_accept_battle_screen.ToString());
+					UiViews.Pool<AcceptBattlePlayer>(Client.Constants.PlayerAcceptBattleCellPath, 6);
 				}
+				if (scene == "__Lobby")
+					select = UiViews.SelectHeroView(root);
 			}))
 			{
 				run.StepUntil(CoreLoopState.MainMenu);
 				run.StepUntil(() => home != null && home.gameObject.activeSelf);
 				Assert.Null(run.Me.Lobby);
+				// A developer build's search window has the force start (the config outlives the test).
+				var developersBuild = (BindType<bool>)Director.Instance.GameConfig.DevelopersBuild;
+				bool wasDevelopersBuild = developersBuild.Get();
+				developersBuild.Set(true);
+				try
+				{
+					UiViews.Click(home.BtnMainmenuToSyncSolo);
+					run.StepUntil(() => run.Me.Lobby != null);
+					Assert.True(search.gameObject.activeSelf);
+					Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
+					Assert.Equal(Shared.Battle.BattleScriptType.pvp, run.Me.Lobby.Type);
+					// The meta's matchmaking figures: the queue's average wait (not timed by the stand-in).
+					run.StepUntil(() => UiViews.Field<TextMeshProUGUI>(search, "_lblAvgWaitingTime").text == "00 : 00");
 
-				UiViews.Click(home.BtnMainmenuToSyncSolo);
-				run.StepUntil(() => run.Me.Lobby != null);
-				Assert.True(search.gameObject.activeSelf);
-				Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
-				Assert.Equal(Shared.Battle.BattleScriptType.pvp, run.Me.Lobby.Type);
+					UiViews.Click(UiViews.Field<UIButtonView>(search, "_btnForceStart"));
+					run.StepUntil(() => accept.gameObject.activeSelf);
+					UiViews.Click(UiViews.Field<UIButtonView>(accept, "_btnAccept"));
+					run.StepUntil(() => select != null && select.gameObject.activeSelf);
+					Assert.Equal(CoreLoopState.SyncLobby, run.Machine.CurrentStateType);
+					Assert.Equal(Shared.Protocol.JoinBattleState.State.WaitAcceptHeroes, run.Me.Lobby.State);
+				}
+				finally
+				{
+					developersBuild.Set(wasDevelopersBuild);
+				}
 			}
 		}
 }
