@@ -117,10 +117,9 @@ namespace Client.Bot
 		{
 			Log.i("OnBattleFinished {0} : {1}", mCnnData.battleId, mPlayerId);
 
-			// Destroying the nest closes the link from this side, which the network does not report
-			// back, so the disconnect that removes this battle from the scenario is raised here.
+			// Destroying the nest is expected to trigger Disconnected, which is what removes this
+			// battle from the scenario.
 			mBattleNest.Destroy();
-			OnDisconnected("Battle finished", Network.Core.CloseReason.BATTLE_FINISHED);
 		}
 
 		/// <summary>
