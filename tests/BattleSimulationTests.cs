@@ -267,6 +267,22 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TeamProgressIsThePercentOfTheMaximumTeamExperienceAndGrowsTheTeamsTower()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			var tower = Unit(battle, u => u.Tag == "Tower_" + battle.Role.TeamId);
+			int maxHealth = tower.MaxHealth;
+			// Half the maximum team experience is the start of a level: the team's progress is 50,
+			// not the 0 percent done of that level, and its tower grows by it.
+			battle.Player.Cheat(hero.Id, battle.Role, "/cmd progress self 50");
+			battle.Run(DeltaTime.FromSeconds(1));
+			Assert.Equal(50, ((Shared.Battle.Common.IWorld)battle.World).StatSummary.GetSummaryTeam(battle.Role.TeamId).TeamProgress);
+			Assert.True(tower.MaxHealth > maxHealth);
+		}
+
+		[Fact]
 		public void MoveForAUnitThatCannotMoveItselfIsRefused()
 		{
 			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);

@@ -74,8 +74,8 @@ namespace Shared.Battle
 			public int MaximumTeamExperience { get { return mLevelExperience[mLevelExperience.Length - 1]; } }
 
 			/// <summary>
-			/// The level of the experience, its bounds and the percent done of it; the last
-			/// level is full.
+			/// The level of the experience, its bounds and the team progress: the percent of the
+			/// maximum team experience its level starts at (the last level is full).
 			/// </summary>
 			public int GetLevel(int experience, out int levelStartExperience, out int nextLevelExperience, out int progress)
 			{
@@ -91,7 +91,7 @@ namespace Shared.Battle
 				else
 				{
 					nextLevelExperience = mLevelExperience[level];
-					progress = 100 * (experience - levelStartExperience) / (nextLevelExperience - levelStartExperience);
+					progress = 100 * levelStartExperience / MaximumTeamExperience;
 				}
 				return level;
 			}
