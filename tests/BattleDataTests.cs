@@ -90,6 +90,7 @@ namespace Tests
 			var summonersPower = SummonersPowerDescriptions.Create(File.ReadAllBytes(Asset("Assets/LogicResources/Runtime/Data/SummonersPower.bytes")));
 			var templates = AiTemplateDescData.CreateFromXDoc(XDocument.Load(Asset(AiTemplateDescData.RESOURCES_PATH + "/AiTemplates.xml")));
 			var descriptions = new Descriptions();
+			descriptions.SetDescriptionsData(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH, File.ReadAllBytes(Asset(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH)));
 			descriptions.SetDescriptionsData(mission.PathToUnitDescription, File.ReadAllBytes(Asset(mission.PathToUnitDescription)));
 
 			var topology = BattleTopology.AsyncPVPTopology(PlayerId);

@@ -87,6 +87,8 @@ namespace Tests
 		static Descriptions LoadDescriptions(string path)
 		{
 			var descriptions = new Descriptions();
+			// Heroes first, then the mission's units, as the program loads them.
+			Assert.True(descriptions.SetDescriptionsData(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH, File.ReadAllBytes(Asset(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH))));
 			Assert.True(descriptions.SetDescriptionsData(path, File.ReadAllBytes(Asset(path))));
 			return descriptions;
 		}

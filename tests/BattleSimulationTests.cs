@@ -158,6 +158,7 @@ namespace Tests
 			SetResorcesBlobData(File.ReadAllBytes(Asset(blobs + RESOURCES_BLOB_NAME)));
 			SetAlgorythmsBlobData(new BlobProvider(File.ReadAllBytes(Asset(blobs + ALGORITHMS_BLOB_NAME))));
 			var descriptions = new Descriptions();
+			descriptions.SetDescriptionsData(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH, File.ReadAllBytes(Asset(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH)));
 			descriptions.SetDescriptionsData(mission.PathToUnitDescription, File.ReadAllBytes(Asset(mission.PathToUnitDescription)));
 			var map = MapData.CreateFromXDoc(XDocument.Load(Asset(mission.PathToMapData)));
 			var summonersPower = SummonersPowerDescriptions.Create(File.ReadAllBytes(Asset(SummonersPowerConstants.SUMMONERS_POWER_BLOB_PATH)));

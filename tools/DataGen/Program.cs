@@ -27,7 +27,7 @@ class Gen : Trusted
 		WriteBlob(Path.Combine(Root, "Logic/Blobs/Descriptions/Units/HeroDescriptions.bytes"),
 			new UnitDescriptionsContainer { Units = units.Where(u => u.UnitClassType == UnitClassType.Hero).ToArray() }, new DataTypeDesc[0]);
 		WriteBlob(Path.Combine(Root, "Logic/Blobs/Descriptions/Units/Descriptions.bytes"),
-			new UnitDescriptionsContainer { Units = units.ToArray() }, new DataTypeDesc[0]);
+			new UnitDescriptionsContainer { Units = units.Where(u => u.UnitClassType != UnitClassType.Hero).ToArray() }, new DataTypeDesc[0]);
 
 		abilities.WriteResources(Path.Combine(Root, "Logic/Blobs/resources.bytes"));
 		abilities.WriteAlgorithms(Path.Combine(Root, "Logic/Blobs/algorithms.bytes"));
