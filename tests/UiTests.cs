@@ -63,10 +63,14 @@ namespace Tests
 		/// </summary>
 		public static GameObject ScenePanel(Action<Transform> buildViews)
 		{
-			GameObject root = new GameObject(UISystem.Constants.RootPanelName, typeof(RectTransform));
-			root.SetActive(false);
-			root.AddComponent<Canvas>();
-			root.AddComponent<UIRootPanel>();
+			GameObject root = GameObject.Find(UISystem.Constants.RootPanelName);
+			if (root == null)
+			{
+				root = new GameObject(UISystem.Constants.RootPanelName, typeof(RectTransform));
+				root.SetActive(false);
+				root.AddComponent<Canvas>();
+				root.AddComponent<UIRootPanel>();
+			}
 			buildViews(root.transform);
 			root.SetActive(true);
 			return root;
@@ -279,7 +283,7 @@ namespace Tests
 		readonly MonoCoreLoop mLoop;
 		readonly Action<string, Transform> mViews;
 
-		public CoreLoopRun(Action<string, Transform> views)
+		public CoreLoopRun(Action<string, Transform> views = null)
 		{
 			UiViews.Engine();
 			PlayerPrefs.DeleteAll();
@@ -304,6 +308,8 @@ namespace Tests
 		/// </summary>
 		void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
 		{
+			// The scene's shipped root panel with its windows, as the player puts it in.
+			UnityPlayer.Player.AddScenePrefab(scene);
 			mLoadedScenes.Enqueue(scene.name);
 		}
 
@@ -316,7 +322,8 @@ namespace Tests
 				while (mLoadedScenes.Count > 0)
 				{
 					string scene = mLoadedScenes.Dequeue();
-					UiViews.ScenePanel(root => mViews(scene, root));
+					if (mViews != null)
+						UiViews.ScenePanel(root => mViews(scene, root));
 				}
 				if (!loaded && done())
 					return;
@@ -359,14 +366,14 @@ namespace Tests
 		[Fact]
 		public void ErrorAlertShowsItsTextAndItsButtonHidesItAndCallsBack()
 		{
-			GUIAlertView view = null;
-			UiViews.RootPanel(root => view = UiViews.Build<GUIAlertView>(root, UISystem.Constants.WindowType.GUI_Alert.ToString()));
-			Assert.False(view.gameObject.activeSelf);
+			UiViews.RootPanel(root => { });
+			UiViews.LoadBundles();
 
 			int calls = 0;
 			GUIAlertController alert = GUIAlertController.CreateErrorAlert("Connection lost", "Try again later", "Retry", () => calls++);
 			WindowsPool.Instance.ShowWindow(alert, UISystem.Constants.WindowsPriority.Blocker);
 			EngineLoop.Step(0.02f);
+			GUIAlertView view = UnityEngine.Object.FindObjectOfType<GUIAlertView>();
 
 			Assert.True(view.gameObject.activeSelf);
 			Assert.Contains(alert, WindowsPool.Instance.GetAllActiveWindows());

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (not rebuilt): assets read from files. TextAsset holds a file's bytes,
 // ScriptableObject is a plain data object, Resources loads from the Client's Assets/Resources folder at
-// the path the code names (any extension). A prefab is a text file in plainest form: the object's name on
-// the first line, then one component type per line (full or short name); it loads as a GameObject asset.
+// the path the code names (any extension). A prefab is a text file in plain form (PlainPrefab); it loads as a
+// GameObject asset.
 // An asset of a type the stand-in cannot make from a file (a scene object) loads as null.
 using System;
 using System.Collections.Generic;
@@ -75,7 +75,7 @@ namespace UnityEngine
 		{
 			Object asset = null;
 			if (name.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase) && type.IsAssignableFrom(typeof(GameObject)))
-				return Prefab(Encoding.UTF8.GetString(bytes));
+				return PlainPrefab.Read(Encoding.UTF8.GetString(bytes), true);
 			if (type.IsAssignableFrom(typeof(TextAsset)))
 				asset = new TextAsset(bytes);
 			else if (type == typeof(Texture2D) || type == typeof(Texture))
@@ -92,34 +92,6 @@ namespace UnityEngine
 			if (asset != null)
 				asset.name = Path.GetFileNameWithoutExtension(name);
 			return asset;
-		}
-
-		static IEnumerable<Type> TypesOf(System.Reflection.Assembly assembly)
-		{
-			try
-			{
-				return assembly.GetTypes();
-			}
-			catch (System.Reflection.ReflectionTypeLoadException e)
-			{
-				return e.Types.Where(t => t != null);
-			}
-		}
-
-		static GameObject Prefab(string text)
-		{
-			string[] lines = text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
-			List<Type> components = new List<Type>();
-			foreach (string typeName in lines.Skip(1))
-			{
-				Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null)
-					?? AppDomain.CurrentDomain.GetAssemblies().SelectMany(TypesOf).FirstOrDefault(t => t.Name == typeName && typeof(Component).IsAssignableFrom(t));
-				if (type == null)
-					Debug.LogWarning("The referenced script (" + typeName + ") on this Behaviour is missing!");
-				else
-					components.Add(type);
-			}
-			return GameObject.Asset(lines.Length > 0 ? lines[0] : "", components);
 		}
 
 		internal static Object Load(string file, Type type)

@@ -103,6 +103,17 @@ namespace UnityPlayer
 			}
 		}
 
+		/// <summary>
+		/// Puts into a scene the objects it holds: scenes are not written, so a scene's root UI panel with its
+		/// windows ships as a plain prefab beside the scene's path (Assets/Scenes/NAME.prefab).
+		/// </summary>
+		public static void AddScenePrefab(Scene scene)
+		{
+			string file = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Application.dataPath), System.IO.Path.ChangeExtension(scene.path, ".prefab"));
+			if (System.IO.File.Exists(file))
+				SceneManager.MoveGameObjectToScene(PlainPrefab.Read(System.IO.File.ReadAllText(file), false), scene);
+		}
+
 		/// <summary>Opens the scene as the engine does before the first frame.</summary>
 		public void Boot()
 		{
@@ -110,8 +121,13 @@ namespace UnityPlayer
 			CallInitializers(assemblies, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen);
 			SceneManager.SetActiveScenePath(ScenePath);
 			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
+			AddScenePrefab(SceneManager.GetActiveScene());
 			AddSceneObjects(assemblies, SceneManager.GetActiveScene());
-			SceneManager.sceneLoaded += (scene, mode) => AddSceneObjects(assemblies, scene);
+			SceneManager.sceneLoaded += (scene, mode) =>
+			{
+				AddScenePrefab(scene);
+				AddSceneObjects(assemblies, scene);
+			};
 			// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder),
 			// and wake together once all are on it.
 			GameObject held = null;

@@ -6,8 +6,9 @@ root = sys.argv[1]                      # 001_Client
 platform = sys.argv[2]                  # Linux
 out = os.path.join(root, 'Assets', 'StreamingAssets', 'AssetBundles', platform)
 os.makedirs(out, exist_ok=True)
-bundles = {'logic': ['Assets/LogicResources'], 'sound': ['Assets/_DATA/Prefabs/Sound'], 'battle': ['Assets/_DATA/GUI/ingame', 'Assets/_DATA/GUI/controls/gui_minimap']}
-balls = [('START', ['logic', 'sound', 'battle']), ('MAIN', ['logic', 'sound', 'battle']), ('_All_', ['logic', 'sound', 'battle'])]
+bundles = {'logic': ['Assets/LogicResources'], 'sound': ['Assets/_DATA/Prefabs/Sound'], 'battle': ['Assets/_DATA/GUI/ingame', 'Assets/_DATA/GUI/controls/gui_minimap'],
+           'gui': ['Assets/_DATA/GUI/windows', 'Assets/_DATA/GUI/controls/MsgboxInput', 'Assets/_DATA/GUI/icons', 'Assets/Prefabs']}
+balls = [(n, ['logic', 'sound', 'battle', 'gui']) for n in ('START', 'MAIN', '_All_')]
 
 def write_zip(path, entries):
     with zipfile.ZipFile(path, 'w', zipfile.ZIP_STORED) as z:
@@ -19,7 +20,7 @@ mapping, sizes, hashes = [], [], {}
 for bundle, dirs in bundles.items():
     entries = []
     for d in dirs:
-        for base, _, files in os.walk(os.path.join(root, d)):
+        for base, _, files in sorted(os.walk(os.path.join(root, d))):
             for f in sorted(files):
                 full = os.path.join(base, f)
                 asset = os.path.relpath(full, root).replace(os.sep, '/')
