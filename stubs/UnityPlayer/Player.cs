@@ -1,7 +1,7 @@
 // Stand-in for the Unity player (the host program, not rebuilt): it loads the game's scripts assembly,
 // opens the named (empty) scene, calls every [RuntimeInitializeOnLoadMethod], adds the components that a
 // scene would hold (and the objects every scene holds, to each scene the game opens), and steps the engine
-// stand-in's player loop until it is told to stop.
+// stand-in's player loop until it is told to stop, taking the user's commands from standard input (Commands).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -126,9 +126,11 @@ namespace UnityPlayer
 			CallInitializers(assemblies, RuntimeInitializeLoadType.AfterSceneLoad);
 		}
 
-		/// <summary>Steps the player loop until the frame or time limit, or Application.Quit.</summary>
+		/// <summary>Steps the player loop until the frame or time limit, or Application.Quit; the commands piped
+		/// in on standard input are taken between two frames.</summary>
 		public int Run()
 		{
+			Commands commands = Console.IsInputRedirected ? new Commands(Console.In) : null;
 			Stopwatch clock = Stopwatch.StartNew();
 			double last = 0;
 			int frames = 0;
@@ -143,6 +145,7 @@ namespace UnityPlayer
 				if (frames == 0 && RealTime)
 					dt = FrameTime;
 				last = now;
+				commands?.Take();
 				EngineLoop.Step(dt);
 				frames++;
 				if (RealTime)
