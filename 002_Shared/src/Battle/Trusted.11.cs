@@ -264,7 +264,7 @@ namespace Shared.Battle
                 {
                     // The team comes from GetTeamId, and a negative result rejects the command.
                     // Index 3 holds a non-negative percentage of the maximum team experience.
-                    if (cheatArgs.Length < 3)
+                    if (cheatArgs.Length < 4)
                     {
                         return null;
                     }
@@ -318,7 +318,7 @@ namespace Shared.Battle
             {
                 public override AbstractCheatCode Construct(CheatCommand command, string[] cheatArgs, ITrustedWorldController world)
                 {
-                    if (cheatArgs.Length < 3)
+                    if (cheatArgs.Length < 4)
                     {
                         return null;
                     }
