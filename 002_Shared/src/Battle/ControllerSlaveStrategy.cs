@@ -97,7 +97,8 @@ namespace Shared.Battle
 
 			protected void MoveFromTarget(IWorld world, ICommandSet commandSet)
 			{
-				float dist = mDistance - DistanceToTarget();
+				// Distance 0 has no end: the unit flees as far as its step takes it.
+				float dist = mDistance > 0.0f ? mDistance - DistanceToTarget() : mControlledUnit.Speed * (float)mControlledUnit.CurrentIdlePeriod.Length.Seconds;
 				dist = FMath.Max(dist, 0.0f);
 				Vector d = (mControlledUnit.Position - mController.Position).Normalized();
 				this.DoStepToDirection(world, commandSet, d, dist);
