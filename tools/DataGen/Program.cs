@@ -408,15 +408,42 @@ class Gen : Trusted
 			return Create(14, Alg(113, 97, d), Context(new[] { CopyOfParents(0), CopyOfParents(1) }, new[] { PointAt(0) }));
 		}
 
+		/// <summary>
+		/// Creates on the caster (1 of the creating context) a status that blinks him the range
+		/// along the primal target's direction. Its context takes a copy of the primal target,
+		/// then holds its target and life time, a point trajectory at the primal target (whose
+		/// tangent is that direction) and the line from the caster along it that the move takes.
+		/// </summary>
+		AlgorithmID Blink(string name, float range)
+		{
+			var line = Blank<TranslatedTrajectoryDDataSourceSData>();
+			line.TrajectoryProviderId = 3;
+			line.StartUniversalTargetProviderId = 0;
+			line.FixedStartPosition = true;
+			line.Angle = RuneFloat(0);
+			line.Length = RuneFloat(range);
+			line.Velocity = RuneFloat(1000);
+			line.StartOffset = RuneSeconds(0);
+			var status = Fat<MoveStatusSData>(name);
+			status.MoveType = UnitMoveType.TeleportBlink;
+			status.TrajectoryProviderId = 4;
+			status.TargetDData = 1;
+			status.SharedStatusId = -1;
+			status.Ttl = RuneSeconds(0.1f);
+			status.TtlSourceId = -1;
+			status.PredicatesAndImpactsHolders = new AlgorithmIdsPair[0];
+			status.FxActions = new FxActionData[0];
+			status.UIActions = new UIActionData[0];
+			status.MaxStackCount = RuneByte(0);
+			return Create(13, Alg(109, 93, status), Context(new[] { CopyOfParents(0) }, new[] { PointAt(0), Alg(23, 31, line) }));
+		}
+
 		AlgorithmID Algorithm(string name, float cooldown, float range, UnitSide side, bool attack, int hp, AreaOfEffectType area, float radius)
 		{
-			// A blink (the summoner's Flash) would move the caster by a move status along its own
-			// trajectory; that is not written, so its cast is refused.
-			if (side == UnitSide.Self && area != AreaOfEffectType.SingleTarget)
-				return AlgorithmID.Invalid;
-
 			AlgorithmID hit;
-			if (side == UnitSide.Self)
+			if (side == UnitSide.Self && area != AreaOfEffectType.SingleTarget)
+				hit = Blink(name, range);
+			else if (side == UnitSide.Self)
 				hit = HpStatus(name, 1, true);
 			else if (area == AreaOfEffectType.SingleTarget)
 				hit = SingleTarget(name, false);
