@@ -40,6 +40,7 @@ namespace Tests
 			public IEnumerable<BattleTopology.PlayerRole> EnumerateClients() { yield return mRole; }
 			public void SendTickData() { }
 			public readonly List<bool> CastResults = new List<bool>();
+			public readonly List<Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS> CheatResults = new List<Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS>();
 			public void SendEvent(BattleTopology.PlayerRole receiver, LogicMessage msg) { if (receiver == mRole) BroadcastEvent(msg); }
 			public void BroadcastEvent(LogicMessage msg)
 			{
@@ -47,6 +48,9 @@ namespace Tests
 				var cast = msg as Shared.Battle.Blueprints.TryCastResult;
 				if (cast != null)
 					CastResults.Add(cast.Succeed);
+				var cheat = msg as Shared.Battle.Blueprints.CheatResponce;
+				if (cheat != null)
+					CheatResults.Add(cheat.Status);
 			}
 			public void Close() { }
 			public TImplementation QueryImplementator<TImplementation>() where TImplementation : class { return this as TImplementation; }
@@ -74,7 +78,12 @@ namespace Tests
 
 			public void Cast(ID<IEntity> caster, IAbilitySlotInfo slot, ID<IEntity> target)
 			{
-				mPending.Add(span => new UntrustedSideCommands.TryCastAbility(caster, span.Start, slot.SlotType, slot.SlotTypeId, UniversalTarget.CreateEntity(target), slot.AbilityId));
+				Cast(caster, slot, UniversalTarget.CreateEntity(target));
+			}
+
+			public void Cast(ID<IEntity> caster, IAbilitySlotInfo slot, UniversalTarget target)
+			{
+				mPending.Add(span => new UntrustedSideCommands.TryCastAbility(caster, span.Start, slot.SlotType, slot.SlotTypeId, target, slot.AbilityId));
 			}
 
 			public void Cheat(ID<IEntity> caster, BattleTopology.PlayerRole role, string line)
@@ -106,6 +115,7 @@ namespace Tests
 			public readonly BattleTopology.PlayerRole Role;
 			public readonly PlayerSide Player;
 			public readonly List<bool> CastResults;
+			public readonly List<Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS> CheatResults;
 
 			public TrustedBattle(IBattleScript battleScript, BattleTopology.PlayerRole role, MapData mapData, Descriptions descriptions,
 				IEnumerable<AiTemplateDescData> templates, PlayerDataSet players, SummonersPowerDescriptions summonersPower)
@@ -113,6 +123,7 @@ namespace Tests
 				Role = role;
 				var transport = new Transport(role);
 				CastResults = transport.CastResults;
+				CheatResults = transport.CheatResults;
 				var commandSet = new SizelessCommandSet();
 				commandSet.Init(new IDSourceImpl<ICommand>());
 				var predictor = new Predictor(commandSet);
@@ -149,7 +160,7 @@ namespace Tests
 		/// A battle of the mission with the player's hero, loaded as the client's AsyncBattleNest
 		/// loads it; in PvP the async opponent brings a bot hero.
 		/// </summary>
-		protected static TrustedBattle Battle(Shared.Meta.BattleType type, short playerHero, short botHero)
+		protected static TrustedBattle Battle(Shared.Meta.BattleType type, short playerHero, short botHero, short summonersPower = 1)
 		{
 			var missions = MissionsData.CreateFromBytes(File.ReadAllBytes(Asset(MissionsData.PathToMissionsData)));
 			bool pvp = type == Shared.Meta.BattleType.PVP;
@@ -161,17 +172,17 @@ namespace Tests
 			descriptions.SetDescriptionsData(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH, File.ReadAllBytes(Asset(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH)));
 			descriptions.SetDescriptionsData(mission.PathToUnitDescription, File.ReadAllBytes(Asset(mission.PathToUnitDescription)));
 			var map = MapData.CreateFromXDoc(XDocument.Load(Asset(mission.PathToMapData)));
-			var summonersPower = SummonersPowerDescriptions.Create(File.ReadAllBytes(Asset(SummonersPowerConstants.SUMMONERS_POWER_BLOB_PATH)));
+			var powers = SummonersPowerDescriptions.Create(File.ReadAllBytes(Asset(SummonersPowerConstants.SUMMONERS_POWER_BLOB_PATH)));
 			var templates = AiTemplateDescData.CreateFromXDoc(XDocument.Load(Asset(AiTemplateDescData.RESOURCES_PATH + "/AiTemplates.xml")));
 
 			var topology = pvp ? BattleTopology.AsyncPVPTopology(PlayerId) : BattleTopology.AsyncPVETopology(PlayerId);
 			var role = topology.GetPlayerRole(PlayerId);
 			var players = new PlayerDataSet();
-			players.Add(role, new PlayerData(1, 1, playerHero, 0, null, "Player", 1, AiConfiguration.PracticePlayerConfig(), 0, "", "", 0, 0, 0, 0));
+			players.Add(role, new PlayerData(1, 1, playerHero, 0, null, "Player", summonersPower, AiConfiguration.PracticePlayerConfig(), 0, "", "", 0, 0, 0, 0));
 			if (pvp)
 				players.Add(topology.GetPlayerRole(BattleTopology.ASYNC_OPPONENT_ID), new PlayerData(1, 1, botHero, 0, null, "Bot", 1, AiConfiguration.PracticeBotsConfig(), 0, "", "", 0, 0, 0, 0));
 			var script = pvp ? ConstructBasicBattleScript(topology) : ConstructPVEBattleScript(topology, new PveListener());
-			return new TrustedBattle(script, role, map, descriptions, templates, players, summonersPower);
+			return new TrustedBattle(script, role, map, descriptions, templates, players, powers);
 		}
 
 		class PveListener : IPVEBattleScriptExtension
@@ -275,12 +286,52 @@ namespace Tests
 			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
 			var tower = Unit(battle, u => u.Tag == "Tower_" + battle.Role.TeamId);
 			int maxHealth = tower.MaxHealth;
+			// Without its value the command is refused.
+			battle.Player.Cheat(hero.Id, battle.Role, "/cmd progress self");
+			battle.Run(DeltaTime.FromSeconds(1));
+			Assert.Equal(new[] { Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS.STATUS_FAILED }, battle.CheatResults);
 			// Half the maximum team experience is the start of a level: the team's progress is 50,
 			// not the 0 percent done of that level, and its tower grows by it.
 			battle.Player.Cheat(hero.Id, battle.Role, "/cmd progress self 50");
 			battle.Run(DeltaTime.FromSeconds(1));
 			Assert.Equal(50, ((Shared.Battle.Common.IWorld)battle.World).StatSummary.GetSummaryTeam(battle.Role.TeamId).TeamProgress);
+			Assert.Equal(Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS.STATUS_OK, battle.CheatResults.Last());
 			Assert.True(tower.MaxHealth > maxHealth);
+		}
+
+		[Fact]
+		public void FearedUnitFleesItsSourceWhileTheStatusLasts()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			// The player's hero waits at his spawn point, feared by his team's base behind him.
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			var source = Unit(battle, u => u.Tag == "Base_" + battle.Role.TeamId);
+			var impact = hero.LogicSet.TryApplyImpact(BehaviourImpact.Construct(ImpactType.Fear, source.Id, hero, new FearStrategy(hero.Role, source), 0));
+			// He runs away from it at his full speed.
+			float distance = Vector.Distance(hero.Position, source.Position);
+			battle.Run(DeltaTime.FromSeconds(1));
+			Assert.InRange(Vector.Distance(hero.Position, source.Position) - distance, hero.Speed * 0.9f, hero.Speed * 1.1f);
+			// When it ends, he stands where the fear took him.
+			hero.LogicSet.RemoveImpact(impact);
+			var position = hero.Position;
+			battle.Run(DeltaTime.FromSeconds(1));
+			Assert.Equal(position, hero.Position);
+		}
+
+		[Fact]
+		public void FlashBlinksTheHeroItsRangeAlongTheDirectionItIsCast()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2, summonersPower: 2);
+			battle.Tick(Step);
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			var spawn = hero.Position;
+			var flash = hero.AbilitySet.GetSlotInfo(AbilitySlotType.SummonersPower, 0);
+			battle.Player.Cast(hero.Id, flash, UniversalTarget.CreateEntityDirection(hero.Id, new Vector(1, 0)));
+			battle.Run(DeltaTime.FromSeconds(1));
+			Assert.Equal(new[] { true }, battle.CastResults);
+			Assert.Equal(spawn.x + 6, hero.Position.x, 2);
+			Assert.Equal(spawn.y, hero.Position.y, 2);
 		}
 
 		[Fact]
