@@ -6,7 +6,7 @@ root = sys.argv[1]                      # 001_Client
 platform = sys.argv[2]                  # Linux
 out = os.path.join(root, 'Assets', 'StreamingAssets', 'AssetBundles', platform)
 os.makedirs(out, exist_ok=True)
-bundles = {'logic': ['Assets/LogicResources'], 'sound': ['Assets/_DATA/Prefabs/Sound'], 'battle': ['Assets/_DATA/GUI/ingame', 'Assets/_DATA/GUI/controls/gui_minimap']}
+bundles = {'logic': ['Assets/LogicResources'], 'sound': ['Assets/_DATA/Prefabs/Sound'], 'battle': ['Assets/_DATA/GUI/ingame', 'Assets/_DATA/GUI/controls/gui_minimap', 'Assets/_DATA/GUI/windows/PVEQuests']}
 balls = [('START', ['logic', 'sound', 'battle']), ('MAIN', ['logic', 'sound', 'battle']), ('_All_', ['logic', 'sound', 'battle'])]
 
 def write_zip(path, entries):

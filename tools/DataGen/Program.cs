@@ -787,7 +787,9 @@ class Gen : Trusted
 		root.AddItem(Folder("NavMeshes", NavMesh(0.5f), NavMesh(1.0f)));
 		if (pve)
 		{
-			// The player holds out for a minute: then the mission is won.
+			// The player holds out for a minute: then the mission is won. A dialogue opens the
+			// mission a second in, and a side quest counts the creeps the player's hero slays (a
+			// death of a unit tagged Creep by a unit tagged Hero, counted by the third trigger).
 			root.AddItem(Folder(MapDataBehaviourConstants.TRIGGERS_FOLDER_NAME,
 				Folder("Trigger",
 					new StorageInt("Type", (int)PVETriggerType.Timer),
@@ -796,7 +798,37 @@ class Gen : Trusted
 					new StorageFloat(ScenarioTriggerTimerConstants.ACTIVATION_TIME, 60),
 					Folder("Actions",
 						Folder("Action", new StorageInt("Type", (int)PVEActionType.LogMessage), new StorageFloat("TimeOffset", 0), new StorageString("MessageText", "The line held")),
-						Folder("Action", new StorageInt("Type", (int)PVEActionType.EndBattle), new StorageFloat("TimeOffset", 0), new StorageInt(ScenarioActionEndBattleConstants.RESULT, (int)EndBattleResult.Win))))));
+						Folder("Action", new StorageInt("Type", (int)PVEActionType.EndBattle), new StorageFloat("TimeOffset", 0), new StorageInt(ScenarioActionEndBattleConstants.RESULT, (int)EndBattleResult.Win)))),
+				Folder("Trigger",
+					new StorageInt("Type", (int)PVETriggerType.Timer),
+					new StorageInt("ID", 2),
+					new StorageBool("RunOnce", true),
+					new StorageFloat(ScenarioTriggerTimerConstants.ACTIVATION_TIME, 1),
+					Folder("Actions",
+						Folder("Action", new StorageInt("Type", (int)PVEActionType.ShowDialog), new StorageFloat("TimeOffset", 0), new StorageString("ID", "Intro"),
+							Folder("Items",
+								Folder("Item", new StorageBool("ControlledUnit", false), new StorageString("Character", "Commander"),
+									new StorageString("Text", "They are coming. Hold the line for a minute."), new StorageInt("Align", (int)PVEImageAlign.Left)),
+								Folder("Item", new StorageBool("ControlledUnit", true),
+									new StorageString("Text", "Let them come."), new StorageInt("Align", (int)PVEImageAlign.Right)))))),
+				Folder("Trigger",
+					new StorageInt("Type", (int)PVETriggerType.UnitDeath),
+					new StorageInt("ID", 3),
+					new StorageBool("RunOnce", false),
+					new StorageDouble("Cooldown", 0),
+					new StorageBinary("TargetUnitTagFunction", System.Text.Encoding.UTF8.GetBytes("Creep")),
+					Folder(ScenarioTriggerConstants.GetFunctionFolder("TargetUnitTagFunction"), new StorageString("Tag", "Creep")),
+					new StorageBinary("KillerUnitTagFunction", System.Text.Encoding.UTF8.GetBytes("Hero")),
+					Folder(ScenarioTriggerConstants.GetFunctionFolder("KillerUnitTagFunction"), new StorageString("Tag", "Hero")))));
+			root.AddItem(Folder("Quests",
+				Folder("Quest",
+					new StorageString("Name", "Slayer"),
+					new StorageInt("ID", 1),
+					new StorageInt("Stars", 1),
+					new StorageString("ProgressMessage", "Slay creeps with your hero"),
+					new StorageInt("MainCondID", 1),
+					Folder("Done",
+						Folder("Condition", new StorageString("Name", "Creeps slain"), new StorageInt("Id", 1), new StorageInt("Count", 3), new StorageInt("TriggerId", 2))))));
 		}
 		else
 		{
