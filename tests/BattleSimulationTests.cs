@@ -160,7 +160,7 @@ namespace Tests
 		/// A battle of the mission with the player's hero, loaded as the client's AsyncBattleNest
 		/// loads it; in PvP the async opponent brings a bot hero.
 		/// </summary>
-		protected static TrustedBattle Battle(Shared.Meta.BattleType type, short playerHero, short botHero, short summonersPower = 1)
+		protected static TrustedBattle Battle(Shared.Meta.BattleType type, short playerHero, short botHero, short summonersPower = 1, PveListener pve = null)
 		{
 			var missions = MissionsData.CreateFromBytes(File.ReadAllBytes(Asset(MissionsData.PathToMissionsData)));
 			bool pvp = type == Shared.Meta.BattleType.PVP;
@@ -181,14 +181,17 @@ namespace Tests
 			players.Add(role, new PlayerData(1, 1, playerHero, 0, null, "Player", summonersPower, AiConfiguration.PracticePlayerConfig(), 0, "", "", 0, 0, 0, 0));
 			if (pvp)
 				players.Add(topology.GetPlayerRole(BattleTopology.ASYNC_OPPONENT_ID), new PlayerData(1, 1, botHero, 0, null, "Bot", 1, AiConfiguration.PracticeBotsConfig(), 0, "", "", 0, 0, 0, 0));
-			var script = pvp ? ConstructBasicBattleScript(topology) : ConstructPVEBattleScript(topology, new PveListener());
+			var script = pvp ? ConstructBasicBattleScript(topology) : ConstructPVEBattleScript(topology, pve ?? new PveListener());
 			return new TrustedBattle(script, role, map, descriptions, templates, players, powers);
 		}
 
-		class PveListener : IPVEBattleScriptExtension
+		/// <summary>As the client's PVEExtension: the scenario's events as it sends them, and its script for the player's commands.</summary>
+		protected class PveListener : IPVEBattleScriptExtension
 		{
-			public void Init(IPVEBattleScript pveBattleScript) { }
-			public void Send(PVEBattleScriptEvent evt) { }
+			public IPVEBattleScript Script;
+			public readonly List<PVEBattleScriptEvent> Events = new List<PVEBattleScriptEvent>();
+			public void Init(IPVEBattleScript pveBattleScript) { Script = pveBattleScript; }
+			public void Send(PVEBattleScriptEvent evt) { Events.Add(evt); }
 		}
 
 		protected static IUnitImpl Unit(TrustedBattle battle, Func<IUnitImpl, bool> match)
@@ -269,8 +272,37 @@ namespace Tests
 		[Fact]
 		public void PveMissionRunsItsScenarioToItsEnd()
 		{
-			var battle = Battle(Shared.Meta.BattleType.PvE, 1, 0);
-			battle.Run(DeltaTime.FromSeconds(59));
+			var pve = new PveListener();
+			var battle = Battle(Shared.Meta.BattleType.PvE, 1, 0, pve: pve);
+			battle.Tick(Step);
+			// The side quest is announced at the start.
+			var quest = Assert.IsType<PVEBattleScriptEvents.QuestInfo>(Assert.Single(pve.Events));
+			Assert.Equal(new object[] { 1, PVEQuestState.InProgress, "Slay creeps with your hero", 0, 3 }, new object[] { quest.ID, quest.State, quest.ProgressInfo, quest.CurrValue, quest.MaxValue });
+			// A second in, the dialogue opens; the player reads it and closes it.
+			battle.Run(DeltaTime.FromSeconds(1.5));
+			var dialog = Assert.IsType<PVEBattleScriptEvents.ShowDialog>(pve.Events.Last()).Dialog;
+			Assert.Equal("Intro", dialog.ID);
+			Assert.Equal(new[] { "They are coming. Hold the line for a minute.", "Let them come." }, dialog.Items.Select(i => i.Text));
+			Assert.True(dialog.Items[1].ControlledUnit);
+			pve.Script.SendCommand(new PVEBattleScriptCommands.CloseDialog(dialog.ID));
+			// The hero goes for the enemy's creeps with his attack: the first he slays, the quest counts.
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			var attack = hero.AbilitySet.GetSlotInfo(AbilitySlotType.Active, 0);
+			for (int i = 0; i < 1000 && pve.Events.Last() is PVEBattleScriptEvents.ShowDialog; i++)
+			{
+				var creep = battle.World.UnitRepository.All.Where(u => u.IsAlive && u.Tag == "Creep" && u.Role.TeamId == 2)
+					.OrderBy(u => Vector.Distance(u.Position, hero.Position)).FirstOrDefault();
+				var way = creep == null ? Vector.Zero : creep.Position - hero.Position;
+				if (way.Magnitude() > attack.TargetSelector.GeomData.AttackRange)
+					battle.Player.Move(hero.Id, way.Normalized() * Math.Min(way.Magnitude(), hero.Speed * Step.Seconds));
+				else if (creep != null && attack.CanCast(battle.World.TickEnd))
+					battle.Player.Cast(hero.Id, attack, creep.Id);
+				battle.Tick(Step);
+			}
+			quest = Assert.IsType<PVEBattleScriptEvents.QuestInfo>(pve.Events.Last());
+			Assert.Equal(new object[] { PVEQuestState.InProgress, 1 }, new object[] { quest.State, quest.CurrValue });
+			while (battle.World.TickEnd.Seconds < 59)
+				battle.Tick(Step);
 			Assert.False(battle.IsFinished);
 			// The mission's timer trigger fires at 60 s: its actions log and end the battle, won.
 			battle.Run(DeltaTime.FromSeconds(2));
