@@ -408,15 +408,42 @@ class Gen : Trusted
 			return Create(14, Alg(113, 97, d), Context(new[] { CopyOfParents(0), CopyOfParents(1) }, new[] { PointAt(0) }));
 		}
 
+		/// <summary>
+		/// Creates on the caster (1 of the creating context) a status that blinks him the range
+		/// along the primal target's direction. Its context takes a copy of the primal target,
+		/// then holds its target and life time, a point trajectory at the primal target (whose
+		/// tangent is that direction) and the line from the caster along it that the move takes.
+		/// </summary>
+		AlgorithmID Blink(string name, float range)
+		{
+			var line = Blank<TranslatedTrajectoryDDataSourceSData>();
+			line.TrajectoryProviderId = 3;
+			line.StartUniversalTargetProviderId = 0;
+			line.FixedStartPosition = true;
+			line.Angle = RuneFloat(0);
+			line.Length = RuneFloat(range);
+			line.Velocity = RuneFloat(1000);
+			line.StartOffset = RuneSeconds(0);
+			var status = Fat<MoveStatusSData>(name);
+			status.MoveType = UnitMoveType.TeleportBlink;
+			status.TrajectoryProviderId = 4;
+			status.TargetDData = 1;
+			status.SharedStatusId = -1;
+			status.Ttl = RuneSeconds(0.1f);
+			status.TtlSourceId = -1;
+			status.PredicatesAndImpactsHolders = new AlgorithmIdsPair[0];
+			status.FxActions = new FxActionData[0];
+			status.UIActions = new UIActionData[0];
+			status.MaxStackCount = RuneByte(0);
+			return Create(13, Alg(109, 93, status), Context(new[] { CopyOfParents(0) }, new[] { PointAt(0), Alg(23, 31, line) }));
+		}
+
 		AlgorithmID Algorithm(string name, float cooldown, float range, UnitSide side, bool attack, int hp, AreaOfEffectType area, float radius)
 		{
-			// A blink (the summoner's Flash) would move the caster by a move status along its own
-			// trajectory; that is not written, so its cast is refused.
-			if (side == UnitSide.Self && area != AreaOfEffectType.SingleTarget)
-				return AlgorithmID.Invalid;
-
 			AlgorithmID hit;
-			if (side == UnitSide.Self)
+			if (side == UnitSide.Self && area != AreaOfEffectType.SingleTarget)
+				hit = Blink(name, range);
+			else if (side == UnitSide.Self)
 				hit = HpStatus(name, 1, true);
 			else if (area == AreaOfEffectType.SingleTarget)
 				hit = SingleTarget(name, false);
@@ -760,7 +787,9 @@ class Gen : Trusted
 		root.AddItem(Folder("NavMeshes", NavMesh(0.5f), NavMesh(1.0f)));
 		if (pve)
 		{
-			// The player holds out for a minute: then the mission is won.
+			// The player holds out for a minute: then the mission is won. A dialogue opens the
+			// mission a second in, and a side quest counts the creeps the player's hero slays (a
+			// death of a unit tagged Creep by a unit tagged Hero, counted by the third trigger).
 			root.AddItem(Folder(MapDataBehaviourConstants.TRIGGERS_FOLDER_NAME,
 				Folder("Trigger",
 					new StorageInt("Type", (int)PVETriggerType.Timer),
@@ -769,7 +798,37 @@ class Gen : Trusted
 					new StorageFloat(ScenarioTriggerTimerConstants.ACTIVATION_TIME, 60),
 					Folder("Actions",
 						Folder("Action", new StorageInt("Type", (int)PVEActionType.LogMessage), new StorageFloat("TimeOffset", 0), new StorageString("MessageText", "The line held")),
-						Folder("Action", new StorageInt("Type", (int)PVEActionType.EndBattle), new StorageFloat("TimeOffset", 0), new StorageInt(ScenarioActionEndBattleConstants.RESULT, (int)EndBattleResult.Win))))));
+						Folder("Action", new StorageInt("Type", (int)PVEActionType.EndBattle), new StorageFloat("TimeOffset", 0), new StorageInt(ScenarioActionEndBattleConstants.RESULT, (int)EndBattleResult.Win)))),
+				Folder("Trigger",
+					new StorageInt("Type", (int)PVETriggerType.Timer),
+					new StorageInt("ID", 2),
+					new StorageBool("RunOnce", true),
+					new StorageFloat(ScenarioTriggerTimerConstants.ACTIVATION_TIME, 1),
+					Folder("Actions",
+						Folder("Action", new StorageInt("Type", (int)PVEActionType.ShowDialog), new StorageFloat("TimeOffset", 0), new StorageString("ID", "Intro"),
+							Folder("Items",
+								Folder("Item", new StorageBool("ControlledUnit", false), new StorageString("Character", "Commander"),
+									new StorageString("Text", "They are coming. Hold the line for a minute."), new StorageInt("Align", (int)PVEImageAlign.Left)),
+								Folder("Item", new StorageBool("ControlledUnit", true),
+									new StorageString("Text", "Let them come."), new StorageInt("Align", (int)PVEImageAlign.Right)))))),
+				Folder("Trigger",
+					new StorageInt("Type", (int)PVETriggerType.UnitDeath),
+					new StorageInt("ID", 3),
+					new StorageBool("RunOnce", false),
+					new StorageDouble("Cooldown", 0),
+					new StorageBinary("TargetUnitTagFunction", System.Text.Encoding.UTF8.GetBytes("Creep")),
+					Folder(ScenarioTriggerConstants.GetFunctionFolder("TargetUnitTagFunction"), new StorageString("Tag", "Creep")),
+					new StorageBinary("KillerUnitTagFunction", System.Text.Encoding.UTF8.GetBytes("Hero")),
+					Folder(ScenarioTriggerConstants.GetFunctionFolder("KillerUnitTagFunction"), new StorageString("Tag", "Hero")))));
+			root.AddItem(Folder("Quests",
+				Folder("Quest",
+					new StorageString("Name", "Slayer"),
+					new StorageInt("ID", 1),
+					new StorageInt("Stars", 1),
+					new StorageString("ProgressMessage", "Slay creeps with your hero"),
+					new StorageInt("MainCondID", 1),
+					Folder("Done",
+						Folder("Condition", new StorageString("Name", "Creeps slain"), new StorageInt("Id", 1), new StorageInt("Count", 3), new StorageInt("TriggerId", 2))))));
 		}
 		else
 		{
