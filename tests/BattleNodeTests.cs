@@ -167,7 +167,7 @@ namespace Tests
 		/// The client's data as the game loads it: the resource system's first ball of bundles, the blobs, the battle
 		/// messages.
 		/// </summary>
-		static void LoadClient()
+		internal static void LoadClient()
 		{
 			ResourceSystem.Initialize(null, new NoStatistic());
 			bool loaded = false;

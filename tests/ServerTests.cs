@@ -40,6 +40,8 @@ namespace Tests
 		public void Dispose()
 		{
 			mServer.Stop();
+			// The client's bundles manager some tests load keeps what it loaded: the next test gets a new one.
+			typeof(AssetBundles.AssetBundlesManager).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 		}
 
 		static int FreePort()
@@ -169,7 +171,7 @@ namespace Tests
 			{
 				var startup = (Shared.Protocol.PlayerContext.StartupData)client.Take(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.STARTUPDATA);
 				Assert.Equal("Guest" + client.PlayerId, startup.CommonData.PlayerName);
-				int coins = startup.CommonData.CoinsBalance;
+				int uncom = startup.CommonData.UncomBalance;
 
 				Assert.Equal(Error.OK, client.Query(MetaCommand.COMMON, (byte)MetaMethod.UPDATE_PLAYER_NAME, new PlayerNameRequest("Hero" + client.PlayerId)).ResponseState);
 				Assert.Equal(Error.PlayerIncorrectName, client.Query(MetaCommand.COMMON, (byte)MetaMethod.UPDATE_PLAYER_NAME, new PlayerNameRequest(" x")).ResponseState);
@@ -181,8 +183,8 @@ namespace Tests
 				Assert.Equal(Error.OK, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).ResponseState);
 				var common = (Shared.Protocol.PlayerContext.Common)client.Pushed(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.COMMON).Last();
 				Assert.Equal("Hero" + client.PlayerId, common.PlayerName);
-				Assert.Equal(coins - price.CoinsValue, common.CoinsBalance);
-				Assert.True(common.CoinsBalance < heroBoxes[1].Prices[0].CoinsValue);
+				Assert.Equal(uncom - price.UncomValue, common.UncomBalance);
+				Assert.True(common.UncomBalance < heroBoxes[1].Prices[0].UncomValue);
 
 				Assert.Equal(Error.NotAvailableItems, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[1].Id, heroBoxes[1].Prices[0].Id)).ResponseState);
 				Assert.Equal(Error.HasPurchased, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).ResponseState);
@@ -289,6 +291,97 @@ namespace Tests
 			{
 				foreach (var client in all)
 					client.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// The leader of a searching party cancels: the party is out of the queue, the leader is answered with
+		/// the party and its member is told so; a member's own cancel is answered with the party too.
+		/// </summary>
+		[Fact]
+		public void APartysLeaderCancellingTakesThePartyOutOfTheQueue()
+		{
+			using (var a = new MetaClient())
+			using (var b = new MetaClient())
+			{
+				a.Query(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIENDSHIP_ADD, new ObjectValueLong(b.PlayerId));
+				b.Query(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIENDSHIP_CONFIRM, new ObjectValueLong(a.PlayerId));
+				a.Query(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIEND_GROUP_INVITE, new ObjectValueLong(b.PlayerId));
+				b.Query(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIEND_GROUP_CONFIRM_INVITE, new ObjectValueLong(a.PlayerId));
+				var join = new JoinBattleRequest(BattleScriptType.pvp, false);
+				Assert.Equal(Error.OK, a.Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.joinBattleWithGroup, join).ResponseState);
+				b.Take(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.FIND_GAME);
+
+				var left = a.Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.leaveBattle, null);
+				Assert.Equal(new[] { a.PlayerId, b.PlayerId }, ((FriendsGroupInfo)left.ResponseData).group);
+				Assert.Equal(new[] { a.PlayerId, b.PlayerId }, ((FriendsGroupInfo)b.Take(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.leaveBattle)).group);
+				Assert.Null(mServer.Players.ById(a.PlayerId).Lobby);
+				Assert.Null(mServer.Players.ById(b.PlayerId).Lobby);
+
+				a.Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.joinBattleWithGroup, join);
+				Assert.IsType<FriendsGroupInfo>(b.Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.leaveBattle, null).ResponseData);
+				Assert.Null(mServer.Players.ById(b.PlayerId).Lobby);
+			}
+		}
+
+		/// <summary>
+		/// The quest slots are the player's daily slots of the shipped quest data, each at none; checking a
+		/// slot the player holds rewards nothing, checking another is refused.
+		/// </summary>
+		[Fact]
+		public void QuestSlotsHoldTheShippedQuests()
+		{
+			BattleNodeTests.LoadClient();
+			var shipped = Client.ResourceSystem.Instance.LoadQuestDescriptions(Client.ResourceSystem.LoadUnitsDescriptions(null)).Quests.Keys;
+			using (var client = new MetaClient())
+			{
+				var slots = ((Shared.Protocol.Quests.GetSlotsInfoResponse)client.Query(MetaCommand.QUESTS, (byte)MetaMethod.GET_SLOTS, null).ResponseData).Slots;
+				Assert.Equal(shipped, slots.DailySlotInfos.Select(s => s.questTypeId));
+				Assert.All(slots.DailySlotInfos, s => Assert.False(s.complete || s.counterValue != 0));
+
+				var check = new Shared.Protocol.Quests.CheckSlotsRequest { slotIds = new[] { slots.DailySlotInfos[0].typeId } };
+				var checkedSlot = (Shared.Protocol.Quests.CheckSlotsResponse)client.Query(MetaCommand.QUESTS, (byte)MetaMethod.CHECK_SLOTS, check).ResponseData;
+				Assert.Empty(checkedSlot.Rewards.BaseRewards);
+				check.slotIds = new[] { slots.DailySlotInfos.Max(s => s.typeId) + 1 };
+				Assert.Equal(Error.BAD_REQUEST, client.Query(MetaCommand.QUESTS, (byte)MetaMethod.CHECK_SLOTS, check).ResponseState);
+			}
+		}
+
+		/// <summary>
+		/// The summoner's power a player chooses for his hero in the lobby is in the lobby's state, and his
+		/// battle's client gets his hero with it.
+		/// </summary>
+		[Fact]
+		public void TheChosenSummonersPowerReachesTheBattle()
+		{
+			BattleNodeTests.LoadClient();
+			using (var a = new MetaClient())
+			using (var b = new MetaClient())
+			{
+				var join = new JoinBattleRequest(BattleScriptType.Duel, false);
+				a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join);
+				b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.JOIN, join);
+				a.Query(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_TEAM, null);
+				b.Query(MetaCommand.BATTLE, (byte)MetaQueries.ACCEPT_TEAM, null);
+				short hero = mServer.Players.ById(a.PlayerId).Heroes.Keys.First();
+				short power = Client.ResourceSystem.LoadSummonersPowerData().Descriptions.Select(d => d.Id).First(id => id != 1);
+				a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = hero });
+				Assert.Equal(Error.OK, a.Query(MetaCommand.GAME_OPERATION, 13, new SetSummonersPowerRequest(BattleType.SyncPVP, hero, power)).ResponseState);
+				var state = (JoinBattleState)b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = hero }).ResponseData;
+				Assert.Equal(JoinBattleState.State.ProcessBattle, state.state);
+				var mine = (JoinBattleState)a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.STATE, null).ResponseData;
+				Assert.Equal(power, mine.summonersPowers.Single(x => x.playerId == a.PlayerId).spellId);
+
+				var node = (AcceptBattleResponse)a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).ResponseData;
+				PlayerDataSet heroes = null;
+				BattleTopology.PlayerRole role = BattleTopology.PlayerRole.InvalidRole;
+				var nest = Client.Battle.Untrusted.CreateSyncBattleNest(Shared.IDLong<Shared.IClient>.DeserializeFrom(a.PlayerId), node.battleHost, node.battleNode, node.token, new Client.Battle.VoidBattleEventListener(), null);
+				nest.PreparedForBattle += (topology, r, mission, map, descriptions, set, powers) => { role = r; heroes = set; };
+				string error;
+				Assert.True(nest.Connect(out error), error);
+				StepUntil(() => { nest.Service(); return heroes != null; });
+				Assert.Equal(power, heroes.GetPlayerRoleHeroes(role).GetPlayerHero(hero).SummonersPowerId);
+				nest.Destroy();
 			}
 		}
 

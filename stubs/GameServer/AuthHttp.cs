@@ -1,7 +1,11 @@
 // Stand-in for the game's auth server: GET /create_guest and POST /login over HTTP on 127.0.0.1.
-// Refusals carry {"desc","code"} with the codes AuthorizationState reads.
+// Refusals carry {"desc","code"} with the codes AuthorizationState reads. The same listener serves what the
+// client's config points at beside it: the geo nodes file (/geohosts: "ip latitude longitude" a line, the
+// stand-in's own node), the geo service (/geoip: the asker's {"ip","latitude","longitude"}) and the daily
+// event (/daily_event/index.json, DailyEvent's DailyEventData, and its image, the blank Assets/DailyEvent/event.png).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -16,6 +20,12 @@ namespace GameServer
 		const int PlayerNotFound = -2;
 		const int IncorrectData = -3;
 		const int NotSupportProtocolVersion = -6;
+
+		/// <summary>
+		/// Where the stand-in's node is, and where the geo service places every client of the loopback address.
+		/// </summary>
+		const float NodeLatitude = 0, NodeLongitude = 0;
+		const string DailyEventImage = "event.png";
 
 		readonly Server mServer;
 		readonly HttpListener mListener = new HttpListener();
@@ -60,10 +70,31 @@ namespace GameServer
 		{
 			int status = 200;
 			object body;
+			string type = "application/json";
 			try
 			{
 				string path = ctx.Request.Url.AbsolutePath.TrimEnd('/');
-				if (path == "/create_guest" && ctx.Request.HttpMethod == "GET")
+				if (path == "/geohosts" && ctx.Request.HttpMethod == "GET")
+				{
+					type = "text/plain";
+					body = Encoding.UTF8.GetBytes(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}\n", Server.Host, NodeLatitude, NodeLongitude));
+				}
+				else if (path == "/geoip" && ctx.Request.HttpMethod == "GET")
+					body = new Dictionary<string, object> { { "ip", ctx.Request.RemoteEndPoint.Address.ToString() }, { "latitude", NodeLatitude }, { "longitude", NodeLongitude } };
+				else if (path == "/daily_event/index.json" && ctx.Request.HttpMethod == "GET")
+				{
+					// Shown each start but the first (no daily limit), with no link.
+					body = new Dictionary<string, object>
+					{
+						{ "Enabled", true }, { "ImageFilename", DailyEventImage }, { "URL", "" }, { "MaxShowCountPerDay", 0 }, { "StatisticTag", "daily_event" },
+					};
+				}
+				else if (path == "/daily_event/" + DailyEventImage && ctx.Request.HttpMethod == "GET")
+				{
+					type = "image/png";
+					body = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "DailyEvent", DailyEventImage));
+				}
+				else if (path == "/create_guest" && ctx.Request.HttpMethod == "GET")
 				{
 					Player p = mServer.Players.CreateGuest(ctx.Request.QueryString["device"], mServer.Catalog);
 					body = new Dictionary<string, object> { { "sessionId", p.SessionId }, { "playerId", p.Id } };
@@ -86,9 +117,9 @@ namespace GameServer
 				body = Error(e.Message, -1);
 			}
 
-			byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(body);
+			byte[] bytes = body as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(body);
 			ctx.Response.StatusCode = status;
-			ctx.Response.ContentType = "application/json";
+			ctx.Response.ContentType = type;
 			ctx.Response.ContentLength64 = bytes.Length;
 			ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
 			ctx.Response.Close();

@@ -1,9 +1,13 @@
 // Stand-in for the game's servers: the store and the starting account, built from the heroes in the
-// client's hero descriptions (a box per hero, per buyable rune and for an extra rune set).
+// client's hero descriptions (a box per hero, per buyable rune and for an extra rune set); the quests of the
+// client's quest data and the PvE missions of its missions data.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
+using Shared;
 using Shared.Battle;
+using Shared.Meta.Quests;
 using BattleCommon = Shared.Battle.Common;
 using Shared.Meta;
 using Shared.Protocol.PlayerContext;
@@ -14,11 +18,12 @@ namespace GameServer
 	public class Catalog
 	{
 		public const string HeroDescriptionsPath = "Assets/LogicResources/Runtime/Logic/Blobs/Descriptions/Units/HeroDescriptions.bytes";
+		public const string QuestsPath = "Assets/LogicResources/Runtime/Data/Quests/QuestsFullData.xml";
 
 		/// <summary>
-		/// A new guest's balance: gems, coins, uncommon, rare.
+		/// A new guest's balance: gems, coins, uncommon, rare (the client shows and spends uncommon and rare).
 		/// </summary>
-		public static readonly PlayerResources GuestBalance = new PlayerResources(50, 1500, 0, 0);
+		public static readonly PlayerResources GuestBalance = new PlayerResources(0, 0, 1500, 50);
 		/// <summary>
 		/// The hero level each rune level asks for (index: rune level - 1).
 		/// </summary>
@@ -30,9 +35,18 @@ namespace GameServer
 
 		public readonly SortedDictionary<short, BattleCommon.UnitDescription> Heroes = new SortedDictionary<short, BattleCommon.UnitDescription>();
 		public readonly Box[] Boxes;
+		public readonly List<Shared.Meta.Quests.Common.Quest> Quests;
+		/// <summary>
+		/// The names of the PvE missions.
+		/// </summary>
+		public readonly string[] PveMissions;
 
 		public Catalog(string dataDir)
 		{
+			Quests = new XmlQuestsReader(XDocument.Load(Path.Combine(dataDir, QuestsPath))).Read().Quests;
+			PveMissions = MissionsData.CreateFromBytes(File.ReadAllBytes(Path.Combine(dataDir, MissionsData.PathToMissionsData)))
+				.GetAllMissionsByBattleType(BattleType.AsyncPVE).Select(m => m.Name).ToArray();
+
 			var descriptions = new BattleCommon.Descriptions();
 			if (descriptions.LoadBlob(Path.Combine(dataDir, HeroDescriptionsPath), false))
 			{
@@ -48,14 +62,14 @@ namespace GameServer
 			{
 				long id = hero.DescriptionId * 100L;
 				boxes.Add(NewBox(id, hero.Name, Item.Type.PurchaseHero, hero.DescriptionId, -1,
-					new Price(id * 10, 0, 1000, 0, 0), new Price(id * 10 + 1, 100, 0, 0, 0)));
+					new Price(id * 10, 0, 0, 1000, 0), new Price(id * 10 + 1, 0, 0, 0, 100)));
 				var runes = Runes(hero.DescriptionId);
 				for (int r = 0; r < runes.Count; r++)
 				{
 					if (runes[r].Enabled && !runes[r].Default)
-						boxes.Add(NewBox(id + 1 + r, runes[r].Name, Item.Type.PurchaseRune, hero.DescriptionId, r, new Price((id + 1 + r) * 10, 0, 300, 0, 0)));
+						boxes.Add(NewBox(id + 1 + r, runes[r].Name, Item.Type.PurchaseRune, hero.DescriptionId, r, new Price((id + 1 + r) * 10, 0, 0, 300, 0)));
 				}
-				boxes.Add(NewBox(id + 50, hero.Name, Item.Type.PurchaseRuneSet, hero.DescriptionId, -1, new Price((id + 50) * 10, 0, 500, 0, 0)));
+				boxes.Add(NewBox(id + 50, hero.Name, Item.Type.PurchaseRuneSet, hero.DescriptionId, -1, new Price((id + 50) * 10, 0, 0, 500, 0)));
 			}
 			Boxes = boxes.ToArray();
 		}

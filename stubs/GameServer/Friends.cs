@@ -1,4 +1,6 @@
-// Stand-in for the game's meta server: PLAYER_OPERATION, the store's box list and the friends.
+// Stand-in for the game's meta server: PLAYER_OPERATION, the store's box list and the friends; the friends'
+// statistics are pushed when the player connects and when they change.
+using System.Collections.Generic;
 using System.Linq;
 using Common.MetaGame;
 using Shared.BinarySerializer;
@@ -23,9 +25,7 @@ namespace GameServer
 					answer = new AllBoxes(Catalog.Boxes);
 					return Error.OK;
 				case PlayerSubCommand.FRIENDSSTATISTIC:
-					answer = new FriendStatisticResponce(
-						p.Friends.Count(f => f.Value == FriendRequestStatus.Confirmed && Status(Players.ById(f.Key)) != FriendOnlineStatus.Offline),
-						p.Friends.Any(f => f.Value == FriendRequestStatus.Incoming));
+					answer = FriendStatistic(p);
 					return Error.OK;
 				case PlayerSubCommand.FRIENDS:
 				case PlayerSubCommand.FRIENDSHIP_GET_PART:
@@ -83,6 +83,7 @@ namespace GameServer
 				return Error.action_không_thành_công_friendship_full;
 			p.Friends[other.Id] = FriendRequestStatus.Outgoing;
 			other.Friends[p.Id] = FriendRequestStatus.Incoming;
+			PushFriendsStatistic(new[] { other });
 			return Error.OK;
 		}
 
@@ -96,6 +97,7 @@ namespace GameServer
 			{
 				p.Friends.Remove(other.Id);
 				other.Friends.Remove(p.Id);
+				PushFriendsStatistic(new[] { p, other });
 				return Error.OK;
 			}
 			if (status != FriendRequestStatus.Incoming)
@@ -110,7 +112,28 @@ namespace GameServer
 				p.Friends.Remove(other.Id);
 				other.Friends.Remove(p.Id);
 			}
+			PushFriendsStatistic(new[] { p, other });
 			return Error.OK;
+		}
+
+		/// <summary>
+		/// How many of the player's friends are online, and whether someone asks to be his friend.
+		/// </summary>
+		FriendStatisticResponce FriendStatistic(Player p)
+		{
+			return new FriendStatisticResponce(ConfirmedFriends(p).Count(x => Status(x) != FriendOnlineStatus.Offline),
+				p.Friends.Any(f => f.Value == FriendRequestStatus.Incoming));
+		}
+
+		IEnumerable<Player> ConfirmedFriends(Player p)
+		{
+			return p.Friends.Where(f => f.Value == FriendRequestStatus.Confirmed).Select(f => Players.ById(f.Key)).ToList();
+		}
+
+		void PushFriendsStatistic(IEnumerable<Player> players)
+		{
+			foreach (var x in players.Where(x => x.Session != null))
+				x.Session.Push(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIENDSSTATISTIC, FriendStatistic(x));
 		}
 
 		/// <summary>

@@ -86,8 +86,18 @@ namespace GameServer
 						return Error.noBattle;
 					if (lobby.BattleId == 0)
 					{
-						mQueue.Remove(p);
-						p.Lobby = null;
+						// The leader of a group takes the group out of the queue and its members are told; a
+						// group's player is answered with the group, whose party screen he goes back to.
+						Group group = lobby.Group;
+						foreach (var x in group != null && group.Members[0] == p ? group.Members.Where(x => x.Lobby != null && x.Lobby.BattleId == 0).ToList() : new List<Player> { p })
+						{
+							mQueue.Remove(x);
+							x.Lobby = null;
+							if (x != p && x.Session != null)
+								x.Session.Push(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.leaveBattle, GroupInfo(group));
+						}
+						if (group != null)
+							answer = GroupInfo(group);
 						return Error.OK;
 					}
 					if (lobby.State == JoinBattleState.State.ProcessBattle)
@@ -149,7 +159,7 @@ namespace GameServer
 				l.Selected.Where(s => ids.Contains(s.Key)).Select(s => new SelectedHero(s.Key, s.Value)).ToArray(),
 				new SelectedRunes(p.Id, runes ?? new byte[0]),
 				l.Viewed.Where(s => ids.Contains(s.Key)).Select(s => new SelectedHero(s.Key, s.Value)).ToArray(),
-				l.BattleId, new SelectedSummonersPower[0]);
+				l.BattleId, l.Selected.Where(s => ids.Contains(s.Key)).Select(s => new SelectedSummonersPower(s.Key, SyncPower(Players.ById(s.Key), s.Value))).ToArray());
 		}
 
 		Error SetHero(Player p, bool choose, SetHeroRequest request, ref IDataStruct answer)
@@ -324,7 +334,8 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// A player leaving the meta server leaves the queue; a lobby keeps it for a reconnect.
+		/// A player leaving the meta server leaves the queue; a lobby keeps it for a reconnect. His friends
+		/// see him offline.
 		/// </summary>
 		public void Disconnected(Player p)
 		{
@@ -333,6 +344,7 @@ namespace GameServer
 				mQueue.Remove(p);
 				p.Lobby = null;
 			}
+			PushFriendsStatistic(ConfirmedFriends(p));
 		}
 	}
 }

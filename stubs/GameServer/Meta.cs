@@ -9,7 +9,9 @@ using Shared.BinarySerializer;
 using Shared.Meta;
 using Shared.Protocol;
 using Shared.Protocol.PlayerContext;
+using Shared.Protocol.PromoCodes;
 using Shared.Protocol.Quests;
+using Shared.Protocol.Rewards;
 using static Shared.Meta.Purchases;
 
 namespace GameServer
@@ -21,6 +23,12 @@ namespace GameServer
 		const byte AuthContext = 5, AuthClientInfo = 8, AuthStatisticId = 7;
 		const byte PurchasesBuy = 17;
 		const byte HeroesUpdateRuneSet = 1;
+		const byte PromoActivate = 1;
+		const byte ServicePushId = 4;
+		/// <summary>
+		/// The summoner's power a hero takes when the player chose none (the client's own fallback).
+		/// </summary>
+		const short DefaultPower = 1;
 
 		readonly Server mServer;
 		readonly Rewards.IDescriptions mRewards;
@@ -97,8 +105,17 @@ namespace GameServer
 				case MetaCommand.Meta:
 					return sub == (byte)ServerAction.FacebokSetAccount ? SetFacebookAccount(p, request.Data as SetFacebookAccountRequest) : Error.BAD_REQUEST;
 				case MetaCommand.Service:
-					// Push ids and geo pings are taken and not kept.
+					// Push ids and geo pings are taken and not kept (the stand-in sends no push notification).
+					if (sub == ServicePushId)
+					{
+						var pushId = request.Data as ObjectValueString;
+						answer = new ObjectValueBoolean(pushId != null && !string.IsNullOrEmpty(pushId.value));
+					}
 					return Error.OK;
+				case MetaCommand.PROMO_CODES:
+					// The stand-in holds no promo code.
+					var promo = request.Data as ActivatePromoCodeRequest;
+					return sub == PromoActivate && promo != null && promo.Validate() ? Error.InvalidPromocode : Error.BAD_REQUEST;
 				case MetaCommand.UpdateNetworkStat:
 					// The matchmaking window's figures: players on, players in battle, the queue (its wait is not timed).
 					answer = new OnlineStatisticsResponse(Players.All().Count(x => x.Session != null), Players.All().Count(x => x.Lobby != null && x.Lobby.State == JoinBattleState.State.ProcessBattle),
@@ -122,7 +139,38 @@ namespace GameServer
 			foreach (var hero in p.Heroes.Values)
 				session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNE, new HeroActiveRunes(hero.Id, Catalog.ToRunes(hero.Runes).Items));
 			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS, new HeroRuneSets(p.Heroes.Values.SelectMany(h => h.RuneSets).ToArray()));
+			foreach (var hero in p.Heroes.Values)
+				PushRunesData(p, hero);
 			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.PLAYERQUESTS, new Shared.Protocol.PlayerContext.Quests());
+			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HEROSPELLS,
+				new HeroSpells(p.Powers.Select(x => new HeroSpell(x.Key.Hero, x.Key.Type, x.Value)).ToArray()));
+			// The PvE progress is not kept (a saved PvE result names no mission): each mission is at none.
+			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.PVEMISSIONS,
+				new PveMissions(Catalog.PveMissions.Select(m => new PveMission { MissionId = m }).ToArray()));
+			session.Push(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.GETALLPURCHASEBOXES, new AllBoxes(Catalog.Boxes));
+			// The player's friends now see him online.
+			PushFriendsStatistic(ConfirmedFriends(p).Append(p));
+		}
+
+		/// <summary>
+		/// A hero's runes and rune sets, latest.
+		/// </summary>
+		void PushRunesData(Player p, HeroState hero)
+		{
+			p.Session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESDATA, new HeroRunesData
+			{
+				HeroRunes = new HeroActiveRunes(hero.Id, Catalog.ToRunes(hero.Runes).Items),
+				HeroRuneSets = new HeroRuneSets(hero.RuneSets.ToArray()),
+			});
+		}
+
+		/// <summary>
+		/// The summoner's power the player's hero takes into a synchronous battle.
+		/// </summary>
+		public static short SyncPower(Player p, short hero)
+		{
+			short power;
+			return p.Powers.TryGetValue((hero, BattleType.SyncPVP), out power) ? power : DefaultPower;
 		}
 
 		void PushCommon(Player p)
@@ -292,6 +340,7 @@ namespace GameServer
 					session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS, new HeroRuneSets(new[] { set }));
 					break;
 			}
+			PushRunesData(p, hero);
 			PushCommon(p);
 			return Error.OK;
 		}
@@ -345,18 +394,21 @@ namespace GameServer
 			set.Runes = Catalog.ToRunes(ids);
 			changed.Add(set);
 			p.Session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS, new HeroRuneSets(changed.ToArray()));
+			PushRunesData(p, hero);
 			return Error.OK;
 		}
 
 		/// <summary>
-		/// The project ships no quest data, so the slots are empty; the daily slots revive at midnight UTC.
+		/// Each player holds a daily slot (ids from 1) for each quest of the shipped quest data. A quest's
+		/// progress is the real server's own rule and is not rebuilt: a slot starts at none and stays so, and
+		/// checking it rewards nothing. The daily slots revive at midnight UTC.
 		/// </summary>
 		Error Quests(Player p, byte sub, IDataStruct data, ref IDataStruct answer)
 		{
 			var slots = new SlotsInfo
 			{
 				DailySlotsReviveTime = (int)new DateTimeOffset(DateTime.UtcNow.Date.AddDays(1)).ToUnixTimeSeconds(),
-				DailySlotInfos = new SlotInfo[0],
+				DailySlotInfos = Catalog.Quests.Select((q, i) => new SlotInfo { typeId = i + 1, questTypeId = q.Id }).ToArray(),
 				SlotInfos = new SlotInfo[0],
 			};
 			switch (sub)
@@ -366,10 +418,14 @@ namespace GameServer
 					return Error.OK;
 				case (byte)MetaMethod.CHECK_SLOTS:
 					var request = data as CheckSlotsRequest;
-					if (request == null || !request.Validate())
+					if (request == null || !request.Validate() || request.slotIds.Any(id => !slots.DailySlotInfos.Any(s => s.typeId == id)))
 						return Error.BAD_REQUEST;
-					// No slot of the request is held by the player.
-					return Error.BAD_REQUEST;
+					answer = new CheckSlotsResponse
+					{
+						Slots = slots,
+						Rewards = new RewardsResponse { BaseRewards = new RewardInfo[0], WinRewards = new RewardInfo[0], PlayerLevelUpRewards = new RewardInfo[0] },
+					};
+					return Error.OK;
 			}
 			return Error.BAD_REQUEST;
 		}

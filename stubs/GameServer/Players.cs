@@ -35,6 +35,10 @@ namespace GameServer
 		public int SessionOrderId;
 		public readonly SortedDictionary<short, HeroState> Heroes = new SortedDictionary<short, HeroState>();
 		public readonly Dictionary<long, FriendRequestStatus> Friends = new Dictionary<long, FriendRequestStatus>();
+		/// <summary>
+		/// The summoner's power chosen for a hero in a battle type.
+		/// </summary>
+		public readonly Dictionary<(short Hero, BattleType Type), short> Powers = new Dictionary<(short Hero, BattleType Type), short>();
 		public PlatformType Platform;
 		public StatisticIdRequest Statistic;
 		public string FacebookId;

@@ -43,6 +43,9 @@ namespace GameServer
 						return Error.BAD_REQUEST;
 					if (power.heroDescriptionId != 0 && !p.Heroes.ContainsKey(power.heroDescriptionId))
 						return Error.HeroNotExist;
+					p.Powers[(power.heroDescriptionId, power.battleType)] = power.powerDescriptionId;
+					p.Session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HEROSPELLS,
+						new HeroSpells(new[] { new HeroSpell(power.heroDescriptionId, power.battleType, power.powerDescriptionId) }));
 					return Error.OK;
 				case (byte)ArenaMessages.SAVE_ASYNC_BATTLE_RESULT:
 					var save = data as SaveAsyncBattleResultRequest;

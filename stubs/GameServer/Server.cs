@@ -95,7 +95,8 @@ namespace GameServer
 		const int PvpArena = 1;
 
 		/// <summary>
-		/// A player of a lobby for the battle node: his token, and the hero he chose at its level with his runes.
+		/// A player of a lobby for the battle node: his token, and the hero he chose at its level with his runes and
+		/// the summoner's power he chose for it.
 		/// </summary>
 		(long, string, PlayerData) Seat(Lobby lobby, long playerId)
 		{
@@ -103,7 +104,7 @@ namespace GameServer
 			short hero = lobby.Selected[playerId];
 			byte[] runes;
 			lobby.Runes.TryGetValue(playerId, out runes);
-			return (playerId, lobby.Tokens[playerId], new PlayerData(p.Level, p.Heroes[hero].Level, hero, 0, runes, p.Name, 1, null, 0, "", "", 0, 0, 0, 0));
+			return (playerId, lobby.Tokens[playerId], new PlayerData(p.Level, p.Heroes[hero].Level, hero, 0, runes, p.Name, Meta.SyncPower(p, hero), null, 0, "", "", 0, 0, 0, 0));
 		}
 
 		public void Start()
