@@ -33,13 +33,13 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The player program with BotStarter in the bot scene and the given command line after the
-		/// host's options; stdout and stderr go to output as they come.
+		/// The player program with BotStarter and the sound engine's object in the bot scene and the given
+		/// command line after the host's options; stdout and stderr go to output as they come.
 		/// </summary>
 		static Process StartBots(int seconds, StringBuilder output, params string[] botArgs)
 		{
 			var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "UnityPlayer.exe" : "UnityPlayer"));
-			foreach (string a in new[] { "--scene", "Assets/BotScene.unity", "--component", "BotStarter", "--seconds", seconds.ToString() }.Concat(botArgs))
+			foreach (string a in new[] { "--scene", "Assets/BotScene.unity", "--scene-object", "WWise:AkInitializer", "--component", "BotStarter", "--seconds", seconds.ToString() }.Concat(botArgs))
 				psi.ArgumentList.Add(a);
 			psi.RedirectStandardOutput = true;
 			psi.RedirectStandardError = true;

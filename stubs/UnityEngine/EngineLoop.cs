@@ -46,6 +46,8 @@ namespace UnityEngine
 		static readonly Dictionary<Type, Dictionary<string, MethodInfo>> s_Methods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 		static readonly Queue<int> s_LoadedLevels = new Queue<int>();
 		static float s_FixedAccumulator;
+		static readonly List<GameObject> s_Loading = new List<GameObject>();
+		static bool s_LoadingScene;
 
 		/// <summary>Set by Application.Quit; the host stops stepping once it is set.</summary>
 		public static bool QuitRequested { get; internal set; }
@@ -58,6 +60,36 @@ namespace UnityEngine
 		internal static void Register(GameObject go)
 		{
 			s_GameObjects.Add(go);
+			if (s_LoadingScene)
+				s_Loading.Add(go);
+		}
+
+		/// <summary>
+		/// Makes the opening scene's objects with build: they are in the scene at once (FindObjectOfType finds them)
+		/// and wake (Awake, OnEnable) at WakeScene, as the engine loads a scene's objects before the BeforeSceneLoad
+		/// initializers run and wakes them after.
+		/// </summary>
+		public static void LoadScene(Action build)
+		{
+			s_LoadingScene = true;
+			try
+			{
+				build();
+			}
+			finally
+			{
+				s_LoadingScene = false;
+			}
+		}
+
+		public static void WakeScene()
+		{
+			GameObject[] loaded = s_Loading.ToArray();
+			s_Loading.Clear();
+			foreach (GameObject go in loaded)
+				if (go.activeInHierarchy)
+					foreach (MonoBehaviour b in go.GetComponents<MonoBehaviour>())
+						Activate(b);
 		}
 
 		internal static MethodInfo FindMethod(Type type, string name)
@@ -108,6 +140,8 @@ namespace UnityEngine
 
 		static void Activate(MonoBehaviour b)
 		{
+			if (s_Loading.Contains(b.gameObject))
+				return;
 			State s = StateOf(b);
 			if (!s.Awoken)
 			{
@@ -445,6 +479,7 @@ namespace UnityEngine
 			s_Timers.Clear();
 			s_PendingDestroy.Clear();
 			s_LoadedLevels.Clear();
+			s_Loading.Clear();
 			QuitRequested = false;
 			Time.Reset();
 			UnityEngine.SceneManagement.SceneManager.Reset();

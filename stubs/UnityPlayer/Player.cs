@@ -1,6 +1,6 @@
 // Stand-in for the Unity player (the host program, not rebuilt): it loads the game's scripts assembly,
-// opens the named (empty) scene, calls every [RuntimeInitializeOnLoadMethod], adds the components that a
-// scene would hold (and the objects every scene holds, to each scene the game opens), and steps the engine
+// opens the named (empty) scene with the components that a scene would hold (and the objects every scene holds,
+// to each scene the game opens), calls every [RuntimeInitializeOnLoadMethod], and steps the engine
 // stand-in's player loop until it is told to stop.
 using System;
 using System.Collections.Generic;
@@ -109,20 +109,25 @@ namespace UnityPlayer
 			Assembly[] assemblies = GameAssemblies();
 			CallInitializers(assemblies, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen);
 			SceneManager.SetActiveScenePath(ScenePath);
-			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
-			AddSceneObjects(assemblies, SceneManager.GetActiveScene());
-			SceneManager.sceneLoaded += (scene, mode) => AddSceneObjects(assemblies, scene);
-			// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder),
-			// and wake together once all are on it.
-			GameObject held = null;
-			foreach (string name in Components)
+			// The scene's objects are there for the BeforeSceneLoad initializers and wake after them, as the engine loads a scene.
+			EngineLoop.LoadScene(() =>
 			{
-				Type type = FindType(assemblies.Append(typeof(GameObject).Assembly).ToArray(), name);
-				held = held ?? new GameObject(type.Name);
-				held.SetActive(false);
-				Client.PrefabPlaceholder.Add(held, type);
-			}
-			held?.SetActive(true);
+				AddSceneObjects(assemblies, SceneManager.GetActiveScene());
+				// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder),
+				// and wake together once all are on it.
+				GameObject held = null;
+				foreach (string name in Components)
+				{
+					Type type = FindType(assemblies.Append(typeof(GameObject).Assembly).ToArray(), name);
+					held = held ?? new GameObject(type.Name);
+					held.SetActive(false);
+					Client.PrefabPlaceholder.Add(held, type);
+				}
+				held?.SetActive(true);
+			});
+			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
+			EngineLoop.WakeScene();
+			SceneManager.sceneLoaded += (scene, mode) => AddSceneObjects(assemblies, scene);
 			CallInitializers(assemblies, RuntimeInitializeLoadType.AfterSceneLoad);
 		}
 
