@@ -191,6 +191,34 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A bot's meta tests: once its hero's rune is bought, the rune test and after it the rune-set purchase;
+		/// among them the saved battle result. The meta answers each; the start logs no exception.
+		/// </summary>
+		[Fact]
+		public void ABotRunsTheRuneTestThenBuysARuneSetAndSavesABattleResult()
+		{
+			var server = new GameServer.Server(FreePort(), 0, 0);
+			server.Start();
+			var output = new StringBuilder();
+			try
+			{
+				string host = "http://127.0.0.1:" + server.HttpPort + "/";
+				using (Process p = StartBots(60, output, new[] { "bots", "1", "cycles", "1", "test", "meta", "mode", "mode_exact", "host", host }.Concat(Delays(1, 30)).ToArray()))
+					Assert.True(p.WaitForExit(90000), "the bot did not quit");
+			}
+			finally
+			{
+				server.Stop();
+			}
+			string log = output.ToString();
+			Assert.Equal(0, Count(output, "Exception"));
+			Assert.Equal(1, Count(output, "UpdateRuneSet for hero "));
+			Assert.Equal(1, Count(output, "[PURCHASE RUNESET] HeroID: "));
+			Assert.True(log.IndexOf("UpdateRuneSet for hero ") < log.IndexOf("[PURCHASE RUNESET] HeroID: "));
+			Assert.Equal(1, Count(output, "SaveBattleResult"));
+		}
+
+		/// <summary>
 		/// bots and cycles are required, else nothing starts; the other keys are read as given, so a
 		/// missing one stops the start naming it.
 		/// </summary>

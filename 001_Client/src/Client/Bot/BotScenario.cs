@@ -329,6 +329,7 @@ namespace Client.Bot
 		{
 			ProcessRenamePlayer(context);
 			ProcessPurchase(context);
+			ProcessRewardsTest(context);
 			ProcessFriendsTest(context);
 		}
 
@@ -373,6 +374,7 @@ namespace Client.Bot
 								purchasedHeroId,
 								(short runesOwnerHeroId, byte purchasedRuneId) => 
 								{
+									ProcessTestRunes(context, boxes, runesOwnerHeroId);
 								}
 							), 
 							delay * this.mStartupData.TestOffset(BotStarter.DELAY_TEST.unlockrunes)
@@ -387,7 +389,7 @@ namespace Client.Bot
 		{
 			AddTask(
 				new SaveBattleResult(context), 
-				this.mStartupData.TestOffset(BotStarter.DELAY_TEST.unlockhero)
+				this.mStartupData.TestOffset(BotStarter.DELAY_TEST.battleresults)
 			);
 		}
 
