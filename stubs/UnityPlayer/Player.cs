@@ -125,9 +125,9 @@ namespace UnityPlayer
 				}
 				held?.SetActive(true);
 			});
+			SceneManager.sceneLoaded += (scene, mode) => AddSceneObjects(assemblies, scene);
 			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
 			EngineLoop.WakeScene();
-			SceneManager.sceneLoaded += (scene, mode) => AddSceneObjects(assemblies, scene);
 			CallInitializers(assemblies, RuntimeInitializeLoadType.AfterSceneLoad);
 		}
 
