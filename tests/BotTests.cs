@@ -33,13 +33,13 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The player program with BotStarter in the bot scene and the given command line after the
-		/// host's options; stdout and stderr go to output as they come.
+		/// The player program with BotStarter and the sound engine's object in the bot scene and the given
+		/// command line after the host's options; stdout and stderr go to output as they come.
 		/// </summary>
 		static Process StartBots(int seconds, StringBuilder output, params string[] botArgs)
 		{
 			var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "UnityPlayer.exe" : "UnityPlayer"));
-			foreach (string a in new[] { "--scene", "Assets/BotScene.unity", "--component", "BotStarter", "--seconds", seconds.ToString() }.Concat(botArgs))
+			foreach (string a in new[] { "--scene", "Assets/BotScene.unity", "--scene-object", "WWise:AkInitializer", "--component", "BotStarter", "--seconds", seconds.ToString() }.Concat(botArgs))
 				psi.ArgumentList.Add(a);
 			psi.RedirectStandardOutput = true;
 			psi.RedirectStandardError = true;
@@ -188,6 +188,34 @@ namespace Tests
 			{
 				server.Stop();
 			}
+		}
+
+		/// <summary>
+		/// A bot's meta tests: once its hero's rune is bought, the rune test and after it the rune-set purchase;
+		/// among them the saved battle result. The meta answers each; the start logs no exception.
+		/// </summary>
+		[Fact]
+		public void ABotRunsTheRuneTestThenBuysARuneSetAndSavesABattleResult()
+		{
+			var server = new GameServer.Server(FreePort(), 0, 0);
+			server.Start();
+			var output = new StringBuilder();
+			try
+			{
+				string host = "http://127.0.0.1:" + server.HttpPort + "/";
+				using (Process p = StartBots(60, output, new[] { "bots", "1", "cycles", "1", "test", "meta", "mode", "mode_exact", "host", host }.Concat(Delays(1, 30)).ToArray()))
+					Assert.True(p.WaitForExit(90000), "the bot did not quit");
+			}
+			finally
+			{
+				server.Stop();
+			}
+			string log = output.ToString();
+			Assert.Equal(0, Count(output, "Exception"));
+			Assert.Equal(1, Count(output, "UpdateRuneSet for hero "));
+			Assert.Equal(1, Count(output, "[PURCHASE RUNESET] HeroID: "));
+			Assert.True(log.IndexOf("UpdateRuneSet for hero ") < log.IndexOf("[PURCHASE RUNESET] HeroID: "));
+			Assert.Equal(1, Count(output, "SaveBattleResult"));
 		}
 
 		/// <summary>

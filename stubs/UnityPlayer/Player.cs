@@ -1,7 +1,7 @@
 // Stand-in for the Unity player (the host program, not rebuilt): it loads the game's scripts assembly,
-// opens the named (empty) scene, calls every [RuntimeInitializeOnLoadMethod], adds the components that a
-// scene would hold (and the objects every scene holds, to each scene the game opens), and steps the engine
-// stand-in's player loop until it is told to stop, taking the user's commands from standard input (Commands).
+// opens the named (empty) scene with the components that a scene would hold (its shipped prefab, and the objects
+// every scene holds, to each scene the game opens), calls every [RuntimeInitializeOnLoadMethod], and steps the
+// engine stand-in's player loop until it is told to stop, taking the user's commands from standard input (Commands).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -120,25 +120,30 @@ namespace UnityPlayer
 			Assembly[] assemblies = GameAssemblies();
 			CallInitializers(assemblies, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen);
 			SceneManager.SetActiveScenePath(ScenePath);
-			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
-			AddScenePrefab(SceneManager.GetActiveScene());
-			AddSceneObjects(assemblies, SceneManager.GetActiveScene());
+			// The scene's objects are there for the BeforeSceneLoad initializers and wake after them, as the engine loads a scene.
+			EngineLoop.LoadScene(() =>
+			{
+				AddScenePrefab(SceneManager.GetActiveScene());
+				AddSceneObjects(assemblies, SceneManager.GetActiveScene());
+				// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder),
+				// and wake together once all are on it.
+				GameObject held = null;
+				foreach (string name in Components)
+				{
+					Type type = FindType(assemblies.Append(typeof(GameObject).Assembly).ToArray(), name);
+					held = held ?? new GameObject(type.Name);
+					held.SetActive(false);
+					Client.PrefabPlaceholder.Add(held, type);
+				}
+				held?.SetActive(true);
+			});
 			SceneManager.sceneLoaded += (scene, mode) =>
 			{
 				AddScenePrefab(scene);
 				AddSceneObjects(assemblies, scene);
 			};
-			// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder),
-			// and wake together once all are on it.
-			GameObject held = null;
-			foreach (string name in Components)
-			{
-				Type type = FindType(assemblies.Append(typeof(GameObject).Assembly).ToArray(), name);
-				held = held ?? new GameObject(type.Name);
-				held.SetActive(false);
-				Client.PrefabPlaceholder.Add(held, type);
-			}
-			held?.SetActive(true);
+			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
+			EngineLoop.WakeScene();
 			CallInitializers(assemblies, RuntimeInitializeLoadType.AfterSceneLoad);
 		}
 
