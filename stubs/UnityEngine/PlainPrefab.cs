@@ -3,10 +3,12 @@
 //   NAME            the object's name (the first line)
 //   TYPE            a component on the object (full or short name). Its serialized component and GameObject
 //                   fields get a child object each (a part), built the same way; its other serialized fields a
-//                   blank value: a sprite of one blank atlas, a blank material, empty arrays and lists,
-//                   constructed serializable classes and scriptable objects.
+//                   blank value: a sprite of one blank atlas, a blank material and animator controller, empty
+//                   arrays and lists, scriptable objects, and serializable classes whose fields are filled the
+//                   same way (PATH goes on through them).
 //   PATH = VALUE    a serialized field's (or property's) value; PATH is field names from the object's
-//                   components, dotted, an element as NAME[i]; an array's or list's value is its count
+//                   components, dotted, an element as NAME[i]; an array's or list's value is its count; a
+//                   reference's value is an asset's path (Assets/...), or null for none (the field gets no part)
 //   PATH : TYPE     the part at PATH (each element of an array) is of that subclass
 //   PATH + TYPE     the part at PATH (each element of an array) carries that component as well
 //   > NAME          a child object of the root (>> a child of the last >); the lines below it are its own
@@ -103,7 +105,9 @@ namespace UnityEngine
 		static GameObject Make(Spec spec, bool asset)
 		{
 			GameObject go = asset ? GameObject.Asset(spec.Name, new Type[0]) : new GameObject(spec.Name);
-			go.SetActive(false);
+			// An asset stays active as the editor saves it (it never wakes; its copies do).
+			if (!asset)
+				go.SetActive(false);
 			foreach (Type type in spec.Components)
 				Build(go, type, spec, "", new List<Type>());
 			foreach (Spec child in spec.Children)
@@ -120,18 +124,26 @@ namespace UnityEngine
 		static Component Build(GameObject go, Type type, Spec spec, string prefix, List<Type> building)
 		{
 			Component component = typeof(Transform).IsAssignableFrom(type) ? go.AddComponent(type) : go.GetComponent(type) ?? go.AddComponent(type);
+			Fill(go, component, type, spec, prefix, building);
+			return component;
+		}
+
+		/// <summary>Fills the serialized fields of a component, or of a serializable class it holds, as the form says.</summary>
+		static void Fill(GameObject go, object target, Type type, Spec spec, string prefix, List<Type> building)
+		{
 			building.Add(type);
-			for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+			for (Type t = type; t != null && t != typeof(object) && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
 			{
 				foreach (FieldInfo field in t.GetFields(DeclaredFields))
 				{
-					object held = field.GetValue(component);
+					object held = field.GetValue(target);
 					string path = prefix + field.Name;
 					string count = spec.Values.Where(v => v.Key == path).Select(v => v.Value).LastOrDefault();
-					if (!Object.IsSerialized(field) || held as Object != null || (held != null && !(held is Object) && count == null))
-						continue;
 					Type fieldType = field.FieldType;
 					bool list = fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>);
+					// A field the form gives a value (other than a count) gets that value, not a part.
+					if (!Object.IsSerialized(field) || held as Object != null || (held != null && !(held is Object) && count == null) || (count != null && !fieldType.IsArray && !list))
+						continue;
 					Type element = fieldType.IsArray ? fieldType.GetElementType() : list ? fieldType.GetGenericArguments()[0] : fieldType;
 					if (spec.Types.TryGetValue(path, out Type subclass) && element.IsAssignableFrom(subclass))
 						element = subclass;
@@ -142,22 +154,35 @@ namespace UnityEngine
 						IList items = fieldType.IsArray ? Array.CreateInstance(fieldType.GetElementType(), n) : (IList)Activator.CreateInstance(fieldType);
 						for (int i = 0; i < n; i++)
 						{
-							object item = buildable ? Part(go, element, spec, path, i, building) : Blank(element);
+							object item = buildable ? Part(go, element, spec, path, i, building) : Value(go, element, spec, path + "[" + i + "]", building);
 							if (fieldType.IsArray)
 								items[i] = item;
 							else
 								items.Add(item);
 						}
-						field.SetValue(component, items);
+						field.SetValue(target, items);
 					}
 					else if (buildable && !building.Contains(element))
-						field.SetValue(component, Part(go, element, spec, path, -1, building));
+						field.SetValue(target, Part(go, element, spec, path, -1, building));
 					else if (!buildable)
-						field.SetValue(component, Blank(fieldType));
+						field.SetValue(target, Value(go, fieldType, spec, path, building));
 				}
 			}
 			building.RemoveAt(building.Count - 1);
-			return component;
+		}
+
+		/// <summary>A blank value; a serializable class's own fields are filled as a component's, its parts under the object.</summary>
+		static object Value(GameObject go, Type type, Spec spec, string path, List<Type> building)
+		{
+			object value = Blank(type);
+			if (Serializable(type) && !building.Contains(type))
+				Fill(go, value, type, spec, path + ".", building);
+			return value;
+		}
+
+		static bool Serializable(Type type)
+		{
+			return type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false) && type.Assembly != typeof(object).Assembly && !typeof(Object).IsAssignableFrom(type);
 		}
 
 		/// <summary>A part: a child object (a RectTransform under one) holding the field's component and the extra ones the form names.</summary>
@@ -193,6 +218,8 @@ namespace UnityEngine
 			}
 			if (type == typeof(Material))
 				return new Material(Shader.Find("placeholder"));
+			if (type == typeof(RuntimeAnimatorController))
+				return new RuntimeAnimatorController();
 			if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
 			{
 				ScriptableObject asset = (ScriptableObject)Activator.CreateInstance(type, true);
@@ -203,10 +230,12 @@ namespace UnityEngine
 			}
 			if (type.IsArray)
 				return Array.CreateInstance(type.GetElementType(), 0);
-			bool list = type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
-			bool serializable = type.IsClass && type.IsDefined(typeof(SerializableAttribute), false) && type.Assembly != typeof(object).Assembly
-				&& !typeof(Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null;
-			return list || serializable ? Activator.CreateInstance(type) : null;
+			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+				return Activator.CreateInstance(type);
+			// The engine makes a serializable class without its default constructor where it has none.
+			if (Serializable(type))
+				return type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+			return null;
 		}
 
 		/// <summary>Sets the value at a path of fields and properties from the object's components.</summary>
@@ -282,6 +311,10 @@ namespace UnityEngine
 
 		static object Parse(Type type, string value)
 		{
+			if (value == "null" && !type.IsValueType)
+				return null;
+			if (typeof(Object).IsAssignableFrom(type))
+				return AssetFiles.Load(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Application.dataPath), value), type);
 			if (type.IsEnum)
 				return Enum.Parse(type, value);
 			if (type == typeof(Vector2) || type == typeof(Vector3))
