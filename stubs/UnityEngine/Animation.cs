@@ -14,7 +14,15 @@ namespace UnityEngine
 		readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
 		readonly Dictionary<int, AnimatorStateInfo> m_States = new Dictionary<int, AnimatorStateInfo>();
 
-		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+		// A prefab's animator holds its controller (a blank one where the prefab's plain form builds it).
+		[SerializeField]
+		RuntimeAnimatorController m_Controller;
+
+		public RuntimeAnimatorController runtimeAnimatorController
+		{
+			get { return m_Controller; }
+			set { m_Controller = value; }
+		}
 
 		public float speed { get; set; } = 1f;
 
@@ -203,6 +211,7 @@ namespace UnityEngine
 		public float length { get; set; }
 	}
 
+	[Serializable]
 	public sealed partial class AnimationState
 	{
 		public string name { get; set; }

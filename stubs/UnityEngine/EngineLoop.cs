@@ -383,6 +383,9 @@ namespace UnityEngine
 			{
 				foreach (Transform child in go.transform.m_Children.ToArray())
 					DestroyNow(child.gameObject);
+				// As the engine does, every behaviour of the object is disabled before any is destroyed.
+				foreach (MonoBehaviour b in go.m_Components.OfType<MonoBehaviour>().ToArray())
+					Deactivate(b);
 				foreach (Component c in go.m_Components.ToArray())
 					DestroyComponent(c);
 				go.m_Destroyed = true;

@@ -105,13 +105,15 @@ namespace UnityPlayer
 
 		/// <summary>
 		/// Puts into a scene the objects it holds: scenes are not written, so a scene's root UI panel with its
-		/// windows ships as a plain prefab beside the scene's path (Assets/Scenes/NAME.prefab).
+		/// windows ships as a plain prefab beside the scene's path (Assets/Scenes/NAME.prefab); a line "---"
+		/// starts another root object of the scene (e.g. its UI camera).
 		/// </summary>
 		public static void AddScenePrefab(Scene scene)
 		{
 			string file = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Application.dataPath), System.IO.Path.ChangeExtension(scene.path, ".prefab"));
 			if (System.IO.File.Exists(file))
-				SceneManager.MoveGameObjectToScene(PlainPrefab.Read(System.IO.File.ReadAllText(file), false), scene);
+				foreach (string root in System.Text.RegularExpressions.Regex.Split(System.IO.File.ReadAllText(file), @"^---\s*$", System.Text.RegularExpressions.RegexOptions.Multiline))
+					SceneManager.MoveGameObjectToScene(PlainPrefab.Read(root, false), scene);
 		}
 
 		/// <summary>Opens the scene as the engine does before the first frame.</summary>
@@ -129,12 +131,12 @@ namespace UnityPlayer
 				AddSceneObjects(assemblies, scene);
 			};
 			// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder),
-			// and wake together once all are on it.
+			// and wake together once all are on it; a component the scene's prefab holds is the scene's own.
 			GameObject held = null;
 			foreach (string name in Components)
 			{
 				Type type = FindType(assemblies.Append(typeof(GameObject).Assembly).ToArray(), name);
-				held = held ?? new GameObject(type.Name);
+				held = held ?? (UnityEngine.Object.FindObjectOfType(type) as Component)?.gameObject ?? new GameObject(type.Name);
 				held.SetActive(false);
 				Client.PrefabPlaceholder.Add(held, type);
 			}

@@ -168,6 +168,9 @@ namespace UnityEngine.SceneManagement
 		{
 			s_Loaded.Clear();
 			s_Active = new Scene();
+			sceneLoaded = null;
+			sceneUnloaded = null;
+			activeSceneChanged = null;
 		}
 	}
 }
