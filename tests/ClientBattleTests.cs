@@ -44,55 +44,11 @@ namespace Tests
 
 		const float Frame = 0.02f;
 
-		/// <summary>An asset as the editor saves one: its serialized arrays empty, not missing.</summary>
-		static object Asset(Type type)
+		/// <summary>A fresh engine whose scenes, as the battle opens them, get their shipped prefabs as the player puts them in.</summary>
+		static void Engine()
 		{
-			object asset = Activator.CreateInstance(type, true);
-			foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
-				if (field.FieldType.IsArray)
-					field.SetValue(asset, Array.CreateInstance(field.FieldType.GetElementType(), 0));
-			return asset;
-		}
-
-		/// <summary>
-		/// The battle UI scene as it holds the windows the battle HUD opens, each under the root panel
-		/// by its window type, and the UI camera.
-		/// </summary>
-		static void BattleUiViews(Transform root)
-		{
-			var joystick = UiViews.Build<JoystickView>(root, "Joystick", new Dictionary<string, int> { { "_abilityButtons", 5 }, { "_abilityCooldownLabels", 4 } });
-			foreach (TapJoystick tapJoystick in joystick.GetComponentsInChildren<TapJoystick>(true))
-				UiViews.Field<Image>(tapJoystick, "_imgBack").rectTransform.sizeDelta = new Vector2(200f, 200f);
-			UiViews.Build<UISystem.UIButtonView>(root, "DebugButton");
-			UiViews.Build<UISystem.UIButtonView>(root, "SettingsButton");
-			UiViews.Build<GUIDeathWidgetView>(root, "DeathWidget");
-			UiViews.Build<GUIIngameSettingsScreenView>(root, "GUI_4_2_ingamesettings_screen");
-			UiViews.Build<GUICameraPresetView>(root, "CameraPresetWidget");
-			UiViews.Build<SelectUnitView>(root, "SelectUnitWidget");
-			UiViews.Build<MessageWidgetView>(root, "MessageWidget");
-			UiViews.Build<GUISelectJoystickView>(root, "SelectJoystickWidget");
-			var quality = UiViews.Build<GUIChangeNetworkQualityView>(root, "NetworkQualityWidget");
-			quality.LayoutGroup = new GameObject("LayoutGroup").AddComponent<VerticalLayoutGroup>();
-			quality.LayoutGroup.transform.SetParent(quality.transform, false);
-			UiViews.Build<PerformanceWidgetView>(root, "PerformanceWidget");
-			UiViews.Build<GUIWifiView>(root, "WifiSignal");
-			UiViews.Build<UISystem.View>(root, "UnitsUIWindow");
-			UiViews.Build<PVEDialogView>(root, "PVEDialog");
-			UiViews.Build<GUIScoreBoardView>(root, "ScoreBoardWidget");
-			UiViews.Build<MobaUI.SideQuestsWidgetView>(root, "PVESideQuests");
-			UiViews.Build<MobaUI.AnnounceWidgetView>(root, "AnnounceWidget");
-			var boards = new Dictionary<string, int> { { "RightTeamBoards", 3 }, { "LeftTeamBoards", 3 } };
-			UiViews.Build<GUIIngameScoreboardScreenView>(root, "GUI_4_4_scoreboard", boards);
-			UiViews.Build<GUIScoreboardAfterbattleScreenView>(root, "GUI_4_7_scoreboardafterbattle", boards);
-			UiViews.Build<Client.UI.MiniMapView2>(root, "MiniMap2");
-			UiViews.Build<CatchAllTouchesView>(root, "CatchAllTouches");
-			// The scriptable objects the prefabs refer to (the joysticks' configs) are assets of their own.
-			foreach (MonoBehaviour behaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
-				for (Type t = behaviour.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-					foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-						if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && field.GetValue(behaviour) == null)
-							field.SetValue(behaviour, Asset(field.FieldType));
-			new GameObject("UICamera").AddComponent<Camera>();
+			UiViews.Engine();
+			UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) => UnityPlayer.Player.AddScenePrefab(scene);
 		}
 
 		/// <summary>One frame as the core loop gives it to the battle: logic ticks at the fixed step, then the view.</summary>
@@ -113,8 +69,7 @@ namespace Tests
 		/// </summary>
 		static BattleStateMachine StartLocalBattle(BattleType type, string sceneName)
 		{
-			UiViews.Engine();
-			UiViews.RootPanel(BattleUiViews);
+			Engine();
 			UiViews.LoadBundles();
 			ResourceSystem.ReloadBlobs();
 			Shared.Battle.Common.RegistrateProtoModels();
@@ -230,23 +185,14 @@ namespace Tests
 		/// core loop to BattleRewards.
 		/// </summary>
 		[Theory]
-		[InlineData(BattleType.AsyncPVP, "BattleScene_3x3", "BattleLoading", "BattleUI")]
-		[InlineData(BattleType.AsyncPVE, "BattleScene_PVE_1", "BattleLoading_PVE", "BattleUI_PVE")]
-		public void LocalBattleOfTheCoreLoopSavesItsResultAndGoesToTheRewards(BattleType type, string map, string loadingScene, string uiScene)
+		[InlineData(BattleType.AsyncPVP, "BattleScene_3x3")]
+		[InlineData(BattleType.AsyncPVE, "BattleScene_PVE_1")]
+		public void LocalBattleOfTheCoreLoopSavesItsResultAndGoesToTheRewards(BattleType type, string map)
 		{
 			using (var run = new CoreLoopRun((scene, root) =>
 			{
 				if (scene == "startup")
 					UiViews.MenuViews(root);
-				if (scene == loadingScene && type == BattleType.AsyncPVP)
-					UiViews.Build<GUIBattleLoadingScreenView>(root, UISystem.Constants.WindowType.GUI_3_5_loading_screen.ToString(),
-						new Dictionary<string, int> { { "BlueTeam", 3 }, { "RedTeam", 3 } });
-				if (scene == loadingScene && type == BattleType.AsyncPVE)
-					UiViews.Build<GUIBattleLoadingPVEScreenView>(root, UISystem.Constants.WindowType.GUI_3_5_1_loading_pve_screen.ToString());
-				if (scene == uiScene)
-					BattleUiViews(root);
-				if (scene == uiScene && type == BattleType.AsyncPVE)
-					UiViews.Build<GUIAfterBattlePVEView>(root, UISystem.Constants.WindowType.GUI_4_5_victory_screen.ToString());
 				if (scene == "BattleRewards")
 					UiViews.Build<Client.UI.GUIBattleRewardsView>(root, UISystem.Constants.WindowType.BattleRewards.ToString(), new Dictionary<string, int> { { "currencyRewardSlots", 2 } });
 			}))
@@ -349,8 +295,7 @@ namespace Tests
 			server.Start();
 			try
 			{
-				UiViews.Engine();
-				UiViews.RootPanel(BattleUiViews);
+				Engine();
 				UiViews.LoadBundles();
 				ResourceSystem.ReloadBlobs();
 				Untrusted.ExtendProtoModels();
@@ -409,55 +354,15 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The animation test scene (the Polygon state's level) as it is laid out: the polygon, its
-		/// screen, two spawn points, a hero prefab with an animator, the cameras and the input.
-		/// </summary>
-		static Polygon.Polygon PolygonScene(GameObject hero)
-		{
-			var scene = new GameObject("Polygon");
-			scene.SetActive(false);
-			var camera = new GameObject("Main Camera") { tag = "MainCamera" };
-			camera.AddComponent<Camera>();
-			camera.AddComponent<CameraControl2>();
-			camera.AddComponent<PolygonCameraControl>();
-			camera.transform.SetParent(scene.transform, false);
-			var screen = UiViews.Build<Polygon.PolygonScreen>(scene.transform, "PolygonScreen");
-			// The pick widget's prototype entry is a toggle.
-			UiViews.Field<MobaUI.TextableItem>(UiViews.Field<Polygon.SelectPrefabWidget>(screen, "_selectPrefabWidget"), "_prototypeToggle").gameObject.AddComponent<Toggle>();
-			// The clip time slider's adapter sits on a slider.
-			UiViews.Field<MobaUI.SliderAdapter>(UiViews.Field<Polygon.ClippedAnimationsWidget>(screen, "_clippedAnimationsWidget"), "_slider").gameObject.AddComponent<Slider>();
-			UiViews.Build<Polygon.PolygonInputController>(scene.transform, "PolygonInputController");
-			UiViews.Build<GroundManager>(scene.transform, "GroundManager");
-			var spawner = UiViews.Build<Polygon.Spawner>(scene.transform, "Spawner");
-			var points = UiViews.Field<List<Polygon.Spawner.SpawnPointData>>(spawner, "_spawnPoints");
-			for (int i = 0; i < 2; i++)
-			{
-				var point = UiViews.Build<Polygon.SpawnPoint>(spawner.transform, "SpawnPoint" + i);
-				point.transform.position = new Vector3(5f * i, 0f, 0f);
-				points.Add(new Polygon.Spawner.SpawnPointData(i, point, null));
-			}
-			var storage = UiViews.Build<Polygon.AnimationPolygonObjectsStorage>(scene.transform, "DataStorage");
-			storage.HeroesPrefabs = new List<Polygon.AnimationPolygonObjectsStorage.PrefabData>
-			{
-				new Polygon.AnimationPolygonObjectsStorage.PrefabData(hero.name, hero, null, new RuntimeAnimatorController(), null),
-			};
-			var polygon = UiViews.Build<Polygon.Polygon>(scene.transform, "Main");
-			scene.SetActive(true);
-			return polygon;
-		}
-
-		/// <summary>
 		/// The animation test scene: the hero picked on its screen is spawned at the current
 		/// spawn point, and a drag on its blob joystick walks him away from it.
 		/// </summary>
 		[Fact]
 		public void PolygonSpawnsThePickedHeroAndWalksHimOnTheJoystick()
 		{
-			UiViews.Engine();
-			// The hero prefab, as an asset loaded for the scene: an active object outside it.
-			var hero = new GameObject("Avenger");
-			hero.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
-			var polygon = PolygonScene(hero);
+			Engine();
+			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
+			var polygon = UnityEngine.Object.FindObjectOfType<Polygon.Polygon>();
 			// The blended animation type: the clipped one plays its current animation (none until
 			// its Start) as the model is set up, and the engine stand-in's Animator.StringToHash
 			// throws on a null name where the engine hashes it as empty.
@@ -518,7 +423,7 @@ namespace Tests
 		[Fact]
 		public void PolygonStateLoadsTheLevelAndItsReturnButtonLeavesIt()
 		{
-			UiViews.Engine();
+			Engine();
 			UiViews.LoadBundles();
 			var sm = new Client.CoreLoop.CoreLoopStateMachine(new SheduledTaskQueue());
 			var loading = new RecordingState(sm);
@@ -526,10 +431,6 @@ namespace Tests
 			sm.AddState(Client.CoreLoop.CoreLoopState.Loading, loading);
 			sm.SwitchState(Client.CoreLoop.CoreLoopState.Polygon);
 			Assert.Equal("Polygon", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-
-			var hero = new GameObject("Avenger");
-			hero.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
-			PolygonScene(hero);
 			EngineLoop.Step(Frame);
 			sm.OnLevelWasLoaded("Polygon");
 

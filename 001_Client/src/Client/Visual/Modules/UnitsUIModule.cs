@@ -556,14 +556,9 @@ namespace Client.Visual
 
         private Camera findUICamera()
         {
-            // Needs a root object named UICamera. Scenes are not shipped: a blank placeholder with
-            // a camera stands in for it when the UI scene has none.
+            // Needs a root object named UICamera; the GetComponent call runs without checking that
+            // the object was found.
             var cameraGameObject = GameObject.Find("/UICamera");
-            if (cameraGameObject == null)
-            {
-                cameraGameObject = PrefabPlaceholder.Create("UICamera");
-                cameraGameObject.AddComponent<Camera>();
-            }
             return cameraGameObject.GetComponent<Camera>();
         }
 
