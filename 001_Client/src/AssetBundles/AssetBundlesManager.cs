@@ -76,6 +76,8 @@ namespace AssetBundles
         
         private AssetBundlesManager()
         {
+            // The loading screen reads the progress from its first frame, before any load reports.
+            updateProgress();
         }
 
 	    private static object syncRoot = new System.Object(); 

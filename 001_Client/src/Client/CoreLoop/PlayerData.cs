@@ -60,6 +60,8 @@ namespace Client.CoreLoop
             commonData.Set(new CommonData { PlayerLevel = 1 }, true);
             
             heroesPowersSet.Set(new HeroesPowers());
+            // No battle yet: the cleared server info DestroyBattleState leaves, which the settings screen reads.
+            battleServerInfo.Set(new ServerInfo());
 
             // No saved push id gives an empty string; no saved request flag reads as not shown.
             pushNotificationPlayerId.Set(PlayerPrefs.GetString(Constants.ONE_SIGNAL_PLAYER_ID, string.Empty));
