@@ -7,7 +7,7 @@ platform = sys.argv[2]                  # Linux
 out = os.path.join(root, 'Assets', 'StreamingAssets', 'AssetBundles', platform)
 os.makedirs(out, exist_ok=True)
 bundles = {'logic': ['Assets/LogicResources'], 'sound': ['Assets/_DATA/Prefabs/Sound'], 'battle': ['Assets/_DATA/GUI/ingame', 'Assets/_DATA/GUI/controls/gui_minimap'],
-           'gui': ['Assets/_DATA/GUI/windows', 'Assets/_DATA/GUI/controls/MsgboxInput', 'Assets/_DATA/GUI/icons', 'Assets/Prefabs']}
+           'gui': ['Assets/_DATA/GUI/windows', 'Assets/_DATA/GUI/controls/MsgboxInput', 'Assets/_DATA/GUI/icons', 'Assets/_DATA/GUI/RoleIcons', 'Assets/_DATA/SummonerPower', 'Assets/_DATA/UNITS', 'Assets/Prefabs']}
 balls = [(n, ['logic', 'sound', 'battle', 'gui']) for n in ('START', 'MAIN', '_All_')]
 
 def write_zip(path, entries):
