@@ -110,7 +110,7 @@ namespace Tests
 		public void AuthorizationWithoutTheAuthServerAlertsAndItsButtonRetriesFromLoading()
 		{
 			GUIAlertView alert = null;
-			using (var run = new CoreLoopRun((scene, root) => alert = UiViews.Build<GUIAlertView>(root, UISystem.Constants.WindowType.GUI_Alert.ToString())))
+			using (var run = new CoreLoopRun())
 			{
 				var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
 				closed.Start();
@@ -118,14 +118,14 @@ namespace Tests
 				closed.Stop();
 				MonoSingleton<HttpClient.HttpClient>.Instance.SetUrlRoot(nobody);
 
-				run.StepUntil(() => alert != null && alert.gameObject.activeSelf);
+				run.StepUntil(() => (alert = UnityEngine.Object.FindObjectOfType<GUIAlertView>()) != null);
 				Assert.Equal(CoreLoopState.Authorization, run.Machine.CurrentStateType);
 				GUIAlertView first = alert;
 				UiViews.Click(UiViews.Field<UIButtonView>(alert, "_btnCancel"));
 				Assert.Equal(CoreLoopState.Loading, run.Machine.CurrentStateType);
 				// The loading scene's reload took the HTTP client with it; the next one asks nobody too.
 				MonoSingleton<HttpClient.HttpClient>.Instance.SetUrlRoot(nobody);
-				run.StepUntil(() => alert != first && alert.gameObject.activeSelf);
+				run.StepUntil(() => (alert = UnityEngine.Object.FindObjectOfType<GUIAlertView>()) != null && alert != first);
 				Assert.Equal(CoreLoopState.Authorization, run.Machine.CurrentStateType);
 				Assert.True(string.IsNullOrEmpty(run.Machine.PlayerData.PlayerToken.Get()));
 			}
@@ -141,7 +141,7 @@ namespace Tests
 		{
 			foreach (bool firstLaunch in new[] { true, false })
 			{
-				using (var run = new CoreLoopRun((scene, root) => { }))
+				using (var run = new CoreLoopRun())
 				{
 					((Client.CoreLoop.PlayerData)run.Machine.PlayerData).isFirstLaunch.Set(firstLaunch);
 					run.StepUntil(CoreLoopState.Authorization);
@@ -174,7 +174,8 @@ namespace Tests
 			// The services as InitState sets them up (outside a game scene it goes no further).
 			sm.AddState(CoreLoopState.Init, new InitState(sm));
 			sm.SetStartState(CoreLoopState.Init);
-			UiViews.ScenePanel(root => UiViews.Build<ServerShutdownAlertView>(root, UISystem.Constants.WindowType.ServerShutdownAlert.ToString()));
+			UiViews.LoadBundles();
+			UiViews.Scene("Loading");
 			var auth = new AuthorizationState(sm);
 			const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 			Func<string, DateTime?> alertUntil = schedules =>

@@ -58,13 +58,13 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The root UI panel of a scene just loaded, its views built under it inactive as a scene
-		/// holds them.
+		/// The root UI panel of a scene just loaded (the one it ships, else a new one), its views
+		/// built under it inactive as a scene holds them.
 		/// </summary>
-		public static GameObject ScenePanel(Action<Transform> buildViews)
+		public static GameObject ScenePanel(Action<Transform> buildViews, string scene = null)
 		{
 			GameObject root = GameObject.Find(UISystem.Constants.RootPanelName);
-			if (root == null)
+			if (root == null || root.scene.name != scene)
 			{
 				root = new GameObject(UISystem.Constants.RootPanelName, typeof(RectTransform));
 				root.SetActive(false);
@@ -74,6 +74,16 @@ namespace Tests
 			buildViews(root.transform);
 			root.SetActive(true);
 			return root;
+		}
+
+		/// <summary>
+		/// Opens a game scene as the game does, and puts into it what the player does: the scene's
+		/// shipped root UI panel with its windows.
+		/// </summary>
+		public static void Scene(string name)
+		{
+			UnityEngine.SceneManagement.SceneManager.LoadScene(name);
+			UnityPlayer.Player.AddScenePrefab(UnityEngine.SceneManagement.SceneManager.GetActiveScene());
 		}
 
 		public static void StepUntil(Func<bool> done, int seconds = 20)
@@ -97,20 +107,6 @@ namespace Tests
 			bool loaded = false;
 			ResourceSystem.Instance.LoadBundleBall("START", () => loaded = true);
 			StepUntil(() => loaded);
-		}
-
-		/// <summary>
-		/// Leaves built cells in the scene's pool under the prefab path a list spawns them from.
-		/// </summary>
-		public static void Pool<T>(string prefabPath, int count, Dictionary<string, int> counts = null) where T : Component
-		{
-			GameObjectsPool pool = GameObjectsPool.InstanceForScene(UnityEngine.SceneManagement.SceneManager.GetActiveScene());
-			for (int i = 0; i < count; i++)
-			{
-				T cell = Build<T>(null, typeof(T).Name, counts);
-				cell.gameObject.AddComponent<BelongsToPool>().PrefabPath = prefabPath;
-				pool.Despawn(cell.gameObject);
-			}
 		}
 
 		/// <summary>
@@ -150,20 +146,6 @@ namespace Tests
 		{
 			Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
 			return (MainMenuView(root), HomeView(root), Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString()));
-		}
-
-		/// <summary>
-		/// The lobby scene's hero select screen, its hero list's cells and team slots in the pool.
-		/// </summary>
-		public static GUISelectHeroScreenView SelectHeroView(Transform root)
-		{
-			var view = Build<GUISelectHeroScreenView>(root, UISystem.Constants.WindowType.GUI_3_4_beforebattle_screen.ToString(), null,
-				new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
-			typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Field<LobbyHeroScrollView>(view, "_heroesScrollView"),
-				new[] { new ScrollCellPrefab { key = "main", path = "Assets/Lobby/HeroCell.prefab" } });
-			Pool<LobbyCell>("Assets/Lobby/HeroCell.prefab", 8);
-			Pool<LobbyTeammateCell>(Client.Constants.LobbyTeammateCellPath, 3);
-			return view;
 		}
 
 		/// <summary>
@@ -292,6 +274,7 @@ namespace Tests
 			Server.Start();
 			// The player starts in the game's start scene, as the README's run does.
 			UnityEngine.SceneManagement.SceneManager.SetActiveScenePath("Assets/Scenes/startup.unity");
+			UnityPlayer.Player.AddScenePrefab(UnityEngine.SceneManagement.SceneManager.GetActiveScene());
 			UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
 			mLoop = new GameObject("MonoCoreLoop").AddComponent<MonoCoreLoop>();
 			typeof(MonoCoreLoop).GetMethod("Init", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mLoop, null);
@@ -323,7 +306,7 @@ namespace Tests
 				{
 					string scene = mLoadedScenes.Dequeue();
 					if (mViews != null)
-						UiViews.ScenePanel(root => mViews(scene, root));
+						UiViews.ScenePanel(root => mViews(scene, root), scene);
 				}
 				if (!loaded && done())
 					return;
@@ -366,7 +349,8 @@ namespace Tests
 		[Fact]
 		public void ErrorAlertShowsItsTextAndItsButtonHidesItAndCallsBack()
 		{
-			UiViews.RootPanel(root => { });
+			UiViews.Engine();
+			UiViews.Scene("startup");
 			UiViews.LoadBundles();
 
 			int calls = 0;
@@ -411,13 +395,12 @@ namespace Tests
 			sm.SwitchStateWithParameters(CoreLoopState.Lobby, new LobbyContext { Type = BattleType.ASYNC_PVP, SceneName = "BattleScene_3x3" });
 			Assert.Equal("__Lobby", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
 
-			GUISelectHeroScreenView view = null;
-			UiViews.ScenePanel(root => view = UiViews.SelectHeroView(root));
-			LobbyHeroScrollView list = UiViews.Field<LobbyHeroScrollView>(view, "_heroesScrollView");
+			UnityPlayer.Player.AddScenePrefab(UnityEngine.SceneManagement.SceneManager.GetActiveScene());
 			sm.OnLevelWasLoaded("__Lobby");
 			EngineLoop.Step(0.02f);
 
-			Assert.True(view.gameObject.activeSelf);
+			GUISelectHeroScreenView view = UnityEngine.Object.FindObjectOfType<GUISelectHeroScreenView>();
+			LobbyHeroScrollView list = UiViews.Field<LobbyHeroScrollView>(view, "_heroesScrollView");
 			LobbyCell[] cells = UiViews.Field<ScrollRect>(list, "_scroll").content.GetComponentsInChildren<LobbyCell>();
 			Assert.True(cells.Length >= 3);
 			Assert.False(view.BtnContinue.Enable);
@@ -452,12 +435,11 @@ namespace Tests
 				var lobby = new LobbyState(sm);
 				sm.AddState(CoreLoopState.MainMenu, new MainMenuState(sm));
 				sm.AddState(CoreLoopState.Lobby, lobby);
-				GUIMenuHomeScreenView home = null;
-				UiViews.ScenePanel(root => home = UiViews.MenuViews(root).home);
+				UiViews.Scene("startup");
 				sm.OnLevelWasLoaded("startup");
 				sm.SwitchState(CoreLoopState.MainMenu);
 				EngineLoop.Step(0.02f);
-				Assert.True(home.gameObject.activeSelf);
+				GUIMenuHomeScreenView home = UnityEngine.Object.FindObjectOfType<GUIMenuHomeScreenView>();
 
 				UiViews.Click(campaign ? home.BtnMainmenuToCampaign : home.BtnMainmenuToASync);
 				Assert.Equal(CoreLoopState.Lobby, sm.CurrentStateType);
@@ -474,14 +456,9 @@ namespace Tests
 		public void RenameDialogRefusesTwoLettersAndSendsAValidNameToTheMeta()
 		{
 			MsgBoxInputView dialog = null;
-			using (var run = new CoreLoopRun((scene, root) =>
+			using (var run = new CoreLoopRun())
 			{
-				if (scene == "startup")
-					dialog = UiViews.MenuViews(root).rename;
-			}))
-			{
-				run.StepUntil(CoreLoopState.MainMenu);
-				run.StepUntil(() => dialog != null && dialog.gameObject.activeSelf);
+				run.StepUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<MsgBoxInputView>()) != null);
 				InputField input = UiViews.Field<InputField>(dialog, "_inputField");
 				TextMeshProUGUI message = UiViews.Field<TextMeshProUGUI>(dialog, "_message");
 
@@ -507,21 +484,9 @@ namespace Tests
 		{
 			GUIMainMenuScreenView menu = null;
 			FriendsView friends = null;
-			using (var run = new CoreLoopRun((scene, root) =>
+			using (var run = new CoreLoopRun())
 			{
-				if (scene == "startup")
-				{
-					menu = UiViews.MenuViews(root).menu;
-					friends = UiViews.Build<FriendsView>(root, UISystem.Constants.WindowType.FriendsWindow.ToString(), null,
-						new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
-					typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(UiViews.Field<FriendScrollView>(friends, "_scroll"),
-						new[] { new ScrollCellPrefab { key = "friend", path = "Assets/Friends/FriendCell.prefab" } });
-					UiViews.Pool<FriendCell>("Assets/Friends/FriendCell.prefab", 4);
-				}
-			}))
-			{
-				run.StepUntil(CoreLoopState.MainMenu);
-				run.StepUntil(() => friends != null);
+				run.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<GUIMainMenuScreenView>()) != null);
 				GameServer.Player friend, asking;
 				lock (run.Server.Players.Sync)
 				{
@@ -535,6 +500,7 @@ namespace Tests
 				}
 
 				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Friends));
+				run.StepUntil(() => (friends = UnityEngine.Object.FindObjectOfType<FriendsView>()) != null);
 				ScrollRect list = UiViews.Field<ScrollRect>(UiViews.Field<FriendScrollView>(friends, "_scroll"), "_scroll");
 				run.StepUntil(() => list.content.GetComponentsInChildren<FriendCell>().Length == 2);
 				FriendCell[] cells = list.content.GetComponentsInChildren<FriendCell>();
@@ -557,25 +523,11 @@ namespace Tests
 		{
 			GUIMainMenuScreenView menu = null;
 			Client.UI.Quests.GUIQuestsView quests = null;
-			using (var run = new CoreLoopRun((scene, root) =>
+			using (var run = new CoreLoopRun())
 			{
-				if (scene == "startup")
-				{
-					menu = UiViews.MenuViews(root).menu;
-					quests = UiViews.Build<Client.UI.Quests.GUIQuestsView>(root, UISystem.Constants.WindowType.GUI_2_8_dailyquests_screen.ToString(), null,
-						new Dictionary<string, Type> { { "_scroll", typeof(ResetableScrollRect) } });
-					typeof(UIScrollView).GetField("_cellPrefabs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(quests.ScrollView, new[] {
-						new ScrollCellPrefab { key = "slot", path = "Assets/Quests/QuestSlot.prefab" },
-						new ScrollCellPrefab { key = "separator", path = "Assets/Quests/Separator.prefab" } });
-					UiViews.Pool<Client.UI.Quests.GUIQuestSlot>("Assets/Quests/QuestSlot.prefab", 2);
-					UiViews.Pool<HeroRosterSeparator>("Assets/Quests/Separator.prefab", 2);
-				}
-			}))
-			{
-				run.StepUntil(CoreLoopState.MainMenu);
-				run.StepUntil(() => quests != null);
+				run.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<GUIMainMenuScreenView>()) != null);
 				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Quests));
-				run.StepUntil(() => quests.gameObject.activeSelf && quests.StatusLabel.text != I2.Loc.ScriptLocalization.Get("daily_quests_screen/loading_status") && quests.StatusLabel.text.Length > 0);
+				run.StepUntil(() => (quests = UnityEngine.Object.FindObjectOfType<Client.UI.Quests.GUIQuestsView>()) != null && quests.StatusLabel.text != I2.Loc.ScriptLocalization.Get("daily_quests_screen/loading_status") && quests.StatusLabel.text.Length > 0);
 
 				Assert.True(quests.StatusLabel.gameObject.activeSelf);
 				Assert.False(quests.ScrollView.gameObject.activeSelf);
@@ -592,14 +544,7 @@ namespace Tests
 		public void RewardsScreenShowsTheSavedBattlesRewardsAndReturnsToTheMenu()
 		{
 			GUIBattleRewardsView rewards = null;
-			using (var run = new CoreLoopRun((scene, root) =>
-			{
-				if (scene == "startup")
-					UiViews.MenuViews(root);
-				if (scene == "BattleRewards")
-					rewards = UiViews.Build<GUIBattleRewardsView>(root, UISystem.Constants.WindowType.BattleRewards.ToString(),
-						new Dictionary<string, int> { { "currencyRewardSlots", 2 } });
-			}))
+			using (var run = new CoreLoopRun())
 			{
 				run.StepUntil(CoreLoopState.MainMenu);
 				short hero = run.Me.Heroes.Keys.First();
@@ -615,7 +560,7 @@ namespace Tests
 				Assert.True(coins > 0 && experience > 0);
 				run.Machine.lastBattleRewardsResponse = saved.Rewards;
 				run.Machine.SwitchState(CoreLoopState.BattleRewards);
-				run.StepUntil(() => rewards != null && rewards.gameObject.activeSelf);
+				run.StepUntil(() => (rewards = UnityEngine.Object.FindObjectOfType<GUIBattleRewardsView>()) != null);
 
 				SmallRewardSlot coinSlot = UiViews.Field<SmallRewardSlot[]>(rewards, "currencyRewardSlots")[0];
 				Assert.True(coinSlot.gameObject.activeSelf);
@@ -639,22 +584,9 @@ namespace Tests
 			GUIMenuHomeScreenView home = null;
 			GUIMatchMakingView search = null;
 			GUIAcceptBattleView accept = null;
-			GUISelectHeroScreenView select = null;
-			using (var run = new CoreLoopRun((scene, root) =>
+			using (var run = new CoreLoopRun())
 			{
-				if (scene == "startup")
-				{
-					home = UiViews.MenuViews(root).home;
-					search = UiViews.Build<GUIMatchMakingView>(root, UISystem.Constants.WindowType.GUI_search_battle_screen.ToString());
-					accept = UiViews.Build<GUIAcceptBattleView>(root, UISystem.Constants.WindowType.GUI_accept_battle_screen.ToString());
-					UiViews.Pool<AcceptBattlePlayer>(Client.Constants.PlayerAcceptBattleCellPath, 6);
-				}
-				if (scene == "__Lobby")
-					select = UiViews.SelectHeroView(root);
-			}))
-			{
-				run.StepUntil(CoreLoopState.MainMenu);
-				run.StepUntil(() => home != null && home.gameObject.activeSelf);
+				run.StepUntil(() => (home = UnityEngine.Object.FindObjectOfType<GUIMenuHomeScreenView>()) != null);
 				Assert.Null(run.Me.Lobby);
 				// A developer build's search window has the force start (the config outlives the test).
 				var developersBuild = (BindType<bool>)Director.Instance.GameConfig.DevelopersBuild;
@@ -663,17 +595,16 @@ namespace Tests
 				try
 				{
 					UiViews.Click(home.BtnMainmenuToSyncSolo);
-					run.StepUntil(() => run.Me.Lobby != null);
-					Assert.True(search.gameObject.activeSelf);
+					run.StepUntil(() => run.Me.Lobby != null && (search = UnityEngine.Object.FindObjectOfType<GUIMatchMakingView>()) != null);
 					Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
 					Assert.Equal(Shared.Battle.BattleScriptType.pvp, run.Me.Lobby.Type);
 					// The meta's matchmaking figures: the queue's average wait (not timed by the stand-in).
 					run.StepUntil(() => UiViews.Field<TextMeshProUGUI>(search, "_lblAvgWaitingTime").text == "00 : 00");
 
 					UiViews.Click(UiViews.Field<UIButtonView>(search, "_btnForceStart"));
-					run.StepUntil(() => accept.gameObject.activeSelf);
+					run.StepUntil(() => (accept = UnityEngine.Object.FindObjectOfType<GUIAcceptBattleView>()) != null);
 					UiViews.Click(UiViews.Field<UIButtonView>(accept, "_btnAccept"));
-					run.StepUntil(() => select != null && select.gameObject.activeSelf);
+					run.StepUntil(() => UnityEngine.Object.FindObjectOfType<GUISelectHeroScreenView>() != null);
 					Assert.Equal(CoreLoopState.SyncLobby, run.Machine.CurrentStateType);
 					Assert.Equal(Shared.Protocol.JoinBattleState.State.WaitAcceptHeroes, run.Me.Lobby.State);
 				}
