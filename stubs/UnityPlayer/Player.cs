@@ -1,6 +1,6 @@
 // Stand-in for the Unity player (the host program, not rebuilt): it loads the game's scripts assembly,
 // opens the named (empty) scene, calls every [RuntimeInitializeOnLoadMethod], adds the components that a
-// scene would hold (and the objects every scene holds, to each scene the game opens), and steps the engine
+// scene would hold (and each scene's shipped objects, to each scene the game opens), and steps the engine
 // stand-in's player loop until it is told to stop.
 using System;
 using System.Collections.Generic;
@@ -17,7 +17,6 @@ namespace UnityPlayer
 	{
 		public string ScenePath = "Assets/Scenes/startup.unity";
 		public List<string> Components = new List<string>();
-		public List<string> SceneObjects = new List<string>();
 		public int Frames = -1;
 		public float Seconds = -1f;
 		public float FrameTime = 1f / 60f;
@@ -34,7 +33,6 @@ namespace UnityPlayer
 				{
 					case "--scene": p.ScenePath = next; i++; break;
 					case "--component": p.Components.Add(next); i++; break;
-					case "--scene-object": p.SceneObjects.Add(next); i++; break;
 					case "--frames": p.Frames = int.Parse(next); i++; break;
 					case "--seconds": p.Seconds = float.Parse(next, System.Globalization.CultureInfo.InvariantCulture); i++; break;
 				}
@@ -91,18 +89,6 @@ namespace UnityPlayer
 			throw new ArgumentException("No component type " + name);
 		}
 
-		/// <summary>Makes in a scene each object that every scene holds, given as NAME:TYPE,TYPE... (the scenes are not written).</summary>
-		void AddSceneObjects(Assembly[] assemblies, Scene scene)
-		{
-			Assembly[] all = assemblies.Concat(new[] { typeof(GameObject).Assembly }).ToArray();
-			foreach (string spec in SceneObjects)
-			{
-				string[] parts = spec.Split(':');
-				GameObject go = new GameObject(parts[0], parts[1].Split(',').Select(n => FindType(all, n)).ToArray());
-				SceneManager.MoveGameObjectToScene(go, scene);
-			}
-		}
-
 		/// <summary>
 		/// Puts into a scene the objects it holds: scenes are not written, so a scene's root UI panel with its
 		/// windows ships as a plain prefab beside the scene's path (Assets/Scenes/NAME.prefab).
@@ -122,12 +108,7 @@ namespace UnityPlayer
 			SceneManager.SetActiveScenePath(ScenePath);
 			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
 			AddScenePrefab(SceneManager.GetActiveScene());
-			AddSceneObjects(assemblies, SceneManager.GetActiveScene());
-			SceneManager.sceneLoaded += (scene, mode) =>
-			{
-				AddScenePrefab(scene);
-				AddSceneObjects(assemblies, scene);
-			};
+			SceneManager.sceneLoaded += (scene, mode) => AddScenePrefab(scene);
 			// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder),
 			// and wake together once all are on it.
 			GameObject held = null;
