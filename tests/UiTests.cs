@@ -515,8 +515,8 @@ namespace Tests
 		}
 	
 		/// <summary>
-		/// The quests screen opened from the main menu's bar shows what the meta stand-in answers to
-		/// its slots query: no slot today, so the status tells when the daily slots come back.
+		/// The quests screen opened from the main menu's bar lists the meta's daily slots of the
+		/// shipped quests, each at 0.
 		/// </summary>
 		[Fact]
 		public void QuestsScreenFillsFromTheMetasSlots()
@@ -527,11 +527,12 @@ namespace Tests
 			{
 				run.StepUntil(() => (menu = UnityEngine.Object.FindObjectOfType<GUIMainMenuScreenView>()) != null);
 				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Quests));
-				run.StepUntil(() => (quests = UnityEngine.Object.FindObjectOfType<Client.UI.Quests.GUIQuestsView>()) != null && quests.StatusLabel.text != I2.Loc.ScriptLocalization.Get("daily_quests_screen/loading_status") && quests.StatusLabel.text.Length > 0);
+				run.StepUntil(() => (quests = UnityEngine.Object.FindObjectOfType<Client.UI.Quests.GUIQuestsView>()) != null && quests.gameObject.activeSelf && !quests.StatusLabel.gameObject.activeSelf);
 
-				Assert.True(quests.StatusLabel.gameObject.activeSelf);
-				Assert.False(quests.ScrollView.gameObject.activeSelf);
-				Assert.Matches(@"^Come back in \d+h \d+m for 0 more quests$", quests.StatusLabel.text);
+				Assert.True(quests.ScrollView.gameObject.activeSelf);
+				var slots = UiViews.Field<ScrollRect>(quests.ScrollView, "_scroll").content.GetComponentsInChildren<Client.UI.Quests.GUIQuestSlot>();
+				Assert.Equal(new[] { "Daily victory", "Hero training" }, slots.Select(s => UiViews.Field<TextMeshProUGUI>(s, "titleLabel").text));
+				Assert.Equal("0/3", UiViews.Field<TextMeshProUGUI>(slots[0], "progressBarLabel").text);
 			}
 		}
 	
