@@ -70,6 +70,13 @@ namespace UnityEngine
 			get { return m_ActiveSelf; }
 		}
 
+		/// <summary>The engine's older name of activeSelf and SetActive (a prefab saved inactive says gameObject.active = false).</summary>
+		public bool active
+		{
+			get { return m_ActiveSelf; }
+			set { SetActive(value); }
+		}
+
 		public bool activeInHierarchy
 		{
 			get

@@ -9,6 +9,7 @@
 //   PATH = VALUE    a serialized field's (or property's) value; PATH is field names from the object's
 //                   components, dotted, an element as NAME[i]; an array's or list's value is its count; a
 //                   reference's value is an asset's path (Assets/...), or null for none (the field gets no part)
+//                   (a window saved inactive, as the window system shows it: gameObject.active = false)
 //   PATH : TYPE     the part at PATH (each element of an array) is of that subclass
 //   PATH + TYPE     the part at PATH (each element of an array) carries that component as well
 //   > NAME          a child object of the root (>> a child of the last >); the lines below it are its own
