@@ -189,13 +189,7 @@ namespace Tests
 		[InlineData(BattleType.AsyncPVE, "BattleScene_PVE_1")]
 		public void LocalBattleOfTheCoreLoopSavesItsResultAndGoesToTheRewards(BattleType type, string map)
 		{
-			using (var run = new CoreLoopRun((scene, root) =>
-			{
-				if (scene == "startup")
-					UiViews.MenuViews(root);
-				if (scene == "BattleRewards")
-					UiViews.Build<Client.UI.GUIBattleRewardsView>(root, UISystem.Constants.WindowType.BattleRewards.ToString(), new Dictionary<string, int> { { "currencyRewardSlots", 2 } });
-			}))
+			using (var run = new CoreLoopRun())
 			{
 				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
 				int coins = run.Me.Balance.CoinsValue;

@@ -19,7 +19,7 @@ namespace Tests
 		[Fact]
 		public void ThePurchaseBoxesReachTheClientOnConnectAndAHeroIsBoughtFromThem()
 		{
-			using (var run = new CoreLoopRun((scene, root) => { }))
+			using (var run = new CoreLoopRun())
 			{
 				run.StepUntil(CoreLoopState.MainMenu);
 				var data = run.Machine.PlayerData;

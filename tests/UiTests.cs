@@ -49,34 +49,6 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A fresh engine whose scene holds the root UI panel with the views buildViews makes.
-		/// </summary>
-		public static GameObject RootPanel(Action<Transform> buildViews)
-		{
-			Engine();
-			return ScenePanel(buildViews);
-		}
-
-		/// <summary>
-		/// The root UI panel of a scene just loaded (the one it ships, else a new one), its views
-		/// built under it inactive as a scene holds them.
-		/// </summary>
-		public static GameObject ScenePanel(Action<Transform> buildViews, string scene = null)
-		{
-			GameObject root = GameObject.Find(UISystem.Constants.RootPanelName);
-			if (root == null || root.scene.name != scene)
-			{
-				root = new GameObject(UISystem.Constants.RootPanelName, typeof(RectTransform));
-				root.SetActive(false);
-				root.AddComponent<Canvas>();
-				root.AddComponent<UIRootPanel>();
-			}
-			buildViews(root.transform);
-			root.SetActive(true);
-			return root;
-		}
-
-		/// <summary>
 		/// Opens a game scene as the game does, and puts into it what the player does: the scene's
 		/// shipped root UI panel with its windows.
 		/// </summary>
@@ -109,122 +81,6 @@ namespace Tests
 			StepUntil(() => loaded);
 		}
 
-		/// <summary>
-		/// The main menu screen with one bottom button of each section, laid out in its bar, as its
-		/// prefab holds them.
-		/// </summary>
-		public static GUIMainMenuScreenView MainMenuView(Transform root)
-		{
-			var types = (MainMenuButtonType[])Enum.GetValues(typeof(MainMenuButtonType));
-			var view = Build<GUIMainMenuScreenView>(root, UISystem.Constants.WindowType.GUI_MainMenu.ToString(), new Dictionary<string, int> { { "buttons", types.Length } });
-			for (int i = 0; i < types.Length; i++)
-			{
-				typeof(GUIMainMenuStateButtonView).GetField("_type", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(view.buttons[i], types[i]);
-				view.buttons[i].gameObject.AddComponent<LayoutElement>();
-			}
-			return view;
-		}
-
-		/// <summary>
-		/// The home screen: its mode cards carry their intro animation, the party card inside its own.
-		/// </summary>
-		public static GUIMenuHomeScreenView HomeView(Transform root)
-		{
-			var card = typeof(GUIMainMenuCardButtonView);
-			var view = Build<GUIMenuHomeScreenView>(root, UISystem.Constants.WindowType.GUI_2_0_mainmenu_screen.ToString(), null,
-				new Dictionary<string, Type> { { "BtnMainmenuToSyncSolo", card }, { "BtnMainmenuToSyncParty", card }, { "BtnMainmenuToASync", card }, { "BtnMainmenuToCampaign", card } });
-			foreach (UIButtonView button in new[] { view.BtnMainmenuToSyncParty, view.BtnMainmenuToASync, view.BtnMainmenuToCampaign })
-				button.gameObject.AddComponent<DG.Tweening.DOTweenAnimation>();
-			return view;
-		}
-
-		/// <summary>
-		/// The views the start scene holds for the main menu: background, menu bar, home screen and
-		/// the new player's name dialog.
-		/// </summary>
-		public static (GUIMainMenuScreenView menu, GUIMenuHomeScreenView home, MsgBoxInputView rename) MenuViews(Transform root)
-		{
-			Build<GUIMainMenuBackgroundView>(root, UISystem.Constants.WindowType.GUI_Background.ToString());
-			return (MainMenuView(root), HomeView(root), Build<MsgBoxInputView>(root, UISystem.Constants.WindowType.MsgboxInput.ToString()));
-		}
-
-		/// <summary>
-		/// A field named in types gets the subclass a prefab holds there where the field's type takes
-		/// it (e.g. the ResetableScrollRect of a dynamic list).
-		/// </summary>
-		public static T Build<T>(Transform parent, string name, Dictionary<string, int> counts = null, Dictionary<string, Type> types = null) where T : Component
-		{
-			return (T)Build(typeof(T), name, parent, counts ?? new Dictionary<string, int>(), types ?? new Dictionary<string, Type>(), new List<Type>());
-		}
-
-		static Component Build(Type type, string name, Transform parent, Dictionary<string, int> counts, Dictionary<string, Type> types, List<Type> building)
-		{
-			GameObject go = new GameObject(name, typeof(RectTransform));
-			if (parent != null)
-				go.transform.SetParent(parent, false);
-			else
-				go.SetActive(false);
-			Component component = typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
-			building.Add(type);
-			for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-			{
-				foreach (FieldInfo field in t.GetFields(DeclaredFields))
-				{
-					Type element = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
-					Type built;
-					if (types.TryGetValue(field.Name, out built) && element.IsAssignableFrom(built))
-						element = built;
-					if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)
-						continue;
-					if (!Buildable(element))
-					{
-						// As the engine deserializes them: strings empty, arrays empty, serializable
-						// classes (events, settings) constructed.
-						if (field.GetValue(component) == null)
-						{
-							if (field.FieldType == typeof(string))
-								field.SetValue(component, string.Empty);
-							else if (field.FieldType.IsArray)
-								field.SetValue(component, Array.CreateInstance(element, 0));
-							else if (field.FieldType.IsClass && field.FieldType.IsSerializable && field.FieldType.GetConstructor(Type.EmptyTypes) != null)
-								field.SetValue(component, Activator.CreateInstance(field.FieldType));
-						}
-						continue;
-					}
-					if (building.Contains(element))
-						continue;
-					if (field.FieldType.IsArray)
-					{
-						int count;
-						if (!counts.TryGetValue(field.Name, out count))
-							count = 1;
-						Array items = Array.CreateInstance(element, count);
-						for (int i = 0; i < count; i++)
-							items.SetValue(Child(element, field.Name + i, go.transform, counts, types, building), i);
-						field.SetValue(component, items);
-					}
-					else
-						field.SetValue(component, Child(element, field.Name, go.transform, counts, types, building));
-				}
-			}
-			building.RemoveAt(building.Count - 1);
-			return component;
-		}
-
-		static object Child(Type type, string name, Transform parent, Dictionary<string, int> counts, Dictionary<string, Type> types, List<Type> building)
-		{
-			if (type != typeof(GameObject))
-				return Build(type, name, parent, counts, types, building);
-			GameObject go = new GameObject(name, typeof(RectTransform));
-			go.transform.SetParent(parent, false);
-			return go;
-		}
-
-		static bool Buildable(Type type)
-		{
-			return type == typeof(GameObject) || (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract);
-		}
-
 		public static T Field<T>(object owner, string name)
 		{
 			for (Type t = owner.GetType(); t != null; t = t.BaseType)
@@ -255,21 +111,19 @@ namespace Tests
 
 	/// <summary>
 	/// The core loop as MonoCoreLoop runs it, from the start against the server stand-in on free
-	/// ports. Each scene the states load holds a root UI panel with the views views(sceneName, root)
-	/// builds before the engine sends the loaded-level message on the next frame.
+	/// ports. Each scene the states load holds its shipped root UI panel with its windows, put in as
+	/// the player does; a run is not done before the engine sends the loaded-level message.
 	/// </summary>
 	sealed class CoreLoopRun : IDisposable
 	{
 		public readonly GameServer.Server Server;
 		public readonly CoreLoopStateMachine Machine;
 		readonly MonoCoreLoop mLoop;
-		readonly Action<string, Transform> mViews;
 
-		public CoreLoopRun(Action<string, Transform> views = null)
+		public CoreLoopRun()
 		{
 			UiViews.Engine();
 			PlayerPrefs.DeleteAll();
-			mViews = views;
 			Server = new GameServer.Server(FreePort(), 0, 0);
 			Server.Start();
 			// The player starts in the game's start scene, as the README's run does.
@@ -286,8 +140,7 @@ namespace Tests
 		readonly Queue<string> mLoadedScenes = new Queue<string>();
 
 		/// <summary>
-		/// A loaded scene's views are built before the next step, which sends the loaded-level message;
-		/// the run is not done before that step.
+		/// The next step sends the loaded-level message; the run is not done before it.
 		/// </summary>
 		void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
 		{
@@ -302,12 +155,7 @@ namespace Tests
 			while (true)
 			{
 				bool loaded = mLoadedScenes.Count > 0;
-				while (mLoadedScenes.Count > 0)
-				{
-					string scene = mLoadedScenes.Dequeue();
-					if (mViews != null)
-						UiViews.ScenePanel(root => mViews(scene, root), scene);
-				}
+				mLoadedScenes.Clear();
 				if (!loaded && done())
 					return;
 				Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
