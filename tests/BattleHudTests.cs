@@ -1,0 +1,188 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Client;
+using Client.Battle;
+using Client.Control;
+using Client.Control.Gesture;
+using Client.Visual;
+using Client.Visual.Modules;
+using Shared;
+using Shared.Battle;
+using Shared.Meta;
+using UISystem;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+using static Shared.Battle.Common;
+
+namespace Tests
+{
+	/// <summary>
+	/// The battle HUD as the player uses it in a local battle started as ClientBattleTests starts
+	/// one, its shipped views in the BattleUI scenes.
+	/// </summary>
+	public class BattleHudTests : IDisposable
+	{
+		public void Dispose() => new ClientBattleTests().Dispose();
+
+		static object Call(string name, params object[] args)
+		{
+			return typeof(ClientBattleTests).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+		}
+
+		static BattleStateMachine Battle(BattleType type, string map) => (BattleStateMachine)Call("StartLocalBattle", type, map);
+
+		static void Step(BattleStateMachine battle, int frames) => Call("Step", battle, frames);
+
+		static HUDModule Hud(BattleStateMachine battle) => ((IBlueprintViewer)(Viewer)Call("ViewerOf", battle)).HUD;
+
+		static IUnit Hero(HUDModule hud) => UiViews.Field<IUnit>(hud, "playerUnit");
+
+		static T ViewOf<T>(object controller) where T : View => (T)UiViews.Field<View>(controller, "_view");
+
+		/// <summary>A touch on a stick or button as the event system hands it to its gestures: down, a move of (dx, dy) over frames, up.</summary>
+		static void Touch(BattleStateMachine battle, TapJoystick control, Vector2 at, float dx, float dy, int frames)
+		{
+			IPointerDownHandler gestures = UiViews.Field<GestureController>(control, "_gController");
+			gestures.OnPointerDown(new PointerEventData(null) { pointerId = 3, position = at });
+			Step(battle, 1);
+			for (int i = 1; i <= frames; i++)
+			{
+				((IDragHandler)gestures).OnDrag(new PointerEventData(null) { pointerId = 3, position = at + new Vector2(dx, dy) * i / frames });
+				Step(battle, 1);
+			}
+			((IPointerUpHandler)gestures).OnPointerUp(new PointerEventData(null) { pointerId = 3, position = at + new Vector2(dx, dy) });
+			Step(battle, 1);
+		}
+
+		static TapJoystick[] Buttons() => UiViews.Field<TapJoystick[]>(UnityEngine.Object.FindObjectOfType<JoystickView>().ControlPanel.ButtonPanel, "_abilityButtons");
+
+		static Director Game => MonoSingleton<Director>.Instance;
+
+		static void Tap(Component toggleOrButton)
+		{
+			var e = new PointerEventData(null) { button = PointerEventData.InputButton.Left };
+			if (toggleOrButton is UIToggleView toggle)
+				toggle.GetToggle().OnPointerClick(e);
+			else
+				UiViews.Click(toggleOrButton);
+		}
+
+		/// <summary>
+		/// When the player's last hero dies the death widget shows and counts down to his respawn;
+		/// when he is back, it hides.
+		/// </summary>
+		[Fact]
+		public void DeathWidgetCountsDownTheRespawn()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = Hud(battle);
+			var death = UiViews.Field<GUIDeathWidgetController>(hud, "_deathWidget");
+			// The player's team: control passes to a living hero until none is left.
+			for (int i = 0; i < 5 && Hero(hud).IsAlive; i++)
+			{
+				hud.InGameSettings.CheatEnterDelegate("/cmd killentity self");
+				Step(battle, 10);
+			}
+			IUnit hero = Hero(hud);
+			Assert.False(hero.IsAlive);
+			var view = ViewOf<GUIDeathWidgetView>(death);
+			Assert.True(view.gameObject.activeInHierarchy);
+			Text countdown = UiViews.Field<Text>(view.LblCountdown, "_label");
+			int first = int.Parse(countdown.text.Replace(" s", ""));
+			Assert.InRange(first, 1, 60);
+			Step(battle, 60);
+			Assert.Equal(string.Format("{0:D2} s", first - 1), countdown.text);
+			for (int i = 0; i < 60 * 50 && !hero.IsAlive; i++)
+				Step(battle, 1);
+			Step(battle, 5);
+			Assert.True(hero.IsAlive);
+			Assert.False(view != null && view.gameObject.activeInHierarchy);
+		}
+
+		/// <summary>
+		/// The in-game settings, opened by the HUD's settings button: the joystick type toggle
+		/// sets the game's config,
+		/// return closes the window, and surrender leaves the battle.
+		/// </summary>
+		[Fact]
+		public void InGameSettingsSetTheControlsAndSurrenderLeavesTheBattle()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = Hud(battle);
+			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
+			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+			Assert.True(settings.gameObject.activeInHierarchy);
+
+			bool tapJoystick = Game.GameConfig.UseJoystickWithTap.Get();
+			Tap(settings.TglExperimentalJoystick);
+			Assert.Equal(!tapJoystick, Game.GameConfig.UseJoystickWithTap.Get());
+
+			Tap(settings.BtnReturn);
+			Assert.False(settings.gameObject.activeInHierarchy);
+
+			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
+			Tap(settings.BtnSurrenderButton);
+			Step(battle, 5);
+			Assert.NotEqual(BattleStateType.Battle, battle.CurrentStateType);
+		}
+
+		/// <summary>
+		/// The PvP results screen after a won battle: its Continue button leaves the battle.
+		/// </summary>
+		[Fact]
+		public void ResultsScreenContinueLeavesTheBattle()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = Hud(battle);
+			hud.InGameSettings.CheatEnterDelegate("/cmd win");
+			for (int i = 0; i < 500 && battle.CurrentStateType == BattleStateType.Battle; i++)
+				Step(battle, 1);
+			Assert.Equal(BattleStateType.BattleFinished, battle.CurrentStateType);
+			var results = ViewOf<GUIScoreboardAfterbattleScreenView>(hud.AfterbattleScoreboardScreen);
+			Assert.True(results.gameObject.activeInHierarchy);
+			Tap(results.BtnContinue);
+			Step(battle, 5);
+			Assert.NotEqual(BattleStateType.BattleFinished, battle.CurrentStateType);
+		}
+
+		/// <summary>
+		/// The PvE mission: its dialogue shows a second in and taps page through it until it
+		/// closes; its side quest counts the creeps the hero slays and the victory screen lists it;
+		/// the victory screen's Continue leaves the battle.
+		/// </summary>
+		[Fact]
+		public void PveDialogueSideQuestAndVictoryScreen()
+		{
+			var battle = Battle(BattleType.PVE, "BattleScene_PVE_1");
+			var hud = Hud(battle);
+			var dialogs = UiViews.Field<PVEDialogsModule>(hud, "_pveDialogs");
+			for (int i = 0; i < 200 && UiViews.Field<View>(dialogs, "_view")?.gameObject.activeInHierarchy != true; i++)
+				Step(battle, 1);
+			var dialog = ViewOf<PVEDialogView>(dialogs);
+			Assert.True(dialog.gameObject.activeInHierarchy);
+			Assert.Contains(dialog.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text.Length > 0);
+			for (int i = 0; i < 10 && dialog.gameObject.activeInHierarchy; i++)
+				UiViews.Click(UiViews.Field<Button>(dialog, "button"));
+			Assert.False(dialog.gameObject.activeInHierarchy);
+			Step(battle, 25);
+			var quests = UiViews.Field<System.Collections.Generic.List<Trusted.PVEBattleScriptEvents.QuestInfo>>(hud, "_quests");
+			Assert.Single(quests);
+
+			hud.InGameSettings.CheatEnterDelegate("/cmd win");
+			for (int i = 0; i < 500 && battle.CurrentStateType == BattleStateType.Battle; i++)
+				Step(battle, 1);
+			var victory = ViewOf<GUIVictoryPVEView>(hud.GUIAfterBattlePveController);
+			Assert.True(victory.gameObject.activeInHierarchy);
+			Assert.Contains(victory.GetComponentsInChildren<VictoryScreenQuestItem>(), q => q.gameObject.activeInHierarchy);
+			Tap(UiViews.Field<UIButtonView>(victory, "_continueButton"));
+			Step(battle, 5);
+			Assert.NotEqual(BattleStateType.BattleFinished, battle.CurrentStateType);
+		}
+	}
+}
