@@ -162,8 +162,8 @@ namespace Tests
 				{
 					GUIPartyMMFriendCell cell = Cells<GUIPartyMMFriendCell>(party.scroll).First(c => Text(c, "_lblPlayerName") == other.Player.Name);
 					UiViews.Click(UiViews.Field<UIButtonView>(cell, "_btnInvite"));
-					run.StepUntil(() => run.Me.Group.Invited.Contains(other.Player.Id));
-					Assert.Equal(I2.Loc.ScriptLocalization.Get("party_matchmaking_screen/player_status_pending"), Text(cell, "_lblPlayerStatus"));
+					run.StepUntil(() => run.Me.Group.Invited.Contains(other.Player.Id)
+						&& Text(cell, "_lblPlayerStatus") == I2.Loc.ScriptLocalization.Get("party_matchmaking_screen/player_status_pending"));
 					Assert.Equal(Error.OK, other.Query(PlayerSubCommand.FRIEND_GROUP_CONFIRM_INVITE, run.Me.Id));
 				}
 				run.StepUntil(() => Text(party.partySlots[2], "_lblPlayerName") == "Pal" && party.btnStartGame.Enable);
@@ -197,9 +197,14 @@ namespace Tests
 			GUIPartyMatchmakingScreenView party = null;
 			using (var run = new CoreLoopRun())
 			{
-				run.StepUntil(() => Shown<GUIMenuHomeScreenView>() != null);
-				// The popup needs all the game's bundles: a returning player's start loads them (a new one's
-				// only the START ball).
+				// A returning player: named (a new one's main menu opens on the name dialog, whatever screen
+				// it is asked for), with all the game's bundles, which the popup needs (a new player's start
+				// loads only the START ball).
+				MsgBoxInputView dialog = null;
+				run.StepUntil(() => (dialog = Shown<MsgBoxInputView>()) != null);
+				UiViews.Field<InputField>(dialog, "_inputField").text = "Joiner";
+				UiViews.Click(UiViews.Field<Button>(dialog, "_confirmButton"));
+				run.StepUntil(() => !run.Machine.IsNewPlayer() && Shown<GUIMenuHomeScreenView>() != null);
 				bool loaded = false;
 				Client.ResourceSystem.Instance.LoadAllBundles(() => loaded = true);
 				run.StepUntil(() => loaded);
