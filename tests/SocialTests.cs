@@ -217,9 +217,9 @@ namespace Tests
 					UiViews.Click(UiViews.Field<UIButtonView>(invitation, accept ? "_btnAccept" : "_btnReject"));
 					run.StepUntil(() => !host.Player.Group.Invited.Contains(run.Me.Id) && Shown<GUIPartyMatchmakingInvitationScreenView>() == null);
 				}
-				run.StepUntil(() => (party = Shown<GUIPartyMatchmakingScreenView>()) != null && Text(party.partySlots[1], "_lblPlayerName") == run.Me.Name);
+				run.StepUntil(() => (party = Shown<GUIPartyMatchmakingScreenView>()) != null && Text(party.partySlots[1], "_lblPlayerName") == "Joiner"
+					&& Text(party.partySlots[0], "_lblPlayerName") == "Host");
 				Assert.Same(host.Player.Group, run.Me.Group);
-				Assert.Equal("Host", Text(party.partySlots[0], "_lblPlayerName"));
 
 				UiViews.Click(UiViews.Field<UIButtonView>(party.header, "_btnBack"));
 				run.StepUntil(() => run.Me.Group == null && Shown<GUIMenuHomeScreenView>() != null);
