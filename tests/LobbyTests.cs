@@ -1,0 +1,128 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Client;
+using Client.CoreLoop;
+using Client.UI;
+using Services.Statistic;
+using Shared.Meta;
+using TMPro;
+using UISystem;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The lobby and matchmaking: the hero select screen's popups and team slots, the sync lobby
+	/// against the server stand-in's battle lobby, the search's cancel and the PvE missions menu.
+	/// </summary>
+	public class LobbyTests
+	{
+		static T Find<T>() where T : Component
+		{
+			return UnityEngine.Object.FindObjectOfType<T>();
+		}
+
+		static LobbyCell[] Cells(GUISelectHeroScreenView view)
+		{
+			return UiViews.Field<ScrollRect>(UiViews.Field<LobbyHeroScrollView>(view, "_heroesScrollView"), "_scroll").content.GetComponentsInChildren<LobbyCell>();
+		}
+
+		static void Tap(LobbyCell cell)
+		{
+			((IPointerDownHandler)cell).OnPointerDown(new PointerEventData(null));
+		}
+
+		/// <summary>
+		/// The async lobby as the core loop enters it (no meta connection), with the hero select
+		/// screen shown in its shipped scene.
+		/// </summary>
+		static (CoreLoopStateMachine sm, GUISelectHeroScreenView view) AsyncLobby()
+		{
+			UiViews.Engine();
+			var sm = new CoreLoopStateMachine(new SheduledTaskQueue());
+			sm.AddState(CoreLoopState.Init, new InitState(sm));
+			sm.SetStartState(CoreLoopState.Init);
+			UiViews.LoadBundles();
+			// All the bundles are there: the lobby's return button shows.
+			bool loaded = false;
+			ResourceSystem.Instance.LoadBundleBall("MAIN", () => loaded = true);
+			UiViews.StepUntil(() => loaded);
+			// What the loading state reads once the bundles are there.
+			ResourceSystem.ReloadBlobs();
+			sm.SummonersPower = ResourceSystem.LoadSummonersPowerData();
+			var playerData = (Client.CoreLoop.PlayerData)sm.PlayerData;
+			playerData.commonData.Set(new CommonData { PlayerName = "Tester", PlayerLevel = 10 });
+			playerData.heroesPowersSet.Set(new HeroesPowers());
+			sm.AddState(CoreLoopState.Lobby, new LobbyState(sm));
+			sm.AddState(CoreLoopState.Loading, new LoadingState(sm));
+			sm.SwitchStateWithParameters(CoreLoopState.Lobby, new LobbyContext { Type = BattleType.ASYNC_PVP, SceneName = "BattleScene_3x3" });
+			UnityPlayer.Player.AddScenePrefab(UnityEngine.SceneManagement.SceneManager.GetActiveScene());
+			sm.OnLevelWasLoaded("__Lobby");
+			EngineLoop.Step(0.02f);
+			return (sm, Find<GUISelectHeroScreenView>());
+		}
+
+		/// <summary>
+		/// The hero select screen's popups: a tap on a picked hero's ability shows its header and
+		/// overview until closed; the summoner's power button lists the powers the level allows,
+		/// and the one chosen there is the hero's in the team that goes to battle. A tap on a
+		/// filled team slot's delete button empties it and locks ready again.
+		/// </summary>
+		[Fact]
+		public void LobbyPopupsShowTheAbilityAndSetTheSummonersPowerAndATeammateIsRemoved()
+		{
+			var (sm, view) = AsyncLobby();
+			LobbyCell[] cells = Cells(view);
+			Tap(cells[0]);
+
+			LobbyAbilityButton ability = UiViews.Field<LobbyAbilityButton[]>(view, "abilityButtons")[0];
+			UiViews.Click(UiViews.Field<Button>(ability, "_button"));
+			GUIPopupAbilityView abilityPopup = Find<GUIPopupAbilityView>();
+			Assert.True(abilityPopup.gameObject.activeSelf);
+			Assert.Equal(cells[0].CellData.AbilitiesInfo[0].AbilityOverviewHeader, UiViews.Field<TextMeshProUGUI>(abilityPopup, "_header").text);
+			Assert.NotNull(UiViews.Field<Image>(abilityPopup, "_icon").sprite);
+			Assert.Same(ability.IconImage.sprite, UiViews.Field<Image>(abilityPopup, "_icon").sprite);
+			UiViews.Click(UiViews.Field<UIButtonView>(abilityPopup, "_closeButtonFullscreen"));
+			Assert.False(abilityPopup.gameObject.activeSelf);
+
+			// The powers the player's level allows; the one chosen is the hero's when the popup opens again.
+			UIButtonView powerButton = UiViews.Field<UIButtonView>(view, "_btnSummonerPower");
+			UiViews.Click(powerButton);
+			GUIPopupSummonerPowerView powerPopup = Find<GUIPopupSummonerPowerView>();
+			Assert.True(powerPopup.gameObject.activeSelf);
+			GUISummonerPowerButton[] powers = UiViews.Field<GUISummonerPowerGrid>(powerPopup, "_buttonsGrid").Buttons.Where(b => b.gameObject.activeSelf).ToArray();
+			Assert.Equal(sm.SummonersPower.Descriptions.Count(d => d.Enabled && d.AccountLevel <= 10), powers.Length);
+			GUISummonerPowerButton other = powers.Last();
+			UiViews.Click(other);
+			TextMeshProUGUI powerName = UiViews.Field<TextMeshProUGUI>(powerPopup, "_lblPowerName");
+			Assert.Equal(other.Info.name, powerName.text);
+			UiViews.Click(UiViews.Field<UIButtonView>(powerPopup, "_btnSelectPower"));
+			Assert.False(powerPopup.gameObject.activeSelf);
+			UiViews.Click(powerButton);
+			Assert.Equal(other.Info.name, powerName.text);
+			UiViews.Click(powers[0]);
+			UiViews.Click(UiViews.Field<UIButtonView>(powerPopup, "_btnSelectPower"));
+
+			// Three heroes fill the team; a slot's delete empties it and locks ready until a pick fills it.
+			Tap(cells[1]);
+			Tap(cells[2]);
+			Assert.True(view.BtnContinue.Enable);
+			LobbyTeammateCell[] slots = view.GetComponentsInChildren<LobbyTeammateCell>();
+			Assert.Equal(cells[1].CellData.DescriptionId, slots[1].CellData.DescriptionId);
+			UiViews.Click(UiViews.Field<UIButtonView>(slots[1], "_btnDelete"));
+			Assert.True(slots[1].CellData.IsEmpty());
+			Assert.False(view.BtnContinue.Enable);
+			Assert.Equal(LobbyCellState.Enable, cells[1].GetState());
+			Tap(cells[1]);
+			Assert.True(view.BtnContinue.Enable);
+
+			// Return leaves the lobby for the main menu, by the loading screen while the meta is not connected.
+			UiViews.Click(view.BtnReturn);
+			Assert.Equal(CoreLoopState.Loading, sm.CurrentStateType);
+		}
+	}
+}
