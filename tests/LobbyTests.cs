@@ -124,5 +124,57 @@ namespace Tests
 			UiViews.Click(view.BtnReturn);
 			Assert.Equal(CoreLoopState.Loading, sm.CurrentStateType);
 		}
+
+		/// <summary>
+		/// A developers' build's campaign card opens the PvE missions menu in its scene, which lists
+		/// the missions of the campaign; a mission's tap leads to the lobby of that mission's scene.
+		/// </summary>
+		[Fact]
+		public void DevelopersCampaignCardListsTheMissionsAndAMissionLeadsToItsLobby()
+		{
+			UiViews.Engine();
+			var sm = new CoreLoopStateMachine(new SheduledTaskQueue());
+			sm.AddState(CoreLoopState.Init, new InitState(sm));
+			sm.SetStartState(CoreLoopState.Init);
+			UiViews.LoadBundles();
+			sm.MissionsData = ResourceSystem.LoadMissionData();
+			((Client.CoreLoop.PlayerData)sm.PlayerData).commonData.Set(new CommonData { PlayerName = "Tester", PlayerLevel = 1 });
+			var lobby = new LobbyState(sm);
+			sm.AddState(CoreLoopState.MainMenu, new MainMenuState(sm));
+			sm.AddState(CoreLoopState.PVEMenuState, new PVEMenuState(sm));
+			sm.AddState(CoreLoopState.Lobby, lobby);
+			var developersBuild = (BindType<bool>)Director.Instance.GameConfig.DevelopersBuild;
+			bool wasDevelopersBuild = developersBuild.Get();
+			developersBuild.Set(true);
+			try
+			{
+				UiViews.Scene("startup");
+				sm.OnLevelWasLoaded("startup");
+				sm.SwitchState(CoreLoopState.MainMenu);
+				EngineLoop.Step(0.02f);
+				UiViews.Click(Find<GUIMenuHomeScreenView>().BtnMainmenuToCampaign);
+				Assert.Equal(CoreLoopState.PVEMenuState, sm.CurrentStateType);
+				Assert.Equal("PVEMenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+				UnityPlayer.Player.AddScenePrefab(UnityEngine.SceneManagement.SceneManager.GetActiveScene());
+				sm.OnLevelWasLoaded("PVEMenu");
+				EngineLoop.Step(0.02f);
+
+				PVEMenuView menu = Find<PVEMenuView>();
+				PVEMissionView[] missions = menu.GetComponentsInChildren<PVEMissionView>();
+				var campaign = sm.MissionsData.GetAllMissionsByBattleType(BattleType.CAMPAIGN);
+				Assert.NotEmpty(campaign);
+				Assert.Equal(campaign.Select(m => m.DisplayName), missions.Select(m => m.MissionName.text));
+				UiViews.Click(missions[0]);
+				Assert.Equal(CoreLoopState.Lobby, sm.CurrentStateType);
+				var context = (LobbyContext)typeof(LobbyState).GetField("_stateContext", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(lobby);
+				Assert.Equal(BattleType.CAMPAIGN, context.Type);
+				Assert.Equal(campaign[0].SceneName, context.SceneName);
+				Assert.Equal("__Lobby", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+			}
+			finally
+			{
+				developersBuild.Set(wasDevelopersBuild);
+			}
+		}
 	}
 }
