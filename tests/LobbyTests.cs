@@ -19,7 +19,7 @@ namespace Tests
 	/// The lobby and matchmaking: the hero select screen's popups and team slots, the sync lobby
 	/// against the server stand-in's battle lobby, the search's cancel and the PvE missions menu.
 	/// </summary>
-	public class LobbyTests
+	public class LobbyTests : Network.Client.INetworkResponseListener
 	{
 		static T Find<T>() where T : Component
 		{
@@ -174,6 +174,105 @@ namespace Tests
 			finally
 			{
 				developersBuild.Set(wasDevelopersBuild);
+			}
+		}
+
+		/// <summary>
+		/// The quick card's search is cancelled by its button: the meta takes the player out of the
+		/// queue and the search window closes, back to the home screen.
+		/// </summary>
+		[Fact]
+		public void SearchCancelLeavesTheQueueAndClosesTheSearch()
+		{
+			GUIMenuHomeScreenView home = null;
+			GUIMatchMakingView search = null;
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(() => (home = Find<GUIMenuHomeScreenView>()) != null);
+				UiViews.Click(home.BtnMainmenuToSyncSolo);
+				run.StepUntil(() => run.Me.Lobby != null && (search = Find<GUIMatchMakingView>()) != null);
+
+				UiViews.Click(UiViews.Field<UIButtonView>(search, "_btnCancel"));
+				run.StepUntil(() => run.Me.Lobby == null && !search.gameObject.activeSelf);
+				Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
+				Assert.True(home.gameObject.activeSelf);
+			}
+		}
+
+		/// <summary>
+		/// The sync lobby with a teammate who plays at the protocol level: the teammate takes the
+		/// hero the player looks at, so the player's accept gets the "hero taken" warning and his
+		/// pick is undone; once the teammate turns to another hero, the player's pick is accepted,
+		/// the battle is made and the lobby goes to BattleLoading.
+		/// </summary>
+		[Fact]
+		public void SyncLobbyWarnsOfATakenHeroAndAcceptsThePickThroughToBattleLoading()
+		{
+			GUIMenuHomeScreenView home = null;
+			GUIAcceptBattleView accept = null;
+			GUISelectHeroScreenView view = null;
+			using (var run = new CoreLoopRun())
+			{
+				run.Server.HeroSelectTime = TimeSpan.FromMinutes(2);
+				run.StepUntil(() => (home = Find<GUIMenuHomeScreenView>()) != null);
+				GameServer.Player mate;
+				short hero = run.Server.Catalog.StarterHero, other = run.Server.Catalog.Heroes.Keys.Skip(1).First();
+				lock (run.Server.Players.Sync)
+				{
+					mate = run.Server.Players.CreateGuest("mate-device", run.Server.Catalog);
+					run.Server.Catalog.GiveHero(mate, other);
+					mate.Key = GameServer.Players.NewSecret();
+				}
+				var meta = new Network.MetaNetwork(mate.Id, 10000);
+				bool acknowledged = false;
+				meta.OnConnectionAcknowledge = () => acknowledged = true;
+				string error;
+				Assert.True(meta.ConnectToFrontServer("127.0.0.1:" + run.Server.MetaPort, run.Server.MetaApplication, mate.Key, out error), error);
+				Func<Common.MetaGame.MetaCommand, byte, Shared.BinarySerializer.IDataStruct, Common.MetaGame.Error> query = (command, sub, data) =>
+				{
+					Network.ClientMessage answer = null;
+					meta.SendQuery(command, sub, data, this).ResponseHandler(m => answer = m);
+					run.StepUntil(() => { meta.Service(); return answer != null; });
+					return answer.ResponseState;
+				};
+				try
+				{
+					run.StepUntil(() => { meta.Service(); return acknowledged; });
+					// The player searches; the teammate asks to match now, with whoever waits.
+					UiViews.Click(home.BtnMainmenuToSyncSolo);
+					run.StepUntil(() => run.Me.Lobby != null);
+					query(Common.MetaGame.MetaCommand.GAME_OPERATION, (byte)Common.MetaGame.GameSubCommand.joinBattle, new Shared.Protocol.JoinBattleRequest(Shared.Battle.BattleScriptType.pvp, true));
+					query(Common.MetaGame.MetaCommand.GAME_OPERATION, (byte)Common.MetaGame.GameSubCommand.acceptBattle, null);
+					run.StepUntil(() => (accept = Find<GUIAcceptBattleView>()) != null);
+					UiViews.Click(UiViews.Field<UIButtonView>(accept, "_btnAccept"));
+					run.StepUntil(() => (view = Find<GUISelectHeroScreenView>()) != null);
+					Assert.Equal(CoreLoopState.SyncLobby, run.Machine.CurrentStateType);
+
+					LobbyCell mine = Cells(view).First(c => c.CellData.DescriptionId == hero);
+					Tap(mine);
+					Assert.True(view.BtnContinue.Enable);
+					Assert.Equal(Common.MetaGame.Error.OK, query(Common.MetaGame.MetaCommand.BATTLE, (byte)Common.MetaGame.BattleSubCommand.CHOOSE_HERO, new Shared.Protocol.SetHeroRequest { heroId = hero }));
+					UiViews.Click(view.BtnContinue);
+					GUIAlertView warning = null;
+					run.StepUntil(() => (warning = UnityEngine.Object.FindObjectsOfType<GUIAlertView>().FirstOrDefault(a => a.GetType() == typeof(GUIAlertView))) != null);
+					Assert.Contains(I2.Loc.ScriptLocalization.warnings.hero_is_taken_title, UiViews.Field<TextMeshProUGUI>(warning, "_lblTitle").text);
+					UiViews.Click(UiViews.Field<UIButtonView>(warning, "_btnCancel"));
+					Assert.False(view.BtnContinue.Enable);
+					run.StepUntil(() => mine.GetState() == LobbyCellState.Locked);
+
+					// The teammate turns to his other hero: the player's is free again, and taken.
+					query(Common.MetaGame.MetaCommand.BATTLE, (byte)Common.MetaGame.BattleSubCommand.CHOOSE_HERO, new Shared.Protocol.SetHeroRequest { heroId = other });
+					run.StepUntil(() => mine.GetState() == LobbyCellState.Enable);
+					Tap(mine);
+					UiViews.Click(view.BtnContinue);
+					run.StepUntil(CoreLoopState.BattleLoading);
+					Assert.Equal(hero, run.Me.Lobby.Selected[run.Me.Id]);
+					Assert.Equal(Shared.Protocol.JoinBattleState.State.ProcessBattle, run.Me.Lobby.State);
+				}
+				finally
+				{
+					meta.Stop();
+				}
 			}
 		}
 	}
