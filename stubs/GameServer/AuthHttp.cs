@@ -1,5 +1,7 @@
 // Stand-in for the game's auth server: GET /create_guest and POST /login over HTTP on 127.0.0.1.
-// Refusals carry {"desc","code"} with the codes AuthorizationState reads. The same listener serves what the
+// Refusals carry {"desc","code"} with the codes AuthorizationState reads: a client older than the server's
+// lowest version, a deleted player, and while the server's maintenance schedule is set, both requests
+// (503, with the day schedules). The same listener serves what the
 // client's config points at beside it: the geo nodes file (/geohosts: "ip latitude longitude" a line, the
 // stand-in's own node), the geo service (/geoip: the asker's {"ip","latitude","longitude"}) and the daily
 // event (/daily_event/index.json, DailyEvent's DailyEventData, and its image, the blank Assets/DailyEvent/event.png).
@@ -19,7 +21,10 @@ namespace GameServer
 	{
 		const int PlayerNotFound = -2;
 		const int IncorrectData = -3;
+		const int ClientVersionOld = -4;
 		const int NotSupportProtocolVersion = -6;
+		const int PlayerDeleted = -7;
+		const int ServerMaintenance = -100;
 
 		/// <summary>
 		/// Where the stand-in's node is, and where the geo service places every client of the loopback address.
@@ -94,6 +99,11 @@ namespace GameServer
 					type = "image/png";
 					body = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "DailyEvent", DailyEventImage));
 				}
+				else if (mServer.Maintenance != null && (path == "/create_guest" || path == "/login"))
+				{
+					status = 503;
+					body = new Dictionary<string, object> { { "desc", "Server maintenance" }, { "code", ServerMaintenance }, { "dayschedules", mServer.Maintenance } };
+				}
 				else if (path == "/create_guest" && ctx.Request.HttpMethod == "GET")
 				{
 					Player p = mServer.Players.CreateGuest(ctx.Request.QueryString["device"], mServer.Catalog);
@@ -128,13 +138,14 @@ namespace GameServer
 		object Login(string text, out int status)
 		{
 			status = 403;
-			string sessionId, protocol;
+			string sessionId, protocol, client;
 			try
 			{
 				using (JsonDocument doc = JsonDocument.Parse(text))
 				{
 					sessionId = doc.RootElement.GetProperty("sessionId").GetString();
 					protocol = doc.RootElement.GetProperty("protocol").GetString();
+					client = doc.RootElement.GetProperty("client").GetString();
 				}
 			}
 			catch (Exception)
@@ -145,9 +156,13 @@ namespace GameServer
 
 			if (protocol != ProtocolVersion.PROTOCOL_HASH)
 				return Error("Not supported protocol version", NotSupportProtocolVersion);
+			if (mServer.MinClientVersion != null && new Version(client) < mServer.MinClientVersion)
+				return Error("Client version is old", ClientVersionOld);
 			Player p = mServer.Players.BySession(sessionId);
 			if (p == null)
 				return Error("Player not found", PlayerNotFound);
+			if (p.Deleted)
+				return Error("Player deleted", PlayerDeleted);
 
 			lock (mServer.Players.Sync)
 				p.Key = Players.NewSecret();

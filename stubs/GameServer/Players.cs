@@ -42,6 +42,7 @@ namespace GameServer
 		public PlatformType Platform;
 		public StatisticIdRequest Statistic;
 		public string FacebookId;
+		public bool Deleted;
 		public int SyncPvpWins;
 		public int SyncPvpDefeats;
 		public int SyncPvpLeaves;

@@ -1,5 +1,6 @@
 // Stand-in for the game's servers: holds the players and runs the auth, meta and battle services.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -83,6 +84,13 @@ namespace GameServer
 		/// </summary>
 		public TimeSpan TeamAcceptTime = TimeSpan.FromSeconds(20);
 		public TimeSpan HeroSelectTime = TimeSpan.FromSeconds(30);
+
+		/// <summary>
+		/// The lowest client version login takes (null: any), and the day schedules of a maintenance
+		/// (each {"start": UTC "HH:MM", "duration": hours}; null: none) the auth server answers while set.
+		/// </summary>
+		public Version MinClientVersion;
+		public List<Dictionary<string, object>> Maintenance;
 
 		/// <summary>
 		/// Hands a lobby whose heroes are picked to the battle node; true once the node holds the battle.
