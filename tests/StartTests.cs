@@ -46,5 +46,42 @@ namespace Tests
 				Assert.Equal(1f, shown.Last());
 			}
 		}
+
+		static GUIAlertView NextAlert(CoreLoopRun run, GUIAlertView after = null)
+		{
+			GUIAlertView alert = null;
+			run.StepUntil(() => (alert = UnityEngine.Object.FindObjectsOfType<GUIAlertView>().FirstOrDefault(a => a != after && a.gameObject.activeInHierarchy)) != null);
+			return alert;
+		}
+
+		/// <summary>
+		/// Login refused by its code: a client older than the server takes shows the update alert; a
+		/// deleted player's alert button drops the saved player and a new guest logs in and connects.
+		/// </summary>
+		[Fact]
+		public void AuthErrorAlertsByCodeAndADeletedPlayerStartsAsANewGuest()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				run.Server.MinClientVersion = new Version(1, 0, 1);
+				GUIAlertView alert = NextAlert(run);
+				Assert.Equal(CoreLoopState.Authorization, run.Machine.CurrentStateType);
+				Assert.Contains(I2.Loc.ScriptLocalization.errors.old_version_title, UiViews.Field<TextMeshProUGUI>(alert, "_lblTitle").text);
+				Assert.Equal(I2.Loc.ScriptLocalization.errors.old_version_text, UiViews.Field<TextMeshProUGUI>(alert, "_lblMessage").text);
+
+				run.Server.MinClientVersion = null;
+				GameServer.Player deleted = run.Me;
+				deleted.Deleted = true;
+				UiViews.Click(UiViews.Field<UIButtonView>(alert, "_btnCancel"));
+				// The loading scene's reload took the HTTP client with it: the new one asks the test's server too.
+				MonoSingleton<HttpClient.HttpClient>.Instance.SetUrlRoot("http://127.0.0.1:" + run.Server.HttpPort + "/");
+				alert = NextAlert(run, alert);
+				Assert.Contains(I2.Loc.ScriptLocalization.errors.account_deleted_title, UiViews.Field<TextMeshProUGUI>(alert, "_lblTitle").text);
+				UiViews.Click(UiViews.Field<UIButtonView>(alert, "_btnCancel"));
+				run.StepUntil(CoreLoopState.MetaServerConnect);
+				Assert.NotEqual(deleted.Id, run.Me.Id);
+				Assert.Equal(run.Me.SessionId, run.Machine.PlayerData.PlayerToken.Get());
+			}
+		}
 	}
 }
