@@ -83,5 +83,30 @@ namespace Tests
 				Assert.Equal(run.Me.SessionId, run.Machine.PlayerData.PlayerToken.Get());
 			}
 		}
+
+		/// <summary>
+		/// While the auth server is under maintenance (503, code -100, its day schedules) the
+		/// maintenance alert counts down to the next start and shows the push notifications' state:
+		/// the device has answered the request (off), so the status stands in the toggle's place.
+		/// </summary>
+		[Fact]
+		public void MaintenanceAlertCountsDownAndShowsTheNotificationsState()
+		{
+			ServerShutdownAlertView alert = null;
+			using (var run = new CoreLoopRun())
+			{
+				run.Server.Maintenance = new List<Dictionary<string, object>> { new Dictionary<string, object> { { "start", "00:00" }, { "duration", 0 } } };
+				run.StepUntil(() => (alert = UnityEngine.Object.FindObjectOfType<ServerShutdownAlertView>()) != null && alert.gameObject.activeInHierarchy);
+				Assert.Equal(CoreLoopState.Authorization, run.Machine.CurrentStateType);
+				Assert.Empty(run.Server.Players.All());
+				TimeSpan left = DateTime.UtcNow.Date.AddDays(1) - DateTime.UtcNow;
+				var shown = new TimeSpan(int.Parse(UiViews.Field<TextMeshProUGUI>(alert, "hoursLabel").text), int.Parse(UiViews.Field<TextMeshProUGUI>(alert, "minutesLabel").text), 0);
+				Assert.InRange((shown - left).TotalMinutes, -1, 1);
+				Assert.False(UiViews.Field<UnityEngine.UI.Toggle>(alert, "pushNotificationsToggle").gameObject.activeSelf);
+				TextMeshProUGUI status = UiViews.Field<TextMeshProUGUI>(alert, "statusLabel");
+				Assert.True(status.gameObject.activeSelf);
+				Assert.Equal(I2.Loc.ScriptLocalization.authorization_server_shutdown.notifications_disabled, status.text);
+			}
+		}
 	}
 }
