@@ -108,5 +108,35 @@ namespace Tests
 				Assert.Equal(I2.Loc.ScriptLocalization.authorization_server_shutdown.notifications_disabled, status.text);
 			}
 		}
+
+		/// <summary>
+		/// A returning player the meta still holds in a battle's lobby (matched and the team
+		/// accepted before the client went away): on connect the client asks for the battle and
+		/// resumes it in the sync lobby's hero select.
+		/// </summary>
+		[Fact]
+		public void ABattleHeldOnConnectResumesInTheSyncLobby()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				GameServer.Player me = run.Server.Players.CreateGuest("returning-device", run.Server.Catalog);
+				// The meta's own matchmaking, as the player's requests before he went away reached it.
+				var battle = typeof(GameServer.Meta).GetMethod("Battle", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+				lock (run.Server.Players.Sync)
+				{
+					battle.Invoke(run.Server.Meta, new object[] { me, (byte)Common.MetaGame.BattleSubCommand.JOIN, new Shared.Protocol.JoinBattleRequest(Shared.Battle.BattleScriptType.pvp, true), null, Common.MetaGame.MetaCommand.BATTLE });
+					battle.Invoke(run.Server.Meta, new object[] { me, (byte)Common.MetaGame.MetaQueries.ACCEPT_TEAM, null, null, Common.MetaGame.MetaCommand.BATTLE });
+				}
+				Assert.Equal(Shared.Protocol.JoinBattleState.State.WaitAcceptHeroes, me.Lobby.State);
+				var data = (Client.CoreLoop.PlayerData)run.Machine.PlayerData;
+				data.playerID.Set(me.Id);
+				data.playerToken.Set(me.SessionId);
+
+				run.StepUntil(() => UnityEngine.Object.FindObjectOfType<GUISelectHeroScreenView>() != null);
+				Assert.Equal(CoreLoopState.SyncLobby, run.Machine.CurrentStateType);
+				var context = (LobbyContext)typeof(LobbyState).GetField("_stateContext", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(run.Machine.CurrentState);
+				Assert.Equal(me.Lobby.BattleId, context.BattleState.battleId);
+			}
+		}
 	}
 }
