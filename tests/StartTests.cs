@@ -138,5 +138,30 @@ namespace Tests
 				Assert.Equal(me.Lobby.BattleId, context.BattleState.battleId);
 			}
 		}
+
+		/// <summary>
+		/// The meta closing the connection in the main menu takes the client to Loading with the
+		/// disconnect alert; its retry starts again from Loading, and the start reconnects to the
+		/// main menu.
+		/// </summary>
+		[Fact]
+		public void MetaDisconnectAlertsAndItsRetryReconnects()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(() => UnityEngine.Object.FindObjectOfType<GUIMainMenuScreenView>() != null);
+				GameServer.MetaSession session = run.Me.Session;
+				GameServer.MetaSession.Close(session.Peer, Network.Core.CloseReason.SERVER_SHUTDOWN, null);
+				GUIAlertView alert = NextAlert(run);
+				Assert.Contains(I2.Loc.ScriptLocalization.errors.server_disconnect_title, UiViews.Field<TextMeshProUGUI>(alert, "_lblTitle").text);
+				Assert.Equal(I2.Loc.ScriptLocalization.common.retry_button_text, UiViews.Field<TextMeshProUGUI>(alert, "_lblCancelButton").text);
+				UiViews.Click(UiViews.Field<UIButtonView>(alert, "_btnCancel"));
+				Assert.Equal(CoreLoopState.Loading, run.Machine.CurrentStateType);
+				Assert.False(alert.gameObject.activeInHierarchy);
+				// The loading scene's reload took the HTTP client with it: the new one asks the test's server too.
+				MonoSingleton<HttpClient.HttpClient>.Instance.SetUrlRoot("http://127.0.0.1:" + run.Server.HttpPort + "/");
+				run.StepUntil(() => run.Me.Session != null && run.Me.Session != session && run.Machine.CurrentStateType.Equals(CoreLoopState.MainMenu));
+			}
+		}
 	}
 }
