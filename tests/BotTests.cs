@@ -219,6 +219,44 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A bot's meta disconnect comes at its delay after the login, once its meta tests are done: the meta
+		/// sees the player leave, and the bot quits.
+		/// </summary>
+		[Fact]
+		public void ABotDisconnectsFromTheMetaAtItsDelay()
+		{
+			var server = new GameServer.Server(FreePort(), 0, 0);
+			server.Start();
+			var output = new StringBuilder();
+			try
+			{
+				string host = "http://127.0.0.1:" + server.HttpPort + "/";
+				using (Process p = StartBots(60, output, new[] { "bots", "1", "cycles", "1", "test", "meta", "mode", "mode_exact", "host", host }.Concat(Delays(1, 8)).ToArray()))
+				{
+					var clock = Stopwatch.StartNew();
+					while (Count(output, "+++ Connect pid=") == 0 && !p.HasExited && clock.Elapsed.TotalSeconds < 30)
+						Thread.Sleep(100);
+					System.TimeSpan connected = clock.Elapsed;
+					while (Count(output, "Disconnecting from meta. pid") == 0 && !p.HasExited && clock.Elapsed.TotalSeconds < 60)
+					{
+						Assert.NotNull(server.Players.All().Single().Session);
+						Thread.Sleep(100);
+					}
+					Assert.InRange((clock.Elapsed - connected).TotalSeconds, 7, 12);
+					Assert.True(p.WaitForExit(30000), "the bot did not quit");
+				}
+				Assert.Null(server.Players.All().Single().Session);
+			}
+			finally
+			{
+				server.Stop();
+			}
+			string log = output.ToString();
+			Assert.True(log.IndexOf("PlayerRename; response = ") < log.IndexOf("Disconnecting from meta. pid"));
+			Assert.Equal(1, Count(output, "Bot finished!"));
+		}
+
+		/// <summary>
 		/// bots and cycles are required, else nothing starts; the other keys are read as given, so a
 		/// missing one stops the start naming it.
 		/// </summary>
