@@ -33,6 +33,10 @@ namespace GameServer
 		public short Level = 1;
 		public int Experience;
 		public int SessionOrderId;
+		/// <summary>
+		/// The client's conversion flags; bit 1: the player has named himself (no longer a new player).
+		/// </summary>
+		public int Conversions;
 		public readonly SortedDictionary<short, HeroState> Heroes = new SortedDictionary<short, HeroState>();
 		public readonly Dictionary<long, FriendRequestStatus> Friends = new Dictionary<long, FriendRequestStatus>();
 		/// <summary>
