@@ -1,0 +1,136 @@
+using System;
+using System.Linq;
+using Client.CoreLoop;
+using Client.UI;
+using TMPro;
+using UISystem;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The main menu's screens as the core loop shows them against the server stand-in, with the shipped views.
+	/// </summary>
+	public class MenuTests
+	{
+		static T Shown<T>(CoreLoopRun run) where T : Component
+		{
+			T view = null;
+			run.StepUntil(() => (view = UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(v => v.gameObject.activeInHierarchy)) != null);
+			// The view wakes as it loads; its window shows it in the frames after.
+			for (int i = 0; i < 10; i++)
+				EngineLoop.Step(0.02f);
+			return view;
+		}
+
+		static string Text(Component owner, string field)
+		{
+			return UiViews.Field<TextMeshProUGUI>(owner, field).text;
+		}
+
+		/// <summary>
+		/// Keys typed into a field as the keyboard gives them, each through the field's validation.
+		/// </summary>
+		static void Type(InputField field, string keys)
+		{
+			string typed = "";
+			foreach (char key in keys)
+			{
+				char c = field.onValidateInput != null ? field.onValidateInput(typed, typed.Length, key) : key;
+				if (c == '\0')
+					continue;
+				typed += c;
+				field.text = typed;
+			}
+		}
+
+		/// <summary>
+		/// The header shows the meta's name, level and currencies, and follows a change the meta pushes; its
+		/// Store button shows the "section locked" alert.
+		/// </summary>
+		[Fact]
+		public void HeaderShowsThePlayerAndItsStoreButtonTheLockedAlert()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				GUIMainMenuScreenView menu = Shown<GUIMainMenuScreenView>(run);
+				GUIHeaderView header = menu.header;
+				GUIPlayerInfoButtonView info = UiViews.Field<GUIPlayerInfoButtonView>(header, "_btnPlayerInfo");
+				run.StepUntil(CoreLoopState.MainMenu);
+				run.StepUntil(() => Text(info, "_lblPlayerName") != "");
+				Assert.Equal(run.Me.Name, Text(info, "_lblPlayerName"));
+				Assert.Equal(run.Me.Level.ToString(), Text(info, "_lblPlayerLevel"));
+				Assert.Equal(run.Me.Balance.UncomValue.ToString(), Text(header, "_lblUncomCurrency"));
+				Assert.Equal(run.Me.Balance.RareValue.ToString(), Text(header, "_lblRareCurrency"));
+
+				MsgBoxInputView dialog = Shown<MsgBoxInputView>(run);
+				UiViews.Field<InputField>(dialog, "_inputField").text = "Hero42";
+				UiViews.Click(UiViews.Field<Button>(dialog, "_confirmButton"));
+				run.StepUntil(() => Text(info, "_lblPlayerName") == "Hero42");
+
+				UiViews.Click(UiViews.Field<UIButtonView>(header, "_btnToStore"));
+				GUIAlertView alert = Shown<GUIAlertView>(run);
+				Assert.Equal(I2.Loc.ScriptLocalization.warnings.section_locked_text, Text(alert, "_lblMessage"));
+			}
+		}
+
+		/// <summary>
+		/// The settings screen keeps a toggle's choice when it opens again; a promo code typed in the form
+		/// ABC-1234-XYZ goes to the meta, which knows no code: "Invalid code!".
+		/// </summary>
+		[Fact]
+		public void SettingsKeepTheTogglesAndAnUnknownPromoCodeIsInvalid()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				GUIMainMenuScreenView menu = Shown<GUIMainMenuScreenView>(run);
+				run.StepUntil(CoreLoopState.MainMenu);
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Settings));
+				GUISettingsScreenView settings = Shown<GUISettingsScreenView>(run);
+				bool sound = settings.TogleSwitchAudio.isOn;
+				settings.TogleSwitchAudio.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+				Assert.Equal(!sound, Director.Instance.GameConfig.GameSettings.SoundEnabled.Get());
+
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Heroes));
+				run.StepUntil(() => !settings.gameObject.activeSelf);
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Settings));
+				settings = Shown<GUISettingsScreenView>(run);
+				Assert.Equal(!sound, settings.TogleSwitchAudio.isOn);
+
+				Assert.False(settings.btnRedeemPromoCode.Enable);
+				Type(settings.promoInputField, "abc1234xyz");
+				Assert.Equal("ABC-1234-XYZ", settings.promoInputField.text);
+				UiViews.Click(settings.btnRedeemPromoCode);
+				run.StepUntil(() => settings.lblPromoStatus.text == "Invalid code!");
+			}
+		}
+
+		/// <summary>
+		/// The summoner's powers screen lists the enabled powers of the shipped data with the first chosen;
+		/// a tap on another shows its name and description.
+		/// </summary>
+		[Fact]
+		public void PowersScreenListsThePowersAndShowsTheOneChosen()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				GUIMainMenuScreenView menu = Shown<GUIMainMenuScreenView>(run);
+				run.StepUntil(CoreLoopState.MainMenu);
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Powers));
+				GUISummonerPowerScreenView powers = Shown<GUISummonerPowerScreenView>(run);
+				var enabled = run.Machine.SummonersPower.Descriptions.Where(d => d.Enabled).ToArray();
+				GUISummonerPowerButton[] buttons = UiViews.Field<GUISummonerPowerGrid>(powers, "_buttonsGrid").GetComponentsInChildren<GUISummonerPowerButton>()
+					.Where(b => b.gameObject.activeSelf).ToArray();
+				Assert.Equal(enabled.Select(d => d.Id), buttons.Select(b => b.Info.id));
+				Assert.Equal(enabled[0].Name, Text(powers, "_lblPowerName"));
+
+				UiViews.Click(buttons[1]);
+				Assert.Equal(enabled[1].Name, Text(powers, "_lblPowerName"));
+				Assert.Equal(enabled[1].Description, Text(powers, "_lblPowerDescription"));
+			}
+		}
+	}
+}
