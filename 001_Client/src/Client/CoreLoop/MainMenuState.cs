@@ -693,7 +693,7 @@ namespace Client.CoreLoop
 			// Detaching first keeps repeated subscription from binding a handler twice.
 			UnsubscribeFromPlayerData();
 
-			_context.PlayerData.CommonData.Bind(OnCommonDataUpdate);
+			_context.PlayerData.CommonData.Bind(OnCommonDataUpdate, true);
 			_context.PlayerData.HasNewQuests.Bind(OnQuestsDataChanged);
 			_context.PlayerData.FriendsData.Bind(OnFriendsDataChanged);
 		}
