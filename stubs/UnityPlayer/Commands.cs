@@ -184,6 +184,8 @@ namespace UnityPlayer
 					continue;
 				typed += c;
 				field.text = typed;
+				// The field's own handlers may have changed its text (a hyphen put in); the next key goes after it.
+				typed = field.text;
 			}
 			field.onEndEdit.Invoke(field.text);
 		}
