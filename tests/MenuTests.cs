@@ -44,6 +44,8 @@ namespace Tests
 					continue;
 				typed += c;
 				field.text = typed;
+				// The field's own handlers may have changed its text (a hyphen put in); the next key goes after it.
+				typed = field.text;
 			}
 		}
 
@@ -79,7 +81,7 @@ namespace Tests
 
 		/// <summary>
 		/// The settings screen keeps a toggle's choice when it opens again; a promo code typed in the form
-		/// ABC-1234-XYZ goes to the meta, which knows no code: "Invalid code!".
+		/// ABC-1234-WXYZ goes to the meta, which knows no code: "Invalid code!".
 		/// </summary>
 		[Fact]
 		public void SettingsKeepTheTogglesAndAnUnknownPromoCodeIsInvalid()
@@ -101,8 +103,8 @@ namespace Tests
 				Assert.Equal(!sound, settings.TogleSwitchAudio.isOn);
 
 				Assert.False(settings.btnRedeemPromoCode.Enable);
-				Type(settings.promoInputField, "abc1234xyz");
-				Assert.Equal("ABC-1234-XYZ", settings.promoInputField.text);
+				Type(settings.promoInputField, "abc1234wxyz");
+				Assert.Equal("ABC-1234-WXYZ", settings.promoInputField.text);
 				UiViews.Click(settings.btnRedeemPromoCode);
 				run.StepUntil(() => settings.lblPromoStatus.text == "Invalid code!");
 			}
