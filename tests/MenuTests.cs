@@ -50,6 +50,15 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A touch on a button as the event system hands it on: pointer down (a rune slot reacts to it), then the click.
+		/// </summary>
+		static void Tap(UIButtonView button)
+		{
+			((IPointerDownHandler)button).OnPointerDown(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+			UiViews.Click(button);
+		}
+
+		/// <summary>
 		/// The header shows the meta's name, level and currencies, and follows a change the meta pushes; its
 		/// Store button shows the "section locked" alert.
 		/// </summary>
@@ -132,6 +141,70 @@ namespace Tests
 				UiViews.Click(buttons[1]);
 				Assert.Equal(enabled[1].Name, Text(powers, "_lblPowerName"));
 				Assert.Equal(enabled[1].Description, Text(powers, "_lblPowerDescription"));
+			}
+		}
+
+		/// <summary>
+		/// The hero roster opens an owned hero's info; the next hero is not owned and is bought; back on the first,
+		/// a rune page is picked, renamed through the input popup, edited (a rune equipped) and saved. The meta keeps each.
+		/// </summary>
+		[Fact]
+		public void HeroInfoBuysTheNextHeroAndPicksRenamesAndSavesARunePage()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				GUIMainMenuScreenView menu = Shown<GUIMainMenuScreenView>(run);
+				run.StepUntil(CoreLoopState.MainMenu);
+				GameServer.HeroState starter;
+				lock (run.Server.Players.Sync)
+				{
+					starter = run.Me.Heroes.Values.Single();
+					starter.RuneSets.Add(new Shared.Protocol.PlayerContext.HeroRuneSet(starter.Id, 1, "Second", false, GameServer.Catalog.ToRunes(new byte[0])));
+					run.Server.Meta.PushContext(run.Me);
+				}
+
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Heroes));
+				Shown<GUIHeroRosterScreenView>(run);
+				HeroRosterSlot owned = UnityEngine.Object.FindObjectsOfType<HeroRosterSlot>()
+					.Single(c => c.gameObject.activeInHierarchy && UiViews.Field<GameObject>(c, "_objOwnedHeroPanel").activeSelf);
+				UiViews.Click(UiViews.Field<UIButtonView>(owned, "_btnSelectHero"));
+				string hero = Text(owned, "_lblHeroName");
+				GUIHeroInfoScreenView info = Shown<GUIHeroInfoScreenView>(run);
+				Assert.Equal(hero, Text(info.headerView, "_lblText"));
+
+				GUIHeroInfoPanelView[] panels = UiViews.Field<GUIHeroInfoPanelView[]>(info, "_panels");
+				int uncom = run.Me.Balance.UncomValue;
+				UiViews.Click(info.BtnNextHero);
+				run.StepUntil(() => Text(info.headerView, "_lblText") != hero && info.BtnNextHero.Enable);
+				UiViews.Click(UiViews.Field<UIButtonView>(panels[0], "_btnBuyHeroUncommonCurrency"));
+				run.StepUntil(() => run.Me.Heroes.Count == 2 && Text(info.headerView, "_lblUncomCurrency") == run.Me.Balance.UncomValue.ToString() && info.BtnPrevHero.Enable);
+				Assert.True(run.Me.Balance.UncomValue < uncom);
+				UiViews.Click(info.BtnPrevHero);
+				run.StepUntil(() => Text(info.headerView, "_lblText") == hero && info.BtnPrevHero.Enable);
+
+				UiViews.Click(UiViews.Field<UIButtonView>(panels[0], "_btnEditBuild"));
+				GUIHeroInfoRunesPanelView runes = Assert.IsType<GUIHeroInfoRunesPanelView>(panels.Single(p => p.gameObject.activeSelf));
+				Dropdown pages = UiViews.Field<UIDropDownView>(runes, "_dropdownSelectBuild").GetComponent<Dropdown>();
+				run.StepUntil(() => pages.options.Count == 2);
+				// The picked item of the dropdown's list.
+				pages.value = 1;
+				UiViews.Click(UiViews.Field<UIButtonView>(runes, "_btnBuildEditName"));
+				GUIInputPoputView popup = Shown<GUIInputPoputView>(run);
+				UIInputFieldView name = UiViews.Field<UIInputFieldView>(popup, "_input");
+				Assert.Equal("Second", name.Text);
+				Type(name.GetComponent<InputField>(), "Attack");
+				UiViews.Click(UiViews.Field<UIButtonView>(popup, "_btnAccept"));
+				run.StepUntil(() => starter.RuneSets[1].Name == "Attack" && pages.options[1].text == "Attack");
+
+				pages.value = 1;
+				GUIHeroInfoRunesLevelPanelView[] levels = UiViews.Field<GUIHeroInfoRunesLevelPanelView[]>(runes, "_runeLevels");
+				Tap(UiViews.Field<GUIHeroInfoRuneButtonView[]>(levels[0], "_runeButtons")[0]);
+				GUIHeroInfoRuneInfoView rune = UiViews.Field<GUIHeroInfoRuneInfoView>(info, "_runeInfoView");
+				Assert.True(rune.gameObject.activeSelf);
+				Assert.Equal(I2.Loc.ScriptLocalization.Get("hero_info_screen/runeset/equip_rune_action"), Text(rune, "_lblRuneAction"));
+				UiViews.Click(UiViews.Field<UIButtonView>(rune, "_btnRuneAction"));
+				UiViews.Click(UiViews.Field<UIButtonView>(runes, "_btnSaveBuild"));
+				run.StepUntil(() => starter.RuneSets[1].Runes.Items.Select(r => r.Id).SequenceEqual(new byte[] { 0 }));
 			}
 		}
 	}
