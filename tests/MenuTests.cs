@@ -59,8 +59,8 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The header shows the meta's name, level and currencies, and follows a change the meta pushes; its
-		/// Store button shows the "section locked" alert.
+		/// The header shows the meta's name, level and currencies, and follows a change the meta pushes (a new
+		/// player names himself, and is no longer new); its Store button shows the "section locked" alert.
 		/// </summary>
 		[Fact]
 		public void HeaderShowsThePlayerAndItsStoreButtonTheLockedAlert()
@@ -81,6 +81,8 @@ namespace Tests
 				UiViews.Field<InputField>(dialog, "_inputField").text = "Hero42";
 				UiViews.Click(UiViews.Field<Button>(dialog, "_confirmButton"));
 				run.StepUntil(() => Text(info, "_lblPlayerName") == "Hero42");
+				// The meta no longer counts him a new player.
+				Assert.False(run.Machine.IsNewPlayer());
 
 				UiViews.Click(UiViews.Field<UIButtonView>(header, "_btnToStore"));
 				GUIAlertView alert = Shown<GUIAlertView>(run);
@@ -205,6 +207,36 @@ namespace Tests
 				UiViews.Click(UiViews.Field<UIButtonView>(rune, "_btnRuneAction"));
 				UiViews.Click(UiViews.Field<UIButtonView>(runes, "_btnSaveBuild"));
 				run.StepUntil(() => starter.RuneSets[1].Runes.Items.Select(r => r.Id).SequenceEqual(new byte[] { 0 }));
+			}
+		}
+
+		/// <summary>
+		/// On a later start of a player who named himself on an earlier one, the main menu shows the daily event
+		/// the meta's web server gives (its image, no link); its close button hides it.
+		/// </summary>
+		[Fact]
+		public void DailyEventShowsOnALaterStartOfANamedPlayer()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				// A later start on this device.
+				((Client.CoreLoop.PlayerData)run.Machine.PlayerData).isFirstLaunch.Set(false);
+				run.StepUntil(CoreLoopState.Loading);
+				// The config's daily event is on the server the README starts; the test's is on a free port.
+				Network.NetworkLayer.Instance.InitDailyEvent("http://127.0.0.1:" + run.Server.HttpPort + "/daily_event");
+				run.StepUntil(() => run.Machine.PlayerData.PlayerID.Get() != 0);
+				lock (run.Server.Players.Sync)
+				{
+					// What the meta keeps of a player who named himself.
+					run.Server.Players.Rename(run.Me, "Hero42");
+					run.Me.Conversions |= 1;
+				}
+				DailyEventView daily = Shown<DailyEventView>(run);
+				Assert.Equal(CoreLoopState.MainMenu, run.Machine.CurrentStateType);
+				Assert.NotNull(UiViews.Field<RawImage>(daily, "Image").texture);
+				Assert.False(UiViews.Field<Button>(daily, "MoreButton").gameObject.activeSelf);
+				UiViews.Click(UiViews.Field<Button>(daily, "CloseButton"));
+				run.StepUntil(() => !daily.gameObject.activeInHierarchy);
 			}
 		}
 	}
