@@ -270,6 +270,11 @@ namespace UnityEngine
 				else if ((owner = current) == null)
 					break;
 				member = Member(owner.GetType(), Name(steps[i + 1]));
+				// A part's field may sit on another of its components (a toggle view's Toggle).
+				if (member == null && owner is Component part)
+					foreach (Component c in part.GetComponents<Component>())
+						if (member == null && (member = Member(c.GetType(), Name(steps[i + 1]))) != null)
+							owner = c;
 			}
 			Debug.LogWarning("No field " + path + " on prefab " + go.name);
 		}
