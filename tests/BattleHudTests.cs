@@ -70,6 +70,59 @@ namespace Tests
 				UiViews.Click(toggleOrButton);
 		}
 
+		static IngameControlPanel Panel => UnityEngine.Object.FindObjectOfType<JoystickView>().ControlPanel;
+
+		/// <summary>
+		/// Tap-to-target and attack: with the camera moved over an enemy hero in sight (as the
+		/// minimap moves it), a tap on him where the camera shows him makes him the hero's target,
+		/// and the held attack button attacks him; a touch on the HUD's catch-all layer brings the
+		/// camera back to the hero.
+		/// </summary>
+		[Fact]
+		public void ATapOnAnEnemyTargetsItAndTheAttackButtonAttacksIt()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = Hud(battle);
+			IUnit hero = Hero(hud);
+			var world = UiViews.Field<IWorldView>(hud, "_world");
+			IUnit enemy = null;
+			for (int id = 1; enemy == null; id++)
+			{
+				IUnit unit = world.FindUnit(ID<IEntity>.DeserializeFrom(id));
+				if (unit != null && unit.Role.TeamId != hero.Role.TeamId && unit.ClassType.Matches(UnitClassType.Hero))
+					enemy = unit;
+			}
+			// The hero walks (as the move stick walks him) till the enemy hero is in his sight.
+			var input = UiViews.Field<IUserInputHandler>(hud, "_userInputHandler");
+			for (int i = 0; i < 3000 && Geom2d.Vector.Distance(hero.Position, enemy.Position) > hero.VisibilityRadius - 3; i++)
+			{
+				input.Move((enemy.Position - hero.Position).Normalized(), 1f);
+				Step(battle, 1);
+			}
+			input.Move(new Geom2d.Vector(0, 0), 0f);
+			var camera = UiViews.Field<CameraModule2>(hud, "cameraModule");
+			Transform heroBody = UnityEngine.Object.FindObjectsOfType<Visual.UnitBehaviour>().First(u => u.ID == hero.Id).transform;
+			Vector3 toHero = camera.Camera.transform.position - heroBody.position;
+			Transform body = UnityEngine.Object.FindObjectsOfType<Visual.UnitBehaviour>().First(u => u.ID == enemy.Id).transform;
+			camera.MoveToPosition(body.position);
+			Step(battle, 2);
+
+			object target = UiViews.Field<object>(UiViews.Field<object>(input, "_microAI"), "MicroAITarget");
+			Vector3 at = camera.Camera.WorldToScreenPoint(body.position + Vector3.up);
+			Touch(battle, UiViews.Field<TapJoystick>(Panel, "_fullScreenTapControl"), at, 0f, 0f, 0);
+			Assert.Same(enemy, target.GetType().GetProperty("StrongTarget").GetValue(target));
+			int health = enemy.Health;
+			IAbilitySlotInfo attack = hero.AbilitySet.GetSlotInfo(AbilitySlotType.Active, 0);
+			Shared.Time ready = attack.Readiness;
+			Touch(battle, Buttons()[(int)JoystickButtonType.ATTACK], Buttons()[0].transform.position, 0f, 0f, 100);
+			Assert.True(attack.Readiness > ready && enemy.Health < health, "health " + health + " -> " + enemy.Health);
+
+			((IPointerDownHandler)ViewOf<CatchAllTouchesView>(UiViews.Field<CatchAllTouchesController>(hud, "catchAllTouches"))).OnPointerDown(new PointerEventData(null));
+			Step(battle, 2);
+			Assert.True(Vector3.Distance(heroBody.position + toHero, camera.Camera.transform.position) < 0.01f);
+		}
+
 		/// <summary>
 		/// When the player's last hero dies the death widget shows and counts down to his respawn;
 		/// when he is back, it hides.
