@@ -299,6 +299,7 @@ namespace Client.Visual.Modules
         {
             WindowsPool.Instance.ShowWindow(Joystick, UISystem.Constants.WindowsPriority.Low);
             WindowsPool.Instance.ShowWindow(_unitSelector);
+            WindowsPool.Instance.ShowWindow(_messageWidget);
             WindowsPool.Instance.ShowWindow(Scoreboard);
 
             if (miniMap2 != null)
@@ -834,6 +835,7 @@ namespace Client.Visual.Modules
         {
             WindowsPool.Instance.ShowWindow(Joystick);
             WindowsPool.Instance.ShowWindow(_unitSelector);
+            WindowsPool.Instance.ShowWindow(_messageWidget);
             if (_wifiController != null)
                 WindowsPool.Instance.ShowWindow(_wifiController);
 
