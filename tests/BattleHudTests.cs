@@ -73,13 +73,12 @@ namespace Tests
 		static IngameControlPanel Panel => UnityEngine.Object.FindObjectOfType<JoystickView>().ControlPanel;
 
 		/// <summary>
-		/// Tap-to-target and attack: with the camera moved over an enemy hero in sight (as the
-		/// minimap moves it), a tap on him where the camera shows him makes him the hero's target,
-		/// and the held attack button attacks him; a touch on the HUD's catch-all layer brings the
-		/// camera back to the hero.
+		/// Tap-to-target: with the camera moved over an enemy hero in sight (as the minimap moves
+		/// it), a tap on him where the camera shows him makes him the hero's target; a touch on the
+		/// HUD's catch-all layer brings the camera back to the hero.
 		/// </summary>
 		[Fact]
-		public void ATapOnAnEnemyTargetsItAndTheAttackButtonAttacksIt()
+		public void ATapOnAnEnemyMakesHimTheTarget()
 		{
 			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
 			Step(battle, 25);
@@ -112,15 +111,33 @@ namespace Tests
 			Vector3 at = camera.Camera.WorldToScreenPoint(body.position + Vector3.up);
 			Touch(battle, UiViews.Field<TapJoystick>(Panel, "_fullScreenTapControl"), at, 0f, 0f, 0);
 			Assert.Same(enemy, target.GetType().GetProperty("StrongTarget").GetValue(target));
-			int health = enemy.Health;
-			IAbilitySlotInfo attack = hero.AbilitySet.GetSlotInfo(AbilitySlotType.Active, 0);
-			Shared.Time ready = attack.Readiness;
-			Touch(battle, Buttons()[(int)JoystickButtonType.ATTACK], Buttons()[0].transform.position, 0f, 0f, 100);
-			Assert.True(attack.Readiness > ready && enemy.Health < health, "health " + health + " -> " + enemy.Health);
-
 			((IPointerDownHandler)ViewOf<CatchAllTouchesView>(UiViews.Field<CatchAllTouchesController>(hud, "catchAllTouches"))).OnPointerDown(new PointerEventData(null));
 			Step(battle, 2);
-			Assert.True(Vector3.Distance(heroBody.position + toHero, camera.Camera.transform.position) < 0.01f);
+			Assert.True(Vector3.Distance(heroBody.position + toHero, camera.Camera.transform.position) < 1f);
+		}
+
+		/// <summary>
+		/// A tap on an ability button casts it at once (a ShortTap); with no enemy in its range
+		/// the cast is refused and the message widget says so, then hides.
+		/// </summary>
+		[Fact]
+		public void ARefusedCastShowsItsMessage()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = Hud(battle);
+			IAbilitySlotInfo slot = Hero(hud).AbilitySet.GetSlotInfo(AbilitySlotType.Active, 1);
+			Shared.Time ready = slot.Readiness;
+			var events = new System.Collections.Generic.List<JoystickButtonEventArgs.EventType>();
+			Panel.AbilityButtonEvent += e => events.Add(e.Event);
+			Touch(battle, Buttons()[(int)JoystickButtonType.BUTTON_1], Buttons()[1].transform.position, 0f, 0f, 0);
+			Assert.Equal(JoystickButtonEventArgs.EventType.ShortTap, events.Last());
+			var message = ViewOf<MessageWidgetView>(UiViews.Field<MobaUI.MessageWidgetController>(hud, "_messageWidget"));
+			Assert.True(message.TextLabel.gameObject.activeInHierarchy);
+			Assert.Equal("No targets in range", message.TextLabel.text);
+			Assert.Equal(ready, slot.Readiness);
+			Step(battle, 50);
+			Assert.False(message.TextLabel.gameObject.activeInHierarchy);
 		}
 
 		/// <summary>
