@@ -141,6 +141,50 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// The summoner's power button: a drag aims the power and the release casts it. The hero
+		/// the lobby hands on with the power SP_Flash (in a battle the core loop loads) blinks its
+		/// range the way he was dragged, and the power goes on its cooldown.
+		/// </summary>
+		[Fact]
+		public void ThePowerButtonCastsTheSummonersPower()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
+				var team = new Shared.Battle.PlayerData(1, 1, 1, 0, null, "Guest1", 2, null, 0, string.Empty, string.Empty, 0, 0, 0, 0);
+				team.Heroes.Add(new PlayerHero(2, 0, 1, null, 2, null));
+				team.Heroes.Add(new PlayerHero(3, 0, 1, null, 2, null));
+				run.Machine.SwitchStateWithParameters(Client.CoreLoop.CoreLoopState.BattleLoading,
+					new Client.CoreLoop.BattleLoadingContext { Type = BattleType.AsyncPVP, SceneName = "BattleScene_3x3", SelectedHeroes = team });
+				run.StepUntil(Client.CoreLoop.CoreLoopState.Battle);
+				BattleStateMachine battle = run.Machine.BattleStateMachine;
+				run.StepUntil(() => battle.CurrentStateType == BattleStateType.Battle);
+				for (int i = 0; i < 25; i++)
+					EngineLoop.Step(0.02f);
+				IUnit hero = Hero(Hud(battle));
+				IAbilitySlotInfo power = hero.AbilitySet.GetSlotInfo(AbilitySlotType.SummonersPower, 0);
+				Shared.Time ready = power.Readiness;
+				Geom2d.Vector start = hero.Position;
+
+				TapJoystick button = Buttons()[(int)JoystickButtonType.SPECIAL];
+				IPointerDownHandler gestures = UiViews.Field<GestureController>(button, "_gController");
+				Vector2 at = button.transform.position;
+				gestures.OnPointerDown(new PointerEventData(null) { pointerId = 4, position = at });
+				for (int i = 1; i <= 10; i++)
+				{
+					((IDragHandler)gestures).OnDrag(new PointerEventData(null) { pointerId = 4, position = at + new Vector2(10f * i, 0f) });
+					EngineLoop.Step(0.02f);
+				}
+				((IPointerUpHandler)gestures).OnPointerUp(new PointerEventData(null) { pointerId = 4, position = at + new Vector2(100f, 0f) });
+				for (int i = 0; i < 40; i++)
+					EngineLoop.Step(0.02f);
+
+				Assert.True(power.Readiness > ready);
+				Assert.Equal(6f, Geom2d.Vector.Distance(start, hero.Position), 1);
+			}
+		}
+
+		/// <summary>
 		/// When the player's last hero dies the death widget shows and counts down to his respawn;
 		/// when he is back, it hides.
 		/// </summary>
