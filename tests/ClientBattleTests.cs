@@ -401,6 +401,49 @@ namespace Tests
 			Assert.True(model.GetComponent<Animator>().GetBool("Idle"));
 		}
 
+		/// <summary>
+		/// The animation test scene's model buttons: add puts a second picked hero on the free
+		/// spawn point, and remove takes the current model away and moves back to the one left.
+		/// </summary>
+		[Fact]
+		public void PolygonAddsAndRemovesModels()
+		{
+			Engine();
+			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
+			var polygon = UnityEngine.Object.FindObjectOfType<Polygon.Polygon>();
+			// The blended animation type, as in the test above.
+			typeof(Polygon.Polygon).GetField("_animationType", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(polygon, Polygon.AnimationType.Blended);
+			EngineLoop.Step(Frame);
+			var screen = UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
+			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
+			var spawner = UnityEngine.Object.FindObjectOfType<Polygon.Spawner>();
+			var points = UiViews.Field<List<Polygon.Spawner.SpawnPointData>>(spawner, "_spawnPoints");
+			void PickAvenger()
+			{
+				Toggle entry = pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger");
+				entry.group = UiViews.Field<ToggleGroup>(pick, "_toggleGroup");
+				entry.isOn = true;
+				UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
+				EngineLoop.Step(Frame);
+			}
+			PickAvenger();
+			Polygon.ModelController first = spawner.CurrentModelController;
+
+			UiViews.Click(UiViews.Field<Button>(screen, "_addModelButton"));
+			Assert.True(pick.gameObject.activeSelf);
+			PickAvenger();
+			Assert.Equal(1, spawner.CurrentPoint);
+			Polygon.ModelController second = spawner.CurrentModelController;
+			Assert.NotSame(first, second);
+			Assert.Equal(points[1].SpawnPoint.transform.position, second.transform.position);
+
+			UiViews.Click(UiViews.Field<Button>(screen, "_removeModelButton"));
+			EngineLoop.Step(Frame);
+			Assert.True(second == null);
+			Assert.Equal(0, spawner.CurrentPoint);
+			Assert.Same(first, spawner.CurrentModelController);
+		}
+
 		/// <summary>The state the core loop falls back to; it only records its entries.</summary>
 		class RecordingState : BaseState<Client.CoreLoop.CoreLoopStateMachine, Client.CoreLoop.CoreLoopState>
 		{
