@@ -185,6 +185,51 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A sync battle's rewards: the player and a second guest in a duel the meta handed to the
+		/// battle node; the core loop plays it from BattleLoading, and when the player has won (by
+		/// the settings' cheat line) and left the results screen, the meta's rewards take it to
+		/// BattleRewards and the balance grows.
+		/// </summary>
+		[Fact]
+		public void ASyncBattleWonGoesToItsRewards()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
+				int coins = run.Me.Balance.CoinsValue;
+				var players = new[] { run.Me, run.Server.Players.CreateGuest("b", run.Server.Catalog) };
+				var lobby = new GameServer.Lobby { BattleId = 11, Type = BattleScriptType.Duel, State = Shared.Protocol.JoinBattleState.State.ProcessBattle, Players = players.ToList() };
+				lobby.Teams = players.Select((p, t) => new Shared.Protocol.BattleTeam((byte)t, new[] { new Shared.Protocol.BattleTeam.Player(p.Id, false) }, 0)).ToArray();
+				foreach (var p in players)
+				{
+					lobby.Selected[p.Id] = p.Heroes.Keys.First();
+					lobby.Tokens[p.Id] = GameServer.Players.NewSecret();
+					p.Lobby = lobby;
+				}
+				Assert.True(run.Server.StartBattle(lobby));
+				// The opponent as BattleNodeTests plays him.
+				Type client = typeof(BattleNodeTests).GetNestedType("PlayerClient", BindingFlags.NonPublic);
+				object opponent = Activator.CreateInstance(client, players[1].Id, new Shared.Protocol.AcceptBattleResponse(11, run.Server.BattleApplication, run.Server.BattleHost, lobby.Tokens[players[1].Id]), true);
+				MethodInfo service = client.GetMethod("Service");
+
+				((Client.CoreLoop.PlayerData)run.Machine.PlayerData).battleServerInfo.Set(new ServerInfo { ServerAddress = run.Server.BattleHost, ServerName = run.Server.BattleApplication, ServerKey = lobby.Tokens[run.Me.Id] });
+				run.Machine.SwitchStateWithParameters(Client.CoreLoop.CoreLoopState.BattleLoading,
+					new Client.CoreLoop.BattleLoadingContext { Type = BattleType.PvP, SceneName = "BattleScene_3x3" });
+				BattleStateMachine battle = null;
+				run.StepUntil(() => { service.Invoke(opponent, null); battle = run.Machine.BattleStateMachine; return battle != null && battle.CurrentStateType == BattleStateType.Battle; });
+				run.StepUntil(() => { service.Invoke(opponent, null); return Hero(Hud(battle)) != null; });
+				Hud(battle).InGameSettings.CheatEnterDelegate("/cmd win");
+				run.StepUntil(() => { service.Invoke(opponent, null); return battle.CurrentStateType == BattleStateType.BattleFinished; });
+				Tap(ViewOf<GUIScoreboardAfterbattleScreenView>(Hud(battle).AfterbattleScoreboardScreen).BtnContinue);
+				run.StepUntil(Client.CoreLoop.CoreLoopState.BattleRewards);
+
+				Assert.NotEmpty(run.Machine.lastBattleRewardsResponse.WinRewards);
+				Assert.Equal(1, run.Me.SyncPvpWins);
+				Assert.True(run.Me.Balance.CoinsValue > coins);
+			}
+		}
+
+		/// <summary>
 		/// When the player's last hero dies the death widget shows and counts down to his respawn;
 		/// when he is back, it hides.
 		/// </summary>
