@@ -264,7 +264,7 @@ namespace Tests
 
 		/// <summary>
 		/// The in-game settings, opened by the HUD's settings button: the joystick type toggle
-		/// sets the game's config,
+		/// sets the game's config and the HUD's move stick, the autoattack toggle the config,
 		/// return closes the window, and surrender leaves the battle.
 		/// </summary>
 		[Fact]
@@ -277,9 +277,14 @@ namespace Tests
 			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
 			Assert.True(settings.gameObject.activeInHierarchy);
 
+			// Each toggle flips its setting whichever way the game config starts (kept between starts).
 			bool tapJoystick = Game.GameConfig.UseJoystickWithTap.Get();
 			Tap(settings.TglExperimentalJoystick);
 			Assert.Equal(!tapJoystick, Game.GameConfig.UseJoystickWithTap.Get());
+			Assert.Equal(!tapJoystick, Panel.UseExperimentalJoystick);
+			bool autoattack = Game.GameConfig.UseAutoattack.Get();
+			Tap(settings.TglEnableAutoattack);
+			Assert.Equal(!autoattack, Game.GameConfig.UseAutoattack.Get());
 
 			Tap(settings.BtnReturn);
 			Assert.False(settings.gameObject.activeInHierarchy);
