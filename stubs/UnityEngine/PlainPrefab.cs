@@ -7,7 +7,7 @@
 //                   arrays and lists, scriptable objects, and serializable classes whose fields are filled the
 //                   same way (PATH goes on through them).
 //   PATH = VALUE    a serialized field's (or property's) value; PATH is field names from the object's
-//                   components, dotted, an element as NAME[i]; an array's or list's value is its count; a
+//                   components (a part's step may name a field of another of its components), dotted, an element as NAME[i]; an array's or list's value is its count; a
 //                   reference's value is an asset's path (Assets/...), or null for none (the field gets no part)
 //                   (a window saved inactive, as the window system shows it: gameObject.active = false)
 //   PATH : TYPE     the part at PATH (each element of an array) is of that subclass
