@@ -70,6 +70,165 @@ namespace Tests
 				UiViews.Click(toggleOrButton);
 		}
 
+		static IngameControlPanel Panel => UnityEngine.Object.FindObjectOfType<JoystickView>().ControlPanel;
+
+		/// <summary>
+		/// Tap-to-target: with the camera moved over an enemy hero in sight (as the minimap moves
+		/// it), a tap on him where the camera shows him makes him the hero's target; a touch on the
+		/// HUD's catch-all layer brings the camera back to the hero.
+		/// </summary>
+		[Fact]
+		public void ATapOnAnEnemyMakesHimTheTarget()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = Hud(battle);
+			IUnit hero = Hero(hud);
+			var world = UiViews.Field<IWorldView>(hud, "_world");
+			IUnit enemy = null;
+			for (int id = 1; enemy == null; id++)
+			{
+				IUnit unit = world.FindUnit(ID<IEntity>.DeserializeFrom(id));
+				if (unit != null && unit.Role.TeamId != hero.Role.TeamId && unit.ClassType.Matches(UnitClassType.Hero))
+					enemy = unit;
+			}
+			// The hero walks (as the move stick walks him) till the enemy hero is in his sight.
+			var input = UiViews.Field<IUserInputHandler>(hud, "_userInputHandler");
+			for (int i = 0; i < 3000 && Geom2d.Vector.Distance(hero.Position, enemy.Position) > hero.VisibilityRadius - 3; i++)
+			{
+				input.Move((enemy.Position - hero.Position).Normalized(), 1f);
+				Step(battle, 1);
+			}
+			input.Move(new Geom2d.Vector(0, 0), 0f);
+			var camera = UiViews.Field<CameraModule2>(hud, "cameraModule");
+			Transform heroBody = UnityEngine.Object.FindObjectsOfType<Visual.UnitBehaviour>().First(u => u.ID == hero.Id).transform;
+			Vector3 toHero = camera.Camera.transform.position - heroBody.position;
+			Transform body = UnityEngine.Object.FindObjectsOfType<Visual.UnitBehaviour>().First(u => u.ID == enemy.Id).transform;
+			camera.MoveToPosition(body.position);
+			Step(battle, 2);
+
+			object target = UiViews.Field<object>(UiViews.Field<object>(input, "_microAI"), "MicroAITarget");
+			Vector3 at = camera.Camera.WorldToScreenPoint(body.position + Vector3.up);
+			Touch(battle, UiViews.Field<TapJoystick>(Panel, "_fullScreenTapControl"), at, 0f, 0f, 0);
+			Assert.Same(enemy, target.GetType().GetProperty("StrongTarget").GetValue(target));
+			((IPointerDownHandler)ViewOf<CatchAllTouchesView>(UiViews.Field<CatchAllTouchesController>(hud, "catchAllTouches"))).OnPointerDown(new PointerEventData(null));
+			Step(battle, 2);
+			Assert.True(Vector3.Distance(heroBody.position + toHero, camera.Camera.transform.position) < 1f);
+		}
+
+		/// <summary>
+		/// A tap on an ability button casts it at once (a ShortTap); with no enemy in its range
+		/// the cast is refused and the message widget says so, then hides.
+		/// </summary>
+		[Fact]
+		public void ARefusedCastShowsItsMessage()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = Hud(battle);
+			IAbilitySlotInfo slot = Hero(hud).AbilitySet.GetSlotInfo(AbilitySlotType.Active, 1);
+			Shared.Time ready = slot.Readiness;
+			var events = new System.Collections.Generic.List<JoystickButtonEventArgs.EventType>();
+			Panel.AbilityButtonEvent += e => events.Add(e.Event);
+			Touch(battle, Buttons()[(int)JoystickButtonType.BUTTON_1], Buttons()[1].transform.position, 0f, 0f, 0);
+			Assert.Equal(JoystickButtonEventArgs.EventType.ShortTap, events.Last());
+			var message = ViewOf<MessageWidgetView>(UiViews.Field<MobaUI.MessageWidgetController>(hud, "_messageWidget"));
+			Assert.True(message.TextLabel.gameObject.activeInHierarchy);
+			Assert.Equal("No targets in range", message.TextLabel.text);
+			Assert.Equal(ready, slot.Readiness);
+			Step(battle, 50);
+			Assert.False(message.TextLabel.gameObject.activeInHierarchy);
+		}
+
+		/// <summary>
+		/// The summoner's power button: a drag aims the power and the release casts it. The hero
+		/// the lobby hands on with the power SP_Flash (in a battle the core loop loads) blinks its
+		/// range the way he was dragged, and the power goes on its cooldown.
+		/// </summary>
+		[Fact]
+		public void ThePowerButtonCastsTheSummonersPower()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
+				var team = new Shared.Battle.PlayerData(1, 1, 1, 0, null, "Guest1", 2, null, 0, string.Empty, string.Empty, 0, 0, 0, 0);
+				team.Heroes.Add(new PlayerHero(2, 0, 1, null, 2, null));
+				team.Heroes.Add(new PlayerHero(3, 0, 1, null, 2, null));
+				run.Machine.SwitchStateWithParameters(Client.CoreLoop.CoreLoopState.BattleLoading,
+					new Client.CoreLoop.BattleLoadingContext { Type = BattleType.AsyncPVP, SceneName = "BattleScene_3x3", SelectedHeroes = team });
+				run.StepUntil(Client.CoreLoop.CoreLoopState.Battle);
+				BattleStateMachine battle = run.Machine.BattleStateMachine;
+				run.StepUntil(() => battle.CurrentStateType == BattleStateType.Battle);
+				for (int i = 0; i < 25; i++)
+					EngineLoop.Step(0.02f);
+				IUnit hero = Hero(Hud(battle));
+				IAbilitySlotInfo power = hero.AbilitySet.GetSlotInfo(AbilitySlotType.SummonersPower, 0);
+				Shared.Time ready = power.Readiness;
+				Geom2d.Vector start = hero.Position;
+
+				TapJoystick button = Buttons()[(int)JoystickButtonType.SPECIAL];
+				IPointerDownHandler gestures = UiViews.Field<GestureController>(button, "_gController");
+				Vector2 at = button.transform.position;
+				gestures.OnPointerDown(new PointerEventData(null) { pointerId = 4, position = at });
+				for (int i = 1; i <= 10; i++)
+				{
+					((IDragHandler)gestures).OnDrag(new PointerEventData(null) { pointerId = 4, position = at + new Vector2(10f * i, 0f) });
+					EngineLoop.Step(0.02f);
+				}
+				((IPointerUpHandler)gestures).OnPointerUp(new PointerEventData(null) { pointerId = 4, position = at + new Vector2(100f, 0f) });
+				for (int i = 0; i < 40; i++)
+					EngineLoop.Step(0.02f);
+
+				Assert.True(power.Readiness > ready);
+				Assert.Equal(6f, Geom2d.Vector.Distance(start, hero.Position), 1);
+			}
+		}
+
+		/// <summary>
+		/// A sync battle's rewards: the player and a second guest in a duel the meta handed to the
+		/// battle node; the core loop plays it from BattleLoading, and when the player has won (by
+		/// the settings' cheat line) and left the results screen, the meta's rewards take it to
+		/// BattleRewards and the balance grows.
+		/// </summary>
+		[Fact]
+		public void ASyncBattleWonGoesToItsRewards()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
+				int coins = run.Me.Balance.CoinsValue;
+				var players = new[] { run.Me, run.Server.Players.CreateGuest("b", run.Server.Catalog) };
+				var lobby = new GameServer.Lobby { BattleId = 11, Type = BattleScriptType.Duel, State = Shared.Protocol.JoinBattleState.State.ProcessBattle, Players = players.ToList() };
+				lobby.Teams = players.Select((p, t) => new Shared.Protocol.BattleTeam((byte)t, new[] { new Shared.Protocol.BattleTeam.Player(p.Id, false) }, 0)).ToArray();
+				foreach (var p in players)
+				{
+					lobby.Selected[p.Id] = p.Heroes.Keys.First();
+					lobby.Tokens[p.Id] = GameServer.Players.NewSecret();
+					p.Lobby = lobby;
+				}
+				Assert.True(run.Server.StartBattle(lobby));
+				// The opponent as BattleNodeTests plays him.
+				Type client = typeof(BattleNodeTests).GetNestedType("PlayerClient", BindingFlags.NonPublic);
+				object opponent = Activator.CreateInstance(client, players[1].Id, new Shared.Protocol.AcceptBattleResponse(11, run.Server.BattleApplication, run.Server.BattleHost, lobby.Tokens[players[1].Id]), true);
+				MethodInfo service = client.GetMethod("Service");
+
+				((Client.CoreLoop.PlayerData)run.Machine.PlayerData).battleServerInfo.Set(new ServerInfo { ServerAddress = run.Server.BattleHost, ServerName = run.Server.BattleApplication, ServerKey = lobby.Tokens[run.Me.Id] });
+				run.Machine.SwitchStateWithParameters(Client.CoreLoop.CoreLoopState.BattleLoading,
+					new Client.CoreLoop.BattleLoadingContext { Type = BattleType.PvP, SceneName = "BattleScene_3x3" });
+				BattleStateMachine battle = null;
+				run.StepUntil(() => { service.Invoke(opponent, null); battle = run.Machine.BattleStateMachine; return battle != null && battle.CurrentStateType == BattleStateType.Battle; });
+				run.StepUntil(() => { service.Invoke(opponent, null); return Hero(Hud(battle)) != null; });
+				Hud(battle).InGameSettings.CheatEnterDelegate("/cmd win");
+				run.StepUntil(() => { service.Invoke(opponent, null); return battle.CurrentStateType == BattleStateType.BattleFinished; });
+				Tap(ViewOf<GUIScoreboardAfterbattleScreenView>(Hud(battle).AfterbattleScoreboardScreen).BtnContinue);
+				run.StepUntil(Client.CoreLoop.CoreLoopState.BattleRewards);
+
+				Assert.NotEmpty(run.Machine.lastBattleRewardsResponse.WinRewards);
+				Assert.Equal(1, run.Me.SyncPvpWins);
+				Assert.True(run.Me.Balance.CoinsValue > coins);
+			}
+		}
+
 		/// <summary>
 		/// When the player's last hero dies the death widget shows and counts down to his respawn;
 		/// when he is back, it hides.
@@ -105,7 +264,7 @@ namespace Tests
 
 		/// <summary>
 		/// The in-game settings, opened by the HUD's settings button: the joystick type toggle
-		/// sets the game's config,
+		/// sets the game's config and the HUD's move stick, the autoattack toggle the config,
 		/// return closes the window, and surrender leaves the battle.
 		/// </summary>
 		[Fact]
@@ -118,9 +277,14 @@ namespace Tests
 			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
 			Assert.True(settings.gameObject.activeInHierarchy);
 
+			// Each toggle flips its setting whichever way the game config starts (kept between starts).
 			bool tapJoystick = Game.GameConfig.UseJoystickWithTap.Get();
 			Tap(settings.TglExperimentalJoystick);
 			Assert.Equal(!tapJoystick, Game.GameConfig.UseJoystickWithTap.Get());
+			Assert.Equal(!tapJoystick, Panel.UseExperimentalJoystick);
+			bool autoattack = Game.GameConfig.UseAutoattack.Get();
+			Tap(settings.TglEnableAutoattack);
+			Assert.Equal(!autoattack, Game.GameConfig.UseAutoattack.Get());
 
 			Tap(settings.BtnReturn);
 			Assert.False(settings.gameObject.activeInHierarchy);

@@ -7,7 +7,7 @@
 //                   arrays and lists, scriptable objects, and serializable classes whose fields are filled the
 //                   same way (PATH goes on through them).
 //   PATH = VALUE    a serialized field's (or property's) value; PATH is field names from the object's
-//                   components, dotted, an element as NAME[i]; an array's or list's value is its count; a
+//                   components (a part's step may name a field of another of its components), dotted, an element as NAME[i]; an array's or list's value is its count; a
 //                   reference's value is an asset's path (Assets/...), or null for none (the field gets no part)
 //                   (a window saved inactive, as the window system shows it: gameObject.active = false)
 //   PATH : TYPE     the part at PATH (each element of an array) is of that subclass
@@ -270,6 +270,11 @@ namespace UnityEngine
 				else if ((owner = current) == null)
 					break;
 				member = Member(owner.GetType(), Name(steps[i + 1]));
+				// A part's field may sit on another of its components (a toggle view's Toggle).
+				if (member == null && owner is Component part)
+					foreach (Component c in part.GetComponents<Component>())
+						if (member == null && (member = Member(c.GetType(), Name(steps[i + 1]))) != null)
+							owner = c;
 			}
 			Debug.LogWarning("No field " + path + " on prefab " + go.name);
 		}
