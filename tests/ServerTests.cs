@@ -177,8 +177,7 @@ namespace Tests
 				Assert.Equal(Error.PlayerIncorrectName, client.Query(MetaCommand.COMMON, (byte)MetaMethod.UPDATE_PLAYER_NAME, new PlayerNameRequest(" x")).ResponseState);
 
 				var boxes = ((AllBoxes)client.Query(MetaCommand.PLAYER, (byte)PlayerSubCommand.GETALLPURCHASEBOXES, null).ResponseData).Boxes;
-				var owned = startup.HeroesData.Items[0].Id;
-				var heroBoxes = Array.FindAll(boxes, b => b.Item.ItemType == Item.Type.PurchaseHero && b.Item.ParamAs<short>(PurchaseHeroItemDescription.HERO_ID) != owned);
+				var heroBoxes = Array.FindAll(boxes, b => b.Item.ItemType == Item.Type.PurchaseHero && !Array.Exists(startup.HeroesData.Items, h => h.Id == b.Item.ParamAs<short>(PurchaseHeroItemDescription.HERO_ID)));
 				Price price = heroBoxes[0].Prices[0];
 				Assert.Equal(Error.OK, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).ResponseState);
 				var common = (Shared.Protocol.PlayerContext.Common)client.Pushed(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.COMMON).Last();

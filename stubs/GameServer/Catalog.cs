@@ -74,9 +74,12 @@ namespace GameServer
 			Boxes = boxes.ToArray();
 		}
 
-		public short StarterHero
+		/// <summary>
+		/// The heroes a new guest starts with: the first three, the team an async battle's lobby asks for.
+		/// </summary>
+		public IEnumerable<short> StarterHeroes
 		{
-			get { return Heroes.Keys.First(); }
+			get { return Heroes.Keys.Take(3); }
 		}
 
 		public IList<BattleCommon.IUnitRuneItem> Runes(short heroId)

@@ -86,8 +86,8 @@ namespace GameServer
 				p.Device = device;
 				p.Name = "Guest" + p.Id;
 				p.Balance = new PlayerResources(Catalog.GuestBalance);
-				if (catalog.Heroes.Count > 0)
-					catalog.GiveHero(p, catalog.StarterHero);
+				foreach (short hero in catalog.StarterHeroes)
+					catalog.GiveHero(p, hero);
 				mById.Add(p.Id, p);
 				mBySession.Add(p.SessionId, p);
 				mByName.Add(p.Name, p);
