@@ -182,6 +182,8 @@ namespace Tests
 				Assert.Equal(Error.OK, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).ResponseState);
 				var common = (Shared.Protocol.PlayerContext.Common)client.Pushed(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.COMMON).Last();
 				Assert.Equal("Hero" + client.PlayerId, common.PlayerName);
+				Assert.Equal(0, startup.CommonData.Conversions & 1);
+				Assert.Equal(1, common.Conversions & 1);
 				Assert.Equal(uncom - price.UncomValue, common.UncomBalance);
 				Assert.True(common.UncomBalance < heroBoxes[1].Prices[0].UncomValue);
 

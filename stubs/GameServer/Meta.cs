@@ -186,6 +186,7 @@ namespace GameServer
 			c.BattleId = p.Lobby != null && p.Lobby.BattleId != 0 ? p.Lobby.BattleId : 0;
 			c.WaitMakeTeam = p.Lobby != null && p.Lobby.BattleId == 0;
 			c.SessionOrderId = p.SessionOrderId;
+			c.Conversions = p.Conversions;
 			c.GemsBalance = p.Balance.GemsValue;
 			c.CoinsBalance = p.Balance.CoinsValue;
 			c.UncomBalance = p.Balance.UncomValue;
@@ -250,6 +251,7 @@ namespace GameServer
 			if (other != null && other != p)
 				return Error.PlayerAlreadyExists;
 			Players.Rename(p, request.playerName);
+			p.Conversions |= 1;
 			PushCommon(p);
 			return Error.OK;
 		}

@@ -33,6 +33,10 @@ namespace GameServer
 		public short Level = 1;
 		public int Experience;
 		public int SessionOrderId;
+		/// <summary>
+		/// The client's conversion flags: 1 once the player has named himself (the client asks a player without it for a name).
+		/// </summary>
+		public int Conversions;
 		public readonly SortedDictionary<short, HeroState> Heroes = new SortedDictionary<short, HeroState>();
 		public readonly Dictionary<long, FriendRequestStatus> Friends = new Dictionary<long, FriendRequestStatus>();
 		/// <summary>
