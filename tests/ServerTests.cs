@@ -215,7 +215,7 @@ namespace Tests
 				Assert.Equal(Error.BATTLE_NOT_READY, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).ResponseState);
 
 				short owned = mServer.Players.ById(a.PlayerId).Heroes.Keys.First();
-				short notOwned = mServer.Catalog.Heroes.Keys.First(h => h != owned);
+				short notOwned = mServer.Catalog.Heroes.Keys.First(h => !mServer.Players.ById(a.PlayerId).Heroes.ContainsKey(h));
 				Assert.Equal(Error.HeroNotExist, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.VIEW_HERO, new SetHeroRequest { heroId = notOwned }).ResponseState);
 				Assert.Equal(Error.OK, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = owned }).ResponseState);
 				var picked = b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = owned });
