@@ -177,12 +177,13 @@ namespace Tests
 				Assert.Equal(Error.PlayerIncorrectName, client.Query(MetaCommand.COMMON, (byte)MetaMethod.UPDATE_PLAYER_NAME, new PlayerNameRequest(" x")).ResponseState);
 
 				var boxes = ((AllBoxes)client.Query(MetaCommand.PLAYER, (byte)PlayerSubCommand.GETALLPURCHASEBOXES, null).ResponseData).Boxes;
-				var owned = startup.HeroesData.Items[0].Id;
-				var heroBoxes = Array.FindAll(boxes, b => b.Item.ItemType == Item.Type.PurchaseHero && b.Item.ParamAs<short>(PurchaseHeroItemDescription.HERO_ID) != owned);
+				var heroBoxes = Array.FindAll(boxes, b => b.Item.ItemType == Item.Type.PurchaseHero && !Array.Exists(startup.HeroesData.Items, h => h.Id == b.Item.ParamAs<short>(PurchaseHeroItemDescription.HERO_ID)));
 				Price price = heroBoxes[0].Prices[0];
 				Assert.Equal(Error.OK, client.Query(MetaCommand.PURCHASES, 17, new PlayerPurchaseRequest(heroBoxes[0].Id, price.Id)).ResponseState);
 				var common = (Shared.Protocol.PlayerContext.Common)client.Pushed(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.COMMON).Last();
 				Assert.Equal("Hero" + client.PlayerId, common.PlayerName);
+				Assert.Equal(0, startup.CommonData.Conversions & 1);
+				Assert.Equal(1, common.Conversions & 1);
 				Assert.Equal(uncom - price.UncomValue, common.UncomBalance);
 				Assert.True(common.UncomBalance < heroBoxes[1].Prices[0].UncomValue);
 
@@ -214,7 +215,7 @@ namespace Tests
 				Assert.Equal(Error.BATTLE_NOT_READY, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).ResponseState);
 
 				short owned = mServer.Players.ById(a.PlayerId).Heroes.Keys.First();
-				short notOwned = mServer.Catalog.Heroes.Keys.First(h => h != owned);
+				short notOwned = mServer.Catalog.Heroes.Keys.First(h => !mServer.Players.ById(a.PlayerId).Heroes.ContainsKey(h));
 				Assert.Equal(Error.HeroNotExist, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.VIEW_HERO, new SetHeroRequest { heroId = notOwned }).ResponseState);
 				Assert.Equal(Error.OK, a.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = owned }).ResponseState);
 				var picked = b.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = owned });
