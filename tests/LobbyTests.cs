@@ -216,11 +216,10 @@ namespace Tests
 				run.Server.HeroSelectTime = TimeSpan.FromMinutes(2);
 				run.StepUntil(() => (home = Find<GUIMenuHomeScreenView>()) != null);
 				GameServer.Player mate;
-				short hero = run.Server.Catalog.StarterHero, other = run.Server.Catalog.Heroes.Keys.Skip(1).First();
+				short hero = run.Server.Catalog.StarterHeroes.First(), other = run.Server.Catalog.StarterHeroes.Skip(1).First();
 				lock (run.Server.Players.Sync)
 				{
 					mate = run.Server.Players.CreateGuest("mate-device", run.Server.Catalog);
-					run.Server.Catalog.GiveHero(mate, other);
 					mate.Key = GameServer.Players.NewSecret();
 				}
 				var meta = new Network.MetaNetwork(mate.Id, 10000);

@@ -147,7 +147,7 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The hero roster opens an owned hero's info; the next hero is not owned and is bought; back on the first,
+		/// The hero roster opens an owned hero's info; a next one not owned and is bought; back on the first,
 		/// a rune page is picked, renamed through the input popup, edited (a rune equipped) and saved. The meta keeps each.
 		/// </summary>
 		[Fact]
@@ -157,18 +157,19 @@ namespace Tests
 			{
 				GUIMainMenuScreenView menu = Shown<GUIMainMenuScreenView>(run);
 				run.StepUntil(CoreLoopState.MainMenu);
-				GameServer.HeroState starter;
+				GameServer.HeroState[] heroes;
 				lock (run.Server.Players.Sync)
 				{
-					starter = run.Me.Heroes.Values.Single();
-					starter.RuneSets.Add(new Shared.Protocol.PlayerContext.HeroRuneSet(starter.Id, 1, "Second", false, GameServer.Catalog.ToRunes(new byte[0])));
+					heroes = run.Me.Heroes.Values.ToArray();
+					foreach (GameServer.HeroState h in heroes)
+						h.RuneSets.Add(new Shared.Protocol.PlayerContext.HeroRuneSet(h.Id, 1, "Second", false, GameServer.Catalog.ToRunes(new byte[0])));
 					run.Server.Meta.PushContext(run.Me);
 				}
 
 				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Heroes));
 				Shown<GUIHeroRosterScreenView>(run);
 				HeroRosterSlot owned = UnityEngine.Object.FindObjectsOfType<HeroRosterSlot>()
-					.Single(c => c.gameObject.activeInHierarchy && UiViews.Field<GameObject>(c, "_objOwnedHeroPanel").activeSelf);
+					.Last(c => c.gameObject.activeInHierarchy && UiViews.Field<GameObject>(c, "_objOwnedHeroPanel").activeSelf);
 				UiViews.Click(UiViews.Field<UIButtonView>(owned, "_btnSelectHero"));
 				string hero = Text(owned, "_lblHeroName");
 				GUIHeroInfoScreenView info = Shown<GUIHeroInfoScreenView>(run);
@@ -176,13 +177,23 @@ namespace Tests
 
 				GUIHeroInfoPanelView[] panels = UiViews.Field<GUIHeroInfoPanelView[]>(info, "_panels");
 				int uncom = run.Me.Balance.UncomValue;
-				UiViews.Click(info.BtnNextHero);
-				run.StepUntil(() => Text(info.headerView, "_lblText") != hero && info.BtnNextHero.Enable);
-				UiViews.Click(UiViews.Field<UIButtonView>(panels[0], "_btnBuyHeroUncommonCurrency"));
-				run.StepUntil(() => run.Me.Heroes.Count == 2 && Text(info.headerView, "_lblUncomCurrency") == run.Me.Balance.UncomValue.ToString() && info.BtnPrevHero.Enable);
+				UIButtonView buy = UiViews.Field<UIButtonView>(panels[0], "_btnBuyHeroUncommonCurrency");
+				for (int i = 0; i < 6 && !buy.gameObject.activeInHierarchy; i++)
+				{
+					string shown = Text(info.headerView, "_lblText");
+					UiViews.Click(info.BtnNextHero);
+					run.StepUntil(() => Text(info.headerView, "_lblText") != shown && info.BtnNextHero.Enable);
+				}
+				UiViews.Click(buy);
+				run.StepUntil(() => run.Me.Heroes.Count == 4 && Text(info.headerView, "_lblUncomCurrency") == run.Me.Balance.UncomValue.ToString() && info.BtnPrevHero.Enable);
 				Assert.True(run.Me.Balance.UncomValue < uncom);
-				UiViews.Click(info.BtnPrevHero);
-				run.StepUntil(() => Text(info.headerView, "_lblText") == hero && info.BtnPrevHero.Enable);
+				for (int i = 0; i < 6 && Text(info.headerView, "_lblText") != hero; i++)
+				{
+					string shown = Text(info.headerView, "_lblText");
+					UiViews.Click(info.BtnPrevHero);
+					run.StepUntil(() => Text(info.headerView, "_lblText") != shown && info.BtnPrevHero.Enable);
+				}
+				Assert.Equal(hero, Text(info.headerView, "_lblText"));
 
 				UiViews.Click(UiViews.Field<UIButtonView>(panels[0], "_btnEditBuild"));
 				GUIHeroInfoRunesPanelView runes = Assert.IsType<GUIHeroInfoRunesPanelView>(panels.Single(p => p.gameObject.activeSelf));
@@ -196,7 +207,7 @@ namespace Tests
 				Assert.Equal("Second", name.Text);
 				Type(name.GetComponent<InputField>(), "Attack");
 				UiViews.Click(UiViews.Field<UIButtonView>(popup, "_btnAccept"));
-				run.StepUntil(() => starter.RuneSets[1].Name == "Attack" && pages.options[1].text == "Attack");
+				run.StepUntil(() => heroes.Any(h => h.RuneSets[1].Name == "Attack") && pages.options[1].text == "Attack");
 
 				pages.value = 1;
 				GUIHeroInfoRunesLevelPanelView[] levels = UiViews.Field<GUIHeroInfoRunesLevelPanelView[]>(runes, "_runeLevels");
@@ -206,7 +217,7 @@ namespace Tests
 				Assert.Equal(I2.Loc.ScriptLocalization.Get("hero_info_screen/runeset/equip_rune_action"), Text(rune, "_lblRuneAction"));
 				UiViews.Click(UiViews.Field<UIButtonView>(rune, "_btnRuneAction"));
 				UiViews.Click(UiViews.Field<UIButtonView>(runes, "_btnSaveBuild"));
-				run.StepUntil(() => starter.RuneSets[1].Runes.Items.Select(r => r.Id).SequenceEqual(new byte[] { 0 }));
+				run.StepUntil(() => heroes.Any(h => h.RuneSets[1].Runes.Items.Select(r => r.Id).SequenceEqual(new byte[] { 0 })));
 			}
 		}
 
