@@ -93,7 +93,7 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// Adds the hero with its default runes and a default rune set holding them.
+		/// Adds the hero with its default runes and a default rune set holding the first of each level (a set holds one a level).
 		/// </summary>
 		public HeroState GiveHero(Player p, short heroId)
 		{
@@ -104,7 +104,7 @@ namespace GameServer
 				if (runes[r].Enabled && runes[r].Default)
 					hero.Runes.Add((byte)r);
 			}
-			hero.RuneSets.Add(new HeroRuneSet(heroId, 0, "Default", true, ToRunes(hero.Runes)));
+			hero.RuneSets.Add(new HeroRuneSet(heroId, 0, "Default", true, ToRunes(hero.Runes.GroupBy(r => runes[r].Level).Select(g => g.First()))));
 			p.Heroes.Add(heroId, hero);
 			return hero;
 		}

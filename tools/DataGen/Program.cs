@@ -581,6 +581,7 @@ class Gen : Trusted
 		var units = new List<UnitDescriptionData>();
 		a.Ability("SP_Heal", 60, 0, UnitSide.Self, false, 150);
 		a.Ability("SP_Flash", 60, 6, UnitSide.Self, false, 0, AreaOfEffectType.Direction);
+		var runeColors = new[] { new UnityEngine.Color32(200, 60, 60, 255), new UnityEngine.Color32(60, 200, 60, 255), new UnityEngine.Color32(60, 60, 200, 255) };
 		for (int i = 0; i < Heroes.Length; i++)
 		{
 			string h = Heroes[i];
@@ -595,12 +596,10 @@ class Gen : Trusted
 				Slot(2, false, 0, Item(a.Ability(h + "_2", 12, 6, UnitSide.Enemy, false, 110, AreaOfEffectType.CircleAOE, 3), h + "_2")),
 				Slot(3, false, 0, Item(a.Ability(h + "_3", 40, 8, UnitSide.Enemy, false, 200, AreaOfEffectType.CircleAOE, 4), h + "_3")),
 			};
-			var runes = new[]
-			{
-				new UnitRuneItem(h + "_Rune_1", h + " rune I", "", 1, 0, new UnityEngine.Color32(200, 60, 60, 255), true, true, Guid.Empty),
-				new UnitRuneItem(h + "_Rune_2", h + " rune II", "", 2, 0, new UnityEngine.Color32(60, 200, 60, 255), true, false, Guid.Empty),
-				new UnitRuneItem(h + "_Rune_3", h + " rune III", "", 3, 0, new UnityEngine.Color32(60, 60, 200, 255), true, false, Guid.Empty),
-			};
+			// Three rune levels of four runes (order 1 to 4 in its level), as the hero info's rune tree reads them;
+			// the first level comes with the hero.
+			var runes = Enumerable.Range(0, 12).Select(r => new UnitRuneItem(h + "_Rune_" + (r + 1), h + " rune " + (r / 4 + 1) + "." + (r % 4 + 1), "",
+				(byte)(r / 4 + 1), (byte)(r % 4 + 1), runeColors[r / 4], true, r < 4, Guid.Empty)).ToArray();
 			units.Add(Unit((short)(i + 1), h, UnitClassType.Hero, slots, 600, 50, 0.6f, 5, 12, runes, "Heroes/" + h + "/" + h));
 		}
 
