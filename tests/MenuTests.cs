@@ -211,6 +211,46 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// In hero info's rune tree, a rune of the next level (the first comes with the hero) is bought through its
+		/// info's buy button: the meta holds it and takes its price, and the tree shows it equipped in the page.
+		/// </summary>
+		[Fact]
+		public void HeroInfoBuysARuneOfTheNextLevel()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				GUIMainMenuScreenView menu = Shown<GUIMainMenuScreenView>(run);
+				run.StepUntil(CoreLoopState.MainMenu);
+				GameServer.HeroState starter = run.Me.Heroes.Values.Single();
+				int uncom = run.Me.Balance.UncomValue;
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Heroes));
+				Shown<GUIHeroRosterScreenView>(run);
+				UiViews.Click(UiViews.Field<UIButtonView>(UnityEngine.Object.FindObjectsOfType<HeroRosterSlot>()
+					.Single(c => c.gameObject.activeInHierarchy && UiViews.Field<GameObject>(c, "_objOwnedHeroPanel").activeSelf), "_btnSelectHero"));
+				GUIHeroInfoScreenView info = Shown<GUIHeroInfoScreenView>(run);
+				GUIHeroInfoPanelView[] panels = UiViews.Field<GUIHeroInfoPanelView[]>(info, "_panels");
+				UiViews.Click(UiViews.Field<UIButtonView>(panels[0], "_btnEditBuild"));
+				GUIHeroInfoRunesLevelPanelView[] levels = UiViews.Field<GUIHeroInfoRunesLevelPanelView[]>(panels[2], "_runeLevels");
+				GUIHeroInfoRuneButtonView slot = UiViews.Field<GUIHeroInfoRuneButtonView[]>(levels[1], "_runeButtons")[2];
+				run.StepUntil(() => slot.RuneSlotInfo.level == 2);
+				Assert.Equal(RuneState.Disabled, slot.RuneState);
+
+				Tap(slot);
+				GUIHeroInfoRuneInfoView rune = UiViews.Field<GUIHeroInfoRuneInfoView>(info, "_runeInfoView");
+				Assert.Equal(I2.Loc.ScriptLocalization.Get("hero_info_screen/runeset/buy_rune_action"), Text(rune, "_lblRuneAction"));
+				UIButtonView buy = UiViews.Field<UIButtonView>(rune, "_btnRuneAction");
+				Assert.True(buy.Enable);
+				UiViews.Click(buy);
+				run.StepUntil(() => slot.RuneState == RuneState.Equiped);
+				lock (run.Server.Players.Sync)
+				{
+					Assert.Contains((byte)slot.RuneSlotInfo.runeID, starter.Runes);
+					Assert.Equal(uncom - 300, run.Me.Balance.UncomValue);
+				}
+			}
+		}
+
+		/// <summary>
 		/// On a later start of a player who named himself on an earlier one, the main menu shows the daily event
 		/// the meta's web server gives (its image, no link); its close button hides it.
 		/// </summary>
