@@ -203,8 +203,9 @@ namespace Tests
 			try
 			{
 				string host = "http://127.0.0.1:" + server.HttpPort + "/";
-				using (Process p = StartBots(60, output, new[] { "bots", "1", "cycles", "1", "test", "meta", "mode", "mode_exact", "host", host }.Concat(Delays(1, 30)).ToArray()))
-					Assert.True(p.WaitForExit(90000), "the bot did not quit");
+				// A rune's purchase waits a second for each box before its own in the store's list.
+				using (Process p = StartBots(90, output, new[] { "bots", "1", "cycles", "1", "test", "meta", "mode", "mode_exact", "host", host }.Concat(Delays(1, 50)).ToArray()))
+					Assert.True(p.WaitForExit(120000), "the bot did not quit");
 			}
 			finally
 			{

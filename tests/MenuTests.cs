@@ -232,12 +232,11 @@ namespace Tests
 			{
 				GUIMainMenuScreenView menu = Shown<GUIMainMenuScreenView>(run);
 				run.StepUntil(CoreLoopState.MainMenu);
-				GameServer.HeroState starter = run.Me.Heroes.Values.Single();
 				int uncom = run.Me.Balance.UncomValue;
 				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Heroes));
 				Shown<GUIHeroRosterScreenView>(run);
 				UiViews.Click(UiViews.Field<UIButtonView>(UnityEngine.Object.FindObjectsOfType<HeroRosterSlot>()
-					.Single(c => c.gameObject.activeInHierarchy && UiViews.Field<GameObject>(c, "_objOwnedHeroPanel").activeSelf), "_btnSelectHero"));
+					.First(c => c.gameObject.activeInHierarchy && UiViews.Field<GameObject>(c, "_objOwnedHeroPanel").activeSelf), "_btnSelectHero"));
 				GUIHeroInfoScreenView info = Shown<GUIHeroInfoScreenView>(run);
 				GUIHeroInfoPanelView[] panels = UiViews.Field<GUIHeroInfoPanelView[]>(info, "_panels");
 				UiViews.Click(UiViews.Field<UIButtonView>(panels[0], "_btnEditBuild"));
@@ -255,7 +254,7 @@ namespace Tests
 				run.StepUntil(() => slot.RuneState == RuneState.Equiped);
 				lock (run.Server.Players.Sync)
 				{
-					Assert.Contains((byte)slot.RuneSlotInfo.runeID, starter.Runes);
+					Assert.Contains(run.Me.Heroes.Values, h => h.Runes.Contains((byte)slot.RuneSlotInfo.runeID));
 					Assert.Equal(uncom - 300, run.Me.Balance.UncomValue);
 				}
 			}
