@@ -32,24 +32,6 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Keys typed into a field as the keyboard gives them, each through the field's validation.
-		/// </summary>
-		static void Type(InputField field, string keys)
-		{
-			string typed = "";
-			foreach (char key in keys)
-			{
-				char c = field.onValidateInput != null ? field.onValidateInput(typed, typed.Length, key) : key;
-				if (c == '\0')
-					continue;
-				typed += c;
-				field.text = typed;
-				// The field's own handlers may have changed its text (a hyphen put in); the next key goes after it.
-				typed = field.text;
-			}
-		}
-
-		/// <summary>
 		/// A touch on a button as the event system hands it on: pointer down (a rune slot reacts to it), then the click.
 		/// </summary>
 		static void Tap(UIButtonView button)
@@ -114,7 +96,7 @@ namespace Tests
 				Assert.Equal(!sound, settings.TogleSwitchAudio.isOn);
 
 				Assert.False(settings.btnRedeemPromoCode.Enable);
-				Type(settings.promoInputField, "abc1234wxyz");
+				UnityPlayer.Commands.Keys(settings.promoInputField, "abc1234wxyz");
 				Assert.Equal("ABC-1234-WXYZ", settings.promoInputField.text);
 				UiViews.Click(settings.btnRedeemPromoCode);
 				run.StepUntil(() => settings.lblPromoStatus.text == "Invalid code!");
@@ -205,7 +187,7 @@ namespace Tests
 				GUIInputPoputView popup = Shown<GUIInputPoputView>(run);
 				UIInputFieldView name = UiViews.Field<UIInputFieldView>(popup, "_input");
 				Assert.Equal("Second", name.Text);
-				Type(name.GetComponent<InputField>(), "Attack");
+				UnityPlayer.Commands.Keys(name.GetComponent<InputField>(), "Attack");
 				UiViews.Click(UiViews.Field<UIButtonView>(popup, "_btnAccept"));
 				run.StepUntil(() => heroes.Any(h => h.RuneSets[1].Name == "Attack") && pages.options[1].text == "Attack");
 

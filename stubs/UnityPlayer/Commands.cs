@@ -176,6 +176,13 @@ namespace UnityPlayer
 			}
 			field.ActivateInputField();
 			// Focusing selects the field's text, so the first key replaces it.
+			Keys(field, text);
+			field.onEndEdit.Invoke(field.text);
+		}
+
+		/// <summary>Keys typed into a field as the keyboard gives them, each through the field's validation.</summary>
+		public static void Keys(InputField field, string text)
+		{
 			string typed = "";
 			foreach (char key in text)
 			{
@@ -187,7 +194,6 @@ namespace UnityPlayer
 				// The field's own handlers may have changed its text (a hyphen put in); the next key goes after it.
 				typed = field.text;
 			}
-			field.onEndEdit.Invoke(field.text);
 		}
 
 		/// <summary>
