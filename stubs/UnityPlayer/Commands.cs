@@ -236,6 +236,10 @@ namespace UnityPlayer
 				}
 			if (windows == 0)
 				Console.Out.WriteLine("UnityPlayer: no window is open under a root UI panel");
+			// The world is drawn as the main camera sees it (it follows the player's hero in a battle).
+			Camera main = Camera.main;
+			if (main != null)
+				Console.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "camera {0} at ({1:F1}, {2:F1}, {3:F1})", PathOf(main.transform), main.transform.position.x, main.transform.position.y, main.transform.position.z));
 		}
 
 		static string Quoted(string text)
