@@ -45,6 +45,7 @@ namespace UnityEngine
 		static readonly List<KeyValuePair<Object, float>> s_PendingDestroy = new List<KeyValuePair<Object, float>>();
 		static readonly Dictionary<Type, Dictionary<string, MethodInfo>> s_Methods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 		static readonly Queue<int> s_LoadedLevels = new Queue<int>();
+		static readonly Queue<Action> s_SceneLoads = new Queue<Action>();
 		static float s_FixedAccumulator;
 		static readonly List<GameObject> s_Loading = new List<GameObject>();
 		static bool s_LoadingScene;
@@ -211,11 +212,19 @@ namespace UnityEngine
 			s_LoadedLevels.Enqueue(level);
 		}
 
+		/// <summary>An asynchronous scene load: it runs at the start of the next frame, not within the call.</summary>
+		internal static void LoadSceneLater(Action load)
+		{
+			s_SceneLoads.Enqueue(load);
+		}
+
 		/// <summary>Runs one frame of deltaTime seconds.</summary>
 		public static void Step(float deltaTime)
 		{
 			Time.BeginFrame(deltaTime);
 
+			for (int n = s_SceneLoads.Count; n > 0; n--)
+				s_SceneLoads.Dequeue()();
 			for (int n = s_LoadedLevels.Count; n > 0; n--)
 				Broadcast("OnLevelWasLoaded", s_LoadedLevels.Dequeue());
 
@@ -482,6 +491,7 @@ namespace UnityEngine
 			s_Timers.Clear();
 			s_PendingDestroy.Clear();
 			s_LoadedLevels.Clear();
+			s_SceneLoads.Clear();
 			s_Loading.Clear();
 			QuitRequested = false;
 			Time.Reset();

@@ -140,9 +140,12 @@ namespace UnityEngine.SceneManagement
 
 		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
 		{
-			LoadScene(sceneName, mode);
 			AsyncOperation op = new AsyncOperation();
-			op.SetDone();
+			EngineLoop.LoadSceneLater(() =>
+			{
+				LoadScene(sceneName, mode);
+				op.SetDone();
+			});
 			return op;
 		}
 
