@@ -1,6 +1,7 @@
-// Stand-in for the Unity engine (not rebuilt): animation is not played. Animator keeps its parameters
-// and the state that code sets; Animation keeps its clips and which one plays. Controllers and clips
-// come from assets, which are not rebuilt: an Animator made in code has none until code gives it one.
+// Stand-in for the Unity engine (not rebuilt): animation is not drawn. Animator keeps its parameters
+// and the state that code sets, whose time goes on over its clip's length as the frames pass; Animation keeps
+// its clips and which one plays. Controllers and clips come from assets, which are not rebuilt: an Animator
+// made in code has none until code gives it one.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -51,11 +52,11 @@ namespace UnityEngine
 			return runtimeAnimatorController != null ? runtimeAnimatorController.m_Behaviours.OfType<T>().ToArray() : new T[0];
 		}
 
-		/// <summary>The engine's hash of a name: CRC-32 of its UTF-8 bytes.</summary>
+		/// <summary>The engine's hash of a name: CRC-32 of its UTF-8 bytes (none for null, as for an empty name).</summary>
 		public static int StringToHash(string name)
 		{
 			uint crc = 0xFFFFFFFF;
-			foreach (byte b in Encoding.UTF8.GetBytes(name))
+			foreach (byte b in Encoding.UTF8.GetBytes(name ?? ""))
 			{
 				crc ^= b;
 				for (int k = 0; k < 8; k++)
@@ -74,10 +75,14 @@ namespace UnityEngine
 			return m_Values.TryGetValue(id, out v) && v is bool && (bool)v;
 		}
 
+		string LayerName(int layer)
+		{
+			return runtimeAnimatorController != null && layer > 0 && layer < runtimeAnimatorController.m_Layers.Length ? runtimeAnimatorController.m_Layers[layer] : "Base Layer";
+		}
+
 		public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
 		{
-			string layerName = runtimeAnimatorController != null && layer > 0 && layer < runtimeAnimatorController.m_Layers.Length ? runtimeAnimatorController.m_Layers[layer] : "Base Layer";
-			SetState(layer, StringToHash(stateName), StringToHash(layerName + "." + stateName), normalizedTime);
+			SetState(layer, StringToHash(stateName), StringToHash(LayerName(layer) + "." + stateName), normalizedTime);
 		}
 
 		public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
@@ -89,11 +94,31 @@ namespace UnityEngine
 		{
 			layer = Math.Max(layer, 0);
 			AnimatorStateInfo info = GetCurrentAnimatorStateInfo(layer);
-			info.m_ShortNameHash = shortHash;
-			info.m_FullPath = fullPathHash;
+			// From -Infinity the state playing goes on where it is and another one starts from its beginning.
 			if (!float.IsNegativeInfinity(normalizedTime))
 				info.m_NormalizedTime = normalizedTime;
+			else if (info.m_FullPath != fullPathHash && info.m_ShortNameHash != shortHash)
+				info.m_NormalizedTime = 0f;
+			info.m_ShortNameHash = shortHash;
+			info.m_FullPath = fullPathHash;
+			// A state plays the controller's clip of its name (by its short or full path hash); without one it stands.
+			AnimationClip clip = runtimeAnimatorController == null ? null : runtimeAnimatorController.m_Clips
+				.FirstOrDefault(c => c != null && (StringToHash(c.name) == shortHash || StringToHash(LayerName(layer) + "." + c.name) == fullPathHash));
+			info.m_Length = clip != null ? clip.length : 0f;
 			m_States[layer] = info;
+		}
+
+		/// <summary>A frame of the player loop: each layer's state goes on by deltaTime at the animator's speed, a clip length a unit.</summary>
+		internal void Advance(float deltaTime)
+		{
+			foreach (int layer in m_States.Keys.ToArray())
+			{
+				AnimatorStateInfo info = m_States[layer];
+				if (info.m_Length <= 0f)
+					continue;
+				info.m_NormalizedTime += deltaTime * speed / info.m_Length;
+				m_States[layer] = info;
+			}
 		}
 
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
@@ -108,6 +133,7 @@ namespace UnityEngine
 		internal int m_FullPath;
 		internal int m_ShortNameHash;
 		internal float m_NormalizedTime;
+		internal float m_Length;
 		internal bool m_Loop;
 
 		public int fullPathHash { get { return m_FullPath; } }
@@ -142,6 +168,8 @@ namespace UnityEngine
 		internal string[] m_Layers = { "Base Layer" };
 		internal List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
 		internal List<StateMachineBehaviour> m_Behaviours = new List<StateMachineBehaviour>();
+		// A prefab's plain form may name its clips (their count, names and lengths).
+		[SerializeField]
 		internal AnimationClip[] m_Clips = new AnimationClip[0];
 
 		public AnimationClip[] animationClips

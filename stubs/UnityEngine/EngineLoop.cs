@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (not rebuilt): the player loop. It keeps the live GameObjects, sends the
 // MonoBehaviour messages (Awake, OnEnable, OnLevelWasLoaded, Start, FixedUpdate, Update, LateUpdate,
-// OnDisable, OnDestroy) found by reflection, runs coroutines and Invoke timers, and destroys objects at the end of a frame.
+// OnDisable, OnDestroy) found by reflection, runs coroutines and Invoke timers, updates the animators, and destroys
+// objects at the end of a frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -246,6 +247,13 @@ namespace UnityEngine
 
 			RunTimers();
 			RunRoutines(false);
+
+			// The animators update after the scripts' Update and before their LateUpdate.
+			foreach (GameObject go in s_GameObjects.ToArray())
+				if (!go.m_Destroyed && go.activeInHierarchy)
+					foreach (Animator animator in go.m_Components.OfType<Animator>().ToArray())
+						if (animator.enabled)
+							animator.Advance(Time.deltaTime);
 
 			foreach (MonoBehaviour b in LiveBehaviours())
 				if (StateOf(b).Started)

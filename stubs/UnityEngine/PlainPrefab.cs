@@ -5,7 +5,7 @@
 //                   fields get a child object each (a part), built the same way; its other serialized fields a
 //                   blank value: a sprite of one blank atlas, a blank material and animator controller, empty
 //                   arrays and lists, scriptable objects, and serializable classes whose fields are filled the
-//                   same way (PATH goes on through them).
+//                   same way (PATH goes on through them, and through a controller's clips, m_Clips).
 //   PATH = VALUE    a serialized field's (or property's) value; PATH is field names from the object's
 //                   components (a part's step may name a field of another of its components), dotted, an element as NAME[i]; an array's or list's value is its count; a
 //                   reference's value is an asset's path (Assets/...), or null for none (the field gets no part)
@@ -176,7 +176,8 @@ namespace UnityEngine
 		static object Value(GameObject go, Type type, Spec spec, string path, List<Type> building)
 		{
 			object value = Blank(type);
-			if (Serializable(type) && !building.Contains(type))
+			// An animator controller's clips are named as a serializable class's fields are.
+			if ((Serializable(type) || type == typeof(RuntimeAnimatorController)) && !building.Contains(type))
 				Fill(go, value, type, spec, path + ".", building);
 			return value;
 		}
@@ -221,6 +222,8 @@ namespace UnityEngine
 				return new Material(Shader.Find("placeholder"));
 			if (type == typeof(RuntimeAnimatorController))
 				return new RuntimeAnimatorController();
+			if (type == typeof(AnimationClip))
+				return new AnimationClip();
 			if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
 			{
 				ScriptableObject asset = (ScriptableObject)Activator.CreateInstance(type, true);
