@@ -444,6 +444,50 @@ namespace Tests
 			Assert.Same(first, spawner.CurrentModelController);
 		}
 
+		/// <summary>
+		/// The animation test scene plays the picked hero's clips: the clip picked in the screen's
+		/// animations list plays, its time going on in the clip widget's time text; the pause button
+		/// stops it there and the play button lets it go on.
+		/// </summary>
+		[Fact]
+		public void PolygonPlaysThePickedAnimationAndPausesIt()
+		{
+			Engine();
+			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
+			EngineLoop.Step(Frame);
+			var screen = UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
+			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
+			Toggle entry = pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger");
+			entry.group = UiViews.Field<ToggleGroup>(pick, "_toggleGroup");
+			entry.isOn = true;
+			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
+			EngineLoop.Step(Frame);
+			// The scene's first animation type plays the hero's clips; his idle one first.
+			Polygon.ModelController model = UnityEngine.Object.FindObjectOfType<Polygon.Spawner>().CurrentModelController;
+			Assert.Equal("idle", model.CurrentAnimationController.CurrentAnimation);
+
+			Dropdown animations = UiViews.Field<MobaUI.DropdownAdapter>(screen, "_animationsDropdown").Dropdown;
+			Assert.Equal(new[] { "idle", "run" }, animations.options.Select(o => o.text));
+			// The picked item of the dropdown's list.
+			animations.value = 1;
+			Assert.Equal("run", model.CurrentAnimationController.CurrentAnimation);
+			var clips = UiViews.Field<Polygon.ClippedAnimationsWidget>(screen, "_clippedAnimationsWidget");
+			Text time = UiViews.Field<Text>(clips, "_timeText");
+			for (int i = 0; i < 25; i++)
+				EngineLoop.Step(Frame);
+			Assert.Equal("00.48", time.text);
+
+			UiViews.Click(UiViews.Field<Button>(clips, "_pauseButton"));
+			for (int i = 0; i < 10; i++)
+				EngineLoop.Step(Frame);
+			Assert.Equal("00.50", time.text);
+
+			UiViews.Click(UiViews.Field<Button>(clips, "_playButton"));
+			for (int i = 0; i < 10; i++)
+				EngineLoop.Step(Frame);
+			Assert.Equal("00.68", time.text);
+		}
+
 		/// <summary>The state the core loop falls back to; it only records its entries.</summary>
 		class RecordingState : BaseState<Client.CoreLoop.CoreLoopStateMachine, Client.CoreLoop.CoreLoopState>
 		{
