@@ -8,7 +8,8 @@
 //                   same way (PATH goes on through them, and through a controller's clips, m_Clips).
 //   PATH = VALUE    a serialized field's (or property's) value; PATH is field names from the object's
 //                   components (a part's step may name a field of another of its components), dotted, an element as NAME[i]; an array's or list's value is its count; a
-//                   reference's value is an asset's path (Assets/...), or null for none (the field gets no part)
+//                   reference's value is an asset's path (Assets/...), a part of the same object by its PATH, or
+//                   null for none (the field gets no part)
 //                   (a window saved inactive, as the window system shows it: gameObject.active = false)
 //   PATH : TYPE     the part at PATH (each element of an array) is of that subclass
 //   PATH + TYPE     the part at PATH (each element of an array) carries that component as well
@@ -267,7 +268,7 @@ namespace UnityEngine
 				{
 					Type type = member is FieldInfo f ? f.FieldType : ((PropertyInfo)member).PropertyType;
 					if (!(current is IList))
-						Put(owner, member, Parse(type, value));
+						Put(owner, member, Parse(go, type, value));
 					return;
 				}
 				else if ((owner = current) == null)
@@ -318,10 +319,16 @@ namespace UnityEngine
 				((PropertyInfo)member).SetValue(owner, value);
 		}
 
-		static object Parse(Type type, string value)
+		static object Parse(GameObject go, Type type, string value)
 		{
 			if (value == "null" && !type.IsValueType)
 				return null;
+			// A part of the same object, by its PATH (a part is a child object named as its field).
+			if (typeof(Object).IsAssignableFrom(type) && !value.StartsWith("Assets/"))
+			{
+				Transform part = go.transform.Find(value.Replace('.', '/'));
+				return part == null ? null : type == typeof(GameObject) ? (object)part.gameObject : part.GetComponent(type);
+			}
 			if (typeof(Object).IsAssignableFrom(type))
 				return AssetFiles.Load(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Application.dataPath), value), type);
 			if (type.IsEnum)
