@@ -458,8 +458,7 @@ namespace Tests
 			var screen = UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
 			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
 			Toggle entry = pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger");
-			entry.group = UiViews.Field<ToggleGroup>(pick, "_toggleGroup");
-			entry.isOn = true;
+			entry.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
 			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
 			EngineLoop.Step(Frame);
 			// The scene's first animation type plays the hero's clips; his idle one first.
