@@ -357,9 +357,8 @@ namespace Tests
 			Engine();
 			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
 			var polygon = UnityEngine.Object.FindObjectOfType<Polygon.Polygon>();
-			// The blended animation type: the clipped one plays its current animation (none until
-			// its Start) as the model is set up, and the engine stand-in's Animator.StringToHash
-			// throws on a null name where the engine hashes it as empty.
+			// The blended animation type: its controller switches the animator's Idle and Run as
+			// the hero walks and stops.
 			typeof(Polygon.Polygon).GetField("_animationType", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(polygon, Polygon.AnimationType.Blended);
 			EngineLoop.Step(Frame);
 
@@ -367,7 +366,6 @@ namespace Tests
 			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
 			Assert.True(pick.gameObject.activeSelf);
 			Toggle entry = pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger");
-			entry.group = UiViews.Field<ToggleGroup>(pick, "_toggleGroup");
 			entry.isOn = true;
 			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
 			EngineLoop.Step(Frame);
@@ -410,9 +408,6 @@ namespace Tests
 		{
 			Engine();
 			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
-			var polygon = UnityEngine.Object.FindObjectOfType<Polygon.Polygon>();
-			// The blended animation type, as in the test above.
-			typeof(Polygon.Polygon).GetField("_animationType", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(polygon, Polygon.AnimationType.Blended);
 			EngineLoop.Step(Frame);
 			var screen = UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
 			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
