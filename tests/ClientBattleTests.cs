@@ -416,7 +416,6 @@ namespace Tests
 			void PickAvenger()
 			{
 				Toggle entry = pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger");
-				entry.group = UiViews.Field<ToggleGroup>(pick, "_toggleGroup");
 				entry.isOn = true;
 				UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
 				EngineLoop.Step(Frame);
