@@ -348,5 +348,55 @@ namespace Tests
 			Step(battle, 5);
 			Assert.NotEqual(BattleStateType.BattleFinished, battle.CurrentStateType);
 		}
+
+		/// <summary>
+		/// The attack button held: with no enemy in reach nothing is struck; with the enemy's
+		/// tower in reach the hero strikes it while the button is down. Autoattack is off and the
+		/// cheat line keeps anyone else from striking or coming near: the enemy heroes' AI
+		/// stopped, the player's other heroes and the creeps killed.
+		/// </summary>
+		[Fact]
+		public void TheHeldAttackButtonStrikesTheEnemyInReach()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 25);
+			var hud = Hud(battle);
+			Game.GameConfig.SetUseAutoattack(false);
+			IUnit hero = Hero(hud);
+			var world = UiViews.Field<IWorldView>(hud, "_world");
+			IUnit tower = null;
+			for (int id = 1; id < 20; id++)
+			{
+				IUnit unit = world.FindUnit(ID<IEntity>.DeserializeFrom(id));
+				if (unit == null || unit.Id.Equals(hero.Id))
+					continue;
+				bool enemy = unit.Role.TeamId != hero.Role.TeamId;
+				if (unit.ClassType.Matches(UnitClassType.Hero))
+					hud.InGameSettings.CheatEnterDelegate(enemy ? "/cmd stopai true " + id : "/cmd killentity " + id);
+				else if (enemy && (tower == null || Geom2d.Vector.Distance(hero.Position, unit.Position) < Geom2d.Vector.Distance(hero.Position, tower.Position)))
+					tower = unit;
+			}
+			IAbilitySlotInfo attack = hero.AbilitySet.GetSlotInfo(AbilitySlotType.Active, 0);
+			Shared.Time ready = attack.Readiness;
+			TapJoystick button = Buttons()[(int)JoystickButtonType.ATTACK];
+			Touch(battle, button, button.transform.position, 0f, 0f, 50);
+			Assert.Equal(ready, attack.Readiness);
+
+			var input = UiViews.Field<IUserInputHandler>(hud, "_userInputHandler");
+			for (int i = 0; i < 3000 && Geom2d.Vector.Distance(hero.Position, tower.Position) > 3.5f; i++)
+			{
+				if (i % 25 == 0)
+					hud.InGameSettings.CheatEnterDelegate("/cmd killallunits");
+				input.Move((tower.Position - hero.Position).Normalized(), 1f);
+				Step(battle, 1);
+			}
+			input.Move(new Geom2d.Vector(0, 0), 0f);
+			Step(battle, 25);
+			int health = tower.Health;
+			Assert.Equal(ready, attack.Readiness);
+			Touch(battle, button, button.transform.position, 0f, 0f, 50);
+			Assert.True(attack.Readiness > ready);
+			Assert.True(tower.Health < health, "the tower's health " + health + " -> " + tower.Health);
+		}
 	}
 }
