@@ -218,7 +218,9 @@ namespace Tests
 
 		/// <summary>
 		/// The in-game scoreboard's boards show the kills and deaths the battle's statistics report:
-		/// an enemy hero killed (by the settings' cheat line) counts one death on his board.
+		/// an enemy hero killed (by the settings' cheat line) counts one death on his board; a dead
+		/// teammate's respawn time on his is refreshed while the board is shown (a creep's death
+		/// before it, which has no board, stops it not).
 		/// </summary>
 		[Fact]
 		public void TheScoreboardShowsTheDeathsTheBattleReports()
@@ -244,6 +246,23 @@ namespace Tests
 			Assert.False(enemy.IsAlive);
 			Assert.Equal("1", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_death").text);
 			Assert.Equal("0", UiViews.Field<TMPro.TextMeshProUGUI>(boards[enemy.Id], "_kills").text);
+
+			IUnit creep = null;
+			for (int i = 0; creep == null && i < 100; i++)
+			{
+				Step(battle, 10);
+				creep = Enumerable.Range(1, 40).Select(id => world.FindUnit(ID<IEntity>.DeserializeFrom(id))).FirstOrDefault(u => u != null && u.ClassType.Matches(UnitClassType.Minion));
+			}
+			hud.InGameSettings.CheatEnterDelegate("/cmd killentity " + creep.Id);
+			Step(battle, 10);
+			IUnit player = UiViews.Field<IUnit>(hud, "playerUnit");
+			IUnit mate = boards.Keys.Select(id => world.FindUnit(id)).First(u => u.Role.TeamId == player.Role.TeamId && !u.Id.Equals(player.Id));
+			hud.InGameSettings.CheatEnterDelegate("/cmd killentity " + mate.Id);
+			Step(battle, 10);
+			var respawn = UiViews.Field<TMPro.TextMeshProUGUI>(boards[mate.Id], "_deathTimer");
+			int left = int.Parse(respawn.text);
+			Step(battle, 150);
+			Assert.NotEqual(left, int.Parse(respawn.text));
 		}
 
 		/// <summary>

@@ -60,7 +60,7 @@ public class GUIIngameScoreboardScreenController : GUIBaseScoreBoardController
     /// </summary>
     public void RefreshUnitClassType(ID<IEntity> id, UnitClassValue classType)
     {
-        if (classType.Matches(UnitClassMask.Dead, true))
+        if (classType.Matches(UnitClassMask.DeadHero, true))
         {
             if (!_deadHero.Contains(id))
             {
