@@ -7,6 +7,7 @@ using System.Linq;
 using Common.MetaGame;
 using Shared.BinarySerializer;
 using Shared.Meta;
+using Shared.Meta.Quests.Common;
 using Shared.Protocol;
 using Shared.Protocol.PlayerContext;
 using Shared.Protocol.PromoCodes;
@@ -141,7 +142,7 @@ namespace GameServer
 			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS, new HeroRuneSets(p.Heroes.Values.SelectMany(h => h.RuneSets).ToArray()));
 			foreach (var hero in p.Heroes.Values)
 				PushRunesData(p, hero);
-			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.PLAYERQUESTS, new Shared.Protocol.PlayerContext.Quests());
+			PushQuests(p);
 			session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HEROSPELLS,
 				new HeroSpells(p.Powers.Select(x => new HeroSpell(x.Key.Hero, x.Key.Type, x.Value)).ToArray()));
 			// The PvE progress is not kept (a saved PvE result names no mission): each mission is at none.
@@ -401,35 +402,104 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// Each player holds a daily slot (ids from 1) for each quest of the shipped quest data. A quest's
-		/// progress is the real server's own rule and is not rebuilt: a slot starts at none and stays so, and
-		/// checking it rewards nothing. The daily slots revive at midnight UTC.
+		/// Each player holds a daily slot (id: the quest's place in the shipped quest data, from 1) for each
+		/// quest he has not collected since midnight UTC, at the quest's counter; the slot is complete once
+		/// the counter reaches the quest's CounterMax. Checking complete slots gives their quests' rewards
+		/// and takes the slots out until the daily slots revive at midnight UTC; checking another is refused.
 		/// </summary>
 		Error Quests(Player p, byte sub, IDataStruct data, ref IDataStruct answer)
 		{
-			var slots = new SlotsInfo
-			{
-				DailySlotsReviveTime = (int)new DateTimeOffset(DateTime.UtcNow.Date.AddDays(1)).ToUnixTimeSeconds(),
-				DailySlotInfos = Catalog.Quests.Select((q, i) => new SlotInfo { typeId = i + 1, questTypeId = q.Id }).ToArray(),
-				SlotInfos = new SlotInfo[0],
-			};
 			switch (sub)
 			{
 				case (byte)MetaMethod.GET_SLOTS:
-					answer = new GetSlotsInfoResponse { Slots = slots };
+					answer = new GetSlotsInfoResponse { Slots = Slots(p) };
 					return Error.OK;
 				case (byte)MetaMethod.CHECK_SLOTS:
 					var request = data as CheckSlotsRequest;
-					if (request == null || !request.Validate() || request.slotIds.Any(id => !slots.DailySlotInfos.Any(s => s.typeId == id)))
+					var held = HeldQuests(p);
+					if (request == null || !request.Validate() || request.slotIds.Any(id => !held.Any(q => SlotId(q) == id && Complete(p, q))))
 						return Error.BAD_REQUEST;
+					var given = new List<RewardInfo>();
+					foreach (var q in held.Where(q => request.slotIds.Contains(SlotId(q))))
+					{
+						given.AddRange(GiveQuest(p, q));
+						p.QuestCounters.Remove(q.Id);
+						p.QuestsCollected.Add(q.Id);
+					}
 					answer = new CheckSlotsResponse
 					{
-						Slots = slots,
-						Rewards = new RewardsResponse { BaseRewards = new RewardInfo[0], WinRewards = new RewardInfo[0], PlayerLevelUpRewards = new RewardInfo[0] },
+						Slots = Slots(p),
+						Rewards = new RewardsResponse { BaseRewards = given.ToArray(), WinRewards = new RewardInfo[0], PlayerLevelUpRewards = new RewardInfo[0] },
 					};
+					PushQuests(p);
+					PushCommon(p);
 					return Error.OK;
 			}
 			return Error.BAD_REQUEST;
+		}
+
+		SlotsInfo Slots(Player p)
+		{
+			return new SlotsInfo
+			{
+				DailySlotsReviveTime = (int)new DateTimeOffset(DateTime.UtcNow.Date.AddDays(1)).ToUnixTimeSeconds(),
+				DailySlotInfos = HeldQuests(p).Select(q => new SlotInfo { typeId = SlotId(q), questTypeId = q.Id, counterValue = Counter(p, q), complete = Complete(p, q) }).ToArray(),
+				DailySlotsReviveCount = p.QuestsCollected.Count,
+				SlotInfos = new SlotInfo[0],
+			};
+		}
+
+		/// <summary>
+		/// The quests whose daily slots the player holds today; at midnight UTC the collected ones are back.
+		/// </summary>
+		List<Quest> HeldQuests(Player p)
+		{
+			if (p.QuestsDay != DateTime.UtcNow.Date)
+			{
+				p.QuestsDay = DateTime.UtcNow.Date;
+				p.QuestsCollected.Clear();
+			}
+			return Catalog.Quests.Where(q => !p.QuestsCollected.Contains(q.Id)).ToList();
+		}
+
+		int SlotId(Quest q)
+		{
+			return Catalog.Quests.IndexOf(q) + 1;
+		}
+
+		static short Counter(Player p, Quest q)
+		{
+			short counter;
+			p.QuestCounters.TryGetValue(q.Id, out counter);
+			return counter;
+		}
+
+		static bool Complete(Player p, Quest q)
+		{
+			return Counter(p, q) >= q.CounterMax;
+		}
+
+		/// <summary>
+		/// A won battle counts one for each quest held (a hero's quest only when played as that hero); a
+		/// quest completed so is told to the client.
+		/// </summary>
+		void CountWin(Player p, short heroId)
+		{
+			var counted = HeldQuests(p).Where(q => !Complete(p, q) && (q.HeroId == 0 || q.HeroId == heroId)).ToList();
+			foreach (var q in counted)
+				p.QuestCounters[q.Id] = (short)(Counter(p, q) + 1);
+			if (counted.Any(q => Complete(p, q)))
+				PushQuests(p);
+		}
+
+		/// <summary>
+		/// The count of complete slots the player holds, which the menu bar's quests button shows as a badge.
+		/// </summary>
+		void PushQuests(Player p)
+		{
+			if (p.Session != null)
+				p.Session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.PLAYERQUESTS,
+					new Shared.Protocol.PlayerContext.Quests { CompletedQuestsCount = HeldQuests(p).Count(q => Complete(p, q)) });
 		}
 	}
 }

@@ -54,6 +54,15 @@ namespace GameServer
 		/// The rewards of the last synchronous battle, until the client asks for them.
 		/// </summary>
 		public Shared.Protocol.Rewards.RewardsResponse LastRewards;
+		/// <summary>
+		/// Each quest's counter (by quest id), up to the quest's CounterMax.
+		/// </summary>
+		public readonly Dictionary<int, short> QuestCounters = new Dictionary<int, short>();
+		/// <summary>
+		/// The quests collected on the UTC day QuestsDay; their daily slots are back the day after.
+		/// </summary>
+		public readonly HashSet<int> QuestsCollected = new HashSet<int>();
+		public DateTime QuestsDay;
 
 		/// <summary>
 		/// The open meta connection, null while offline.

@@ -109,6 +109,8 @@ namespace GameServer
 			var response = new RewardsResponse();
 			response.BaseRewards = Give(p, hero, full == null ? null : full.BaseReward);
 			response.WinRewards = win ? Give(p, hero, full == null ? null : full.WinReward) : new RewardInfo[0];
+			if (win)
+				CountWin(p, heroId);
 			response.PlayerLevelUpRewards = new RewardInfo[0];
 			response.RewardedPlayer = new Shared.Protocol.PlayerContext.Player(p.Level, p.Experience, (p.Level - 1) * 1000, p.Level * 1000) { OldLevelData = oldPlayer };
 			response.RewardedHeroes = new Hero[0];
@@ -122,6 +124,25 @@ namespace GameServer
 			}
 			PushCommon(p);
 			return response;
+		}
+
+		/// <summary>
+		/// A quest's rewards, given as a battle's: resources to the balance, hero experience to the hero it names.
+		/// </summary>
+		RewardInfo[] GiveQuest(Player p, Shared.Meta.Quests.Common.Quest quest)
+		{
+			Func<RewardType, RewardResourcesSubtype, int> sum = (type, subtype) => quest.Rewards.Where(r => r.Type == type && r.Subtype == (short)subtype).Sum(r => r.Value);
+			var reward = new Rewards.Reward
+			{
+				resources = new PlayerResources(sum(RewardType.Resources, RewardResourcesSubtype.Hard), sum(RewardType.Resources, RewardResourcesSubtype.Soft),
+					sum(RewardType.Resources, RewardResourcesSubtype.Uncom), sum(RewardType.Resources, RewardResourcesSubtype.Rare)),
+				experiences = quest.Rewards.Where(r => r.Type == RewardType.HeroExperience).Select(r => new Rewards.HeroExperience { id = r.Subtype, value = r.Value }).ToArray(),
+			};
+			HeroState hero = p.Heroes.Values.FirstOrDefault(h => reward.experiences.Any(e => e.id == h.Id));
+			var given = Give(p, hero, reward);
+			if (hero != null && p.Session != null)
+				p.Session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HEROES, HeroesData(p, new[] { hero }));
+			return given;
 		}
 
 		RewardInfo[] Give(Player p, HeroState hero, Rewards.IReward reward)
