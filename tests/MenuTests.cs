@@ -271,5 +271,46 @@ namespace Tests
 				run.StepUntil(() => !daily.gameObject.activeInHierarchy);
 			}
 		}
+
+		/// <summary>
+		/// Won battles count for the daily quests; the quests screen shows the complete slot, whose button shows
+		/// the quest's rewards in the reward alert, and Collect takes the slot out of the list; the meta gives the
+		/// rewards and the header shows the new balance.
+		/// </summary>
+		[Fact]
+		public void QuestsCompleteSlotIsCollectedThroughTheRewardAlert()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				GUIMainMenuScreenView menu = Shown<GUIMainMenuScreenView>(run);
+				run.StepUntil(CoreLoopState.MainMenu);
+				var quest = run.Server.Catalog.Quests[0];
+				var win = new Shared.Meta.BattlePlayerResult { PlayerId = run.Me.Id, ResultType = Shared.Meta.BattleResultType.Win, HeroDescriptionId = run.Me.Heroes.Keys.First() };
+				for (int i = 0; i < quest.CounterMax; i++)
+				{
+					bool saved = false;
+					Network.NetworkLayer.Instance.MetaNetwork.SendQuery(Common.MetaGame.MetaCommand.Game, (byte)Common.MetaGame.ArenaMessages.SAVE_ASYNC_BATTLE_RESULT,
+						new Shared.Protocol.SaveAsyncBattleResultRequest(Shared.Meta.BattleType.AsyncPVP, new[] { win }), run.Machine).ResponseHandler(msg => saved = true);
+					run.StepUntil(() => saved);
+				}
+				run.StepUntil(() => run.Machine.PlayerData.HasNewQuests.Get());
+				int uncom = run.Me.Balance.UncomValue;
+
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Quests));
+				Client.UI.Quests.GUIQuestsView quests = Shown<Client.UI.Quests.GUIQuestsView>(run);
+				ScrollRect list = UiViews.Field<ScrollRect>(quests.ScrollView, "_scroll");
+				Client.UI.Quests.GUIQuestSlot slot = null;
+				run.StepUntil(() => (slot = list.content.GetComponentsInChildren<Client.UI.Quests.GUIQuestSlot>().FirstOrDefault(s => Text(s, "titleLabel") == quest.Name)) != null);
+				UiViews.Click(UiViews.Field<Button>(slot, "completeButton"));
+				GUIRewardAlertView alert = Shown<GUIRewardAlertView>(run);
+				Assert.Equal(quest.Rewards.Select(r => r.Value.ToString()), alert.GetComponentsInChildren<SmallRewardSlot>().Select(r => Text(r, "quantityLabel")));
+
+				UiViews.Click(UiViews.Field<UIButtonView>(alert, "_btnCancel"));
+				run.StepUntil(() => !alert.gameObject.activeInHierarchy);
+				Assert.DoesNotContain(quest.Name, list.content.GetComponentsInChildren<Client.UI.Quests.GUIQuestSlot>().Select(s => Text(s, "titleLabel")));
+				Assert.Equal(uncom + quest.Rewards[0].Value, run.Me.Balance.UncomValue);
+				run.StepUntil(() => Text(menu.header, "_lblUncomCurrency") == run.Me.Balance.UncomValue.ToString() && !run.Machine.PlayerData.HasNewQuests.Get());
+			}
+		}
 	}
 }

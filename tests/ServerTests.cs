@@ -326,8 +326,8 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The quest slots are the player's daily slots of the shipped quest data, each at none; checking a
-		/// slot the player holds rewards nothing, checking another is refused.
+		/// The quest slots are the player's daily slots of the shipped quest data, a new player's each at none;
+		/// checking a slot that is not complete is refused, as is checking one the player does not hold.
 		/// </summary>
 		[Fact]
 		public void QuestSlotsHoldTheShippedQuests()
@@ -341,8 +341,7 @@ namespace Tests
 				Assert.All(slots.DailySlotInfos, s => Assert.False(s.complete || s.counterValue != 0));
 
 				var check = new Shared.Protocol.Quests.CheckSlotsRequest { slotIds = new[] { slots.DailySlotInfos[0].typeId } };
-				var checkedSlot = (Shared.Protocol.Quests.CheckSlotsResponse)client.Query(MetaCommand.QUESTS, (byte)MetaMethod.CHECK_SLOTS, check).ResponseData;
-				Assert.Empty(checkedSlot.Rewards.BaseRewards);
+				Assert.Equal(Error.BAD_REQUEST, client.Query(MetaCommand.QUESTS, (byte)MetaMethod.CHECK_SLOTS, check).ResponseState);
 				check.slotIds = new[] { slots.DailySlotInfos.Max(s => s.typeId) + 1 };
 				Assert.Equal(Error.BAD_REQUEST, client.Query(MetaCommand.QUESTS, (byte)MetaMethod.CHECK_SLOTS, check).ResponseState);
 			}
