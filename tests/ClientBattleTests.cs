@@ -218,9 +218,9 @@ namespace Tests
 
 		/// <summary>
 		/// The in-game scoreboard's boards show the kills and deaths the battle's statistics report:
-		/// an enemy hero killed (by the settings' cheat line) counts one death on his board; a dead
-		/// teammate's respawn time on his is refreshed while the board is shown (a creep's death
-		/// before it, which has no board, stops it not).
+		/// an enemy hero killed (by the settings' cheat line) counts one death on his board; the
+		/// player's own dead hero counts down to his respawn on his while the board is shown (a
+		/// creep's death before it, which has no board, stops it not).
 		/// </summary>
 		[Fact]
 		public void TheScoreboardShowsTheDeathsTheBattleReports()
@@ -255,14 +255,17 @@ namespace Tests
 			}
 			hud.InGameSettings.CheatEnterDelegate("/cmd killentity " + creep.Id);
 			Step(battle, 10);
+			// A hero killed by its id is gone for good; the player's own hero ("self") comes back,
+			// and its board counts down to the respawn time the battle gives.
 			IUnit player = UiViews.Field<IUnit>(hud, "playerUnit");
-			IUnit mate = boards.Keys.Select(id => world.FindUnit(id)).First(u => u.Role.TeamId == player.Role.TeamId && !u.Id.Equals(player.Id));
-			hud.InGameSettings.CheatEnterDelegate("/cmd killentity " + mate.Id);
+			hud.InGameSettings.CheatEnterDelegate("/cmd killentity self");
 			Step(battle, 10);
-			var respawn = UiViews.Field<TMPro.TextMeshProUGUI>(boards[mate.Id], "_deathTimer");
+			Assert.False(player.IsAlive);
+			var respawn = UiViews.Field<TMPro.TextMeshProUGUI>(boards[player.Id], "_deathTimer");
 			int left = int.Parse(respawn.text);
+			Assert.InRange(left, 1, 60);
 			Step(battle, 150);
-			Assert.NotEqual(left, int.Parse(respawn.text));
+			Assert.Equal(left - 3, int.Parse(respawn.text));
 		}
 
 		/// <summary>
