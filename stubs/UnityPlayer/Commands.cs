@@ -228,6 +228,8 @@ namespace UnityPlayer
 							Console.Out.WriteLine("  button " + at + state);
 						else if (control is Toggle)
 							Console.Out.WriteLine("  toggle " + at + (((Toggle)control).isOn ? " on" : " off") + state);
+						else if (control is Dropdown)
+							Console.Out.WriteLine("  dropdown " + at + state);
 						else if (control is InputField)
 							Console.Out.WriteLine("  input " + at + ": " + Quoted(((InputField)control).text) + state);
 						else if (control == null && (Handlers<IPointerDownHandler>(part.gameObject).Any() || Handlers<IPointerClickHandler>(part.gameObject).Any() || Handlers<IDragHandler>(part.gameObject).Any()))

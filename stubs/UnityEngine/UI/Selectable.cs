@@ -322,7 +322,7 @@ namespace UnityEngine.UI
 		}
 	}
 
-	public partial class Dropdown : Selectable
+	public partial class Dropdown : Selectable, IPointerClickHandler
 	{
 		[Serializable]
 		public class DropdownEvent : UnityEvent<int>
@@ -400,8 +400,37 @@ namespace UnityEngine.UI
 				m_CaptionText.text = m_Value < m_Options.Count ? m_Options[m_Value].text ?? "" : "";
 		}
 
+		GameObject m_List;
+
+		/// <summary>A click opens the list of options under the dropdown: an item each, a toggle showing its text, the current one on.</summary>
+		public virtual void OnPointerClick(PointerEventData eventData)
+		{
+			if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable() || m_List != null)
+				return;
+			m_List = new GameObject("DropdownList", typeof(RectTransform));
+			m_List.transform.SetParent(transform, false);
+			for (int i = 0; i < m_Options.Count; i++)
+			{
+				int index = i;
+				GameObject item = new GameObject("Item", typeof(RectTransform));
+				item.transform.SetParent(m_List.transform, false);
+				item.AddComponent<Text>().text = m_Options[i].text;
+				Toggle toggle = item.AddComponent<Toggle>();
+				toggle.isOn = i == m_Value;
+				// A click on an item picks it and closes the list.
+				toggle.onValueChanged.AddListener(on =>
+				{
+					value = index;
+					Hide();
+				});
+			}
+		}
+
 		public void Hide()
 		{
+			if (m_List != null)
+				Destroy(m_List);
+			m_List = null;
 		}
 	}
 
