@@ -386,7 +386,7 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// An async battle's result is rewarded from the server's Rewards.xml: the base reward always, the
+		/// An async battle's result is rewarded from the shipped Rewards.xml: the base reward always, the
 		/// win reward only on a win, the hero experience to the hero played.
 		/// </summary>
 		[Fact]

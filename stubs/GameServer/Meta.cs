@@ -34,10 +34,10 @@ namespace GameServer
 		readonly Server mServer;
 		readonly Rewards.IDescriptions mRewards;
 
-		public Meta(Server server)
+		public Meta(Server server, string dataDir)
 		{
 			mServer = server;
-			mRewards = new Rewards.XmlReader(AppContext.BaseDirectory).Read();
+			mRewards = new Rewards.XmlReader(dataDir).Read();
 		}
 
 		Players Players

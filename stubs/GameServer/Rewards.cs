@@ -1,5 +1,5 @@
 // Stand-in for the game's meta server: battle results and their rewards, per Shared.Meta.Rewards read from
-// the server's Rewards.xml; the GAME_OPERATION requests of the client's async and PvE battles.
+// the client's Rewards.xml; the GAME_OPERATION requests of the client's async and PvE battles.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -168,12 +168,13 @@ namespace GameServer
 					hero.Level++;
 				AddInfo(given, RewardType.HeroExperience, hero.Id, experience.Value);
 			}
+			// The account's experience is told by the rewarded player's level data; the client's reward lists take hero
+			// experience and resources only.
 			if (reward.AccountExperience != null)
 			{
 				p.Experience += reward.AccountExperience.Value;
 				while (p.Experience >= p.Level * 1000)
 					p.Level++;
-				AddInfo(given, RewardType.PlayerExperience, 0, reward.AccountExperience.Value);
 			}
 			Box box = reward.PurchaseBoxId == 0 ? null : Catalog.FindBox(reward.PurchaseBoxId);
 			if (box != null && box.Item.ItemType == Item.Type.PurchaseHero)

@@ -22,7 +22,7 @@ namespace GameServer
 
 		/// <summary>
 		/// Ports 0 take free ones (meta and battle only). dataDir holds the client's Assets (the hero
-		/// descriptions); null looks for 001_Client upward from the working folder and the program.
+		/// descriptions, the rewards); null looks for 001_Client upward from the working folder and the program.
 		/// </summary>
 		public Server(int httpPort, int metaPort, int battlePort, string dataDir = null)
 		{
@@ -30,7 +30,7 @@ namespace GameServer
 			HttpPort = httpPort;
 			dataDir = dataDir ?? FindDataDir();
 			Catalog = new Catalog(dataDir);
-			Meta = new Meta(this);
+			Meta = new Meta(this, dataDir);
 			mAuth = new AuthHttp(this);
 			mMetaServer = new MetaServer(this, metaPort);
 			BattleNode = new BattleNode(battlePort, dataDir);
