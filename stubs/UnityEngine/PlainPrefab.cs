@@ -4,7 +4,7 @@
 //   TYPE            a component on the object (full or short name). Its serialized component and GameObject
 //                   fields get a child object each (a part), built the same way; its other serialized fields a
 //                   blank value: a sprite of one blank atlas, a blank material and animator controller, empty
-//                   arrays and lists, scriptable objects, and serializable classes whose fields are filled the
+//                   arrays and lists, scriptable objects, and serializable classes (and the structs of an array or list) whose fields are filled the
 //                   same way (PATH goes on through them, and through a controller's clips, m_Clips).
 //   PATH = VALUE    a serialized field's (or property's) value; PATH is field names from the object's
 //                   components (a part's step may name a field of another of its components), dotted, an element as NAME[i]; an array's or list's value is its count; a
@@ -185,7 +185,7 @@ namespace UnityEngine
 
 		static bool Serializable(Type type)
 		{
-			return type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false) && type.Assembly != typeof(object).Assembly && !typeof(Object).IsAssignableFrom(type);
+			return (type.IsClass || (type.IsValueType && !type.IsPrimitive && !type.IsEnum)) && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false) && type.Assembly != typeof(object).Assembly && !typeof(Object).IsAssignableFrom(type);
 		}
 
 		/// <summary>A part: a child object (a RectTransform under one) holding the field's component and the extra ones the form names.</summary>
@@ -255,12 +255,16 @@ namespace UnityEngine
 					owner = c;
 					break;
 				}
+			IList list = null;
+			int element = -1;
 			for (int i = 0; member != null; i++)
 			{
 				object current = Get(owner, member);
 				if (Index(steps[i]) >= 0)
 				{
-					owner = ((IList)current)[Index(steps[i])];
+					list = (IList)current;
+					element = Index(steps[i]);
+					owner = list[element];
 					if (i == steps.Length - 1)
 						return;
 				}
@@ -269,6 +273,9 @@ namespace UnityEngine
 					Type type = member is FieldInfo f ? f.FieldType : ((PropertyInfo)member).PropertyType;
 					if (!(current is IList))
 						Put(owner, member, Parse(go, type, value));
+					// A struct element is a copy: it goes back into its list.
+					if (owner.GetType().IsValueType && list != null)
+						list[element] = owner;
 					return;
 				}
 				else if ((owner = current) == null)
