@@ -4,8 +4,9 @@
 //   TYPE            a component on the object (full or short name). Its serialized component and GameObject
 //                   fields get a child object each (a part), built the same way; its other serialized fields a
 //                   blank value: a sprite of one blank atlas, a blank material and animator controller, empty
-//                   arrays and lists, scriptable objects, and serializable classes (and the structs of an array or list) whose fields are filled the
-//                   same way (PATH goes on through them, and through a controller's clips, m_Clips).
+//                   arrays and lists, scriptable objects, and serializable classes (and the structs of an array
+//                   or list) whose fields are filled the same way (PATH goes on through them, and through a
+//                   controller's clips, m_Clips).
 //   PATH = VALUE    a serialized field's (or property's) value; PATH is field names from the object's
 //                   components (a part's step may name a field of another of its components), dotted, an element as NAME[i]; an array's or list's value is its count; a
 //                   reference's value is an asset's path (Assets/...), a part of the same object by its PATH, or
