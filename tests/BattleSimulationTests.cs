@@ -260,13 +260,28 @@ namespace Tests
 			// The player's console destroys the enemy's base: the map's end trigger finishes the
 			// battle a few seconds later, the player's team won.
 			var enemyBase = Unit(battle, u => u.Tag == "Base_2");
-			battle.Player.Cheat(hero.Id, battle.Role, "/cmd finishbattle enemy");
+			battle.Player.Cheat(hero.Id, battle.Role, "/cmd finishbattle self");
 			battle.Run(DeltaTime.FromSeconds(4));
 			Assert.False(enemyBase.IsAlive);
 			Assert.False(battle.IsFinished);
 			battle.Run(DeltaTime.FromSeconds(1));
 			Assert.True(battle.IsFinished);
 			Assert.Equal(battle.Role.TeamId, battle.Winner);
+		}
+
+		/// <summary>The in-game settings' ForceDefeat: the caller's own base falls and the other team wins.</summary>
+		[Fact]
+		public void FinishBattleEnemyCheatEndsTheBattleInTheCallersDefeat()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			var ownBase = Unit(battle, u => u.Tag == "Base_" + battle.Role.TeamId);
+			battle.Player.Cheat(hero.Id, battle.Role, "/cmd finishbattle enemy");
+			battle.Run(DeltaTime.FromSeconds(5));
+			Assert.False(ownBase.IsAlive);
+			Assert.True(battle.IsFinished);
+			Assert.Equal(3 - battle.Role.TeamId, battle.Winner);
 		}
 
 		[Fact]

@@ -203,8 +203,9 @@ namespace Shared.Battle
 
                 public override AbstractCheatCode Construct(CheatCommand command, string[] cheatArgs, ITrustedWorldController world)
                 {
-                    // Only "self" and "enemy" set a team. "enemy" always picks Right, whatever the
-                    // caller's team is, and any other argument leaves the team at 0.
+                    // Only "self" and "enemy" set a team: "self" wins (the other team's base is
+                    // taken), "enemy" wins for the other team (the caller's own base is taken), and
+                    // any other argument leaves the team at 0.
                     var teamForLoose = 0;
                     if (cheatArgs[2].Trim() == "self")
                     {
@@ -213,7 +214,7 @@ namespace Shared.Battle
 
                     if (cheatArgs[2].Trim() == "enemy")
                     {
-                        teamForLoose = (int)ETeamId.Right;
+                        teamForLoose = command.SourcePlayerRole.TeamId;
                     }
 
                     var units = world.UnitRepository.All;
@@ -241,7 +242,7 @@ namespace Shared.Battle
                 try
                 {
                     var unitEnumerator = mWorld.Selector.SelectUnits(unit => unit.Id == mAffectedEntityId).GetEnumerator();
-                    // The opposing base is killed with the respawn flag set to true.
+                    // The losing team's base is killed with the respawn flag set to true.
                     kill(unitEnumerator, true);
                     return base.Apply();
                 }
