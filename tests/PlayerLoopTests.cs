@@ -22,5 +22,52 @@ namespace Tests
 			Assert.False(go);
 			Assert.Null(GameObject.Find("fx"));
 		}
+
+		/// <summary>The dev scene opened as UnityPlayer opens it, run for the seconds given at 60 frames a second.</summary>
+		static void RunDevScene(string name, float seconds)
+		{
+			EngineLoop.Reset();
+			UnityPlayer.Player.FromArgs(new[] { "--scene", "Assets/DevScenes/" + name + ".unity", "--component", name }).Boot();
+			Step(seconds);
+		}
+
+		static void Step(float seconds)
+		{
+			for (int i = 0; i < Mathf.RoundToInt(seconds * 60f); i++)
+				EngineLoop.Step(1f / 60f);
+		}
+
+		/// <summary>The FX demo's control loads its scene again by its build index once its time runs out; the scene holds a fresh control.</summary>
+		[Fact]
+		public void FxDemoLoadsItsSceneAgainAfterItsResetTime()
+		{
+			RunDevScene("FX_Demo_control", 4f);
+			FX_Demo_control first = Object.FindObjectOfType<FX_Demo_control>();
+			Step(2f);
+			FX_Demo_control second = Object.FindObjectOfType<FX_Demo_control>();
+			Assert.False(first);
+			Assert.True(second.resetTime > 3f);
+			Step(2f);
+			Assert.Same(second, Object.FindObjectOfType<FX_Demo_control>());
+		}
+
+		/// <summary>The demolisher dashes forward, then comes back turned for its second dash.</summary>
+		[Fact]
+		public void DemolisherDashesThenTurns()
+		{
+			RunDevScene("demolisher_demo_script", 0.9f);
+			Transform demolisher = Object.FindObjectOfType<demolisher_demo_script>().transform;
+			Assert.True(demolisher.position.z > 1f);
+			Step(1.2f);
+			Assert.Equal(90f, demolisher.eulerAngles.y, 1);
+		}
+
+		/// <summary>The projectiles' explosions go away after their time: a few stand at once, not all made.</summary>
+		[Fact]
+		public void ProjectileExplosionsGoAway()
+		{
+			RunDevScene("ProjectileSpawn", 5f);
+			Assert.InRange(Object.FindObjectsOfType<DestroyAfterTime>().Length, 1, 2);
+		}
 	}
 }

@@ -25,6 +25,15 @@ public class HttpTest : MonoBehaviour, Network.Client.INetworkResponseListener
 	/// </summary>
 	string sesionId = string.Empty;
 
+	/// <summary>
+	/// Its replies are only logged, and a test scene starts no core loop: the config's log consumers are
+	/// registered here, as the core loop registers them (and BotStarter its own).
+	/// </summary>
+	void Awake()
+	{
+		Client.Battle.RegisterLogger.init(GameConfig.GetInstance());
+	}
+
 	void OnGUI()
 	{
 		if( GUI.Button(new Rect(10, 10, 150, 30), "Create guest") )

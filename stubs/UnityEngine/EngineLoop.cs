@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (not rebuilt): the player loop. It keeps the live GameObjects, sends the
-// MonoBehaviour messages (Awake, OnEnable, OnLevelWasLoaded, Start, FixedUpdate, Update, LateUpdate,
+// MonoBehaviour messages (Awake, OnEnable, OnLevelWasLoaded, Start, FixedUpdate, Update, LateUpdate, OnGUI,
 // OnDisable, OnDestroy) found by reflection, runs coroutines and Invoke timers, updates the animators, and destroys
 // objects at the end of a frame.
 using System;
@@ -268,8 +268,32 @@ namespace UnityEngine
 				if (StateOf(b).Started)
 					CallMessage(b, "LateUpdate", null);
 
+			// The immediate-mode GUI after LateUpdate: a press not taken by a button drawn this frame is dropped.
+			GUI.s_Drawn.Clear();
+			foreach (MonoBehaviour b in LiveBehaviours())
+				if (StateOf(b).Started)
+					CallMessage(b, "OnGUI", null);
+			GUI.s_Pressed.Clear();
+			GUI.s_Shown.Clear();
+			GUI.s_Shown.AddRange(GUI.s_Drawn);
+
 			RunRoutines(true);
 			DestroyPending();
+		}
+
+		/// <summary>The labels of the buttons the last frame's OnGUI drew (GUI.Button), in their order.</summary>
+		public static IList<string> GuiButtons()
+		{
+			return GUI.s_Shown.ToArray();
+		}
+
+		/// <summary>A touch on a button the last frame's OnGUI drew: the next GUI.Button call with its label answers true.</summary>
+		public static bool PressGuiButton(string label)
+		{
+			if (!GUI.s_Shown.Contains(label))
+				return false;
+			GUI.s_Pressed.Add(label);
+			return true;
 		}
 
 		static void RunTimers()
@@ -501,6 +525,7 @@ namespace UnityEngine
 			s_LoadedLevels.Clear();
 			s_SceneLoads.Clear();
 			s_Loading.Clear();
+			GUI.s_Shown.Clear();
 			QuitRequested = false;
 			Time.Reset();
 			UnityEngine.SceneManagement.SceneManager.Reset();

@@ -572,12 +572,20 @@ namespace UnityEngine
 	{
 	}
 
-	/// <summary>The immediate-mode GUI draws nothing, so no button is ever pressed.</summary>
+	/// <summary>
+	/// The immediate-mode GUI draws nothing; the buttons a frame's OnGUI draws are kept by their labels, and a
+	/// touch the host gives one of them (EngineLoop.PressGuiButton) makes the next call that draws it answer true, once.
+	/// </summary>
 	public partial class GUI
 	{
+		internal static readonly List<string> s_Drawn = new List<string>();
+		internal static readonly List<string> s_Shown = new List<string>();
+		internal static readonly HashSet<string> s_Pressed = new HashSet<string>();
+
 		public static bool Button(Rect position, string text)
 		{
-			return false;
+			s_Drawn.Add(text);
+			return s_Pressed.Remove(text);
 		}
 	}
 

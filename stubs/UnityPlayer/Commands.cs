@@ -1,7 +1,8 @@
 // Stand-in for the Unity player's touch screen, keyboard and display (the host's part): it reads standard
 // input, one command a line, and takes each between two frames: taps and drags are handed to the handler
-// interfaces under them as the event system hands a touch on (pointer down, drags, up, click), typed text goes
-// into an input field and is submitted, and the windows under the root UI panels are printed as text.
+// interfaces under them as the event system hands a touch on (pointer down, drags, up, click), or press a button the
+// immediate-mode GUI drew (OnGUI's GUI.Button) by its label, typed text goes into an input field and is submitted,
+// and the windows under the root UI panels (with none, the scene's objects) are printed as text.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -74,6 +75,8 @@ namespace UnityPlayer
 				Screen();
 			else if (words[0] == "wait" && words.Length == 2 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
 				m_WaitUntil = Time.unscaledTime + seconds;
+			else if (words[0] == "tap" && words.Length > 1 && EngineLoop.PressGuiButton(line.Substring(4).Trim().Trim('"')))
+				return;
 			else if (words[0] == "tap" && words.Length == 2)
 				Touch(words[1], Vector2.zero);
 			else if (words[0] == "drag" && move.Length == 2 && float.TryParse(move[0], NumberStyles.Float, CultureInfo.InvariantCulture, out dx) && float.TryParse(move[1], NumberStyles.Float, CultureInfo.InvariantCulture, out dy))
@@ -81,7 +84,7 @@ namespace UnityPlayer
 			else if (words[0] == "type" && words.Length >= 2)
 				Type(words[1], words.Length == 3 ? words[2] : "");
 			else
-				Console.Out.WriteLine("UnityPlayer: unknown command (tap PATH, drag PATH DX DY, type PATH TEXT, wait SECONDS, screen): " + line);
+				Console.Out.WriteLine("UnityPlayer: unknown command (tap PATH or LABEL, drag PATH DX DY, type PATH TEXT, wait SECONDS, screen): " + line);
 		}
 
 		void Touch(string path, Vector2 move)
@@ -236,8 +239,21 @@ namespace UnityPlayer
 							Console.Out.WriteLine("  touch " + at);
 					}
 				}
-			if (windows == 0)
+			// The buttons the last frame's OnGUI drew, over everything else.
+			IList<string> gui = EngineLoop.GuiButtons();
+			foreach (string label in gui)
+				Console.Out.WriteLine("gui " + Quoted(label));
+			if (windows == 0 && gui.Count == 0)
 				Console.Out.WriteLine("UnityPlayer: no window is open under a root UI panel");
+			// With no window open (a dev scene), the world: the active scene and where its objects stand.
+			if (windows == 0)
+			{
+				UnityEngine.SceneManagement.Scene scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
+				Console.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "scene {0}, loaded {1:F1} s ago", scene.path, Time.timeSinceLevelLoad));
+				foreach (Transform root in m_Roots.Where(t => t.gameObject.activeInHierarchy && t.gameObject.scene == scene))
+					Console.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "object {0} at ({1:F1}, {2:F1}, {3:F1}) turned ({4:F0}, {5:F0}, {6:F0})", Name(root),
+						root.position.x, root.position.y, root.position.z, root.eulerAngles.x, root.eulerAngles.y, root.eulerAngles.z));
+			}
 			// The world is drawn as the main camera sees it (it follows the player's hero in a battle).
 			Camera main = Camera.main;
 			if (main != null)

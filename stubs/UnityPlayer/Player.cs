@@ -116,6 +116,23 @@ namespace UnityPlayer
 					SceneManager.MoveGameObjectToScene(PlainPrefab.Read(root, false), scene);
 		}
 
+		/// <summary>
+		/// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder), and
+		/// wake together once all are on it; a component the scene's prefab holds is the scene's own.
+		/// </summary>
+		void AddComponents(Assembly[] assemblies)
+		{
+			GameObject held = null;
+			foreach (string name in Components)
+			{
+				Type type = FindType(assemblies.Append(typeof(GameObject).Assembly).ToArray(), name);
+				held = held ?? (UnityEngine.Object.FindObjectOfType(type) as Component)?.gameObject ?? new GameObject(type.Name);
+				held.SetActive(false);
+				Client.PrefabPlaceholder.Add(held, type);
+			}
+			held?.SetActive(true);
+		}
+
 		/// <summary>Opens the scene as the engine does before the first frame.</summary>
 		public void Boot()
 		{
@@ -127,22 +144,15 @@ namespace UnityPlayer
 			{
 				AddScenePrefab(SceneManager.GetActiveScene());
 				AddSceneObjects(assemblies, SceneManager.GetActiveScene());
-				// The named components stand on one object, filled as a scene holds them (Client.PrefabPlaceholder),
-				// and wake together once all are on it; a component the scene's prefab holds is the scene's own.
-				GameObject held = null;
-				foreach (string name in Components)
-				{
-					Type type = FindType(assemblies.Append(typeof(GameObject).Assembly).ToArray(), name);
-					held = held ?? (UnityEngine.Object.FindObjectOfType(type) as Component)?.gameObject ?? new GameObject(type.Name);
-					held.SetActive(false);
-					Client.PrefabPlaceholder.Add(held, type);
-				}
-				held?.SetActive(true);
+				AddComponents(assemblies);
 			});
 			SceneManager.sceneLoaded += (scene, mode) =>
 			{
 				AddScenePrefab(scene);
 				AddSceneObjects(assemblies, scene);
+				// The opened scene loaded again (by its build index, 0) holds what it held at the start.
+				if (scene.buildIndex == 0)
+					AddComponents(assemblies);
 			};
 			CallInitializers(assemblies, RuntimeInitializeLoadType.BeforeSceneLoad);
 			EngineLoop.WakeScene();

@@ -1,7 +1,8 @@
-// Stand-in for the Unity engine (not rebuilt): scenes are named and empty. The loaded scenes are kept in a
-// list; every GameObject belongs to one (the active scene when it was made, or DontDestroyOnLoad). Loading
-// a scene singly unloads the others, destroying their objects; loading it additively keeps them. A level
-// loaded singly sends the MonoBehaviour message OnLevelWasLoaded on the next frame.
+// Stand-in for the Unity engine (not rebuilt): scenes are named and empty; the build's scenes are the one the
+// player opened first (build index 0). The loaded scenes are kept in a list; every GameObject belongs to one
+// (the active scene when it was made, or DontDestroyOnLoad). Loading a scene singly unloads the others,
+// destroying their objects; loading it additively keeps them. A level loaded singly sends the MonoBehaviour
+// message OnLevelWasLoaded on the next frame.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,7 +33,7 @@ namespace UnityEngine.SceneManagement
 
 		public int buildIndex
 		{
-			get { return -1; }
+			get { return SceneManager.s_BuildScenes.IndexOf(path); }
 		}
 
 		public bool isLoaded
@@ -58,6 +59,8 @@ namespace UnityEngine.SceneManagement
 		internal static readonly List<Scene> s_Loaded = new List<Scene>();
 		static Scene s_Active;
 		internal static readonly Scene s_DontDestroyOnLoad = new Scene { m_Path = "DontDestroyOnLoad", m_Handle = -1 };
+		// The build's scenes: the one the player opened first, at index 0.
+		internal static readonly List<string> s_BuildScenes = new List<string>();
 
 		public static event Action<Scene, LoadSceneMode> sceneLoaded;
 		public static event Action<Scene> sceneUnloaded;
@@ -83,7 +86,10 @@ namespace UnityEngine.SceneManagement
 		/// <summary>Opens the first scene by path or name and makes it active, as the host does before the first frame.</summary>
 		public static void SetActiveScenePath(string path)
 		{
-			SetActiveScene(Open(path));
+			Scene scene = Open(path);
+			if (s_BuildScenes.Count == 0)
+				s_BuildScenes.Add(scene.path);
+			SetActiveScene(scene);
 		}
 
 		public static bool SetActiveScene(Scene scene)
@@ -130,7 +136,12 @@ namespace UnityEngine.SceneManagement
 
 		public static void LoadScene(int sceneBuildIndex)
 		{
-			LoadScene("Scene" + sceneBuildIndex);
+			if (sceneBuildIndex < 0 || sceneBuildIndex >= s_BuildScenes.Count)
+			{
+				Debug.LogError("Scene with build index " + sceneBuildIndex + " couldn't be loaded because it has not been added to the build settings");
+				return;
+			}
+			LoadScene(s_BuildScenes[sceneBuildIndex]);
 		}
 
 		public static AsyncOperation LoadSceneAsync(string sceneName)
@@ -170,6 +181,7 @@ namespace UnityEngine.SceneManagement
 		internal static void Reset()
 		{
 			s_Loaded.Clear();
+			s_BuildScenes.Clear();
 			s_Active = new Scene();
 			sceneLoaded = null;
 			sceneUnloaded = null;
