@@ -126,6 +126,30 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// The hero list is a column that holds the first heroes; a drag up brings on the rest, as
+		/// the event system hands a drag to its scroll rect, so every hero is reached and the last picked.
+		/// </summary>
+		[Fact]
+		public void LobbyListReachesEveryHeroByADrag()
+		{
+			var (sm, view) = AsyncLobby();
+			var heroes = ResourceSystem.LoadUnitsDescriptions("Assets/LogicResources/Runtime/Logic/Blobs/Descriptions/Units/HeroDescriptions.bytes")
+				.UnitDescriptions.Where(u => u.Value.ClassType == Shared.Battle.UnitClassType.Hero).Select(u => u.Key).ToArray();
+			Assert.True(Cells(view).Length < heroes.Length);
+
+			ScrollRect scroll = UiViews.Field<ScrollRect>(UiViews.Field<LobbyHeroScrollView>(view, "_heroesScrollView"), "_scroll");
+			var drag = new PointerEventData(null) { button = PointerEventData.InputButton.Left, delta = new Vector2(0f, 10f) };
+			scroll.OnBeginDrag(drag);
+			for (int i = 0; i < 40; i++)
+				scroll.OnDrag(drag);
+			scroll.OnEndDrag(drag);
+			LobbyCell last = Cells(view).Last();
+			Assert.Equal(heroes.Last(), last.CellData.DescriptionId);
+			Tap(last);
+			Assert.Equal(LobbyCellState.Selected, last.GetState());
+		}
+
+		/// <summary>
 		/// A developers' build's campaign card opens the PvE missions menu in its scene, which lists
 		/// the missions of the campaign; a mission's tap leads to the lobby of that mission's scene.
 		/// </summary>

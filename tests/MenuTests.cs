@@ -179,6 +179,8 @@ namespace Tests
 
 				UiViews.Click(UiViews.Field<UIButtonView>(panels[0], "_btnEditBuild"));
 				GUIHeroInfoRunesPanelView runes = Assert.IsType<GUIHeroInfoRunesPanelView>(panels.Single(p => p.gameObject.activeSelf));
+				// An owned hero's runes show no buy button.
+				Assert.False(UiViews.Field<UIButtonView>(runes, "_btnBuyHeroUncomCurrency").gameObject.activeInHierarchy);
 				Dropdown pages = UiViews.Field<UIDropDownView>(runes, "_dropdownSelectBuild").GetComponent<Dropdown>();
 				run.StepUntil(() => pages.options.Count == 2);
 				// The picked item of the dropdown's list.
@@ -200,6 +202,32 @@ namespace Tests
 				UiViews.Click(UiViews.Field<UIButtonView>(rune, "_btnRuneAction"));
 				UiViews.Click(UiViews.Field<UIButtonView>(runes, "_btnSaveBuild"));
 				run.StepUntil(() => heroes.Any(h => h.RuneSets[1].Runes.Items.Select(r => r.Id).SequenceEqual(new byte[] { 0 })));
+			}
+		}
+
+		/// <summary>
+		/// The hero roster's first tab is a row of cards that holds the first heroes; a drag to the left, as the
+		/// event system hands it to its scroll rect, brings on the rest, up to the last hero of the data.
+		/// </summary>
+		[Fact]
+		public void HeroRosterReachesEveryHeroByADrag()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				GUIMainMenuScreenView menu = Shown<GUIMainMenuScreenView>(run);
+				run.StepUntil(CoreLoopState.MainMenu);
+				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Heroes));
+				GUIHeroRosterScreenView roster = Shown<GUIHeroRosterScreenView>(run);
+				ScrollRect scroll = UiViews.Field<ScrollRect>(roster.heroScrollView, "_scroll");
+				int heroes = run.Server.Catalog.Heroes.Count;
+				Assert.InRange(scroll.content.GetComponentsInChildren<HeroRosterSlot>().Length, 4, heroes - 1);
+
+				var drag = new PointerEventData(null) { button = PointerEventData.InputButton.Left, delta = new Vector2(-10f, 0f) };
+				scroll.OnBeginDrag(drag);
+				for (int i = 0; i < 40; i++)
+					scroll.OnDrag(drag);
+				scroll.OnEndDrag(drag);
+				Assert.Equal(heroes, scroll.content.GetComponentsInChildren<HeroRosterSlot>().Length);
 			}
 		}
 

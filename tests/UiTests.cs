@@ -297,6 +297,52 @@ namespace Tests
 			}
 		}
 		/// <summary>
+		/// A developers' build's debug panels start hidden and open on their buttons: the home screen's holds
+		/// the Polygon buttons and hides on its own tap; the settings' meta cheat panel holds the preset
+		/// buttons, whose tap puts the cheat it maps in the panel's line.
+		/// </summary>
+		[Fact]
+		public void DebugPanelsStartHiddenAndOpenOnTheirButtons()
+		{
+			UiViews.Engine();
+			var sm = new CoreLoopStateMachine(new SheduledTaskQueue());
+			sm.AddState(CoreLoopState.Init, new InitState(sm));
+			sm.SetStartState(CoreLoopState.Init);
+			UiViews.LoadBundles();
+			((Client.CoreLoop.PlayerData)sm.PlayerData).commonData.Set(new CommonData { PlayerName = "Tester", PlayerLevel = 1 });
+			sm.AddState(CoreLoopState.MainMenu, new MainMenuState(sm));
+			var developersBuild = (BindType<bool>)Director.Instance.GameConfig.DevelopersBuild;
+			bool wasDevelopersBuild = developersBuild.Get();
+			developersBuild.Set(true);
+			try
+			{
+				UiViews.Scene("startup");
+				sm.OnLevelWasLoaded("startup");
+				sm.SwitchState(CoreLoopState.MainMenu);
+				EngineLoop.Step(0.02f);
+				GUIMenuHomeScreenView home = UnityEngine.Object.FindObjectOfType<GUIMenuHomeScreenView>();
+				Assert.False(home.BtnMainmenuToPolygon.gameObject.activeInHierarchy);
+				UiViews.Click(home.BtnShowDebugPanel);
+				Assert.True(home.BtnMainmenuToPolygon.gameObject.activeInHierarchy && home.BtnMainmenuToDesignerPolygon.gameObject.activeInHierarchy);
+				UiViews.Click(home.BtnDebugPanel);
+				Assert.False(home.BtnMainmenuToPolygon.gameObject.activeInHierarchy);
+
+				UiViews.Click(UnityEngine.Object.FindObjectOfType<GUIMainMenuScreenView>().GetButtonForType(MainMenuButtonType.Settings));
+				GUISettingsScreenView settings = UnityEngine.Object.FindObjectOfType<GUISettingsScreenView>();
+				Assert.False(settings.CheatsPanel.gameObject.activeSelf);
+				UiViews.Click(settings.BtnShowCheatPanel);
+				EngineLoop.Step(0.02f);
+				FastCheat uncom = settings.CheatsPanel.GetComponentsInChildren<FastCheat>().Single(c => c.Name == "Uncom");
+				UiViews.Click(uncom);
+				Assert.Equal("adduncom 100", settings.CheatsPanel.InputField.text);
+			}
+			finally
+			{
+				developersBuild.Set(wasDevelopersBuild);
+			}
+		}
+
+		/// <summary>
 		/// A new player enters the main menu with the rename dialog: a 2-letter name is refused
 		/// there, and a 3-12 letter/digit name goes to the meta stand-in, which takes it.
 		/// </summary>
@@ -323,7 +369,7 @@ namespace Tests
 		}
 		
 		/// <summary>
-		/// The friends screen opened from the main menu's bar lists what the meta stand-in answers:
+		/// The friends screen opened from the main menu's bar (its title in the header) lists what the meta stand-in answers:
 		/// the request the player received first, with its accept button, then the friend; the
 		/// accept confirms the friendship on the meta.
 		/// </summary>
@@ -349,6 +395,7 @@ namespace Tests
 
 				UiViews.Click(menu.GetButtonForType(MainMenuButtonType.Friends));
 				run.StepUntil(() => (friends = UnityEngine.Object.FindObjectOfType<FriendsView>()) != null);
+				Assert.Equal("Friends", UiViews.Field<TextMeshProUGUI>(menu.header, "_lblHeader").text);
 				ScrollRect list = UiViews.Field<ScrollRect>(UiViews.Field<FriendScrollView>(friends, "_scroll"), "_scroll");
 				run.StepUntil(() => list.content.GetComponentsInChildren<FriendCell>().Length == 2);
 				FriendCell[] cells = list.content.GetComponentsInChildren<FriendCell>();
@@ -363,7 +410,7 @@ namespace Tests
 		}
 	
 		/// <summary>
-		/// The quests screen opened from the main menu's bar lists the meta's daily slots of the
+		/// The quests screen opened from the main menu's bar (its title in the header) lists the meta's daily slots of the
 		/// shipped quests, each at 0.
 		/// </summary>
 		[Fact]
@@ -378,6 +425,7 @@ namespace Tests
 				run.StepUntil(() => (quests = UnityEngine.Object.FindObjectOfType<Client.UI.Quests.GUIQuestsView>()) != null && quests.gameObject.activeSelf && !quests.StatusLabel.gameObject.activeSelf);
 
 				Assert.True(quests.ScrollView.gameObject.activeSelf);
+				Assert.Equal("Daily quests", UiViews.Field<TextMeshProUGUI>(menu.header, "_lblHeader").text);
 				var slots = UiViews.Field<ScrollRect>(quests.ScrollView, "_scroll").content.GetComponentsInChildren<Client.UI.Quests.GUIQuestSlot>();
 				Assert.Equal(new[] { "Daily victory", "Hero training" }, slots.Select(s => UiViews.Field<TextMeshProUGUI>(s, "titleLabel").text));
 				Assert.Equal("0/3", UiViews.Field<TextMeshProUGUI>(slots[0], "progressBarLabel").text);

@@ -14,7 +14,8 @@
 //                   (a window saved inactive, as the window system shows it: gameObject.active = false)
 //   PATH : TYPE     the part at PATH (each element of an array) is of that subclass
 //   PATH + TYPE     the part at PATH (each element of an array) carries that component as well
-//   > NAME          a child object of the root (>> a child of the last >); the lines below it are its own
+//   > NAME          a child object of the root (>> a child of the last >); the lines below it are its own;
+//                   > PATH/NAME puts it under the root's part at PATH (a panel that holds parts of its component)
 //   # TEXT          a comment
 using System;
 using System.Collections;
@@ -115,8 +116,11 @@ namespace UnityEngine
 				Build(go, type, spec, "", new List<Type>());
 			foreach (Spec child in spec.Children)
 			{
+				int slash = child.Name.LastIndexOf('/');
+				Transform parent = slash < 0 ? go.transform : go.transform.Find(child.Name.Substring(0, slash));
+				child.Name = child.Name.Substring(slash + 1);
 				GameObject part = Make(child, asset);
-				part.transform.SetParent(go.transform, false);
+				part.transform.SetParent(parent, false);
 				part.SetActive(true);
 			}
 			foreach (KeyValuePair<string, string> value in spec.Values)
