@@ -115,6 +115,7 @@ namespace Tests
 			public readonly View View = new View();
 			public readonly BattleNest Nest;
 			public BattleTopology.PlayerRole Role = BattleTopology.PlayerRole.InvalidRole;
+			public PlayerDataSet Players;
 			public readonly Dictionary<BattleTopology.PlayerRole, int> Progress = new Dictionary<BattleTopology.PlayerRole, int>();
 			public IBattle Battle;
 			public BattleResult Result;
@@ -128,6 +129,7 @@ namespace Tests
 				Nest.PreparedForBattle += (topology, role, mission, map, descriptions, heroes, power) =>
 				{
 					Role = role;
+					Players = heroes;
 					if (ready)
 						Ready(100);
 				};
@@ -255,6 +257,76 @@ namespace Tests
 
 			b.Ready(100);
 			PlayUntil(() => a.Battle != null && b.Battle != null, a, b);
+		}
+
+		/// <summary>
+		/// A guest's meta connection, opened as the client opens it, for the battle search's requests.
+		/// </summary>
+		class Searcher : Network.Client.INetworkResponseListener
+		{
+			public readonly GameServer.Player Player;
+			readonly Network.MetaNetwork mMeta;
+
+			public Searcher(GameServer.Server server)
+			{
+				lock (server.Players.Sync)
+				{
+					Player = server.Players.CreateGuest("device" + server.Players.All().Count(), server.Catalog);
+					Player.Key = GameServer.Players.NewSecret();
+				}
+				mMeta = new Network.MetaNetwork(Player.Id, 10000);
+				bool acknowledged = false;
+				mMeta.OnConnectionAcknowledge = () => acknowledged = true;
+				string error;
+				Assert.True(mMeta.ConnectToFrontServer("127.0.0.1:" + server.MetaPort, server.MetaApplication, Player.Key, out error), error);
+				PlayUntil(() => { mMeta.Service(); return acknowledged; });
+			}
+
+			public Network.ClientMessage Query(MetaCommand command, byte sub, Shared.BinarySerializer.IDataStruct data)
+			{
+				Network.ClientMessage answer = null;
+				mMeta.SendQuery(command, sub, data, this).ResponseHandler(m => answer = m);
+				PlayUntil(() => { mMeta.Service(); return answer != null; });
+				return answer;
+			}
+		}
+
+		/// <summary>
+		/// Two players search a three-a-side battle, the second asking to match now: they accept, pick their heroes
+		/// and join the node, where each place the match left empty holds a bot's hero that its AI leads; the battle
+		/// plays to the cheat's win, which the meta counts and rewards.
+		/// </summary>
+		[Fact]
+		public void AForcedMatchFillsItsEmptyPlacesWithBotsAndPlaysToItsResult()
+		{
+			LoadClient();
+			var searchers = new[] { new Searcher(mServer), new Searcher(mServer) };
+			searchers[0].Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.joinBattle, new JoinBattleRequest(BattleScriptType.pvp, false));
+			searchers[1].Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.joinBattle, new JoinBattleRequest(BattleScriptType.pvp, true));
+			foreach (var s in searchers)
+				s.Query(MetaCommand.GAME_OPERATION, (byte)GameSubCommand.acceptBattle, null);
+			for (int i = 0; i < 2; i++)
+				searchers[i].Query(MetaCommand.BATTLE, (byte)BattleSubCommand.CHOOSE_HERO, new SetHeroRequest { heroId = searchers[i].Player.Heroes.Keys.ElementAt(i) });
+			var clients = searchers.Select(s => new PlayerClient(s.Player.Id, (AcceptBattleResponse)s.Query(MetaCommand.BATTLE, (byte)BattleSubCommand.ACCEPTBATTLEREQ, null).ResponseData)).ToArray();
+			var a = clients[0];
+
+			PlayUntil(() => a.Battle != null && clients[1].Battle != null, clients);
+			var places = a.Players.PlayerRoles.OrderBy(r => r.TeamId).ThenBy(r => r.PlayerIdInTeam).Select(r => a.Players.GetPlayerRoleHeroes(r).Name).ToArray();
+			Assert.Equal(searchers.Select(s => s.Player.Name), places.Take(2));
+			Assert.All(places.Skip(2), name => Assert.EndsWith(" (bot)", name));
+			Assert.Equal(6, places.Length);
+
+			// The bot beside the players walks on its own.
+			IUnit bot = null;
+			PlayUntil(() => (bot = a.View.Units.Values.FirstOrDefault(u => u.Role == new BattleTopology.PlayerRole(a.Role.TeamId, 2))) != null, clients);
+			var start = bot.Position;
+			PlayUntil(() => Vector.Distance(start, bot.Position) > 1f, clients);
+
+			a.View.World.PushCheat("/cmd win");
+			PlayUntil(() => clients.All(c => c.Result != null) && searchers.All(s => s.Player.Lobby == null), clients);
+			Assert.Equal(a.Role.TeamId, a.Result.WinnerTeamId);
+			Assert.All(searchers, s => Assert.Equal(1, s.Player.SyncPvpWins));
+			Assert.All(searchers, s => Assert.NotEmpty(s.Player.LastRewards.WinRewards));
 		}
 
 		[Fact]

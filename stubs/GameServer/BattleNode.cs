@@ -102,7 +102,8 @@ namespace GameServer
 
 		/// <summary>
 		/// A battle under the meta's id on the arena's mission for the teams (first team 1, then team 2): each player's
-		/// id, the token the meta gave him for the battle (AcceptBattleResponse.token) and his heroes.
+		/// id, the token the meta gave him for the battle (AcceptBattleResponse.token) and his heroes. A place whose id
+		/// is a bot's (BattleTopology.IsPlayerBot) gets no seat: no client drives it, its heroes' AI does.
 		/// </summary>
 		public void CreateBattle(long battleId, int arenaId, params (long PlayerId, string Token, PlayerData Data)[][] teams)
 		{
@@ -112,11 +113,15 @@ namespace GameServer
 			foreach (var team in teams)
 				ids.Add(team.Select(p => IDLong<IClient>.DeserializeFrom(p.PlayerId)).ToArray());
 			var battle = new Battle(this, battleId, arenaId, new BattleTopology(ids));
-			foreach (var player in teams.SelectMany(t => t))
+			for (int t = 0; t < teams.Length; t++)
 			{
-				var seat = new Seat(battle, player.PlayerId, battle.Topology.GetPlayerRole(IDLong<IClient>.DeserializeFrom(player.PlayerId)), player.Token);
-				battle.Players.Add(seat.Role, player.Data);
-				battle.Seats.Add(seat);
+				for (int i = 0; i < teams[t].Length; i++)
+				{
+					var role = new BattleTopology.PlayerRole(t + 1, i);
+					battle.Players.Add(role, teams[t][i].Data);
+					if (!battle.Topology.IsPlayerBot(role))
+						battle.Seats.Add(new Seat(battle, teams[t][i].PlayerId, role, teams[t][i].Token));
+				}
 			}
 			mInbox.Enqueue(() =>
 			{

@@ -58,7 +58,7 @@ namespace GameServer
 			get { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); }
 		}
 
-		static int TeamSize(BattleScriptType type)
+		internal static int TeamSize(BattleScriptType type)
 		{
 			return type == BattleScriptType.Duel ? 1 : 3;
 		}

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Shared.Battle;
+using Shared.Protocol;
 
 namespace GameServer
 {
@@ -42,7 +43,7 @@ namespace GameServer
 			};
 			StartBattle = lobby =>
 			{
-				BattleNode.CreateBattle(lobby.BattleId, PvpArena, lobby.Teams.Select(t => t.players.Select(x => Seat(lobby, x.id)).ToArray()).ToArray());
+				BattleNode.CreateBattle(lobby.BattleId, PvpArena, lobby.Teams.Select(t => Team(lobby, t)).ToArray());
 				return true;
 			};
 		}
@@ -114,6 +115,34 @@ namespace GameServer
 			lobby.Runes.TryGetValue(playerId, out runes);
 			return (playerId, lobby.Tokens[playerId], new PlayerData(p.Level, p.Heroes[hero].Level, hero, 0, runes, p.Name, Meta.SyncPower(p, hero), null, 0, "", "", 0, 0, 0, 0));
 		}
+
+		/// <summary>
+		/// A team of a lobby for the battle node: its players, then a bot in each place a forced match left empty, as
+		/// the client's async battle fills its bot places: a hero no teammate plays, at random, at level 1 with no runes
+		/// and summoner's power 1, led by its AI (the practice battle's teammates' beside players, its opponents' in a
+		/// team of bots alone) and named for its hero as the client names a bot.
+		/// </summary>
+		(long, string, PlayerData)[] Team(Lobby lobby, BattleTeam team)
+		{
+			var places = team.players.Select(x => Seat(lobby, x.id)).ToList();
+			var free = Catalog.Heroes.Values.Where(h => places.All(x => x.Item3.Heroes[0].HeroId != h.DescriptionId)).ToList();
+			bool withPlayers = places.Count > 0;
+			while (places.Count < Meta.TeamSize(lobby.Type))
+			{
+				var hero = free[mRandom.Next(free.Count)];
+				free.Remove(hero);
+				var ai = withPlayers ? AiConfiguration.PracticePlayerConfig() : AiConfiguration.PracticeBotsConfig();
+				places.Add((BattleTopology.ASYNC_OPPONENT_ID.SerializeTo(), null,
+					new PlayerData(1, 1, hero.DescriptionId, 0, null, string.Format(BotName, hero.DisplayName), 1, ai, 0, "", "", 0, 0, 0, 0)));
+			}
+			return places.ToArray();
+		}
+
+		/// <summary>
+		/// A bot's name: the client's bot_name_format.
+		/// </summary>
+		const string BotName = "{0} (bot)";
+		readonly Random mRandom = new Random();
 
 		public void Start()
 		{
