@@ -62,6 +62,7 @@ namespace Tests
 			}
 
 			public IServerWorld World { get { return (IServerWorld)mWorld; } }
+			public int Winner { get { return mSharedData.mStatSummary.WinnerTeamId; } }
 
 			protected override void OnTick()
 			{
@@ -81,9 +82,20 @@ namespace Tests
 			return Path.Combine(Path.GetDirectoryName(UnityEngine.Application.dataPath), path);
 		}
 
-		static Server StartBattle(Transport transport)
+		class NoPve : IPVEBattleScriptExtension
 		{
-			var mission = MissionsData.CreateFromBytes(File.ReadAllBytes(Asset(MissionsData.PathToMissionsData))).GetMissionInfoByArenaID(1);
+			public void Init(IPVEBattleScript pveBattleScript) { }
+			public void Send(PVEBattleScriptEvent evt) { }
+		}
+
+		/// <summary>
+		/// The battle of the mission, the 3x3's by default: against the async opponent's bot, or, a campaign
+		/// mission's, the player alone with the PvE script, as the client's battle nests load them.
+		/// </summary>
+		static Server StartBattle(Transport transport, MissionInfo mission = null)
+		{
+			bool pvp = mission == null;
+			mission = mission ?? MissionsData.CreateFromBytes(File.ReadAllBytes(Asset(MissionsData.PathToMissionsData))).GetMissionInfoByArenaID(1);
 			const string blobs = "Assets/LogicResources/Runtime/Logic/Blobs/";
 			SetResorcesBlobData(File.ReadAllBytes(Asset(blobs + RESOURCES_BLOB_NAME)));
 			SetAlgorythmsBlobData(new BlobProvider(File.ReadAllBytes(Asset(blobs + ALGORITHMS_BLOB_NAME))));
@@ -93,13 +105,15 @@ namespace Tests
 			descriptions.SetDescriptionsData(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH, File.ReadAllBytes(Asset(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH)));
 			descriptions.SetDescriptionsData(mission.PathToUnitDescription, File.ReadAllBytes(Asset(mission.PathToUnitDescription)));
 
-			var topology = BattleTopology.AsyncPVPTopology(PlayerId);
+			var topology = pvp ? BattleTopology.AsyncPVPTopology(PlayerId) : BattleTopology.AsyncPVETopology(PlayerId);
 			var players = new PlayerDataSet();
 			players.Add(topology.GetPlayerRole(PlayerId), new PlayerData(1, 1, 1, 0, null, "Player", 1, null, 0, "", "", 0, 0, 0, 0));
-			players.Add(topology.GetPlayerRole(BattleTopology.ASYNC_OPPONENT_ID), new PlayerData(1, 1, 2, 0, null, "Bot", 1, AiConfiguration.PracticeBotsConfig(), 0, "", "", 0, 0, 0, 0));
+			if (pvp)
+				players.Add(topology.GetPlayerRole(BattleTopology.ASYNC_OPPONENT_ID), new PlayerData(1, 1, 2, 0, null, "Bot", 1, AiConfiguration.PracticeBotsConfig(), 0, "", "", 0, 0, 0, 0));
 			transport.Client = topology.GetPlayerRole(PlayerId);
 
-			var server = new Server((BattleScript)ConstructBasicBattleScript(topology), transport, MapData.CreateFromXDoc(XDocument.Load(Asset(mission.PathToMapData))),
+			var script = pvp ? ConstructBasicBattleScript(topology) : ConstructPVEBattleScript(topology, new NoPve());
+			var server = new Server((BattleScript)script, transport, MapData.CreateFromXDoc(XDocument.Load(Asset(mission.PathToMapData))),
 				descriptions, templates, players, summonersPower);
 			transport.Connect();
 			return server;
@@ -146,6 +160,69 @@ namespace Tests
 			var hit = Assert.Single(transport.HpChanges, c => c.Caster == hero.Id && c.Target == target.Id);
 			Assert.True(hit.Delta < 0);
 			Assert.True(target.TrustedUnitDefense.Health < health);
+		}
+
+		/// <summary>
+		/// The developers' home screen asks for the designer polygon by its scene, as a campaign battle: the
+		/// client's missions hold it, on the arena they give that scene, and its battle loads as a PvE battle:
+		/// the player's hero alone on the lane, won when the enemy's base falls.
+		/// </summary>
+		[Fact]
+		public void DesignerPolygonIsFoundForItsSceneAndItsBattleIsWonWhenTheEnemysBaseFalls()
+		{
+			var missions = MissionsData.CreateFromBytes(File.ReadAllBytes(Asset(MissionsData.PathToMissionsData)));
+			var mission = missions.GetMissionInfoBySceneName("BattleScene_BalancePolygon");
+			Assert.Same(missions.GetMissionInfoByArenaID(5), mission);
+
+			var transport = new Transport();
+			var server = StartBattle(transport, mission);
+			server.Tick(DeltaTime.FromMiliseconds(50));
+			var world = server.World;
+			var hero = Assert.Single(world.UnitRepository.All, u => u.ClassType.Matches(UnitClassType.Hero));
+			Assert.Equal(transport.Client, hero.Role);
+			server.EachTick = () =>
+			{
+				server.EachTick = null;
+				return new ServerSideCommands.TryExecuteCheat(new CheatCommand(hero.Id, world.TickStart, hero.Role, hero.Id, "/cmd finishbattle enemy", 1));
+			};
+			for (int i = 0; i < 200 && !server.IsFinished; i++)
+				server.Tick(DeltaTime.FromMiliseconds(50));
+			Assert.True(server.IsFinished);
+			Assert.Equal(1, server.Winner);
+		}
+
+		/// <summary>
+		/// Hero info's abilities tab shows, a tab each, the name and the line of the hero's three abilities as
+		/// the data gives them.
+		/// </summary>
+		[Fact]
+		public void HeroInfosAbilitiesTabShowsEachAbilitysNameAndLine()
+		{
+			var descriptions = new Descriptions();
+			descriptions.SetDescriptionsData(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH, File.ReadAllBytes(Asset(UnitDescriptionConstants.HERO_DESCRIPTION_BLOB_PATH)));
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
+				UiViews.Click(UnityEngine.Object.FindObjectOfType<Client.UI.GUIMainMenuScreenView>().GetButtonForType(Client.UI.MainMenuButtonType.Heroes));
+				Client.UI.HeroRosterSlot hero = null;
+				run.StepUntil(() => (hero = UnityEngine.Object.FindObjectsOfType<Client.UI.HeroRosterSlot>().FirstOrDefault(c => c.gameObject.activeInHierarchy)) != null);
+				string name = UiViews.Field<TMPro.TextMeshProUGUI>(hero, "_lblHeroName").text;
+				UiViews.Click(UiViews.Field<UISystem.UIButtonView>(hero, "_btnSelectHero"));
+				GUIHeroInfoSummaryPanelView summary = null;
+				run.StepUntil(() => (summary = UnityEngine.Object.FindObjectsOfType<GUIHeroInfoSummaryPanelView>().FirstOrDefault(v => v.gameObject.activeInHierarchy)) != null);
+				run.StepUntil(() => UiViews.Field<TMPro.TextMeshProUGUI>(summary, "_lblAbilitySectionTitle").text != null);
+
+				var slots = ((AbilitySetData)descriptions.UnitDescriptions.Values.Single(d => d.DisplayName == name).Abilities).Slots;
+				var tabs = UiViews.Field<TabPanelView>(summary, "_abilitiesPanel")._tabButtons;
+				for (int i = 0; i < 3; i++)
+				{
+					UiViews.Click(tabs[i]);
+					Assert.NotEmpty(slots[i + 1].OverviewHeader);
+					Assert.NotEmpty(slots[i + 1].Overview);
+					Assert.Equal(new[] { slots[i + 1].OverviewHeader, slots[i + 1].Overview },
+						new[] { UiViews.Field<TMPro.TextMeshProUGUI>(summary, "_lblAbilitySectionTitle").text, UiViews.Field<TMPro.TextMeshProUGUI>(summary, "_lblAbilityDescription").text });
+				}
+			}
 		}
 	}
 }

@@ -43,8 +43,9 @@ class Gen : Trusted
 
 		WriteBlob(Path.Combine(Root, "Data/MissionsData.bytes"), Missions(), new DataTypeDesc[0]);
 
-		WriteStorage(Path.Combine(Root, "Data/MapData/BattleScene_3x3.xml"), Map3x3(false));
-		WriteStorage(Path.Combine(Root, "Data/MapData/BattleScene_PVE_1.xml"), Map3x3(true));
+		WriteStorage(Path.Combine(Root, "Data/MapData/BattleScene_3x3.xml"), Map3x3(true, false));
+		WriteStorage(Path.Combine(Root, "Data/MapData/BattleScene_PVE_1.xml"), Map3x3(false, true));
+		WriteStorage(Path.Combine(Root, "Data/MapData/BattleScene_BalancePolygon.xml"), Map3x3(false, false));
 		WriteStorage(Path.Combine(Root, "Data/Ai/AiTemplates.xml"), AiTemplates());
 	}
 
@@ -571,6 +572,31 @@ class Gen : Trusted
 		return new AbilitySlotData(AbilitySlotType.Active, slotTypeId, combo, DeltaTime.FromSeconds(globalCooldown), items, "", "");
 	}
 
+	/// <summary>
+	/// A hero's ability slot of one area ability, with the name and the line (what it does) the lobby's
+	/// ability popup and hero info's abilities tab show.
+	/// </summary>
+	static AbilitySlotData AreaSlot(Abilities a, string hero, int slotTypeId, string header, float cooldown, float range, int hp, AreaOfEffectType area, float radius)
+	{
+		string ability = hero + "_" + slotTypeId;
+		var slot = Slot(slotTypeId, false, 0, Item(a.Ability(ability, cooldown, range, UnitSide.Enemy, false, hp, area, radius), ability));
+		slot.OverviewHeader = header;
+		slot.Overview = string.Format(area == AreaOfEffectType.Direction ? "Hits every enemy on a line {1} m ahead for {2} damage. Cooldown {3} s."
+			: "Hits every enemy in a circle of {0} m up to {1} m away for {2} damage. Cooldown {3} s.", radius, range, hp, cooldown);
+		return slot;
+	}
+
+	// The names of each hero's three abilities, in the order of Heroes.
+	static readonly string[][] AbilityNames =
+	{
+		new[] { "Piercing Lunge", "Shockwave", "Reckoning" },
+		new[] { "Cutlass Sweep", "Broadside", "Full Salvo" },
+		new[] { "Battering Charge", "Ground Slam", "Demolition" },
+		new[] { "Piercing Round", "Scatter Shell", "Barrage" },
+		new[] { "Blade Rush", "Caltrops", "Contract Kill" },
+		new[] { "Frenzy", "Shriek", "Meltdown" },
+	};
+
 	static AbilitySlotItemData Item(int abilityId, string name, float activeTimeout = 0)
 	{
 		return new AbilitySlotItemData(abilityId, name, DeltaTime.FromSeconds(activeTimeout));
@@ -592,10 +618,12 @@ class Gen : Trusted
 					Item(a.Ability(h + "_Default", 0.8f, range, UnitSide.Enemy, true, 50), h + "_Default", 2),
 					Item(a.Ability(h + "_Default2", 0.8f, range, UnitSide.Enemy, true, 60), h + "_Default2", 2),
 					Item(a.Ability(h + "_Default3", 0.8f, range, UnitSide.Enemy, true, 80), h + "_Default3", 2)),
-				Slot(1, false, 0, Item(a.Ability(h + "_1", 8, 7, UnitSide.Enemy, false, 90, AreaOfEffectType.Direction, 1.5f), h + "_1")),
-				Slot(2, false, 0, Item(a.Ability(h + "_2", 12, 6, UnitSide.Enemy, false, 110, AreaOfEffectType.CircleAOE, 3), h + "_2")),
-				Slot(3, false, 0, Item(a.Ability(h + "_3", 40, 8, UnitSide.Enemy, false, 200, AreaOfEffectType.CircleAOE, 4), h + "_3")),
+				AreaSlot(a, h, 1, AbilityNames[i][0], 8, 7, 90, AreaOfEffectType.Direction, 1.5f),
+				AreaSlot(a, h, 2, AbilityNames[i][1], 12, 6, 110, AreaOfEffectType.CircleAOE, 3),
+				AreaSlot(a, h, 3, AbilityNames[i][2], 40, 8, 200, AreaOfEffectType.CircleAOE, 4),
 			};
+			slots[0].OverviewHeader = "Attack";
+			slots[0].Overview = string.Format("Strikes an enemy within {0} m for 50 damage; the next strikes within 2 s deal 60, then 80.", range);
 			// Three rune levels of four runes (order 1 to 4 in its level), as the hero info's rune tree reads them;
 			// the first level comes with the hero.
 			var runes = Enumerable.Range(0, 12).Select(r => new UnitRuneItem(h + "_Rune_" + (r + 1), h + " rune " + (r / 4 + 1) + "." + (r % 4 + 1), "",
@@ -639,14 +667,24 @@ class Gen : Trusted
 			PathToMapData = "Assets/LogicResources/Runtime/Data/MapData/BattleScene_PVE_1.xml",
 			PathToUnitDescription = "Assets/LogicResources/Runtime/Logic/Blobs/Descriptions/Units/Descriptions.bytes",
 		};
+		var polygon = new MissionInfo
+		{
+			Name = "BattleScene_BalancePolygon", DisplayName = "Designer polygon", ArenaID = 5,
+			PathToVisualScene = "Assets/Scenes/BattleScene_BalancePolygon.unity",
+			PathToMapData = "Assets/LogicResources/Runtime/Data/MapData/BattleScene_BalancePolygon.xml",
+			PathToUnitDescription = "Assets/LogicResources/Runtime/Logic/Blobs/Descriptions/Units/Descriptions.bytes",
+		};
 		var pvpChapter = new ChapterInfo { Name = "PvP", Description = "Battles against players", Type = Shared.Meta.BattleType.SyncPVP, Uid = "pvp", MissionsInfo = new[] { pvp }, DependencyOnActs = new string[0] };
 		var pveChapter = new ChapterInfo { Name = "Act 1", Description = "The first missions", Type = Shared.Meta.BattleType.PvE, Uid = "act1", MissionsInfo = new[] { pve }, DependencyOnActs = new string[0] };
+		// The designer polygon is opened by the developers' home screen button (by its scene), not from a
+		// menu's list of a battle type: its chapter has none.
+		var designChapter = new ChapterInfo { Name = "Polygon", Description = "The designers' test battle", Type = 0, Uid = "polygon", MissionsInfo = new[] { polygon }, DependencyOnActs = new string[0] };
 		return new MissionsData
 		{
-			ChaptersInfo = new[] { pvpChapter, pveChapter },
+			ChaptersInfo = new[] { pvpChapter, pveChapter, designChapter },
 			DifficultiesList = new[]
 			{
-				new MissionsDifficultyInfo { Level = Shared.Meta.DifficultyLevel.Normal, ChaptersInfoList = new[] { pvpChapter, pveChapter } },
+				new MissionsDifficultyInfo { Level = Shared.Meta.DifficultyLevel.Normal, ChaptersInfoList = new[] { pvpChapter, pveChapter, designChapter } },
 			},
 		};
 	}
@@ -720,7 +758,12 @@ class Gen : Trusted
 		return Folder("Graph", new StorageFloat("Radius", radius), nodes);
 	}
 
-	static StorageFolder Map3x3(bool pve)
+	/// <summary>
+	/// The lane: each team's base, tower and creeps, the player's heroes, and the other team's when
+	/// enemyHeroes. A scenario map (the PvE mission) is won after a minute; any other ends when a base
+	/// falls (the 3x3 and the designer polygon, where the player's team meets the lane alone).
+	/// </summary>
+	static StorageFolder Map3x3(bool enemyHeroes, bool scenario)
 	{
 		var spawners = new StorageFolder(MapDataBehaviourConstants.SPAWNERS_FOLDER_NAME);
 		int id = 1;
@@ -728,7 +771,7 @@ class Gen : Trusted
 		{
 			float side = team == 1 ? -1 : 1;
 			float facing = team == 1 ? 0 : 180;
-			int heroPoints = pve && team == 2 ? 0 : 3;
+			int heroPoints = !enemyHeroes && team == 2 ? 0 : 3;
 			for (int p = 0; p < heroPoints; p++)
 			{
 				var presets = new UnitSpawnData[3];
@@ -784,7 +827,7 @@ class Gen : Trusted
 			new StorageFloat("EndingRespawnTime", 30)));
 		root.AddItem(Folder("SpawnPointsGraph"));
 		root.AddItem(Folder("NavMeshes", NavMesh(0.5f), NavMesh(1.0f)));
-		if (pve)
+		if (scenario)
 		{
 			// The player holds out for a minute: then the mission is won. A dialogue opens the
 			// mission a second in, and a side quest counts the creeps the player's hero slays (a
