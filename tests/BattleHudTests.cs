@@ -196,7 +196,7 @@ namespace Tests
 			using (var run = new CoreLoopRun())
 			{
 				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
-				int coins = run.Me.Balance.CoinsValue;
+				int uncom = run.Me.Balance.UncomValue;
 				var players = new[] { run.Me, run.Server.Players.CreateGuest("b", run.Server.Catalog) };
 				var lobby = new GameServer.Lobby { BattleId = 11, Type = BattleScriptType.Duel, State = Shared.Protocol.JoinBattleState.State.ProcessBattle, Players = players.ToList() };
 				lobby.Teams = players.Select((p, t) => new Shared.Protocol.BattleTeam((byte)t, new[] { new Shared.Protocol.BattleTeam.Player(p.Id, false) }, 0)).ToArray();
@@ -225,7 +225,7 @@ namespace Tests
 
 				Assert.NotEmpty(run.Machine.lastBattleRewardsResponse.WinRewards);
 				Assert.Equal(1, run.Me.SyncPvpWins);
-				Assert.True(run.Me.Balance.CoinsValue > coins);
+				Assert.True(run.Me.Balance.UncomValue > uncom);
 			}
 		}
 

@@ -191,8 +191,9 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A bot's meta tests: once its hero's rune is bought, the rune test and after it the rune-set purchase;
-		/// among them the saved battle result. The meta answers each; the start logs no exception.
+		/// A bot's meta tests: once its hero's rune is bought, the rune test and after it the rune-set purchase,
+		/// which the new guest's balance pays; among them the saved battle result. The meta answers each; the
+		/// start logs no exception.
 		/// </summary>
 		[Fact]
 		public void ABotRunsTheRuneTestThenBuysARuneSetAndSavesABattleResult()
@@ -215,6 +216,7 @@ namespace Tests
 			Assert.Equal(0, Count(output, "Exception"));
 			Assert.Equal(1, Count(output, "UpdateRuneSet for hero "));
 			Assert.Equal(1, Count(output, "[PURCHASE RUNESET] HeroID: "));
+			Assert.Contains(log.Split('\n'), line => line.StartsWith("[PURCHASE RUNESET] HeroID: ") && line.TrimEnd().EndsWith("Response: " + Common.MetaGame.Error.OK));
 			Assert.True(log.IndexOf("UpdateRuneSet for hero ") < log.IndexOf("[PURCHASE RUNESET] HeroID: "));
 			Assert.Equal(1, Count(output, "SaveBattleResult"));
 		}

@@ -192,7 +192,7 @@ namespace Tests
 			using (var run = new CoreLoopRun())
 			{
 				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
-				int coins = run.Me.Balance.CoinsValue;
+				int uncom = run.Me.Balance.UncomValue;
 				// The team as the lobby hands it on: the player's three picked heroes, each with the
 				// summoner's power 1.
 				var team = new Shared.Battle.PlayerData(1, 1, 1, 0, null, "Guest1", 1, null, 0, string.Empty, string.Empty, 0, 0, 0, 0);
@@ -212,7 +212,7 @@ namespace Tests
 				run.StepUntil(Client.CoreLoop.CoreLoopState.BattleRewards);
 
 				Assert.NotEmpty(run.Machine.lastBattleRewardsResponse.WinRewards);
-				Assert.True(run.Me.Balance.CoinsValue > coins);
+				Assert.True(run.Me.Balance.UncomValue > uncom);
 			}
 		}
 

@@ -387,7 +387,8 @@ namespace Tests
 
 		/// <summary>
 		/// An async battle's result is rewarded from the shipped Rewards.xml: the base reward always, the
-		/// win reward only on a win, the hero experience to the hero played.
+		/// win reward only on a win (in uncommon and rare, the currencies the client shows), the hero
+		/// experience to the hero played; the common data counts the async win and defeat.
 		/// </summary>
 		[Fact]
 		public void AnAsyncBattleResultGetsTheWinRewardOnlyOnAWin()
@@ -396,7 +397,7 @@ namespace Tests
 			{
 				var player = mServer.Players.ById(client.PlayerId);
 				short hero = player.Heroes.Keys.First();
-				int coins = player.Balance.CoinsValue;
+				int uncom = player.Balance.UncomValue;
 				var win = new BattlePlayerResult { PlayerId = client.PlayerId, ResultType = BattleResultType.Win, HeroDescriptionId = hero };
 				var won = (SaveAsyncBattleResultResponse)client.Query(MetaCommand.GAME_OPERATION, (byte)ArenaMessages.SAVE_ASYNC_BATTLE_RESULT, new SaveAsyncBattleResultRequest(BattleType.AsyncPVP, new[] { win })).ResponseData;
 				var defeat = new BattlePlayerResult { PlayerId = client.PlayerId, ResultType = BattleResultType.Defeat, HeroDescriptionId = hero };
@@ -404,21 +405,76 @@ namespace Tests
 
 				Assert.NotEmpty(won.Rewards.WinRewards);
 				Assert.Empty(lost.Rewards.WinRewards);
-				Func<Shared.Protocol.Rewards.RewardInfo[], int> soft = r => r.Where(x => x.Type == RewardType.Resources && x.Subtype == (short)RewardResourcesSubtype.Soft).Sum(x => x.Value);
-				Assert.Equal(coins + 2 * soft(won.Rewards.BaseRewards) + soft(won.Rewards.WinRewards), player.Balance.CoinsValue);
+				Func<Shared.Protocol.Rewards.RewardInfo[], RewardResourcesSubtype, int> sum = (r, subtype) => r.Where(x => x.Type == RewardType.Resources && x.Subtype == (short)subtype).Sum(x => x.Value);
+				Assert.Equal(uncom + 2 * sum(won.Rewards.BaseRewards, RewardResourcesSubtype.Uncom) + sum(won.Rewards.WinRewards, RewardResourcesSubtype.Uncom), player.Balance.UncomValue);
+				Assert.True(sum(won.Rewards.WinRewards, RewardResourcesSubtype.Rare) > 0);
 				Assert.Contains(won.Rewards.BaseRewards, x => x.Type == RewardType.HeroExperience && x.Subtype == hero);
 				Assert.NotEqual(won.BattleId, lost.BattleId);
+				var common = (Shared.Protocol.PlayerContext.Common)client.Pushed(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.COMMON).Last();
+				Assert.Equal((1, 1), (common.AsyncPvpWins, common.AsyncPvpDefeats));
 			}
 		}
 
+		/// <summary>
+		/// Each preset of the settings' meta cheat panel, sent as the settings send it (its hero placeholder
+		/// filled in), changes the balance, count or hero it names and pushes it; an unknown or unfilled cheat
+		/// and an async leave, which no count holds, are bad requests.
+		/// </summary>
+		[Fact]
+		public void MetaCheatPresetsChangeWhatTheyName()
+		{
+			using (var client = new MetaClient())
+			{
+				short hero = mServer.Players.ById(client.PlayerId).Heroes.Keys.First();
+				Func<string, string> preset = id => ((string)typeof(MetaCheatsView).GetMethod("fastCheatIDToCheat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+					.Invoke(null, new object[] { id })).Replace("<heroid>", hero.ToString());
+				Func<string, Error> cheat = text => client.Query(MetaCommand.Cheat, 1, new CheatData(text)).ResponseState;
+				var named = new Dictionary<string, Func<Shared.Protocol.PlayerContext.Common, int>>
+				{
+					{ "Gems", c => c.GemsBalance }, { "Coins", c => c.CoinsBalance }, { "Rare", c => c.RareBalance }, { "Uncom", c => c.UncomBalance },
+					{ "SyncPVPWins", c => c.SyncPvpWins }, { "SyncPVPDefeats", c => c.SyncPvpDefeats }, { "SyncPVPLeaves", c => c.SyncPvpLeaves },
+					{ "AsyncPVPWins", c => c.AsyncPvpWins }, { "AsyncPVPDefeats", c => c.AsyncPvpDefeats },
+				};
+				var before = ((Shared.Protocol.PlayerContext.StartupData)client.Take(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.STARTUPDATA)).CommonData;
+				foreach (string id in named.Keys)
+				{
+					string text = preset(id);
+					Assert.Equal(Error.OK, cheat(text));
+					var after = (Shared.Protocol.PlayerContext.Common)client.Take(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.COMMON);
+					Assert.All(named, x => Assert.Equal(x.Value(before) + (x.Key == id ? int.Parse(text.Split(' ').Last()) : 0), x.Value(after)));
+					before = after;
+				}
+
+				Assert.Equal(Error.OK, cheat(preset("Exp")));
+				var heroes = (Shared.Protocol.PlayerContext.Heroes)client.Take(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HEROES);
+				Assert.Equal(100, ((Shared.Protocol.PlayerContext.LevelData)heroes.Items.Single(h => h.Id == hero)).Experience);
+				Assert.Equal(Error.OK, cheat(preset("Clear Runes")));
+				var sets = (Shared.Protocol.PlayerContext.HeroRuneSets)client.Pushed(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS).Last();
+				Assert.All(sets.Items, set => Assert.True(set.HeroId == hero && set.Runes.Items.Length == 0));
+
+				Assert.Equal(Error.BAD_REQUEST, cheat(preset("ResetAll")));
+				Assert.Equal(Error.BAD_REQUEST, cheat("addexp <heroid> 100"));
+				Assert.Equal(Error.BAD_REQUEST, cheat("addbattles async leave 1"));
+			}
+		}
+
+		/// <summary>
+		/// The developers' HttpTest screen reads the create-guest answer's session and player ids out of its
+		/// text; the login it then sends with its own protocol hash, a wrong one, is refused.
+		/// </summary>
 		[Fact]
 		public void AWrongProtocolHashIsRefusedAtLogin()
 		{
-			long playerId = 0;
-			string sessionId = null;
-			new CreateGuest((id, session, sender) => { playerId = id; sessionId = session; }, (error, sender) => Assert.Fail(error));
-			StepUntil(() => sessionId != null);
-			Assert.True(playerId > 0);
+			var test = new GameObject("HttpTest").AddComponent<HttpTest>();
+			IResponse guest = null;
+			MonoSingleton<HttpClient.HttpClient>.Instance.sendGET("/create_guest/", null, r => guest = r);
+			StepUntil(() => guest != null);
+			typeof(HttpTest).GetMethod("OnResponse", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(test, new object[] { guest });
+			Func<string, object> read = name => typeof(HttpTest).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(test);
+			GameServer.Player player = mServer.Players.All().Single();
+			Assert.Equal((int)player.Id, read("pid"));
+			string sessionId = (string)read("sesionId");
+			Assert.Equal(player.SessionId, sessionId);
 
 			IResponse response = null;
 			var request = new Dictionary<string, object> { { "sessionId", sessionId }, { "protocol", "0" }, { "resource", "" }, { "client", "0.0.1" } };

@@ -63,6 +63,30 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// The errors the game logs while it is open.
+		/// </summary>
+		sealed class Errors : Log.ILogConsumer, IDisposable
+		{
+			public readonly System.Collections.Generic.List<string> Logged = new System.Collections.Generic.List<string>();
+
+			public Errors()
+			{
+				Log.AddConsumer(this, false);
+			}
+
+			public void Write(Log.Severity severity, string message, string stackTrace)
+			{
+				if (severity >= Log.Severity.error)
+					Logged.Add(message);
+			}
+
+			public void Dispose()
+			{
+				Log.RemoveConsumer(this);
+			}
+		}
+
 		static T Shown<T>() where T : UnityEngine.Object
 		{
 			return UnityEngine.Object.FindObjectOfType<T>();
@@ -139,8 +163,8 @@ namespace Tests
 
 		/// <summary>
 		/// The home screen's party card creates a party led by the player; he invites two online friends,
-		/// who accept, kicks one, searches with the other (the meta queues both) and cancels back to the
-		/// party screen, whose back button dissolves the party.
+		/// who accept, kicks one (the leader logs no error), searches with the other (the meta queues both)
+		/// and cancels back to the party screen, whose back button dissolves the party.
 		/// </summary>
 		[Fact]
 		public void PartyScreenCreatesInvitesKicksSearchesAndLeaves()
@@ -169,8 +193,12 @@ namespace Tests
 				run.StepUntil(() => Text(party.partySlots[2], "_lblPlayerName") == "Pal" && party.btnStartGame.Enable);
 				Assert.Equal("Mate", Text(party.partySlots[1], "_lblPlayerName"));
 
-				UiViews.Click(UiViews.Field<UIButtonView>(party.partySlots[2], "_btnDiscardPartyMember"));
-				run.StepUntil(() => pal.Player.Group == null && Text(party.partySlots[2], "_lblPlayerName") == string.Empty);
+				using (var errors = new Errors())
+				{
+					UiViews.Click(UiViews.Field<UIButtonView>(party.partySlots[2], "_btnDiscardPartyMember"));
+					run.StepUntil(() => pal.Player.Group == null && Text(party.partySlots[2], "_lblPlayerName") == string.Empty);
+					Assert.Empty(errors.Logged);
+				}
 				Assert.Equal(new[] { run.Me, mate.Player }, run.Me.Group.Members);
 
 				UiViews.Click(party.btnStartGame);

@@ -386,8 +386,8 @@ namespace Tests
 	
 		/// <summary>
 		/// After an async battle the meta stand-in saves its result and answers the rewards; the
-		/// rewards screen the core loop opens shows them (base and win coins in one slot, the hero's
-		/// experience), and its button returns to the main menu.
+		/// rewards screen the core loop opens shows them (base and win uncommon in one slot, the hero's
+		/// experience), and its button returns to the main menu, whose header shows the currencies won.
 		/// </summary>
 		[Fact]
 		public void RewardsScreenShowsTheSavedBattlesRewardsAndReturnsToTheMenu()
@@ -397,6 +397,7 @@ namespace Tests
 			{
 				run.StepUntil(CoreLoopState.MainMenu);
 				short hero = run.Me.Heroes.Keys.First();
+				int uncom = run.Me.Balance.UncomValue, rare = run.Me.Balance.RareValue;
 				Shared.Protocol.SaveAsyncBattleResultResponse saved = null;
 				var win = new Shared.Meta.BattlePlayerResult { PlayerId = run.Me.Id, ResultType = Shared.Meta.BattleResultType.Win, HeroDescriptionId = hero };
 				Network.NetworkLayer.Instance.MetaNetwork.SendQuery(Common.MetaGame.MetaCommand.Game, (byte)Common.MetaGame.ArenaMessages.SAVE_ASYNC_BATTLE_RESULT,
@@ -404,21 +405,26 @@ namespace Tests
 					.ResponseHandler(msg => saved = (Shared.Protocol.SaveAsyncBattleResultResponse)msg.ResponseData);
 				run.StepUntil(() => saved != null);
 				Func<Shared.Protocol.Rewards.RewardType, short, int> sum = (type, subtype) => saved.Rewards.BaseRewards.Concat(saved.Rewards.WinRewards).Where(x => x.Type == type && x.Subtype == subtype).Sum(x => x.Value);
-				int coins = sum(Shared.Protocol.Rewards.RewardType.Resources, (short)Shared.Protocol.Rewards.RewardResourcesSubtype.Soft);
+				int won = sum(Shared.Protocol.Rewards.RewardType.Resources, (short)Shared.Protocol.Rewards.RewardResourcesSubtype.Uncom);
+				int wonRare = sum(Shared.Protocol.Rewards.RewardType.Resources, (short)Shared.Protocol.Rewards.RewardResourcesSubtype.Rare);
 				int experience = sum(Shared.Protocol.Rewards.RewardType.HeroExperience, hero);
-				Assert.True(coins > 0 && experience > 0);
+				Assert.True(won > 0 && wonRare > 0 && experience > 0);
 				run.Machine.lastBattleRewardsResponse = saved.Rewards;
 				run.Machine.SwitchState(CoreLoopState.BattleRewards);
 				run.StepUntil(() => (rewards = UnityEngine.Object.FindObjectOfType<GUIBattleRewardsView>()) != null);
 
-				SmallRewardSlot coinSlot = UiViews.Field<SmallRewardSlot[]>(rewards, "currencyRewardSlots")[0];
-				Assert.True(coinSlot.gameObject.activeSelf);
-				Assert.Equal(coins.ToString(), UiViews.Field<TMPro.TextMeshProUGUI>(coinSlot, "quantityLabel").text);
+				SmallRewardSlot uncomSlot = UiViews.Field<SmallRewardSlot[]>(rewards, "currencyRewardSlots")[0];
+				Assert.True(uncomSlot.gameObject.activeSelf);
+				Assert.Equal(won.ToString(), UiViews.Field<TMPro.TextMeshProUGUI>(uncomSlot, "quantityLabel").text);
 				Client.UI.Quests.ExperienceRewardSlot heroSlot = UiViews.Field<Client.UI.Quests.ExperienceRewardSlot[]>(rewards, "experienceRewardSlots")[0];
 				Assert.Equal(string.Format("+{0}xp", experience), UiViews.Field<TMPro.TextMeshProUGUI>(heroSlot, "experienceLabel").text);
 
 				UiViews.Click(rewards.ProceedButton);
 				run.StepUntil(CoreLoopState.MainMenu);
+				GUIHeaderView header = null;
+				run.StepUntil(() => (header = UnityEngine.Object.FindObjectOfType<GUIHeaderView>()) != null);
+				Assert.Equal((uncom + won).ToString(), UiViews.Field<TextMeshProUGUI>(header, "_lblUncomCurrency").text);
+				Assert.Equal((rare + wonRare).ToString(), UiViews.Field<TextMeshProUGUI>(header, "_lblRareCurrency").text);
 			}
 		}
 	

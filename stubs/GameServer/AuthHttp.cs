@@ -107,7 +107,8 @@ namespace GameServer
 				else if (path == "/create_guest" && ctx.Request.HttpMethod == "GET")
 				{
 					Player p = mServer.Players.CreateGuest(ctx.Request.QueryString["device"], mServer.Catalog);
-					body = new Dictionary<string, object> { { "sessionId", p.SessionId }, { "playerId", p.Id } };
+					// playerId not last: the client's HttpTest reads it up to the next comma.
+					body = new Dictionary<string, object> { { "playerId", p.Id }, { "sessionId", p.SessionId } };
 				}
 				else if (path == "/login" && ctx.Request.HttpMethod == "POST")
 				{

@@ -69,7 +69,8 @@ namespace GameServer
 					if (runes[r].Enabled && !runes[r].Default)
 						boxes.Add(NewBox(id + 1 + r, runes[r].Name, Item.Type.PurchaseRune, hero.DescriptionId, r, new Price((id + 1 + r) * 10, 0, 0, 300, 0)));
 				}
-				boxes.Add(NewBox(id + 50, hero.Name, Item.Type.PurchaseRuneSet, hero.DescriptionId, -1, new Price((id + 50) * 10, 0, 0, 500, 0)));
+				// A new guest's balance pays a hero, a rune and a rune set, the bots' purchases.
+				boxes.Add(NewBox(id + 50, hero.Name, Item.Type.PurchaseRuneSet, hero.DescriptionId, -1, new Price((id + 50) * 10, 0, 0, 200, 0)));
 			}
 			Boxes = boxes.ToArray();
 		}

@@ -84,7 +84,7 @@ namespace GameServer
 						return Error.GROUP_NOT_FOUND;
 					if (other.Session != null)
 						other.Session.Push(MetaCommand.PLAYER_OPERATION, (byte)PlayerSubCommand.FRIEND_GROUP_KICK, new FriendGroupLeaveResponse(other.Id, false));
-					LeaveGroup(other, PlayerSubCommand.FRIEND_GROUP_KICK, false);
+					LeaveGroup(other, PlayerSubCommand.FRIEND_GROUP_KICK, false, p);
 					return Error.OK;
 				case PlayerSubCommand.FRIEND_GROUP_DISSOLVE:
 					if (group == null || group.Members[0] != p)
@@ -120,14 +120,15 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// The others are told who left; a group left alone is gone.
+		/// The others are told who left, but the leader who kicked him (the answer tells him); a group
+		/// left alone is gone.
 		/// </summary>
-		void LeaveGroup(Player p, PlayerSubCommand sub, bool self)
+		void LeaveGroup(Player p, PlayerSubCommand sub, bool self, Player except = null)
 		{
 			Group group = p.Group;
 			group.Members.Remove(p);
 			p.Group = null;
-			PushToGroup(group, sub, new FriendGroupLeaveResponse(p.Id, self), null);
+			PushToGroup(group, sub, new FriendGroupLeaveResponse(p.Id, self), except);
 			if (group.Members.Count == 1)
 				group.Members[0].Group = null;
 		}

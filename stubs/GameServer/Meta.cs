@@ -3,6 +3,7 @@
 // the player context after the acknowledge and on each change.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Common.MetaGame;
 using Shared.BinarySerializer;
@@ -26,6 +27,7 @@ namespace GameServer
 		const byte HeroesUpdateRuneSet = 1;
 		const byte PromoActivate = 1;
 		const byte ServicePushId = 4;
+		const byte CheatRun = 1;
 		/// <summary>
 		/// The summoner's power a hero takes when the player chose none (the client's own fallback).
 		/// </summary>
@@ -117,6 +119,9 @@ namespace GameServer
 					// The stand-in holds no promo code.
 					var promo = request.Data as ActivatePromoCodeRequest;
 					return sub == PromoActivate && promo != null && promo.Validate() ? Error.InvalidPromocode : Error.BAD_REQUEST;
+				case MetaCommand.Cheat:
+					var cheat = request.Data as CheatData;
+					return sub == CheatRun && cheat != null && cheat.validate() ? Cheat(p, cheat.command.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries)) : Error.BAD_REQUEST;
 				case MetaCommand.UpdateNetworkStat:
 					// The matchmaking window's figures: players on, players in battle, the queue (its wait is not timed).
 					answer = new OnlineStatisticsResponse(Players.All().Count(x => x.Session != null), Players.All().Count(x => x.Lobby != null && x.Lobby.State == JoinBattleState.State.ProcessBattle),
@@ -196,6 +201,8 @@ namespace GameServer
 			c.SyncPvpWins = p.SyncPvpWins;
 			c.SyncPvpDefeats = p.SyncPvpDefeats;
 			c.SyncPvpLeaves = p.SyncPvpLeaves;
+			c.AsyncPvpWins = p.AsyncPvpWins;
+			c.AsyncPvpDefeats = p.AsyncPvpDefeats;
 			c.Level = p.Level;
 			c.Experience = p.Experience;
 			c.ExperienceStartLevel = (p.Level - 1) * 1000;
@@ -274,6 +281,68 @@ namespace GameServer
 			PushCommon(p);
 			return Error.OK;
 		}
+
+		#region Cheats
+		/// <summary>
+		/// A developers' build's meta cheat (the commands of MetaCheatsView): "addgems N", "addcoins N", "adduncom N" and
+		/// "addrare N" add to the balance, "addexp HERO N" gives the hero experience, "runesetclean HERO" empties the hero's
+		/// rune sets, "addbattles sync|async win|defeat|leave N" adds to the battle counts (an async battle counts no leave).
+		/// What changed is pushed; a hero the player does not own is refused, another command, or one whose values do not
+		/// read, is a bad request.
+		/// </summary>
+		Error Cheat(Player p, string[] w)
+		{
+			int n;
+			if (w.Length < 2 || !int.TryParse(w[w.Length - 1], NumberStyles.None, CultureInfo.InvariantCulture, out n))
+				return Error.BAD_REQUEST;
+			HeroState hero = null;
+			short heroId;
+			if ((w[0] == "addexp" || w[0] == "runesetclean") && short.TryParse(w[1], NumberStyles.None, CultureInfo.InvariantCulture, out heroId) && !p.Heroes.TryGetValue(heroId, out hero))
+				return Error.HeroNotExist;
+			switch (w[0])
+			{
+				case "addgems":
+				case "addcoins":
+				case "adduncom":
+				case "addrare":
+					if (w.Length != 2)
+						return Error.BAD_REQUEST;
+					Give(p, null, new Rewards.Reward { resources = new PlayerResources(w[0] == "addgems" ? n : 0, w[0] == "addcoins" ? n : 0, w[0] == "adduncom" ? n : 0, w[0] == "addrare" ? n : 0) });
+					break;
+				case "addexp":
+					if (w.Length != 3 || hero == null)
+						return Error.BAD_REQUEST;
+					Give(p, hero, new Rewards.Reward { experiences = new[] { new Rewards.HeroExperience { id = hero.Id, value = n } } });
+					p.Session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HEROES, HeroesData(p, new[] { hero }));
+					return Error.OK;
+				case "runesetclean":
+					if (w.Length != 2 || hero == null)
+						return Error.BAD_REQUEST;
+					foreach (var set in hero.RuneSets)
+						set.Runes = Catalog.ToRunes(new byte[0]);
+					p.Session.Push(MetaCommand.PLAYER_CONTEXT, (byte)PlayerContextSubCommand.HERORUNESETS, new HeroRuneSets(hero.RuneSets.ToArray()));
+					PushRunesData(p, hero);
+					return Error.OK;
+				case "addbattles":
+					if (w.Length != 4)
+						return Error.BAD_REQUEST;
+					switch (w[1] + " " + w[2])
+					{
+						case "sync win": p.SyncPvpWins += n; break;
+						case "sync defeat": p.SyncPvpDefeats += n; break;
+						case "sync leave": p.SyncPvpLeaves += n; break;
+						case "async win": p.AsyncPvpWins += n; break;
+						case "async defeat": p.AsyncPvpDefeats += n; break;
+						default: return Error.BAD_REQUEST;
+					}
+					break;
+				default:
+					return Error.BAD_REQUEST;
+			}
+			PushCommon(p);
+			return Error.OK;
+		}
+		#endregion
 
 		#region Purchases
 		/// <summary>

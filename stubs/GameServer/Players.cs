@@ -50,6 +50,8 @@ namespace GameServer
 		public int SyncPvpWins;
 		public int SyncPvpDefeats;
 		public int SyncPvpLeaves;
+		public int AsyncPvpWins;
+		public int AsyncPvpDefeats;
 		/// <summary>
 		/// The rewards of the last synchronous battle, until the client asks for them.
 		/// </summary>

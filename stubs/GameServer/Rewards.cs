@@ -53,6 +53,10 @@ namespace GameServer
 						return Error.BAD_REQUEST;
 					// The results are the sender's own; the first says how it went.
 					var result = save.Results[0];
+					if (save.BattleType == BattleType.AsyncPVP && result.ResultType == BattleResultType.Win)
+						p.AsyncPvpWins++;
+					else if (save.BattleType == BattleType.AsyncPVP && result.ResultType == BattleResultType.Defeat)
+						p.AsyncPvpDefeats++;
 					var rewards = Reward(p, save.BattleType == BattleType.AsyncPVE ? mRewards.Pve : mRewards.Pvp.Topology_3x3,
 						result.ResultType == BattleResultType.Win, result.HeroDescriptionId);
 					answer = new SaveAsyncBattleResultResponse(++mLastBattleId, rewards);

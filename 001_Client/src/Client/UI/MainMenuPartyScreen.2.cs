@@ -313,6 +313,10 @@ namespace Client.UI
             {
                 var res = response as Shared.Protocol.FriendGroupLeaveResponse;
 
+                // The answer to the leader's own kick comes here too and carries nothing: its
+                // response handler removes the member.
+                if (response == null)
+                    return;
                 if (res == null)
                 {
                     Log.e("Wrong data type");
