@@ -183,7 +183,7 @@ namespace Tests
 			server.EachTick = () =>
 			{
 				server.EachTick = null;
-				return new ServerSideCommands.TryExecuteCheat(new CheatCommand(hero.Id, world.TickStart, hero.Role, hero.Id, "/cmd finishbattle enemy", 1));
+				return new ServerSideCommands.TryExecuteCheat(new CheatCommand(hero.Id, world.TickStart, hero.Role, hero.Id, "/cmd finishbattle self", 1));
 			};
 			for (int i = 0; i < 200 && !server.IsFinished; i++)
 				server.Tick(DeltaTime.FromMiliseconds(50));
