@@ -32,7 +32,7 @@ namespace Tests
 			return typeof(ClientBattleTests).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
 		}
 
-		static BattleStateMachine Battle(BattleType type, string map) => (BattleStateMachine)Call("StartLocalBattle", type, map);
+		static BattleStateMachine Battle(BattleType type, string map, bool developersBuild = false) => (BattleStateMachine)Call("StartLocalBattle", type, map, null, developersBuild);
 
 		static void Step(BattleStateMachine battle, int frames) => Call("Step", battle, frames);
 
@@ -347,6 +347,98 @@ namespace Tests
 			Tap(UiViews.Field<UIButtonView>(victory, "_continueButton"));
 			Step(battle, 5);
 			Assert.NotEqual(BattleStateType.BattleFinished, battle.CurrentStateType);
+		}
+
+		/// <summary>
+		/// A hit the player's hero deals or takes floats its number over the struck unit from the
+		/// unit's fly-off anchor: the hero walks to the enemy heroes till one strikes, and the
+		/// shipped fly-off text shows the number, text and shadow drawn.
+		/// </summary>
+		[Fact]
+		public void AHitOfThePlayersHeroFloatsItsNumber()
+		{
+			var errors = new Errors();
+			Log.AddConsumer(errors, false);
+			try
+			{
+				var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+				Step(battle, 25);
+				var hud = Hud(battle);
+				var world = UiViews.Field<IWorldView>(hud, "_world");
+				var input = UiViews.Field<IUserInputHandler>(hud, "_userInputHandler");
+				Visual.FlyOffText flyOff = null;
+				for (int i = 0; i < 3000 && flyOff == null; i++)
+				{
+					IUnit hero = Hero(hud);
+					IUnit enemy = Enumerable.Range(1, 20).Select(id => world.FindUnit(ID<IEntity>.DeserializeFrom(id)))
+						.FirstOrDefault(u => u != null && u.IsAlive && u.Role.TeamId != hero.Role.TeamId && u.ClassType.Matches(UnitClassType.Hero));
+					input.Move(enemy == null ? new Geom2d.Vector(0, 0) : (enemy.Position - hero.Position).Normalized(), 1f);
+					Step(battle, 1);
+					flyOff = UnityEngine.Object.FindObjectsOfType<Visual.FlyOffText>().FirstOrDefault(f => f.gameObject.activeInHierarchy);
+				}
+				Assert.NotNull(flyOff);
+				foreach (TextMesh text in new[] { UiViews.Field<TextMesh>(flyOff, "_text"), UiViews.Field<TextMesh>(flyOff, "_shadow") })
+				{
+					Assert.Matches("^[0-9]+$", text.text);
+					Assert.True(text.GetComponent<MeshRenderer>().enabled);
+				}
+				Assert.DoesNotContain(errors.Lines, e => e.Contains("FlyOffText"));
+			}
+			finally
+			{
+				Log.RemoveConsumer(errors);
+			}
+		}
+
+		/// <summary>
+		/// The HUD's debug button opens the camera's presets (the battle camera's own, picked in its
+		/// list), the joystick picker and the network quality picker.
+		/// </summary>
+		[Fact]
+		public void TheDebugButtonOpensItsWidgets()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3", true);
+			Step(battle, 25);
+			var hud = Hud(battle);
+			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_debugButton")));
+			foreach (string widget in new[] { "_cameraPresetController", "_joystickSelector", "_changeNetworkQuality" })
+				Assert.True(ViewOf<View>(UiViews.Field<BaseWindowController>(hud, widget)).gameObject.activeInHierarchy, widget);
+			Dropdown presets = ViewOf<GUICameraPresetView>(UiViews.Field<BaseWindowController>(hud, "_cameraPresetController")).DrpDnPresets.GetComponent<Dropdown>();
+			Assert.Equal("Preset 16_9", presets.options[presets.value].text);
+		}
+
+		/// <summary>
+		/// The in-game settings' player debug toggle shows the controlled hero's figures over the
+		/// screen, as the battle sends them.
+		/// </summary>
+		[Fact]
+		public void ThePlayerDebugToggleShowsTheHerosFigures()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3", true);
+			Step(battle, 25);
+			var hud = Hud(battle);
+			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
+			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+			if (Game.GameConfig.GameSettings.ShowPlayerDebugInfo.Get())
+				Tap(settings.TglShowPlayerDebugInfo);
+			Tap(settings.TglShowPlayerDebugInfo);
+			Step(battle, 25);
+			IUnit hero = Hero(hud);
+			Text health = GameObject.Find("XDebug").transform.Find("ControlledHeroData/Data/Health").GetComponent<Text>();
+			Assert.True(health.isActiveAndEnabled);
+			Assert.Equal(hero.Health + "/" + hero.MaxHealth, health.text);
+		}
+
+		/// <summary>The game's errors as its log gives them.</summary>
+		class Errors : Log.ILogConsumer
+		{
+			public readonly System.Collections.Generic.List<string> Lines = new System.Collections.Generic.List<string>();
+
+			public void Write(Log.Severity severity, string message, string stackTrace)
+			{
+				if (severity >= Log.Severity.error)
+					Lines.Add(message);
+			}
 		}
 
 		/// <summary>

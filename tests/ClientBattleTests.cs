@@ -64,12 +64,14 @@ namespace Tests
 
 		/// <summary>
 		/// The game as InitState leaves it (resources of the start ball, the battle's protocol models)
-		/// and a battle state machine made as BattleLoadingState makes it for a local battle, run
-		/// until the battle has started.
+		/// and a battle state machine made as BattleLoadingState makes it for a local battle (with
+		/// the team the lobby hands on, or none; in a developers' build or not), run until the
+		/// battle has started.
 		/// </summary>
-		static BattleStateMachine StartLocalBattle(BattleType type, string sceneName)
+		static BattleStateMachine StartLocalBattle(BattleType type, string sceneName, PlayerData team = null, bool developersBuild = false)
 		{
 			Engine();
+			((BindType<bool>)Director.Instance.GameConfig.DevelopersBuild).Set(developersBuild);
 			UiViews.LoadBundles();
 			ResourceSystem.ReloadBlobs();
 			Shared.Battle.Common.RegistrateProtoModels();
@@ -79,7 +81,7 @@ namespace Tests
 			bool started = false;
 			battle.OnReadyToLoadBattle = () => battle.LoadBattle();
 			battle.OnStartBattle = () => started = true;
-			battle.LoadBattleAsync(IDLong<IClient>.DeserializeFrom(7), type, sceneName, null, 0);
+			battle.LoadBattleAsync(IDLong<IClient>.DeserializeFrom(7), type, sceneName, team, 0);
 			for (int i = 0; i < 500 && !started; i++)
 				Step(battle, 1);
 			Assert.True(started, "battle state " + battle.CurrentStateType);
@@ -266,6 +268,36 @@ namespace Tests
 			Assert.InRange(left, 1, 60);
 			Step(battle, 150);
 			Assert.Equal(left - 3, int.Parse(respawn.text));
+		}
+
+		/// <summary>
+		/// Both score boards, in the battle (opened by the HUD's score board button) and after it,
+		/// show each hero's enabled runes: the player's heroes come with a rune of each level, and
+		/// the bots of a local battle copy them.
+		/// </summary>
+		[Fact]
+		public void TheScoreBoardsShowEachHerosRunes()
+		{
+			byte[] runes = { 0, 4, 8 };
+			var team = new PlayerData(1, 1, 1, 0, runes, "Guest1", 1, null, 0, string.Empty, string.Empty, 0, 0, 0, 0);
+			team.Heroes.Add(new PlayerHero(2, 0, 1, runes, 1, null));
+			team.Heroes.Add(new PlayerHero(3, 0, 1, runes, 1, null));
+			var battle = StartLocalBattle(BattleType.SINGLE_PVP, "BattleScene_3x3", team);
+			Step(battle, 25);
+			var hud = ((IBlueprintViewer)ViewerOf(battle)).HUD;
+			var widget = (GUIScoreBoardView)UiViews.Field<UISystem.View>(hud.Scoreboard, "_view");
+			UiViews.Click(widget.OpenScoreBoardButton);
+			Step(battle, 2);
+			hud.InGameSettings.CheatEnterDelegate("/cmd win");
+			for (int i = 0; i < 500 && battle.CurrentStateType == BattleStateType.Battle; i++)
+				Step(battle, 1);
+			foreach (object board in new object[] { hud.GuiIngameScoreboardScreenController, hud.AfterbattleScoreboardScreen })
+			{
+				var rows = UiViews.Field<Dictionary<ID<IEntity>, UIUserScoreControlView>>(board, "_boards");
+				Assert.Equal(6, rows.Count);
+				foreach (UIUserScoreControlView row in rows.Values)
+					Assert.Equal(runes.Length, UiViews.Field<GUIScoreBoardRuneItemView[]>(row, "_runes").Count(r => r.gameObject.activeSelf));
+			}
 		}
 
 		/// <summary>
@@ -480,6 +512,8 @@ namespace Tests
 			// The scene's first animation type plays the hero's clips; his idle one first.
 			Polygon.ModelController model = UnityEngine.Object.FindObjectOfType<Polygon.Spawner>().CurrentModelController;
 			Assert.Equal("idle", model.CurrentAnimationController.CurrentAnimation);
+			// The other type's animations are the ones the hero's animator switches: Idle and Run first.
+			Assert.Equal(new[] { "Idle", "Run" }, model.BlendedAnimationController.AnimationKeys);
 
 			Dropdown animations = UiViews.Field<MobaUI.DropdownAdapter>(screen, "_animationsDropdown").Dropdown;
 			Assert.Equal(new[] { "idle", "run" }, animations.options.Select(o => o.text));

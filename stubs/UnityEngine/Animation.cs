@@ -143,6 +143,7 @@ namespace UnityEngine
 		public bool loop { get { return m_Loop; } }
 	}
 
+	[Serializable]
 	public partial class AnimatorControllerParameter
 	{
 		public string name { get; set; } = "";
@@ -166,9 +167,11 @@ namespace UnityEngine
 	public partial class RuntimeAnimatorController : Object
 	{
 		internal string[] m_Layers = { "Base Layer" };
+		// A prefab's plain form may name its parameters (their count, names and types) and its clips (their count,
+		// names and lengths).
+		[SerializeField]
 		internal List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
 		internal List<StateMachineBehaviour> m_Behaviours = new List<StateMachineBehaviour>();
-		// A prefab's plain form may name its clips (their count, names and lengths).
 		[SerializeField]
 		internal AnimationClip[] m_Clips = new AnimationClip[0];
 

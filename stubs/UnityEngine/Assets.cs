@@ -1,12 +1,14 @@
 // Stand-in for the Unity engine (not rebuilt): assets read from files. TextAsset holds a file's bytes,
 // ScriptableObject is a plain data object, Resources loads from the Client's Assets/Resources folder at
 // the path the code names (any extension). A prefab is a text file in plain form (PlainPrefab); it loads as a
-// GameObject asset.
+// GameObject asset; a scriptable object's .asset file too (PlainPrefab.ReadAsset).
 // An asset of a type the stand-in cannot make from a file (a scene object) loads as null.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace UnityEngine
@@ -58,11 +60,26 @@ namespace UnityEngine
 
 		public static ScriptableObject CreateInstance(Type type)
 		{
-			ScriptableObject o = (ScriptableObject)Activator.CreateInstance(type, true);
+			ScriptableObject o = New(type);
 			o.name = "";
-			foreach (string message in new[] { "Awake", "OnEnable" })
-				EngineLoop.FindMethod(type, message)?.Invoke(o, null);
+			o.Wake();
 			return o;
+		}
+
+		/// <summary>A blank instance as the engine makes one: without its default constructor where it has none.</summary>
+		internal static ScriptableObject New(Type type)
+		{
+			if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+				return (ScriptableObject)Activator.CreateInstance(type, true);
+			object o = RuntimeHelpers.GetUninitializedObject(type);
+			typeof(ScriptableObject).GetConstructor(Type.EmptyTypes).Invoke(o, null);
+			return (ScriptableObject)o;
+		}
+
+		internal void Wake()
+		{
+			foreach (string message in new[] { "Awake", "OnEnable" })
+				EngineLoop.FindMethod(GetType(), message)?.Invoke(this, null);
 		}
 	}
 
@@ -76,7 +93,9 @@ namespace UnityEngine
 			Object asset = null;
 			if (name.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase) && type.IsAssignableFrom(typeof(GameObject)))
 				return PlainPrefab.Read(Encoding.UTF8.GetString(bytes), true);
-			if (type.IsAssignableFrom(typeof(TextAsset)))
+			if (name.EndsWith(".asset", StringComparison.OrdinalIgnoreCase))
+				asset = PlainPrefab.ReadAsset(Encoding.UTF8.GetString(bytes), type);
+			else if (type.IsAssignableFrom(typeof(TextAsset)))
 				asset = new TextAsset(bytes);
 			else if (type == typeof(Texture2D) || type == typeof(Texture))
 			{

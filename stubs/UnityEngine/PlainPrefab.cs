@@ -16,6 +16,7 @@
 //   PATH + TYPE     the part at PATH (each element of an array) carries that component as well
 //   > NAME          a child object of the root (>> a child of the last >); the lines below it are its own
 //   # TEXT          a comment
+// A scriptable object's asset (.asset) is a text file too: its type (the first line), then FIELD = VALUE lines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -93,6 +94,27 @@ namespace UnityEngine
 			if (!asset)
 				go.SetActive(true);
 			return go;
+		}
+
+		/// <summary>A scriptable object's asset in plain form; null where it is not of the asked type.</summary>
+		public static ScriptableObject ReadAsset(string text, Type asked)
+		{
+			string[] lines = text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
+			Type type = lines.Length > 0 ? FindType(lines[0]) : null;
+			if (type == null || !typeof(ScriptableObject).IsAssignableFrom(type) || !asked.IsAssignableFrom(type))
+				return null;
+			ScriptableObject asset = ScriptableObject.New(type);
+			foreach (string line in lines.Skip(1))
+			{
+				int at = line.IndexOf('=');
+				MemberInfo member = at < 0 ? null : Member(type, line.Substring(0, at).Trim());
+				if (member == null)
+					Debug.LogWarning("No field " + line + " on asset " + type.Name);
+				else
+					Put(asset, member, Parse(null, member is FieldInfo f ? f.FieldType : ((PropertyInfo)member).PropertyType, line.Substring(at + 1).Trim()));
+			}
+			asset.Wake();
+			return asset;
 		}
 
 		/// <summary>A component put on an object as a prefab holds it: its parts and blank values are there before it wakes.</summary>

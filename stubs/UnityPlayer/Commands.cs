@@ -1,7 +1,8 @@
 // Stand-in for the Unity player's touch screen, keyboard and display (the host's part): it reads standard
 // input, one command a line, and takes each between two frames: taps and drags are handed to the handler
 // interfaces under them as the event system hands a touch on (pointer down, drags, up, click), typed text goes
-// into an input field and is submitted, and the windows under the root UI panels are printed as text.
+// into an input field and is submitted, and the windows under the root UI panels (and other canvases over the
+// screen) and the texts in the world are printed as text.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -205,10 +206,14 @@ namespace UnityPlayer
 			Transform[] all = UnityEngine.Object.FindObjectsOfType<Transform>();
 			m_Roots = all.Where(t => t.parent == null).ToList();
 			int windows = 0;
-			foreach (Transform panel in all.Where(t => t.name == UISystem.Constants.RootPanelName || t.GetComponent<UISystem.UIRootPanel>() != null))
+			List<Transform> panels = all.Where(t => t.name == UISystem.Constants.RootPanelName || t.GetComponent<UISystem.UIRootPanel>() != null).ToList();
+			// Another canvas drawn over the screen (a debug overlay) shows as a window of its own, under its parent, while it draws anything.
+			List<Transform> overlays = all.Where(t => t.parent != null && t.GetComponent<Canvas>() != null && t.GetComponent<Canvas>().renderMode == RenderMode.ScreenSpaceOverlay
+				&& t.parent.GetComponentInParent<Canvas>() == null && !panels.Any(p => t.IsChildOf(p)) && t.GetComponentsInChildren<Graphic>().Any(g => g.isActiveAndEnabled)).ToList();
+			foreach (Transform panel in panels.Concat(overlays.Select(t => t.parent).Distinct()))
 				foreach (Transform window in panel)
 				{
-					if (!window.gameObject.activeInHierarchy)
+					if (!window.gameObject.activeInHierarchy || (!panels.Contains(panel) && !overlays.Contains(window)))
 						continue;
 					windows++;
 					string prefix = PathOf(panel) + "/";
@@ -242,6 +247,9 @@ namespace UnityPlayer
 			Camera main = Camera.main;
 			if (main != null)
 				Console.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "camera {0} at ({1:F1}, {2:F1}, {3:F1})", PathOf(main.transform), main.transform.position.x, main.transform.position.y, main.transform.position.z));
+			// The texts drawn in the world (a hit's number over a unit).
+			foreach (TextMesh text in all.Select(t => t.GetComponent<TextMesh>()).Where(m => m != null && m.gameObject.activeInHierarchy && m.GetComponent<MeshRenderer>()?.enabled == true && m.text.Length > 0))
+				Console.Out.WriteLine("  text " + PathOf(text.transform) + ": " + Quoted(text.text));
 		}
 
 		static string Quoted(string text)

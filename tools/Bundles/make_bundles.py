@@ -7,7 +7,7 @@ platform = sys.argv[2]                  # Linux
 out = os.path.join(root, 'Assets', 'StreamingAssets', 'AssetBundles', platform)
 os.makedirs(out, exist_ok=True)
 bundles = {'logic': ['Assets/LogicResources'], 'sound': ['Assets/_DATA/Prefabs/Sound'],
-           'battle': ['Assets/_DATA/GUI/ingame', 'Assets/_DATA/GUI/controls/gui_minimap', 'Assets/_DATA/GUI/controls/gui_button_ability_minijoystick',
+           'battle': ['Assets/_DATA/GUI/ingame', 'Assets/_DATA/GUI/debug', 'Assets/_DATA/GUI/controls/gui_minimap', 'Assets/_DATA/GUI/controls/gui_button_ability_minijoystick',
                       'Assets/_DATA/FX', 'Assets/_DATA/Decals', 'Assets/_DATA/Prefabs/Camera'],
            'gui': ['Assets/_DATA/GUI/windows', 'Assets/_DATA/GUI/controls/MsgboxInput', 'Assets/_DATA/GUI/icons', 'Assets/_DATA/GUI/RoleIcons', 'Assets/_DATA/SummonerPower', 'Assets/_DATA/UNITS', 'Assets/Prefabs']}
 balls = [(n, ['logic', 'sound', 'battle', 'gui']) for n in ('START', 'MAIN', '_All_')]
