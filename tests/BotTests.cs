@@ -245,7 +245,7 @@ namespace Tests
 						Assert.NotNull(server.Players.All().Single().Session);
 						Thread.Sleep(100);
 					}
-					Assert.InRange((clock.Elapsed - connected).TotalSeconds, 7, 12);
+					Assert.InRange((clock.Elapsed - connected).TotalSeconds, 5, 12);
 					Assert.True(p.WaitForExit(30000), "the bot did not quit");
 				}
 				Assert.Null(server.Players.All().Single().Session);

@@ -237,7 +237,7 @@ namespace Tests
 		[Fact]
 		public void ATeamNotAcceptedInTimeRequeuesOnlyWhoAccepted()
 		{
-			mServer.TeamAcceptTime = TimeSpan.Zero;
+			mServer.TeamAcceptTime = TimeSpan.FromSeconds(1);
 			using (var a = new MetaClient())
 			using (var b = new MetaClient())
 			{
