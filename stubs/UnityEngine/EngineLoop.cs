@@ -239,7 +239,8 @@ namespace UnityEngine
 				}
 			}
 
-			s_FixedAccumulator += deltaTime;
+			// The fixed steps follow the game's time, as Time.timeScale runs it.
+			s_FixedAccumulator += deltaTime * Time.timeScale;
 			while (s_FixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
 			{
 				s_FixedAccumulator -= Time.fixedDeltaTime;

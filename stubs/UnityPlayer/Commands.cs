@@ -201,8 +201,8 @@ namespace UnityPlayer
 		}
 
 		/// <summary>
-		/// Prints each active window under the root UI panels: the texts its parts show, its buttons, toggles and
-		/// input fields (marked when not interactable), and its other parts that take a touch (a list's cell, a stick).
+		/// Prints each active window under the root UI panels: the texts its parts show, its buttons, toggles,
+		/// input fields and sliders (marked when not interactable), and its other parts that take a touch (a list's cell, a stick).
 		/// </summary>
 		void Screen()
 		{
@@ -240,6 +240,8 @@ namespace UnityPlayer
 							Console.Out.WriteLine("  dropdown " + at + state);
 						else if (control is InputField)
 							Console.Out.WriteLine("  input " + at + ": " + Quoted(((InputField)control).text) + state);
+						else if (control is Slider)
+							Console.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "  slider {0} {1:0.###}{2}", at, ((Slider)control).value, state));
 						else if (control == null && (Handlers<IPointerDownHandler>(part.gameObject).Any() || Handlers<IPointerClickHandler>(part.gameObject).Any() || Handlers<IDragHandler>(part.gameObject).Any()))
 							Console.Out.WriteLine("  touch " + at);
 					}
@@ -324,7 +326,9 @@ namespace UnityPlayer
 		{
 			if (target == null)
 				return null;
-			List<T> handlers = Handlers<T>(target).ToList();
+			// A slider sets its value at the pointer's place before the scripts beside it read it (in the editor's views
+			// it comes first on its object; the plain form may add it after them).
+			List<T> handlers = Handlers<T>(target).OrderBy(h => h is Slider ? 0 : 1).ToList();
 			foreach (T handler in handlers)
 			{
 				try

@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine (not rebuilt): the UI's controls. A click sent to a Button (through
 // IPointerClickHandler) calls onClick; setting a Toggle's isOn, a Slider's or Scrollbar's value, a
 // Dropdown's value or an InputField's text calls their onValueChanged, as the engine does. A Toggle in a
-// ToggleGroup turns the group's others off.
+// ToggleGroup turns the group's others off. A pointer down and a drag on a Slider set its value at the
+// pointer's place along its rect.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -175,14 +176,25 @@ namespace UnityEngine.UI
 		}
 	}
 
-	public partial class Slider : Selectable
+	public partial class Slider : Selectable, IPointerDownHandler, IDragHandler
 	{
 		[Serializable]
 		public class SliderEvent : UnityEvent<float>
 		{
 		}
 
+		public enum Direction
+		{
+			LeftToRight,
+			RightToLeft,
+			BottomToTop,
+			TopToBottom
+		}
+
 		public SliderEvent onValueChanged = new SliderEvent();
+
+		[SerializeField]
+		Direction m_Direction;
 
 		[SerializeField]
 		float m_MinValue;
@@ -222,6 +234,38 @@ namespace UnityEngine.UI
 				m_Value = v;
 				onValueChanged.Invoke(v);
 			}
+		}
+
+		public Direction direction
+		{
+			get { return m_Direction; }
+			set { m_Direction = value; }
+		}
+
+		public virtual void OnPointerDown(PointerEventData eventData)
+		{
+			UpdateDrag(eventData);
+		}
+
+		public virtual void OnDrag(PointerEventData eventData)
+		{
+			UpdateDrag(eventData);
+		}
+
+		/// <summary>The value at the pointer's place along the slider's rect, from min at its start to max at its end on its direction.</summary>
+		void UpdateDrag(PointerEventData eventData)
+		{
+			RectTransform rect = transform as RectTransform;
+			Vector2 local;
+			if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable() || rect == null
+				|| !RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position, eventData.pressEventCamera, out local))
+				return;
+			bool horizontal = m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft;
+			float size = horizontal ? rect.rect.width : rect.rect.height;
+			if (size <= 0f)
+				return;
+			float t = Mathf.Clamp01((horizontal ? local.x - rect.rect.x : local.y - rect.rect.y) / size);
+			value = Mathf.Lerp(m_MinValue, m_MaxValue, m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom ? 1f - t : t);
 		}
 	}
 
