@@ -639,5 +639,57 @@ namespace Tests
 			Assert.NotNull(UiViews.Field<PlanarBillboardSet.BillboardType>(test, "type2"));
 			Assert.NotNull(UiViews.Field<PlanarBillboardSet.Billboard>(test, "billboard3"));
 		}
+
+		/// <summary>
+		/// The animation test scene's "Open Presets" toggle shows the camera presets over the
+		/// scene's camera (its preset's values on the sliders), and a second tap hides them.
+		/// </summary>
+		[Fact]
+		public void PolygonOpensAndClosesTheCameraPresets()
+		{
+			Engine();
+			UiViews.LoadBundles();
+			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
+			EngineLoop.Step(Frame);
+			var screen = UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
+			Toggle presets = UiViews.Field<Toggle>(UiViews.Field<Polygon.CameraModeWidget>(screen, "_cameraModeWidget"), "_modeToggle");
+			presets.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+			var view = UnityEngine.Object.FindObjectOfType<GUICameraPresetView>();
+			Assert.True(view.gameObject.activeInHierarchy);
+			Assert.Equal(20f, view.SldrDistance.GetComponent<Slider>().value);
+
+			presets.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+			Assert.False(view.gameObject.activeInHierarchy);
+		}
+
+		/// <summary>
+		/// The animation test scene's lobby mode lists the hero that has a lobby model and spawns
+		/// the current hero again as that model, whose own clips play: idle first, its time going on.
+		/// </summary>
+		[Fact]
+		public void PolygonsLobbyModeShowsTheHerosLobbyModel()
+		{
+			Engine();
+			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
+			EngineLoop.Step(Frame);
+			var screen = UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
+			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
+			pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger").isOn = true;
+			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
+			EngineLoop.Step(Frame);
+
+			UiViews.Field<Toggle>(screen, "_sceneModeToggle").OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+			EngineLoop.Step(Frame);
+			Dropdown lobby = UiViews.Field<MobaUI.DropdownAdapter>(screen, "_lobbyPrefabDropdown").Dropdown;
+			Assert.True(lobby.gameObject.activeInHierarchy);
+			Assert.Equal(new[] { "Avenger" }, lobby.options.Select(o => o.text));
+			Polygon.ModelController model = UnityEngine.Object.FindObjectOfType<Polygon.Spawner>().CurrentModelController;
+			Assert.Equal("idle", model.CurrentAnimationController.CurrentAnimation);
+			Assert.Equal(new[] { "idle", "taunt" }, UiViews.Field<MobaUI.DropdownAdapter>(screen, "_animationsDropdown").Dropdown.options.Select(o => o.text));
+			Text time = UiViews.Field<Text>(UiViews.Field<Polygon.ClippedAnimationsWidget>(screen, "_clippedAnimationsWidget"), "_timeText");
+			for (int i = 0; i < 25; i++)
+				EngineLoop.Step(Frame);
+			Assert.Equal("00.50", time.text);
+		}
 	}
 }
