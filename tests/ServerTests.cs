@@ -460,7 +460,7 @@ namespace Tests
 
 		/// <summary>
 		/// The developers' HttpTest screen reads the create-guest answer's session and player ids out of its
-		/// text; the login it then sends with its own protocol hash, a wrong one, is refused.
+		/// text; a login with a wrong protocol hash is refused.
 		/// </summary>
 		[Fact]
 		public void AWrongProtocolHashIsRefusedAtLogin()
@@ -483,6 +483,79 @@ namespace Tests
 			Assert.False(string.IsNullOrEmpty(response.getError()));
 			var body = (Dictionary<string, object>)Json.Deserialize(response.getContent());
 			Assert.Equal(-6L, body["code"]);
+		}
+
+		/// <summary>
+		/// The lines the game logs while it is kept.
+		/// </summary>
+		sealed class Logged : Log.ILogConsumer, IDisposable
+		{
+			public readonly System.Collections.Concurrent.ConcurrentQueue<string> Lines = new System.Collections.Concurrent.ConcurrentQueue<string>();
+
+			public Logged()
+			{
+				Log.AddConsumer(this, false);
+			}
+
+			public void Write(Log.Severity severity, string message, string stackTrace)
+			{
+				Lines.Enqueue(message);
+			}
+
+			public void Dispose()
+			{
+				Log.RemoveConsumer(this);
+			}
+		}
+
+		/// <summary>
+		/// HttpTest by its buttons: "Create guest", then "Login" with the project's protocol id is taken and connects the
+		/// meta, whose "Get Statistic" logs the server's figures (battles, queue, players on the meta, average wait).
+		/// </summary>
+		[Fact]
+		public void HttpTestLogsInAndItsMetaAnswersItsButtons()
+		{
+			using (var logged = new Logged())
+			{
+				new GameObject("HttpTest").AddComponent<HttpTest>();
+				foreach (var (button, line) in new[] { ("Create guest", "sessionId: "), ("Login", "++++ connect"), ("Get Statistic", "Response - b:0 m:0 c:1 t:0") })
+				{
+					StepUntil(() => EngineLoop.PressGuiButton(button));
+					StepUntil(() => logged.Lines.Any(x => x.StartsWith(line)));
+				}
+			}
+		}
+
+		/// <summary>
+		/// A ban bars its players from login until its time has passed, and none with one of them unknown; a name no
+		/// player holds is not found.
+		/// </summary>
+		[Fact]
+		public void ABanBarsLoginUntilItsTimeAndUnknownPlayersAreNotFound()
+		{
+			using (var admin = new MetaClient())
+			{
+				GameServer.Player target = mServer.Players.CreateGuest("", mServer.Catalog);
+				Func<long[], Error> ban = ids => admin.Query(MetaCommand.ADMIN, (byte)AdminSubCommand.BAN, new BanRequest { targetIds = ids, unbanTime = 2, reason = "test" }).ResponseState;
+				Func<object> login = () =>
+				{
+					IResponse response = null;
+					var request = new Dictionary<string, object> { { "sessionId", target.SessionId }, { "protocol", ProtocolVersion.PROTOCOL_HASH }, { "resource", "" }, { "client", "0.0.1" } };
+					MonoSingleton<HttpClient.HttpClient>.Instance.sendPOST("login", Json.Serialize(request), r => response = r);
+					StepUntil(() => response != null);
+					return ((Dictionary<string, object>)Json.Deserialize(response.getContent())).GetValueOrDefault("code");
+				};
+
+				Assert.Equal(Error.action_không_thành_công_user_not_found, ban(new[] { target.Id, 999 }));
+				Assert.Null(login());
+				Assert.Equal(Error.OK, ban(new[] { target.Id }));
+				Assert.Equal(-1L, login());
+				StepUntil(() => login() == null);
+
+				Func<string, Error> find = name => admin.Query(MetaCommand.PLAYER, (byte)PlayerSubCommand.GET_BY_NAME, new PlayerNameRequest(name)).ResponseState;
+				Assert.Equal(Error.OK, find(target.Name));
+				Assert.Equal(Error.action_không_thành_công_user_not_found, find("Guest 60"));
+			}
 		}
 	}
 }

@@ -26,12 +26,13 @@ public class HttpTest : MonoBehaviour, Network.Client.INetworkResponseListener
 	string sesionId = string.Empty;
 
 	/// <summary>
-	/// Its replies are only logged, and a test scene starts no core loop: the config's log consumers are
-	/// registered here, as the core loop registers them (and BotStarter its own).
+	/// Its replies are only logged, and a test scene starts no core loop: the config's log consumers and the
+	/// protocol's models are registered here, as the core loop registers them (and BotStarter its own).
 	/// </summary>
 	void Awake()
 	{
 		Client.Battle.RegisterLogger.init(GameConfig.GetInstance());
+		Shared.Battle.Common.RegistrateProtoModels();
 	}
 
 	void OnGUI()
@@ -45,7 +46,7 @@ public class HttpTest : MonoBehaviour, Network.Client.INetworkResponseListener
 		{
 			// The JSON is built by concatenation, so a sessionId containing a quote would break
 			// it.
-			string json = "{\"sessionId\":\"" + sesionId + "\",\"protocol\":\"fe2f5cf036ff8a3454f35ba94bd34ded\",\"resource\":\"194b5b0b0d422566e8ab386e5cbbf843\",\"client\":\"0.0.1\"}";
+			string json = "{\"sessionId\":\"" + sesionId + "\",\"protocol\":\"" + Network.Core.ProtocolVersion.PROTOCOL_HASH + "\",\"resource\":\"194b5b0b0d422566e8ab386e5cbbf843\",\"client\":\"0.0.1\"}";
 			MonoSingleton<HttpClient.HttpClient>.Instance.sendPOST( "login", json, OnLoginResponse );
 		}
 

@@ -1,6 +1,6 @@
 // Stand-in for the game's auth server: GET /create_guest and POST /login over HTTP on 127.0.0.1.
 // Refusals carry {"desc","code"} with the codes AuthorizationState reads: a client older than the server's
-// lowest version, a deleted player, and while the server's maintenance schedule is set, both requests
+// lowest version, a deleted player, a banned one, and while the server's maintenance schedule is set, both requests
 // (503, with the day schedules). The same listener serves what the
 // client's config points at beside it: the geo nodes file (/geohosts: "ip latitude longitude" a line, the
 // stand-in's own node), the geo service (/geoip: the asker's {"ip","latitude","longitude"}) and the daily
@@ -19,6 +19,10 @@ namespace GameServer
 {
 	public class AuthHttp
 	{
+		/// <summary>
+		/// The client knows no code of a banned player: it shows this one as an unexpected error.
+		/// </summary>
+		const int UnknownError = -1;
 		const int PlayerNotFound = -2;
 		const int IncorrectData = -3;
 		const int ClientVersionOld = -4;
@@ -164,6 +168,8 @@ namespace GameServer
 				return Error("Player not found", PlayerNotFound);
 			if (p.Deleted)
 				return Error("Player deleted", PlayerDeleted);
+			if (p.BannedUntil > DateTime.UtcNow)
+				return Error("Player banned", UnknownError);
 
 			lock (mServer.Players.Sync)
 				p.Key = Players.NewSecret();

@@ -17,6 +17,10 @@ namespace GameServer
 		/// 0 while the player only waits in the queue.
 		/// </summary>
 		public long BattleId;
+		/// <summary>
+		/// When the player joined the queue (unix seconds).
+		/// </summary>
+		public readonly long Queued = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 		public BattleScriptType Type;
 		public bool MatchNow;
 		/// <summary>

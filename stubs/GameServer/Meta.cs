@@ -93,6 +93,8 @@ namespace GameServer
 					return PlayerOperation(p, (PlayerSubCommand)sub, request.Data, ref answer);
 				case MetaCommand.COMMON:
 					return CommonCommand(p, sub, request.Data, ref answer);
+				case MetaCommand.ADMIN:
+					return sub == (byte)AdminSubCommand.BAN ? Ban(p, request.Data as BanRequest) : Error.BAD_REQUEST;
 				case MetaCommand.PURCHASES:
 					return sub == PurchasesBuy ? Buy(p, request.Data as PlayerPurchaseRequest) : Error.BAD_REQUEST;
 				case MetaCommand.HEROES:
@@ -242,6 +244,12 @@ namespace GameServer
 		{
 			switch (sub)
 			{
+				case (byte)CommonSubCommand.STATISTICS:
+					// Players on the meta, battles running, the queue and its average wait in seconds.
+					var all = Players.All();
+					answer = new OnlineStatisticsResponse(all.Count(x => x.Session != null), all.Select(x => x.Lobby).Where(l => l != null && l.State == JoinBattleState.State.ProcessBattle).Distinct().Count(),
+						new MatchmakerStatData.MatchmakerHoarder(MatchMakerBasketType.Common, mQueue.Count, mQueue.Count == 0 ? 0 : (long)mQueue.Average(x => Now - x.Lobby.Queued)));
+					return Error.OK;
 				case (byte)CommonSubCommand.GETTIME:
 					answer = new ObjectValueLong(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 					return Error.OK;
@@ -279,6 +287,22 @@ namespace GameServer
 			}
 			p.FacebookId = request.UserId;
 			PushCommon(p);
+			return Error.OK;
+		}
+
+		/// <summary>
+		/// Bars the named players from login for unbanTime seconds; with one of them unknown, none is barred. The stand-in
+		/// keeps no admins: any player may ban another, for a reason of any length.
+		/// </summary>
+		Error Ban(Player p, BanRequest request)
+		{
+			if (request == null || !request.validate(p.Id, int.MaxValue))
+				return Error.BAD_REQUEST;
+			var targets = request.targetIds.Select(Players.ById).ToList();
+			if (targets.Contains(null))
+				return Error.action_không_thành_công_user_not_found;
+			foreach (var x in targets)
+				x.BannedUntil = DateTime.UtcNow.AddSeconds(request.unbanTime);
 			return Error.OK;
 		}
 

@@ -47,6 +47,10 @@ namespace GameServer
 		public StatisticIdRequest Statistic;
 		public string FacebookId;
 		public bool Deleted;
+		/// <summary>
+		/// Login is refused until then (UTC); set by an ADMIN BAN.
+		/// </summary>
+		public DateTime BannedUntil;
 		public int SyncPvpWins;
 		public int SyncPvpDefeats;
 		public int SyncPvpLeaves;
