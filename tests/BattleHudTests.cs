@@ -429,6 +429,69 @@ namespace Tests
 			Assert.Equal(hero.Health + "/" + hero.MaxHealth, health.text);
 		}
 
+		/// <summary>
+		/// The in-game settings' id toggle shows each unit's name and id over it (the heroes' at
+		/// their health bar's anchor), and hides them again.
+		/// </summary>
+		[Fact]
+		public void TheIdToggleShowsAndHidesTheUnitsIds()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3", true);
+			Step(battle, 25);
+			var hud = Hud(battle);
+			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
+			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+			if (Game.GameConfig.GameSettings.ShowUnitsIds.Get())
+				Tap(settings.TglEnableId);
+			Tap(settings.TglEnableId);
+			Step(battle, 1);
+			Text[] labels = UnityEngine.Object.FindObjectsOfType<Visual.UnitUIView>().Select(v => UiViews.Field<Text>(v, "_textName")).ToArray();
+			Assert.Contains(labels, t => t.isActiveAndEnabled && t.text.EndsWith(" id: " + Hero(hud).Id));
+			Assert.All(labels, t => Assert.True(t.isActiveAndEnabled && t.text.Contains(" id: "), t.text));
+			Tap(settings.TglEnableId);
+			Assert.DoesNotContain(labels, t => t.isActiveAndEnabled);
+		}
+
+		/// <summary>
+		/// The player debug overlay shows the hero's DPS once he strikes; the fast cheat ResetDPS
+		/// takes its peak back to what he deals now (none, once he stops).
+		/// </summary>
+		[Fact]
+		public void TheOverlayShowsTheHerosDpsAndResetDpsClearsIt()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3", true);
+			Step(battle, 25);
+			var hud = Hud(battle);
+			Game.GameConfig.SetUseAutoattack(true);
+			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
+			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+			if (Game.GameConfig.GameSettings.ShowPlayerDebugInfo.Get())
+				Tap(settings.TglShowPlayerDebugInfo);
+			Tap(settings.TglShowPlayerDebugInfo);
+			Step(battle, 1);
+			Transform data = GameObject.Find("XDebug").transform.Find("ControlledHeroData/Data");
+			Text dps = data.Find("DPS").GetComponent<Text>();
+			var world = UiViews.Field<IWorldView>(hud, "_world");
+			var input = UiViews.Field<IUserInputHandler>(hud, "_userInputHandler");
+			IUnit hero = Hero(hud);
+			for (int i = 0; i < 3000 && !(dps.text.Length > 0 && !dps.text.StartsWith("0.0/")); i++)
+			{
+				IUnit enemy = Enumerable.Range(1, 20).Select(id => world.FindUnit(ID<IEntity>.DeserializeFrom(id)))
+					.FirstOrDefault(u => u != null && u.IsAlive && u.Role.TeamId != hero.Role.TeamId && u.ClassType.Matches(UnitClassType.Hero));
+				input.Move(enemy == null ? new Geom2d.Vector(0, 0) : (enemy.Position - hero.Position).Normalized(), 1f);
+				Step(battle, 1);
+			}
+			Assert.Matches("^[1-9][0-9]*\\.[0-9]/", dps.text);
+			// He stops striking and walks off for longer than the short count (3 s).
+			Game.GameConfig.SetUseAutoattack(false);
+			input.Move(new Geom2d.Vector(-1, 0), 1f);
+			Step(battle, 200);
+			Tap(settings.GetComponentsInChildren<UICheatButtonView>().First(b => b.ButtonText == "ResetDPS"));
+			for (int i = 0; i < 500 && !dps.text.StartsWith("0.0/"); i++)
+				Step(battle, 1);
+			Assert.StartsWith("0.0/", dps.text);
+		}
+
 		/// <summary>The game's errors as its log gives them.</summary>
 		class Errors : Log.ILogConsumer
 		{

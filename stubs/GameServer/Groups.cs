@@ -120,8 +120,8 @@ namespace GameServer
 		}
 
 		/// <summary>
-		/// The others are told who left, but the leader who kicked him (the answer tells him); a group
-		/// left alone is gone.
+		/// The others are told who left, but the leader who kicked him (the answer tells him); a leader
+		/// left alone keeps his group until he dissolves it.
 		/// </summary>
 		void LeaveGroup(Player p, PlayerSubCommand sub, bool self, Player except = null)
 		{
@@ -129,8 +129,6 @@ namespace GameServer
 			group.Members.Remove(p);
 			p.Group = null;
 			PushToGroup(group, sub, new FriendGroupLeaveResponse(p.Id, self), except);
-			if (group.Members.Count == 1)
-				group.Members[0].Group = null;
 		}
 
 		/// <summary>

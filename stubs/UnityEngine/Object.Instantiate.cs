@@ -185,9 +185,10 @@ namespace UnityEngine
 					copy[e.Key] = CopyValue(e.Value, map, depth + 1);
 				return copy;
 			}
-			if (type.IsValueType || !type.IsSerializable || value is Delegate)
+			if (!type.IsSerializable || value is Delegate)
 				return value;
-			object clone = Activator.CreateInstance(type, true);
+			// A struct (boxed, so a copy already) keeps its fields; its references are pointed at the copies too.
+			object clone = type.IsValueType ? value : Activator.CreateInstance(type, true);
 			CopyFields(value, clone, map, depth + 1);
 			return clone;
 		}

@@ -127,10 +127,10 @@ namespace Visual
 
         public void ShowID(bool isShow)
         {
-            // Repeated calls with the same value change nothing, and ShowID does not toggle the
-            // label's visibility itself.
+            // Repeated calls with the same value change nothing; the label shows only while ids are on.
             if (_isShowDebugId == isShow) return;
             _isShowDebugId = isShow;
+            setNameVisible(isShow);
             if (isShow)
             {
                 _textName.text = $"{_name} id: {_unitIdString}";
