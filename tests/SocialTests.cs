@@ -64,20 +64,22 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The errors the game logs while it is open.
+		/// The errors (or, asked, the warnings too) the game logs while it is open.
 		/// </summary>
 		sealed class Errors : Log.ILogConsumer, IDisposable
 		{
 			public readonly System.Collections.Generic.List<string> Logged = new System.Collections.Generic.List<string>();
+			readonly Log.Severity mLeast;
 
-			public Errors()
+			public Errors(Log.Severity least = Log.Severity.error)
 			{
+				mLeast = least;
 				Log.AddConsumer(this, false);
 			}
 
 			public void Write(Log.Severity severity, string message, string stackTrace)
 			{
-				if (severity >= Log.Severity.error)
+				if (severity >= mLeast)
 					Logged.Add(message);
 			}
 
@@ -251,7 +253,40 @@ namespace Tests
 
 				UiViews.Click(UiViews.Field<UIButtonView>(party.header, "_btnBack"));
 				run.StepUntil(() => run.Me.Group == null && Shown<GUIMenuHomeScreenView>() != null);
-				Assert.Null(host.Player.Group);
+				Assert.Equal(new[] { host.Player }, host.Player.Group.Members);
+			}
+		}
+
+		/// <summary>
+		/// A leader who removed his party's last member still leads it: leaving the party screen
+		/// dissolves it, with no failed request logged.
+		/// </summary>
+		[Fact]
+		public void ALeaderLeftAloneDissolvesHisParty()
+		{
+			GUIMenuHomeScreenView home = null;
+			GUIPartyMatchmakingScreenView party = null;
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(() => (home = Shown<GUIMenuHomeScreenView>()) != null);
+				using var mate = new Other(run, "Mate");
+				UiViews.Click(home.BtnMainmenuToSyncParty);
+				run.StepUntil(() => (party = Shown<GUIPartyMatchmakingScreenView>()) != null && Cells<GUIPartyMMFriendCell>(party.scroll).Length == 1);
+				UiViews.Click(UiViews.Field<UIButtonView>(Cells<GUIPartyMMFriendCell>(party.scroll)[0], "_btnInvite"));
+				run.StepUntil(() => run.Me.Group.Invited.Contains(mate.Player.Id));
+				Assert.Equal(Error.OK, mate.Query(PlayerSubCommand.FRIEND_GROUP_CONFIRM_INVITE, run.Me.Id));
+				run.StepUntil(() => Text(party.partySlots[1], "_lblPlayerName") == "Mate");
+				UiViews.Click(UiViews.Field<UIButtonView>(party.partySlots[1], "_btnDiscardPartyMember"));
+				run.StepUntil(() => mate.Player.Group == null && Text(party.partySlots[1], "_lblPlayerName") == string.Empty);
+
+				// The answer comes once the screen is gone, so the game logs it as unhandled, but not as failed.
+				using (var logged = new Errors(Log.Severity.warning))
+				{
+					UiViews.Click(UiViews.Field<UIButtonView>(party.header, "_btnBack"));
+					run.StepUntil(() => logged.Logged.Any(m => m.Contains("FRIEND_GROUP_DISSOLVE")) && Shown<GUIMenuHomeScreenView>() != null);
+					Assert.DoesNotContain(logged.Logged, m => m.Contains("FRIEND_GROUP_DISSOLVE.fail"));
+					Assert.Null(run.Me.Group);
+				}
 			}
 		}
 	}
