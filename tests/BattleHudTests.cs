@@ -453,8 +453,8 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The player debug overlay shows the hero's DPS once he strikes; the fast cheat ResetDPS
-		/// takes its peak back to what he deals now (none, once he stops).
+		/// The player debug overlay shows the hero's DPS once he strikes, and keeps its peak after he
+		/// stops; the fast cheat ResetDPS takes it back to 0.0/0.0 at once.
 		/// </summary>
 		[Fact]
 		public void TheOverlayShowsTheHerosDpsAndResetDpsClearsIt()
@@ -482,14 +482,14 @@ namespace Tests
 				Step(battle, 1);
 			}
 			Assert.Matches("^[1-9][0-9]*\\.[0-9]/", dps.text);
-			// He stops striking and walks off for longer than the short count (3 s).
+			// He stops striking and walks off for longer than the long count (10 s).
 			Game.GameConfig.SetUseAutoattack(false);
 			input.Move(new Geom2d.Vector(-1, 0), 1f);
-			Step(battle, 200);
+			Step(battle, 600);
+			Assert.Matches("^[1-9][0-9]*\\.[0-9]/", dps.text);
 			Tap(settings.GetComponentsInChildren<UICheatButtonView>().First(b => b.ButtonText == "ResetDPS"));
-			for (int i = 0; i < 500 && !dps.text.StartsWith("0.0/"); i++)
-				Step(battle, 1);
-			Assert.StartsWith("0.0/", dps.text);
+			Step(battle, 5);
+			Assert.Equal("0.0/0.0", dps.text);
 		}
 
 		/// <summary>The game's errors as its log gives them.</summary>

@@ -149,6 +149,8 @@ namespace Shared.Battle
                     if (mHeroDps.TryGetValue(control.CurrentHero.Id, out heroDpsCursor))
                     {
                         heroDpsCursor.Reset();
+                        mWorld.XDebug.SetText(role, "ControlledHeroData", "Data/DPS", "0.0/0.0");
+                        mWorld.XDebug.SetText(role, "ControlledHeroData", "Data/iDPS", "0.0/0.0");
                         return mWorld.SendBluePrint(role, DebugUniversalBlueprint.Construct(new HeroDPSDebugBlueprint(control.CurrentHero.Id, heroDpsCursor)));
                     }
                 }
