@@ -474,16 +474,21 @@ namespace Tests
 			var world = UiViews.Field<IWorldView>(hud, "_world");
 			var input = UiViews.Field<IUserInputHandler>(hud, "_userInputHandler");
 			IUnit hero = Hero(hud);
+			IUnit[] enemies = Enumerable.Range(1, 20).Select(id => world.FindUnit(ID<IEntity>.DeserializeFrom(id)))
+				.Where(u => u != null && u.Role.TeamId != hero.Role.TeamId && u.ClassType.Matches(UnitClassType.Hero)).ToArray();
 			for (int i = 0; i < 3000 && !(dps.text.Length > 0 && !dps.text.StartsWith("0.0/")); i++)
 			{
-				IUnit enemy = Enumerable.Range(1, 20).Select(id => world.FindUnit(ID<IEntity>.DeserializeFrom(id)))
-					.FirstOrDefault(u => u != null && u.IsAlive && u.Role.TeamId != hero.Role.TeamId && u.ClassType.Matches(UnitClassType.Hero));
+				IUnit enemy = enemies.FirstOrDefault(u => u.IsAlive);
 				input.Move(enemy == null ? new Geom2d.Vector(0, 0) : (enemy.Position - hero.Position).Normalized(), 1f);
 				Step(battle, 1);
 			}
 			Assert.Matches("^[1-9][0-9]*\\.[0-9]/", dps.text);
-			// He stops striking and walks off for longer than the long count (10 s).
+			// He stops striking, the enemy heroes and creeps are killed (a kill by cheat is no hit), and he walks
+			// back for longer than the long count (10 s).
 			Game.GameConfig.SetUseAutoattack(false);
+			foreach (IUnit enemy in enemies)
+				hud.InGameSettings.CheatEnterDelegate("/cmd killentity " + enemy.Id);
+			hud.InGameSettings.CheatEnterDelegate("/cmd killallunits");
 			input.Move(new Geom2d.Vector(-1, 0), 1f);
 			Step(battle, 600);
 			Assert.Matches("^[1-9][0-9]*\\.[0-9]/", dps.text);
