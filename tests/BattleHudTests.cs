@@ -25,7 +25,12 @@ namespace Tests
 	/// </summary>
 	public class BattleHudTests : IDisposable
 	{
-		public void Dispose() => new ClientBattleTests().Dispose();
+		public void Dispose()
+		{
+			new ClientBattleTests().Dispose();
+			// A test's developers' build is not left to the tests after it (the lobby's return button reads it).
+			((BindType<bool>)Game.GameConfig.DevelopersBuild).Set(false);
+		}
 
 		static object Call(string name, params object[] args)
 		{
