@@ -189,7 +189,8 @@ namespace Tests
 			DateTime today = DateTime.UtcNow.Date;
 
 			Assert.Null(alertUntil("[{\"start\":\"00:00\",\"duration\":24}]"));
-			Assert.Equal(today.AddDays(1), alertUntil("[{\"start\":\"00:00\",\"duration\":0},{\"start\":\"00:30\",\"duration\":0}]"));
+			// The next start is 00:30 today until then, else 00:00 tomorrow.
+			Assert.Equal(DateTime.UtcNow.TimeOfDay < TimeSpan.FromMinutes(30) ? today.AddMinutes(30) : today.AddDays(1), alertUntil("[{\"start\":\"00:00\",\"duration\":0},{\"start\":\"00:30\",\"duration\":0}]"));
 			if (DateTime.UtcNow.Hour < 23)
 				Assert.Equal(today.AddHours(23).AddMinutes(30), alertUntil("[{\"start\":\"00:00\",\"duration\":0},{\"start\":\"23:30\",\"duration\":1}]"));
 		}
