@@ -564,19 +564,6 @@ namespace Tests
 			Assert.True(tower.Health < health, "the tower's health " + health + " -> " + tower.Health);
 		}
 
-		/// <summary>A finger put on a slider's middle and moved dx along it, handed to each handler on its object as the event system hands them on.</summary>
-		static void Slide(Component slider, float dx)
-		{
-			RectTransform rect = (RectTransform)slider.transform;
-			Vector2 at = rect.TransformPoint(rect.rect.center);
-			var e = new PointerEventData(null) { button = PointerEventData.InputButton.Left, position = at, pressPosition = at };
-			foreach (IPointerDownHandler handler in slider.GetComponents<IPointerDownHandler>())
-				handler.OnPointerDown(e);
-			e.position = at + new Vector2(dx, 0f);
-			foreach (IDragHandler handler in slider.GetComponents<IDragHandler>())
-				handler.OnDrag(e);
-		}
-
 		/// <summary>A drag along the camera presets' distance slider sets its value where the finger is and moves the battle camera.</summary>
 		[Fact]
 		public void ADragOnTheDistanceSliderMovesTheCamera()
@@ -588,7 +575,7 @@ namespace Tests
 			Slider distance = ViewOf<GUICameraPresetView>(UiViews.Field<BaseWindowController>(hud, "_cameraPresetController")).SldrDistance.GetComponent<Slider>();
 			float value = distance.value;
 			Vector3 camera = Camera.main.transform.position;
-			Slide(distance, 100f);
+			UiViews.Slide(distance, 100f);
 			Step(battle, 5);
 			Assert.NotEqual(value, distance.value);
 			Assert.True(Vector3.Distance(camera, Camera.main.transform.position) > 1f, "the camera stayed at " + camera);
@@ -603,7 +590,7 @@ namespace Tests
 			var hud = Hud(battle);
 			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
 			Slider speed = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings).TimeSpeedSlider;
-			Slide(speed, -100f);
+			UiViews.Slide(speed, -100f);
 			Assert.Equal(speed.value, UnityEngine.Time.timeScale);
 			Assert.InRange(UnityEngine.Time.timeScale, 0.1f, 0.9f);
 		}

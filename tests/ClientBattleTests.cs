@@ -691,5 +691,28 @@ namespace Tests
 				EngineLoop.Step(Frame);
 			Assert.Equal("00.50", time.text);
 		}
+
+		/// <summary>
+		/// A drag along the animation test scene's clip slider puts the clip at the time under the
+		/// finger, shown in its time text.
+		/// </summary>
+		[Fact]
+		public void PolygonsClipSliderPutsTheClipAtItsTime()
+		{
+			Engine();
+			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
+			EngineLoop.Step(Frame);
+			var screen = UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
+			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
+			pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger").isOn = true;
+			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
+			EngineLoop.Step(Frame);
+
+			var clip = UiViews.Field<Polygon.ClippedAnimationsWidget>(screen, "_clippedAnimationsWidget");
+			UiViews.Slide(UiViews.Field<MobaUI.SliderAdapter>(clip, "_slider"), 60f);
+			EngineLoop.Step(Frame);
+			// The idle clip (2 s) on a 300 wide slider: 60 past its middle is 1.4 s.
+			Assert.Equal("01.40", UiViews.Field<Text>(clip, "_timeText").text);
+		}
 	}
 }

@@ -107,6 +107,19 @@ namespace Tests
 				Debug.LogException(e);
 			}
 		}
+
+		/// <summary>A finger put on a slider's middle and moved dx along it, handed to each handler on its object the slider's own first, as the player hands them on.</summary>
+		public static void Slide(Component slider, float dx)
+		{
+			RectTransform rect = (RectTransform)slider.transform;
+			Vector2 at = rect.TransformPoint(rect.rect.center);
+			var e = new PointerEventData(null) { button = PointerEventData.InputButton.Left, position = at, pressPosition = at };
+			foreach (IPointerDownHandler handler in slider.GetComponents<IPointerDownHandler>().OrderBy(h => h is Slider ? 0 : 1))
+				handler.OnPointerDown(e);
+			e.position = at + new Vector2(dx, 0f);
+			foreach (IDragHandler handler in slider.GetComponents<IDragHandler>().OrderBy(h => h is Slider ? 0 : 1))
+				handler.OnDrag(e);
+		}
 	}
 
 	/// <summary>
