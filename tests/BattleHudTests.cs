@@ -488,13 +488,12 @@ namespace Tests
 				Step(battle, 1);
 			}
 			Assert.Matches("^[1-9][0-9]*\\.[0-9]/", dps.text);
-			// He stops striking, the enemy heroes and creeps are killed (a kill by cheat is no hit), and he walks
-			// back for longer than the long count (10 s).
+			// He stops striking and the enemy heroes and creeps are killed (a kill by cheat is no hit), for longer
+			// than the long count (10 s).
 			Game.GameConfig.SetUseAutoattack(false);
 			foreach (IUnit enemy in enemies)
 				hud.InGameSettings.CheatEnterDelegate("/cmd killentity " + enemy.Id);
 			hud.InGameSettings.CheatEnterDelegate("/cmd killallunits");
-			input.Move(new Geom2d.Vector(-1, 0), 1f);
 			Step(battle, 600);
 			Assert.Matches("^[1-9][0-9]*\\.[0-9]/", dps.text);
 			Tap(settings.GetComponentsInChildren<UICheatButtonView>().First(b => b.ButtonText == "ResetDPS"));
