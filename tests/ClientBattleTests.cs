@@ -662,6 +662,19 @@ namespace Tests
 			Assert.False(view.gameObject.activeInHierarchy);
 		}
 
+		/// <summary>The animation test scene with its hero picked on its screen.</summary>
+		static Polygon.PolygonScreen PolygonWithHero()
+		{
+			Engine();
+			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
+			EngineLoop.Step(Frame);
+			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
+			pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger").isOn = true;
+			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
+			EngineLoop.Step(Frame);
+			return UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
+		}
+
 		/// <summary>
 		/// The animation test scene's lobby mode lists the hero that has a lobby model and spawns
 		/// the current hero again as that model, whose own clips play: idle first, its time going on.
@@ -669,15 +682,7 @@ namespace Tests
 		[Fact]
 		public void PolygonsLobbyModeShowsTheHerosLobbyModel()
 		{
-			Engine();
-			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
-			EngineLoop.Step(Frame);
-			var screen = UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
-			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
-			pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger").isOn = true;
-			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
-			EngineLoop.Step(Frame);
-
+			var screen = PolygonWithHero();
 			UiViews.Field<Toggle>(screen, "_sceneModeToggle").OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
 			EngineLoop.Step(Frame);
 			Dropdown lobby = UiViews.Field<MobaUI.DropdownAdapter>(screen, "_lobbyPrefabDropdown").Dropdown;
@@ -699,15 +704,7 @@ namespace Tests
 		[Fact]
 		public void PolygonsClipSliderPutsTheClipAtItsTime()
 		{
-			Engine();
-			UnityEngine.SceneManagement.SceneManager.LoadScene("Polygon");
-			EngineLoop.Step(Frame);
-			var screen = UnityEngine.Object.FindObjectOfType<Polygon.PolygonScreen>();
-			var pick = UnityEngine.Object.FindObjectOfType<Polygon.SelectPrefabWidget>();
-			pick.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Avenger").isOn = true;
-			UiViews.Click(UiViews.Field<Button>(pick, "_buttonOk"));
-			EngineLoop.Step(Frame);
-
+			var screen = PolygonWithHero();
 			var clip = UiViews.Field<Polygon.ClippedAnimationsWidget>(screen, "_clippedAnimationsWidget");
 			UiViews.Slide(UiViews.Field<MobaUI.SliderAdapter>(clip, "_slider"), 60f);
 			EngineLoop.Step(Frame);
