@@ -47,6 +47,13 @@ namespace Tests
 
 		static T ViewOf<T>(object controller) where T : View => (T)UiViews.Field<View>(controller, "_view");
 
+		/// <summary>The HUD's settings button tapped: the in-game settings' view.</summary>
+		static GUIIngameSettingsScreenView OpenSettings(HUDModule hud)
+		{
+			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
+			return ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+		}
+
 		/// <summary>A touch on a stick or button as the event system hands it to its gestures: down, a move of (dx, dy) over frames, up.</summary>
 		static void Touch(BattleStateMachine battle, TapJoystick control, Vector2 at, float dx, float dy, int frames)
 		{
@@ -278,8 +285,7 @@ namespace Tests
 			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
 			Step(battle, 25);
 			var hud = Hud(battle);
-			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
-			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+			var settings = OpenSettings(hud);
 			Assert.True(settings.gameObject.activeInHierarchy);
 
 			// Each toggle flips its setting whichever way the game config starts (kept between starts).
@@ -294,7 +300,7 @@ namespace Tests
 			Tap(settings.BtnReturn);
 			Assert.False(settings.gameObject.activeInHierarchy);
 
-			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
+			OpenSettings(hud);
 			Tap(settings.BtnSurrenderButton);
 			Step(battle, 5);
 			Assert.NotEqual(BattleStateType.Battle, battle.CurrentStateType);
@@ -422,8 +428,7 @@ namespace Tests
 			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3", true);
 			Step(battle, 25);
 			var hud = Hud(battle);
-			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
-			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+			var settings = OpenSettings(hud);
 			if (Game.GameConfig.GameSettings.ShowPlayerDebugInfo.Get())
 				Tap(settings.TglShowPlayerDebugInfo);
 			Tap(settings.TglShowPlayerDebugInfo);
@@ -444,8 +449,7 @@ namespace Tests
 			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3", true);
 			Step(battle, 25);
 			var hud = Hud(battle);
-			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
-			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+			var settings = OpenSettings(hud);
 			if (Game.GameConfig.GameSettings.ShowUnitsIds.Get())
 				Tap(settings.TglEnableId);
 			Tap(settings.TglEnableId);
@@ -468,8 +472,7 @@ namespace Tests
 			Step(battle, 25);
 			var hud = Hud(battle);
 			Game.GameConfig.SetUseAutoattack(true);
-			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
-			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+			var settings = OpenSettings(hud);
 			if (Game.GameConfig.GameSettings.ShowPlayerDebugInfo.Get())
 				Tap(settings.TglShowPlayerDebugInfo);
 			Tap(settings.TglShowPlayerDebugInfo);
@@ -587,8 +590,7 @@ namespace Tests
 			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3", true);
 			Step(battle, 25);
 			var hud = Hud(battle);
-			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
-			Slider speed = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings).TimeSpeedSlider;
+			Slider speed = OpenSettings(hud).TimeSpeedSlider;
 			UiViews.Slide(speed, -100f);
 			Assert.Equal(speed.value, UnityEngine.Time.timeScale);
 			Assert.InRange(UnityEngine.Time.timeScale, 0.1f, 0.9f);
@@ -606,8 +608,7 @@ namespace Tests
 			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3", developersBuild);
 			Step(battle, 25);
 			var hud = Hud(battle);
-			Tap(ViewOf<UIButtonView>(UiViews.Field<GUIButtonController>(hud, "_settingsButton")));
-			var settings = ViewOf<GUIIngameSettingsScreenView>(hud.InGameSettings);
+			var settings = OpenSettings(hud);
 			var shown = settings.GetComponentsInChildren<UICheatButtonView>().Where(b => b.gameObject.activeInHierarchy).ToList();
 			if (!developersBuild)
 				Assert.Empty(shown);
