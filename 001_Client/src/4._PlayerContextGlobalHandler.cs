@@ -209,7 +209,7 @@ public class PlayerContextGlobalHandler : BaseNetworkGlobalHandler
             var modifyingActiveRuneData = data[foundActiveRuneDataInd];
 
             RuneData[] newRuneData = new RuneData[modifyingActiveRuneData.Runes.Length + result.Items.Length];
-            for(byte j = 0; j < modifyingActiveRuneData.Runes.Length; j++)
+            for(int j = 0; j < modifyingActiveRuneData.Runes.Length; j++)
             {
                 newRuneData[j] = modifyingActiveRuneData.Runes[j];
             }
