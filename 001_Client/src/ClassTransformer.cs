@@ -31,7 +31,7 @@ public static class ClassTransformer
     {
       foreach(var data in info)
       {
-        if(property.Name == data.Key)
+        if(property.Name == data.Key && property.CanWrite)
         {
           property.SetValue(classInstance, data.Value, null);
         }
