@@ -57,11 +57,11 @@ namespace Client
 
         /// <summary>
         /// If the layer is still in one of the child states, this is an inner move and not a real
-        /// exit. childStates must not be null here.
+        /// exit. childStates may be null here.
         /// </summary>
         public override void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
         {
-            for (int i=0;i<childStates.Length;i++)
+            for (int i=0;childStates != null && i<childStates.Length;i++)
             {
                 if (animator.GetCurrentAnimatorStateInfo(layerIndex).fullPathHash == childStates[i].FullPathHash)
                 {
@@ -84,8 +84,8 @@ namespace Client
                     childStates[i].Activate();
                 }
             }
-            // stateMachineEvents must not be null here, although SetupData can set it to null.
-            for (int i = 0; i < stateMachineEvents.Length; i++)
+            // stateMachineEvents may be null here, since SetupData can set it to null.
+            for (int i = 0; stateMachineEvents != null && i < stateMachineEvents.Length; i++)
             {
                 if (stateMachineEvents[i].ForceMode == MessageForceMode.ForceEnter)
                 {
@@ -112,7 +112,7 @@ namespace Client
                     childStates[i].Deactivate();
                 }
             }
-            for (int i = 0; i < stateMachineEvents.Length; i++)
+            for (int i = 0; stateMachineEvents != null && i < stateMachineEvents.Length; i++)
             {
                 if (stateMachineEvents[i].ForceMode == MessageForceMode.ForceExit)
                 {
