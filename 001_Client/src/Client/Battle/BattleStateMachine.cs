@@ -1012,6 +1012,16 @@ namespace Client.Battle
 
 					readyToStart();
 				}
+				else if (_context.viewer != null)
+				{
+					// A first load cut short after the viewer was created keeps its scenes and
+					// viewer, and only plans the preloads again.
+					loadDescriptions();
+					planPreloadResources();
+					totalPrefabsPreloadTimer = 0f;
+					preloadProgress = 0;
+					stage = Stage.LoadResources;
+				}
 				else
 				{
 					// Start asynchronous load of battle and ui scenes
