@@ -141,7 +141,7 @@ namespace Client {
 				if (results != null)
 				{
 					shouldCancel = true;
-					postCancelAction = postAction;
+					postCancelAction += postAction;
 				}
 				else if (postAction != null)
 				{
@@ -169,7 +169,12 @@ namespace Client {
 					var msg = meta.SendQuery(MetaCommand.ARENA, (int)ArenaMessages.SAVE_ASYNC_BATTLE_RESULT, sendReq, this, showProgress: false);
 					if (msg != null)
 					{
+						var current = results;
 						msg.ResponseHandler(msg1 => {
+							if (results != current)
+							{
+								return;
+							}
 							switch (msg1.ResponseState)
 							{
 								case Error.OK:
