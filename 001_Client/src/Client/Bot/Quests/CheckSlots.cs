@@ -45,10 +45,9 @@ namespace Client.Bot.Quests
                             {
                                 Log.i("[DAILY SLOT INFO] ST: {0}; QT: {1}; CV: {2}; C: {3}", info.typeId, info.questTypeId, info.counterValue, info.complete);
 
-                                // Each complete daily slot queues another CheckSlots for its type
-                                // id, so a slot still reported complete is checked again and
-                                // again.
-                                if (info.complete)
+                                // Each complete daily slot other than the one just checked queues
+                                // another CheckSlots for its type id.
+                                if (info.complete && info.typeId != _slotId)
                                 {
                                     this.mContext.TaskQueue.AddTask(new CheckSlots(this.mContext, info.typeId));
                                 }
