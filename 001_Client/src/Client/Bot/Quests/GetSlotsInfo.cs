@@ -29,10 +29,13 @@ namespace Client.Bot.Quests
                 {
                     LogResponse("Quests.GetSlotsInfo", responseGetSlotsInfo, this.mContext);
 
-                    // On failure it returns before the callback, so the callback only ever
-                    // receives true.
+                    // On failure it reports false to the callback and returns.
                     if (responseGetSlotsInfo.ResponseState != Error.Ok)
+                    {
+                        if (_callback != null)
+                            _callback(false);
                         return;
+                    }
 
                     GetSlotsInfoResponse response = (GetSlotsInfoResponse)responseGetSlotsInfo.ResponseData;
 
