@@ -29,7 +29,12 @@ namespace Client.Control.Gesture {
 
         public bool Active {
             get { return _active; }
-            set { _active = value; }
+            set {
+                _active = value;
+                if (!_active) {
+                    OnCancel();
+                }
+            }
         }
         
         public GestureType Type { get; set; }
@@ -163,7 +168,7 @@ namespace Client.Control.Gesture {
         {
             // A pointer that does not fit is ignored for its whole life, because drag and up
             // events look it up by id and find nothing.
-            if (!TryAddPointer(eventData.pointerId)) {
+            if (!_active || !TryAddPointer(eventData.pointerId)) {
                 return;
             }
             var index = GetPointerIndex(eventData.pointerId);
