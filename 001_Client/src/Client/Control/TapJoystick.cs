@@ -12,6 +12,7 @@ namespace Client.Control{
 		void ITapGestureHandler.OnTap(Vector2 position, Camera activeCamera) {
 			if (reset) {
 				reset = false;
+				_isTouchInProgress = false;
 				return;
 			}
 
@@ -80,6 +81,7 @@ namespace Client.Control{
 		void IMetaGestureHandler.OnTouchEnded(Vector2 position, Camera activeCamera) {
 			if (reset) {
 				reset = false;
+				_isTouchInProgress = false;
 				return;
 			}
 
@@ -109,6 +111,7 @@ namespace Client.Control{
 		void IMetaGestureHandler.OnTouchCanceled(Vector2 position, Camera cam) {
 			if (reset) {
 				reset = false;
+				_isTouchInProgress = false;
 				return;
 			}
 
@@ -222,9 +225,9 @@ namespace Client.Control{
 
 		bool _reset;
 		/// <summary>
-		/// The setter ignores true while the internal state is Idle, Disabled or Locked, so a reset
-		/// flag can only be raised during an active touch. The next OnTap, OnTouchEnded or
-		/// OnTouchCanceled clears the flag and swallows that callback.
+		/// The setter ignores true while the internal state is Idle, Disabled or Locked; RemoveState
+		/// raises the flag directly for a touch held through a block or disable. The next OnTap,
+		/// OnTouchEnded or OnTouchCanceled clears the flag, ends the touch and swallows that callback.
 		/// </summary>
 		protected bool reset{
 			get {
@@ -297,8 +300,12 @@ namespace Client.Control{
 				_imgBlocker.enabled = false;
 			}
 
-			// The radius is computed from the serialized config before an override config is
-			// assigned, so movedNub here comes from the inspector value.
+			if (config != null) {
+				_config = config;
+			}
+
+			// The radius is computed after an override config is assigned, so movedNub here
+			// comes from the active config.
 			if (_config.movedNub) {
 				// With a moving nub, travel stops where the nub edge meets the back edge. A
 				// 200-wide back and a 60-wide nub give (200-60)/2 = 70.
@@ -306,10 +313,6 @@ namespace Client.Control{
 			}
 			else {
 				_joystickMaxMoveRadius = _imgBack.rectTransform.rect.size.x / 2f;
-			}
-
-			if (config != null) {
-				_config = config;
 			}
 
 			UpdateGuidePivot();
@@ -398,7 +401,7 @@ namespace Client.Control{
 				var withDisabledUnlock = state == JoystickState.Disabled && _config.resetOnDisable;
 				if (withBlockUnlock || withDisabledUnlock) {
 					currState = InternalJoystickState.Idle;
-					reset = true;
+					_reset = _isTouchInProgress;
 				}
 				else if (currState == InternalJoystickState.Disabled || currState == InternalJoystickState.Locked) {
 					// A touch still held when the lock or disable clears resumes as Moved and
