@@ -50,7 +50,8 @@ namespace Client.CoreLoop
 			context.OnLevelWasLoadedEvent -= OnLevelWasLoaded;
 			
 			// If the rewards scene never loaded, battleRewardsController is null at this point.
-			battleRewardsController.OnProceed = null;
+			if (battleRewardsController != null)
+				battleRewardsController.OnProceed = null;
 			battleRewardsController = null;
 			// The response is cleared so later visits cannot show stale rewards.
 			_context.lastBattleRewardsResponse = null;
