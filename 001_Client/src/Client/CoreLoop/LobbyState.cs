@@ -263,7 +263,7 @@ namespace Client.CoreLoop
 
 		/// <summary>
 		/// A pick first fills the earliest removed slot, otherwise it appends while fewer than 3
-		/// are held. A duplicate id is not appended but can still fill a removed slot. At 3 heroes
+		/// are held. A duplicate id is neither appended nor put in a removed slot. At 3 heroes
 		/// the ready button unlocks.
 		/// </summary>
 		protected virtual void HeroClicked(int id)
@@ -271,7 +271,7 @@ namespace Client.CoreLoop
 			bool flag = false;
 			for (int i = 0; i < _selectedHeroes.Count; i++)
 			{
-				if (_selectedHeroes[i] == -100)
+				if (_selectedHeroes[i] == -100 && !_selectedHeroes.Contains((short)id))
 				{
 					_guiSelectHeroScreenController.SetNotPlayerHeroForTeammateSlots();
 					_guiSelectHeroScreenController.SelectedHeroChanged(id, -1, false, false);
