@@ -230,7 +230,8 @@ namespace Client.CoreLoop
         private void LoadLobbyScene()
         {
             ResourceSystem.Instance.LoadLevelAsync("__Lobby", false);
-            SendBeginBattleLobbyStatistic(_stateContext.Type, _context.StatisticProv.CommonStatistic.PopTimeTracking("beginBattleLobby"), _stateContext.BattleState.battleId);
+            SendBeginBattleLobbyStatistic(_stateContext.Type, _context.StatisticProv.CommonStatistic.PopTimeTracking("beginBattleLobby"),
+                _stateContext.BattleState != null ? _stateContext.BattleState.battleId : _stateContext.BattleId);
         }
 
         private void HandleWaitAcceptHeroes(long time, SelectedHero[] playerViewedHero, SelectedHero[] playerSelectHero)
@@ -350,10 +351,15 @@ namespace Client.CoreLoop
 
         private void ProcessCurrentStateChange(JoinBattleState battleState)
         {
+            // Parameters without a battle state leave it to the first poll's answer.
+            if (battleState == null)
+            {
+                return;
+            }
             Log.i("@@@ Battle state: {0}", battleState.state);
             // A state is handled when it differs from the stored one, or when it has not yet been
             // handled since Enter or new parameters.
-            if (!_stateContext.BattleState.Equal(battleState) || !_isStateProcessed)
+            if (_stateContext.BattleState == null || !_stateContext.BattleState.Equal(battleState) || !_isStateProcessed)
             {
                 _stateContext.BattleState = battleState;
 
