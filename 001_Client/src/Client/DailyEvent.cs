@@ -99,7 +99,8 @@ namespace Client
                 }
                 else
                 {
-                    yield return loadImage();
+                    if (dataAvailable)
+                        yield return loadImage();
                     showDailyEventIfNeeded();
                 }
             }
