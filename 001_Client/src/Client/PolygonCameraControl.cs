@@ -92,6 +92,9 @@ namespace Client
             {
                 // A nonzero duration reuses the cinematic state with zero move and stay time, so
                 // only its return-to-character leg plays.
+                _targetDistance = _distance;
+                _targetAlfa = _alfa;
+                _targetBeta = _beta;
                 _fsm.SwitchState(CameraState.MoveToPointCinematic);
                 MoveToPointCinematic state = _fsm.CurrentState as MoveToPointCinematic;
                 state.MoveToPointDuration = 0;
@@ -171,8 +174,8 @@ namespace Client
             }
 
             // Ground distance between the camera's foot and its look point from height and pitch,
-            // e.g. height 10 at pitch 45 gives 10 * tan 45 = 10.
-            float dstFromGroundToLook = transform.position.y * Mathf.Tan(transform.rotation.eulerAngles.x * Mathf.Deg2Rad);
+            // e.g. height 10 at pitch 45 gives 10 / tan 45 = 10.
+            float dstFromGroundToLook = transform.position.y / Mathf.Tan(transform.rotation.eulerAngles.x * Mathf.Deg2Rad);
 
             // Keeps the current height and steps back in z so the camera ends up looking at
             // lookPosition.
@@ -182,7 +185,7 @@ namespace Client
 
         public Vector2 GetCameraLookPosition()
         {
-            float dstFromGroundToLook = transform.position.y * Mathf.Tan(transform.rotation.eulerAngles.x * Mathf.Deg2Rad);
+            float dstFromGroundToLook = transform.position.y / Mathf.Tan(transform.rotation.eulerAngles.x * Mathf.Deg2Rad);
             // Inverse of SetWorldPosition: adds the same distance back to recover the point being
             // looked at.
             return new Vector2(transform.position.x, transform.position.z + dstFromGroundToLook);
@@ -359,11 +362,11 @@ namespace Client
                     if (_time < Duration)
                     {
                         // _time grows past Duration only by one frame; Lerp clamps t to 1, so the
-                        // end point is reached. A Duration of 0 gives t = 0/0.
+                        // end point is reached. A Duration of 0 goes straight to the end point.
                         _time += Time.deltaTime;
                     }
 
-                    _context.transform.position = Vector3.Lerp(_startPosition, _context._desiredCameraPosition, _time / Duration);
+                    _context.transform.position = Vector3.Lerp(_startPosition, _context._desiredCameraPosition, Duration > 0 ? _time / Duration : 1f);
                 }
             }
         }
