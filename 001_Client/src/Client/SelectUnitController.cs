@@ -83,9 +83,8 @@ namespace Client
                 for (int i = 0; i < _unitSet.Count; i++)
                 {
 
-                    // Requires every id in _unitSet to have a button; a unit whose description was
-                    // null never got one, so this lookup would throw.
-                    if (_buttons[_unitSet[i]].IsDead)
+                    // A unit whose description was null never got a button, so it is skipped here.
+                    if (_buttons.ContainsKey(_unitSet[i]) && _buttons[_unitSet[i]].IsDead)
                     {
                         Shared.Time result = default(Shared.Time);
                         World.RespawnTimes.RespawnTimeForUnit(_unitSet[i], out result);
@@ -184,7 +183,7 @@ namespace Client
 
         public void RefreshUnitClassType(ID<IEntity> id, UnitClassValue classType)
         {
-            if (_unitSet.Contains(id))
+            if (_unitSet.Contains(id) && _buttons.ContainsKey(id))
             {
                 if (classType.Matches(UnitClassMask.Dead, false))
                 {
