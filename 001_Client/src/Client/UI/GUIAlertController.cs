@@ -132,14 +132,13 @@ namespace Client.UI
         }
 
         /// <summary>
-        /// Only accept and cancel are passed to the view; the discard label and callback given here
-        /// are not used.
+        /// Accept, cancel and discard labels and callbacks are all passed to the view.
         /// </summary>
         public virtual void SetupAction(string acceptLabel = "", Action acceptCallback = null,
 			string cancelLabel = "", Action cancelCallback = null,
 			string discardLabel = "", Action discardCallback = null)
         {
-	        localView.SetupButtons(acceptLabel, acceptCallback, cancelLabel, cancelCallback, string.Empty, null);
+	        localView.SetupButtons(acceptLabel, acceptCallback, cancelLabel, cancelCallback, discardLabel, discardCallback);
         }
 
         /// <summary>
