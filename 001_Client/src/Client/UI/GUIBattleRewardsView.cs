@@ -56,9 +56,11 @@ namespace Client.UI {
 
 				experienceRewardSlots[i].Icon = heroRewards[i].Icon;
 				experienceRewardSlots[i].Experience = heroRewards[i].Reward.Value;
-				// Assumes every shown experience reward has a Hero set.
-				experienceRewardSlots[i].Level = ((LevelData)heroRewards[i].Hero).Level;
-				experienceRewardSlots[i].Progress = heroRewards[i].Hero.Progress;
+				// Level and progress are shown only when the reward has a Hero set.
+				if (heroRewards[i].Hero != null) {
+					experienceRewardSlots[i].Level = ((LevelData)heroRewards[i].Hero).Level;
+					experienceRewardSlots[i].Progress = heroRewards[i].Hero.Progress;
+				}
 
 			}
 
