@@ -68,7 +68,7 @@ namespace Client.UI
         }
 
         /// <summary>
-        /// base.Hide is not called here, so this only detaches click handlers.
+        /// Detaches click handlers, then hides the view through base.Hide.
         /// </summary>
         public override void Hide()
         {
@@ -79,6 +79,8 @@ namespace Client.UI
             {
                 _btnPlayerInfo.Command.Clicked -= OnPlayerInfoButtonCallback;
             }
+
+            base.Hide();
         }
 
         public void SetTextSlotText(string text)
