@@ -868,7 +868,8 @@ namespace Client.UI
         /// <summary>
         /// Sends one update query per dirty rune set and returns at once; nothing is removed from
         /// the dirty list here. Entries are removed one by one as each success arrives in
-        /// OnRuneSetSuccessSavedCallback, and the pending callback fires with Save only once the
+        /// OnRuneSetSuccessSavedCallback, unless the set was edited again after its request went
+        /// out, and the pending callback fires with Save only once the
         /// list is empty. A failed save leaves its entry in the list, so the callback never fires
         /// and the pending navigation does not happen.
         /// </summary>
@@ -927,7 +928,22 @@ namespace Client.UI
                         }
                         else
                         {
-                            OnRuneSetSuccessSavedCallback(sendRequest.runeSetId);
+                            DirtyRuneSetInfo pending = _dirtyRuneSets.Find(x => x.runeSetID == sendRequest.runeSetId);
+                            if (pending == null || RunesMatch(pending.modifiedRuneSet, sendRequest.runes))
+                            {
+                                OnRuneSetSuccessSavedCallback(sendRequest.runeSetId);
+                            }
+                            else
+                            {
+                                var savedRunes = new RuneData[sendRequest.runes.Length];
+                                for (int n = 0; n < sendRequest.runes.Length; ++n)
+                                {
+                                    RuneData savedRune = new RuneData();
+                                    savedRune.RuneID = sendRequest.runes[n];
+                                    savedRunes[n] = savedRune;
+                                }
+                                pending.initialRuneSet.Runes = savedRunes;
+                            }
                         }
                     });
             }
@@ -986,6 +1002,22 @@ namespace Client.UI
             {
                 _dirtyRuneSetCallback(RuneSetUpdateResult.Save);
             }
+        }
+
+        private static bool RunesMatch(RuneSetData runeSet, byte[] runes)
+        {
+            if (runeSet.Runes.Length != runes.Length)
+            {
+                return false;
+            }
+            for (int i = 0; i < runes.Length; ++i)
+            {
+                if ((byte)runeSet.Runes[i].RuneID != runes[i])
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         /// <summary>
