@@ -295,19 +295,20 @@ namespace Client.UI
 
             if (slotsInfo != null)
             {
-                // Reads DailySlotInfos.Length without a null check.
+                // A missing daily array counts as zero daily slots.
+                var dailyCount = (slotsInfo.DailySlotInfos != null) ? slotsInfo.DailySlotInfos.Length : 0;
                 var date = Shared.UnixTime.UnixTimeToDateTime(slotsInfo.DailySlotsReviveTime);
                 var t = date - Provider.CurrentServerTime;
 
                 if (slotsInfo.DailySlotsReviveCount == 1)
                 {
                     text = string.Format(I2.Loc.ScriptLocalization.Get("daily_quests_screen/return_for_1_quests_format"),
-                        slotsInfo.DailySlotInfos.Length, slotsInfo.DailySlotInfos.Length + slotsInfo.DailySlotsReviveCount, t.Hours, t.Minutes);
+                        dailyCount, dailyCount + slotsInfo.DailySlotsReviveCount, t.Hours, t.Minutes);
                 }
                 else
                 {
                     text = string.Format(I2.Loc.ScriptLocalization.Get("daily_quests_screen/return_for_several_quests_format"),
-                        slotsInfo.DailySlotInfos.Length, slotsInfo.DailySlotInfos.Length + slotsInfo.DailySlotsReviveCount, t.Hours, t.Minutes, slotsInfo.DailySlotsReviveCount);
+                        dailyCount, dailyCount + slotsInfo.DailySlotsReviveCount, t.Hours, t.Minutes, slotsInfo.DailySlotsReviveCount);
                 }
             }
             else
