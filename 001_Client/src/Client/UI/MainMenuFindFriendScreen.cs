@@ -97,8 +97,8 @@ namespace Client.UI
             _screenController.OnButtonInviteFriendClicked -= OnButtonInviteFriendClicked;
             base.Hide();
             // Cleared after base.Hide so that the base still sees the controller while hiding.
-            // Until Init runs again, any late response callback that reaches UpdateFindList will
-            // dereference null.
+            // Until Init runs again, a late response callback that reaches UpdateFindList finds
+            // no controller and skips the reload.
             _screenController = null;
         }
 
@@ -135,7 +135,8 @@ namespace Client.UI
 
         private void UpdateFindList()
         {
-            _screenController.ReloadTable();
+            if (_screenController != null)
+                _screenController.ReloadTable();
         }
 
         private void OnButtonInviteFriendClicked(FriendData data)
