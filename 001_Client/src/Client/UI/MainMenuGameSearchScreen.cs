@@ -145,6 +145,7 @@ namespace Client.UI
 
 		private void HandleSearchBackClick()
 		{
+			_screenContext.isForceStart = false;
 			_contextHolder.network.SendQuery(MetaCommand.game, (byte)GameSubCommand.leaveBattle, null, this, false, 0.0);
 		}
 
