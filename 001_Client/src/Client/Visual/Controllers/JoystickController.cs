@@ -59,11 +59,15 @@ namespace Client.Visual.Controllers
         }
 
         /// <summary>
-        /// Handlers are added each time the window is about to show, and nothing here removes them.
-        /// Showing it again adds more subscriptions.
+        /// Handlers are added each time the window is about to show, after removing any earlier ones.
+        /// Showing it again keeps a single subscription each.
         /// </summary>
         public override void OnWindowWillShow()
         {
+            JoystickView.ControlPanel.AbilityButtonEvent -= OnAbilityButtonEvent;
+            JoystickView.ControlPanel.AttackButtonEvent -= OnAttackButtonEvent;
+            JoystickView.ControlPanel.MoveEvent -= OnMoveEvent;
+            JoystickView.ControlPanel.TapEvent -= OnScreenTapEvent;
             JoystickView.ControlPanel.AbilityButtonEvent += OnAbilityButtonEvent;
             JoystickView.ControlPanel.AttackButtonEvent += OnAttackButtonEvent;
             JoystickView.ControlPanel.MoveEvent += OnMoveEvent;
