@@ -428,6 +428,10 @@ namespace Client.Visual.Controllers
                     else
                         billboardType = enemyDeadHeroBillboardType;
                 }
+                else if (description == null)
+                {
+                    billboardType = null;
+                }
                 else
                 {
                     if (unit.Id == controlledUnitID)
@@ -471,7 +475,7 @@ namespace Client.Visual.Controllers
             // type that was never registered, or a type read before initBillboardSet ran.
             if (billboardType == null)
             {
-                Log.e("FACTORY IS NULL {0} for unit {1} {2}", billboardType, unit.DescriptionId, description.Name);
+                Log.e("FACTORY IS NULL {0} for unit {1} {2}", billboardType, unit.DescriptionId, description != null ? description.Name : null);
                 billboardType = neutralMinionBillboardType;
             }
 
