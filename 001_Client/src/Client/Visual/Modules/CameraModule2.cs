@@ -284,6 +284,7 @@ namespace Client.Visual.Modules
         {
             MonoSingleton<Director>.Instance.Scheduler.Unschedule(Update, false);
             MonoSingleton<Director>.Instance.OnApplicationFocusChanged -= onApplicationFocusChanged;
+            cameraControl.OnCameraPostLateUpdate -= CameraPostLateUpdate;
         }
 
         public void Update()
