@@ -405,8 +405,10 @@ namespace Client.Visual.Modules
 			if (unitID == controlledUnit.Id)
 				return UnitRole.Player;
 				
-			// Expects the unit to exist in the world, since its role is read without a null check.
+			// A unit missing from the world is not on the team, so it counts as an Enemy.
 			IUnit unit = world.FindUnit(unitID);
+			if (unit == null)
+				return UnitRole.Enemy;
 			PlayerRole unitRole = unit.Role;
 				
 			if (unitRole.TeamId == controlledUnit.Role.TeamId)
