@@ -550,6 +550,8 @@ namespace Client.Visual
                 hud.GUIAfterBattlePveController.ContinueClicked -= OnClickContinue;
 
             hud.InGameSettings.SurrenderClickedDelegate -= OnSurrender;
+            if (Director.Exists)
+                Director.Instance.GameConfig.GameSettings.FXEnabled.Detach(fxEnabledChanged);
             hud.Destroy();
             camera.Destroy();
         }
