@@ -312,9 +312,10 @@ namespace Control
                     return;
                 }
 
-                // Normalised so only the direction counts; a zero offset stays zero and leads to
-                // the +x heading.
+                // Normalised so only the direction counts; a zero offset stays zero and sets the
+                // power to 0 until the finger leaves the move origin.
                 Vector2 moveVector = (_context._pressedPosition - _startPressedPosition).normalized;
+                _context.MovePower = moveVector == Vector2.zero ? 0f : 1f;
                 _context.SetMoveDirection(new Geom2d.Vector(moveVector.x, moveVector.y));
 
                 _context._blobMoveControl.UpdatePosition(_context._pressedPosition);
