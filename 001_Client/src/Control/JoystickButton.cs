@@ -171,7 +171,7 @@ namespace Control
 
 		public virtual void OnPointerDown(PointerEventData eventData)
 		{
-			if (!_isDisabled)
+			if (!_isDisabled && !_isCoolDown)
 			{
 				// Press and release both report ShortTap, so the mediator gets two events for one
 				// tap.
@@ -182,7 +182,7 @@ namespace Control
 
 		public virtual void OnPointerUp(PointerEventData eventData)
 		{
-			if (!_isDisabled)
+			if (!_isDisabled && (!_isCoolDown || IsPressed))
 			{
 				_mediator.ButtonUsed(this, JoystickButtonEventArgs.EventType.ShortTap);
 				IsPressed = false;
