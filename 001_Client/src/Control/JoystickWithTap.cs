@@ -583,7 +583,7 @@ namespace Control {
             public override void Execute(float deltaTime) {
                 // The move starts only when the touch is inside the work area. The state machine
                 // then goes through StayInCenter before Move.
-                if (_context.IsMoveTouchDown && RectTransformUtility.RectangleContainsScreenPoint(_context._workArea, _context.currentMoveTouchPosition)) {
+                if (_context.IsMoveTouchDown && RectTransformUtility.RectangleContainsScreenPoint(_context._workArea, _context.currentMoveTouchPosition, _context.uiCamera)) {
                     StateMachine.SwitchState(MoveJoystickStates.StayInCenter);
                     return;
                 }
