@@ -101,7 +101,7 @@ public class CustomThreadPool
                 }
 
                 // Runs outside mLocker, so other threads are not held up while the task runs.
-                if (!mActiveState)
+                if (!result)
                 {
                     task.Action(param);
                 }
