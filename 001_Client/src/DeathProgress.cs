@@ -88,7 +88,7 @@ public class DeathProgress : AnimationEventListenerComponent
         if (currentState == visualState.DEATH_AFTER_PROGRESS)
         {
             // Once the countdown ends, erase is pinned at 1 every frame.
-            bodyMesh.materials[materialIndex].color = Color.white;
+            oldMaterial.color = Color.white;
             deathMaterial.SetFloat("_EraseProgress", 1);
             return;
         }
@@ -105,7 +105,7 @@ public class DeathProgress : AnimationEventListenerComponent
         deathMaterial.color = color;
 
         Color oldCol = Color.Lerp(oldShadowColor, new Color(1,1,1, oldShadowColor.a), erase);
-        bodyMesh.materials[materialIndex].color = oldCol;
+        oldMaterial.color = oldCol;
         
         progress -= Time.deltaTime;
         // progress stays DEATH_PROGRESS until it reaches zero or below, and DeathEnd setting -1
