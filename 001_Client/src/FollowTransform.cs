@@ -123,7 +123,10 @@ public class FollowTransform
                 mOwner.SetDirection(-DirectionToCaster + 90);
                 break;
             case FxLookDirection.None:
-                SetupNonDirection();
+                if (Target != null)
+                {
+                    SetupNonDirection();
+                }
                 break;
         }
         mOwner.Scale = LocalScale;
