@@ -40,7 +40,7 @@ public class GUIBaseScoreBoardController : BaseWindowController
 		{
 			_controlledUnitID = value;
 			
-			if (_isWindowShow)
+			if (_isWindowShow && _summary != null)
 			{
 				RefreshHeroesView();
 			}
@@ -73,6 +73,12 @@ public class GUIBaseScoreBoardController : BaseWindowController
 				}
 				
                 RefreshSummary(value);
+
+                if (_playerHeroWasChanched && _summary != null)
+                {
+                    RefreshHeroesView();
+                    _playerHeroWasChanched = false;
+                }
             }
         }
     }
@@ -127,7 +133,7 @@ public class GUIBaseScoreBoardController : BaseWindowController
 			RefreshSummary(_summary);
 		}
 		
-		if (_playerHeroWasChanched)
+		if (_playerHeroWasChanched && _summary != null)
 		{
 			RefreshHeroesView();
 			_playerHeroWasChanched = false;
