@@ -57,13 +57,16 @@ public class GUIBattleLoadingPVPScreenController : GUIBattleLoadingScreenControl
 		var players = info.Topology.EnumerateTeam(teamID);
 
 		// Defaults to 1, so the background stays unmirrored unless the local player is found in
-		// team 2. That lookup only happens while firstData is true.
+		// team 2. That lookup runs on every update.
 		int playersTeam = 1;
 
 		foreach (var p in players) {
 			var playerHeroes = info.PlayerHeroSet.GetPlayerRoleHeroes(p);
 			if (playerHeroes != null && playerHeroes.Heroes != null) {
 				foreach (var hero in playerHeroes.Heroes) {
+					if (p == info.PlayerRole) {
+						playersTeam = teamID;
+					}
 					if (firstData) {
 						string heroName;
 						Sprite heroPortrait, heroRole;
