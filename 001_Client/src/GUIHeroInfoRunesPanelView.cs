@@ -90,6 +90,16 @@ public class GUIHeroInfoRunesPanelView : GUIHeroInfoPanelView, IRuneLevelDelegat
 			_runeLevels[i].Show(priority);
 		}
 		
+		if (_delegate != null)
+		{
+			_btnSaveBuild.Command.Clicked -= _delegate.OnBtnSaveBuildClicked;
+			_btnBuildEditName.Command.Clicked -= _delegate.OnBtnEditBuildNameClicked;
+			_btnBuildViewSummary.Command.Clicked -= _delegate.OnBtnViewBuildSummaryClicked;
+			_btnSaveBuild.Command.Clicked += _delegate.OnBtnSaveBuildClicked;
+			_btnBuildEditName.Command.Clicked += _delegate.OnBtnEditBuildNameClicked;
+			_btnBuildViewSummary.Command.Clicked += _delegate.OnBtnViewBuildSummaryClicked;
+		}
+		
 		_dropdownSelectBuild.Command().Selected += OnDropdownValueChanged;
 	}
 
@@ -209,11 +219,11 @@ public class GUIHeroInfoRunesPanelView : GUIHeroInfoPanelView, IRuneLevelDelegat
 				
 				if(heroData.isHeroBought)
 				{
-					isRuneHeroLevelLow = heroData.heroLevel < heroData.requiredHeroLevelPerRuneLevel[runeSlotInfo.level - 1];
+					isRuneHeroLevelLow = heroData.heroLevel < ((heroData.requiredHeroLevelPerRuneLevel != null) ? heroData.requiredHeroLevelPerRuneLevel[runeSlotInfo.level - 1] : runeSlotInfo.level);
 					// Reads the previous level's count (level - 2). This is only reached when
-					// level exceeds heroRuneLevel. For a level 1 rune with heroRuneLevel 0, the
-					// index would be -1.
-					arePrevRunesNotBought = runeSlotInfo.level > heroData.heroRuneLevel && ! (equippedRunesInLevel[runeSlotInfo.level - 2] == maxRunesOnLevel);
+					// level exceeds heroRuneLevel. A level 1 rune has no previous level and is
+					// skipped.
+					arePrevRunesNotBought = runeSlotInfo.level > heroData.heroRuneLevel && runeSlotInfo.level > 1 && ! (equippedRunesInLevel[runeSlotInfo.level - 2] == maxRunesOnLevel);
 					_unlockConditionBuilder.Remove(0, _unlockConditionBuilder.Length);
 					if(isRuneHeroLevelLow && arePrevRunesNotBought)
 					{
@@ -228,10 +238,10 @@ public class GUIHeroInfoRunesPanelView : GUIHeroInfoPanelView, IRuneLevelDelegat
 						_unlockConditionBuilder.Append(I2.Loc.ScriptLocalization.Get("hero_info_screen/runeset/not_all_runes_purchased_text"));
 					}
 					
-					// Every rune of an owned hero is flagged level-locked here, even when the
-					// condition text ends up empty.
+					// A rune of an owned hero is flagged level-locked only when an unlock
+					// condition applies.
 					runeSlotInfo.runeUnlockCondition = _unlockConditionBuilder.ToString();
-					runeSlotInfo.isRuneLevelLocked = true;
+					runeSlotInfo.isRuneLevelLocked = isRuneHeroLevelLow || arePrevRunesNotBought;
 				}
 				
 				if (runeSlotInfo.isRuneLocked)
