@@ -125,7 +125,8 @@ public class GUIIngameScoreboardScreenController : GUIBaseScoreBoardController
         {
             for (int i = 0; i < _deadHero.Count; ++i)
             {
-                UpdateRespawnTime(_deadHero[i]);
+                if (_boards.ContainsKey(_deadHero[i]))
+                    UpdateRespawnTime(_deadHero[i]);
             }
         }
     }
