@@ -29,7 +29,7 @@ public class GUIIngameScoreboardScreenView : GUIBaseScoreBoardView
      if(rect != null)
      {
      	  // The width and height are both scaled by lossyScale.x.
-     	  rect.sizeDelta = new Vector2(UnityEngine.Screen.width * rect.lossyScale.x, UnityEngine.Screen.height * rect.lossyScale.x);
+     	  rect.sizeDelta = new Vector2(UnityEngine.Screen.width / rect.lossyScale.x, UnityEngine.Screen.height / rect.lossyScale.x);
      }
   }
 
