@@ -127,12 +127,13 @@ public class GUISelectHeroScreenController : BaseWindowController, IScrollViewDa
     }
 
     /// <summary>
-    /// ReadyButtonClicked is not unsubscribed here, unlike the other view events.
+    /// Unsubscribes the view events that ShowWindow subscribed.
     /// </summary>
     public override void HideWindow()
     {
         base.HideWindow();
         SelectHeroScreenView.OnSelectedBuildValueChanged -= OnRuneSetChanged;
+        SelectHeroScreenView.ReadyButtonClicked -= OnReadyButtonClicked;
         SelectHeroScreenView.BtnContinue.Command.Clicked -= OnClickBtnStart;
         SelectHeroScreenView.HeroTapped -= OnHeroCellTapped;
         SelectHeroScreenView.OnTeammateDeleteClicked -= HandleTeammateDeleteClick;
@@ -691,6 +692,7 @@ public class GUISelectHeroScreenController : BaseWindowController, IScrollViewDa
         SelectHeroScreenView.ReloadTable();
         if (!_selectedHeroInfo.IsEmpty())
         {
+            _selectedHeroInfo = FindInfoByHeroID(_selectedHeroInfo.DescriptionId);
             SelectHeroScreenView.ShowHero(_selectedHeroInfo);
             UpdateSelectedSummonerPower(_selectedHeroInfo.summonerPowerID);
             OnRuneSetChanged(_selectedHeroInfo.defaultRuneSetIndex);
