@@ -199,6 +199,12 @@ public class GUISelectHeroScreenView : View
     {
         if (_currentInfo.IsEmpty() == false)
         {
+            if (_currentCoroutine != null)
+            {
+                StopCoroutine(_currentCoroutine);
+                _currentCoroutine = null;
+            }
+
             _heroOverviewPanel.HideModel();
 
             _currentInfo = HeroLobbyInfo.None;
@@ -224,6 +230,12 @@ public class GUISelectHeroScreenView : View
     {
         if (_currentInfo.Equal(heroLobbyInfo))
         {
+            if (_currentCoroutine != null)
+            {
+                StopCoroutine(_currentCoroutine);
+                _currentCoroutine = null;
+            }
+
             _heroOverviewPanel.HideModel();
 
             _currentInfo = HeroLobbyInfo.None;
