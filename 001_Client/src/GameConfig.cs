@@ -197,7 +197,7 @@ public sealed class GameConfig
 		LoadDefaultParams();
 
 		// This return skips GameSettings creation. GameSettings therefore stays null after a
-		// failed first load, and ResetPlayerPrefs dereferences it.
+		// failed first load, and ResetPlayerPrefs skips its reset.
 		if (data == null)
 		{
 			Log.e("Failed to load config. The game will be load with default parameters");
@@ -580,9 +580,11 @@ public sealed class GameConfig
 		DeletePlayerPrefsKey(DISCONNECT_TIMEOUT);
 		DeletePlayerPrefsKey(EXTERNAL_CONFIG_URL);
 
-		// GameSettings must be non-null here, which requires that the previous Load found config
-		// data.
-		GameSettings.Reset();
+		// GameSettings is null when the previous Load found no config data.
+		if (GameSettings != null)
+		{
+			GameSettings.Reset();
+		}
 
 		Load();
 	}
@@ -608,6 +610,24 @@ public sealed class GameConfig
 
 		_startTestScene = new BindType<bool>();
 		_startTestScene.Set(false);
+
+		_authServerAddress = new BindType<string>();
+		_authServerAddress.Set(string.Empty);
+		_battleSceneName = new BindType<string>();
+		_battleSceneName.Set(string.Empty);
+
+		_isDisableDebugInterface = new BindType<bool>();
+		_isDisableDebugInterface.Set(false);
+		_debugSoundEvents = new BindType<bool>();
+		_debugSoundEvents.Set(false);
+		_useJoystickWithTap = new BindType<bool>();
+		_useJoystickWithTap.Set(false);
+		_useAutoattack = new BindType<bool>();
+		_useAutoattack.Set(false);
+		_useSlimeJoystick = new BindType<bool>();
+		_useSlimeJoystick.Set(false);
+		_showUnitGizmos = new BindType<bool>();
+		_showUnitGizmos.Set(false);
 
 		_bundlesURL = new BindType<string>();
 		// These defaults take effect only when a key is missing from both PlayerPrefs and the file
