@@ -12,6 +12,7 @@ public class GroundManager : MonoBehaviour
     private string _currentAdditiveScene;
     private Dictionary<string, string> _sceneGround;
     AsyncOperation loadAsync = null;
+    private GameObject _hiddenMainCamera;
     public GroundManager()
     {
         _defaultTerrainName = "Default";
@@ -73,6 +74,11 @@ public class GroundManager : MonoBehaviour
             // loaded at a time.
             ResourceSystem.Instance.UnloadLevel(_currentAdditiveScene);
             _currentAdditiveScene = string.Empty;
+            if (_hiddenMainCamera != null)
+            {
+                _hiddenMainCamera.SetActive(true);
+                _hiddenMainCamera = null;
+            }
         }
 
         if (CurrentGround != null)
@@ -115,6 +121,7 @@ public class GroundManager : MonoBehaviour
             if (camObject != null)
             {
                 camObject.SetActive(false);
+                _hiddenMainCamera = camObject;
             }
             loadAsync = null;
         }
