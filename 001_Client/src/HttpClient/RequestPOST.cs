@@ -17,9 +17,8 @@ namespace HttpClient
 		public override UnityEngine.WWW getProvider (string url)
 		{
 			url = RequestBase.concatUrl (url, this.command);
-			// ASCII encoding turns any non-ASCII character into '?', so the body must be plain
-			// ASCII.
-			var bytes = Encoding.ASCII.GetBytes(jsonData.ToCharArray ());
+			// UTF-8 encoding keeps any non-ASCII character in the body intact.
+			var bytes = Encoding.UTF8.GetBytes(jsonData.ToCharArray ());
 			
 			Log.d ("POST {0}  {1}", url, jsonData);
 			Dictionary<string, string> headers = new Dictionary<string, string>();
