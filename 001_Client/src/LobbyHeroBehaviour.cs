@@ -53,6 +53,8 @@ public class LobbyHeroBehaviour : MonoBehaviour, IGameObjectPoolResetable
 	{
 		if(_animator != null)
 		{
+			_animator.SetBool(IDLE_KEY, false);
+			_animator.SetBool(TAUNT_KEY, false);
 			_animator.SetBool(animationKey, true);
 		}
 	}
