@@ -79,14 +79,15 @@ namespace MobaUI
                 this.canCancel ();
             } else {
                 switch (_fsm.CurrentStateType) {
-                    case AbilityButtonStates.Idle:
                     case AbilityButtonStates.Pressed:
                     case AbilityButtonStates.PressedSelectTarget:
+                    case AbilityButtonStates.CanCancel:
+                        pressedSelectTarget ();
+                        break;
+                    case AbilityButtonStates.Idle:
                     case AbilityButtonStates.CoolDown:
                     case AbilityButtonStates.Disable:
-                    case AbilityButtonStates.CanCancel:
                     case AbilityButtonStates.UnderStatus:
-                        pressedSelectTarget ();
                         break;
                 }
             }
