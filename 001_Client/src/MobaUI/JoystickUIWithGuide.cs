@@ -28,7 +28,7 @@ namespace MobaUI {
         }
 
         public override Vector2 SetTouchOffset(Vector2 nubOffset) {
-            base.SetTouchOffset(nubOffset);
+            var touchOffset = base.SetTouchOffset(nubOffset);
 
             // Vector2.Angle is unsigned (0 to 180), so the sign of the cross product's z component
             // picks the side: an offset of (0, -1) gives 90 * -1 = -90 degrees.
@@ -39,8 +39,8 @@ namespace MobaUI {
             // Only the z rotation is driven by the stick. x and y are read from the quaternion
             // components, not Euler angles, so they are zero only while the guide has no tilt.
             _guide.transform.rotation = Quaternion.Euler(_rectTransformGuide.rotation.x, _rectTransformGuide.rotation.y, newAngle);
-            // The base result is discarded and a constant is returned instead.
-            return Vector2.one;
+            // The offset computed by the base joystick is returned to the caller.
+            return touchOffset;
         }
     }
 }
