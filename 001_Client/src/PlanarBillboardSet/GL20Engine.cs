@@ -104,8 +104,8 @@ namespace PlanarBillboardSet
 			// color survives.
 			if (billboard.Visible) {
 				var t = billboard.Type;
-				// Unlike a new slot, this recomputation ignores billboard.Scale.
-				float hw = 0.5f * t.GeomWidth, hh = 0.5f * t.GeomHeight;
+				// As for a new slot, this recomputation applies billboard.Scale.
+				float w = 0.5f * billboard.Scale, hw = w * t.GeomWidth, hh = w * t.GeomHeight;
 				float x = billboard.X, y = billboard.Y, z = mVertices[i].z;
 				mVertices [i] = new Vector3 (x - hw, y - hh, z);
 				mVertices [i+1] = new Vector3 (x + hw, y - hh, z);
