@@ -144,9 +144,9 @@ namespace PlanarBillboardSet
 					mNeedToRefresh = false;
 					mMesh.SetVertices (mVertices);
 					mMesh.SetTriangles (mTriangles, 0);
-					// Passing true drops the CPU copy, so later appends rebuild from these lists
-					// rather than from the mesh.
-					mMesh.UploadMeshData (true);	// free cpu-side memory
+					// Passing false keeps the mesh readable, so later appends can write new
+					// vertices and triangles from these lists.
+					mMesh.UploadMeshData (false);	// keep cpu-side copy
 				}
 			}
 
