@@ -151,6 +151,10 @@ namespace Polygon {
                     _spawner.InstantiateNewModel(prefab, _mode, _animationType);
                     break;
                 case Constants.UIEventsTypes.AnimationTypeChanged:
+                    if (_spawner.CurrentModelController == null)
+                    {
+                        break;
+                    }
                     // Each event flips between Clipped and Blended. The value in the event args is
                     // not read.
                     if (_animationType == AnimationType.Clipped)
@@ -162,8 +166,7 @@ namespace Polygon {
                         _animationType = AnimationType.Clipped;
                     }
 
-                    // Assumes a model is selected. With no model, CurrentModelController is null
-                    // here.
+                    // A model is selected here; with no model the event is ignored above.
                     _spawner.CurrentModelController.SetAnimationType(_animationType);
                     _polygonScreen.SetAnimationType(_animationType,
                         _spawner.CurrentModelController.CurrentAnimationController.GetAnimationList(),
