@@ -189,8 +189,8 @@ namespace Polygon
 
         public void PlayAnimationByIndex(int index)
         {
-            // No bounds check: an out-of-range index throws. Unlike the blended controller,
-            // invalid indexes are not ignored.
+            // Like the blended controller, invalid indexes are ignored.
+            if (index < 0 || index >= _animationList.Count) return;
             PlayAnimation(_animationList[index]);
             ResumePlay();
         }
