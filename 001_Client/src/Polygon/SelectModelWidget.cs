@@ -71,7 +71,8 @@ namespace Polygon
 
             // Blank the caption only when the removed entry is the one on display, so the stale
             // name does not stay visible.
-            if (_characterDropdown.options[_characterDropdown.value] == _createdModels[spawnPointNumber])
+            if (_characterDropdown.value < _characterDropdown.options.Count &&
+                _characterDropdown.options[_characterDropdown.value] == _createdModels[spawnPointNumber])
             {
                 _characterDropdown.captionText.text = string.Empty;
             }
