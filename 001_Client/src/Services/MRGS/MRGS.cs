@@ -44,9 +44,9 @@ namespace Services.MRGS
 
         private void Instantiate()
         {
-            // Always creates the Android proxy; constructing it needs a Java runtime, so this
-            // fails off Android.
-            if (mService == null)
+            // Creates the Android proxy only on Android; constructing it needs a Java runtime,
+            // so elsewhere the service stays null.
+            if (mService == null && Application.platform == RuntimePlatform.Android)
             {
                 mService = new MRGSAndroidProxy();
             }
