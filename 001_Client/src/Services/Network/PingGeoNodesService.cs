@@ -353,6 +353,7 @@ namespace Services.Network
                     if (!String.IsNullOrEmpty(mWww.error))
                     {
                         Log.e("Geo nodes ips file downloading failed: " + mWww.error);
+                        mWww = null;
                         return;
                     }
 
@@ -453,7 +454,7 @@ namespace Services.Network
         private void SendResults()
         {
             // Sends only when all results are in; otherwise retries every 10 s until they are.
-            if (mRequestsCount == 0)
+            if (mRequestsCount == 0 && mWww == null)
             {
                 if (MonoSingleton<NetworkLayer>.Instance.MetaNetwork.Connected)
                 {
