@@ -67,8 +67,19 @@ namespace Services.PushNotifications
                 mPlayerInfo.ServerTimeDelta.Bind(ServerTimeDeltaChanged, true);
             }
 
-            // The Android proxy is always used, whatever the runtime platform.
-            mPushProxyNative = new PushProxyAndroid();
+            // The proxy is chosen by the runtime platform.
+            if (Application.isEditor)
+            {
+                mPushProxyNative = new EditorPushProxy();
+            }
+            else if (Application.platform == RuntimePlatform.IPhonePlayer)
+            {
+                mPushProxyNative = new PushProxyIos(mPushNotificationDataHolder);
+            }
+            else
+            {
+                mPushProxyNative = new PushProxyAndroid();
+            }
         }
 
         void IPushNotificationManager.OnConnectionAcknowledge()
