@@ -50,10 +50,13 @@ namespace TMPro
         public void Call()
         {
                 // Handlers run in add order. One added during Call runs in the same pass. A
-                // handler that removes itself ends the pass, because a removed node's Next is
-                // null.
-                for (var current = delegates.First; current != null; current = current.Next)
+                // handler that removes itself does not stop the handlers after it.
+                for (var current = delegates.First; current != null; )
+                {
+                    var next = current.Next;
                     current.Value();
+                    current = current.List != null ? current.Next : next;
+                }
         }
     }
     
@@ -88,8 +91,12 @@ namespace TMPro
         
         public void Call(A a)
         {
-                for (var current = delegates.First; current != null; current = current.Next)
+                for (var current = delegates.First; current != null; )
+                {
+                    var next = current.Next;
                     current.Value(a);
+                    current = current.List != null ? current.Next : next;
+                }
         }
     }
     
@@ -124,8 +131,12 @@ namespace TMPro
         
         public void Call(A a, B b)
         {
-                for (var current = delegates.First; current != null; current = current.Next)
+                for (var current = delegates.First; current != null; )
+                {
+                    var next = current.Next;
                     current.Value(a, b);
+                    current = current.List != null ? current.Next : next;
+                }
         }
     }
     
@@ -160,8 +171,12 @@ namespace TMPro
         
         public void Call(A a, B b, C c)
         {
-                for (var current = delegates.First; current != null; current = current.Next)
+                for (var current = delegates.First; current != null; )
+                {
+                    var next = current.Next;
                     current.Value(a, b, c);
+                    current = current.List != null ? current.Next : next;
+                }
         }
     }
 }
