@@ -22,7 +22,7 @@ public class TankTranslator : MonoBehaviour
 
         if(translation != Vector3.zero)
         {
-            transform.Translate(translation);
+            transform.Translate(translation, Space.World);
             if(TrailTranslationEnabled)
             {
                 // Existing trail points are shifted by the same vector as the object.
