@@ -82,12 +82,12 @@ namespace UISystem
 				ServerShutdownAlertView view  = View as ServerShutdownAlertView;
 				if (view != null)
 				{
-					// Hours only holds the hours part of the span, so a countdown of a day or more
-					// loses its days.
-					int hours = time.Hours;
+					// TotalHours is truncated to whole hours, so a countdown of a day or more keeps
+					// its days as hours.
+					int hours = (int)time.TotalHours;
 					// Rounds leftover minutes up so the display never reaches 00:00 early; e.g. 1h
 					// 59m 30s gives 119.5 - 60 = 59.5, ceiled to 60, which is carried to 2h 00m.
-					int minutes = Mathf.CeilToInt((float)(time.TotalMinutes - time.Hours * 60));
+					int minutes = Mathf.CeilToInt((float)(time.TotalMinutes - hours * 60));
 					if (minutes == 60)
 					{
 						minutes = 0;
