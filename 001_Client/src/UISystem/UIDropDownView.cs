@@ -71,8 +71,8 @@ namespace UISystem
 
 		public void SetValue(int value, bool forced = false)
 		{
-			// Reads the field directly, so it must have been filled through dropDown first.
-			_prevValue = _dropDown.value;
+			// Reads through dropDown, which fills the field on first use.
+			_prevValue = dropDown.value;
 			dropDown.value = value;
 			dropDown.Select();
 			dropDown.RefreshShownValue();
