@@ -145,7 +145,7 @@ namespace UISystem
 		{
 			// _cellList holds only the visible range, so list slot is the data index minus
 			// _startIndex.
-			for (int i = _startIndex; i <= _endIndex; i++)
+			for (int i = _startIndex; i >= 0 && i <= _endIndex; i++)
 			{
 				_dataSource.UpdateCellAtIndex(_cellList[i - _startIndex], i);
 			}
@@ -309,15 +309,15 @@ namespace UISystem
 			if (scrollRect.horizontal)
 			{
 				RectTransform component = cell.GetComponent<RectTransform>();
-				// Prepending a row shifts content by its size so the rows already shown stay put
-				// on screen.
-				vector.x = ((index < _startIndex) ? (-component.rect.size.x) : 0f);
+				// Prepending a row shifts content by its size plus spacing so the rows already shown
+				// stay put on screen.
+				vector.x = ((index < _startIndex) ? (-(component.rect.size.x + _spacing)) : 0f);
 				vector2 = Vector2.right;
 			}
 			if (scrollRect.vertical)
 			{
 				RectTransform component2 = cell.GetComponent<RectTransform>();
-				vector.y = ((index < _startIndex) ? component2.rect.size.y : 0f);
+				vector.y = ((index < _startIndex) ? (component2.rect.size.y + _spacing) : 0f);
 				vector2 = Vector2.down;
 			}
 			cell.gameObject.transform.SetParent(scrollRect.content.gameObject.transform, false);
@@ -348,7 +348,7 @@ namespace UISystem
 				{
 					Rect rect = component.rect;
 					Vector2 size = rect.size;
-					x = size.x;
+					x = size.x + _spacing;
 				}
 				else
 				{
@@ -360,9 +360,9 @@ namespace UISystem
 			if (scrollRect.vertical)
 			{
 				RectTransform component2 = cell.GetComponent<RectTransform>();
-				// Removing the first row shifts content back by its height so the rest do not
-				// jump.
-				vector.y = ((index != _startIndex) ? 0f : (-component2.rect.size.y));
+				// Removing the first row shifts content back by its height plus spacing so the rest
+				// do not jump.
+				vector.y = ((index != _startIndex) ? 0f : (-(component2.rect.size.y + _spacing)));
 				vector2 = Vector2.down;
 			}
 			Vector2 anchoredPosition = scrollRect.content.anchoredPosition;
@@ -454,7 +454,7 @@ namespace UISystem
 			int num = initialIndex;
 			// Stops at the first row that should stay; _cellList is indexed relative to the moving
 			// _startIndex.
-			for (UIScrollViewCell uIScrollViewCell = _cellList[num - _startIndex]; ShouldRemoveCell(uIScrollViewCell, num); uIScrollViewCell = _cellList[num - _startIndex])
+			for (UIScrollViewCell uIScrollViewCell = (_cellList.Count > 0) ? _cellList[num - _startIndex] : null; uIScrollViewCell != null && ShouldRemoveCell(uIScrollViewCell, num); uIScrollViewCell = (_cellList.Count > 0) ? _cellList[num - _startIndex] : null)
 			{
 				OnCellWillHide(uIScrollViewCell);
 				uIScrollViewCell.Hide();
