@@ -17,7 +17,7 @@ namespace UISystem
             // again.
             set
             {
-                if (value != _isSelected)
+                if (value != _isSelected || value != GetComponent<UnityEngine.UI.Toggle>().isOn)
                 {
                     _isSelected = value;
                     GetComponent<UnityEngine.UI.Toggle>().isOn = _isSelected;
