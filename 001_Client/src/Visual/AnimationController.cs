@@ -149,7 +149,7 @@ namespace Visual
         /// </summary>
         private bool HasParameter(string parameterName)
         {
-            if (_animator != null && !_animator.isInitialized)
+            if (_animationParameters == null || (_animator != null && !_animator.isInitialized))
             {
                 return false;
             }
@@ -320,7 +320,7 @@ namespace Visual
         /// </summary>
         public void StopAnimationByKey(string animationKey)
         {
-            if ((_animator != null) && (!_animator.isInitialized))
+            if ((_animator == null) || (!_animator.isInitialized))
                 return;
 
             if (!HasParameter(animationKey))
@@ -338,6 +338,9 @@ namespace Visual
         /// </summary>
         public void Freeze(bool freeze)
         {
+            if (_animator == null)
+                return;
+
             if (freeze && !_isFrozen)
             {
                 _animator.speed = FREEZE_SPEED;
