@@ -42,8 +42,8 @@ namespace Visual
       Rotation = (360f + sectorAngle - cropAngle) % 360f;
       CropAngle(ref Rotation);
 
-      // The offset is rotated by minus the sector's own angle, not by the object's direction.
-      var d = (Sector.Position - Center).RotateDegrees(-sectorAngle);
+      // The offset is rotated by minus the object's direction, so it shares the frame of Rotation.
+      var d = (Sector.Position - Center).RotateDegrees(-cropAngle);
       dX = d.x;
       dY = d.y;
 
