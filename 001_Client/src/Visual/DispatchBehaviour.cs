@@ -141,24 +141,25 @@ namespace Visual
                         rotation = this.Rotation;
                     }
 
-                    // Single quaternion components are copied from the current rotation and the
-                    // result is not renormalised.
+                    // Ignored Euler angles are copied from the current rotation.
+                    Vector3 euler = rotation.eulerAngles;
+                    Vector3 currentEuler = this.Rotation.eulerAngles;
                     if (this.DispResourceData.IgnoreRotationX)
                     {
-                        rotation.x = this.Rotation.x;
+                        euler.x = currentEuler.x;
                     }
 
                     if (this.DispResourceData.IgnoreRotationY)
                     {
-                        rotation.y = this.Rotation.y;
+                        euler.y = currentEuler.y;
                     }
                     
                     if (this.DispResourceData.IgnoreRotationZ)
                     {
-                        rotation.z = this.Rotation.z;
+                        euler.z = currentEuler.z;
                     }
 
-                    this.Rotation = rotation;
+                    this.Rotation = Quaternion.Euler(euler);
                 }
                 else
                 {
