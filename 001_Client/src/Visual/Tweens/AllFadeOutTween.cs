@@ -70,10 +70,9 @@ namespace Visual.Tweens
         for (var i = 0; i < cachedRenderers.Length; ++i)
         {
           cachedRenderers[i].GetPropertyBlock(propertyBlocks[i]);
-          // An empty block means there is no override yet, so the material colour is the starting
-          // point. Otherwise the previous frame's faded colour is reused. The alpha factor
-          // therefore compounds: at t = 0.1 then 0.2, alpha goes 1 → 0.9 → 0.72.
-          var color = (propertyBlocks[i].isEmpty) ? (Vector4) materials[i].color : propertyBlocks[i].GetVector(colorID);
+          // The alpha is always scaled from the colour captured in Start, so it follows
+          // NormalizedTime directly: at t = 0.1 then 0.2, alpha goes 1 → 0.9 → 0.8.
+          var color = (Vector4) initialMaterialColors[i];
           propertyBlocks[i].SetColor(colorID,
             new Color(color.x, color.y, color.z, color.w * (1 - NormalizedTime)));
           cachedRenderers[i].SetPropertyBlock(propertyBlocks[i]);
@@ -81,9 +80,9 @@ namespace Visual.Tweens
 
         for (var i = 0; i < particleSystems.Length; ++i)
         {
-          // Compounds the same way. Only particles emitted after the change take the new
+          // Scaled from the initial colour the same way. Only particles emitted after the change take the new
           // startColor.
-          particleSystems[i].startColor = new Color(particleSystems[i].startColor.r, particleSystems[i].startColor.g, particleSystems[i].startColor.b, particleSystems[i].startColor.a * (1 - NormalizedTime));
+          particleSystems[i].startColor = new Color(initialParticleSystemColors[i].r, initialParticleSystemColors[i].g, initialParticleSystemColors[i].b, initialParticleSystemColors[i].a * (1 - NormalizedTime));
         }
       }
     }
