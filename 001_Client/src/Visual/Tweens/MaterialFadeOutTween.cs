@@ -34,9 +34,8 @@ namespace Visual.Tweens
       if (cachedRenderer != null)
       {
         cachedRenderer.GetPropertyBlock(propertyBlock);
-        // Reuses the previous frame's block colour, so the fade compounds as in AllFadeOutTween: 1
-        // → 0.9 → 0.72 at t = 0.1, then 0.2.
-        var color = (propertyBlock.isEmpty) ? (Vector4) material.color : propertyBlock.GetVector(colorID);
+        // Starts from the material colour each frame, so alpha scales by 1 - NormalizedTime.
+        var color = (Vector4) material.color;
         propertyBlock.SetColor(colorID, new Color(color.x, color.y, color.z, color.w * (1 - NormalizedTime)));
         cachedRenderer.SetPropertyBlock(propertyBlock);
       }
