@@ -22,9 +22,9 @@ namespace Visual.Tweens
 
     protected override void lateUpdateTween()
     {
-      // Multiplies the current alpha every frame, so the fade compounds. Already emitted particles
+      // Scales the initial alpha by the remaining time, so the fade follows Duration. Already emitted particles
       // keep their colour.
-      ps.startColor = new Color(ps.startColor.r, ps.startColor.g, ps.startColor.b, ps.startColor.a * (1 - NormalizedTime));
+      ps.startColor = new Color(ps.startColor.r, ps.startColor.g, ps.startColor.b, initialColor.a * (1 - NormalizedTime));
     }
 
     protected override void startTween()
