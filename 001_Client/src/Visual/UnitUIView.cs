@@ -115,6 +115,7 @@ namespace Visual
             {
                 _visible = value;
                 gameObject.SetActive(_visible);
+                setInBushIndicatorVisible(_visible && _shouldShowInBushIndicator);
             }
         }
 
