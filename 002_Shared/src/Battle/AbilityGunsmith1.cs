@@ -51,6 +51,7 @@ namespace Shared.Battle
               if (!status.Name.Equals("Aflame")) continue;
               if (!status.Target.ClassType.Matches(UnitClassType.Hero)) continue;
               if (!idMap.TryGetValue(status.Target.Id, out int heroIndex)) continue;
+              heroIndex -= start;
               aflameHeros[heroIndex].refreshTime = status.StartTime.MilliSeconds;
               aflameHeros[heroIndex].stack = status.StackableState.CurStackCount;
             }
