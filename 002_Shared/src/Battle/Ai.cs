@@ -65,6 +65,7 @@ namespace Shared.Battle
 					colisionContext = new StrategyCollisionContext();
 					pvpContext = new StrategyPvpContext(world);
 					heroesStatistics = new HeroesPredictionStatistics();
+					xSortedUnits = new UnistXSorted();
 
 					plans = new Dictionary<ID<IEntity>, ScenarioTreeNode>();
 					planStrategies = new Dictionary<ID<IEntity>, StrategyScenario>();
@@ -125,7 +126,7 @@ namespace Shared.Battle
 							maxSize = size;
 						}
 					}
-					Array.Sort(unitsData, xComparer);
+					Array.Sort(unitsData, 0, uCount, xComparer);
 				}
 
 				public float GetMaxSize()
