@@ -181,8 +181,9 @@ namespace Shared.Battle {
                         // Steps past every waypoint the unit is already standing on in one tick.
                         // In a non-looped path the loop stops at the last point; a looped path
                         // wraps to 0. If every point of a looped path lies within wpSize of the
-                        // unit, this loop never ends.
-                        while (Vector2D.NearEquals(selfState.Position, wayPoints[wpIndex], wpSize)) {
+                        // unit, this loop stops after one full pass.
+                        int steps = 0;
+                        while (steps++ < wayPoints.Length && Vector2D.NearEquals(selfState.Position, wayPoints[wpIndex], wpSize)) {
                             int next = wpIndex + 1;
                             if (next == wayPoints.Length) {
                                 if (!looped) {
