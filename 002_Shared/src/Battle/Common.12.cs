@@ -310,7 +310,7 @@ namespace Shared.Battle
                                 rPoint = refPos;
                             }
                             //next leg
-                            prev = route[rIndex];
+                            prev = route[i];
                         }
                         // This returns the closest point found on the route, never the unit's own
                         // position.
