@@ -353,9 +353,9 @@ namespace Shared.Battle
 
                     var shotSlotInfo = _context.Unit.AbilitySet.GetSlotInfo(AbilitySlotType.Active, SHOT_SLOT_ID);
 
-                    // A new target is searched whenever the current one is not valid, and each
-                    // search resets the timer.
-                    if (!IsValidTarget(world, mCurTarget) || (mTimeFromSearch >= SEARCH_PERIOD && !IsValidTarget(world, mCurTarget)))
+                    // A new target is searched whenever the current one is not valid or SEARCH_PERIOD
+                    // has passed since the last search, and each search resets the timer.
+                    if (!IsValidTarget(world, mCurTarget) || mTimeFromSearch >= SEARCH_PERIOD)
                     {
                         mTimeFromSearch = 0;
 
