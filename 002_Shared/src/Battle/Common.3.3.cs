@@ -339,7 +339,7 @@ namespace Shared.Battle
             public bool CheckTargetValidity(IWorldView world, BattleTopology topology, IUnit caster, UniversalTarget target, Time castTime, bool silence)
             {
                 // The order is: reject None, then check the shape for the area type, then check
-                // range.
+                // range, then check side and class.
                 if (target.Type == UniversalTarget.UniversalTargetType.None)
                 {
                     return false;
@@ -351,6 +351,11 @@ namespace Shared.Battle
                 }
 
                 if (!CheckTargetPlacement(world, caster, target, castTime, silence))
+                {
+                    return false;
+                }
+
+                if (!CheckTargetClass(world, topology, caster, target))
                 {
                     return false;
                 }
