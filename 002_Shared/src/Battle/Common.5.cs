@@ -143,10 +143,9 @@ namespace Shared.Battle
                 dataInfo = new T();
                 var serializedOk = dataInfo.Serialize(reader);
 
-                // Data counts as loaded when Serialize succeeds, or when it fails but the reader
-                // has not consumed the whole buffer; only a failed read that ends exactly at the
-                // buffer end is treated as wrong data.
-                mInited = serializedOk || reader.bufferSize != reader.bufferPos;
+                // Data counts as loaded only when Serialize succeeds; any failed read is treated
+                // as wrong data.
+                mInited = serializedOk;
                 if (!mInited)
                 {
                     dataInfo = null;
