@@ -863,6 +863,10 @@ namespace Shared.Battle
 						t = new Requirement(lostResource, t.Count);
 						mRequirements[i] = t;
 					}
+					mTable.Clear();
+					for (var i = 0; i != mRequirements.Count; ++i) {
+						mTable[mRequirements[i].Resource] = i;
+					}
 				}
 
 				public
