@@ -56,7 +56,7 @@ namespace Shared.Battle
           {
             return Vector2D.Cross(left, point) > -size || Vector2D.Cross(right, point) < size;
           }
-          return Vector2D.Cross(left, point) >= -size && Vector2D.Cross(right, point) <= size && Vector2D.Dot(left, point) >= -size;
+          return Vector2D.Cross(left, point) >= -size && Vector2D.Cross(right, point) <= size && Vector2D.Dot((left + right).Normalize(), point) >= -size;
         }
       }
 
