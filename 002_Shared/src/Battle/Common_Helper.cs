@@ -12,8 +12,7 @@ namespace Shared.Battle
   {
     /// <summary>
     /// Builds asset paths under Assets/_DATA/UNITS/&lt;folderName&gt;. Skin-dependent paths are
-    /// cached on first call, so later calls return the first skin's path whatever skinName is
-    /// passed.
+    /// cached for the last requested skin; asking for a different skin rebuilds them.
     /// </summary>
     protected sealed class UnitDescriptionResources
     {
@@ -60,6 +59,24 @@ namespace Shared.Battle
       private string mIconLobbyPath;
       private string mIconLobbyLargePath;
       private string mIconFullPortrait;
+      private string mCachedSkinName;
+
+      private void SelectSkin(string skinName)
+      {
+        if (mCachedSkinName == skinName)
+          return;
+
+        mCachedSkinName = skinName;
+        mModelPath = null;
+        mLobbyModelPath = null;
+        mIcon64X64Path = null;
+        mIcon128X128Path = null;
+        mIcon192X192Path = null;
+        mIcon220X220Path = null;
+        mIconLobbyPath = null;
+        mIconLobbyLargePath = null;
+        mIconFullPortrait = null;
+      }
 
       public UnitDescriptionResources(string folderName)
       {
@@ -71,6 +88,7 @@ namespace Shared.Battle
 
       public string GetModelPath(string skinName)
       {
+        SelectSkin(skinName);
         // An empty cached string counts as not computed, so the path is rebuilt until a non-empty
         // result is stored.
         if (string.IsNullOrEmpty(mModelPath))
@@ -88,6 +106,7 @@ namespace Shared.Battle
 
       public string GetLobbyModelPath(string skinName)
       {
+        SelectSkin(skinName);
         if (string.IsNullOrEmpty(mLobbyModelPath))
         {
           //Путь до конкретного скина
@@ -101,6 +120,7 @@ namespace Shared.Battle
 
       public string GetIconPath_64x64(string skinName)
       {
+        SelectSkin(skinName);
         if (string.IsNullOrEmpty(mIcon64X64Path))
         {
           //Путь до конкретного скина
@@ -117,6 +137,7 @@ namespace Shared.Battle
 
       public string GetIconPath_116x116(string skinName)
       {
+        SelectSkin(skinName);
         // The cache field name says 128 but it stores the 116x116 portrait path.
         if (string.IsNullOrEmpty(mIcon128X128Path))
         {
@@ -132,6 +153,7 @@ namespace Shared.Battle
 
       public string GetIconPath_220x220(string skinName)
       {
+        SelectSkin(skinName);
         if (string.IsNullOrEmpty(mIcon220X220Path))
         {
           //Путь до конкретного скина
@@ -146,6 +168,7 @@ namespace Shared.Battle
 
       public string GetIconLobbyPath(string skinName)
       {
+        SelectSkin(skinName);
         if (string.IsNullOrEmpty(mIconLobbyPath))
         {
           //Путь до конкретного скина
@@ -160,6 +183,7 @@ namespace Shared.Battle
 
       public string GetIconLobbyLargePath(string skinName)
       {
+        SelectSkin(skinName);
         if (string.IsNullOrEmpty(mIconLobbyLargePath))
         {
           //Путь до конкретного скина
@@ -174,6 +198,7 @@ namespace Shared.Battle
 
       public string GetIconFullPortrait(string skinName)
       {
+        SelectSkin(skinName);
         if (string.IsNullOrEmpty(mIconFullPortrait))
         {
           //Путь до конкретного скина
