@@ -39,8 +39,8 @@ namespace Shared.Battle
                 {
                     this.unitIndex = unitIndex;
                     this.direction = direction;
-                    // lifeTime is the time left. Copy passes lifeTime back in as age, so here it
-                    // is MaxLifeTime - age, not the remaining time itself.
+                    // lifeTime is the time left. Copy passes the elapsed time back in as age, so
+                    // MaxLifeTime - age restores the remaining time.
                     this.lifeTime = MaxLifeTime - age;
                     this.targetIndex = targetIndex;
                 }
@@ -135,9 +135,9 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    // Copy passes lifeTime into the age parameter. This only restores the same
-                    // time left when MaxLifeTime - lifeTime == lifeTime.
-                    return new DispatchDemolisher2(unitIndex, direction, lifeTime, targetIndex);
+                    // Copy passes the elapsed time into the age parameter, so the copy keeps the
+                    // same time left.
+                    return new DispatchDemolisher2(unitIndex, direction, MaxLifeTime - lifeTime, targetIndex);
                 }
             }
         }
