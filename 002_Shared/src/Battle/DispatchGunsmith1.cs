@@ -73,8 +73,8 @@ namespace Shared.Battle
                         return true;
 
                     // FireTime is counted from the start, delay included, so the flames last
-                    // FireTime - OffsetTime ms.
-                    if (age > FireTime)
+                    // FireTime - OffsetTime ms; burning goes on for up to AflameTime after that.
+                    if (age > FireTime + AflameTime)
                         return false;
 
                     Unit unit = world.GetUnit(unitIndex);
@@ -85,6 +85,7 @@ namespace Shared.Battle
                     int unitsEnd = world.unitsIndexByType[(int)UnitType.Hero + 1];
 
                     int numFire = (age - OffsetTime) / FireDelay;
+                    int pulseTime = OffsetTime + numFire * FireDelay;
                     // Both ignite and burn damage run only on pulse ticks, so a burning hero
                     // outside the cone is also only checked every FireDelay.
                     if (numFire > prevNumFire)
@@ -99,10 +100,10 @@ namespace Shared.Battle
 
                             int index = i - unitsBegin;
 
-                            if (sector.IsRoughlyIntersect(targetStateUnit.Position, targetUnit.states.size))
+                            if (age <= FireTime && sector.IsRoughlyIntersect(targetStateUnit.Position, targetUnit.states.size))
                             {
                                 // Aflame hero.
-                                aflameHeroesStack[index].refreshTime = age;
+                                aflameHeroesStack[index].refreshTime = pulseTime;
                                 // Stack is reset to 1 rather than added to, so being hit again
                                 // only resets the burn timer.
                                 aflameHeroesStack[index].stack = 1;
@@ -111,7 +112,7 @@ namespace Shared.Battle
                             // Deal demage
                             if (aflameHeroesStack[index].stack > 0)
                             {
-                                int timeAflame = age - aflameHeroesStack[index].refreshTime;
+                                int timeAflame = pulseTime - aflameHeroesStack[index].refreshTime;
                                 
                                     if (timeAflame >= AflameTime)
                                         aflameHeroesStack[index].stack = 0;
@@ -120,7 +121,7 @@ namespace Shared.Battle
                                         // A tick that crosses an AflameDelay boundary deals
                                         // damage. timeAflame 0 counts as a crossing, so the first
                                         // damage lands right when the hero is set on fire.
-                                        int prevNumberDemage = timeAflame == 0 ? -1 : (timeAflame - dt) / AflameDelay;
+                                        int prevNumberDemage = timeAflame == 0 ? -1 : (timeAflame - (numFire - prevNumFire) * FireDelay) / AflameDelay;
                                         int numberDemage = timeAflame / AflameDelay;
                                         if (numberDemage > prevNumberDemage)
                                         {
