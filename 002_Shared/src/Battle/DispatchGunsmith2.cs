@@ -56,10 +56,9 @@ namespace Shared.Battle
                     if (age >= OffsetTime)
                     {
                         Unit unit = world.GetUnit(unitIndex);
-                        // This adds the total time since the delay ends, not dt, so each step is
-                        // longer than the one before and the distance grows roughly with the
-                        // square of time.
-                        netPosition += direction * (age - OffsetTime) * Speed;
+                        // Each step moves by the time elapsed this tick after the delay, so the
+                        // net travels at a constant speed.
+                        netPosition += direction * System.Math.Min(dt, age - OffsetTime) * Speed;
 
                         // The net ends when it leaves the walkable map.
                         if (unit.map.NodeForPoint(netPosition) == null)
