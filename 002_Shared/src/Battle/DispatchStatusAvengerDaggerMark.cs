@@ -45,6 +45,11 @@ namespace Shared.Battle
                 public bool Tick(StateWorld state, World world, int dt)
                 {
                     var target = state.GetUnit(unitIndex);
+                    // A mark applied after this one ended belongs to its own ticker.
+                    if (target.StatusAvengerDaggerMark.lifeTillTime != startTime + LifeTime)
+                    {
+                        return false;
+                    }
                     // The ticker stops, clearing the status, when the mark expires or the unit
                     // dies. An earlier consumption has already cleared it.
                     if (target.StatusAvengerDaggerMark.lifeTillTime <= state.time || !target.IsAlive())
