@@ -698,6 +698,7 @@ namespace Shared.Battle
             protected void TryApplyLogicImpact(LogicImpact logicImpact)
             {
                 LogicImpact oldImpact = mLogicImpact;
+                mLogicImpact = null;
 
                 if (logicImpact != null)
                 {
