@@ -660,7 +660,7 @@ namespace Shared.Battle
                 {
                     global::Log.e("Unit is null in Unit Provider. Context: \"{0}\", ability \"{1}\"", contextProvider.DDataContext.Owner.Name, contextProvider.DDataContext.Root().Owner.Name);
                 }
-                mTarget = UniversalTarget.CreateEntity(unitProvider.Unit.Id);
+                mTarget = unitProvider.Unit != null ? UniversalTarget.CreateEntity(unitProvider.Unit.Id) : UniversalTarget.None;
                 mDataStream = this;
             }
 
