@@ -313,11 +313,12 @@ namespace Shared.Battle
 
                 if (MoveStatusData.MoveType != UnitMoveType.TeleportBlink)
                 {
-                    mLiveByTrajectory = true;
+                    mLiveByTrajectory = mTrajectory != null;
 
                     // Moves other than teleport live exactly as long as the trajectory has time
                     // left. IsLifeComplete also ends them early when the trajectory completes.
-                    SetLifeTime(mTrajectory.TimeLeft);
+                    if (mTrajectory != null)
+                        SetLifeTime(mTrajectory.TimeLeft);
 
                     offset = DeltaTime.Zero;
                 }
