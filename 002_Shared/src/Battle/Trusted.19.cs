@@ -196,7 +196,7 @@ namespace Shared.Battle
                     {
                         ID<IEntity> heroId;
                         var heroDpsCursor = this.RecalcActiveHeroDPS(role, out heroId);
-                        if (heroDpsCursor.IsDirty)
+                        if (heroDpsCursor != null && heroDpsCursor.IsDirty)
                         {
                             mWorld.XDebug.SetText(role, "ControlledHeroData", "Data/DPS", string.Format("{0:0.0}/{1:0.0}", heroDpsCursor.MaxShortOutgoingDps, heroDpsCursor.MaxLongOutgoingDps));
                             mWorld.XDebug.SetText(role, "ControlledHeroData", "Data/iDPS", string.Format("{0:0.0}/{1:0.0}", heroDpsCursor.MaxShortIncomingDps, heroDpsCursor.MaxLongIncomingDps));
@@ -230,6 +230,10 @@ namespace Shared.Battle
                 if (control == null)
                 {
                     Log.e("Cant find controlled heroSet for player {0}", role);
+                }
+                else if (control.CurrentHero == null)
+                {
+                    Log.e("Controlled hero not set for player role {0}", role);
                 }
                 else
                 {
