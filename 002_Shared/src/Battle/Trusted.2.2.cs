@@ -115,9 +115,8 @@ namespace Shared.Battle
 
 			public bool CompareType(IType type)
 			{
-				// Compares against UnitValue rather than UnitType, so a type argument matches only
-				// when it is itself a UnitValue.
-				return type is UnitValue;
+				// A type argument matches only when it is itself a UnitType.
+				return type is UnitType;
 			}
 
 			public IValue CastFrom(IValue value)
