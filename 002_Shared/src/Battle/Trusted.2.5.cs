@@ -459,8 +459,8 @@ namespace Shared.Battle
 
             #region HelperMethods
             /// <summary>
-            /// Unlike RemoveImpact, this neither removes rule changes nor clears suppression flags
-            /// on the parameters; it only notifies removal and terminates.
+            /// Unlike RemoveImpact, this does not clear suppression flags on the parameters; it
+            /// notifies removal, drops rule changes and terminates.
             /// </summary>
             public void RemoveAllImpacts()
             {
@@ -468,6 +468,7 @@ namespace Shared.Battle
                 {
                     Trusted.LogicImpact impact = mImpacts[i];
                     NotifyAllParamsRemoveImpact(impact.Id);
+                    mRules.RemoveChanges(impact.Id);
                     impact.Terminate();
                 }
                 mImpacts.Clear();
