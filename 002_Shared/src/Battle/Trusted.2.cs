@@ -221,7 +221,7 @@ namespace Shared.Battle
                     targetIndex = -1;
                 }
 
-                public void Actualize(Actualizer actualizer) {
+                public virtual void Actualize(Actualizer actualizer) {
                     targetIndex = actualizer.ActualizeIndex(targetIndex);
 
                     if (lastBestStrategy != null)
@@ -699,10 +699,10 @@ namespace Shared.Battle
                 }
 
                 /// <summary>
-                /// The 'new' keyword hides the base Actualize instead of overriding it, so this
-                /// version runs only when called through this type.
+                /// Overrides the base Actualize, so this version also runs when called through
+                /// the base type or the interface.
                 /// </summary>
-                public new void Actualize(Actualizer actualizer) {
+                public override void Actualize(Actualizer actualizer) {
                     base.Actualize(actualizer);
                     strategyPrediction.Actualize(actualizer);
                 }
