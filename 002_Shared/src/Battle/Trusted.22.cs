@@ -747,7 +747,7 @@ namespace Shared.Battle
                     // absorbed their share, so it only limits damage that reaches health.
                     if (mUnitParams.CatchLetalDamage && sumedDamage > health - 1)
                     {
-                        sumedDamage = health - 1;
+                        sumedDamage = Math.Max(0, health - 1);
                         catchedLetalDamage = true;
                     }
 
