@@ -829,7 +829,7 @@ namespace Shared.Battle {
                         var uvnTargetUnitClass = TargetUnitClass;
                         if (uvnTargetUnitClass.Matches(UnitClassType.Neutral)) {
                             targetUnit = targetUnit ?? world.FindUnit(TargetId);
-                            roshanKIlled = targetUnit.Tag.Contains("Roshan");
+                            roshanKIlled = targetUnit != null && targetUnit.Tag.Contains("Roshan");
                             IsRoshanKilled = roshanKIlled;
                         }
 
