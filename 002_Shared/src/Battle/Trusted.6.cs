@@ -165,7 +165,7 @@ namespace Shared.Battle
             protected Action(IActionSData staticData, IFatAlgorithmContextProvider fatContext)
                 : base(staticData, fatContext)
             {
-                mPredicateId = staticData.Predicate;
+                mPredicateId = staticData == null ? default(AlgorithmID) : staticData.Predicate;
                 mParentContextProvider = fatContext;
             }
     	
@@ -476,8 +476,8 @@ namespace Shared.Battle
     
             /// <summary>
             /// Walks mStaticData.Path one id per level and collects the nodes reached when the path
-            /// runs out. Every recursive call shares the same enumerator, so each MoveNext uses up
-            /// a step for all of them. Example: the path [A] collects every child of the owner that
+            /// runs out. Each matching child walks the remaining ids with its own enumerator.
+            /// Example: the path [A] collects every child of the owner that
             /// matches A.
             /// </summary>
             private bool FillChilds(FatAlgorithm parent, List<FatAlgorithm> fats, IEnumerator<ID<IFatAlgorithmSData>> ids)
@@ -490,10 +490,13 @@ namespace Shared.Battle
                 }
     
                 ID<IFatAlgorithmSData> id = ids.Current;
+                var restIds = new List<ID<IFatAlgorithmSData>>();
+                while(ids.MoveNext())
+                    restIds.Add(ids.Current);
     
                 foreach(FatAlgorithm fatChild in parent.FindChildren(id))
                 {
-                    if(!FillChilds(fatChild, fats, ids))
+                    if(!FillChilds(fatChild, fats, restIds.GetEnumerator()))
                     {
                         fats.Add(fatChild);
                     }
