@@ -585,16 +585,16 @@ namespace Shared.Battle
 							int teamCount = teamCounts[data.Team];
 							if (teamCount < roles.Length)
 							{
-								// A role with no selected heroes gets no spawner and does not
-								// advance teamCounts, so the team's next hero spawn point tries
-								// the same role again.
+								// A role with no selected heroes gets no spawner but still
+								// advances teamCounts, so the team's next hero spawn point takes
+								// the next role.
 								var pair = selectedHeroes.GetPlayerRoleHeroes(roles[teamCount]);
 								if (pair != null)
 								{
 									spawner = new HeroSpawner(data, mapData.RespawnCoefficients, _world,
 										roles[teamCount], pair);
-									teamCounts[data.Team]++;
 								}
+								teamCounts[data.Team]++;
 							}
 							break;
 						case SpawnPointType.Temp:
@@ -918,9 +918,9 @@ namespace Shared.Battle
 					}
 				}
 
-				// Without a return to the player there is nothing to wait for, so the action
-				// completes on the same tick that starts the move.
-				if (!mIsReturnToPlayer)
+				// Without a return to the player and without a held world there is nothing to
+				// wait for, so the action completes on the same tick that starts the move.
+				if (!mIsReturnToPlayer && !mHoldWorld)
 				{
 					Complete();
 					return;
