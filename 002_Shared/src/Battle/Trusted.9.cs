@@ -245,7 +245,8 @@ namespace Shared.Battle
             public override void Activate(ITrustedWorldController world)
             {
                 CurrentState = State.InProgress;
-                // The end time covers the whole camera sequence, counted from activation. For
+                // The end time covers the whole camera sequence, and the first tick counts it again
+                // from its own start, after any TimeOffset. For
                 // example, TickStart 10 s with move 1.5, stay 2 and return 1 gives 14.5 s. When
                 // ReturnToPlayer is false, stay and return keep their prior values, which are 0 on
                 // a fresh instance.
@@ -260,6 +261,7 @@ namespace Shared.Battle
                 if (mIsMoveStarted == false)
                 {
                     mIsMoveStarted = true;
+                    mTillTime = (float)world.TickStart.Seconds + mMoveToTargetTime + mStayAtTargetTime + mReturnTime;
 
                     world.SendBluePrint(MoveCameraToPoint.Construct(mPosition, mDistance, mMoveToTargetTime, mIsReturnToPlayer, mStayAtTargetTime, mReturnTime));
                     if (mHoldWorld == true)
@@ -325,8 +327,9 @@ namespace Shared.Battle
             public override void Activate(ITrustedWorldController world)
             {
                 CurrentState = State.InProgress;
-                // For example, TickStart 40 s and a duration of 2 s complete the action once
-                // TickStart reaches 42 s.
+                // The first tick counts the duration again from its own start, after any
+                // TimeOffset. For example, TickStart 40 s and a duration of 2 s complete the
+                // action once TickStart reaches 42 s.
                 mTillTime = (float)world.TickStart.Seconds + mTimeToReturn;
                 mIsMoveStarted = false;
                 base.Activate(world);
@@ -338,6 +341,7 @@ namespace Shared.Battle
                 {
                     world.SendBluePrint(ReturnCameraToPlayer.Construct(mTimeToReturn));
                     mIsMoveStarted = true;
+                    mTillTime = (float)world.TickStart.Seconds + mTimeToReturn;
                     if (mHoldWorld == true)
                     {
                         IPVEScenarioManager manager = PVEMissionManager as IPVEScenarioManager;
