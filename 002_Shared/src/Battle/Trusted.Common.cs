@@ -65,10 +65,10 @@ namespace Shared.Battle
                 : base(data, world)
             {
                 _spawnData = data.SpawnData;
-                // _unitSpawnPeriod is still zero here because it is assigned on the next line, so
-                // the wave period ends up as WaveDelay with no per-unit spacing taken off it.
-                _waveSpawnPeriod = data.WaveDelay - _unitSpawnPeriod * (GetUnitsInWaveCount() - 1);
+                // _unitSpawnPeriod is assigned first, so the wave period is WaveDelay with the
+                // per-unit spacing of the wave taken off it.
                 _unitSpawnPeriod = data.SpawnDelay;
+                _waveSpawnPeriod = data.WaveDelay - _unitSpawnPeriod * (GetUnitsInWaveCount() - 1);
                 LevelLimit = data.LevelLimit;
                 LevelupTimeout = DeltaTime.FromSeconds(data.LevelupTimeout);
                 ReviveTimeout = DeltaTime.FromMiliseconds(4000);
@@ -118,10 +118,17 @@ namespace Shared.Battle
                     if (_serverWorld.TickStart.CompareTo(_nextUnitSpawnTime) >= 0 && _spawnData != null)
                     {
                         UnitSpawnData spawnData = _spawnData[_spawnedUnitIndex];
-                        // A group with UnitsCount 0 returns before the index moves on, so every
-                        // later group in the wave is held back as well.
+                        // A group with UnitsCount 0 is skipped and the index moves on to the next
+                        // group, ending the wave if it was the last one.
                         if (spawnData.UnitsCount == 0)
                         {
+                            ++_spawnedUnitIndex;
+                            if (_spawnedUnitIndex >= _spawnData.Count)
+                            {
+                                UpdateTimers(0);
+                                _spawnedUnitIndex = 0;
+                                _spawnInSomePlace = Data.SpawnAllUnitsInSomePlace;
+                            }
                             return;
                         }
                         
