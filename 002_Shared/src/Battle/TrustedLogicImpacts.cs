@@ -422,7 +422,7 @@ namespace Shared.Battle
 
             protected void ConstructInternal(ID<IEntity> casterId, ITrustedUnit target, Time time, DeltaTime lifeTime, ILogicImpactOwner owner)
             {
-                ConstructInternal(ImpactType.Stasis, casterId, target, 0, true, owner);
+                ConstructInternal(ImpactType.Stasis, casterId, target, time, lifeTime, 0, true, owner);
             }
 
             /// <summary>
@@ -828,7 +828,7 @@ namespace Shared.Battle
                 {
                     foreach (Overrides overrides in mOverrides)
                     {
-                        if (overrides.type == first)
+                        if (overrides.enabled && overrides.type == first)
                         {
                             foreach (int i in overrides.overrideRules)
                             {
