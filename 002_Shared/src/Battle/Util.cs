@@ -31,6 +31,9 @@ namespace Shared.Battle
                             minNode = center;
                     }
 
+                    if (directionComparer.Compare(array[maxNode]) == 0)
+                        return maxNode;
+
                     return minNode;
                 }
             }
