@@ -127,7 +127,7 @@ namespace Network.Client
 		
 		private void DisconnectInternal()
 		{
-			if (Connected)
+			if (mPeer != null)
 			{
 				try
 				{
