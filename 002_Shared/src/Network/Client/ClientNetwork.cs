@@ -11,9 +11,10 @@ namespace Network.Client
 	{
 		public delegate void onTimer();
 		/// <summary>
-		/// -1 and 0 both read as not started, since started requires a positive start time.
+		/// Only meaningful while _started is set; any value, including a negative one, is valid.
 		/// </summary>
 		Int32 _startTimeMs = -1;
+		bool _started = false;
 		
 		public Timer(int periodMs)
 		{
@@ -27,18 +28,19 @@ namespace Network.Client
 		public void start()
 		{
 			_startTimeMs = currTimeMs();
+			_started = true;
 		}
 		
 		Int32 currTimeMs()
 		{
 			// Milliseconds since year one do not fit in Int32, so the cast wraps; only differences
-			// between two readings are meaningful, and a wrapped negative start reads as stopped.
+			// between two readings are meaningful.
 			return (Int32)(DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
 		}
 		
-		public void stop() { _startTimeMs = 0; }
+		public void stop() { _startTimeMs = 0; _started = false; }
 		
-		public bool started { get { return _startTimeMs > 0; } }
+		public bool started { get { return _started; } }
 		
 		// must be called on each frame
 		public void service()
@@ -46,7 +48,7 @@ namespace Network.Client
 			if (!started) return;
 			
 			Int32 ct = currTimeMs();
-			if (_startTimeMs + periodMs <= ct)
+			if (unchecked(ct - _startTimeMs) >= periodMs)
 			{
 				// Without autoReset the timer stops before the callback, so the callback may
 				// restart it. With autoReset the start time is not moved, so it fires on every
