@@ -357,8 +357,9 @@ namespace MobaUI
         }
 
         /// <summary>
-        /// Every state except BattleEnd follows the flag: true goes to CanCancel and false goes to
-        /// Pressed, even from CoolDown or Disable.
+        /// Every state except BattleEnd goes to CanCancel on true; false goes back to Pressed only
+        /// from a press (Pressed, PressedSelectTarget, CanCancel), so an idle, cooling-down,
+        /// disabled or stunned button stays as it is.
         /// </summary>
         public virtual void SetCanCancel(bool canCancel)
         {
@@ -372,7 +373,8 @@ namespace MobaUI
                 case AbilityButtonStates.UnderStatus:
                     if (canCancel) {
                         this.canCancel ();
-                    } else {
+                    } else if (_fsm.CurrentStateType == AbilityButtonStates.Pressed || _fsm.CurrentStateType == AbilityButtonStates.PressedSelectTarget
+                               || _fsm.CurrentStateType == AbilityButtonStates.CanCancel) {
                         pressed ();
                     }
                     break;
