@@ -126,6 +126,24 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// Rune pages that arrive while a hero is picked (the player's context pushed again) show
+		/// in the picked hero's build list.
+		/// </summary>
+		[Fact]
+		public void LobbyPickedHeroShowsTheRunePagesThatArriveLater()
+		{
+			var (sm, view) = AsyncLobby();
+			LobbyCell[] cells = Cells(view);
+			Tap(cells[0]);
+			Dropdown pages = UiViews.Field<UIDropDownView>(view, "_dropdownSelectBuild").GetComponent<Dropdown>();
+			Assert.Equal(new[] { "RunePage1" }, pages.options.Select(o => o.text));
+
+			var sets = new[] { new RuneSetData { RuneSetID = 1, Name = "Main" }, new RuneSetData { RuneSetID = 2, Name = "Attack", IsDefault = true } };
+			((Client.CoreLoop.PlayerData)sm.PlayerData).heroRuneSetsData.Set(new[] { new HeroRuneSetsData { HeroID = cells[0].CellData.DescriptionId, RuneSets = sets } });
+			Assert.Equal(new[] { "Main", "Attack" }, pages.options.Select(o => o.text));
+		}
+
+		/// <summary>
 		/// The hero list is a column that holds the first heroes; a drag up brings on the rest, as
 		/// the event system hands a drag to its scroll rect, so every hero is reached and the last picked.
 		/// </summary>
