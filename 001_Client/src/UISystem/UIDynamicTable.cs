@@ -147,15 +147,15 @@ namespace UISystem
             
             if (scrollRect.horizontal)
             {
-                // Adding a level before the start shifts the content by that level's size, so
-                // visible cells stay where they were on screen.
-                offset.x = level < startLevel ? -levelSize.x : 0;
+                // Adding a level before the start shifts the content by that level's size plus
+                // spacing, so visible cells stay where they were on screen.
+                offset.x = level < startLevel ? -(levelSize.x + _spacing) : 0;
                 mask = Vector2.right;
             }
 
             if (scrollRect.vertical)
             {
-                offset.y = level < startLevel ? levelSize.y : 0;
+                offset.y = level < startLevel ? levelSize.y + _spacing : 0;
                 mask = Vector2.down;
             }
 
@@ -195,13 +195,13 @@ namespace UISystem
             {
                 // Content shifts back only when the start moves into a new level, for example with
                 // 3 per level, going from index 2 to 3.
-                offset.x = currStartLevel == startLevel ? 0 : levelSize.x;
+                offset.x = currStartLevel == startLevel ? 0 : levelSize.x + _spacing;
                 mask = Vector2.right;
             }
 
             if (scrollRect.vertical)
             {
-                offset.y = currStartLevel == startLevel ? 0 : -levelSize.y;
+                offset.y = currStartLevel == startLevel ? 0 : -(levelSize.y + _spacing);
                 mask = Vector2.down;
             }
 
