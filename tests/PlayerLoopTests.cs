@@ -69,5 +69,16 @@ namespace Tests
 			RunDevScene("ProjectileSpawn", 5f);
 			Assert.InRange(Object.FindObjectsOfType<DestroyAfterTime>().Length, 1, 2);
 		}
+
+		/// <summary>A target at the emitter's height (the shots fly a little below it): each projectile still explodes and goes away.</summary>
+		[Fact]
+		public void ProjectilesAtATargetLevelWithTheEmitterExplode()
+		{
+			RunDevScene("ProjectileSpawn", 0f);
+			Object.FindObjectOfType<ProjectileSpawn>().targetObject.localPosition = new Vector3(0f, 0f, 5f);
+			Step(5f);
+			Assert.InRange(Object.FindObjectsOfType<DestroyAfterTime>().Length, 1, 2);
+			Assert.InRange(Object.FindObjectsOfType<ProjectileMover>().Length, 1, 3);
+		}
 	}
 }
