@@ -19,6 +19,21 @@ namespace Tests
 				var path = map.FindPath(new Ai.Vector2D(from.x, from.y), new Ai.Vector2D(to.x, to.y));
 				return path == null ? null : Array.ConvertAll(path, p => new Vector(p.x, p.y));
 			}
+
+			/// <summary>One AI tick of a unit at <paramref name="at"/> patrolling a looped path of its one waypoint there.</summary>
+			public static bool PatrolTick(IUnit unitImpl, Vector at)
+			{
+				Ai.Map map = new WorldMapBuilder(0.5f, new NavMeshGraph(new[] { Square(0, 0, 10) })).Build();
+				var team = new Ai.Team(0, new Ai.Spawner[0]);
+				var unit = new Ai.Unit("Creep", team, null, map, unitImpl, unitImpl.Id, Ai.UnitDesc.Captain, Ai.UnitType.Creep, null);
+				var world = new Ai.World(true, new[] { team }, new Ai.Glyph[0], new[] { unit }, new[] { 0, 0, 1, 1, 1, 1, 1 });
+				var self = new Ai.StateUnit(0);
+				self.Position = new Ai.Vector2D(at.x, at.y);
+				var state = new Ai.StateWorld(new Ai.StateTeem[0], new[] { self }, new bool[0], new Ai.IDispatch[0], new Ai.EventInterraction[0]);
+				var strategy = new Ai.StrategyMoveByWayPoints(new Ai.StrategyMoveTo.DataSource(), new Ai.AiStrategyContext(world));
+				strategy.SetWayPoints(new[] { self.Position }, true, 0);
+				return strategy.Tick(new Ai.CommandQueue(1), 0, world, state, 50);
+			}
 		}
 
 		static ConvexPolygonNode Square(float x, float y, float size)
@@ -44,6 +59,16 @@ namespace Tests
 		static IEnumerable<IUnitImpl> Targets(TrustedBattle battle, IUnitImpl caster, int from = 0)
 		{
 			return battle.Player.Casts.Skip(from).Where(c => c.Key == caster.Id).Select(c => battle.World.FindUnit(c.Value.TargetAsEntity)).Distinct();
+		}
+
+		[Fact]
+		public void AUnitStandingOnItsOnlyLoopedWaypointDoesNotHangTheAiTick()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var unit = Heroes(battle)[1];
+			var tick = System.Threading.Tasks.Task.Run(() => Probe.PatrolTick(unit, new Vector(5, 5)));
+			Assert.True(tick.Wait(10000), "the tick never ends");
 		}
 
 		[Fact]
