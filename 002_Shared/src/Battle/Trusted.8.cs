@@ -887,7 +887,8 @@ namespace Shared.Battle
 			public override void Activate(ITrustedWorldController world)
 			{
 				CurrentState = State.InProgress;
-				// This is the absolute time at which the camera sequence ends. For example, a
+				// This is the absolute time at which the camera sequence ends; the first tick
+				// counts it again from its own start, after any TimeOffset. For example, a
 				// TickStart of 100 s with move 2, stay 3 and return 1.5 gives 106.5. When
 				// ReturnToPlayer is false the stay and return times are never read, so they keep
 				// their previous values.
@@ -907,6 +908,7 @@ namespace Shared.Battle
 				if (!mIsMoveStarted)
 				{
 					mIsMoveStarted = true;
+					mTillTime = (float)world.TickStart.Seconds + mMoveToTargetTime + mStayAtTargetTime + mReturnTime;
 					world.SendBluePrint(MoveCameraToPoint.Construct(mPosition, mDistance, mMoveToTargetTime, mIsReturnToPlayer, mStayAtTargetTime, mReturnTime));
 					if (mHoldWorld)
 					{
