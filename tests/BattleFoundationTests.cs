@@ -215,6 +215,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void MinionsComeOutAfterAnEmptyGroupOfTheirWave()
+		{
+			// Each lane's wave starts with a group of no units, then its minions (after 10 s).
+			var map = LoadMap(Missions().GetMissionInfoByArenaID(1).PathToMapData);
+			foreach (var point in map.SpawnPoints.Where(p => p.SpawnPointType == SpawnPointType.Regular))
+				point.SpawnData.Insert(0, new UnitSpawnData { UnitPreset = point.SpawnData[0].UnitPreset, UnitsCount = 0 });
+			var world = RunBattle(map, new Transport(), 260);
+
+			Assert.Contains(world.UnitRepository.All, u => u.ClassType.Matches(UnitClassType.Minion));
+		}
+
+		[Fact]
 		public void CirclesMeetWhenTheirRadiiReach()
 		{
 			var circle = new Circle(new Vector(0, 0), 2);
