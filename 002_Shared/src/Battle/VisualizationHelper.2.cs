@@ -125,8 +125,7 @@ namespace Shared.Battle
 						var normal = new Vector2D (Math.PI * 1.625);
 						var turn = new Vector2D (Math.PI * 0.375);
 
-						// The range runs from Tower up to Creep exclusive. The same bounds index
-						// aflameHeroesStack further down.
+						// The range runs from Tower up to Creep exclusive.
 						for (int i = world.unitsIndexByType[(int)UnitType.Tower]; i < world.unitsIndexByType[(int)UnitType.Creep]; ++i)
 						{
 							var unit = world.GetUnit(i);
@@ -408,10 +407,10 @@ namespace Shared.Battle
 								vizualizer.BatchStart (id++);
 								d.DrawArc(2, dd.position, 5f, angle, 0.5235988f, colorArea, false, ArcType.Round);
 
-								for(int j = world.unitsIndexByType[(int)UnitType.Tower]; j < world.unitsIndexByType[(int)UnitType.Creep]; ++j) {
-									// Stacks are indexed from zero at the start of the Tower
+								for(int j = world.unitsIndexByType[(int)UnitType.Hero]; j < world.unitsIndexByType[(int)UnitType.Hero + 1]; ++j) {
+									// Stacks are indexed from zero at the start of the Hero
 									// range, so j is offset by that start.
-									var stack = dd.aflameHeroesStack [j - world.unitsIndexByType [(int)UnitType.Tower]].stack;
+									var stack = dd.aflameHeroesStack [j - world.unitsIndexByType [(int)UnitType.Hero]].stack;
 									if(stack > 0) {
 										var unit = world.GetUnit (j);
 										var uS = worldState.GetUnit (j);
