@@ -184,7 +184,7 @@ public class GUIHeroInfoRunesPanelView : GUIHeroInfoPanelView, IRuneLevelDelegat
 			{
 				int curLevelTmp = 1;
 				int orderInLevelTmp = 1;
-				for (byte i = 0; i < heroData.activeRunes.Length; i++)
+				for (int i = 0; i < heroData.activeRunes.Length; i++)
 				{
 					_delegate.ConvertRuneIDToLevelAndOrderInLevel(heroData.activeRunes[i].RuneID, ref curLevelTmp, ref orderInLevelTmp);
 					// Counts equipped runes per level. A level is complete when its count reaches
@@ -254,7 +254,7 @@ public class GUIHeroInfoRunesPanelView : GUIHeroInfoPanelView, IRuneLevelDelegat
 					
 					if (heroData.activeRunes != null)
 					{
-						for (byte k = 0; k < heroData.activeRunes.Length; k++)
+						for (int k = 0; k < heroData.activeRunes.Length; k++)
 						{
 							if(heroData.activeRunes[k].RuneID == i)
 							{
