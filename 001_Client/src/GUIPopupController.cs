@@ -49,12 +49,11 @@ public class GUIPopupController : BaseWindowController
         }
 
         /// <summary>
-        /// Only the accept and cancel pairs are passed on; the discard label and callback are
-        /// ignored, so no discard button shows.
+        /// Accept, cancel and discard labels and callbacks are all passed to the view.
         /// </summary>
         public void SetupAction(string acceptLabel = "", Action acceptCallback = null, string cancelLabel = "", Action cancelCallback = null, string discardLabel = "", Action discardCallback = null)
         {
-                localView.SetupButtons(acceptLabel, acceptCallback, cancelLabel, cancelCallback, string.Empty, null);
+                localView.SetupButtons(acceptLabel, acceptCallback, cancelLabel, cancelCallback, discardLabel, discardCallback);
         }
 
         public void SetMessage(string message)
