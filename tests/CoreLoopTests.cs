@@ -194,5 +194,28 @@ namespace Tests
 			if (DateTime.UtcNow.Hour < 23)
 				Assert.Equal(today.AddHours(23).AddMinutes(30), alertUntil("[{\"start\":\"00:00\",\"duration\":0},{\"start\":\"23:30\",\"duration\":1}]"));
 		}
+
+		/// <summary>
+		/// Two battles' results saved while an upload waits for the meta's answer are both kept in
+		/// the file once the upload has stopped.
+		/// </summary>
+		[Fact]
+		public void BattleResultsSavedWhileAnUploadRunsAreAllKept()
+		{
+			string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".bytes");
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				var storage = new BattleResultsStorage(path);
+				Func<int> stored = () => ((BattleResultsStorage.BattleResults)typeof(BattleResultsStorage).GetMethod("read", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(storage, null)).Count;
+				storage.AddResultAndSave(new Shared.Meta.BattlePlayerResult[0], Shared.Meta.BattleType.AsyncPVP);
+				storage.SendBattleResults(Network.NetworkLayer.Instance.MetaNetwork);
+				storage.AddResultAndSave(new Shared.Meta.BattlePlayerResult[0], Shared.Meta.BattleType.AsyncPVP);
+				storage.AddResultAndSave(new Shared.Meta.BattlePlayerResult[0], Shared.Meta.BattleType.AsyncPVP);
+				run.StepUntil(() => stored() != 1, 10);
+				Assert.Equal(2, stored());
+			}
+			System.IO.File.Delete(path);
+		}
 	}
 }
