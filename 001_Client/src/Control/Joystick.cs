@@ -216,8 +216,8 @@ namespace Control
         }
 
         /// <summary>
-        /// MovePower stays at 1 while in this state; Exit sends a final event with power 0 so that
-        /// listeners stop.
+        /// MovePower is 1 while in this state, 0 while the finger rests on the start point; Exit
+        /// sends a final event with power 0 so that listeners stop.
         /// </summary>
         private class MoveState : BaseState<Joystick, JoystickStates>
         {
@@ -251,6 +251,7 @@ namespace Control
                     return;
                 }
 
+                _context.MovePower = offset == Vector2.zero ? 0f : 1f;
                 _context.SetMoveDirection(offset.normalized);
                 _context._joystickUi.SetTouchOffset(offset);
             }
