@@ -475,6 +475,7 @@ namespace Control {
                     return;
                 }
 
+                _context.MovePower = diff == Vector2.zero ? 0f : 1f;
                 _context.SetMoveDirection(diff.normalized);
                 _context._joystickUi.SetTouchOffset(diff);
             }
