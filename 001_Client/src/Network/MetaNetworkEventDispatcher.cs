@@ -145,8 +145,8 @@ namespace Network
 
         public void PushMessage(ClientMessage msg)
         {
-            // SendNext always sends the head, so pushing while a request is in flight can send the
-            // head again.
+            // SendNext tries the head; a head already in flight is not sent again (ClientMessage.Send
+            // refuses a second send).
             mMessageQuery.Add(msg);
             SendNext();
         }
@@ -263,8 +263,7 @@ namespace Network
                 {
                     Log.wtf(string.Format("Exception while handle command {0}", command.Command), ex);
                 }
-                // The reply's SubCommand must equal the queued byte SubCommand, or the head stays
-                // and is sent again.
+                // The reply's SubCommand must equal the queued byte SubCommand, or the head stays.
                 var msg = PopMessage(command.Command, command.SubCommand);
                 if (msg != null)
                     msg.HandleResponse(command.State, command.Data);
