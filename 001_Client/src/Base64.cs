@@ -9,25 +9,25 @@ public static class Base64
     /// </summary>
     public static string Pack<T>(T[] data)
     {
-        int num = Buffer.ByteLength(data);
-        byte[] inArray = new byte[num];
-        Buffer.BlockCopy(data, 0, inArray, 0, num);
-        return Convert.ToBase64String(inArray);
+        int byteLength = Buffer.ByteLength(data);
+        byte[] bytes = new byte[byteLength];
+        Buffer.BlockCopy(data, 0, bytes, 0, byteLength);
+        return Convert.ToBase64String(bytes);
     }
 
     public static T[] Unpack<T>(string data)
     {
-        byte[] array = Convert.FromBase64String(data);
+        byte[] bytes = Convert.FromBase64String(data);
         // Element size comes from _sizeOf. For example, 12 decoded bytes unpack to three ints.
-        int num = _sizeOf(default(T));
-        int num2 = array.Length / num;
+        int elementSize = _sizeOf(default(T));
+        int count = bytes.Length / elementSize;
         
-        DBG.Diagnostics.Assert(array.Length % num == 0);
+        DBG.Diagnostics.Assert(bytes.Length % elementSize == 0);
 
-        T[] array2 = new T[num2];
-        Buffer.BlockCopy(array, 0, array2, 0, array.Length);
+        T[] result = new T[count];
+        Buffer.BlockCopy(bytes, 0, result, 0, bytes.Length);
 
-        return array2;
+        return result;
     }
     #endregion
     #region Private methods

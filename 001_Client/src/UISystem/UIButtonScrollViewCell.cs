@@ -58,8 +58,8 @@ namespace UISystem
 					if (_currentState == ButtonState.Selected)
 					{
 						int i = 0;
-						int num = _actveObjects.Length;
-						while (i < num)
+						int count = _actveObjects.Length;
+						while (i < count)
 						{
 							_actveObjects[i].SetSelectedState();
 							i++;
@@ -68,8 +68,8 @@ namespace UISystem
 					else if (_currentState == ButtonState.Unselected)
 					{
 						int j = 0;
-						int num2 = _actveObjects.Length;
-						while (j < num2)
+						int count = _actveObjects.Length;
+						while (j < count)
 						{
 							_actveObjects[j].SetUnselectedState();
 							j++;

@@ -55,18 +55,18 @@ namespace UISystem
 		{
 			Clear();
 			int cellsCount = _dataSource.GetCellsCount();
-			int num = 0;
+			int priority = 0;
 			for (int i = 0; i < cellsCount; i++)
 			{
 				// Every row uses _cellPrefabs[0], whatever the data source.
-				UIScrollViewCell uIScrollViewCell = _pool.SpawnAndReturnComponent<UIScrollViewCell>(_cellPrefabs[0].path, false);
-				_dataSource.UpdateCellAtIndex(uIScrollViewCell, i);
-				_cellList.Add(uIScrollViewCell);
-				uIScrollViewCell.gameObject.transform.SetParent(_scroll.content.gameObject.transform, false);
-				uIScrollViewCell.gameObject.SetActive(true);
-				OnCellWillShow(uIScrollViewCell);
-				uIScrollViewCell.Show(num);
-				num++;
+				UIScrollViewCell cell = _pool.SpawnAndReturnComponent<UIScrollViewCell>(_cellPrefabs[0].path, false);
+				_dataSource.UpdateCellAtIndex(cell, i);
+				_cellList.Add(cell);
+				cell.gameObject.transform.SetParent(_scroll.content.gameObject.transform, false);
+				cell.gameObject.SetActive(true);
+				OnCellWillShow(cell);
+				cell.Show(priority);
+				priority++;
 			}
 			_delegate.TableReloaded();
 		}

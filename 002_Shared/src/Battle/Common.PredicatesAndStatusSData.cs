@@ -138,9 +138,9 @@ namespace Shared.Battle
                 byte src = (byte) this.Strategy;
                 dst.Add(ref src);
                 this.Strategy = (StrategyType) src;
-                byte num2 = (byte) this.ViewDirection;
-                dst.Add(ref num2);
-                this.ViewDirection = (SpawnViewDirection) num2;
+                byte viewDirection = (byte) this.ViewDirection;
+                dst.Add(ref viewDirection);
+                this.ViewDirection = (SpawnViewDirection) viewDirection;
                 dst.Add(ref this.TimeToLife);
                 dst.Add(ref this.TrajectoryProviderId);
                 // Restrictions is a nested record placed inline after TrajectoryProviderId. Its
@@ -229,15 +229,15 @@ namespace Shared.Battle
             {
                 if (this.HasNames)
                 {
-                    int num = 0;
+                    int index = 0;
                     int length = this.Names.Length;
-                    while (num < length)
+                    while (index < length)
                     {
-                        if (name == this.Names[num])
+                        if (name == this.Names[index])
                         {
                             return true;
                         }
-                        num++;
+                        index++;
                     }
                 }
                 return false;
@@ -788,34 +788,34 @@ namespace Shared.Battle
                 // old ones rather than merging with them.
                 if (saver.isReader())
                 {
-                    int num = this.respawnTimes.Count;
-                    saver.Add(ref num);
+                    int storedCount = this.respawnTimes.Count;
+                    saver.Add(ref storedCount);
                     this.respawnTimes.Clear();
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < storedCount; i++)
                     {
                         // Each pair starts from a blank id and time, which the reader then fills
                         // in. A repeated id in the stream overwrites the earlier one, so the last
                         // value wins.
-                        ID<IEntity> invalid = ID<IEntity>.Invalid;
+                        ID<IEntity> id = ID<IEntity>.Invalid;
                         Time time = new Time();
-                        saver.Add<IEntity>(ref invalid);
+                        saver.Add<IEntity>(ref id);
                         saver.Add(ref time);
-                        this.respawnTimes[invalid] = time;
+                        this.respawnTimes[id] = time;
                     }
                     return true;
                 }
                 // The count is written first, then one (id, time) pair per entry. The pair order
                 // follows Dictionary enumeration, which is not guaranteed to be stable.
-                int num3 = this.respawnTimes.Count;
-                saver.Add(ref num3);
+                int count = this.respawnTimes.Count;
+                saver.Add(ref count);
                 using (Dictionary<ID<IEntity>, Time>.Enumerator enumerator = this.respawnTimes.GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
                         ID<IEntity> key = enumerator.Current.Key;
-                        Time time2 = enumerator.Current.Value;
+                        Time time = enumerator.Current.Value;
                         saver.Add<IEntity>(ref key);
-                        saver.Add(ref time2);
+                        saver.Add(ref time);
                     }
                 }
                 return true;

@@ -125,28 +125,28 @@ namespace Client.CoreLoop
 		{
 			// First pass counts matches so the array can be sized exactly, e.g. 2 of 6 results
 			// belonging to the player gives a length-2 array.
-			int num = 0;
+			int playerResultCount = 0;
 			for (int i = 0; i < result.PlayerResults.Length; i++)
 			{
 				if (result.PlayerResults[i].PlayerId == _context.PlayerData.PlayerID.Get())
 				{
-					num++;
+					playerResultCount++;
 				}
 			}
-			if (num <= 0)
+			if (playerResultCount <= 0)
 			{
 				Log.e("Player async battle results empty", new object[0]);
 				return;
 			}
-			BattlePlayerResult[] onlyPlayer = new BattlePlayerResult[num];
-			if (num > 0)
+			BattlePlayerResult[] onlyPlayer = new BattlePlayerResult[playerResultCount];
+			if (playerResultCount > 0)
 			{
-				int num2 = 0;
+				int next = 0;
 				for (int j = 0; j < result.PlayerResults.Length; j++)
 				{
 					if (result.PlayerResults[j].PlayerId == _context.PlayerData.PlayerID.Get())
 					{
-						onlyPlayer[num2++] = result.PlayerResults[j];
+						onlyPlayer[next++] = result.PlayerResults[j];
 					}
 				}
 			}

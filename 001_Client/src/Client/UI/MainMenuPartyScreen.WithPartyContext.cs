@@ -137,10 +137,10 @@ namespace Client.UI
             base.SetupParameters(context);
             // Only PartyContext carries createGroup; any other context leaves the previous value,
             // which Deactivate resets to false.
-            var context1 = context as PartyContext;
-            if (context1 != null)
+            var partyContext = context as PartyContext;
+            if (partyContext != null)
             {
-                _createGroup = context1.createGroup;
+                _createGroup = partyContext.createGroup;
             }
         }
 
