@@ -77,7 +77,7 @@ public class CharBehavior_PlayFX : MonoBehaviour {
             // The caster must have AnchorsManager and the anchor must exist, or this throws.
             AnchorsManager anchorManager = caster.GetComponent<AnchorsManager>();
             Transform anchor = anchorManager.GetAnchor(fxCasterHeroAnchorName);
-            instFX = Instantiate(fx) as GameObject;
+            instFX = Instantiate(fx);
             _fadeoutComponent = instFX.GetComponent<FXTween>();
             // Fade time is added to every AutoDestroy timer so the FXTween can finish before the
             // object is removed.

@@ -31,7 +31,7 @@ public class CharBehavior_PlayFX_Runtime : MonoBehaviour {
         caster = _caster;
         fxCasterHeroAnchorName = _fxCasterHeroAnchorName;
         // Instantiated once and kept hidden so each Play reuses the same instance.
-        fx = Instantiate(_fx) as GameObject;
+        fx = Instantiate(_fx);
         fx.SetActive(false);
         fadeoutComponent = fx.GetComponent<FXTween>();
         if (fadeoutComponent != null)

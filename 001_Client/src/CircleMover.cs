@@ -90,7 +90,7 @@ public class CircleMover : MonoBehaviour
         // clockwise seen from above.
         currentRadialAngle  -=  deltaAngel * 180.0f / (radius * Mathf.PI);
 
-        hero.transform.position =  startPosition + new Vector3(Mathf.Cos((float)currentRadialAngle / 180.0f * Mathf.PI), 0, Mathf.Sin((float)currentRadialAngle / 180.0f * Mathf.PI))  * radius;
+        hero.transform.position =  startPosition + new Vector3(Mathf.Cos(currentRadialAngle / 180.0f * Mathf.PI), 0, Mathf.Sin(currentRadialAngle / 180.0f * Mathf.PI))  * radius;
         
         if(lookAtMoveDirrection) 
         {

@@ -12,7 +12,7 @@ public class CreateFX : MonoBehaviour {
     public float lifetime = 1000;
 
     private void Start () {
-        GameObject fx = Instantiate(prefab) as GameObject;
+        GameObject fx = Instantiate(prefab);
         fx.transform.localPosition = transform.position;
         fx.transform.localRotation = transform.rotation;
         fx.transform.localScale    = transform.localScale ;

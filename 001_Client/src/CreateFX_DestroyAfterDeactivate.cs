@@ -13,7 +13,7 @@ public class CreateFX_DestroyAfterDeactivate : MonoBehaviour
 
     private void OnEnable()
     {
-        fx = Instantiate(prefab) as GameObject;
+        fx = Instantiate(prefab);
         fx.transform.localPosition  = transform.position;
         fx.transform.localRotation  = transform.rotation;
         fx.transform.localScale     = transform.localScale;

@@ -62,7 +62,7 @@ public class InSkyTween : MonoBehaviour
     {
         // Converts the world time remaining into local Time.time, e.g. 2 s left at local 10 s
         // gives end 12 s.
-        _tillTime = (float)(Time.time + (inTheSkyTillTime - worldTime).Seconds);
+        _tillTime = Time.time + (inTheSkyTillTime - worldTime).Seconds;
         _flyTime = _tillTime - Time.time;
     }
 

@@ -22,7 +22,7 @@ public class ProjectileSpawn : MonoBehaviour {
 			float dy = from.y - to.y;
 			// Spawns slightly below and in front of the emitter.
 			Vector3 spawnPos = new Vector3 (transform.position.x, transform.position.y - 0.1f, transform.position.z + 0.05f);
-			GameObject shot = Instantiate (projectile, spawnPos, Quaternion.Euler (0f, 0f, 0f)) as GameObject;
+			GameObject shot = Instantiate (projectile, spawnPos, Quaternion.Euler (0f, 0f, 0f));
 			// Dir is not normalized, so the per-frame step is speed times the full
 			// emitter-to-target distance.
 			shot.GetComponent<ProjectileMover> ().Dir = new Vector3 (-dx, -dy, -dz);

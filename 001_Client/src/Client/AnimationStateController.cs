@@ -62,7 +62,7 @@ namespace Client
         {
             if (events != null && animationController != null)
             {
-                double animTime = ((double)this.currentNormTime - Math.Truncate((double)this.currentNormTime));
+                double animTime = (this.currentNormTime - Math.Truncate(this.currentNormTime));
                 for (int i = 0; i < events.Length; i++)
                 {
                     EventData data = events[i];
@@ -90,7 +90,7 @@ namespace Client
         {
             if (events != null && animationController != null)
             {
-                double animTime = ((double)this.currentNormTime - Math.Truncate((double)this.currentNormTime));
+                double animTime = (this.currentNormTime - Math.Truncate(this.currentNormTime));
                 for (int i = 0; i < events.Length; i++)
                 {
                     EventData data = events[i];

@@ -131,7 +131,7 @@ namespace Client {
 				Material result;
 				if (!mTable.TryGetValue(prototype, out result))
 				{
-					result = (Material) Material.Instantiate(prototype);
+					result = Material.Instantiate(prototype);
 					// Each new prototype takes the next slot and wraps at the band size. A band of
 					// size 1 puts every material in the same queue.
 					result.renderQueue = mBandPosInQueue + ((mCursor++) % mBandSize);

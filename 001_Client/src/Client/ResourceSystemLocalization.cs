@@ -16,7 +16,7 @@ namespace Client
             {
                 return rs.LoadAsset<T>(path);
             }
-            return (T)null;
+            return null;
         }
     }
 }

@@ -160,9 +160,9 @@ namespace MobaUI
             // Portraits are only loaded for heroes; other units leave their sprite null.
             if (slayerDescription.ClassType == UnitClassType.Hero)
             {
-                if (!string.IsNullOrEmpty(slayerDescription.GetSkinData(UnitSkinDataKind.Icon64x64, (short)0)))
+                if (!string.IsNullOrEmpty(slayerDescription.GetSkinData(UnitSkinDataKind.Icon64x64, 0)))
                 {
-                    slayerIconSprite = ResourceSystem.Instance.LoadAsset<Sprite>(slayerDescription.GetSkinData(UnitSkinDataKind.Icon64x64, (short)0));
+                    slayerIconSprite = ResourceSystem.Instance.LoadAsset<Sprite>(slayerDescription.GetSkinData(UnitSkinDataKind.Icon64x64, 0));
                 }
                 else
                 {
@@ -171,9 +171,9 @@ namespace MobaUI
             }
             if (killedDescription.ClassType == UnitClassType.Hero)
             {
-                if (!string.IsNullOrEmpty(killedDescription.GetSkinData(UnitSkinDataKind.Icon64x64, (short)0)))
+                if (!string.IsNullOrEmpty(killedDescription.GetSkinData(UnitSkinDataKind.Icon64x64, 0)))
                 {
-                    killedIconSprite = ResourceSystem.Instance.LoadAsset<Sprite>(killedDescription.GetSkinData(UnitSkinDataKind.Icon64x64, (short)0));
+                    killedIconSprite = ResourceSystem.Instance.LoadAsset<Sprite>(killedDescription.GetSkinData(UnitSkinDataKind.Icon64x64, 0));
                 }
                 else
                 {

@@ -154,7 +154,7 @@ namespace Network
 			request.SubCommand= subCommand;
 			request.Data	  = data;
 			
-			Send( ProtocolSerializer.toArray( ref request ) as byte[] );
+			Send( ProtocolSerializer.toArray( ref request ) );
 			
 			// The waiter is keyed by command name, so it can be matched when the reply arrives.
 			if (showProgress)

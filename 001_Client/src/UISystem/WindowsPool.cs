@@ -119,7 +119,7 @@ namespace UISystem
 				_currentWindow = windowToShow;
 				// Only priority 0 puts the window at sibling index 0, at the back; any other value
 				// keeps the view's current index.
-				int lastShownWindowPriority = (int)priority != 0 ? _currentWindow.GetPriority() : 0;
+				int lastShownWindowPriority = priority != 0 ? _currentWindow.GetPriority() : 0;
 				_currentWindow.ShowWindow(lastShownWindowPriority);
 
 				_lastShownWindowPriority = lastShownWindowPriority;

@@ -45,7 +45,7 @@ namespace Shared.Battle
           // gives time 400, so it is the second shot.
           for (int i = 0; i < buildData.dispatches.Count; i++)
           {
-            var dispatch = (TDispatch) buildData.dispatches[i];
+            var dispatch = buildData.dispatches[i];
             int time = age - dispatch.Age.MilliSeconds;
             if (2 * time > OffsetTime2 + OffsetTime1) b2 = true;
             else b1 = true;

@@ -684,7 +684,7 @@ namespace Shared.Battle
 
                 public VisualizerDrawer GetSceneDrawer()
                 {
-                    return new VisualizerDrawer((byte)0, this);
+                    return new VisualizerDrawer(0, this);
                 }
 
                 /// <summary>
@@ -792,7 +792,7 @@ namespace Shared.Battle
                     // Рисуем звено графа - двигаем позицию на (бывшую) вектор смещения, при выходе на целевоую ноду этот вектор добавка будет = 0
                     Vector2D startPos = position;
                     position += (tmp2Vec * (linkLen));
-                    drawer.DrawLine((byte)0, startPos, position, isBest ? VisualizerDrawer.Color.Purple : color);
+                    drawer.DrawLine(0, startPos, position, isBest ? VisualizerDrawer.Color.Purple : color);
                     // continue нода не должна рисоваться
                     if (!isContinue)
                     {

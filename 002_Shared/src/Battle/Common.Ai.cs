@@ -178,7 +178,7 @@ namespace Shared.Battle
                             // Every cast group uses three slots in a row, so Cast1, CastSecond1
                             // and CastThird1 all map to slot 1, and Cast3, CastSecond3 and
                             // CastThird3 map to slot 3.
-                            strategy.slotId = (int)(phase - GrowRule.Phase.Cast1) % 3 + 1;
+                            strategy.slotId = (phase - GrowRule.Phase.Cast1) % 3 + 1;
                         }
                         
                         // Attacks and casts get the longer run-up time so there is room to close
@@ -814,7 +814,7 @@ namespace Shared.Battle
                         // health gives 0.5 and no health gives 1. Within 3 units the distance part
                         // stays at 1, since 9 is 3 squared. At full health 6 units away, the score
                         // is 0.5/(36-9) ≈ 0.0185.
-                        float priority = (1 - (float)agentState.Helth * 0.5f / agent.states.maxHealth) / Math.Max(1, dist2 - 9.0f);
+                        float priority = (1 - agentState.Helth * 0.5f / agent.states.maxHealth) / Math.Max(1, dist2 - 9.0f);
                         list.Add(new HeroTarget(index, priority));
                     }
                     HeroTarget[] heroesStasistics = list.ToArray();

@@ -34,7 +34,7 @@ namespace Shared.Battle
                 {
                     // Each command is written as its core part, cast to IDataStruct; a core that
                     // does not implement IDataStruct throws InvalidCastException here.
-                    structs.Add((IDataStruct)c.GetCore<ICommand>());
+                    structs.Add(c.GetCore<ICommand>());
                 }
                 // The pooled list is copied to an array before it is freed, so the caller never
                 // holds a list that returns to the pool.

@@ -487,7 +487,7 @@ namespace Shared.Battle
                 // The default of -1 is kept. A value like 200 would come back as -56.
                 sbyte v8STId = (sbyte)SlotTypeId;
                 dst.Add(ref v8STId);
-                SlotTypeId = (int)v8STId;
+                SlotTypeId = v8STId;
 
                 dst.Add(ref IsComboAbility);
                 dst.Add(ref GlobalCooldown);

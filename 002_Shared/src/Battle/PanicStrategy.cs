@@ -91,7 +91,7 @@ namespace Shared.Battle
 					turnDelta = DeltaTime.Delta(world.TickStart, mLastTurn).Seconds;
 					mTurnTime = stepDistance / speed;
 
-					double angle = world.Random.NextDouble() * 2.0 * (double)FMath.PI;
+					double angle = world.Random.NextDouble() * 2.0 * FMath.PI;
 					mDirection = new Vector((float)FMath.Cos(angle), (float)FMath.Sin(angle));
 				}
 

@@ -691,11 +691,11 @@ namespace Shared.Battle
                             continue;
                         if (worldUnit.unitType == UnitType.Creep)
                         {
-                            drawer.DrawCircle((byte)0, unitState.Position, worldUnit.states.size,
+                            drawer.DrawCircle(0, unitState.Position, worldUnit.states.size,
                               worldUnit.IsInTeam(self) ? VisualizerDrawer.Color.Green : VisualizerDrawer.Color.Red, false);
-                            drawer.DrawCircle((byte)0, unitState.Position, worldUnit.states.visibilityRadius,
+                            drawer.DrawCircle(0, unitState.Position, worldUnit.states.visibilityRadius,
                               worldUnit.IsInTeam(self) ? VisualizerDrawer.Color.Green : VisualizerDrawer.Color.Red, true);
-                            drawer.DrawText((byte)0, unitState.Position, worldUnit.id.ToString(), -1.0f, VisualizerDrawer.Color.Black);
+                            drawer.DrawText(0, unitState.Position, worldUnit.id.ToString(), -1.0f, VisualizerDrawer.Color.Black);
                         }
                     }
                     vizualizer.Redraw();

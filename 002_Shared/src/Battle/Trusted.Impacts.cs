@@ -640,7 +640,7 @@ namespace Shared.Battle
                     Target.TrustedAbilitySet.ReplaceSlot(mSData.SlotType,
                         mSData.FromSlotTypeId,
                         mSData.ToSlotTypeId,
-                        Time.CropInfinity(((IWorldView)World).TickStart, mReplaceTime));
+                        Time.CropInfinity(World.TickStart, mReplaceTime));
 
                     return true;
                 }
@@ -723,7 +723,7 @@ namespace Shared.Battle
                     if (formulaResult.Type == Types.Real)
                         return (float)(Double)formulaResult.Value;
                     else if (formulaResult.Type == Types.Int)
-                        return (float)(Int32)formulaResult.Value;
+                        return (Int32)formulaResult.Value;
                     else
                     {
                         Log.e("Incompatible formula return type. Expected Real/Int, actual {0}, status={1}", formulaResult.Type.ToString(), mStatus.Name);

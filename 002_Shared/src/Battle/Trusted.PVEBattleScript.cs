@@ -86,7 +86,7 @@ namespace Shared.Battle
 
                 CreateSpawnPoints(mapData, playersData);
 
-                (world as IServerWorld).StatEvents.AddEvent(new Statistics.StartBattleEvent(world.TickStart, mTopology));
+                world.StatEvents.AddEvent(new Statistics.StartBattleEvent(world.TickStart, mTopology));
 
                 _world.AddTrigger(new StatisticsApplyStatusTrigger(world));
                 _world.AddTrigger(new StatisticsChangeHPTrigger(world));

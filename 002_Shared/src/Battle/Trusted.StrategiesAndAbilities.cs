@@ -157,7 +157,7 @@ namespace Shared.Battle
 
 				// Must come after the variable, constant and rune sets exist, since the function
 				// context registers evaluators by reading those sets back through the context.
-				mFunctionContext = new AbilityFunctionContext((IFatAlgorithmContextProvider)Context);
+				mFunctionContext = new AbilityFunctionContext(Context);
 
 				RegisterDynamicDatas(Context, this);
 			}
@@ -363,7 +363,7 @@ namespace Shared.Battle
 					{
 						var ev = new Statistics.HeroCastEvent(
 							Caster.UnitId, Caster.Unit.Role, Caster.Unit.ClassType,
-							((IWorldView)Context.World).TickStart, SlotTypeId);
+							Context.World.TickStart, SlotTypeId);
 						Context.World.StatEvents.AddEvent(ev);
 					}
 				}
@@ -380,7 +380,7 @@ namespace Shared.Battle
 			{
 				// Start is taken at the end of the current tick, so age counts from the next tick
 				// rather than the one that started the ability.
-				mLifeTimeProvider.SetStart(((IWorldView)Context.World).TickEnd);
+				mLifeTimeProvider.SetStart(Context.World.TickEnd);
 			}
 
 			protected override bool CanStart()
@@ -536,7 +536,7 @@ namespace Shared.Battle
 				// Cast time is capped at lifetime, e.g. a 1.5 s cast in a 1 s ability reports 1 s.
 				var castTime = mCastDuration < LifeTime ? mCastDuration : LifeTime;
 
-				if (((IBattleMonitor)ContextProvider.DDataContext.World.BattleMonitor).IsValid)
+				if (ContextProvider.DDataContext.World.BattleMonitor.IsValid)
 				{
 					ContextProvider.DDataContext.World.BattleMonitor.UnitCommand(
 						mCaster.Id.SerializeTo(), "CNM",

@@ -406,7 +406,7 @@ namespace Shared.Battle
                 // Every role in the tower's team receives the ping message.
                 var alliedPlayersRoles = mWorld.Topology.EnumerateTeam(tower.Role.TeamId);
                 foreach(var alliedPlayerRole in alliedPlayersRoles)
-                    mWorld.SendBluePrint(alliedPlayerRole, (Shared.Battle.LogicMessages.BlueprintMessage)Shared.Battle.Blueprints.TowerPing.Construct(unitId));
+                    mWorld.SendBluePrint(alliedPlayerRole, Shared.Battle.Blueprints.TowerPing.Construct(unitId));
             }
         }
  

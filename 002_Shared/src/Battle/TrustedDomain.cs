@@ -104,7 +104,7 @@ namespace Shared.Battle
                     // An infinite lifetime maps to Time.Infinity, so the timer never fires.
                     // Otherwise the expiry is the creation tick plus the lifetime, e.g. 100 + 30 =
                     // 130.
-                    TimeToDesintegrate = TimeToLife == DeltaTime.Infinity ? Time.Infinity : ((IWorldView)world).TickStart + TimeToLife;
+                    TimeToDesintegrate = TimeToLife == DeltaTime.Infinity ? Time.Infinity : world.TickStart + TimeToLife;
                 }
 
                 public event System.Action OnDieByTimer;
@@ -138,7 +138,7 @@ namespace Shared.Battle
 
                 private bool IsTimeToDesintegrate()
                 {
-                    return ((IWorldView)mWorld).TickStart >= TimeToDesintegrate;
+                    return mWorld.TickStart >= TimeToDesintegrate;
                 }
             }
 

@@ -114,7 +114,7 @@ namespace Shared.Battle
                         mHistory.Push(dw.Finish());
                         dw.Release();
 
-                        int tickId = ((IWorldView)mWorld).TickId.SerializeTo();
+                        int tickId = mWorld.TickId.SerializeTo();
                         List<KeyValuePair<int, PlayerRole>> playerTickDelta = new List<KeyValuePair<int, PlayerRole>>();
                         foreach (var role in transport.EnumerateClients())
                         {
@@ -545,7 +545,7 @@ namespace Shared.Battle
                         IUnitImpl target1 = mWorld.FindUnit(evnt.TargetId);
                         if (affector == null || target1 == null)
                             continue;
-                        if (!((IWorld)mWorld).Topology.IsEnemy(Owner.Role, affector.Role))
+                        if (!mWorld.Topology.IsEnemy(Owner.Role, affector.Role))
                             continue;
                         if (Owner.Role.TeamId != target1.Role.TeamId)
                             continue;
@@ -786,14 +786,14 @@ namespace Shared.Battle
                             var slotInfo = Core.Set.GetSlotInfo(slotType, slotTypeId);
                             if (slotInfo != null)
                             {
-                                if(!slotInfo.CanCast(((IWorldView)mWorld).TickStart))
+                                if(!slotInfo.CanCast(mWorld.TickStart))
                                     continue;
                                 
-                                var impact = new TryCastAbilityCommand(mUnit.Id, ((IWorldView)mWorld).TickStart, slotInfo.SlotType, slotInfo.SlotTypeId, UniversalTarget.CreateEntity(mUnit.Id), slotInfo.AbilityId);
+                                var impact = new TryCastAbilityCommand(mUnit.Id, mWorld.TickStart, slotInfo.SlotType, slotInfo.SlotTypeId, UniversalTarget.CreateEntity(mUnit.Id), slotInfo.AbilityId);
                                 // The command is queued on the world command set, not cast
                                 // directly, so it goes through the normal cast checks later.
                                 var command = new ServerSideCommands.TryCastAbility(impact, true);
-                                ((IWorld)mWorld).CommandSet.Push(command);
+                                mWorld.CommandSet.Push(command);
                             }
                         }
                     }

@@ -728,7 +728,7 @@ namespace Shared.Battle
 								// branch, so there is no division by it.
 								if(dd.GetAge() >= 300 && dd.GetAge () < 300 + dd.GetFlyTime()) {
 									var unit = worldState.GetUnit(dd.unitIndex).Position;
-									var pos = unit + (dd.position - unit) * (float)(dd.GetAge() - 300) * (1f / dd.GetFlyTime());
+									var pos = unit + (dd.position - unit) * (dd.GetAge() - 300) * (1f / dd.GetFlyTime());
 
 									vizualizer.BatchStart (id++);
 									d.DrawCircle(2, pos, 0.3f, color, false);

@@ -429,7 +429,7 @@ namespace Shared.Battle
           var teamsState = new Common.Ai.StateTeem[teams.Length];
           foreach (var sum in iWorld.StatSummary.EnumTeamsSummary())
           {
-            teamsState[(int)sum.TeamId].progress = sum.TeamProgress;
+            teamsState[sum.TeamId].progress = sum.TeamProgress;
           }
 
           var rEvents = events.ToArray();

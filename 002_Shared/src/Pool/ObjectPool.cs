@@ -52,7 +52,7 @@ namespace Shared.Pool
         {
             if (obj != null)
             {
-                Current.Free((ICollectable)obj);
+                Current.Free(obj);
                 obj = null;
             }
         }

@@ -71,7 +71,7 @@ namespace Client.UI
                 var abilityData = _powerDescription.GetAbilityData(desc);
                 if (abilityData != null)
                 {
-                    info.cooldownTime = (float) abilityData.Cooldown.Seconds;
+                    info.cooldownTime = abilityData.Cooldown.Seconds;
                     info.castType = abilityData.TargetSelectorData.UnitData.Side.ToString();
                 }
                 else

@@ -186,7 +186,7 @@ public class Hero : LevelData {
             if(difference == 0) return 1f;
             return (this.Experience - (float)this.ExperienceStartLevel)
                 /
-                (float)difference;
+                difference;
         }
     }
 
