@@ -89,9 +89,8 @@ namespace Shared.Battle
                         targetPoint = state.GetUnit(targetIndex).Position;
                     }
 
-                    // The literal 3 matches RocetCount, and the barrage ends after the crossing
-                    // where numRocet reaches 4.
-                    return numRocet <= 3;
+                    // The barrage ends after the crossing where numRocet reaches RocetCount + 1.
+                    return numRocet <= RocetCount;
                 }
 
                 public IDispatch Copy()

@@ -28,7 +28,7 @@ namespace Client.Control
         /// first ChangeAbility call on each slot apply even when the ability ID is 0.
         /// </summary>
         private int[] _abilityIDs = new[] {  -1, -1, -1, -1, -1 };
-        private ushort[] _iconIDs = new ushort[5];
+        private ushort[] _iconIDs = new ushort[(int)JoystickButtonType._COUNT];
         /// <summary>
         /// Holds the last timeLeft for each non-attack button, indexed like the labels (button
         /// index - 1). SetCooldown compares against it to find the moments a cooldown starts or
