@@ -62,8 +62,7 @@ namespace Shared
                         mContextSpawner = spawner;
                         mContextOwner = owner;
 
-                        var result = DoConstruct(new ID<IEntity>(mWorld));
-                        return result;
+                        return DoConstruct(new ID<IEntity>(mWorld));
                     }
 
 
@@ -73,8 +72,7 @@ namespace Shared
                     /// </summary>
                     protected override UnitData ConstructBaseEntity(ID<IEntity> id)
                     {
-                        var result = new UnitData(id, mContextCreationTime, mContextStaticData, mWorld);
-                        return result;
+                        return new UnitData(id, mContextCreationTime, mContextStaticData, mWorld);
                     }
 
                     /// <summary>

@@ -534,8 +534,7 @@ namespace AssetBundles
             }
             else
             {
-                var opLoaing = operation as Operations.BundleBallLoadOperation;
-                return opLoaing;
+                return operation as Operations.BundleBallLoadOperation;
             }
         }
 

@@ -96,8 +96,7 @@ namespace Shared.Battle
                 {
                     // Copy carries over the computed speed and age, so a duplicated state resumes
                     // mid-dash with the same velocity.
-                    DispatchMercenaryDefault11 ret = new DispatchMercenaryDefault11(unitIndex, targetIndex, speed, age);
-                    return ret;
+                    return new DispatchMercenaryDefault11(unitIndex, targetIndex, speed, age);
                 }
             }
 
@@ -146,8 +145,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchStatusMercenary1Slow ret = new DispatchStatusMercenary1Slow(unitIndex);
-                    return ret;
+                    return new DispatchStatusMercenary1Slow(unitIndex);
                 }
             }
 
@@ -221,8 +219,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchMercenary2 ret = new DispatchMercenary2(unitIndex, direction, age);
-                    return ret;
+                    return new DispatchMercenary2(unitIndex, direction, age);
                 }
             }
 
@@ -356,8 +353,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchMercenary3 ret = new DispatchMercenary3(unitIndex, direction, firstTargetIndex, secondTargetIndex, age);
-                    return ret;
+                    return new DispatchMercenary3(unitIndex, direction, firstTargetIndex, secondTargetIndex, age);
                 }
             }
             #endregion
@@ -412,8 +408,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchPsychoHarpoon ret = new DispatchPsychoHarpoon(unitIndex, targetIndex, offsetTime, demage, flyTime, age);
-                    return ret;
+                    return new DispatchPsychoHarpoon(unitIndex, targetIndex, offsetTime, demage, flyTime, age);
                 }
             }
 
@@ -483,8 +478,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchStatusPsychoHarpoon ret = new DispatchStatusPsychoHarpoon(unitIndex, startTime);
-                    return ret;
+                    return new DispatchStatusPsychoHarpoon(unitIndex, startTime);
                 }
             }
 
@@ -533,8 +527,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchStatusPsychoSlow ret = new DispatchStatusPsychoSlow(unitIndex, slowFactor);
-                    return ret;
+                    return new DispatchStatusPsychoSlow(unitIndex, slowFactor);
                 }
             }
 
@@ -592,8 +585,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchPsycho1 ret = new DispatchPsycho1(unitIndex, targetIndex, flyTime, age);
-                    return ret;
+                    return new DispatchPsycho1(unitIndex, targetIndex, flyTime, age);
                 }
             }
 
@@ -689,8 +681,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchPsycho2 ret = new DispatchPsycho2(unitIndex, position, targetIndex, flyTime, age);
-                    return ret;
+                    return new DispatchPsycho2(unitIndex, position, targetIndex, flyTime, age);
                 }
             }
 
@@ -771,8 +762,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchPsycho3 ret = new DispatchPsycho3(unitIndex, position, targetIndex, age);
-                    return ret;
+                    return new DispatchPsycho3(unitIndex, position, targetIndex, age);
                 }
             }
             #endregion
@@ -839,8 +829,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchTeleporterDefault3 ret = new DispatchTeleporterDefault3(unitIndex, direction, age);
-                    return ret;
+                    return new DispatchTeleporterDefault3(unitIndex, direction, age);
                 }
             }
 
@@ -878,8 +867,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchTeleporter1 ret = new DispatchTeleporter1(unitIndex, destination, age);
-                    return ret;
+                    return new DispatchTeleporter1(unitIndex, destination, age);
                 }
             }
 
@@ -931,8 +919,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchTeleporter2 ret = new DispatchTeleporter2(unitIndex, position, direction, age);
-                    return ret;
+                    return new DispatchTeleporter2(unitIndex, position, direction, age);
                 }
             }
 
@@ -975,8 +962,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchTeleporter2Slow ret = new DispatchTeleporter2Slow(unitIndex);
-                    return ret;
+                    return new DispatchTeleporter2Slow(unitIndex);
                 }
             }
 
@@ -1020,8 +1006,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    DispatchTeleporter2Haste ret = new DispatchTeleporter2Haste(unitIndex);
-                    return ret;
+                    return new DispatchTeleporter2Haste(unitIndex);
                 }
             }
             #endregion

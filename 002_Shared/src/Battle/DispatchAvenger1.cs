@@ -73,8 +73,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    var c = new DispatchAvenger1(unitIndex, targetIndex, flyTime, age);
-                    return c;
+                    return new DispatchAvenger1(unitIndex, targetIndex, flyTime, age);
                 }
             }
         }

@@ -83,8 +83,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    var c = new DispatchAvenger2(unitIndex, position, affected, age);
-                    return c;
+                    return new DispatchAvenger2(unitIndex, position, affected, age);
                 }
             }
         }

@@ -144,8 +144,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    var c = new DispatchAvenger3(unitIndex, direction, position, inJump, age);
-                    return c;
+                    return new DispatchAvenger3(unitIndex, direction, position, inJump, age);
                 }
             }
         }

@@ -72,8 +72,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    var c = new DispatchAvenger31(unitIndex, direction, position, inJump, age);
-                    return c;
+                    return new DispatchAvenger31(unitIndex, direction, position, inJump, age);
                 }
             }
         }

@@ -67,8 +67,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    var c = new DispatchAvengerDefault1(unitIndex, targetIndex, age);
-                    return c;
+                    return new DispatchAvengerDefault1(unitIndex, targetIndex, age);
                 }
             }
         }

@@ -94,8 +94,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    var c = new DispatchAvengerDefault2(unitIndex, direction, age);
-                    return c;
+                    return new DispatchAvengerDefault2(unitIndex, direction, age);
                 }
             }
         }

@@ -63,8 +63,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    var c = new DispatchAvengerDefault3(unitIndex, targetIndex, age);
-                    return c;
+                    return new DispatchAvengerDefault3(unitIndex, targetIndex, age);
                 }
             }
         }

@@ -81,8 +81,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    var c = new DispatchCaptainDefault3(unitIndex, direction, age);
-                    return c;
+                    return new DispatchCaptainDefault3(unitIndex, direction, age);
                 }
             }
         }

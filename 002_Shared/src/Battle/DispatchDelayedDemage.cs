@@ -60,8 +60,7 @@ namespace Shared.Battle
 
                 public IDispatch Copy()
                 {
-                    var c = new DispatchDelayedDemage(unitIndex, targetIndex, lifeTime, age, demage);
-                    return c;
+                    return new DispatchDelayedDemage(unitIndex, targetIndex, lifeTime, age, demage);
                 }
             }
         }

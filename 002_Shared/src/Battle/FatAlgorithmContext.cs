@@ -527,8 +527,7 @@ namespace Shared.Battle
         // parent's clone flag for every parent-context provider.
         sdata.ContextDDataProvidersParentContext = new AlgorithmID[0];
         sdata.ContextDDataProvidersCurrentContext = new AlgorithmID[0];
-        FatAlgorithmContext c = new FatAlgorithmContext(sdata, ds);
-        return c;
+        return new FatAlgorithmContext(sdata, ds);
       }
 
       private static FatAlgorithmSData CreateFatSData()

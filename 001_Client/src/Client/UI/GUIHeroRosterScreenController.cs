@@ -71,8 +71,7 @@ namespace Client.UI
 
 		string IDynamicScrollViewDataSource.GetCellTypeKeyForIndex(int index)
 		{
-			string res = "slot";
-			return res;
+			return "slot";
 		}
 
 		/// <summary>

@@ -61,8 +61,7 @@ namespace Client.UI
 
 		public override string ToString()
 		{
-			string str = base.ToString();
-			return str;
+			return base.ToString();
 		}
 	}
 }
