@@ -449,7 +449,7 @@ namespace Client.Visual.Modules
         public void ChangePlayerUnit(IUnit playerUnit)
         {
             this.playerUnit = playerUnit;
-            const int slotCount = 5;
+            const int slotCount = (int)JoystickButtonType._COUNT;
             // The replace-time array is rebuilt on every unit change, so pending slot switches
             // from the previous unit are dropped. Update indexes it by JoystickButtonType, so the
             // enum values from ATTACK to SPECIAL must stay below this count.
