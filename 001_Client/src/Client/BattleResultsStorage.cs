@@ -170,12 +170,12 @@ namespace Client {
 					if (msg != null)
 					{
 						var current = results;
-						msg.ResponseHandler(msg1 => {
+						msg.ResponseHandler(response => {
 							if (results != current)
 							{
 								return;
 							}
-							switch (msg1.ResponseState)
+							switch (response.ResponseState)
 							{
 								case Error.OK:
 									results.RemoveResult(0);
@@ -190,7 +190,7 @@ namespace Client {
 								// Any other error ends this run and saves the remaining items.
 								case Error.SERVER_ERROR:
 								default:
-									Log.e("Send Battle Result {0}", msg1.ResponseState);
+									Log.e("Send Battle Result {0}", response.ResponseState);
 									stopSend();
 									break;
 							}

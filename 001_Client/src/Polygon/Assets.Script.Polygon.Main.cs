@@ -98,7 +98,7 @@ namespace Polygon {
         /// because InstantiateNewModel places the model at the current point before raising the
         /// event.
         /// </summary>
-        private void NewModelInstantiated(int arg1, string arg2)
+        private void NewModelInstantiated(int point, string modelName)
         {
             _polygonScreen.AddNewModel(_spawner.CurrentPoint, _spawner.CurrentModelController.Name);
             _polygonScreen.SetModel(_spawner.CurrentModelController, _spawner.CurrentPoint);

@@ -233,29 +233,29 @@ namespace UISystem
 				return true;
 			}
 			bool result = false;
-			Vector2 vector = Vector2.zero;
-			int num = index - _startIndex;
-			int num2 = Math.Sign(num);
-			for (int i = index; i != _startIndex; i -= num2)
+			Vector2 offset = Vector2.zero;
+			int rowsFromStart = index - _startIndex;
+			int step = Math.Sign(rowsFromStart);
+			for (int i = index; i != _startIndex; i -= step)
 			{
 				// Sign matches the walk direction, so rows before the start give a negative
 				// offset.
-				vector += _cellSizes[_cellSizeMap[i]] * num2;
+				offset += _cellSizes[_cellSizeMap[i]] * step;
 			}
-			Vector2 vector2 = vector + _cellSizes[_cellSizeMap[index]] * 2.5f;
-			Vector2 vector3 = _cellSizes[_cellSizeMap[index]] * 1.5f - vector + scrollRect.viewport.rect.size;
+			Vector2 fromStart = offset + _cellSizes[_cellSizeMap[index]] * 2.5f;
+			Vector2 toEnd = _cellSizes[_cellSizeMap[index]] * 1.5f - offset + scrollRect.viewport.rect.size;
 			if (scrollRect.horizontal)
 			{
-				vector2 += scrollRect.content.anchoredPosition;
-				vector3 -= scrollRect.content.anchoredPosition;
-				result = (vector2.x >= 0f && vector3.x >= 0f);
+				fromStart += scrollRect.content.anchoredPosition;
+				toEnd -= scrollRect.content.anchoredPosition;
+				result = (fromStart.x >= 0f && toEnd.x >= 0f);
 			}
 			// With both axes enabled the vertical test overrides the horizontal result.
 			if (scrollRect.vertical)
 			{
-				vector2 -= scrollRect.content.anchoredPosition;
-				vector3 += scrollRect.content.anchoredPosition;
-				result = (vector2.y >= 0f && vector3.y >= 0f);
+				fromStart -= scrollRect.content.anchoredPosition;
+				toEnd += scrollRect.content.anchoredPosition;
+				result = (fromStart.y >= 0f && toEnd.y >= 0f);
 			}
 			return result;
 		}
@@ -268,26 +268,26 @@ namespace UISystem
 		{
 			bool result = false;
 			RectTransform component = cell.GetComponent<RectTransform>();
-			Vector2 vector = Vector2.zero;
-			int num = index - _startIndex;
-			int num2 = Math.Sign(num);
-			for (int i = index; i != _startIndex; i -= num2)
+			Vector2 offset = Vector2.zero;
+			int rowsFromStart = index - _startIndex;
+			int step = Math.Sign(rowsFromStart);
+			for (int i = index; i != _startIndex; i -= step)
 			{
-				vector += _cellSizes[_cellSizeMap[i]] * num2;
+				offset += _cellSizes[_cellSizeMap[i]] * step;
 			}
-			Vector2 vector2 = vector + component.rect.size * 2.5f;
-			Vector2 vector3 = component.rect.size * 1.5f - vector + scrollRect.viewport.rect.size;
+			Vector2 fromStart = offset + component.rect.size * 2.5f;
+			Vector2 toEnd = component.rect.size * 1.5f - offset + scrollRect.viewport.rect.size;
 			if (scrollRect.horizontal)
 			{
-				vector2 += scrollRect.content.anchoredPosition;
-				vector3 -= scrollRect.content.anchoredPosition;
-				result = (vector2.x < 0f || vector3.x < 0f);
+				fromStart += scrollRect.content.anchoredPosition;
+				toEnd -= scrollRect.content.anchoredPosition;
+				result = (fromStart.x < 0f || toEnd.x < 0f);
 			}
 			if (scrollRect.vertical)
 			{
-				vector2 -= scrollRect.content.anchoredPosition;
-				vector3 += scrollRect.content.anchoredPosition;
-				result = (vector2.y < 0f || vector3.y < 0f);
+				fromStart -= scrollRect.content.anchoredPosition;
+				toEnd += scrollRect.content.anchoredPosition;
+				result = (fromStart.y < 0f || toEnd.y < 0f);
 			}
 			return result;
 		}
@@ -301,45 +301,45 @@ namespace UISystem
 		{
 			// New range bounds; at most one end widens because rows are only added next to the
 			// current range.
-			int num = (index < _startIndex) ? index : _startIndex;
-			int num2 = (index > _endIndex) ? index : _endIndex;
-			_cellList.Insert(index - num, cell);
-			Vector2 vector = Vector2.zero;
-			Vector2 vector2 = Vector2.zero;
+			int newStartIndex = (index < _startIndex) ? index : _startIndex;
+			int newEndIndex = (index > _endIndex) ? index : _endIndex;
+			_cellList.Insert(index - newStartIndex, cell);
+			Vector2 shift = Vector2.zero;
+			Vector2 mask = Vector2.zero;
 			if (scrollRect.horizontal)
 			{
 				RectTransform component = cell.GetComponent<RectTransform>();
 				// Prepending a row shifts content by its size plus spacing so the rows already shown
 				// stay put on screen.
-				vector.x = ((index < _startIndex) ? (-(component.rect.size.x + _spacing)) : 0f);
-				vector2 = Vector2.right;
+				shift.x = ((index < _startIndex) ? (-(component.rect.size.x + _spacing)) : 0f);
+				mask = Vector2.right;
 			}
 			if (scrollRect.vertical)
 			{
 				RectTransform component2 = cell.GetComponent<RectTransform>();
-				vector.y = ((index < _startIndex) ? (component2.rect.size.y + _spacing) : 0f);
-				vector2 = Vector2.down;
+				shift.y = ((index < _startIndex) ? (component2.rect.size.y + _spacing) : 0f);
+				mask = Vector2.down;
 			}
 			cell.gameObject.transform.SetParent(scrollRect.content.gameObject.transform, false);
 			cell.gameObject.SetActive(true);
 			Vector2 anchoredPosition = scrollRect.content.anchoredPosition;
-			anchoredPosition += vector;
+			anchoredPosition += shift;
 			scrollRect.content.anchoredPosition = anchoredPosition;
-			_dragOffset += vector;
-			UpdateContent(vector2);
+			_dragOffset += shift;
+			UpdateContent(mask);
 			// Indices are updated last because the layout above still reads the old _startIndex.
-			_startIndex = num;
-			_endIndex = num2;
+			_startIndex = newStartIndex;
+			_endIndex = newEndIndex;
 		}
 
 		protected virtual void RemoveCellAtIndex(UIScrollViewCell cell, int index)
 		{
 			// Only an edge row is removed, so just the matching bound moves inward.
-			int num = (index != _startIndex) ? _startIndex : (_startIndex + 1);
-			int num2 = (index != _endIndex) ? _endIndex : (_endIndex - 1);
+			int newStartIndex = (index != _startIndex) ? _startIndex : (_startIndex + 1);
+			int newEndIndex = (index != _endIndex) ? _endIndex : (_endIndex - 1);
 			_cellList.Remove(cell);
-			Vector2 vector = Vector2.zero;
-			Vector2 vector2 = Vector2.zero;
+			Vector2 shift = Vector2.zero;
+			Vector2 mask = Vector2.zero;
 			if (scrollRect.horizontal)
 			{
 				RectTransform component = cell.GetComponent<RectTransform>();
@@ -354,25 +354,25 @@ namespace UISystem
 				{
 					x = 0f;
 				}
-				vector.x = x;
-				vector2 = Vector2.right;
+				shift.x = x;
+				mask = Vector2.right;
 			}
 			if (scrollRect.vertical)
 			{
 				RectTransform component2 = cell.GetComponent<RectTransform>();
 				// Removing the first row shifts content back by its height plus spacing so the rest
 				// do not jump.
-				vector.y = ((index != _startIndex) ? 0f : (-(component2.rect.size.y + _spacing)));
-				vector2 = Vector2.down;
+				shift.y = ((index != _startIndex) ? 0f : (-(component2.rect.size.y + _spacing)));
+				mask = Vector2.down;
 			}
 			Vector2 anchoredPosition = scrollRect.content.anchoredPosition;
-			anchoredPosition += vector;
+			anchoredPosition += shift;
 			scrollRect.content.anchoredPosition = anchoredPosition;
-			_dragOffset += vector;
+			_dragOffset += shift;
 			GameObjectsPool.SafeDespawn(cell.gameObject);
-			UpdateContent(vector2);
-			_startIndex = num;
-			_endIndex = num2;
+			UpdateContent(mask);
+			_startIndex = newStartIndex;
+			_endIndex = newEndIndex;
 		}
 
 		/// <summary>

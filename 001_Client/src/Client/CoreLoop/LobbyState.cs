@@ -157,27 +157,27 @@ namespace Client.CoreLoop
 		protected Shared.Battle.PlayerData CreatePlayerData(bool sendPowers)
 		{
 			Shared.Battle.PlayerData playerData = null;
-			short num = 0;
+			short heroId = 0;
 			string playerName = _context.PlayerData.CommonData.Get().PlayerName;
 			for (int i = 0; i < _selectedHeroes.Count; i++)
 			{
-				num = _selectedHeroes[i];
-				if (num != -100)
+				heroId = _selectedHeroes[i];
+				if (heroId != -100)
 				{
-					short summonerPowerID = _guiSelectHeroScreenController.GetSummonerPowerID(num);
+					short summonerPowerID = _guiSelectHeroScreenController.GetSummonerPowerID(heroId);
 					if (playerData == null)
 					{
 						CommonData commonData = _context.PlayerData.CommonData.Get();
-						playerData = new Shared.Battle.PlayerData(commonData.PlayerLevel, GetPlayerHeroLevel(num), num, 0, _guiSelectHeroScreenController.GetSelectedRunes(num), playerName, summonerPowerID, null, 0, _context.PlayerData.CommonData.Get().FacebookID, string.Empty, 0, 0, 0, 0);
+						playerData = new Shared.Battle.PlayerData(commonData.PlayerLevel, GetPlayerHeroLevel(heroId), heroId, 0, _guiSelectHeroScreenController.GetSelectedRunes(heroId), playerName, summonerPowerID, null, 0, _context.PlayerData.CommonData.Get().FacebookID, string.Empty, 0, 0, 0, 0);
 					}
 					else
 					{
-						PlayerHero item = new PlayerHero(num, 0, GetPlayerHeroLevel(num), _guiSelectHeroScreenController.GetSelectedRunes(num), summonerPowerID, null);
+						PlayerHero item = new PlayerHero(heroId, 0, GetPlayerHeroLevel(heroId), _guiSelectHeroScreenController.GetSelectedRunes(heroId), summonerPowerID, null);
 						playerData.Heroes.Add(item);
 					}
 					if (sendPowers)
 					{
-						SummonersPowerChanged(num, summonerPowerID);
+						SummonersPowerChanged(heroId, summonerPowerID);
 					}
 				}
 			}
@@ -326,31 +326,31 @@ namespace Client.CoreLoop
 
 		protected int GetSelectedHeroesCount()
 		{
-			int num = 0;
+			int count = 0;
 			for (int i = 0; i < _selectedHeroes.Count; i++)
 			{
 				if (_selectedHeroes[i] != -100)
 				{
-					num++;
+					count++;
 				}
 			}
-			return num;
+			return count;
 		}
 
 		protected short[] GetSelectedHeroesID()
 		{
 			// Compacts the list, e.g. [5, -100, 7] becomes [5, 7].
-			short[] array = new short[GetSelectedHeroesCount()];
-			int num = 0;
+			short[] heroIds = new short[GetSelectedHeroesCount()];
+			int next = 0;
 			for (int i = 0; i < _selectedHeroes.Count; i++)
 			{
 				if (_selectedHeroes[i] != -100)
 				{
-					array[num] = _selectedHeroes[i];
-					num++;
+					heroIds[next] = _selectedHeroes[i];
+					next++;
 				}
 			}
-			return array;
+			return heroIds;
 		}
 
 		private void SubscribeToPlayerData()
