@@ -213,7 +213,7 @@ public class GUIHeroInfoRunesPanelView : GUIHeroInfoPanelView, IRuneLevelDelegat
 				runeSlotInfo.isRuneLocked = ! runesData[i].Enabled;
 				runeSlotInfo.runeIconPath = heroData.description.GetRuneIcon100(runeSlotInfo.level, runeSlotInfo.orderInLevel);
 				UnityEngine.Color32 cg = runesData[i].RuneColor;
-				runeSlotInfo.runeColor = new Color((float)cg.r / 255f, (float)cg.g / 255f, (float)cg.b / 255f, (float)cg.a / 255f);
+				runeSlotInfo.runeColor = new Color(cg.r / 255f, cg.g / 255f, cg.b / 255f, cg.a / 255f);
 				runeSlotInfo.isRuneLevelLocked = false;
 				runeSlotInfo.runeUnlockCondition = string.Empty;
 				

@@ -642,7 +642,7 @@ public class GUISelectHeroScreenController : BaseWindowController, IScrollViewDa
                 if (spellData != null)
                 {
                     // Powers without ability data get zero cooldown and cast type "none".
-                    power.cooldownTime = (float)spellData.Cooldown.Seconds;
+                    power.cooldownTime = spellData.Cooldown.Seconds;
                     power.castType = spellData.TargetSelectorData.UnitData.Side.ToString();
                 }
                 else
@@ -801,7 +801,7 @@ public class GUISelectHeroScreenController : BaseWindowController, IScrollViewDa
     {
         if (!info.IsEmpty())
         {
-            TeammateClicked((int)info.DescriptionId, index);
+            TeammateClicked(info.DescriptionId, index);
         }
     }
 
@@ -820,6 +820,6 @@ public class GUISelectHeroScreenController : BaseWindowController, IScrollViewDa
 
     protected virtual void OnHeroCellTapped(HeroLobbyInfo info)
     {
-        HeroClicked((int)info.DescriptionId);
+        HeroClicked(info.DescriptionId);
     }
 }

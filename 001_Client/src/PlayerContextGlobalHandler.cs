@@ -46,7 +46,7 @@ public class PlayerContextGlobalHandler : BaseNetworkGlobalHandler
         commonData.FacebookID = result.FacebookId;
         commonData.Conversions = result.Conversions;
         // The level is read through the LevelData view of the same response.
-        commonData.PlayerLevel = (result as LevelData).Level;
+        commonData.PlayerLevel = result.Level;
         commonData.BattleId = result.BattleId;
         commonData.WaitMakeTeam = result.WaitMakeTeam;
         commonData.CoinsBalance = result.CoinsBalance;
@@ -100,11 +100,11 @@ public class PlayerContextGlobalHandler : BaseNetworkGlobalHandler
             {
                 if(result.Items[j].Id == oldHeroes[i].ID)
                 {
-                    oldHeroes[i].Level = ((LevelData)result.Items[j]).Level;
+                    oldHeroes[i].Level = result.Items[j].Level;
                     oldHeroes[i].RunesLevel = result.Items[j].RunesLevel;
-                    oldHeroes[i].experience = ((LevelData)result.Items[j]).Experience;
-                    oldHeroes[i].experienceStartLevel = ((LevelData)result.Items[j]).ExperienceStartLevel;
-                    oldHeroes[i].experienceEndLevel = ((LevelData)result.Items[j]).ExperienceEndLevel;
+                    oldHeroes[i].experience = result.Items[j].Experience;
+                    oldHeroes[i].experienceStartLevel = result.Items[j].ExperienceStartLevel;
+                    oldHeroes[i].experienceEndLevel = result.Items[j].ExperienceEndLevel;
 
                     newData[j] = 1;
                     found = true;
@@ -134,11 +134,11 @@ public class PlayerContextGlobalHandler : BaseNetworkGlobalHandler
                 HeroData data = new HeroData();
                 
                 data.ID = result.Items[j].Id;
-                data.Level = ((LevelData)result.Items[j]).Level;
+                data.Level = result.Items[j].Level;
                 data.RunesLevel = result.Items[j].RunesLevel;
-                data.experience = ((LevelData)result.Items[j]).Experience;
-                data.experienceStartLevel = ((LevelData)result.Items[j]).ExperienceStartLevel;
-                data.experienceEndLevel = ((LevelData)result.Items[j]).ExperienceEndLevel;
+                data.experience = result.Items[j].Experience;
+                data.experienceStartLevel = result.Items[j].ExperienceStartLevel;
+                data.experienceEndLevel = result.Items[j].ExperienceEndLevel;
                 
                 heroesData[h] = data;
                 h++;

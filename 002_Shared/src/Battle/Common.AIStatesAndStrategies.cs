@@ -341,7 +341,7 @@ namespace Shared.Battle
                     mWorld = world;
                     mCommandSet = commandSet;
 
-                    mTimeFromSearch += (float)world.TickSpan.Length.Seconds;
+                    mTimeFromSearch += world.TickSpan.Length.Seconds;
 
                     // A dead target has its channel cancelled and is forgotten, so the check below
                     // searches again this same step.

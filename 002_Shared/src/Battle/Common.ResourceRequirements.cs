@@ -249,7 +249,7 @@ namespace Shared.Battle
 				/// Gets the expectation of the set of experiments.
 				/// </summary>
 				/// <value>The expectation.</value>
-				public double Expectation { get { return mSum / (double)mExperimentsNumber; } }
+				public double Expectation { get { return mSum / mExperimentsNumber; } }
 				/// <summary>
 				/// Gets the variance of the set of experiments.
 				/// </summary>
@@ -261,7 +261,7 @@ namespace Shared.Battle
 					// 2.
 					get {
 						var e = Expectation;
-						var v = (mSumOfSquares / (double) mExperimentsNumber) - (e*e);
+						var v = (mSumOfSquares / mExperimentsNumber) - (e*e);
 						// Sums read back as float can make the mean of squares fall slightly below
 						// the squared mean. Without the clamp, Math.Sqrt would give NaN.
 						if (v < 0) {

@@ -46,7 +46,7 @@ namespace Shared.Battle
                 {
                     // The unit is used without a null check, so every creation event is expected
                     // to resolve to a live unit.
-                    IUnitImpl iUnitImpl = (world as IServerWorld).FindUnit(evt.TargetId);
+                    IUnitImpl iUnitImpl = world.FindUnit(evt.TargetId);
 
                     foreach (string tag in _targetFunction.Tags)
                     {
@@ -60,7 +60,7 @@ namespace Shared.Battle
 
                 foreach (var evt in mWorld.EventManager.Events<Events.KillingEvent>())
                 {
-                    IUnitImpl iUnitImpl = (world as IServerWorld).FindUnit(evt.TargetId);
+                    IUnitImpl iUnitImpl = world.FindUnit(evt.TargetId);
                     if (mUnitsWithTag.Contains(iUnitImpl))
                         mUnitsWithTag.Remove(iUnitImpl);
                 }
@@ -143,7 +143,7 @@ namespace Shared.Battle
                 if (_targetSpawner != null)
                     return;
 
-                IEnumerable<IUnitSpawner> spawners = (world as IServerWorld).Spawners<IUnitSpawner>();
+                IEnumerable<IUnitSpawner> spawners = world.Spawners<IUnitSpawner>();
                 foreach (IUnitSpawner spawner in spawners)
                 {
                     if (spawner.Id == _targetSpawnerID)
@@ -244,12 +244,12 @@ namespace Shared.Battle
             /// </summary>
             protected override void OnPostTick(ITrustedWorldController world)
             {
-                foreach (var evt in (world as IServerWorld).EventManager.Events<Events.KillingEvent>())
+                foreach (var evt in world.EventManager.Events<Events.KillingEvent>())
                     ProcessKilling(evt, world);
                 
-                foreach (var evt in (world as IServerWorld).EventManager.Events<Events.CreationEvent>())
+                foreach (var evt in world.EventManager.Events<Events.CreationEvent>())
                 {
-                    IUnitImpl unitImpl = (world as IServerWorld).FindUnit(evt.TargetId);
+                    IUnitImpl unitImpl = world.FindUnit(evt.TargetId);
                     _killedUnits.Remove(unitImpl.Tag);
                 }
 
@@ -295,8 +295,8 @@ namespace Shared.Battle
             /// </summary>
             private void ProcessKilling(Events.KillingEvent killEvent, ITrustedWorldController world)
             {
-                IUnitImpl killer = (world as IServerWorld).FindUnit(killEvent.AffectorId);
-                IUnitImpl target = (world as IServerWorld).FindUnit(killEvent.TargetId);
+                IUnitImpl killer = world.FindUnit(killEvent.AffectorId);
+                IUnitImpl target = world.FindUnit(killEvent.TargetId);
                 if (killer == null)
                 {
                     DBG.Diagnostics.Assert(false, "Killer is null, Id: {0}", killEvent.AffectorId);
@@ -362,9 +362,9 @@ namespace Shared.Battle
 
             protected override void OnPostTick(ITrustedWorldController world)
             {
-                foreach (var evt in (world as IServerWorld).EventManager.Events<Events.CreationEvent>())
+                foreach (var evt in world.EventManager.Events<Events.CreationEvent>())
                 {
-                    IUnitImpl iUnitImpl = (world as IServerWorld).FindUnit(evt.TargetId);
+                    IUnitImpl iUnitImpl = world.FindUnit(evt.TargetId);
                     if (_targetFunction.Tags.Contains(iUnitImpl.Tag))
                         _spawnedUnits.Add(iUnitImpl);
                 }
@@ -422,8 +422,8 @@ namespace Shared.Battle
             /// </summary>
             protected override void OnPostTick(ITrustedWorldController world)
             {
-                foreach (Events.ApplyStatusEvent evt in (world as IServerWorld).EventManager.Events<Events.ApplyStatusEvent>())
-                    if (match((world as IServerWorld), evt))
+                foreach (Events.ApplyStatusEvent evt in world.EventManager.Events<Events.ApplyStatusEvent>())
+                    if (match(world, evt))
                         ConditionComplete(world);
             }
 

@@ -783,7 +783,7 @@ namespace Shared.Battle
                     if (mPredicate.Evaluate())
                     {
                         // The message is prefixed with the world's tick id.
-                        Log.i(((IWorldView)mWorld).TickId + " " + mStaticData.MessageString);
+                        Log.i(mWorld.TickId + " " + mStaticData.MessageString);
                     }
                 }
             }

@@ -159,12 +159,12 @@ namespace Shared.Battle
             {
                 // Corpses are queued per description id, so CreateUnit can reuse a dead unit of
                 // the same kind once its ReviveTimeout has passed.
-                if (!_deadUnits.ContainsKey((int)unit.DescriptionId))
-                    _deadUnits.Add((int)unit.DescriptionId, new PriorityQueue<Time, IUnit>());
+                if (!_deadUnits.ContainsKey(unit.DescriptionId))
+                    _deadUnits.Add(unit.DescriptionId, new PriorityQueue<Time, IUnit>());
 
                 // The revive key is the current tick plus ReviveTimeout, which is 4 s for a
                 // regular spawner and 0 for glyph and monster spawners.
-                _deadUnits[(int)unit.DescriptionId].Enqueue(_serverWorld.TickStart + ReviveTimeout, unit);
+                _deadUnits[unit.DescriptionId].Enqueue(_serverWorld.TickStart + ReviveTimeout, unit);
 
                 _positionDeadLastUnit = unit.Position;
                 _aliveUnits.Remove(unit.Id);
@@ -177,7 +177,7 @@ namespace Shared.Battle
             public override bool UpdateReviveTime(IUnit unit, Time time)
             {
                 PriorityQueue<Time, IUnit> queue = null;
-                if (_deadUnits.TryGetValue((int)unit.DescriptionId, out queue))
+                if (_deadUnits.TryGetValue(unit.DescriptionId, out queue))
                 {
                     // false means the unit is not queued here, either because it was already
                     // revived or because it was never pushed.
@@ -247,7 +247,7 @@ namespace Shared.Battle
                 float viewAngle = (float)System.Math.PI * preset.ViewAngle / 180f;
 
                 PriorityQueue<Time, IUnit> dpqueue;
-                _deadUnits.TryGetValue((int)preset.UnitDescriptionID, out dpqueue);
+                _deadUnits.TryGetValue(preset.UnitDescriptionID, out dpqueue);
                 // A queued corpse is revived only when its key is strictly earlier than the
                 // current tick. Otherwise a brand-new unit is built.
                 if (dpqueue != null && dpqueue.Count > 0 && dpqueue.TopKey() < _serverWorld.TickStart)

@@ -64,7 +64,7 @@ namespace Shared.Battle
                     mWorld.XDebug.SetText(role, "ControlledHeroData", "TargetData/CooldownReduction", string.Format("{0}", unit.TrustedUnitAbility.CooldownReduction));  
                     mWorld.XDebug.SetText(role, "ControlledHeroData", "TargetData/Speed", string.Format("{0}", unit.TrustedUnitSpeed.Speed));  
 
-                    Common.UnitDescription unitDescription = ((IWorldView)mWorld).Descriptions.GetUnitDescription(unit.DescriptionId);
+                    Common.UnitDescription unitDescription = mWorld.Descriptions.GetUnitDescription(unit.DescriptionId);
                     mWorld.XDebug.SetText(role, "ControlledHeroData", "TargetName", string.Format("{0} ({1})", unitDescription.Name, unit.Id));
                 }
             }
@@ -725,8 +725,8 @@ namespace Shared.Battle
                 {
                     // коэфф выравнивания по разнице уровней команд
 
-                    Common.SummaryTeamStatisticsInfo targetTeamStat = ((Common.IWorld)mWorld).StatSummary.GetSummaryTeam(target.Role);
-                    Common.SummaryTeamStatisticsInfo killerTeamStat = ((Common.IWorld)mWorld).StatSummary.GetSummaryTeam(killer.Role);
+                    Common.SummaryTeamStatisticsInfo targetTeamStat = mWorld.StatSummary.GetSummaryTeam(target.Role);
+                    Common.SummaryTeamStatisticsInfo killerTeamStat = mWorld.StatSummary.GetSummaryTeam(killer.Role);
 
                     int add = (int)(exp * mWorld.MissionConstants.HeroKillBallanceCoefficient * (targetTeamStat.Level - killerTeamStat.Level) / mWorld.MissionConstants.TeamProgress.MaxLevel);
 

@@ -79,7 +79,7 @@ namespace Shared.Battle
                 // status.Target is cast to ITrustedUnit, so a target of any other type throws
                 // InvalidCastException here. The status itself becomes the owner and is notified
                 // on termination.
-                return Construct(type, status.CasterId, (ITrustedUnit)status.Target, status.StartTime, status.LifeTime, status);
+                return Construct(type, status.CasterId, status.Target, status.StartTime, status.LifeTime, status);
             }
             
             public static KnockImpact Construct(ImpactType type, ID<IEntity> casterId, ITrustedUnit target, Time time, DeltaTime lifeTime, ILogicImpactOwner owner = null)

@@ -1144,7 +1144,7 @@ namespace Client.Battle
 
 				// Battle events are forwarded to this listener. Before the viewer exists, calls
 				// through it fail and are caught and logged.
-				_context.visualEventListener = (IBattleEventListener)viewer;
+				_context.visualEventListener = viewer;
 			}
 
 

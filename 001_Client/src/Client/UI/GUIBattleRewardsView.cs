@@ -58,7 +58,7 @@ namespace Client.UI {
 				experienceRewardSlots[i].Experience = heroRewards[i].Reward.Value;
 				// Level and progress are shown only when the reward has a Hero set.
 				if (heroRewards[i].Hero != null) {
-					experienceRewardSlots[i].Level = ((LevelData)heroRewards[i].Hero).Level;
+					experienceRewardSlots[i].Level = heroRewards[i].Hero.Level;
 					experienceRewardSlots[i].Progress = heroRewards[i].Hero.Progress;
 				}
 

@@ -111,12 +111,12 @@ namespace Client.UI
                     // Example: counterValue 3 with CounterMax 10 shows "3/10" and a progress of
                     // 0.3.
                     var progressStatus = (slot.complete == false) ?
-                        string.Format("{0}/{1}", (short)curValue, maxValue) :
+                        string.Format("{0}/{1}", curValue, maxValue) :
                         I2.Loc.ScriptLocalization.Get("daily_quests_screen/progress_complete");
 
                     questSlot.ProgressStatus = progressStatus;
                     // CounterMax of zero gives a non-finite progress value.
-                    questSlot.Progress = ((float) (short) curValue) / maxValue;
+                    questSlot.Progress = ((float) curValue) / maxValue;
 
                     questSlot.SetRewards(quest.Rewards, this);
                 }

@@ -241,7 +241,7 @@ namespace Client.UI
         /// </summary>
         private void PlayerOperationRequest(PlayerSubCommand subCommand, long playerId, Network.ClientMessage.responseHandler handler)
         {
-            PlayerOperationRequest(subCommand, (IDataStruct)new ObjectValueLong(playerId), handler);
+            PlayerOperationRequest(subCommand, new ObjectValueLong(playerId), handler);
         }
 
         private void PlayerOperationRequest(PlayerSubCommand subCommand, IDataStruct data = null, Network.ClientMessage.responseHandler handler = null)

@@ -190,7 +190,7 @@ namespace Network.Client
 			switch ((OperationCode)operationResponse.OperationCode)
 			{
 				case OperationCode.CLIENT_ACKNOWLEDGE:
-					HandleAcknoledgeResponse(operationResponse.ReturnCode, (Dictionary<byte, object>)operationResponse.Parameters);
+					HandleAcknoledgeResponse(operationResponse.ReturnCode, operationResponse.Parameters);
 					break;
 				default:
 					break;

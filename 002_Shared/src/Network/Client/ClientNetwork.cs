@@ -379,7 +379,7 @@ namespace Network.Client
 		{
 			// Exponential moving average with weight 0.1: from 0, receiving 2048 bytes gives 0.2
 			// KB.
-			mNetworkData.IncomingKb = mNetworkData.IncomingKb * 0.9 + (((double)count) / 1024d) * 0.1;
+			mNetworkData.IncomingKb = mNetworkData.IncomingKb * 0.9 + (count / 1024d) * 0.1;
 		}
 		
 		public virtual void ClearRecipients()
