@@ -162,7 +162,7 @@ namespace Client.CoreLoop
 			for (int i = 0; i < _selectedHeroes.Count; i++)
 			{
 				heroId = _selectedHeroes[i];
-				if (heroId != -100)
+				if (heroId != INVALID_HERO_ID)
 				{
 					short summonerPowerID = _guiSelectHeroScreenController.GetSummonerPowerID(heroId);
 					if (playerData == null)
@@ -271,7 +271,7 @@ namespace Client.CoreLoop
 			bool flag = false;
 			for (int i = 0; i < _selectedHeroes.Count; i++)
 			{
-				if (_selectedHeroes[i] == -100 && !_selectedHeroes.Contains((short)id))
+				if (_selectedHeroes[i] == INVALID_HERO_ID && !_selectedHeroes.Contains((short)id))
 				{
 					_guiSelectHeroScreenController.SetNotPlayerHeroForTeammateSlots();
 					_guiSelectHeroScreenController.SelectedHeroChanged(id, -1, false, false);
@@ -311,7 +311,7 @@ namespace Client.CoreLoop
 			if (_selectedHeroes.Contains((short)id))
 			{
 				int index2 = _selectedHeroes.IndexOf((short)id);
-				_selectedHeroes[index2] = -100;
+				_selectedHeroes[index2] = INVALID_HERO_ID;
 				SendSetHeroStatistic(id, false, GetSelectedHeroesCount(), _stateContext.Type, _stateContext.BattleId);
 			}
 			_guiSelectHeroScreenController.ClearTeammateInfo(index);
@@ -329,7 +329,7 @@ namespace Client.CoreLoop
 			int count = 0;
 			for (int i = 0; i < _selectedHeroes.Count; i++)
 			{
-				if (_selectedHeroes[i] != -100)
+				if (_selectedHeroes[i] != INVALID_HERO_ID)
 				{
 					count++;
 				}
@@ -344,7 +344,7 @@ namespace Client.CoreLoop
 			int next = 0;
 			for (int i = 0; i < _selectedHeroes.Count; i++)
 			{
-				if (_selectedHeroes[i] != -100)
+				if (_selectedHeroes[i] != INVALID_HERO_ID)
 				{
 					heroIds[next] = _selectedHeroes[i];
 					next++;
