@@ -65,5 +65,32 @@ namespace Tests
 			Assert.False(ripple.gameObject.activeSelf);
 			Assert.Equal(1, Client.GameObjectsPool.InstanceForScene(go.scene).FreeObjectsCount(Client.Constants.TouchIndicatorPrefabPath));
 		}
+
+		/// <summary>
+		/// The tap joystick's attack button, disabled, takes a press and its release as nothing: no
+		/// attack is started that the release leaves going.
+		/// </summary>
+		[Fact]
+		public void ADisabledAttackButtonsPressAndReleaseLeaveNoAttackGoing()
+		{
+			UiViews.Engine();
+			var panel = PlainPrefab.Read("Buttons\nControl.JoystickButtonsPanel\n_attackButton : Control.AttackButton", false).GetComponent<Control.JoystickButtonsPanel>();
+			var joystick = (Control.JoystickWithTap)Client.PrefabPlaceholder.Add(new GameObject("Joystick", typeof(RectTransform)), typeof(Control.JoystickWithTap));
+			Camera camera = new GameObject("Main Camera").AddComponent<Camera>(), uiCamera = new GameObject("UICamera").AddComponent<Camera>();
+			panel.Init(camera, uiCamera);
+			panel.SetHandler(joystick);
+			joystick.Init(panel, camera, uiCamera);
+			var states = new System.Collections.Generic.List<Client.Battle.DefaultAttackButtonEventArgs.AttackButtonState>();
+			joystick.AttackEvent += e => states.Add(e.State);
+
+			joystick.DisableAbilityButton(Client.Battle.JoystickButtonType.ATTACK, "Silenced");
+			var attack = UiViews.Field<Control.JoystickButton>(panel, "_attackButton");
+			attack.OnPointerDown(new PointerEventData(null));
+			attack.OnPointerUp(new PointerEventData(null));
+			EngineLoop.Step(0.02f);
+
+			Assert.Equal(states.FindAll(s => s == Client.Battle.DefaultAttackButtonEventArgs.AttackButtonState.Start).Count,
+				states.FindAll(s => s == Client.Battle.DefaultAttackButtonEventArgs.AttackButtonState.Cancel).Count);
+		}
 	}
 }

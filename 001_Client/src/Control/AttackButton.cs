@@ -9,14 +9,13 @@ namespace Control
 		private GameObject _attackEffect;
 
 		/// <summary>
-		/// The mediator is told of the press even while disabled; only the pressed state and effect
-		/// depend on being enabled.
+		/// A press is reported, and the pressed state and effect set, only while enabled.
 		/// </summary>
 		public override void OnPointerDown(PointerEventData eventData)
 		{
-			_mediator.StartPressedAttackButton(true);
 			if (!_isDisabled)
 			{
+				_mediator.StartPressedAttackButton(true);
 				IsPressed = true;
 				_attackEffect.SetActive(true);
 			}
@@ -24,9 +23,9 @@ namespace Control
 
 		public override void OnPointerUp(PointerEventData eventData)
 		{
-			if (!_isDisabled)
+			if (IsPressed)
 			{
-				// Release is reported only when enabled.
+				// Release is reported for each reported press, also one disabled while held.
 				_mediator.StartPressedAttackButton(false);
 				IsPressed = false;
 			}
