@@ -65,7 +65,6 @@ namespace Control
             // running from 0 to count-1.
             _buttons = new IJoystickButton[Enum.GetValues(typeof(JoystickButtonType)).Length];
 
-            _attackButton.Init(this, JoystickButtonType.ATTACK, attackClickFx);
             _buttons[(int)JoystickButtonType.ATTACK] = _attackButton;
 
             // The heal button gets no click or cooldown effect and ability id 0.
@@ -84,6 +83,7 @@ namespace Control
             abilty_3_cooldownFx = SpawnFX(pool, PATH_TO_FX_UI_COOLDOWN, _abilityButtonAnchor3);
 
             attackClickFx = SpawnFX(pool, PATH_TO_FX_UI_ATTACKBUTTON_CAST, _attackButton.transform);
+            _attackButton.Init(this, JoystickButtonType.ATTACK, attackClickFx);
         }
 
         /// <summary>
