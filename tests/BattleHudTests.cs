@@ -615,5 +615,20 @@ namespace Tests
 			else
 				Assert.Contains(shown, b => b.ButtonText == "KillAllUnits" && b.transform.parent == settings.FastCheatsPanel.transform);
 		}
+
+		/// <summary>
+		/// A stick's gestures are found by their type, as the HUD's set-up takes the full-screen tap
+		/// control's off by it: the long press the tap control adds is found as a LongPress.
+		/// </summary>
+		[Fact]
+		public void AStickFindsItsLongPressGestureByItsType()
+		{
+			var battle = Battle(BattleType.SINGLE_PVP, "BattleScene_3x3");
+			Step(battle, 5);
+			var tapControl = UiViews.Field<TapJoystick>(Panel, "_fullScreenTapControl");
+			var longPresses = UiViews.Field<GestureController>(tapControl, "_gController").GetGesturesForHandler(tapControl, GestureType.LongPress);
+			Assert.NotNull(longPresses);
+			Assert.IsType<LongPressGesture>(Assert.Single(longPresses));
+		}
 	}
 }

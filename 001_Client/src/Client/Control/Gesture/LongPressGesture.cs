@@ -15,6 +15,7 @@ namespace Client.Control.Gesture
         {
             Handler = handler;
             PressTime = pressTime;
+            Type = GestureType.LongPress;
             _handledPointers = new List<int>();
         }
 
