@@ -297,5 +297,50 @@ namespace Tests
 			mode.SetValue(starter, BotStarter.TEST_MODE_ENUM.mode_exact);
 			Assert.Equal(10000, data.TestOffset(BotStarter.DELAY_TEST.rename).MilliSeconds);
 		}
+
+		/// <summary>
+		/// A team the other player lets lapse puts the bot, who accepted it, back in the queue; it
+		/// accepts the next team it is matched in as well.
+		/// </summary>
+		[Fact]
+		public void ABotRequeuedByALapsedTeamAcceptsItsNextTeam()
+		{
+			var server = new GameServer.Server(FreePort(), 0, 0);
+			server.TeamAcceptTime = System.TimeSpan.FromSeconds(8);
+			server.Start();
+			GameServer.Player other = server.Players.CreateGuest("other", server.Catalog);
+			// The other player's join as the meta's matchmaking takes it; he accepts no team.
+			MethodInfo battle = typeof(GameServer.Meta).GetMethod("Battle", BindingFlags.Instance | BindingFlags.NonPublic);
+			Action join = () => battle.Invoke(server.Meta, new object[] { other, (byte)Common.MetaGame.BattleSubCommand.JOIN, new Shared.Protocol.JoinBattleRequest(Shared.Battle.BattleScriptType.Duel, false), null, Common.MetaGame.MetaCommand.BATTLE });
+			Func<Func<bool>, bool> until = done => { var clock = Stopwatch.StartNew(); while (clock.Elapsed.TotalSeconds < 40) { lock (server.Players.Sync) if (done()) return true; Thread.Sleep(100); } return false; };
+			var output = new StringBuilder();
+			try
+			{
+				string host = "http://127.0.0.1:" + server.HttpPort + "/";
+				using (Process p = StartBots(90, output, new[] { "bots", "1", "cycles", "1", "test", "battle", "mode", "mode_exact", "host", host }.Concat(Delays(1, 80)).ToArray()))
+				{
+					lock (server.Players.Sync)
+						join();
+					Assert.True(until(() => other.Lobby != null && other.Lobby.BattleId != 0), "no team was made");
+					Assert.True(until(() => other.Lobby == null), "the team did not lapse");
+					GameServer.Player bot;
+					GameServer.Lobby next;
+					lock (server.Players.Sync)
+					{
+						bot = server.Players.All().Single(x => x != other);
+						Assert.NotNull(bot.Lobby);
+						join();
+						next = other.Lobby;
+					}
+					Assert.True(until(() => next.Accepted.Contains(bot.Id)), "the bot did not accept its next team");
+					p.Kill();
+					p.WaitForExit();
+				}
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
 	}
 }
