@@ -342,5 +342,29 @@ namespace Tests
 				server.Stop();
 			}
 		}
+
+		/// <summary>
+		/// The player context the meta pushes on a bot's connect reaches its log: its heroes' active
+		/// runes and their rune sets, each as what it is.
+		/// </summary>
+		[Fact]
+		public void ABotLogsThePushedActiveRunesAndRuneSets()
+		{
+			var server = new GameServer.Server(FreePort(), 0, 0);
+			server.Start();
+			var output = new StringBuilder();
+			try
+			{
+				string host = "http://127.0.0.1:" + server.HttpPort + "/";
+				using (Process p = StartBots(60, output, new[] { "bots", "1", "cycles", "1", "test", "meta", "mode", "mode_exact", "host", host }.Concat(Delays(1, 5)).ToArray()))
+					Assert.True(p.WaitForExit(60000), "the bot did not quit");
+			}
+			finally
+			{
+				server.Stop();
+			}
+			Assert.True(Count(output, "Protocol.HeroActiveRunes: ") > 0);
+			Assert.True(Count(output, "Protocol.HeroRuneSets: ") > 0);
+		}
 	}
 }

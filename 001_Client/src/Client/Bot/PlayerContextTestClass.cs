@@ -15,10 +15,9 @@ namespace Client.Bot
 
             RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.COMMON, _OnUpdateCommonData);
             RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.HEROES, _OnUpdateHeroes);
-            RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.HERORUNESETS, _OnUpdateRunes);
-            // GetRuneSets is routed to _OnUpdateRunes and GetActiveRunes to _OnUpdateRuneSets;
-            // each handler casts to its own type.
-            RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.HERORUNE, _OnUpdateRuneSets);
+            RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.HERORUNESETS, _OnUpdateRuneSets);
+            // Each handler casts to its own type.
+            RegisterHandler((ushort)Common.MetaGame.PlayerContextSubCommand.HERORUNE, _OnUpdateRunes);
 
 
 
