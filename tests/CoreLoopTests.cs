@@ -217,5 +217,24 @@ namespace Tests
 			}
 			System.IO.File.Delete(path);
 		}
+
+		/// <summary>
+		/// The meta connection entered again with a next state goes there once connected, the player
+		/// in no battle: the polygon here, not the main menu.
+		/// </summary>
+		[Fact]
+		public void MetaServerConnectGoesToTheNextStateItIsGiven()
+		{
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(CoreLoopState.MainMenu);
+				// The menu's connection closed without its disconnect handling, as a new one replaces it.
+				Network.NetworkLayer.Instance.MetaNetwork.ClearRecipients();
+				Network.NetworkLayer.Instance.CloseMetaConnection();
+				run.Machine.SwitchStateWithParameters(CoreLoopState.MetaServerConnect, new MetaServerConnectionParameters { NextState = CoreLoopState.Polygon });
+				run.StepUntil(() => !run.Machine.CurrentStateType.Equals(CoreLoopState.MetaServerConnect));
+				Assert.Equal(CoreLoopState.Polygon, run.Machine.CurrentStateType);
+			}
+		}
 	}
 }

@@ -9,8 +9,8 @@ using UISystem;
 namespace Client.CoreLoop
 {
     /// <summary>
-    /// Connects to the meta server with the address from login, then either goes to the main menu
-    /// or resumes a battle the player is still in.
+    /// Connects to the meta server with the address from login, then either goes to the next state
+    /// (the main menu unless the parameters name another) or resumes a battle the player is still in.
     /// </summary>
     public class MetaServerConnectionState : BaseState<CoreLoopStateMachine, CoreLoopState>, INetworkResponseListener, IParametrizedState<MetaServerConnectionParameters>
     {
@@ -115,9 +115,13 @@ namespace Client.CoreLoop
                     Log.e("Player can't be in battle and makeTeam state at the same time");
                 }
             }
-            else
+            else if (_nextState == CoreLoopState.MainMenu)
             {
                 _context.SwitchToMainMenu();
+            }
+            else
+            {
+                StateMachine.SwitchState(_nextState, false);
             }
 
             // Reported as a successful connection before the battle query reply arrives.
