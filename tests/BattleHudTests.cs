@@ -630,5 +630,55 @@ namespace Tests
 			Assert.NotNull(longPresses);
 			Assert.IsType<LongPressGesture>(Assert.Single(longPresses));
 		}
+
+		/// <summary>
+		/// A sync battle won while the meta connection is down: leaving the results screen takes the
+		/// core loop on to Loading (and from there to a new login), with no exception on the way.
+		/// </summary>
+		[Fact]
+		public void ASyncBattleWonWithTheMetaDownGoesToLoading()
+		{
+			var exceptions = new System.Collections.Generic.List<string>();
+			Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text); };
+			using (var run = new CoreLoopRun())
+			{
+				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
+				var players = new[] { run.Me, run.Server.Players.CreateGuest("b", run.Server.Catalog) };
+				var lobby = new GameServer.Lobby { BattleId = 12, Type = BattleScriptType.Duel, State = Shared.Protocol.JoinBattleState.State.ProcessBattle, Players = players.ToList() };
+				lobby.Teams = players.Select((p, t) => new Shared.Protocol.BattleTeam((byte)t, new[] { new Shared.Protocol.BattleTeam.Player(p.Id, false) }, 0)).ToArray();
+				foreach (var p in players)
+				{
+					lobby.Selected[p.Id] = p.Heroes.Keys.First();
+					lobby.Tokens[p.Id] = GameServer.Players.NewSecret();
+					p.Lobby = lobby;
+				}
+				Assert.True(run.Server.StartBattle(lobby));
+				Type client = typeof(BattleNodeTests).GetNestedType("PlayerClient", BindingFlags.NonPublic);
+				object opponent = Activator.CreateInstance(client, players[1].Id, new Shared.Protocol.AcceptBattleResponse(12, run.Server.BattleApplication, run.Server.BattleHost, lobby.Tokens[players[1].Id]), true);
+				MethodInfo service = client.GetMethod("Service");
+
+				((Client.CoreLoop.PlayerData)run.Machine.PlayerData).battleServerInfo.Set(new ServerInfo { ServerAddress = run.Server.BattleHost, ServerName = run.Server.BattleApplication, ServerKey = lobby.Tokens[run.Me.Id] });
+				run.Machine.SwitchStateWithParameters(Client.CoreLoop.CoreLoopState.BattleLoading,
+					new Client.CoreLoop.BattleLoadingContext { Type = BattleType.PvP, SceneName = "BattleScene_3x3" });
+				BattleStateMachine battle = null;
+				run.StepUntil(() => { service.Invoke(opponent, null); battle = run.Machine.BattleStateMachine; return battle != null && battle.CurrentStateType == BattleStateType.Battle; });
+				run.StepUntil(() => { service.Invoke(opponent, null); return Hero(Hud(battle)) != null; });
+				Hud(battle).InGameSettings.CheatEnterDelegate("/cmd win");
+				run.StepUntil(() => { service.Invoke(opponent, null); return battle.CurrentStateType == BattleStateType.BattleFinished; });
+				GameServer.MetaSession.Close(run.Me.Session.Peer, Network.Core.CloseReason.SERVER_SHUTDOWN, null);
+				run.StepUntil(() => !Network.NetworkLayer.Instance.IsMetaConnected);
+				Application.logMessageReceived += log;
+				try
+				{
+					Tap(ViewOf<GUIScoreboardAfterbattleScreenView>(Hud(battle).AfterbattleScoreboardScreen).BtnContinue);
+					run.StepUntil(() => !run.Machine.CurrentStateType.Equals(Client.CoreLoop.CoreLoopState.Battle));
+				}
+				finally
+				{
+					Application.logMessageReceived -= log;
+				}
+				Assert.Empty(exceptions);
+			}
+		}
 	}
 }

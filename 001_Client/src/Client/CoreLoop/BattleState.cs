@@ -75,8 +75,8 @@ namespace Client.CoreLoop
 			case BattleStateMachine.ExitReason.BattleFinished:
 				if (_context.BattleStateMachine.BattleType == BattleType.Pvp)
 				{
-					checkRewardsFromServer();
 					sendSyncPvpStat(_context.BattleStateMachine.BattleResult);
+					checkRewardsFromServer();
 				}
 				else
 				{
