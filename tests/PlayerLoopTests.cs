@@ -80,5 +80,31 @@ namespace Tests
 			Assert.InRange(Object.FindObjectsOfType<DestroyAfterTime>().Length, 1, 2);
 			Assert.InRange(Object.FindObjectsOfType<ProjectileMover>().Length, 1, 3);
 		}
+
+		/// <summary>A projectile effect with acceleration factor 2, played as CharBehavior plays it, reaches its target point by the end of its lifetime.</summary>
+		[Fact]
+		public void ProjectileEffectReachesItsTargetPoint()
+		{
+			EngineLoop.Reset();
+			GameObject caster = new GameObject("caster"), target = new GameObject("target");
+			target.transform.position = new Vector3(0f, 0f, 10f);
+			foreach (var go in new[] { caster, target })
+			{
+				go.SetActive(false);
+				go.AddComponent<Visual.AnchorsManager>().AddAnchor(go == caster ? Shared.Constants.AnchorType.Body : Shared.Constants.AnchorType.Projectile, go.transform);
+				go.SetActive(true);
+			}
+			new GameObject("hero").AddComponent<CharBehavior_PlayFX>().Init(caster, Shared.Constants.AnchorType.Body, new GameObject("fx"), 1f, 0f, Vector3.zero, Vector3.zero, false, Vector3.one,
+				target, Shared.Constants.AnchorType.Projectile, Vector3.zero, CharBehavior.Behavior.Projectile, 0f, 2f, new System.Collections.Generic.List<CharBehavior.State>());
+			float z = 0f;
+			for (int i = 0; i < 60; i++)
+			{
+				EngineLoop.Step(0.02f);
+				GameObject mover = GameObject.Find("ProjectileMover");
+				if (mover != null)
+					z = mover.transform.position.z;
+			}
+			Assert.InRange(z, 9.5f, 10.5f);
+		}
 	}
 }

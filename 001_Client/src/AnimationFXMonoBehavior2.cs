@@ -178,12 +178,13 @@ public class AnimationFXMonoBehavior2 : MonoBehaviour
         Vector3 PathLength = _endPosition - currentForwardMovePosition;
 		while (remainingTime >= 0)
         {
+            float previousNormalizedTime = 1 - remainingTime / _lifetime;
             remainingTime -= Time.deltaTime;
 			float normalizedRemainingTime = remainingTime / _lifetime;
             float normalizedTime = 1 - normalizedRemainingTime;
 
-            Vector3 forwardMoveDelta = PathLength * ((float)System.Math.Pow(normalizedTime + Time.deltaTime / _lifetime, 1 / _accelerationFactor)
-                                            - (float)System.Math.Pow(normalizedTime, 1 / _accelerationFactor));
+            Vector3 forwardMoveDelta = PathLength * ((float)System.Math.Pow(normalizedTime, 1 / _accelerationFactor)
+                                            - (float)System.Math.Pow(previousNormalizedTime, 1 / _accelerationFactor));
 
             currentForwardMovePosition += forwardMoveDelta;
 

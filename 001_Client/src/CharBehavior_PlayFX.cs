@@ -198,10 +198,11 @@ public class CharBehavior_PlayFX : MonoBehaviour {
         {
             remainingTime -= Time.deltaTime;
             float normalizedRemainingTime = remainingTime / fxLifetime;
+            float previousNormalizedTime = normalizedTime;
             normalizedTime = 1.0f - normalizedRemainingTime;
             // Forward progress follows t^(1/accelerationFactor): factor 1 is uniform, factor 2
             // makes progress a square root, fast early; e.g. t=0.25 gives 0.5 of the path.
-            Vector3 forwardMoveDelta = PathLength * (((float)System.Math.Pow((normalizedTime + Time.deltaTime / fxLifetime), 1.0f / accelerationFactor)) - (float)System.Math.Pow(normalizedTime, 1.0f / accelerationFactor));
+            Vector3 forwardMoveDelta = PathLength * (((float)System.Math.Pow(normalizedTime, 1.0f / accelerationFactor)) - (float)System.Math.Pow(previousNormalizedTime, 1.0f / accelerationFactor));
             сurrentForwardMovePosition += forwardMoveDelta;
 
             float upperForceAccelerationFactor = 2.0f;
