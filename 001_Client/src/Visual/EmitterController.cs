@@ -96,14 +96,12 @@ namespace Visual
             if (visible != null)
             {
                 visible.Visible = _isVisible;
+                emittedObjects.Add(visible);
             }
             else
             {
                 Log.e("No visibility component");
             }
-            // A null is added when the component is missing; SetVisible would then throw on that
-            // entry.
-            emittedObjects.Add(visible);
 
             if (_initAction != null)
             {
