@@ -494,9 +494,6 @@ namespace Shared.Battle {
                         return;
 
                     var primalTickCount = buildData.ability.Age.MilliSeconds;
-                    // Records are emitted only for ability ages under 250 ms.
-                    if (primalTickCount >= 250)
-                        return;
 
                     // The target position of the ability is where the primary projectile is
                     // expected to stop.
