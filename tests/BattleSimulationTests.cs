@@ -395,5 +395,19 @@ namespace Tests
 			}
 			Assert.Equal(position, tower.Position);
 		}
+
+		[Fact]
+		public void FlatCooldownCutLargerThanWhatIsLeftMakesTheSlotReady()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2, summonersPower: 2);
+			battle.Tick(Step);
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			var flash = hero.AbilitySet.GetSlotInfo(AbilitySlotType.SummonersPower, 0);
+			battle.Player.Cast(hero.Id, flash, UniversalTarget.CreateEntityDirection(hero.Id, new Vector(1, 0)));
+			battle.Run(DeltaTime.FromSeconds(1));
+			Assert.False(flash.CanCast(battle.World.TickStart));
+			hero.TrustedAbilitySet.ReduceCooldown(AbilitySlotType.SummonersPower, new System.Collections.ObjectModel.ReadOnlyCollection<int>(new[] { flash.SlotTypeId }), 1000, false);
+			Assert.True(flash.CanCast(battle.World.TickStart));
+		}
 	}
 }

@@ -978,12 +978,10 @@ namespace Shared.Battle
 
 					changedCooldown += DeltaTime.FromSeconds(-reducement);
 
-					// If the cut exceeds the remaining time, the readiness time is left unchanged
-					// and false is returned.
+					// If the cut exceeds the remaining time, the slot is ready now.
 					if (changedCooldown < DeltaTime.Zero)
 					{
 						changedCooldown = DeltaTime.Zero;
-						return false;
 					}
 
 					Time endTime = currentTime + changedCooldown;
