@@ -34,6 +34,22 @@ namespace Tests
 				strategy.SetWayPoints(new[] { self.Position }, true, 0);
 				return strategy.Tick(new Ai.CommandQueue(1), 0, world, state, 50);
 			}
+
+			/// <summary>One tick of the AI's emulator of the first tower, holding the enemy's first tower, put beside it, as its target.</summary>
+			public static bool TowerEmulatorShootsItsTowerTarget(IServerWorld iWorld)
+			{
+				var data = ((Resources)((Shared.Battle.Common.IWorld)iWorld).AiResources).GetData();
+				var state = new Ai.PoolManager(1).Copy(data.state);
+				var units = Enumerable.Range(0, data.world.GetUnitsCount()).ToList();
+				int self = units.Single(i => data.world.GetUnit(i).tag == "Tower_1");
+				int target = units.Single(i => data.world.GetUnit(i).tag == "Tower_2");
+				var targetState = state.GetUnit(target);
+				targetState.Position = state.GetUnit(self).Position;
+				targetState.Visibility = byte.MaxValue;
+				var commands = new Ai.CommandQueue(1);
+				new Ai.StrategyTowerEmulator(self, target, 0).Tick(commands, data.world, state, 50);
+				return !commands.IsEmpty();
+			}
 		}
 
 		static ConvexPolygonNode Square(float x, float y, float size)
@@ -134,6 +150,14 @@ namespace Tests
 			bot.LogicSet.RemoveImpact(impact);
 			battle.Run(DeltaTime.FromSeconds(3));
 			Assert.Contains(Targets(battle, bot, from), t => t != taunter);
+		}
+
+		[Fact]
+		public void TowerEmulatorShootsATargetThatIsNoHero()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			Assert.True(Probe.TowerEmulatorShootsItsTowerTarget(battle.World));
 		}
 	}
 }

@@ -62,11 +62,10 @@ namespace Shared.Battle
           if (targetIndex >= 0)
           {
             Unit target = world.GetUnit(targetIndex);
-            // While the target is not a hero, the tower only continues if an enemy hero in range
-            // is hitting a friendly hero; the last such event wins as the new target.
+            // While the target is not a hero, an enemy hero in range hitting a friendly hero
+            // becomes the new target; the last such event wins.
             if (target.unitType != UnitType.Hero)
             {
-              bool heroAttacked = false;
               int cEvent = state.GetEventCount();
               for (int i = 0; i < cEvent; i++)
               {
@@ -102,11 +101,6 @@ namespace Shared.Battle
                 }
 
                 targetIndex = eventInterraction.affectorIndex;
-                heroAttacked = true;
-              }
-              if (!heroAttacked)
-              {
-                return false;
               }
             }
           }
