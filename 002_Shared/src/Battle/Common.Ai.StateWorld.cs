@@ -40,7 +40,7 @@ namespace Shared.Battle
                     {
                         int cnt = units[i].GetSlotsCount();
                         unitsData[i] = units[i].unitsArray[units[i].unitIndex];
-                        Array.Copy(units[i].slotsDataArray, unitsData[i].slots.startIndex, unitsSlots, slotsCount, cnt);
+                        Array.Copy(units[i].slotsDataArray, units[i].slotStartIndex, unitsSlots, slotsCount, cnt);
                         unitsData[i].slots = new ArrayRef(slotsCount, cnt);
                         slotsCount += cnt;
                     }
