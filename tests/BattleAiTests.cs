@@ -50,6 +50,22 @@ namespace Tests
 				new Ai.StrategyTowerEmulator(self, target, 0).Tick(commands, data.world, state, 50);
 				return !commands.IsEmpty();
 			}
+
+			/// <summary>The AI's model of Demolisher's charge by <paramref name="caster"/> along x, <paramref name="enemy"/> made untargetable just in front of it: whether it is left where it stood, unhurt.</summary>
+			public static bool ChargeLeavesAnUntargetableHeroAlone(IServerWorld iWorld, IUnitImpl caster, IUnitImpl enemy)
+			{
+				var data = ((Resources)((Shared.Battle.Common.IWorld)iWorld).AiResources).GetData();
+				var state = new Ai.PoolManager(1).Copy(data.state);
+				int self = data.idMap[caster.Id];
+				var enemyState = state.GetUnit(data.idMap[enemy.Id]);
+				enemyState.Position = state.GetUnit(self).Position + new Ai.Vector2D(0.5f, 0);
+				enemyState.Untargetable = true;
+				var position = enemyState.Position;
+				int health = enemyState.Helth;
+				var charge = new Ai.DispatchDemolisher2(self, new Ai.Vector2D(1, 0), 0);
+				while (charge.Tick(state, data.world, 50)) { }
+				return enemyState.Position == position && enemyState.Helth == health;
+			}
 		}
 
 		static ConvexPolygonNode Square(float x, float y, float size)
@@ -158,6 +174,15 @@ namespace Tests
 			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
 			battle.Tick(Step);
 			Assert.True(Probe.TowerEmulatorShootsItsTowerTarget(battle.World));
+		}
+
+		[Fact]
+		public void AiChargeModelPassesAnUntargetableHeroBy()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var heroes = Heroes(battle);
+			Assert.True(Probe.ChargeLeavesAnUntargetableHeroAlone(battle.World, heroes[0], heroes[1]));
 		}
 	}
 }

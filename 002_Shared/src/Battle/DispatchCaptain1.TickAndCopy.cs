@@ -55,7 +55,7 @@ namespace Shared.Battle
                             Unit heroUnit = world.GetUnit(i);
                             StateUnit heroStateUnit = state.GetUnit(i);
 
-                            if (heroUnit.IsInTeam(unit) || !heroStateUnit.IsAlive())
+                            if (heroUnit.IsInTeam(unit) || heroStateUnit.Untargetable || !heroStateUnit.IsAlive())
                                 continue;
 
                             float distanceSquared = (position - heroStateUnit.Position).Magnitude2();

@@ -5,9 +5,9 @@ namespace Shared.Battle
         protected partial class Ai
         {
             /// <summary>
-            /// Charge: the caster moves forward for lifeTime ms and grabs the first enemy hero in
-            /// front of it, then pushes that hero along. Hitting a wall deals BigDemage and ends
-            /// the charge; reaching the end of its time deals Demage.
+            /// Charge: the caster moves forward for lifeTime ms and grabs the first targetable enemy
+            /// hero in front of it, then pushes that hero along. Hitting a wall deals BigDemage and
+            /// ends the charge; reaching the end of its time deals Demage.
             /// </summary>
             protected class DispatchDemolisher2 : IDispatch
             {
@@ -67,7 +67,7 @@ namespace Shared.Battle
                             Unit targetUnit = world.GetUnit(i);
                             StateUnit targetStateUnit = state.GetUnit(i);
 
-                            if (targetUnit.IsInTeam(unit) || !targetStateUnit.IsAlive())
+                            if (targetUnit.IsInTeam(unit) || targetStateUnit.Untargetable || !targetStateUnit.IsAlive())
                                 continue;
 
                             if (rectangle.IsRoughlyIntersect(targetStateUnit.Position, targetUnit.states.size))

@@ -5,8 +5,8 @@ namespace Shared.Battle
         protected partial class Ai
         {
             /// <summary>
-            /// Net: after a delay it moves forward, and the first enemy hero it touches is damaged
-            /// and rooted for NetTime.
+            /// Net: after a delay it moves forward, and the first targetable enemy hero it touches
+            /// is damaged and rooted for NetTime.
             /// </summary>
             protected class DispatchGunsmith2 : IDispatch
             {
@@ -71,7 +71,7 @@ namespace Shared.Battle
                             Unit targetUnit = world.GetUnit(i);
                             StateUnit targetStateUnit = state.GetUnit(i);
 
-                            if (targetUnit.IsInTeam(unit) || !targetStateUnit.IsAlive())
+                            if (targetUnit.IsInTeam(unit) || targetStateUnit.Untargetable || !targetStateUnit.IsAlive())
                                 continue;
 
                             float distanceSquared = (netPosition - targetStateUnit.Position).Magnitude2();

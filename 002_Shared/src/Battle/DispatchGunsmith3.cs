@@ -70,7 +70,7 @@ namespace Shared.Battle
                                 Unit targetUnit = world.GetUnit(i);
                                 StateUnit targetStateUnit = state.GetUnit(i);
 
-                                if (targetUnit.IsInTeam(unit) || !targetStateUnit.IsAlive())
+                                if (targetUnit.IsInTeam(unit) || targetStateUnit.Untargetable || !targetStateUnit.IsAlive())
                                     continue;
 
                                 float distanceSquared = (targetPoint - targetStateUnit.Position).Magnitude2();
