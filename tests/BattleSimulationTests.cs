@@ -409,5 +409,20 @@ namespace Tests
 			hero.TrustedAbilitySet.ReduceCooldown(AbilitySlotType.SummonersPower, new System.Collections.ObjectModel.ReadOnlyCollection<int>(new[] { flash.SlotTypeId }), 1000, false);
 			Assert.True(flash.CanCast(battle.World.TickStart));
 		}
+
+		[Fact]
+		public void StunRejectedByAnImmunityLeavesTheDashItWouldHaveEnded()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			var now = battle.World.TickEnd;
+			// A dashing hero, immune to stuns, is hit by a stun: a stun would end the dash, but it is rejected.
+			var dash = hero.LogicSet.TryApplyImpact(TotalRestrictionImpact.Construct(ImpactType.DashPushPull, hero.Id, hero, now, DeltaTime.FromSeconds(1), 0, true));
+			hero.LogicSet.TryApplyImpact(ImmunityImpact.Construct(hero.Id, hero, new[] { (int)ImpactType.Stun }, false));
+			var stun = hero.LogicSet.TryApplyImpact(TotalRestrictionImpact.Construct(ImpactType.Stun, hero.Id, hero, now, DeltaTime.FromSeconds(1), 4, false));
+			Assert.False(stun.IsValid);
+			Assert.True(hero.LogicSet.RemoveImpact(dash));
+		}
 	}
 }

@@ -106,6 +106,7 @@ namespace Shared.Battle
             {
                 List<ID<LogicImpact>> suppressorImpacts = null;
                 List<ID<LogicImpact>> supressedImpacts = null;
+                List<ID<LogicImpact>> rejectedImpacts = null;
                 for (int i = mImpacts.Count, n = 0; n < i; ++n)
                 {
                     InteractionRule rule = mRules.CanApplyRule(impact, mImpacts[n].Type);
@@ -115,14 +116,11 @@ namespace Shared.Battle
                             impact.Terminate();
                             return ID<LogicImpact>.Invalid;
                         case InteractionRule.ApplyAndRejectPrimary:
-                            // RemoveImpact shrinks mImpacts in place, so both the bound and the
-                            // index step back so the loop neither skips the next element nor reads
-                            // past the end.
-                            if (RemoveImpact(impactId: mImpacts[n].Id))
+                            if (rejectedImpacts == null)
                             {
-                                --i;
-                                --n;
+                                rejectedImpacts = new List<ID<LogicImpact>>();
                             }
+                            rejectedImpacts.Add(mImpacts[n].Id);
                             break;
                         case InteractionRule.ApplySuppressed:
                             if (suppressorImpacts == null)
@@ -140,12 +138,16 @@ namespace Shared.Battle
                             break;
                     }
                 }
-                // This is checked only after the rule scan, so a candidate that cannot activate
-                // may already have removed primaries it would have replaced.
+                // The primaries it replaces are removed only once the whole scan has passed and
+                // the candidate can activate, so a rejected candidate leaves them in place.
                 if (!impact.CanActivate)
                 {
                     impact.Terminate();
                     return ID<LogicImpact>.Invalid;
+                }
+                for (int cnt = rejectedImpacts?.Count ?? 0, i = 0; i < cnt; ++i)
+                {
+                    RemoveImpact(impactId: rejectedImpacts[i]);
                 }
                 // The ID is drawn from this set's counter, so IDs are unique per unit only; the
                 // first one issued is 1.
