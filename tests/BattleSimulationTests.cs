@@ -41,6 +41,7 @@ namespace Tests
 			public void SendTickData() { }
 			public readonly List<bool> CastResults = new List<bool>();
 			public readonly List<Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS> CheatResults = new List<Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS>();
+			public readonly List<ID<IEntity>> TowerPings = new List<ID<IEntity>>();
 			public void SendEvent(BattleTopology.PlayerRole receiver, LogicMessage msg) { if (receiver == mRole) BroadcastEvent(msg); }
 			public void BroadcastEvent(LogicMessage msg)
 			{
@@ -51,6 +52,9 @@ namespace Tests
 				var cheat = msg as Shared.Battle.Blueprints.CheatResponce;
 				if (cheat != null)
 					CheatResults.Add(cheat.Status);
+				var towerPing = msg as Shared.Battle.Blueprints.TowerPing;
+				if (towerPing != null)
+					TowerPings.Add(towerPing.Target);
 			}
 			public void Close() { }
 			public TImplementation QueryImplementator<TImplementation>() where TImplementation : class { return this as TImplementation; }
@@ -116,6 +120,7 @@ namespace Tests
 			public readonly PlayerSide Player;
 			public readonly List<bool> CastResults;
 			public readonly List<Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS> CheatResults;
+			public readonly List<ID<IEntity>> TowerPings;
 
 			public TrustedBattle(IBattleScript battleScript, BattleTopology.PlayerRole role, MapData mapData, Descriptions descriptions,
 				IEnumerable<AiTemplateDescData> templates, PlayerDataSet players, SummonersPowerDescriptions summonersPower)
@@ -124,6 +129,7 @@ namespace Tests
 				var transport = new Transport(role);
 				CastResults = transport.CastResults;
 				CheatResults = transport.CheatResults;
+				TowerPings = transport.TowerPings;
 				var commandSet = new SizelessCommandSet();
 				commandSet.Init(new IDSourceImpl<ICommand>());
 				var predictor = new Predictor(commandSet);
@@ -423,6 +429,18 @@ namespace Tests
 			var stun = hero.LogicSet.TryApplyImpact(TotalRestrictionImpact.Construct(ImpactType.Stun, hero.Id, hero, now, DeltaTime.FromSeconds(1), 4, false));
 			Assert.False(stun.IsValid);
 			Assert.True(hero.LogicSet.RemoveImpact(dash));
+		}
+
+		[Fact]
+		public void TowerUnderAttackIsPingedAgainOnceItsCooldownHasPassed()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var tower = Unit(battle, u => u.Tag == "Tower_" + battle.Role.TeamId);
+			// The enemy's minions reach the team's tower in its first quarter minute and keep
+			// striking it: pinged then, it is pinged again 20 s on.
+			battle.Run(DeltaTime.FromSeconds(40));
+			Assert.Equal(new[] { tower.Id, tower.Id }, battle.TowerPings);
 		}
 	}
 }

@@ -349,7 +349,7 @@ namespace Shared.Battle
                     {
                         if (_lastPingTime.ContainsKey(target.Id))
                         {
-                            if (_lastPingTime[target.Id].CompareTo(mWorld.TickStart) > 0)
+                            if ((_lastPingTime[target.Id] + DeltaTime.FromSeconds(CTRL_AUTOPING_COOLDOWN_TIME)).CompareTo(mWorld.TickStart) <= 0)
                                 TryPingClient(target);
                         }
                         else
