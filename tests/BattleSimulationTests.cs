@@ -442,5 +442,18 @@ namespace Tests
 			battle.Run(DeltaTime.FromSeconds(40));
 			Assert.Equal(new[] { tower.Id, tower.Id }, battle.TowerPings);
 		}
+
+		[Fact]
+		public void CheatsNamingNoTargetAreRefused()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			foreach (var line in new[] { "/cmd killentity", "/cmd respawn", "/cmd finishbattle" })
+				battle.Player.Cheat(hero.Id, battle.Role, line);
+			battle.Run(DeltaTime.FromSeconds(1));
+			Assert.Equal(Enumerable.Repeat(Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS.STATUS_FAILED, 3), battle.CheatResults);
+			Assert.True(hero.IsAlive);
+		}
 	}
 }

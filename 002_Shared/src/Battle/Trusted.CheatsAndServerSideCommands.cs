@@ -72,6 +72,10 @@ namespace Shared.Battle
                     // The target is read from index 2. "self" resolves to the current hero of the
                     // caller's controlled hero set, and anything else must parse as an integer
                     // entity id.
+                    if (cheatArgs.Length < 3)
+                    {
+                        return null;
+                    }
                     if (cheatArgs[2].Trim() == "self")
                     {
                         var clientdb = world.ClientDB;
@@ -137,6 +141,10 @@ namespace Shared.Battle
                 {
                     // Target resolution works as in killentity: "self" means the caller's current
                     // hero, otherwise an integer entity id.
+                    if (cheatArgs.Length < 3)
+                    {
+                        return null;
+                    }
                     if (cheatArgs[2].Trim() == "self")
                     {
                         var clientdb = world.ClientDB;
@@ -206,6 +214,10 @@ namespace Shared.Battle
                     // Only "self" and "enemy" set a team: "self" wins (the other team's base is
                     // taken), "enemy" wins for the other team (the caller's own base is taken), and
                     // any other argument leaves the team at 0.
+                    if (cheatArgs.Length < 3)
+                    {
+                        return null;
+                    }
                     var teamForLoose = 0;
                     if (cheatArgs[2].Trim() == "self")
                     {
