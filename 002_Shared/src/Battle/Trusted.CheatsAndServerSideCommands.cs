@@ -757,7 +757,7 @@ namespace Shared.Battle
 
                     // A Roshan ping goes to the pinging unit's team. It points at the live unit
                     // tagged exactly "Monster_Roshan", or else at that unit's spawn point.
-                    if (Data.Notification == PingNotification.Roshan)
+                    if (Data.Notification == PingNotification.Roshan && unitPinging != null)
                     {
                         IUnitImpl unitToPing = null;
                         var units = world.UnitRepository.All;
