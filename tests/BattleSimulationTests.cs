@@ -455,5 +455,16 @@ namespace Tests
 			Assert.Equal(Enumerable.Repeat(Shared.Battle.Blueprints.CheatResponce.CHEAT_EXECUTION_STATUS.STATUS_FAILED, 3), battle.CheatResults);
 			Assert.True(hero.IsAlive);
 		}
+
+		[Fact]
+		public void HeroImmuneToBlindsStillTakesAShield()
+		{
+			var battle = Battle(Shared.Meta.BattleType.PVP, 1, 2);
+			battle.Tick(Step);
+			var hero = Unit(battle, u => u.Role == battle.Role && u.ClassType.Matches(UnitClassType.Hero));
+			hero.LogicSet.TryApplyImpact(ImmunityImpact.Construct(hero.Id, hero, new[] { (int)ImpactType.Blind }, false));
+			hero.LogicSet.TryApplyImpact(ShieldImpact.Construct(hero.Id, hero, 100));
+			Assert.Equal(100, hero.TrustedUnitDefense.Shield);
+		}
 	}
 }

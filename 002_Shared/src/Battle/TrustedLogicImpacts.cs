@@ -355,7 +355,7 @@ namespace Shared.Battle
 
             protected void ConstructInternal(ID<IEntity> casterId, ITrustedUnit target, float value, ILogicImpactOwner owner)
             {
-                ConstructInternal(ImpactType.Blind, casterId, target, owner);
+                ConstructInternal(ImpactType.DamageReduce, casterId, target, owner);
 
                 mValue = value;
             }
