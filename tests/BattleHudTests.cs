@@ -209,29 +209,7 @@ namespace Tests
 			{
 				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
 				int uncom = run.Me.Balance.UncomValue;
-				var players = new[] { run.Me, run.Server.Players.CreateGuest("b", run.Server.Catalog) };
-				var lobby = new GameServer.Lobby { BattleId = 11, Type = BattleScriptType.Duel, State = Shared.Protocol.JoinBattleState.State.ProcessBattle, Players = players.ToList() };
-				lobby.Teams = players.Select((p, t) => new Shared.Protocol.BattleTeam((byte)t, new[] { new Shared.Protocol.BattleTeam.Player(p.Id, false) }, 0)).ToArray();
-				foreach (var p in players)
-				{
-					lobby.Selected[p.Id] = p.Heroes.Keys.First();
-					lobby.Tokens[p.Id] = GameServer.Players.NewSecret();
-					p.Lobby = lobby;
-				}
-				Assert.True(run.Server.StartBattle(lobby));
-				// The opponent as BattleNodeTests plays him.
-				Type client = typeof(BattleNodeTests).GetNestedType("PlayerClient", BindingFlags.NonPublic);
-				object opponent = Activator.CreateInstance(client, players[1].Id, new Shared.Protocol.AcceptBattleResponse(11, run.Server.BattleApplication, run.Server.BattleHost, lobby.Tokens[players[1].Id]), true);
-				MethodInfo service = client.GetMethod("Service");
-
-				((Client.CoreLoop.PlayerData)run.Machine.PlayerData).battleServerInfo.Set(new ServerInfo { ServerAddress = run.Server.BattleHost, ServerName = run.Server.BattleApplication, ServerKey = lobby.Tokens[run.Me.Id] });
-				run.Machine.SwitchStateWithParameters(Client.CoreLoop.CoreLoopState.BattleLoading,
-					new Client.CoreLoop.BattleLoadingContext { Type = BattleType.PvP, SceneName = "BattleScene_3x3" });
-				BattleStateMachine battle = null;
-				run.StepUntil(() => { service.Invoke(opponent, null); battle = run.Machine.BattleStateMachine; return battle != null && battle.CurrentStateType == BattleStateType.Battle; });
-				run.StepUntil(() => { service.Invoke(opponent, null); return Hero(Hud(battle)) != null; });
-				Hud(battle).InGameSettings.CheatEnterDelegate("/cmd win");
-				run.StepUntil(() => { service.Invoke(opponent, null); return battle.CurrentStateType == BattleStateType.BattleFinished; });
+				var battle = WinSyncDuel(run, 11);
 				Tap(ViewOf<GUIScoreboardAfterbattleScreenView>(Hud(battle).AfterbattleScoreboardScreen).BtnContinue);
 				run.StepUntil(Client.CoreLoop.CoreLoopState.BattleRewards);
 
@@ -239,6 +217,38 @@ namespace Tests
 				Assert.Equal(1, run.Me.SyncPvpWins);
 				Assert.True(run.Me.Balance.UncomValue > uncom);
 			}
+		}
+
+		/// <summary>
+		/// The player and a second guest in a duel the meta handed to the battle node, played by the
+		/// core loop from BattleLoading and won by the settings' cheat line: the finished battle.
+		/// </summary>
+		static BattleStateMachine WinSyncDuel(CoreLoopRun run, int battleId)
+		{
+			var players = new[] { run.Me, run.Server.Players.CreateGuest("b", run.Server.Catalog) };
+			var lobby = new GameServer.Lobby { BattleId = battleId, Type = BattleScriptType.Duel, State = Shared.Protocol.JoinBattleState.State.ProcessBattle, Players = players.ToList() };
+			lobby.Teams = players.Select((p, t) => new Shared.Protocol.BattleTeam((byte)t, new[] { new Shared.Protocol.BattleTeam.Player(p.Id, false) }, 0)).ToArray();
+			foreach (var p in players)
+			{
+				lobby.Selected[p.Id] = p.Heroes.Keys.First();
+				lobby.Tokens[p.Id] = GameServer.Players.NewSecret();
+				p.Lobby = lobby;
+			}
+			Assert.True(run.Server.StartBattle(lobby));
+			// The opponent as BattleNodeTests plays him.
+			Type client = typeof(BattleNodeTests).GetNestedType("PlayerClient", BindingFlags.NonPublic);
+			object opponent = Activator.CreateInstance(client, players[1].Id, new Shared.Protocol.AcceptBattleResponse(battleId, run.Server.BattleApplication, run.Server.BattleHost, lobby.Tokens[players[1].Id]), true);
+			MethodInfo service = client.GetMethod("Service");
+
+			((Client.CoreLoop.PlayerData)run.Machine.PlayerData).battleServerInfo.Set(new ServerInfo { ServerAddress = run.Server.BattleHost, ServerName = run.Server.BattleApplication, ServerKey = lobby.Tokens[run.Me.Id] });
+			run.Machine.SwitchStateWithParameters(Client.CoreLoop.CoreLoopState.BattleLoading,
+				new Client.CoreLoop.BattleLoadingContext { Type = BattleType.PvP, SceneName = "BattleScene_3x3" });
+			BattleStateMachine battle = null;
+			run.StepUntil(() => { service.Invoke(opponent, null); battle = run.Machine.BattleStateMachine; return battle != null && battle.CurrentStateType == BattleStateType.Battle; });
+			run.StepUntil(() => { service.Invoke(opponent, null); return Hero(Hud(battle)) != null; });
+			Hud(battle).InGameSettings.CheatEnterDelegate("/cmd win");
+			run.StepUntil(() => { service.Invoke(opponent, null); return battle.CurrentStateType == BattleStateType.BattleFinished; });
+			return battle;
 		}
 
 		/// <summary>
@@ -643,28 +653,7 @@ namespace Tests
 			using (var run = new CoreLoopRun())
 			{
 				run.StepUntil(Client.CoreLoop.CoreLoopState.MainMenu);
-				var players = new[] { run.Me, run.Server.Players.CreateGuest("b", run.Server.Catalog) };
-				var lobby = new GameServer.Lobby { BattleId = 12, Type = BattleScriptType.Duel, State = Shared.Protocol.JoinBattleState.State.ProcessBattle, Players = players.ToList() };
-				lobby.Teams = players.Select((p, t) => new Shared.Protocol.BattleTeam((byte)t, new[] { new Shared.Protocol.BattleTeam.Player(p.Id, false) }, 0)).ToArray();
-				foreach (var p in players)
-				{
-					lobby.Selected[p.Id] = p.Heroes.Keys.First();
-					lobby.Tokens[p.Id] = GameServer.Players.NewSecret();
-					p.Lobby = lobby;
-				}
-				Assert.True(run.Server.StartBattle(lobby));
-				Type client = typeof(BattleNodeTests).GetNestedType("PlayerClient", BindingFlags.NonPublic);
-				object opponent = Activator.CreateInstance(client, players[1].Id, new Shared.Protocol.AcceptBattleResponse(12, run.Server.BattleApplication, run.Server.BattleHost, lobby.Tokens[players[1].Id]), true);
-				MethodInfo service = client.GetMethod("Service");
-
-				((Client.CoreLoop.PlayerData)run.Machine.PlayerData).battleServerInfo.Set(new ServerInfo { ServerAddress = run.Server.BattleHost, ServerName = run.Server.BattleApplication, ServerKey = lobby.Tokens[run.Me.Id] });
-				run.Machine.SwitchStateWithParameters(Client.CoreLoop.CoreLoopState.BattleLoading,
-					new Client.CoreLoop.BattleLoadingContext { Type = BattleType.PvP, SceneName = "BattleScene_3x3" });
-				BattleStateMachine battle = null;
-				run.StepUntil(() => { service.Invoke(opponent, null); battle = run.Machine.BattleStateMachine; return battle != null && battle.CurrentStateType == BattleStateType.Battle; });
-				run.StepUntil(() => { service.Invoke(opponent, null); return Hero(Hud(battle)) != null; });
-				Hud(battle).InGameSettings.CheatEnterDelegate("/cmd win");
-				run.StepUntil(() => { service.Invoke(opponent, null); return battle.CurrentStateType == BattleStateType.BattleFinished; });
+				var battle = WinSyncDuel(run, 12);
 				GameServer.MetaSession.Close(run.Me.Session.Peer, Network.Core.CloseReason.SERVER_SHUTDOWN, null);
 				run.StepUntil(() => !Network.NetworkLayer.Instance.IsMetaConnected);
 				Application.logMessageReceived += log;

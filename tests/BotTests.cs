@@ -218,6 +218,9 @@ namespace Tests
 			Assert.Equal(1, Count(output, "[PURCHASE RUNESET] HeroID: "));
 			Assert.Contains(log.Split('\n'), line => line.StartsWith("[PURCHASE RUNESET] HeroID: ") && line.TrimEnd().EndsWith("Response: " + Common.MetaGame.Error.OK));
 			Assert.True(log.IndexOf("UpdateRuneSet for hero ") < log.IndexOf("[PURCHASE RUNESET] HeroID: "));
+			// The player context pushed on connect: the heroes' active runes and their rune sets, each as what it is.
+			Assert.True(Count(output, "Protocol.HeroActiveRunes: ") > 0);
+			Assert.True(Count(output, "Protocol.HeroRuneSets: ") > 0);
 			Assert.Equal(1, Count(output, "SaveBattleResult"));
 		}
 
@@ -341,30 +344,6 @@ namespace Tests
 			{
 				server.Stop();
 			}
-		}
-
-		/// <summary>
-		/// The player context the meta pushes on a bot's connect reaches its log: its heroes' active
-		/// runes and their rune sets, each as what it is.
-		/// </summary>
-		[Fact]
-		public void ABotLogsThePushedActiveRunesAndRuneSets()
-		{
-			var server = new GameServer.Server(FreePort(), 0, 0);
-			server.Start();
-			var output = new StringBuilder();
-			try
-			{
-				string host = "http://127.0.0.1:" + server.HttpPort + "/";
-				using (Process p = StartBots(60, output, new[] { "bots", "1", "cycles", "1", "test", "meta", "mode", "mode_exact", "host", host }.Concat(Delays(1, 5)).ToArray()))
-					Assert.True(p.WaitForExit(60000), "the bot did not quit");
-			}
-			finally
-			{
-				server.Stop();
-			}
-			Assert.True(Count(output, "Protocol.HeroActiveRunes: ") > 0);
-			Assert.True(Count(output, "Protocol.HeroRuneSets: ") > 0);
 		}
 	}
 }
